@@ -7,6 +7,17 @@ namespace OrganizedCrime.Runtime
     using System.Collections.Generic;
     using OrganizedCrime.Model;
     using OrganizedCrime.Persistence;
+    using OrganizedCrime.Runtime.Release1.World;
+
+    // --- World -------------------------------------------------------------------
+
+    /// <summary>
+    /// The one world port Chapter 3 is composed from: the wallet it pays and charges through and
+    /// the dead drops its jobs run on. The Release 1 small-courtesy world implements it.
+    /// </summary>
+    public interface IChapter3World : IWalletWorld, IChapter3DeliveryWorld
+    {
+    }
 
     // --- Persistence ---------------------------------------------------------
 
@@ -50,10 +61,10 @@ namespace OrganizedCrime.Runtime
         Chapter3ArthurMutationStatus TryActivateBody(out string reason);
         Chapter3ArthurMutationStatus TrySetAgentEnabled(bool enabled, out string reason);
         Chapter3ArthurMutationStatus TrySetPhysicsHeld(bool held, out string reason);
-        Chapter3ArthurMutationStatus TrySetTransform((float, float, float) position, float yawDegrees, out string reason);
+        Chapter3ArthurMutationStatus TrySetTransform((float X, float Y, float Z) position, float yawDegrees, out string reason);
         Chapter3ArthurMutationStatus TrySetVisible(bool visible, out string reason);
         Chapter3ArthurMutationStatus TryFacePlayerDirect(out string reason);
-        Chapter3ArthurMutationStatus TryReadPlacement(out (float, float, float) position, out bool agentEnabled, out string reason);
+        Chapter3ArthurMutationStatus TryReadPlacement(out (float X, float Y, float Z) position, out bool agentEnabled, out string reason);
     }
 
     public interface IChapter3ArthurPhone
@@ -85,7 +96,7 @@ namespace OrganizedCrime.Runtime
         Chapter3ArthurMutationStatus TryLeaveArthur(out string reason);
         Chapter3ArthurMutationStatus TryFacePlayer(out string reason);
         Chapter3ArthurMutationStatus TryFacePlayerAtHq(out string reason);
-        Chapter3ArthurMutationStatus TryCaptureHqSpot(out (float, float, float) local, out float yawDegrees, out string reason);
+        Chapter3ArthurMutationStatus TryCaptureHqSpot(out (float X, float Y, float Z) local, out float yawDegrees, out string reason);
         Chapter3ArthurMutationStatus TryPlaceAtHq(out string reason);
         Chapter3ArthurMutationStatus TryResumeWalk(out string reason);
         Chapter3ArthurMutationStatus TryDedupeArthur(out string reason);
@@ -127,7 +138,7 @@ namespace OrganizedCrime.Runtime
         /// <summary>
         /// Besides success, reports where the player woke and the property code there.
         /// </summary>
-        bool TryMoveToWake(out (float, float, float) wokeAt, out string propertyCode, out string reason);
+        bool TryMoveToWake(out (float X, float Y, float Z) wokeAt, out string propertyCode, out string reason);
         bool TryOpenBill(out string reason);
     }
 

@@ -121,3 +121,45 @@ internal interface IChapter3RaidWorld
     {
     }
 }
+
+// The seizure half of the raid world: slot reads, removal locks and the package take the raid
+// feature drives one claimed slot at a time. Restoration gates everything, so a world that is not
+// back from a load refuses rather than seizing from a half-read store.
+internal interface IChapter3RaidSeizureWorld
+{
+    bool IsRestored(string siteCode);
+
+    bool TryReadSlot(string code, Chapter3RaidSlotIdentity id, out Chapter3RaidSlotRead? read);
+
+    bool TryLock(string code, Chapter3RaidSlotIdentity id);
+
+    void Unlock(string code, Chapter3RaidSlotIdentity id);
+
+    // True when the take was issued; the caller re-reads the slot to learn what was removed.
+    bool Take(string code, Chapter3RaidSlotIdentity id, int packages);
+}
+
+// The total accountant's storage-wide read: the summed quantity of one item fingerprint in one
+// storage of a site.
+internal interface IChapter3RaidStorageReader
+{
+    bool TryReadStorageQuantity(string code, Guid guid, string fingerprint, out long quantity);
+}
+
+// A raid world that can serve the per-frame preview from a cached scan at the given game time.
+internal interface IChapter3RaidPollingWorld
+{
+    IReadOnlyList<Chapter3RaidSite> ReadForPoll(Chapter3RaidExclusions exclusions, double? minutes);
+}
+
+// A raid world with session state to drop before a save is loaded.
+internal interface IChapter3RaidLoadWorld
+{
+    void OnPreLoad();
+}
+
+// Implemented by the HQ storage runtime: one HQ closet slot as the raid accountant reads it.
+internal interface IChapter3RaidHqSlotReader
+{
+    bool TryReadRaidSlot(string storageGuid, int slotIndex, out Chapter3RaidSlotRead? read);
+}

@@ -38,3 +38,15 @@ internal static class Chapter3ShutdownClassifier
             ? Chapter3ShutdownObservation.Working : Chapter3ShutdownObservation.Quiet;
     }
 }
+
+/// <summary>
+/// What a production read says about the shutdown target: unreadable and not-owned hold or cancel
+/// the job, working blocks the quiet window, quiet lets it run.
+/// </summary>
+internal enum Chapter3ShutdownObservation
+{
+    Unreadable,
+    NotOwned,
+    Working,
+    Quiet,
+}

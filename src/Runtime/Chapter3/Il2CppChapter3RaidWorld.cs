@@ -346,7 +346,7 @@ namespace OrganizedCrime.Runtime.Chapter3
                 if (!Personal(id)) return false;
                 try
                 {
-                    if (_hqStorage.TrySetClosetSlotLocked(id.StorageGuid.ToString("D"), id.SlotIndex, true) == Release1HoldRoomStorageResult.Applied) return true;
+                    if (_hqStorage.TrySetClosetSlotLocked(id.StorageGuid.ToString("D"), id.SlotIndex, true) == Release1SmallCourtesyWorldMutationStatus.Applied) return true;
                 }
                 catch { }
                 // Runs on every path that does not return true, including the catch, to undo a
@@ -373,6 +373,36 @@ namespace OrganizedCrime.Runtime.Chapter3
             // Reset can retry it.
             try { slot.SetIsRemovalLocked(false); if (!slot.IsRemovalLocked) _locks.Remove(id); }
             catch { }
+        }
+        /// <summary>
+        /// Issues the removal of whole packages from one claimed slot. HQ closets go through the
+        /// hold-room storage; property slots through the shared native deduct, which leaves a slot
+        /// that cannot cover the count untouched. The caller re-reads the slot to learn the result.
+        /// </summary>
+        public bool Take(string code, Chapter3RaidSlotIdentity id, int packages)
+        {
+            if (packages < 1 || !IsRestored(code)) return false;
+            try
+            {
+                if (IsHq(code))
+                {
+                    return Personal(id)
+                        && _hqStorage.TryChangeClosetSlotQuantity(id.StorageGuid.ToString("D"), id.SlotIndex, -packages)
+                            == Release1SmallCourtesyWorldMutationStatus.Applied;
+                }
+                if (!ResolvePropertySlot(code, id, out _, out var storage, out var slot)) return false;
+                Chapter3RaidNativeQuantity.Take(
+                    packages,
+                    () => slot!.Quantity,
+                    (delta, _internal) => slot!.ChangeQuantity(delta, _internal),
+                    quantity => slot!.SetQuantity(quantity, false),
+                    () => storage!.HasChanged = true);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
         }
         public IReadOnlyList<Chapter3RaidSite> Read(Chapter3RaidExclusions exclusions) =>
             ReadCore(exclusions, ReadMinutes(), true);
@@ -695,7 +725,7 @@ namespace OrganizedCrime.Runtime.Chapter3
                 var state = _hq.State;
                 // Only these entry states count as an active role. Any other state tells Classify
                 // there is no active entry.
-                bool hasActiveEntryRole = state is SyndicateHqEntryState.Entering or SyndicateHqEntryState.WalkingToDoor or SyndicateHqEntryState.Inside;
+                bool hasActiveEntryRole = state is SyndicateHqEntryState.Entering or SyndicateHqEntryState.Exiting or SyndicateHqEntryState.Inside;
                 return Chapter3RaidOccupancy.Classify(
                     true,
                     new[]
