@@ -68,8 +68,7 @@ namespace OrganizedCrime.Model
                     productName,
                     packaging.PackagingId,
                     packaging.PackagingName,
-                    brickCount,
-                    paid: false);
+                    brickCount);
                 delivery.Validate();
 
                 status = Chapter3DeadDropFreezeStatus.Frozen;
@@ -154,8 +153,7 @@ namespace OrganizedCrime.Model
                     product.ProductName,
                     packaging.PackagingId,
                     packaging.PackagingName,
-                    brickCount,
-                    paid: false);
+                    brickCount);
                 delivery.Validate();
 
                 status = Chapter3DeadDropFreezeStatus.Frozen;

@@ -40,7 +40,7 @@ namespace OrganizedCrime.Model
             // own data throws before the pairing rule below.
             if (Shutdown is not null)
             {
-                Shutdown.Validate(Reward, evaluate: false);
+                Shutdown.Validate(Reward, offered: false);
 
                 if (JobType != Chapter3JobType.OperationalShutdown ||
                     CashMovement is not null || !Shutdown.Paid)
@@ -54,7 +54,7 @@ namespace OrganizedCrime.Model
             // shutdown receipt, and Paid set.
             if (CashMovement is not null)
             {
-                CashMovement.Validate(Reward, evaluate: false);
+                CashMovement.Validate(Reward, offered: false);
 
                 if (JobType != Chapter3JobType.CashMovement ||
                     Shutdown is not null || !CashMovement.Paid)

@@ -507,7 +507,7 @@ public static class Chapter3PresentationPlanner
     /// stable between calls.
     /// </summary>
     private static Chapter3MakeGood? MostUrgentMakeGood(Chapter3State state)
-        => state.Ledger.Entries.Where(entry => entry.Status is Chapter3MakeGoodStatus.Opened or Chapter3MakeGoodStatus.Overdue)
+        => state.Ledger.Entries.Where(entry => entry.Status is Chapter3MakeGoodStatus.Open or Chapter3MakeGoodStatus.Overdue)
             .OrderBy(entry => entry.Status == Chapter3MakeGoodStatus.Overdue ? 0 : 1).ThenBy(entry => entry.DueDay).ThenBy(entry => entry.Id).FirstOrDefault();
 
     /// <summary>

@@ -1,7 +1,5 @@
 namespace OrganizedCrime.Model;
 
-public enum FishWarehouseClosurePlane { XAxis, ZAxis, YAxis }
-
 public sealed record FishWarehouseClosurePiece(
     string SemanticId, FishWarehouseClosurePlane Plane, float PlaneCoordinate,
     float HorizontalMinimum, float HorizontalMaximum, float VerticalMinimum, float VerticalMaximum, bool DoubleSided)

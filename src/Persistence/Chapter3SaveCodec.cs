@@ -1082,11 +1082,13 @@ public static class Chapter3SaveCodec
             dto.LastSweepStartMinutes);
         // Raid is kept as a raw JsonElement in the DTO and only typed on this line. ValidateRaid
         // above has already checked its shape against RaidFields when the version is 19 or more.
-        state.Raid = dto.Raid is { ValueKind: not System.Text.Json.JsonValueKind.Null }
-            ? System.Text.Json.JsonSerializer.Deserialize<Chapter3RaidJournal>(dto.Raid.Value, Options)
-            : null;
-        state.LastRaidSuccessMinutes = dto.LastRaidSuccessMinutes;
-        return state;
+        return state with
+        {
+            Raid = dto.Raid is { ValueKind: not System.Text.Json.JsonValueKind.Null }
+                ? System.Text.Json.JsonSerializer.Deserialize<Chapter3RaidJournal>(dto.Raid.Value, Options)
+                : null,
+            LastRaidSuccessMinutes = dto.LastRaidSuccessMinutes
+        };
     }
 
     private static DemandDto ToDemandDto(Chapter3ProductionDemand demand) => new()

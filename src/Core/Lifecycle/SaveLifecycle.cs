@@ -158,7 +158,7 @@ public sealed class SaveLifecycle<TPhase, TResult, TEnvelope>
         }
 
         // Pending and NotAuthoritative return without changing the phase, so a later load-complete
-        // can retry; every other non-Authoritative status quarantines.
+        // can retry; every other non-Ready status quarantines.
         if (read.Status == Release1StoryHostContextReadStatus.Pending)
         {
             return Build(SaveLifecycleOutcome.ContextPending);
@@ -169,7 +169,7 @@ public sealed class SaveLifecycle<TPhase, TResult, TEnvelope>
             return Build(SaveLifecycleOutcome.NotAuthoritative);
         }
 
-        if (read.Status != Release1StoryHostContextReadStatus.Authoritative)
+        if (read.Status != Release1StoryHostContextReadStatus.Ready)
         {
             SetPhase(_hooks.QuarantinedPhase);
             // The host maps unknown statuses itself, so the result type here comes from
@@ -179,7 +179,7 @@ public sealed class SaveLifecycle<TPhase, TResult, TEnvelope>
 
         try
         {
-            // Snapshot is dereferenced only after the status is Authoritative, which is when the
+            // Snapshot is dereferenced only after the status is Ready, which is when the
             // context read carries one.
             _hooks.CreateRepository(read.Snapshot!.ActiveSaveFolder);
         }
@@ -384,7 +384,7 @@ public sealed record SaveLifecycleLoadAttempt<TEnvelope>(bool Succeeded, string 
     }
 }
 
-// One host context read: the status and, when Authoritative, its Snapshot.
+// One host context read: the status and, when Ready, its Snapshot.
 public sealed record SaveLifecycleContextRead(Release1StoryHostContextReadStatus Status, Release1StoryHostContextSnapshot? Snapshot);
 
 // A repository's current bind: IsBound false collapses to the unbound quarantine,

@@ -1,5 +1,4 @@
 using System;
-using OrganizedCrime.Core.PurePersistence;
 
 namespace OrganizedCrime.Core.Persistence;
 
@@ -54,7 +53,7 @@ public sealed class SidecarStore<TEnvelope> where TEnvelope : class
         // still serialize against each other.
         lock (SidecarLocks.For(Path.SidecarFilePath))
         {
-            if (_options.ExceptionPolicy == SidecarExceptionPolicy.Boundary)
+            if (_options.ExceptionPolicy == SidecarExceptionPolicy.CatchAll)
             {
                 try
                 {
@@ -63,7 +62,7 @@ public sealed class SidecarStore<TEnvelope> where TEnvelope : class
                 }
                 catch (Exception ex)
                 {
-                    // The Boundary firewall result carries no failure kind, message or raw
+                    // The firewall result carries no failure kind, message or raw
                     // contents; only the exception message survives, under the Read stage.
                     result = new SidecarLoadResult<TEnvelope>(
                         false,
@@ -236,7 +235,7 @@ public sealed class SidecarStore<TEnvelope> where TEnvelope : class
 
     /// <summary>
     /// StorageFailures catches only storage exceptions; any other policy value takes the catch-all
-    /// path below, which is also the path Boundary uses.
+    /// path below, which is also the path the CatchAll firewall wraps.
     /// </summary>
     private SidecarLoadResult<TEnvelope> LoadCore()
     {
