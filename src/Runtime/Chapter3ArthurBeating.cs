@@ -219,7 +219,7 @@ public sealed class Chapter3ArthurBeating
                     return;
                 }
 
-                string line = Kind == Chapter3BeatingKind.IShouldntBePolite
+                string line = Kind == Chapter3BeatingKind.Scheduled
                     ? "I said I wouldn't be polite."
                     : "Wrong fucking move.";
 

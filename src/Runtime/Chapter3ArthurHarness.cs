@@ -153,7 +153,7 @@ public static class Chapter3ArthurHarness
         }
         lines.Add($"read {read}");
         // A null snapshot is treated like a failed read, even when the status says Succeeded.
-        if (read != Chapter3ArthurReadStatus.Succeeded || snapshot == null)
+        if (read != Chapter3ArthurReadStatus.Ready || snapshot == null)
         {
             return lines;
         }

@@ -311,7 +311,7 @@ public sealed class Chapter3ArthurVisitPump
         var status = TryRead(world, out var snapshot);
         // A failed read and a missing contact share the once-per-load report, so at most one
         // failure line appears however long the bound runs.
-        if (status != Chapter3ArthurReadStatus.Ok || snapshot == null)
+        if (status != Chapter3ArthurReadStatus.Ready || snapshot == null)
         {
             return ReportFailureOnce($"the Arthur read status was {status}.");
         }
@@ -386,7 +386,7 @@ public sealed class Chapter3ArthurVisitPump
         var read = TryRead(world, out var snapshot);
         // An unreadable or absent contact makes this tick a no-op; the come deadline is still only
         // checked on a good read.
-        if (read != Chapter3ArthurReadStatus.Ok || snapshot == null || !snapshot.Present || !snapshot.Spawned)
+        if (read != Chapter3ArthurReadStatus.Ready || snapshot == null || !snapshot.Present || !snapshot.Spawned)
         {
             return null;
         }
@@ -445,7 +445,7 @@ public sealed class Chapter3ArthurVisitPump
     private Chapter3ArthurVisitStep? PumpArrived(IChapter3ArthurWorld world)
     {
         var read = TryRead(world, out var snapshot);
-        if (read != Chapter3ArthurReadStatus.Ok || snapshot == null || !snapshot.Present || !snapshot.Spawned)
+        if (read != Chapter3ArthurReadStatus.Ready || snapshot == null || !snapshot.Present || !snapshot.Spawned)
         {
             return null;
         }
@@ -463,7 +463,7 @@ public sealed class Chapter3ArthurVisitPump
         var read = TryRead(world, out var snapshot);
         // Distance and view checks need a good sample, but the leave deadline below does not, so
         // an unreadable contact is still parked after 30 seconds.
-        var sampled = read == Chapter3ArthurReadStatus.Ok && snapshot != null && snapshot.Present && snapshot.Spawned;
+        var sampled = read == Chapter3ArthurReadStatus.Ready && snapshot != null && snapshot.Present && snapshot.Spawned;
 
         if (sampled)
         {
@@ -531,7 +531,7 @@ public sealed class Chapter3ArthurVisitPump
         var parked = world.TryParkArthur(out var parkDetail);
         var placed = world.TryPlaceAtHq(out var placeDetail);
 
-        if (placed == Chapter3ArthurMutationStatus.Applied)
+        if (placed == Chapter3ArthurMutationStatus.Succeeded)
         {
             State = Chapter3ArthurVisitState.AtHq;
             _hqInteriorAbsent = false;
@@ -560,14 +560,14 @@ public sealed class Chapter3ArthurVisitPump
         }
 
         var read = TryRead(world, out var snapshot);
-        if (read != Chapter3ArthurReadStatus.Ok || snapshot == null || !snapshot.Present || !snapshot.Spawned)
+        if (read != Chapter3ArthurReadStatus.Ready || snapshot == null || !snapshot.Present || !snapshot.Spawned)
         {
             // Not constructed/spawned yet: try again next gate. Nothing is reset, so this is not a permanent miss.
             return null;
         }
 
         var placed = world.TryPlaceAtHq(out var detail);
-        if (placed != Chapter3ArthurMutationStatus.Applied)
+        if (placed != Chapter3ArthurMutationStatus.Succeeded)
         {
             // Not placeable yet: keep trying here, where the 1 s gate bounds the cost.
             return null;
@@ -595,7 +595,7 @@ public sealed class Chapter3ArthurVisitPump
 
         var read = TryRead(world, out var snapshot);
         // A failed read changes nothing; only a good read that shows no contact parks him.
-        if (read != Chapter3ArthurReadStatus.Ok || snapshot == null)
+        if (read != Chapter3ArthurReadStatus.Ready || snapshot == null)
         {
             return null;
         }
@@ -618,7 +618,7 @@ public sealed class Chapter3ArthurVisitPump
 
         // A failed re-placement keeps the AtHq state; he is held where he is until the interior is
         // back.
-        if (world.TryPlaceAtHq(out var detail) == Chapter3ArthurMutationStatus.Applied)
+        if (world.TryPlaceAtHq(out var detail) == Chapter3ArthurMutationStatus.Succeeded)
         {
             Chapter3ArthurVisitStep? rebuilt = null;
             if (_hqInteriorAbsent)

@@ -673,15 +673,12 @@ public static class Chapter3QaCommand
         lines.Add($"streak {state.JobBoard.RefusalStreak}, successes {state.JobBoard.SuccessfulJobs}, " +
                   $"warehouse eligible: {(state.IsWarehouseOfferEligible() ? "yes" : "no")}");
         lines.Add(DescribeArthurVisit(state));
-        // Built as a preview with fixed arguments: no warehouse target, no location, and the offer
-        // target treated as nearby. The lines show what Nell would say, not what the live game is
-        // showing right now.
+        // Built as a preview with fixed arguments: no Release 1 decision holding Nell's buttons.
+        // The lines show what Nell would say, not what the live game is showing right now.
         var presentation = Chapter3PresentationPlanner.Build(
             state,
-            warehouseTargetActive: false,
-            warehouseOwned: target.QaWarehouseOwned(),
-            currentLocation: null,
-            offerTargetNearby: true);
+            release1HasNellDecision: false,
+            warehouseOwned: target.QaWarehouseOwned());
         if (presentation.Messages.Count == 0)
         {
             lines.Add("nell messages: none");
@@ -710,7 +707,7 @@ public static class Chapter3QaCommand
     {
         // Counts the ledger entries that have a warning delivered, whatever their status.
         var warnings = state.Ledger.Entries.Count(entry => entry.WarningDeliveredDay.HasValue);
-        var pending = state.ArthurVisitPending == Chapter3ArthurVisitSlot.None
+        var pending = state.ArthurVisitPending == Chapter3ArthurVisitKind.None
             ? "none pending"
             : $"{state.ArthurVisitPending.ToString().ToLowerInvariant()} pending, " +
               $"missed {state.ArthurVisitMissedEvenings}, last attempt day {state.ArthurVisitLastAttemptedDay}";

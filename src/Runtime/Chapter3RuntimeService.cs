@@ -947,7 +947,7 @@ namespace OrganizedCrime.Runtime
                         _ctx.Log(step.Outcome == Chapter3ArthurVisitOutcome.Attacked
                             ? line
                             : $"Chapter 3 Arthur visit {step.Outcome}: {line}");
-                    if (step.Outcome == Chapter3ArthurVisitOutcome.ReadFaulted && _ctx.ArthurPump.State == Chapter3ArthurVisitState.Idle)
+                    if (step.Outcome == Chapter3ArthurVisitOutcome.ReadFailed && _ctx.ArthurPump.State == Chapter3ArthurVisitState.Parked)
                         OrganizedCrimeLog.Diagnostic("Chapter 3 Arthur is parked.", _ctx.Log);
 
                     // The beating starts on the same frame as the attack and is then ticked below.

@@ -97,7 +97,7 @@ public sealed class S1ApiChapter3ArthurRuntime : IChapter3ArthurWorld, IChapter3
 
             snapshot = new Chapter3ArthurSnapshot(
                 Present: true,
-                BodyActive: bodyActive,
+                Spawned: bodyActive,
                 Visible: contact.IsVisible,
                 Moving: movement != null && movement.IsMoving,
                 Conscious: contact.IsConscious,
@@ -1570,7 +1570,7 @@ public sealed class S1ApiChapter3ArthurRuntime : IChapter3ArthurWorld, IChapter3
                     Point: (samplePoint.x, samplePoint.y, samplePoint.z),
                     DistanceToPlayer: Vector3.Distance(samplePoint, playerPosition),
                     BehindPlayer: behind,
-                    ExteriorwardFromOrigin: true));
+                    Reachable: true));
             }
         }
 

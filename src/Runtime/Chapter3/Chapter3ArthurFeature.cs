@@ -212,7 +212,7 @@ namespace OrganizedCrime.Runtime.Chapter3
                 detail = $"threw {ex.GetType().Name}";
             }
 
-            if (status != Chapter3ArthurMutationStatus.Accepted)
+            if (status != Chapter3ArthurMutationStatus.Succeeded)
             {
                 // Not said: retry the same line a second later.
                 progress.NextLineAt = now + 1f;
@@ -276,7 +276,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             {
                 try
                 {
-                    if (_ctx.ArthurWorld.TryLeaveArthur(out string detail) == Chapter3ArthurMutationStatus.Accepted)
+                    if (_ctx.ArthurWorld.TryLeaveArthur(out string detail) == Chapter3ArthurMutationStatus.Succeeded)
                     {
                         _ctx.ArthurPump.BeginLeave();
                         _ctx.Log("Chapter 3 Arthur leave walk issued: " + detail);
@@ -746,9 +746,9 @@ namespace OrganizedCrime.Runtime.Chapter3
 
             // A come the world accepted but the pump refused is still reported as a failure, with
             // its own reason.
-            if (status != Chapter3ArthurMutationStatus.Accepted || !_ctx.ArthurPump.BeginCome())
+            if (status != Chapter3ArthurMutationStatus.Succeeded || !_ctx.ArthurPump.BeginCome())
             {
-                if (status == Chapter3ArthurMutationStatus.Accepted)
+                if (status == Chapter3ArthurMutationStatus.Succeeded)
                 {
                     reason = "the pump refused the come.";
                 }
@@ -962,7 +962,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             distance = float.NaN;
             try
             {
-                if (_ctx.ArthurWorld.TryReadArthur(out Chapter3ArthurSnapshot? snapshot) != Chapter3ScenarioObservationStatus.Readable || snapshot is null)
+                if (_ctx.ArthurWorld.TryReadArthur(out Chapter3ArthurSnapshot? snapshot) != Chapter3ArthurReadStatus.Ready || snapshot is null)
                 {
                     return false;
                 }

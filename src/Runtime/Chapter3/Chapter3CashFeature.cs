@@ -15,12 +15,12 @@ internal sealed class Chapter3CashFeature
     internal bool Ready()
     {
         if (_ctx.Disposed || _ctx.Phase != Chapter3RuntimePhase.Active || _ctx.State?.Phase != Chapter3Phase.Active) return false;
-        try { return _ctx.Context.TryRead(out var host) == Release1HostContextReadStatus.Present && host.PlayerId == _ctx.State.PlayerId; } catch { return false; }
+        try { return _ctx.Context.TryRead(out var host) == Release1StoryHostContextReadStatus.Ready && host.PlayerId == _ctx.State.PlayerId; } catch { return false; }
     }
     private bool TryLocker(out Release1HoldRoomClosetSnapshot locker)
     {
         locker = null!;
-        try { return _ctx.CashWorld is { } world && world.TryReadHoldRoom(out var room) == Release1SmallCourtesyWorldReadStatus.Read && Chapter3CashMovement.TryReadLocker(room, out locker); }
+        try { return _ctx.CashWorld is { } world && world.TryReadHoldRoom(out var room) == Release1SmallCourtesyWorldReadStatus.Ready && Chapter3CashMovement.TryReadLocker(room, out locker); }
         catch { return false; }
     }
     private bool Eligible(int stacks)
@@ -50,7 +50,7 @@ internal sealed class Chapter3CashFeature
             // Unavailable means the slot holds something other than cash; a cash item that cannot
             // be read is treated as unreadable.
             if (status == Release1SmallCourtesyWorldReadStatus.Unavailable) return !Chapter3CashMovement.IsCash(slot); // Known item/vehicle, not cash.
-            if (status != Release1SmallCourtesyWorldReadStatus.Read || !float.IsFinite(cash) || cash < 0f) return false;
+            if (status != Release1SmallCourtesyWorldReadStatus.Ready || !float.IsFinite(cash) || cash < 0f) return false;
             balance = cash; return true;
         }
         catch { return false; }
@@ -62,7 +62,7 @@ internal sealed class Chapter3CashFeature
         var candidate = new Chapter3CashMovement(advance, null, 0, false, false, null, false);
         // An advance that fails validation for the reward means no offer; the original offer is
         // returned unchanged in frozen.
-        try { candidate.Validate(offer.Reward, requirePlan: true); } catch (ArgumentException) { return false; }
+        try { candidate.Validate(offer.Reward, offered: true); } catch (ArgumentException) { return false; }
         if (!Ready() || !Eligible(candidate.Stacks)) return false;
         frozen = offer with { JobType = Chapter3JobType.CashMovement, ProductId = null, ProductName = null, StorageRun = null, CashMovement = candidate, Shutdown = null };
         return true;
@@ -164,7 +164,7 @@ internal sealed class Chapter3CashFeature
     }
     private static bool ReadBalance(IHoldRoomWorld world, int slot, out double balance)
     {
-        balance = 0; try { var read = world.TryReadHoldRoomSlotCashBalance(Chapter3CashMovement.FamilyLockerGuid, slot, out var amount); if (read != Release1SmallCourtesyWorldReadStatus.Read || !float.IsFinite(amount) || amount < 0) return false; balance = amount; return true; }
+        balance = 0; try { var read = world.TryReadHoldRoomSlotCashBalance(Chapter3CashMovement.FamilyLockerGuid, slot, out var amount); if (read != Release1SmallCourtesyWorldReadStatus.Ready || !float.IsFinite(amount) || amount < 0) return false; balance = amount; return true; }
         catch { return false; }
     }
     private static bool Lock(IHoldRoomWorld world, int slot, bool locked)
@@ -206,7 +206,7 @@ internal sealed class Chapter3CashFeature
         // ambiguous.
         if (after != before) { run = run with { Ambiguous = true }; Set(run); }
         return Hold(jobId, "credit", "payment not confirmed; receipt retained without another drain");
-        bool TryWallet(out float balance) { balance = 0; try { return wallet.TryReadCashBalance(out balance) == Release1PersonnelWorldReadStatus.Read && float.IsFinite(balance) && balance >= 0; } catch { return false; } }
+        bool TryWallet(out float balance) { balance = 0; try { return wallet.TryReadCashBalance(out balance) == Release1SmallCourtesyWorldReadStatus.Ready && float.IsFinite(balance) && balance >= 0; } catch { return false; } }
     }
     internal void Fail(int day)
     {

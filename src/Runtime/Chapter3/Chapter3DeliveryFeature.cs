@@ -118,7 +118,7 @@ internal sealed class Chapter3DeliveryFeature
             // Only a close of one of the active job's own drops goes on to any check. The delivery
             // path takes precedence, then storage, then recovery.
             var handsOff = job != null
-                && (job.JobType == Chapter3JobType.HarborChain || job.JobType == Chapter3JobType.EmergencySupply)
+                && (job.JobType == Chapter3JobType.DeadDrop || job.JobType == Chapter3JobType.EmergencySupply)
                 && job.Delivery != null
                 && string.Equals(job.Delivery.DropGuid, deadDropGuid, StringComparison.Ordinal);
             var recoveryHandsOff = job != null
@@ -181,7 +181,7 @@ internal sealed class Chapter3DeliveryFeature
         var delivery = job?.Delivery;
         if (job == null
             || delivery == null
-            || (job.JobType != Chapter3JobType.HarborChain && job.JobType != Chapter3JobType.EmergencySupply)
+            || (job.JobType != Chapter3JobType.DeadDrop && job.JobType != Chapter3JobType.EmergencySupply)
             || _ctx.DeadDropWorld == null)
         {
             return Chapter3DeliveryCheckOutcome.NoWork;
@@ -242,7 +242,7 @@ internal sealed class Chapter3DeliveryFeature
         // Emergency Supply completes with no payment, so a credit failure can never hold it.
         if (job.JobType != Chapter3JobType.EmergencySupply)
         {
-            if (_ctx.CreditLocked(job.Reward) != Chapter3CreditOutcome.Credited)
+            if (_ctx.CreditLocked(job.Reward) != Chapter3WalletCredit.Credited)
             {
                 ReportDeliveryHoldOnceLocked(
                     job.JobId,
@@ -423,7 +423,7 @@ internal sealed class Chapter3DeliveryFeature
             }
         }
 
-        if (_ctx.CreditLocked(job.Reward) != Chapter3CreditOutcome.Credited)
+        if (_ctx.CreditLocked(job.Reward) != Chapter3WalletCredit.Credited)
         {
             ReportDeliveryHoldOnceLocked(
                 job.JobId,
@@ -1186,7 +1186,7 @@ internal sealed class Chapter3DeliveryFeature
         string? targetGuid = null;
         if (_ctx.DeadDropWorld != null && job != null)
         {
-            if ((job.JobType == Chapter3JobType.HarborChain || job.JobType == Chapter3JobType.EmergencySupply)
+            if ((job.JobType == Chapter3JobType.DeadDrop || job.JobType == Chapter3JobType.EmergencySupply)
                 && job.Delivery != null)
             {
                 targetGuid = job.Delivery.DropGuid;

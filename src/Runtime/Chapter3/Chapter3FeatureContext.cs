@@ -99,7 +99,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             {
                 // A wallet or clock fault, a non-success result, NaN, infinity and negative
                 // readings all end as false, so a bad reading is never passed on as elapsed time.
-                if (world.TryReadCanonicalTotalMinutes(out double reading) != Chapter3CommandResult.Success
+                if (world.TryReadCanonicalTotalMinutes(out double reading) != Release1SmallCourtesyWorldReadStatus.Ready
                     || !double.IsFinite(reading)
                     || reading < 0)
                 {

@@ -97,7 +97,7 @@ internal sealed class Chapter3OffersFeature
         if (_ctx.DeadDropWorld is not null)
         {
             string? refusal = null;
-            if (offer.JobType == Chapter3JobType.DeadDropDelivery)
+            if (offer.JobType == Chapter3JobType.DeadDrop)
             {
                 if (!TryFreezeDeliveryLocked(offer, out delivery, out var refused))
                     refusal = refused;
@@ -196,7 +196,7 @@ internal sealed class Chapter3OffersFeature
         if (world is null) return false;
         try
         {
-            if (world.TryReadProducts(out var products) != Release1Status.Ok || products is null)
+            if (world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready || products is null)
                 return false;
             var candidate = Chapter3JobScheduler.SelectEmergencyProduct(products, _ctx.State.PlayerId, offer.OfferId);
             if (candidate is null) return false;
@@ -237,12 +237,12 @@ internal sealed class Chapter3OffersFeature
                 productId = frozen.ProductId;
                 productName = frozen.ProductName;
             }
-            if (world.TryReadDeadDrops(out var drops) != Release1Status.Ok || drops is null)
+            if (world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready || drops is null)
             {
                 refusal = Refuse("the dead drops were unreadable");
                 return false;
             }
-            if (world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1Status.Ok || packaging is null)
+            if (world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready || packaging is null)
             {
                 refusal = Refuse("the brick packaging was unreadable");
                 return false;
@@ -295,17 +295,17 @@ internal sealed class Chapter3OffersFeature
         try
         {
             var world = _ctx.DeadDropWorld!;
-            if (world.TryReadProducts(out var products) != Release1Status.Ok || products is null)
+            if (world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready || products is null)
             {
                 refusal = Refuse("the product list was unreadable");
                 return false;
             }
-            if (world.TryReadDeadDrops(out var drops) != Release1Status.Ok || drops is null)
+            if (world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready || drops is null)
             {
                 refusal = Refuse("the dead drops were unreadable");
                 return false;
             }
-            if (world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1Status.Ok || packaging is null)
+            if (world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready || packaging is null)
             {
                 refusal = Refuse("the brick packaging was unreadable");
                 return false;
@@ -350,17 +350,17 @@ internal sealed class Chapter3OffersFeature
         try
         {
             var world = _ctx.DeadDropWorld!;
-            if (world.TryReadProducts(out var products) != Release1Status.Ok || products is null)
+            if (world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready || products is null)
             {
                 refusal = Refuse("the product list was unreadable");
                 return false;
             }
-            if (world.TryReadDeadDrops(out var drops) != Release1Status.Ok || drops is null)
+            if (world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready || drops is null)
             {
                 refusal = Refuse("the dead drops were unreadable");
                 return false;
             }
-            if (world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1Status.Ok || packaging is null)
+            if (world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready || packaging is null)
             {
                 refusal = Refuse("the brick packaging was unreadable");
                 return false;

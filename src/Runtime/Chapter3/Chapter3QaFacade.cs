@@ -855,7 +855,7 @@ public sealed class Chapter3QaFacade
             if (chapterDay is null)
                 return QaRefused("Chapter 3 QA demand refused: Chapter 3 has not started.");
             if (_demand.TryIssueDemandLocked(
-                Chapter3FeatureContext.WeekIndexAt(elapsedDay), chapterDay.Value, null, forced: true, out var note))
+                Chapter3FeatureContext.WeekIndexAt(elapsedDay), chapterDay.Value, null, quiet: false, out var note))
             {
                 return QaOk(note);
             }
@@ -1076,10 +1076,10 @@ public sealed class Chapter3QaFacade
             // so they only make sense while he is out.
             var pumpState = _ctx.ArthurPump.State;
             // Animation triggers are accepted only while Arthur is Departing or Arrived.
-            if (pumpState is not (Chapter3ArthurVisitState.Departing or Chapter3ArthurVisitState.Arrived))
+            if (pumpState is not (Chapter3ArthurVisitState.Coming or Chapter3ArthurVisitState.Arrived))
                 return new[] { $"Chapter 3 QA beat probe anim refused: Arthur is {_ctx.ArthurPump.State}, not out on a visit." };
             var playResult = world.TryPlayAnimationTrigger(trigger, out var detail);
-            if (playResult != Chapter3ArthurVisitActionResult.Succeeded)
+            if (playResult != Chapter3ArthurMutationStatus.Succeeded)
                 return new[] { $"Chapter 3 QA beat probe anim refused: {detail}" };
             return new[] { $"Chapter 3 QA beat probe anim: {detail}" };
         }
@@ -1124,7 +1124,7 @@ public sealed class Chapter3QaFacade
                 return QaRefused("Chapter 3 QA arthur visit refused: a visit is already running.");
             // A visit starts only from Idle or AtHq; any other pump state means Arthur is already
             // out.
-            if (_ctx.ArthurPump.State is not (Chapter3ArthurVisitState.Idle or Chapter3ArthurVisitState.AtHq))
+            if (_ctx.ArthurPump.State is not (Chapter3ArthurVisitState.Parked or Chapter3ArthurVisitState.AtHq))
                 return QaRefused($"Chapter 3 QA arthur visit refused: Arthur is {_ctx.ArthurPump.State}, not parked.");
             if (!_arthur.TryReadVisitConditionsLocked(out var blocked))
                 return QaRefused("Chapter 3 QA arthur visit refused: " + blocked);

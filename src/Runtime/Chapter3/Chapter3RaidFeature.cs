@@ -64,7 +64,7 @@ internal sealed class Chapter3RaidFeature
     {
         // Any input failure yields a non-host input, so every gate refuses.
         try { return _input(); }
-        catch { return new Chapter3RaidInput(isHost: false, null, null, null, null); }
+        catch { return new Chapter3RaidInput(IsHost: false, null, null, null, null); }
     }
 
     private bool Ready(Chapter3RaidInput input) =>

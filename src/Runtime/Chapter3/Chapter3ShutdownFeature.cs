@@ -21,8 +21,8 @@ internal sealed class Chapter3ShutdownFeature
     private readonly GameHourGate _convergence = new();
     private readonly ConcurrentQueue<string> _qa = new();
     internal Chapter3ShutdownFeature(Chapter3FeatureContext ctx, Chapter3DeliveryFeature delivery){_ctx=ctx;_delivery=delivery;}
-    internal bool Ready(){if(_ctx.Disposed||_ctx.Phase!=Chapter3RuntimePhase.Active||_ctx.State?.Phase!=Chapter3Phase.Active)return false;try{return _ctx.Context.TryRead(out Release1StoryHostContextSnapshot c)==Release1StoryWorldReadResult.Ok&&c.PlayerId==_ctx.State.PlayerId;}catch{return false;}}
-    private Release1ProductionActivitySnapshot? Read(){try{IProductionActivityWorld world=_ctx.ShutdownWorld;Release1ProductionActivitySnapshot s;if(world is null||world.TryReadProductionActivity(out s)!=Release1StoryWorldReadResult.Ok||s is null)return null;s.Validate();return s;}catch{return null;}}
+    internal bool Ready(){if(_ctx.Disposed||_ctx.Phase!=Chapter3RuntimePhase.Active||_ctx.State?.Phase!=Chapter3Phase.Active)return false;try{return _ctx.Context.TryRead(out Release1StoryHostContextSnapshot c)==Release1StoryHostContextReadStatus.Ready&&c.PlayerId==_ctx.State.PlayerId;}catch{return false;}}
+    private Release1ProductionActivitySnapshot? Read(){try{IProductionActivityWorld world=_ctx.ShutdownWorld;Release1ProductionActivitySnapshot s;if(world is null||world.TryReadProductionActivity(out s)!=Release1SmallCourtesyWorldReadStatus.Ready||s is null)return null;s.Validate();return s;}catch{return null;}}
     /// <summary>
     /// Freezing removes every field of the other job types. The reward has to validate against the
     /// selected target first.
@@ -111,8 +111,8 @@ internal sealed class Chapter3ShutdownFeature
         // The receipt is saved before the credit call, so after a restart or a failed call the
         // balance can be compared against it rather than crediting a second time.
         run=run with{CreditBefore=before};Set(run);
-        Chapter3RuntimeResult result=_ctx.CreditLocked(reward);
-        if(result==Chapter3RuntimeResult.Ok){run=run with{Paid=true};Set(run);return true;}
+        Chapter3WalletCredit result=_ctx.CreditLocked(reward);
+        if(result==Chapter3WalletCredit.Credited){run=run with{Paid=true};Set(run);return true;}
         if(!Read(wallet,out float after))return Hold(jobId,"credit-read","payment read-back is unreadable; receipt retained");
         // The credit call reported failure, but the read-back shows the exact target, so the money
         // arrived and is accepted as paid.
@@ -121,7 +121,7 @@ internal sealed class Chapter3ShutdownFeature
         // receipt and may retry on a later poll.
         if(after!=before){run=run with{CreditAmbiguous=true};Set(run);}
         return Hold(jobId,"credit","payment not confirmed; saved receipt retained");
-        static bool Read(IWalletWorld wallet,out float balance){balance=0;try{return wallet.TryReadCashBalance(out balance)==Release1StoryWorldReadResult.Ok&&float.IsFinite(balance)&&balance>=0;}catch{return false;}}
+        static bool Read(IWalletWorld wallet,out float balance){balance=0;try{return wallet.TryReadCashBalance(out balance)==Release1SmallCourtesyWorldReadStatus.Ready&&float.IsFinite(balance)&&balance>=0;}catch{return false;}}
     }
     /// <summary>
     /// Reconciling runs are never failed, because payment may already be in flight. Hybrid cash

@@ -19,7 +19,7 @@ internal sealed class Chapter3StorageFeature
         if (_ctx.Disposed || _ctx.Phase != Chapter3RuntimePhase.Active || _ctx.State is null || _ctx.State.Phase != Chapter3Phase.Active) return false;
         // Ready requires the live context's player to match the saved state's player, so one
         // player's run is never driven under another.
-        try { return _ctx.Context.TryRead(out var snap) == Release1SeamResult.Ok && snap.PlayerId == _ctx.State.PlayerId; } catch { return false; }
+        try { return _ctx.Context.TryRead(out var snap) == Release1StoryHostContextReadStatus.Ready && snap.PlayerId == _ctx.State.PlayerId; } catch { return false; }
     }
     private Release1HoldRoomSnapshot ReadRoom() { try { return _ctx.StorageRoomReader?.Invoke(); } catch { return null; } }
     internal bool TryFreezeOffer(Chapter3JobOffer offer, out Chapter3JobOffer frozen)
@@ -28,13 +28,13 @@ internal sealed class Chapter3StorageFeature
         try
         {
             var room = ReadRoom();
-            if (room is null || room.Readiness != Release1HoldRoomReadiness.Readable) return false;
+            if (room is null || room.Readiness != Release1HoldRoomReadiness.Ready) return false;
             room.Validate();
             // Every player closet must actually be enumerated.
             if (!Chapter3StorageRun.PlayerClosetIds.All(id => room.Closets.Any(c => c.ClosetGuid == id))) return false;
-            if (world.TryReadProducts(out var products) != Release1SeamResult.Ok ||
-                world.TryReadDeadDrops(out var drops) != Release1SeamResult.Ok ||
-                world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SeamResult.Ok)
+            if (world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready ||
+                world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready ||
+                world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready)
                 return false;
             if (!Chapter3PackageRecoveryFreeze.TryFreeze(
                     products, drops, packaging,
@@ -46,7 +46,7 @@ internal sealed class Chapter3StorageFeature
                 JobType = Chapter3JobType.TemporaryStorageSafehouse, ProductId = null, ProductName = null, Shutdown = null,
                 StorageRun = new Chapter3StorageRun(route, Chapter3StorageRun.HoldForReward(offer.Reward)),
             };
-            frozen.StorageRun.Validate(frozen.Reward, requireRoute: true);
+            frozen.StorageRun.Validate(frozen.Reward, offered: true);
             return true;
         }
         catch { return false; }
@@ -60,10 +60,10 @@ internal sealed class Chapter3StorageFeature
             // Only an Unreadable room blocks acceptance. Missing is normal before the bricks are
             // stowed.
             var observation = Chapter3StorageRun.Observe(ReadRoom(), requested, out _);
-            if (observation == Release1HoldObservation.Unreadable || !_ctx.TryReadCanonicalMinutesLocked(out _) ||
-                world.TryReadProducts(out var products) != Release1SeamResult.Ok ||
-                world.TryReadDeadDrops(out var drops) != Release1SeamResult.Ok ||
-                world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SeamResult.Ok) return false;
+            if (observation == Release1HoldObservation.RoomNotReady || !_ctx.TryReadCanonicalMinutesLocked(out _) ||
+                world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready ||
+                world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready ||
+                world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready) return false;
             var route = requested.Route;
             if (!products.Any(p => p.IsDiscovered && p.ProductId == route.ProductId) ||
                 packaging.PackagingId != route.PackagingId ||
@@ -156,7 +156,7 @@ internal sealed class Chapter3StorageFeature
         if (_ctx.DeadDropWorld is not IWalletWorld wallet) return Unpaid("wallet-unavailable", "the wallet world is unavailable");
         try
         {
-            if (wallet.TryReadCashBalance(out float cash) != Release1SeamResult.Ok || !float.IsFinite(cash) || cash < 0f) return Unpaid("wallet-unreadable", "the cash balance was unreadable");
+            if (wallet.TryReadCashBalance(out float cash) != Release1SmallCourtesyWorldReadStatus.Ready || !float.IsFinite(cash) || cash < 0f) return Unpaid("wallet-unreadable", "the cash balance was unreadable");
             if (run.CreditBefore is double before)
             {
                 // The comparison is done in float because the wallet reports float cash. Example:

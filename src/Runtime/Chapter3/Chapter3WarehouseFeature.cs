@@ -394,7 +394,7 @@ internal sealed class Chapter3WarehouseFeature
             WarehousePrice);
         // The offer is reopened even when the refund fails, so the player can buy again after a
         // lost refund; the warning is the only record of that.
-        if (credit != Chapter3WalletCredit.Applied)
+        if (credit != Chapter3WalletCredit.Credited)
         {
             OrganizedCrimeLog.Warning(
                 $"Chapter 3 warehouse build failed ({reason}) AND failed to refund ${WarehousePrice:N0}; the money is unaccounted.");
