@@ -81,6 +81,8 @@ namespace OrganizedCrime.Runtime
         Captured = 1,
         RecoveryRequired = 2,
         Degraded = 3,
+        Imperfect = 4,
+        Protected = 5,
     }
 
     public enum FishWarehousePropertyReplayState

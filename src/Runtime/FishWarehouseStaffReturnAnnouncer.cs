@@ -24,9 +24,9 @@ namespace OrganizedCrime.Runtime
         public void Observe(bool navigationReady, FishWarehouseEmployeeReplayResult result)
         {
             FishWarehouseStaffReturnBannerDecision decision = _banner.Observe(navigationReady, result);
-            // Silent decisions return before the sender is touched, so no call and no log happen
+            // None decisions return before the sender is touched, so no call and no log happen
             // on those observations.
-            if (decision.Op == FishWarehouseStaffReturnBannerOp.Silent)
+            if (decision.Op == FishWarehouseStaffReturnBannerOp.None)
             {
                 return;
             }
