@@ -46,40 +46,6 @@ namespace OrganizedCrime.Runtime
         Release1StoryHostContextReadStatus TryRead(out Release1StoryHostContextSnapshot snapshot);
     }
 
-    public interface INativeLawResponseAdapter
-    {
-        NativeLawResponseResult TryRequest(NativeLawResponseRequest request);
-    }
-
-    public interface ILocalPressureRuntimeCensusSource
-    {
-        bool TryReadSnapshot(out LocalPressureRuntimeCensusSnapshot snapshot);
-    }
-
-    public interface ILocalPressureStateRepository
-    {
-        LocalPressureStoreLoadResult Load();
-        LocalPressureStoreUpdateResult Update(LocalPressurePlayerRecord record);
-    }
-
-    public interface ILocalPressureCustodyEvidenceWriter
-    {
-        bool TryGetActiveEvidenceSnapshot(out LocalPressureActiveEvidenceSnapshot snapshot);
-        /// <summary>
-        /// Evidence carries the same session and load epoch pair as the forced wanted dispatch.
-        /// </summary>
-        LocalPressureEvidenceWriteResult TryApplyCustodyEvidence(
-            CustodyEntryEvidence evidence,
-            Guid sessionEpoch,
-            long loadEpoch);
-    }
-
-    public interface ILocalPressureTierTransitionSink
-    {
-        void Publish(LocalPressureTierTransitionNotification notification);
-        void ResetForEpoch(Guid sessionEpoch, long loadEpoch);
-    }
-
     // The shared-world cartel facts Chapter 3 asks of the post-Benzies layer.
     public interface IRelease1CartelStatusSource
     {
