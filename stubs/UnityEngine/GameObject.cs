@@ -24,7 +24,11 @@ public sealed class GameObject : Object
     public bool activeInHierarchy =>
         _activeSelf && (transform.parent is not { } parent || parent.gameObject.activeInHierarchy);
 
-    public void SetActive(bool value) => _activeSelf = value;
+    public void SetActive(bool value)
+    {
+        _activeSelf = value;
+        if (value) ScriptMessages.AwakeActive(this);
+    }
 
     /// <summary>The first active game object with that name, or with that "parent/child" path.</summary>
     public static GameObject Find(string name)
@@ -45,10 +49,24 @@ public sealed class GameObject : Object
         return true;
     }
 
+    /// <summary>A unit cube at the origin: mesh, renderer and box collider, named after the shape.</summary>
+    public static GameObject CreatePrimitive(PrimitiveType type)
+    {
+        var primitive = new GameObject(type.ToString());
+        var vertices = new Vector3[8];
+        for (var i = 0; i < 8; i++)
+            vertices[i] = new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
+        primitive.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), vertices = vertices };
+        primitive.AddComponent<MeshRenderer>();
+        primitive.AddComponent<BoxCollider>();
+        return primitive;
+    }
+
     public T AddComponent<T>() where T : Component, new()
     {
         var component = new T();
         Attach(component);
+        if (component is MonoBehaviour && activeInHierarchy) ScriptMessages.AwakeActive(this);
         return component;
     }
 
@@ -106,7 +124,10 @@ public sealed class GameObject : Object
         copy.transform.localPosition = position;
         copy.transform.localRotation = rotation;
         foreach (var cloned in map.Values.ToArray())
+        {
             cloned.RemapReferences(map);
+            if (cloned is MonoBehaviour script) script.Awoken = false;
+        }
         return copy;
     }
 

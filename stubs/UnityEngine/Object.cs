@@ -69,9 +69,12 @@ public class Object : Il2CppSystem.Object
         switch (original)
         {
             case GameObject gameObject:
-                return (T)(Object)gameObject.CloneHierarchy();
+                var copy = gameObject.CloneHierarchy();
+                ScriptMessages.AwakeActive(copy);
+                return (T)(Object)copy;
             case Component component:
-                var copy = component.gameObject.CloneHierarchy(out var map);
+                var holder = component.gameObject.CloneHierarchy(out var map);
+                ScriptMessages.AwakeActive(holder);
                 return (T)map[component];
             default:
                 var clone = original.CloneShallow();
@@ -80,10 +83,11 @@ public class Object : Il2CppSystem.Object
         }
     }
 
-    /// <summary>A copy of the original placed under <paramref name="parent"/>.</summary>
+    /// <summary>A copy of the original placed under <paramref name="parent"/> before its scripts wake.</summary>
     public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
     {
-        var copy = Instantiate(original);
+        if (original is null || original.IsDestroyed) throw new ArgumentException("The object to instantiate is null.");
+        var copy = original.CloneHierarchy();
         copy.transform.SetParent(parent, worldPositionStays);
         return copy;
     }

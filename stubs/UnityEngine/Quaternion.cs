@@ -56,7 +56,7 @@ public struct Quaternion
     private static float Wrap(float degrees)
     {
         var wrapped = degrees % 360f;
-        return wrapped < 0f ? wrapped + 360f : wrapped;
+        return wrapped < 0f ? wrapped + 360f : wrapped + 0f;
     }
 
     public static Quaternion Inverse(Quaternion q)

@@ -51,6 +51,7 @@ public sealed class Transform : Component
             position = worldPosition;
             rotation = worldRotation;
         }
+        ScriptMessages.AwakeActive(gameObject);
     }
 
     /// <summary>True for this transform itself and for any transform below <paramref name="parent"/>.</summary>
