@@ -1,9 +1,6 @@
 using OrganizedCrime.Model;
-using OrganizedCrime.Messaging;
-using OrganizedCrime.Runtime.Law;
 using OrganizedCrime.Runtime.Police;
 using OrganizedCrime.Runtime.Release1.Missions;
-using OrganizedCrime.Runtime.Release1.Phone;
 using OrganizedCrime.Runtime.Release1.World;
 using System;
 using System.Collections.Generic;

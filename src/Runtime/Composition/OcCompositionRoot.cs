@@ -1,5 +1,4 @@
 using System;
-using OrganizedCrime.Localization;
 using OrganizedCrime.Model;
 using OrganizedCrime.Persistence;
 using OrganizedCrime.Runtime.Chapter3;
