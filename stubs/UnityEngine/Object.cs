@@ -129,8 +129,32 @@ public class Object : Il2CppSystem.Object
                         copy.Add(item is Object o && map.TryGetValue(o, out var m) ? m : item);
                     field.SetValue(this, copy);
                 }
+                else if (value is Il2CppSystem.Object && value.GetType().IsGenericType && IsIl2CppCollection(value.GetType().GetGenericTypeDefinition()))
+                    field.SetValue(this, CopyIl2CppCollection(value, map));
             }
         }
+    }
+
+    private static bool IsIl2CppCollection(Type definition) =>
+        definition == typeof(Il2CppSystem.Collections.Generic.List<>)
+        || definition == typeof(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<>);
+
+    /// <summary>A copy of the game's list or reference array with references into the copied hierarchy remapped.</summary>
+    private static object CopyIl2CppCollection(object value, Dictionary<Object, Object> map)
+    {
+        var type = value.GetType();
+        var items = ((IEnumerable)value).Cast<object?>()
+            .Select(item => item is Object o && map.TryGetValue(o, out var m) ? m : item).ToArray();
+        if (type.GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>))
+        {
+            var list = Activator.CreateInstance(type)!;
+            var add = type.GetMethod("Add")!;
+            foreach (var item in items) add.Invoke(list, new[] { item });
+            return list;
+        }
+        var array = Array.CreateInstance(type.GetGenericArguments()[0], items.Length);
+        for (var i = 0; i < items.Length; i++) array.SetValue(items[i], i);
+        return Activator.CreateInstance(type, array)!;
     }
 
     /// <summary>Unity's equality: a destroyed object equals null and every other destroyed object.</summary>

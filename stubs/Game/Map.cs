@@ -1,0 +1,83 @@
+// Stand-in for the game's Il2CppScheduleOne.Map: police stations with their pool of officers on
+// standby and their patrol cars.
+using Il2CppScheduleOne.Police;
+using Il2CppScheduleOne.Vehicles;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.Map;
+
+/// <summary>
+/// A police station. Officers on standby wait in <see cref="OfficerPool"/>; cars are deployed from
+/// <see cref="Vehicles"/> and returned. An awake station lists itself in <see cref="PoliceStations"/>.
+/// </summary>
+public class PoliceStation : MonoBehaviour
+{
+    public static Il2CppSystem.Collections.Generic.List<PoliceStation> PoliceStations { get; set; } = new();
+
+    public Il2CppSystem.Collections.Generic.List<PoliceOfficer> OfficerPool = new();
+    public Il2CppSystem.Collections.Generic.List<LandVehicle> Vehicles = new();
+    public Il2CppSystem.Collections.Generic.List<LandVehicle> deployedVehicles = new();
+    public int deployedVehicleCount;
+    public Transform SpawnPoint;
+
+    public int AvailableVehicleCount => Vehicles.Count - deployedVehicleCount;
+
+    private void Awake()
+    {
+        if (!PoliceStations.Contains(this)) PoliceStations.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        PoliceStations.Remove(this);
+    }
+
+    public static PoliceStation GetClosestPoliceStation(Vector3 point)
+    {
+        PoliceStation closest = null;
+        var best = float.PositiveInfinity;
+        foreach (var station in PoliceStations)
+        {
+            if (station == null) continue;
+            var distance = Vector3.Distance(station.transform.position, point);
+            if (distance >= best) continue;
+            best = distance;
+            closest = station;
+        }
+        return closest;
+    }
+
+    /// <summary>Takes the first officer off standby, or null when none waits.</summary>
+    public PoliceOfficer PullOfficer()
+    {
+        if (OfficerPool.Count == 0) return null;
+        var officer = OfficerPool[0];
+        OfficerPool.RemoveAt(0);
+        return officer;
+    }
+
+    public void ReturnOfficer(PoliceOfficer officer)
+    {
+        if (officer != null && !OfficerPool.Contains(officer)) OfficerPool.Add(officer);
+    }
+
+    /// <summary>Sends out the first parked car, or null when every car is out.</summary>
+    public LandVehicle DeployVehicle()
+    {
+        foreach (var vehicle in Vehicles)
+        {
+            if (vehicle == null || deployedVehicles.Contains(vehicle)) continue;
+            deployedVehicles.Add(vehicle);
+            deployedVehicleCount++;
+            return vehicle;
+        }
+        return null;
+    }
+
+    public void ReturnVehicle(LandVehicle vehicle)
+    {
+        if (!deployedVehicles.Remove(vehicle)) return;
+        deployedVehicleCount--;
+        if (SpawnPoint != null) vehicle.transform.position = SpawnPoint.position;
+    }
+}

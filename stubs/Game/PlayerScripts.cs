@@ -1,0 +1,162 @@
+// Stand-in for the game's Il2CppScheduleOne.PlayerScripts (and .Health): the player, their crime
+// data, health, movement, camera and inventory.
+using System.Runtime.CompilerServices;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.PlayerScripts.Health;
+using Il2CppScheduleOne.Vehicles;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.PlayerScripts
+{
+    /// <summary>
+    /// A player. The local player is <see cref="Local"/>; every awake player is in <see cref="PlayerList"/>.
+    /// </summary>
+    public class Player : Il2CppFishNet.Object.NetworkBehaviour
+    {
+        public static Player Local { get; set; }
+        public static Il2CppSystem.Collections.Generic.List<Player> PlayerList { get; set; } = new();
+
+        public string PlayerName = "Player";
+
+        /// <summary>The player's identity code (the save folder's parent folder is named after it).</summary>
+        public string PlayerCode = string.Empty;
+
+        public bool IsLocalPlayer;
+        public Il2CppFishNet.Connection.NetworkConnection Connection;
+        public PlayerCrimeData CrimeData;
+        public PlayerHealth Health;
+        public Property.Property CurrentProperty;
+        public Property.Property LastVisitedProperty;
+        public LandVehicle CurrentVehicle;
+        public bool IsArrested;
+
+        private void Awake()
+        {
+            if (!PlayerList.Contains(this)) PlayerList.Add(this);
+        }
+
+        private void OnDestroy()
+        {
+            PlayerList.Remove(this);
+            if (Local == this) Local = null;
+        }
+
+        /// <summary>The player is taken into custody: arrested, and the pursuit ends.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Arrest()
+        {
+            IsArrested = true;
+            if (CrimeData != null) CrimeData.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.None);
+        }
+
+        /// <summary>The player is released from custody.</summary>
+        public void Free()
+        {
+            IsArrested = false;
+        }
+
+        /// <summary>The player walks into a property (or out of one, with null).</summary>
+        public void SetCurrentProperty(Property.Property property)
+        {
+            CurrentProperty = property;
+            if (property != null) LastVisitedProperty = property;
+        }
+    }
+
+    /// <summary>The player's standing with the police.</summary>
+    public class PlayerCrimeData : MonoBehaviour
+    {
+        public enum EPursuitLevel
+        {
+            None,
+            Investigating,
+            Arresting,
+            NonLethal,
+            Lethal,
+        }
+
+        public EPursuitLevel CurrentPursuitLevel;
+
+        /// <summary>Seconds since the police last saw the player.</summary>
+        public float TimeSinceSighted;
+
+        /// <summary>Seconds the police search before giving up.</summary>
+        public float SearchTime = 60f;
+
+        public void SetPursuitLevel(EPursuitLevel level)
+        {
+            CurrentPursuitLevel = level;
+            TimeSinceSighted = 0f;
+        }
+
+        public float GetSearchTime() => SearchTime;
+    }
+
+    /// <summary>Moves the local player.</summary>
+    public class PlayerMovement : PlayerSingleton<PlayerMovement>
+    {
+        public bool CanMove = true;
+
+        /// <summary>Puts the player at <paramref name="position"/> (the player object is this component's object).</summary>
+        public void Teleport(Vector3 position, bool keepVelocity)
+        {
+            transform.position = position;
+        }
+    }
+
+    /// <summary>The local player's view; a jolt is counted, a reset levels the view.</summary>
+    public class PlayerCamera : PlayerSingleton<PlayerCamera>
+    {
+        public int JoltCount;
+
+        public void JoltCamera() => JoltCount++;
+
+        public void ResetRotation() => transform.localRotation = Quaternion.identity;
+    }
+
+    /// <summary>The local player's inventory: hotbar slots and whether it and equipping are usable.</summary>
+    public class PlayerInventory : PlayerSingleton<PlayerInventory>
+    {
+        public bool InventoryEnabled = true;
+        public bool EquippingEnabled = true;
+        public Il2CppSystem.Collections.Generic.List<HotbarSlot> hotbarSlots = new();
+
+        public void SetInventoryEnabled(bool enabled) => InventoryEnabled = enabled;
+
+        public void SetEquippingEnabled(bool enabled) => EquippingEnabled = enabled;
+    }
+
+    /// <summary>One hotbar slot of the player's inventory.</summary>
+    public class HotbarSlot : ItemSlot
+    {
+    }
+}
+
+namespace Il2CppScheduleOne.PlayerScripts.Health
+{
+    /// <summary>The player's health. It never drops below zero; at zero the player is not alive.</summary>
+    public class PlayerHealth : UnityEngine.MonoBehaviour
+    {
+        public const float MAX_HEALTH = 100f;
+
+        public float CurrentHealth = MAX_HEALTH;
+        public float MaxHealth => MAX_HEALTH;
+        public bool IsAlive = true;
+
+        /// <summary>While set, damage does nothing.</summary>
+        public bool IsInvincible;
+
+        public void SetHealth(float health)
+        {
+            CurrentHealth = System.Math.Clamp(health, 0f, MAX_HEALTH);
+            IsAlive = CurrentHealth > 0f;
+        }
+
+        public void TakeDamage(float damage)
+        {
+            if (IsInvincible || !IsAlive) return;
+            SetHealth(CurrentHealth - damage);
+        }
+    }
+}

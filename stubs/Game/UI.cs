@@ -1,0 +1,25 @@
+// Stand-in for the game's Il2CppScheduleOne.UI: the black screen overlay and the hospital bill screen.
+using Il2CppScheduleOne.DevUtilities;
+
+namespace Il2CppScheduleOne.UI;
+
+/// <summary>A full-screen black overlay, shown or hidden.</summary>
+public class BlackOverlay : Singleton<BlackOverlay>
+{
+    public bool isShown;
+
+    public void Open(float fadeTime = 0.5f) => isShown = true;
+
+    public void Close(float fadeTime = 0.5f) => isShown = false;
+}
+
+/// <summary>The bill shown after the player wakes in hospital (or in custody when arrested).</summary>
+public class HospitalBillScreen : Singleton<HospitalBillScreen>
+{
+    public bool isOpen;
+    public bool arrested;
+
+    public void Open() => isOpen = true;
+
+    public void Close() => isOpen = false;
+}
