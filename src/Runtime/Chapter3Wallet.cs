@@ -49,7 +49,7 @@ public sealed class Chapter3Wallet : IChapter3Wallet
         float before;
         try
         {
-            if (_world.TryReadCashBalance(out before) != Release1SmallCourtesyWorldReadStatus.Succeeded)
+            if (_world.TryReadCashBalance(out before) != Release1SmallCourtesyWorldReadStatus.Ready)
             {
                 return Chapter3WalletDebit.Unavailable;
             }
@@ -80,7 +80,7 @@ public sealed class Chapter3Wallet : IChapter3Wallet
         // status becomes Unavailable.
         return mutation switch
         {
-            Release1SmallCourtesyWorldMutationStatus.Succeeded => Chapter3WalletDebit.Debited,
+            Release1SmallCourtesyWorldMutationStatus.Applied => Chapter3WalletDebit.Debited,
             Release1SmallCourtesyWorldMutationStatus.Rejected => Chapter3WalletDebit.Short,
             _ => Chapter3WalletDebit.Unavailable,
         };
@@ -99,7 +99,7 @@ public sealed class Chapter3Wallet : IChapter3Wallet
         float before;
         try
         {
-            if (_world.TryReadCashBalance(out before) != Release1SmallCourtesyWorldReadStatus.Succeeded)
+            if (_world.TryReadCashBalance(out before) != Release1SmallCourtesyWorldReadStatus.Ready)
             {
                 return Chapter3WalletCredit.Unavailable;
             }
@@ -126,7 +126,7 @@ public sealed class Chapter3Wallet : IChapter3Wallet
 
         // An Ambiguous change still goes on, since the re-read below decides whether the credit
         // happened.
-        if (mutation is not Release1SmallCourtesyWorldMutationStatus.Succeeded and not Release1SmallCourtesyWorldMutationStatus.Ambiguous)
+        if (mutation is not Release1SmallCourtesyWorldMutationStatus.Applied and not Release1SmallCourtesyWorldMutationStatus.Ambiguous)
         {
             return Chapter3WalletCredit.Unavailable;
         }
@@ -134,7 +134,7 @@ public sealed class Chapter3Wallet : IChapter3Wallet
         float after;
         try
         {
-            if (_world.TryReadCashBalance(out after) != Release1SmallCourtesyWorldReadStatus.Succeeded)
+            if (_world.TryReadCashBalance(out after) != Release1SmallCourtesyWorldReadStatus.Ready)
             {
                 return Chapter3WalletCredit.Unavailable;
             }

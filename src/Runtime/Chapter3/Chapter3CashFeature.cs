@@ -171,7 +171,7 @@ internal sealed class Chapter3CashFeature
     {
         // An ambiguous lock result is followed by an unlock so a half-applied lock is not left on
         // the slot; only a clear success counts as locked.
-        try { var r = world.TrySetHoldRoomSlotLocked(Chapter3CashMovement.FamilyLockerGuid, slot, locked); if (locked && r == Release1SmallCourtesyWorldMutationStatus.Ambiguous) Lock(world, slot, false); return r == Release1SmallCourtesyWorldMutationStatus.Succeeded; }
+        try { var r = world.TrySetHoldRoomSlotLocked(Chapter3CashMovement.FamilyLockerGuid, slot, locked); if (locked && r == Release1SmallCourtesyWorldMutationStatus.Ambiguous) Lock(world, slot, false); return r == Release1SmallCourtesyWorldMutationStatus.Applied; }
         catch { if (locked) Lock(world, slot, false); return false; }
     }
     private bool Pay(int jobId, int reward, ref Chapter3CashMovement run)

@@ -46,3 +46,27 @@ public interface IProductCatalogWorld {
 public interface IProductionActivityWorld {
     Release1SmallCourtesyWorldReadStatus TryReadProductionActivity(out Release1ProductionActivitySnapshot activity);
 }
+
+/// <summary>
+/// The player's cash on hand. Changes are signed amounts checked against a ceiling, and every
+/// change is confirmed by a fresh read, so a wallet that moved for another reason is noticed.
+/// </summary>
+public interface IWalletWorld {
+    Release1SmallCourtesyWorldReadStatus TryReadCashBalance(out float balance);
+    /// <summary>
+    /// SignedAmount is negative for a debit; a change past the maximum is rejected unapplied.
+    /// </summary>
+    Release1SmallCourtesyWorldMutationStatus TryDebitCashBalance(float signedAmount, int maximum);
+    Release1SmallCourtesyWorldMutationStatus TryChangeCashBalance(float amount);
+}
+
+/// <summary>
+/// The HQ hold room's closets as a world: the room snapshot, and the cash balance, removal lock
+/// and signed cash change of one closet slot addressed by closet GUID and slot index.
+/// </summary>
+public interface IHoldRoomWorld {
+    Release1SmallCourtesyWorldReadStatus TryReadHoldRoom(out Release1HoldRoomSnapshot room);
+    Release1SmallCourtesyWorldReadStatus TryReadHoldRoomSlotCashBalance(string closetGuid, int slotIndex, out float balance);
+    Release1SmallCourtesyWorldMutationStatus TrySetHoldRoomSlotLocked(string closetGuid, int slotIndex, bool locked);
+    Release1SmallCourtesyWorldMutationStatus TryChangeHoldRoomSlotCashBalance(string closetGuid, int slotIndex, float amount);
+}
