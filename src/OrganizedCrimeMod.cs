@@ -3,6 +3,9 @@ using MelonLoader;
 using OrganizedCrime.Runtime;
 using OrganizedCrime.Runtime.Composition;
 
+// MelonLoader registers the mod through this attribute, and Info.Version (the startup line) comes from it.
+[assembly: MelonInfo(typeof(OrganizedCrime.OrganizedCrimeMod), "Organized Crime", "1.0.0", "Organized Crime")]
+
 namespace OrganizedCrime;
 
 public sealed class OrganizedCrimeMod : MelonMod

@@ -27,7 +27,7 @@ public static class MelonPreferences
 
     /// <summary>
     /// Reads the file again when its path, size or write time changed, and hands every entry the
-    /// value the file now gives it.
+    /// value the file now gives it; an entry the file no longer names goes back to its default.
     /// </summary>
     internal static void Sync()
     {
@@ -44,6 +44,8 @@ public static class MelonPreferences
                 foreach (var entry in category.Entries)
                     if (_fileValues.TryGetValue((category.Identifier, entry.Identifier), out var text))
                         entry.Apply(text);
+                    else
+                        entry.ResetToDefault();
         }
     }
 
@@ -148,6 +150,8 @@ public abstract class MelonPreferences_Entry
     public string Identifier { get; }
 
     internal abstract void Apply(string text);
+
+    internal abstract void ResetToDefault();
 }
 
 public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
@@ -172,6 +176,8 @@ public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
         }
         set => _value = value;
     }
+
+    internal override void ResetToDefault() => _value = DefaultValue;
 
     internal override void Apply(string text)
     {
