@@ -173,10 +173,6 @@ namespace OrganizedCrime.Runtime
         Chapter3CheckpointWorldStatus TryReadStandPoints(string handle, out IReadOnlyList<Chapter3StandPoint> points);
     }
 
-    public interface IChapter3CurfewReader
-    {
-        bool TryReadActive(out bool active);
-    }
 
     public interface IChapter3DayClock
     {
@@ -188,14 +184,6 @@ namespace OrganizedCrime.Runtime
         bool TryReadElapsedDays(out int elapsedDays);
     }
 
-    public interface IChapter3ForcedWantedDispatch
-    {
-        /// <summary>
-        /// sessionEpoch and loadEpoch together tag the dispatch.
-        /// ILocalPressureTierTransitionSink.ResetForEpoch and custody evidence take the same pair.
-        /// </summary>
-        bool TryDispatch(string playerId, Guid sessionEpoch, long loadEpoch, string correlationId, out NativeLawResponseResult result);
-    }
 
     public interface IChapter3HqPresence
     {
@@ -203,10 +191,6 @@ namespace OrganizedCrime.Runtime
         bool PlayerInsideHq { get; }
     }
 
-    public interface IChapter3PlayerExposureReader
-    {
-        bool TryRead(out Chapter3PlayerExposure exposure);
-    }
 
     public interface IChapter3PresentationCommandSink
     {
@@ -233,28 +217,12 @@ namespace OrganizedCrime.Runtime
         bool TryReadHqDoor(out float x, out float y, out float z);
     }
 
-    public interface IChapter3PursuitHold
-    {
-        bool TryRead(out int pursuitLevel, out float timeSinceSighted, out float searchTime);
-        /// <summary>
-        /// Only timeSinceSighted can be written; level and search time are read-only here.
-        /// </summary>
-        bool TryWriteTimeSinceSighted(float value);
-    }
 
     public interface IChapter3StoryGate
     {
         bool IsEnvelopeSatisfied();
     }
 
-    public interface IChapter3WantedWriter
-    {
-        /// <summary>
-        /// Returns the level as well as success, so it can be compared with
-        /// Chapter3PursuitLevels.Arresting (2).
-        /// </summary>
-        bool TrySetArresting(out int readBackLevel);
-    }
 
     public interface IChapter3WarehouseOwnership
     {

@@ -54,16 +54,6 @@ namespace OrganizedCrime.Runtime
 
     // --- Witnesses -----------------------------------------------------------
 
-    public interface IRelease1ProtectionCheckpointWorld
-    {
-        /// <summary>
-        /// To put states back with TryRestoreEnabled, read the mask before disabling. A mask read
-        /// afterwards describes the disabled state.
-        /// </summary>
-        bool TryDisableAllCheckpoints();
-        bool TryReadEnabled(out int mask);
-        bool TryRestoreEnabled(int mask);
-    }
 
     public interface IRelease1PresentationCommandSink
     {
@@ -157,21 +147,7 @@ namespace OrganizedCrime.Runtime
             out float yawDegrees);
     }
 
-    public interface IRelease1ChiefProtectionQa
-    {
-        Chapter3QaResult QaProtectionOffer();
-        Chapter3QaResult QaProtectionLapse();
-        OrganizedCrime.Model.Release1ChiefProtectionSnapshot QaProtectionSnapshot();
-    }
 
-    public interface IRelease1ChiefForcedWantedQa
-    {
-        /// <summary>
-        /// Age is given in hours as a double, so fractions of an hour are allowed.
-        /// </summary>
-        Chapter3QaResult QaLockdownAge(double hours);
-        Release1ChiefForcedWantedSnapshot QaForcedWantedSnapshot();
-    }
 
     // --- Small-courtesy consumer seams ---------------------------------------
 

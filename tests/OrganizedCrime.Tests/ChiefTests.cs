@@ -1,0 +1,230 @@
+using OrganizedCrime.Chief;
+using OrganizedCrime.Model;
+using OrganizedCrime.Runtime;
+using OrganizedCrime.Runtime.Release1.World;
+
+namespace OrganizedCrime.Tests;
+
+public class ChiefTests : IDisposable
+{
+    private const double Day = 1440d;
+    private readonly string _save = Directory.CreateTempSubdirectory("oc-chief-").FullName;
+    private readonly World _world = new();
+    private readonly Law _law = new();
+    private readonly LocalPressureChiefObserver _observer = new();
+    private readonly Dictionary<string, LocalPressureTier> _heat = new();
+    private readonly List<string> _wiped = new();
+    private int _jobs;
+
+    public ChiefTests() => _world.Folder = _save;
+
+    public void Dispose() => Directory.Delete(_save, true);
+
+    private Release1ChiefService Build()
+    {
+        _observer.ResetForEpoch(Guid.Empty, 1);
+        var service = new Release1ChiefService(
+            _world, _observer,
+            new Release1ChiefLedgerReader(id => _heat.TryGetValue(id, out var t) ? LocalPressureState.Empty(id) with { Heat = LocalPressureRules.FloorOf(t) } : null),
+            new Release1ChiefLedgerWiper(id => { _wiped.Add(id); return true; }),
+            new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
+            _ => { }, () => _jobs, _law, day => day, () => true, _law, _law, _law, _law, _law);
+        service.Update();
+        return service;
+    }
+
+    private void Heat(LocalPressureTier from, LocalPressureTier to) =>
+        _observer.Publish(new LocalPressureTierTransitionNotification("host", from, to, Guid.Empty, 1));
+
+    private void At(Release1ChiefService service, double minutes)
+    {
+        _world.Minutes = minutes;
+        service.Update();
+    }
+
+    [Fact]
+    public void DemandRoundsRiseByOneLateFeeADayAndPayingSettlesAndWipesTheFile()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        Assert.Equal((Release1ChiefState.DemandOpen, 1), (chief.Record!.State, chief.Record.DemandRound));
+        At(chief, 7 * Day + 60);
+        At(chief, 8 * Day);
+        At(chief, 9 * Day);
+        At(chief, 10 * Day);
+        Assert.Equal((3, 2), (chief.Record.DemandRound, chief.Record.LateFeesCharged));
+
+        _world.Cash = 20000;
+        Assert.Equal(Release1ChiefPaymentStatus.Unaffordable, chief.TryPayDemand(out _));
+        Assert.Equal(Release1ChiefState.DemandOpen, chief.Record.State);
+        _world.Cash = 40000;
+        Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryPayDemand(out _));
+        Assert.Equal((Release1ChiefState.Settled, 5000f), (chief.Record.State, _world.Cash));
+        Assert.Equal(new[] { "host" }, _wiped);
+    }
+
+    [Fact]
+    public void ADeclinedDemandReopensHigherAtTheNextCollection()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        Assert.Equal(Release1ChiefPaymentStatus.Declined, chief.TryDecline(out _));
+        At(chief, 14 * Day);
+        // Reopened at round 2, then that day's late fee (the first since day 7) makes it 3.
+        Assert.Equal((Release1ChiefState.DemandOpen, 3, 1), (chief.Record!.State, chief.Record.DemandRound, chief.Record.LateFeesCharged));
+        Assert.Equal(Release1ChiefDemandLadder.Cap, Release1ChiefDemandLadder.For(chief.Record.DemandRound));
+    }
+
+    [Fact]
+    public void HeatRisingOnAnUnpaidDebtLocksDownUntilPaidOrCooled()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        Heat(LocalPressureTier.Noticed, LocalPressureTier.Watched);
+        At(chief, 7 * Day + 1);
+        Assert.Equal((1, false), (chief.Record!.WatchLinesSent, chief.Record.LockdownEngaged));
+        Heat(LocalPressureTier.Watched, LocalPressureTier.Critical);
+        At(chief, 7 * Day + 2);
+        Assert.True(chief.ReadLockdownEngaged() && _world.Lockdown);
+        Assert.Equal(7 * Day + 2, chief.Record.LockdownEngagedAtMinutes);
+
+        Heat(LocalPressureTier.Watched, LocalPressureTier.Noticed);
+        At(chief, 7 * Day + 3);
+        Assert.False(chief.ReadLockdownEngaged() || _world.Lockdown);
+        Assert.Equal(1, chief.Record.CooledLifts);
+
+        Assert.True(chief.QaSetLockdown(true).Ok);
+        _world.Cash = 25000;
+        chief.TryPayDemand(out _);
+        Assert.Equal((1, false), (chief.Record.PaidLifts, _world.Lockdown));
+    }
+
+    [Fact]
+    public void ProtectionIsOfferedAfterThreeJobsBanksToFourteenDaysWarnsAndLapses()
+    {
+        var chief = Build();
+        _world.Cash = 100000;
+        Assert.Equal(Release1ChiefPaymentStatus.Refused, chief.TryBuyProtection(out _));
+        _jobs = 3;
+        At(chief, 2 * Day);
+        Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryBuyProtection(out _));
+        Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryBuyProtection(out _));
+        Assert.Equal(Release1ChiefPaymentStatus.Refused, chief.TryBuyProtection(out _));
+        Assert.Equal(new Release1ChiefProtectionSnapshot(true, 16, true), chief.ReadProtectionSnapshot());
+        Assert.Equal((40000f, 0), (_world.Cash, _law.CheckpointMask));
+
+        At(chief, 15 * Day);
+        Assert.Equal(16, chief.Record!.ProtectionWarnedForUntilDay);
+        At(chief, 16 * Day);
+        Assert.False(chief.IsProtected());
+        Assert.Equal((1, 0b1011), (chief.Record.ProtectionLapseNotices, _law.CheckpointMask));
+    }
+
+    [Fact]
+    public void AnUnpaidLockdownADayOldForcesWantedAtNightAndHoldsThePursuit()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        Assert.True(chief.QaSetLockdown(true).Ok);
+        At(chief, 8 * Day + 100);
+        Assert.Equal(1, chief.Record!.ForcedWantedWarnings);
+        _law.Curfew = true;
+        At(chief, 8 * Day + 1260);
+        Assert.Equal((1, 1), (chief.Record.ForcedWantedFires, chief.Record.ForcedWantedDispatches));
+        Assert.Equal(Release1ChiefLedger.ForcedWantedNightKey(8 * Day + 1260), chief.Record.LastForcedWantedNight);
+
+        _law.Pursuit = 2;
+        _law.TimeSinceSighted = 28;
+        At(chief, 8 * Day + 1300);
+        Assert.Equal(20f, _law.TimeSinceSighted);
+        var snapshot = chief.QaForcedWantedSnapshot();
+        Assert.True(snapshot.Held && snapshot.LockdownEngaged);
+        Assert.Equal(1, snapshot.Fires);
+    }
+
+    [Fact]
+    public void TheLedgerIsSavedBesideTheSaveAndReadBack()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        chief.TryDecline(out _);
+        chief.OnSaveStart();
+        chief.OnPreLoad();
+        Assert.Null(chief.Record);
+        chief.Update();
+        Assert.Equal((Release1ChiefState.Declined, 1), (chief.Record!.State, chief.Record.DeclineRepliesSent));
+    }
+
+    private sealed class World : IChiefWorld
+    {
+        public double Minutes;
+        public float Cash;
+        public bool Lockdown;
+        public string? Folder;
+
+        public Release1SmallCourtesyWorldReadStatus TryReadCanonicalTotalMinutes(out double totalMinutes)
+        {
+            totalMinutes = Minutes;
+            return Release1SmallCourtesyWorldReadStatus.Ready;
+        }
+
+        public Release1SmallCourtesyWorldReadStatus TryReadContext(out Release1StoryHostContextSnapshot context)
+        {
+            context = new Release1StoryHostContextSnapshot(Guid.Empty, 1, "host", Folder!);
+            return Release1SmallCourtesyWorldReadStatus.Ready;
+        }
+
+        public Release1SmallCourtesyWorldMutationStatus TryEngageLockdown(out string reason) => Set(true, out reason);
+
+        public Release1SmallCourtesyWorldMutationStatus TryReleaseLockdown(out string reason) => Set(false, out reason);
+
+        public Release1SmallCourtesyWorldReadStatus TryReadCashBalance(out float balance)
+        {
+            balance = Cash;
+            return Release1SmallCourtesyWorldReadStatus.Ready;
+        }
+
+        public Release1SmallCourtesyWorldMutationStatus TryChangeCashBalance(float amount)
+        {
+            Cash += amount;
+            return Release1SmallCourtesyWorldMutationStatus.Applied;
+        }
+
+        private Release1SmallCourtesyWorldMutationStatus Set(bool on, out string reason)
+        {
+            Lockdown = on;
+            reason = string.Empty;
+            return Release1SmallCourtesyWorldMutationStatus.Applied;
+        }
+    }
+
+    private sealed class Law : IRelease1ProtectionCheckpointWorld, IChapter3PlayerExposureReader, IChapter3CurfewReader,
+        IChapter3WantedWriter, IChapter3ForcedWantedDispatch, IChapter3PursuitHold
+    {
+        public int CheckpointMask = 0b1011;
+        public bool Curfew;
+        public int Pursuit;
+        public float TimeSinceSighted;
+
+        public bool TryDisableAllCheckpoints() { CheckpointMask = 0; return true; }
+        public bool TryReadEnabled(out int mask) { mask = CheckpointMask; return true; }
+        public bool TryRestoreEnabled(int mask) { CheckpointMask = mask; return true; }
+        public bool TryRead(out Chapter3PlayerExposure exposure) { exposure = new(true, true, Pursuit, false, ""); return true; }
+        public bool TryReadActive(out bool active) { active = Curfew; return true; }
+        public bool TrySetArresting(out int readBackLevel) { Pursuit = readBackLevel = 2; TimeSinceSighted = 0; return true; }
+
+        public bool TryDispatch(string playerId, Guid sessionEpoch, long loadEpoch, string correlationId, out NativeLawResponseResult result)
+        {
+            result = new NativeLawResponseResult(NativeLawResponseResultState.Dispatched, correlationId, "sent");
+            return true;
+        }
+
+        public bool TryRead(out int pursuitLevel, out float timeSinceSighted, out float searchTime)
+        {
+            (pursuitLevel, timeSinceSighted, searchTime) = (Pursuit, TimeSinceSighted, 30f);
+            return true;
+        }
+
+        public bool TryWriteTimeSinceSighted(float value) { TimeSinceSighted = value; return true; }
+    }
+}
