@@ -36,6 +36,7 @@ public static class Input
 public enum KeyCode
 {
     None = 0,
+    Escape = 27,
     Quote = 39,
     Comma = 44,
     Minus = 45,
@@ -44,6 +45,7 @@ public enum KeyCode
     LeftBracket = 91,
     Backslash = 92,
     RightBracket = 93,
+    E = 101,
     O = 111,
     P = 112,
     Insert = 277,

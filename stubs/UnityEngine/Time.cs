@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Time (CoreModule): frame time.
 // Host's side: the host program calls Time.Advance(seconds) once per frame it runs; that moves the
-// clocks and starts the frame for Input (keys marked with Input.PressNextFrame read as pressed in it).
+// clocks and starts the frame for Input and GUI (keys marked with Input.PressNextFrame read as pressed in it).
 namespace UnityEngine;
 
 /// <summary>Frame and real time, moved only by the host.</summary>
@@ -18,5 +18,6 @@ public static class Time
         deltaTime = seconds;
         realtimeSinceStartup += seconds;
         Input.BeginFrame();
+        GUI.BeginFrame();
     }
 }
