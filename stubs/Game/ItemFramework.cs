@@ -97,11 +97,18 @@ namespace Il2CppScheduleOne.ItemFramework
         public void ClearStoredInstance() => ItemInstance = null;
 
         /// <summary>Adds (or, negative, removes) units; an emptied slot holds nothing.</summary>
-        public void ChangeQuantity(int change)
+        public void ChangeQuantity(int change, bool _internal = false)
         {
             if (ItemInstance == null) return;
-            ItemInstance.Quantity += change;
-            if (ItemInstance.Quantity <= 0) ItemInstance = null;
+            SetQuantity(ItemInstance.Quantity + change, _internal);
+        }
+
+        /// <summary>Sets the stored count; zero or less empties the slot.</summary>
+        public void SetQuantity(int quantity, bool _internal = false)
+        {
+            if (ItemInstance == null) return;
+            ItemInstance.Quantity = quantity;
+            if (quantity <= 0) ItemInstance = null;
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's Il2CppScheduleOne.Map: police stations with their pool of officers on
 // standby and their patrol cars.
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
@@ -59,6 +60,29 @@ public class PoliceStation : MonoBehaviour
     public void ReturnOfficer(PoliceOfficer officer)
     {
         if (officer != null && !OfficerPool.Contains(officer)) OfficerPool.Add(officer);
+    }
+
+    /// <summary>
+    /// Sends <paramref name="requiredOfficers"/> officers from standby after the target player (in a
+    /// car when asked and one is free); they start pursuing the player.
+    /// </summary>
+    public void Dispatch(int requiredOfficers, Player target, bool useVehicle)
+    {
+        var car = useVehicle ? DeployVehicle() : null;
+        for (var i = 0; i < requiredOfficers; i++)
+        {
+            var officer = PullOfficer();
+            if (officer == null) return;
+            if (car != null)
+            {
+                officer._AssignedVehicle_k__BackingField = car;
+                officer.EnterVehicle(car);
+            }
+            var pursuit = officer.PursuitBehaviour;
+            if (pursuit == null) continue;
+            pursuit.TargetPlayer = target;
+            pursuit.Enable();
+        }
     }
 
     /// <summary>Sends out the first parked car, or null when every car is out.</summary>

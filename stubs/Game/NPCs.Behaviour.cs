@@ -258,6 +258,7 @@ public class CombatBehaviour : Behaviour
 public class PursuitBehaviour : CombatBehaviour
 {
     public PoliceOfficer officer;
+    public PlayerScripts.Player TargetPlayer;
     public AvatarEquippable Weapon_Baton;
     public AvatarEquippable Weapon_Taser;
     public AvatarEquippable Weapon_Gun;

@@ -50,6 +50,12 @@ namespace Il2CppScheduleOne.PlayerScripts
             if (CrimeData != null) CrimeData.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.None);
         }
 
+        /// <summary>The player punches an NPC: the NPC receives the impact.</summary>
+        public void Punch(NPCs.NPC target, float damage = 20f)
+        {
+            if (target != null) target.ReceiveImpact(new Combat.Impact(damage));
+        }
+
         /// <summary>The player is released from custody.</summary>
         public void Free()
         {

@@ -9,6 +9,7 @@ namespace Il2CppScheduleOne.Storage;
 public class StorageEntity : MonoBehaviour
 {
     public string StorageEntityName = "Storage";
+    public bool HasChanged;
     public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new();
 
     /// <summary>Sets the slot count (existing slots keep their contents).</summary>
@@ -40,7 +41,6 @@ public class WorldStorageEntity : StorageEntity
     public static Il2CppSystem.Collections.Generic.List<WorldStorageEntity> All { get; set; } = new();
 
     public System.Guid GUID = System.Guid.NewGuid();
-    public bool HasChanged;
 
     private void Awake()
     {
