@@ -70,9 +70,17 @@ namespace Il2CppScheduleOne.Misc
 
 namespace Il2CppScheduleOne.Dialogue
 {
-    /// <summary>Runs an NPC's conversations; no state is read.</summary>
+    /// <summary>Runs an NPC's conversations; keeps the line shown above the NPC's head and until when.</summary>
     public class DialogueHandler : MonoBehaviour
     {
+        public string WorldspaceText = string.Empty;
+        public float WorldspaceTextUntil;
+
+        public void ShowWorldspaceDialogue(string text, float duration)
+        {
+            WorldspaceText = text ?? string.Empty;
+            WorldspaceTextUntil = Time.realtimeSinceStartup + duration;
+        }
     }
 }
 

@@ -108,6 +108,37 @@ namespace Il2CppScheduleOne.NPCs
         }
 
         public void SetGravityMultiplier(float multiplier) => GravityMultiplier = multiplier;
+
+        /// <summary>True while walking; walks here end at once (see SetDestination), so it stays false unless set.</summary>
+        public bool IsMoving;
+
+        /// <summary>The last destination set.</summary>
+        public Vector3 CurrentDestination;
+
+        /// <summary>
+        /// Walks to the point. The stand-in world is all walkable and frames do not animate walks, so an
+        /// NPC with an agent on the navmesh is there at once; one without stays put.
+        /// </summary>
+        public void SetDestination(Vector3 position)
+        {
+            CurrentDestination = position;
+            if (!CanGetTo(position, 0f)) return;
+            transform.position = position;
+            IsMoving = false;
+        }
+
+        public void Stop() => IsMoving = false;
+
+        /// <summary>An NPC whose agent stands on the (all-walkable) navmesh can get anywhere.</summary>
+        public bool CanGetTo(Vector3 position, float proximityReq) => _agent != null && _agent.isOnNavMesh;
+
+        /// <summary>Turns the NPC about the vertical to face the point.</summary>
+        public void FacePoint(Vector3 point)
+        {
+            var delta = point - transform.position;
+            if (delta.x * delta.x + delta.z * delta.z < 1e-6f) return;
+            transform.rotation = Quaternion.Euler(0f, System.MathF.Atan2(delta.x, delta.z) * Mathf.Rad2Deg, 0f);
+        }
     }
 
     /// <summary>A named speed request on an NPC; the highest priority request sets the move speed.</summary>

@@ -1,0 +1,55 @@
+// Stand-in for S1API's quest namespace (S1API.Quests): mod quests and their numbered entries.
+// A quest keeps its entries; an entry keeps its title, marker and state.
+using System.Collections.Generic;
+using S1API.Quests.Constants;
+using UnityEngine;
+
+namespace S1API.Quests;
+
+/// <summary>A quest a mod defines; its entries show as numbered lines under its title.</summary>
+public abstract class Quest
+{
+    private readonly List<QuestEntry> _entries = new();
+
+    protected abstract string Title { get; }
+
+    protected abstract string Description { get; }
+
+    /// <summary>Adds an entry, inactive and without a marker, at the end of the quest.</summary>
+    protected QuestEntry AddEntry(string title)
+    {
+        var entry = new QuestEntry(title);
+        _entries.Add(entry);
+        return entry;
+    }
+}
+
+/// <summary>One numbered line of a quest.</summary>
+public class QuestEntry
+{
+    internal QuestEntry(string title)
+    {
+        Title = title;
+    }
+
+    public string Title { get; set; }
+
+    /// <summary>Where the entry's map marker points; null after ClearPOI.</summary>
+    public Vector3 POIPosition
+    {
+        get => _poi ?? Vector3.zero;
+        set => _poi = value;
+    }
+
+    private Vector3? _poi;
+
+    public QuestState State { get; private set; } = QuestState.Inactive;
+
+    public void ClearPOI() => _poi = null;
+
+    public void Begin() => State = QuestState.Active;
+
+    public void Complete() => State = QuestState.Completed;
+
+    public void SetState(QuestState state) => State = state;
+}
