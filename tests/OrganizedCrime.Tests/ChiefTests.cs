@@ -184,6 +184,9 @@ public class ChiefTests : IDisposable
             return Release1SmallCourtesyWorldReadStatus.Ready;
         }
 
+        public Release1SmallCourtesyWorldMutationStatus TryDebitCashBalance(float signedAmount, int maximum) =>
+            -signedAmount > maximum ? Release1SmallCourtesyWorldMutationStatus.Rejected : TryChangeCashBalance(signedAmount);
+
         public Release1SmallCourtesyWorldMutationStatus TryChangeCashBalance(float amount)
         {
             Cash += amount;

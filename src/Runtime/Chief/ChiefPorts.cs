@@ -9,12 +9,8 @@ namespace OrganizedCrime.Chief;
 /// player's cash for his charges. The courtesy world implements it, so a charge goes through the
 /// same fail-closed wallet reads and changes as every other Release 1 payment.
 /// </summary>
-public interface IChiefWorld : IGameTimeWorld, ILockdownWorld
+public interface IChiefWorld : IGameTimeWorld, ILockdownWorld, IWalletWorld
 {
-    Release1SmallCourtesyWorldReadStatus TryReadCashBalance(out float balance);
-
-    /// <summary>A signed change: a charge is negative.</summary>
-    Release1SmallCourtesyWorldMutationStatus TryChangeCashBalance(float amount);
 }
 
 /// <summary>Reads a player's heat for the Chief; a player with no heat reads as null.</summary>

@@ -414,7 +414,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
             return Refuse(Release1ChiefPaymentStatus.WalletFailed, "the wallet could not be read.", out reason);
         if (cash < price)
             return Refuse(Release1ChiefPaymentStatus.Unaffordable, $"${price} needed, ${cash:0} on hand.", out reason);
-        if (_world.TryChangeCashBalance(-price) != Release1SmallCourtesyWorldMutationStatus.Applied)
+        if (_world.TryDebitCashBalance(-price, price) != Release1SmallCourtesyWorldMutationStatus.Applied)
             return Refuse(Release1ChiefPaymentStatus.WalletFailed, "the wallet refused the charge.", out reason);
         Record = Record! with { NativeEffectIds = Record.NativeEffectIds.Append(effectId).ToArray() };
         reason = $"charged ${price}.";

@@ -10,7 +10,6 @@ using OrganizedCrime.Runtime.Release1.Native;
 using OrganizedCrime.Runtime.World;
 using OrganizedCrime.Runtime.Contracts;
 using OrganizedCrime.Story;
-using OrganizedCrime.Pursuit;
 
 namespace OrganizedCrime.Runtime.Composition;
 
@@ -182,7 +181,7 @@ internal static class Release1Module
         {
             try
             {
-                if (world.TryReadCanonicalTotalMinutes(out double totalMinutes) != GameTimeReadResult.Ok)
+                if (world.TryReadCanonicalTotalMinutes(out double totalMinutes) != Release1SmallCourtesyWorldReadStatus.Ready)
                 {
                     return null;
                 }
