@@ -111,9 +111,19 @@ public abstract class NPC
                 && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null);
         foreach (var type in types)
         {
-            if (!All.Any(npc => npc != null && npc.GetType() == type))
+            if (All.Any(npc => npc != null && npc.GetType() == type))
+            {
+                continue;
+            }
+
+            // One NPC that fails to build is reported and skipped, so the load still completes.
+            try
             {
                 Activator.CreateInstance(type, nonPublic: true);
+            }
+            catch (TargetInvocationException failure)
+            {
+                System.Console.Error.WriteLine($"S1API could not create NPC {type.FullName}: {failure.InnerException}");
             }
         }
     }

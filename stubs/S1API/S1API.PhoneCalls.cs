@@ -19,7 +19,7 @@ public abstract class PhoneCallDefinition
     }
 
     /// <summary>The caller's name as the phone shows it.</summary>
-    public string Name { get; }
+    internal string Name { get; }
 
     /// <summary>Adds a stage (one screen of the caller's text) after the others.</summary>
     protected CallStageEntry AddStage(string text)
