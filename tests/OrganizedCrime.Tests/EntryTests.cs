@@ -140,4 +140,25 @@ public sealed class EntryTests : IDisposable
         // Back where no file is, the entries read their defaults again.
         Assert.False(OwnerQaKeysPreference.Read());
     }
+
+    [Fact]
+    public void The_fish_warehouse_is_ready_only_while_a_save_is_loaded()
+    {
+        var root = Directory.CreateTempSubdirectory("oc-world-").FullName;
+        var folder = Path.Combine(root, "Saves", "76561198000000001", "SaveGame_1");
+        Directory.CreateDirectory(folder);
+        var load = Il2CppScheduleOne.Persistence.LoadManager.Boot();
+        try
+        {
+            Assert.False(RuntimePropertyReadiness.IsFishWarehouseReady());
+            load.LoadGame(folder);
+            Assert.True(RuntimePropertyReadiness.IsFishWarehouseReady());
+        }
+        finally
+        {
+            load.ExitToMenu();
+            Directory.Delete(root, true);
+        }
+        Assert.False(RuntimePropertyReadiness.IsFishWarehouseReady());
+    }
 }
