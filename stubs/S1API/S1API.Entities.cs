@@ -82,7 +82,7 @@ public abstract class NPC
     /// <summary>The NPC of that ID: a wrapper already made, else the game NPC of that ID, wrapped.</summary>
     public static NPC? Get(string id)
     {
-        var known = All.FirstOrDefault(npc => npc != null && string.Equals(npc.ID, id, StringComparison.Ordinal));
+        var known = All.FirstOrDefault(npc => npc != null && npc.S1NPC != null && string.Equals(npc.ID, id, StringComparison.Ordinal));
         if (known != null)
         {
             return known;
@@ -101,9 +101,22 @@ public abstract class NPC
     {
     }
 
-    /// <summary>At load: one instance of each mod NPC subclass that has none in All yet.</summary>
+    /// <summary>
+    /// At load: wrappers whose body went with the old world are dropped, surviving mod NPCs are listed
+    /// in the new world's registry again, and each mod NPC subclass without an instance gets one.
+    /// </summary>
     internal static void CreateModNpcs()
     {
+        All.RemoveAll(npc => npc == null || npc.S1NPC == null);
+        var registry = Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry;
+        foreach (var npc in All)
+        {
+            if (npc.Prefab != null && registry != null && !registry.Contains(npc.S1NPC))
+            {
+                registry.Add(npc.S1NPC);
+            }
+        }
+
         var types = AppDomain.CurrentDomain.GetAssemblies()
             .SelectMany(LoadableTypes)
             .Where(type => type.IsClass && !type.IsAbstract && typeof(NPC).IsAssignableFrom(type)
