@@ -8,7 +8,7 @@ public class LocalPressureTests : IDisposable
 {
     private readonly string _save = Directory.CreateTempSubdirectory("oc-heat-").FullName;
     private readonly FakeHost _host = new();
-    private readonly LocalPressureChiefObserver _chief = new();
+    private LocalPressureChiefObserver _chief = null!;
     private readonly List<string> _warnings = new();
 
     public void Dispose() => Directory.Delete(_save, true);
@@ -19,9 +19,12 @@ public class LocalPressureTests : IDisposable
             ? new LocalPressureStateStoreRepository(new LocalPressureStateStore(path!))
             : null;
 
+    /// <summary>Builds heat the way LawModule.BuildLaw does, through the law composition.</summary>
     private LocalPressureRuntimeService Load()
     {
-        var service = new LocalPressureRuntimeService(_host, Repository, _chief, _warnings.Add, _ => { });
+        var law = new NativeLawResponseModComposition(_host, Repository, _warnings.Add, _ => { }, receiptSink: _ => { });
+        _chief = law.ChiefObserver;
+        var service = law.LocalPressureRuntime.Service;
         _host.Folder = _save;
         _host.Loads++;
         service.PumpReadiness();
@@ -120,7 +123,7 @@ public class LocalPressureTests : IDisposable
         var service = Load();
         Assert.True(service.QaSetTier(LocalPressureTier.Watched).Ok);
         Assert.Contains(service.QaStatus(), line => line.StartsWith("heat host: 50 (Watched)"));
-        Assert.False(new LocalPressureRuntimeService(_host, Repository, null, _ => { }, _ => { }).QaSetTier(LocalPressureTier.Quiet).Ok);
+        Assert.False(new NativeLawResponseModComposition(_host, Repository, _ => { }, _ => { }, _ => { }).LocalPressureRuntime.Service.QaSetTier(LocalPressureTier.Quiet).Ok);
     }
 
     [Fact]
@@ -158,5 +161,93 @@ public class LocalPressureTests : IDisposable
             snapshot = new(Folder, Loads, Saves, Minutes, false);
             return LocalPressureReadStatus.Succeeded;
         }
+    }
+}
+
+/// <summary>Heat and the law response on the game stand-in, with the live host adapter.</summary>
+[Collection("World")]
+public sealed class LawWorldTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-law-").FullName;
+    private readonly string _save;
+    private readonly List<string> _log = new();
+    private readonly NativeLawResponseModComposition _law;
+
+    public LawWorldTests()
+    {
+        _save = Path.Combine(_root, "Saves", "76561190000000001", "SaveGame_1");
+        Directory.CreateDirectory(_save);
+        _law = new NativeLawResponseModComposition(
+            new LocalPressureHostLifecycleAdapter(_log.Add),
+            folder => LocalPressureSavePath.TryCreate(folder, out var path, out _)
+                ? new LocalPressureStateStoreRepository(new LocalPressureStateStore(path!))
+                : null,
+            _log.Add, _log.Add, _log.Add);
+        LoadGame();
+    }
+
+    private LocalPressureRuntimeService Heat => _law.LocalPressureRuntime.Service;
+
+    public void Dispose()
+    {
+        PoliceCustodyPatch.Reset();
+        _law.Dispose();
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance?.ExitToMenu();
+        Directory.Delete(_root, true);
+    }
+
+    private void LoadGame()
+    {
+        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(_save);
+        S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
+        Heat.PumpReadiness();
+    }
+
+    [Fact]
+    public void CriticalHeatSendsNativeOfficersButNeverWithAnOcCloneInThePool()
+    {
+        Assert.Equal(LocalPressureRuntimePhase.Active, Heat.Phase);
+        var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
+        var station = Il2CppScheduleOne.Map.PoliceStation.GetClosestPoliceStation(player.transform.position);
+        int standby = station.OfficerPool.Count;
+
+        var adapter = (OrganizedCrime.Integrations.S1.NativePoliceDispatchAdapter)_law.LawResponseAdapter;
+        adapter.ConfigureOfficerPools(new OwnedPools(station.OfficerPool[0].Pointer));
+        var refused = adapter.TryRequest(new NativeLawResponseRequest(
+            Heat.SessionEpoch, Heat.LoadEpoch, "76561190000000001", player, "oc-clone", LocalPressureTier.Critical,
+            SourceMarker: null, NativeDeliveryBracket: null, NativeLawResponseProfile.VehicleTwoOfficerV1));
+        Assert.Equal((NativeLawResponseResultState.Failed, standby), (refused.State, station.OfficerPool.Count));
+
+        adapter.ConfigureOfficerPools(null);
+        Assert.True(Heat.QaSetTier(LocalPressureTier.Critical).Ok);
+        Assert.Equal(NativeLawResponseResultState.Dispatched, _law.Controller.LastResult!.State);
+        Assert.Equal(standby - 3, station.OfficerPool.Count);
+    }
+
+    [Fact]
+    public void AnArrestRaisesHeatOnceAndHeatIsSavedAndReadBack()
+    {
+        var bridge = new PoliceCustodyEvidenceBridge(new CustodyEntryGate(), Heat, _log.Add);
+        Assert.True(PoliceCustodyPatch.Apply(new HarmonyLib.Harmony("oc.tests.custody"), bridge, _log.Add));
+        var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
+        player.Arrest();
+        player.Arrest();
+        Assert.Equal(CustodyEntryRejectReason.ExistingCustody, bridge.LastResult!.RejectReason);
+        Assert.True(Heat.TryGetState("76561190000000001", out var arrested));
+        Assert.Equal(LocalPressureRules.PointsFor(LocalPressureReasonCode.Arrest), arrested.Heat);
+
+        S1API.Lifecycle.GameLifecycle.RaiseSaveStart();
+        Heat.PumpReadiness();
+        LoadGame();
+        Assert.True(Heat.TryGetState("76561190000000001", out var reloaded));
+        Assert.Equal(arrested, reloaded);
+    }
+
+    private sealed class OwnedPools(long owned) : OrganizedCrime.Runtime.Police.IOcOfficerPoolRecoveryWorld
+    {
+        public bool IsOwnedOfficer(long pointer) => pointer == owned;
+        public void SetPoolRelease(Action<long>? release) { }
+        public void PollOfficerPools() { }
+        public void ResetOfficerPoolWarnings() { }
     }
 }
