@@ -1,7 +1,8 @@
 // Stand-in for the game's main scene: what the loaded world holds, set up in code with plain default
 // values (the game has it in scene files). Managers, the item registry, the local player, police
 // stations with officers and cars, road checkpoints, patrol routes and the law schedule, properties
-// (the motel room, the Docks Warehouse, the Fish Warehouse, a business), dead drops and a witness.
+// (the motel room, the Docks Warehouse, the Fish Warehouse, a business), dead drops, a witness and the
+// nightclub with its side door.
 using Il2CppFishNet.Object;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.AvatarFramework.Equipping;
@@ -55,6 +56,7 @@ public static class WorldScene
         BuildProperties(Root("Properties"));
         BuildDeadDrops(Root("Dead Drops"));
         BuildWitness(Root("Witness"));
+        BuildNightclub(Root("Nightclub"));
         foreach (var root in Roots.ToArray()) root.SetActive(true);
         SpawnPlayer();
     }
@@ -97,6 +99,22 @@ public static class WorldScene
         }
         return false;
     }
+
+    /// <summary>The player interacts with the active interactable object of that name (a door, a button).</summary>
+    public static bool Interact(string objectName)
+    {
+        foreach (var interactable in UnityEngine.Object.FindObjectsOfType<Interaction.InteractableObject>(false))
+        {
+            if (interactable.gameObject.name != objectName) continue;
+            interactable.StartInteract();
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>The same GUID every load for the same scene object, as the game's baked GUIDs are.</summary>
+    private static System.Guid StableGuid(string key) =>
+        new(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(key)));
 
     private static GameObject Root(string name)
     {
@@ -211,7 +229,7 @@ public static class WorldScene
         officer.ID = id;
         officer.FirstName = "Officer";
         officer.LastName = id;
-        officer.BakedGUID = System.Guid.NewGuid().ToString("D");
+        officer.BakedGUID = StableGuid("npc:" + id).ToString("D");
         officer._NPCData_k__BackingField = new NPCData();
         global::Il2Cpp.GUIDManager.RegisterObject(new Il2CppSystem.Guid(officer.BakedGUID), officer);
 
@@ -448,6 +466,7 @@ public static class WorldScene
     private static T Buildable<T>(Property.Property property, string name, Vector3 localPosition) where T : BuildableItem, new()
     {
         var item = Child(property.gameObject, name, localPosition).AddComponent<T>();
+        item.GUID = StableGuid("buildable:" + property.PropertyCode + "/" + name);
         item.ParentProperty = property;
         property.BuildableItems.Add(item);
         return item;
@@ -475,10 +494,23 @@ public static class WorldScene
             var holder = Child(root, "DeadDrop (" + name + ")", position);
             var drop = holder.AddComponent<Economy.DeadDrop>();
             drop.DeadDropName = name;
+            drop.GUID = StableGuid("deaddrop:" + name);
             var storage = Child(holder, "Storage", Vector3.zero).AddComponent<WorldStorageEntity>();
             storage.Initialize(drop.GUID, 8, name);
             drop.Storage = storage;
         }
+    }
+
+    /// <summary>The nightclub building shell and its side door (the door the mod's HQ entrance binds to).</summary>
+    private static void BuildNightclub(GameObject root)
+    {
+        root.transform.position = new Vector3(90f, 0f, -40f);
+        var walls = root.AddComponent<BoxCollider>();
+        walls.center = new Vector3(0f, 4f, 0f);
+        walls.size = new Vector3(20f, 8f, 16f);
+        var door = Child(root, "OC_SyndicateHQ_Door", new Vector3(0f, 1f, 8.2f));
+        door.AddComponent<Interaction.InteractableObject>().message = "Enter";
+        door.AddComponent<BoxCollider>().size = new Vector3(1.2f, 2.2f, 0.2f);
     }
 
     /// <summary>A townsperson who calls the police when they see the player commit a crime.</summary>
@@ -489,7 +521,7 @@ public static class WorldScene
         npc.ID = "civilian_witness";
         npc.FirstName = "Jessi";
         npc.LastName = "Waters";
-        npc.BakedGUID = System.Guid.NewGuid().ToString("D");
+        npc.BakedGUID = StableGuid("npc:" + npc.ID).ToString("D");
         var movement = root.AddComponent<NPCMovement>();
         movement._agent = root.AddComponent<NavMeshAgent>();
         movement._npc = npc;

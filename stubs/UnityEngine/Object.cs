@@ -129,7 +129,7 @@ public class Object : Il2CppSystem.Object
                         copy.Add(item is Object o && map.TryGetValue(o, out var m) ? m : item);
                     field.SetValue(this, copy);
                 }
-                else if (value is Il2CppSystem.Object && value.GetType().IsGenericType && IsIl2CppCollection(value.GetType().GetGenericTypeDefinition()))
+                else if (value is Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase && value.GetType().IsGenericType && IsIl2CppCollection(value.GetType().GetGenericTypeDefinition()))
                     field.SetValue(this, CopyIl2CppCollection(value, map));
             }
         }
