@@ -155,7 +155,7 @@ public class ChiefTests : IDisposable
         Assert.Equal((Release1ChiefState.Declined, 1), (chief.Record!.State, chief.Record.DeclineRepliesSent));
     }
 
-    private sealed class World : IChiefWorld
+    internal sealed class World : IChiefWorld
     {
         public double Minutes;
         public float Cash;
@@ -201,7 +201,7 @@ public class ChiefTests : IDisposable
         }
     }
 
-    private sealed class Law : IRelease1ProtectionCheckpointWorld, IChapter3PlayerExposureReader, IChapter3CurfewReader,
+    internal sealed class Law : IRelease1ProtectionCheckpointWorld, IChapter3PlayerExposureReader, IChapter3CurfewReader,
         IChapter3WantedWriter, IChapter3ForcedWantedDispatch, IChapter3PursuitHold
     {
         public int CheckpointMask = 0b1011;
@@ -229,5 +229,84 @@ public class ChiefTests : IDisposable
         }
 
         public bool TryWriteTimeSinceSighted(float value) { TimeSinceSighted = value; return true; }
+    }
+}
+
+/// <summary>The Chief's gates on the game stand-in: the patched game methods called as the game calls them.</summary>
+[Collection("World")]
+public sealed class ChiefWorldTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-chief-world-").FullName;
+    private readonly ChiefTests.World _world = new() { Cash = 100000 };
+    private readonly HarmonyLib.Harmony _harmony = new("oc.tests.chief");
+    private readonly Il2CppScheduleOne.Law.CheckpointManager _checkpoints;
+    private readonly Il2CppScheduleOne.Law.LawManager _law;
+
+    public ChiefWorldTests()
+    {
+        _world.Folder = Path.Combine(_root, "Saves", "76561190000000002", "SaveGame_1");
+        Directory.CreateDirectory(_world.Folder);
+        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(_world.Folder);
+        _checkpoints = Il2CppScheduleOne.Law.CheckpointManager.Instance;
+        _law = Il2CppScheduleOne.Law.LawManager.Instance;
+    }
+
+    public void Dispose()
+    {
+        Release1ProtectionGateState.Reset();
+        Release1LockdownGatePatch.Reset();
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance?.ExitToMenu();
+        Directory.Delete(_root, true);
+    }
+
+    private bool Up(Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation location) =>
+        _checkpoints.GetCheckpoint(location).ActivationState == Il2CppScheduleOne.Police.RoadCheckpoint.ECheckpointState.Enabled;
+
+    [Fact]
+    public void WhileCoveredCallsAreDroppedPatrolsSkipByTheirCoinAndCheckpointsStayDown()
+    {
+        var highway = Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation.HighwayCheckpoint;
+        _checkpoints.SetCheckpointEnabled(highway, true, 1);
+        var law = new ChiefTests.Law();
+        var chief = new Release1ChiefService(
+            _world, null, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
+            new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
+            _ => { }, () => 3, new S1ApiRelease1ProtectionCheckpointWorld(), day => day, () => true, law, law, law, law, law);
+        _world.Minutes = 3 * 1440;
+        chief.Update();
+        Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryBuyProtection(out _));
+        Assert.False(Up(highway));
+
+        // As Release1Module.BuildProtectionGates configures and applies them.
+        Release1ProtectionGateState.IsCovered = chief.IsProtected;
+        Release1ProtectionGateState.IsHost = () => true;
+        Release1ProtectionGateState.Today = () => 3;
+        Assert.True(Release1ProtectionGatePatch.Apply(_harmony));
+        _law.PoliceCalled(Il2CppScheduleOne.PlayerScripts.Player.Local, new Il2CppScheduleOne.Law.Crime());
+        _checkpoints.SetCheckpointEnabled(highway, true, 1);
+        foreach (var patrol in _law.FootPatrols.ToArray())
+            patrol.StartPatrol();
+        var counters = Release1ProtectionGateState.Snapshot();
+        Assert.Equal((0, false), (_law.PoliceCallCount, Up(highway)));
+        Assert.Equal((1L, 1L), (counters.CallsDropped, counters.CheckpointsBlocked));
+        Assert.Equal(_law.FootPatrols.Count, counters.FootPatrolsSkipped + counters.FootPatrolsRun);
+
+        Assert.True(chief.QaProtectionLapse().Ok);
+        Assert.True(Up(highway));
+        _law.PoliceCalled(Il2CppScheduleOne.PlayerScripts.Player.Local, new Il2CppScheduleOne.Law.Crime());
+        Assert.Equal(1, _law.PoliceCallCount);
+    }
+
+    [Fact]
+    public void AnEngagedLockdownKeepsCheckpointsUpUntilReleased()
+    {
+        var docks = Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation.Docks;
+        _checkpoints.SetCheckpointEnabled(docks, true, 1);
+        Assert.True(Release1LockdownGatePatch.Engage(_harmony, _ => { }));
+        _checkpoints.SetCheckpointEnabled(docks, false, 0);
+        Assert.True(Up(docks) && Release1LockdownGatePatch.LockdownActive);
+        Release1LockdownGatePatch.Release();
+        _checkpoints.SetCheckpointEnabled(docks, false, 0);
+        Assert.False(Up(docks));
     }
 }
