@@ -417,6 +417,7 @@ public static class WorldScene
         shelf.StorageEntity.InsertItem(new ProductItemInstance(Registry.GetItem("ogkush"), 10, EQuality.Standard, Registry.GetItem("baggie") as PackagingDefinition));
         Buildable<BedItem>(motel, "Bed", new Vector3(-2f, 0f, 1f));
         motel.SetOwned();
+        if (Player.Local != null) Player.Local.LastVisitedProperty = motel;
 
         var docks = BuildProperty<Property.Property>(root, "dockswarehouse", "Docks Warehouse", new Vector3(-140f, 0f, 40f), new Vector3(30f, 8f, 20f), 50000f);
         var fixture = Child(docks.gameObject, "Segmented Light Bar", new Vector3(0f, 6f, 0f));
