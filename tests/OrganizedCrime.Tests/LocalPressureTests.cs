@@ -237,7 +237,6 @@ public sealed class LawWorldTests : IDisposable
         Assert.Equal(LocalPressureRules.PointsFor(LocalPressureReasonCode.Arrest), arrested.Heat);
 
         S1API.Lifecycle.GameLifecycle.RaiseSaveStart();
-        Heat.PumpReadiness();
         LoadGame();
         Assert.True(Heat.TryGetState("76561190000000001", out var reloaded));
         Assert.Equal(arrested, reloaded);

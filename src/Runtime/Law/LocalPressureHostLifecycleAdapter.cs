@@ -103,5 +103,12 @@ public sealed class LocalPressureHostLifecycleAdapter : ILocalPressureRuntimeHos
 
     private void OnLoadComplete() => _loads++;
 
-    private void OnSaveStart() => _saves++;
+    /// <summary>Raised after a save starts is counted, so heat can be written before the save completes.</summary>
+    public event Action? SaveStarted;
+
+    private void OnSaveStart()
+    {
+        _saves++;
+        SaveStarted?.Invoke();
+    }
 }

@@ -19,6 +19,10 @@ public sealed class NativeLawResponseModComposition : IDisposable, ILocalPressur
         ChiefObserver = new LocalPressureChiefObserver();
         LocalPressureRuntime = new LocalPressureRuntimeComposition(
             new LocalPressureRuntimeService(hostAdapter, repositoryFactory, this, warn, receiptSink ?? log));
+        // Heat is written as the save starts rather than on the next frame, so a save followed at
+        // once by quitting still keeps it.
+        if (hostAdapter is LocalPressureHostLifecycleAdapter live)
+            live.SaveStarted += LocalPressureRuntime.Service.PumpReadiness;
     }
 
     public ILocalPressureRuntimeHostAdapter? HostAdapter { get; }
