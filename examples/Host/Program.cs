@@ -1,0 +1,148 @@
+// The start: does what MelonLoader and the game do for the mod, and no more.
+// MelonLoader's part: create the mod named by the assembly's [assembly: MelonInfo] and call
+// OnInitializeMelon, OnUpdate and OnGUI each frame, OnDeinitializeMelon at quit. The game's part:
+// one action per line of standard input (see Usage); each frame moves Unity's time, and each game
+// minute the game clock, whose midnight raises S1API's day and week events.
+using System.Reflection;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.Persistence;
+using MelonLoader;
+using S1API.Console;
+using S1API.Lifecycle;
+using UnityEngine;
+
+const string Usage = "load <save folder> | save | wait <game minutes> | sleep | key <KeyCode> | quit | any other line goes to the game console";
+
+var mod = CreateMod(Assembly.Load("OrganizedCrime"));
+mod?.OnInitializeMelon();
+var screen = new List<string>();
+
+string? line;
+while ((line = Console.ReadLine()) != null)
+{
+    var words = line.Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    if (words.Length == 0 || words[0].StartsWith('#'))
+        continue;
+    string argument = words.Length > 1 ? words[1] : string.Empty;
+    switch (words[0].ToLowerInvariant())
+    {
+        case "quit":
+            goto Quit;
+        case "load" when argument.Length > 0:
+            Load(argument);
+            break;
+        case "save":
+            Save();
+            break;
+        case "wait" when int.TryParse(argument, out int minutes) && minutes >= 0:
+            Wait(minutes);
+            break;
+        case "sleep":
+            Sleep();
+            break;
+        case "key" when Enum.TryParse(argument, true, out KeyCode key):
+            Input.PressNextFrame(key);
+            Frame(1f / 60f);
+            break;
+        case "load" or "wait" or "key":
+            Console.WriteLine($"[Host] usage: {Usage}");
+            break;
+        default:
+            if (!CustomConsoleRegistry.Execute(line) && !GameConsole.Execute(line))
+                Console.WriteLine($"[Host] unknown command '{words[0]}' ({Usage})");
+            break;
+    }
+}
+
+Quit:
+GameLifecycle.RaisePreSceneChange();
+Singleton<LoadManager>.Instance?.ExitToMenu();
+mod?.OnDeinitializeMelon();
+return 0;
+
+// MelonLoader reads the mod type from the assembly attribute; an assembly without one is no mod.
+static MelonMod? CreateMod(Assembly assembly)
+{
+    var info = assembly.GetCustomAttribute<MelonInfoAttribute>();
+    if (info is null || !typeof(MelonMod).IsAssignableFrom(info.SystemType))
+    {
+        Console.WriteLine($"[Host] {assembly.GetName().Name} has no [assembly: MelonInfo] naming a MelonMod; the game runs without it.");
+        return null;
+    }
+    Console.WriteLine($"[Host] loading {info.Name} v{info.Version} by {info.Author}");
+    return (MelonMod)Activator.CreateInstance(info.SystemType)!;
+}
+
+// The game loads the save folder and sets up its world between S1API's two load events.
+void Load(string folder)
+{
+    GameLifecycle.RaisePreLoad();
+    LoadManager.Boot().LoadGame(folder);
+    GameLifecycle.RaiseLoadComplete();
+    var clock = TimeManager.Instance;
+    Console.WriteLine($"[Host] loaded {Singleton<LoadManager>.Instance.LoadedGameFolderPath} (day {clock.ElapsedDays}, {clock.CurrentTime:0000})");
+}
+
+void Save()
+{
+    if (Singleton<LoadManager>.Instance is not { IsGameLoaded: true })
+    {
+        Console.WriteLine("[Host] no game is loaded.");
+        return;
+    }
+    GameLifecycle.RaiseSaveStart();
+    Singleton<SaveManager>.Instance.Save();
+    GameLifecycle.RaiseSaveComplete();
+    Console.WriteLine($"[Host] saved to {Singleton<LoadManager>.Instance.LoadedGameFolderPath}");
+}
+
+// A game minute is one real second: one frame each, the clock first (outside a game it stands still).
+void Wait(int minutes)
+{
+    for (int i = 0; i < minutes; i++)
+    {
+        TimeManager.Instance?.AddMinutes(1);
+        Frame(1f);
+    }
+    PrintClock();
+}
+
+// The sleep starts (S1API's OnSleepStart), passes its build phase and ends at the next morning.
+void Sleep()
+{
+    var sleep = SleepController.Instance;
+    if (sleep is null)
+    {
+        Console.WriteLine("[Host] no game is loaded.");
+        return;
+    }
+    sleep.StartSleep();
+    Frame(1f);
+    sleep.BeginBuildPhase();
+    Frame(1f);
+    sleep.EndSleep();
+    Frame(1f);
+    PrintClock();
+}
+
+void Frame(float seconds)
+{
+    Time.Advance(seconds);
+    mod?.OnUpdate();
+    mod?.OnGUI();
+    var drawn = GUI.Drawn;
+    if (!drawn.SequenceEqual(screen))
+    {
+        foreach (var text in drawn.Except(screen))
+            Console.WriteLine($"[Screen] {text}");
+        screen = drawn.ToList();
+    }
+}
+
+static void PrintClock()
+{
+    if (TimeManager.Instance is { } clock)
+        Console.WriteLine($"[Host] day {clock.ElapsedDays}, {clock.CurrentTime:0000}");
+}
