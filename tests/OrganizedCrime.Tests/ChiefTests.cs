@@ -14,6 +14,7 @@ public class ChiefTests : IDisposable
     private readonly LocalPressureChiefObserver _observer = new();
     private readonly Dictionary<string, LocalPressureTier> _heat = new();
     private readonly List<string> _wiped = new();
+    private readonly List<(Release1TransitionKind, string)> _receipts = new();
     private int _jobs;
 
     public ChiefTests() => _world.Folder = _save;
@@ -28,7 +29,8 @@ public class ChiefTests : IDisposable
             new Release1ChiefLedgerReader(id => _heat.TryGetValue(id, out var t) ? LocalPressureState.Empty(id) with { Heat = LocalPressureRules.FloorOf(t) } : null),
             new Release1ChiefLedgerWiper(id => { _wiped.Add(id); return true; }),
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
-            _ => { }, () => _jobs, _law, day => day, () => true, _law, _law, _law, _law, _law);
+            _ => { }, () => _jobs, _law, day => day, () => true, _law, _law, _law, _law, _law,
+            (kind, receipt) => { _receipts.Add((kind, receipt)); return true; });
         service.Update();
         return service;
     }
@@ -61,6 +63,10 @@ public class ChiefTests : IDisposable
         Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryPayDemand(out _));
         Assert.Equal((Release1ChiefState.Settled, 5000f), (chief.Record.State, _world.Cash));
         Assert.Equal(new[] { "host" }, _wiped);
+        var (kind, receipt) = Assert.Single(_receipts);
+        Assert.Equal(Release1TransitionKind.ChiefPaymentAccepted, kind);
+        Assert.StartsWith("chief-campbell-cash-native-v1-r3-", receipt);
+        Assert.Equal(new[] { receipt }, chief.Record.AcceptedLogicalCorrelations);
     }
 
     [Fact]

@@ -39,6 +39,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     private readonly IChapter3WantedWriter? _wanted;
     private readonly IChapter3ForcedWantedDispatch _dispatch;
     private readonly IChapter3PursuitHold _pursuit;
+    private readonly Func<Release1TransitionKind, string, bool>? _recordReceipt;
     private string? _playerId;
     private string? _saveFolder;
     private bool _dirty;
@@ -61,7 +62,8 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         IChapter3CurfewReader curfewReader,
         IChapter3WantedWriter? wantedWriter,
         IChapter3ForcedWantedDispatch forcedWantedDispatch,
-        IChapter3PursuitHold pursuitHold)
+        IChapter3PursuitHold pursuitHold,
+        Func<Release1TransitionKind, string, bool>? recordReceipt = null)
     {
         _world = world ?? throw new ArgumentNullException(nameof(world));
         _observer = observer;
@@ -78,6 +80,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         _wanted = wantedWriter;
         _dispatch = forcedWantedDispatch;
         _pursuit = pursuitHold;
+        _recordReceipt = recordReceipt;
     }
 
     /// <summary>Null until a save's ledger is loaded on the host.</summary>
@@ -155,7 +158,8 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
             return Refuse(Release1ChiefPaymentStatus.NothingDue, "nothing is owed.", out reason);
         int price = Release1ChiefDemandLadder.For(Record.DemandRound);
         Apply(Record with { State = Release1ChiefState.Paying, Revision = Record.Revision + 1 }, Release1ChiefAction.None);
-        var charged = TryCharge(price, Release1ChiefEffect.EffectId(Record.DemandRound, Record.Revision), out reason);
+        (int round, long revision) = (Record.DemandRound, Record.Revision);
+        var charged = TryCharge(price, Release1ChiefEffect.EffectId(round, revision), out reason);
         if (charged != Release1ChiefPaymentStatus.Paid)
         {
             Apply(Release1ChiefLedger.AbandonUnappliedPayment(Record));
@@ -163,6 +167,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         }
 
         Apply(Release1ChiefLedger.Settle(Record));
+        RecordReceipt(Release1TransitionKind.ChiefPaymentAccepted, Release1ChiefEffect.NativeReceiptId(round, revision));
         if (_playerId is not null)
             _wiper.TryWipe(_playerId);
         reason = $"paid ${price}.";
@@ -196,12 +201,14 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         if (Release1ChiefLedger.ProtectionRoom(Record, today) < Release1ChiefProtection.CoverDaysPerPurchase)
             return Refuse(Release1ChiefPaymentStatus.Refused, $"cover is banked to the {Release1ChiefProtection.MaxBankedDays}-day limit.", out reason);
         Apply(Record with { State = Release1ChiefState.PayingProtection, Revision = Record.Revision + 1 }, Release1ChiefAction.None);
+        (int purchase, long revision) = (Record.ProtectionPurchases + 1, Record.Revision);
         var charged = TryCharge(
             Release1ChiefProtection.ProtectionWeeklyPrice,
-            Release1ChiefProtection.EffectId(Record.ProtectionPurchases + 1, Record.Revision),
+            Release1ChiefProtection.EffectId(purchase, revision),
             out reason);
         if (charged == Release1ChiefPaymentStatus.Paid)
         {
+            RecordReceipt(Release1TransitionKind.ChiefProtectionAccepted, Release1ChiefProtection.NativeReceiptId(purchase, revision));
             Apply(Release1ChiefLedger.ApplyProtectionPurchase(Record with { ProtectionPurchases = Record.ProtectionPurchases + 1 }, today));
             reason = $"covered until day {Record.ProtectedUntilDay}.";
         }
@@ -419,6 +426,13 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         Record = Record! with { NativeEffectIds = Record.NativeEffectIds.Append(effectId).ToArray() };
         reason = $"charged ${price}.";
         return Release1ChiefPaymentStatus.Paid;
+    }
+
+    /// <summary>The story keeps each accepted payment's receipt; the ledger remembers which it accepted.</summary>
+    private void RecordReceipt(Release1TransitionKind kind, string receiptId)
+    {
+        if (_recordReceipt?.Invoke(kind, receiptId) == true)
+            Record = Record! with { AcceptedLogicalCorrelations = Record.AcceptedLogicalCorrelations.Append(receiptId).ToArray() };
     }
 
     private bool TryReadNow(out double now) =>
