@@ -38,12 +38,6 @@ namespace Il2CppScheduleOne.AvatarFramework.Equipping
     {
         public Avatar avatar;
 
-        public virtual void Equip(Avatar owner)
-        {
-            avatar = owner;
-            if (owner != null) owner._CurrentEquippable_k__BackingField = this;
-        }
-
         public virtual void Unequip()
         {
             if (avatar != null && avatar.CurrentEquippable == this)
@@ -89,8 +83,5 @@ namespace Il2CppScheduleOne.Avatar
             avatarObject = null;
             return id != null && Objects.TryGetValue(id, out avatarObject) && avatarObject != null;
         }
-
-        /// <summary>World setup: lists an avatar object under its id.</summary>
-        public static void Register(string id, UnityEngine.Object avatarObject) => Objects[id] = avatarObject;
     }
 }

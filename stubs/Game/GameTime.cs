@@ -50,8 +50,6 @@ namespace Il2CppScheduleOne.GameTime
             do AddMinutes(1);
             while (CurrentTime != WakeTime);
         }
-
-        public void SetTime(int time) => CurrentTime = time;
     }
 
     /// <summary>Something shown while the player sleeps.</summary>

@@ -175,6 +175,8 @@ public class LawManager : Singleton<LawManager>
         var car = station.DeployVehicle();
         officer._AssignedVehicle_k__BackingField = car;
         officer.EnterVehicle(car);
+        if (car != null && car.Agent != null && route.Waypoints != null && route.Waypoints.Length > 0)
+            car.Agent.Navigate(route.Waypoints[0].position);
         var behaviour = officer.VehiclePatrolBehaviour;
         if (behaviour != null)
         {

@@ -38,8 +38,6 @@ namespace Il2CppScheduleOne.Cartel
     public class Cartel : NetworkSingleton<Cartel>
     {
         public global::Il2Cpp.ECartelStatus Status = global::Il2Cpp.ECartelStatus.Unknown;
-
-        public void SetStatus(global::Il2Cpp.ECartelStatus status) => Status = status;
     }
 }
 
@@ -62,9 +60,6 @@ namespace Il2CppScheduleOne.Misc
     {
         public bool isOn;
         public Material lightOnMat;
-        public Material lightOffMat;
-
-        public void SetIsOn(bool on) => isOn = on;
     }
 }
 
@@ -121,9 +116,6 @@ namespace Il2CppScheduleOne.Money
         public float onlineBalance;
 
         public void ChangeCashBalance(float change) => cashBalance += change;
-
-        public void CreateOnlineTransaction(string name, float unitAmount, float quantity, string note) =>
-            onlineBalance += unitAmount * quantity;
     }
 }
 

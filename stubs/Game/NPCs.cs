@@ -49,8 +49,6 @@ namespace Il2CppScheduleOne.NPCs
 
         public System.Guid GUID => System.Guid.TryParse(BakedGUID, out var guid) ? guid : System.Guid.Empty;
 
-        public bool IsConscious => Health == null || (!Health.IsDead && !Health.IsKnockedOut);
-
         protected virtual void Awake()
         {
             if (!NPCManager.NPCRegistry.Contains(this)) NPCManager.NPCRegistry.Add(this);
@@ -237,27 +235,12 @@ namespace Il2CppScheduleOne.NPCs
             IsDead = true;
             IsKnockedOut = false;
         }
-
-        /// <summary>Back to full health, awake and alive (the game does this each morning).</summary>
-        public void Revive()
-        {
-            IsDead = false;
-            IsKnockedOut = false;
-            Health = MaxHealth;
-        }
     }
 
     /// <summary>The registry of awake NPCs.</summary>
     public static class NPCManager
     {
         public static Il2CppSystem.Collections.Generic.List<NPC> NPCRegistry { get; set; } = new();
-
-        public static NPC GetNPC(string id)
-        {
-            foreach (var npc in NPCRegistry)
-                if (npc != null && npc.ID == id) return npc;
-            return null;
-        }
     }
 
     /// <summary>What the NPC notices; no state is read.</summary>

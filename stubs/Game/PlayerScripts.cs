@@ -56,18 +56,6 @@ namespace Il2CppScheduleOne.PlayerScripts
             if (target != null) target.ReceiveImpact(new Combat.Impact(damage));
         }
 
-        /// <summary>The player is released from custody.</summary>
-        public void Free()
-        {
-            IsArrested = false;
-        }
-
-        /// <summary>The player walks into a property (or out of one, with null).</summary>
-        public void SetCurrentProperty(Property.Property property)
-        {
-            CurrentProperty = property;
-            if (property != null) LastVisitedProperty = property;
-        }
     }
 
     /// <summary>The player's standing with the police.</summary>
@@ -150,19 +138,13 @@ namespace Il2CppScheduleOne.PlayerScripts.Health
         public float MaxHealth => MAX_HEALTH;
         public bool IsAlive = true;
 
-        /// <summary>While set, damage does nothing.</summary>
+        /// <summary>While set, the player cannot be hurt.</summary>
         public bool IsInvincible;
 
         public void SetHealth(float health)
         {
             CurrentHealth = System.Math.Clamp(health, 0f, MAX_HEALTH);
             IsAlive = CurrentHealth > 0f;
-        }
-
-        public void TakeDamage(float damage)
-        {
-            if (IsInvincible || !IsAlive) return;
-            SetHealth(CurrentHealth - damage);
         }
     }
 }

@@ -20,6 +20,4 @@ public class HospitalBillScreen : Singleton<HospitalBillScreen>
     public bool arrested;
 
     public void Open() => isOpen = true;
-
-    public void Close() => isOpen = false;
 }

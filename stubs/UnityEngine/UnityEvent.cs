@@ -17,8 +17,6 @@ public class UnityEvent
 
     public void RemoveListener(UnityAction call) => _listeners.Remove(call);
 
-    public void RemoveAllListeners() => _listeners.Clear();
-
     public void Invoke()
     {
         foreach (var listener in _listeners.ToArray()) listener();
