@@ -116,6 +116,10 @@ namespace Il2CppScheduleOne.Money
         public float onlineBalance;
 
         public void ChangeCashBalance(float change) => cashBalance += change;
+
+        /// <summary>A bank transaction of <paramref name="quantity"/> times <paramref name="unitAmount"/> (negative pays out).</summary>
+        public void CreateOnlineTransaction(string name, float unitAmount, float quantity, string note) =>
+            onlineBalance += unitAmount * quantity;
     }
 }
 
