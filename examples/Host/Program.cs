@@ -25,6 +25,8 @@ while ((line = Console.ReadLine()) != null)
     var words = line.Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     if (words.Length == 0 || words[0].StartsWith('#'))
         continue;
+    // Each action is echoed, so a transcript shows which line printed what.
+    Console.WriteLine("> " + line.Trim());
     string argument = words.Length > 1 ? words[1] : string.Empty;
     switch (words[0].ToLowerInvariant())
     {
