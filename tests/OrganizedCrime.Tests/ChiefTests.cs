@@ -127,28 +127,6 @@ public class ChiefTests : IDisposable
     }
 
     [Fact]
-    public void AnUnpaidLockdownADayOldForcesWantedAtNightAndHoldsThePursuit()
-    {
-        var chief = Build();
-        At(chief, 7 * Day);
-        Assert.True(chief.QaSetLockdown(true).Ok);
-        At(chief, 8 * Day + 100);
-        Assert.Equal(1, chief.Record!.ForcedWantedWarnings);
-        _law.Curfew = true;
-        At(chief, 8 * Day + 1260);
-        Assert.Equal((1, 1), (chief.Record.ForcedWantedFires, chief.Record.ForcedWantedDispatches));
-        Assert.Equal(Release1ChiefLedger.ForcedWantedNightKey(8 * Day + 1260), chief.Record.LastForcedWantedNight);
-
-        _law.Pursuit = 2;
-        _law.TimeSinceSighted = 28;
-        At(chief, 8 * Day + 1300);
-        Assert.Equal(20f, _law.TimeSinceSighted);
-        var snapshot = chief.QaForcedWantedSnapshot();
-        Assert.True(snapshot.Held && snapshot.LockdownEngaged);
-        Assert.Equal(1, snapshot.Fires);
-    }
-
-    [Fact]
     public void TheLedgerIsSavedBesideTheSaveAndReadBack()
     {
         var chief = Build();
@@ -301,6 +279,55 @@ public sealed class ChiefWorldTests : IDisposable
         Assert.True(Up(highway));
         _law.PoliceCalled(Il2CppScheduleOne.PlayerScripts.Player.Local, new Il2CppScheduleOne.Law.Crime());
         Assert.Equal(1, _law.PoliceCallCount);
+    }
+
+    [Fact]
+    public void ForcedWantedSetsArrestingSendsTwoOfficersByCarAndHoldsThePursuit()
+    {
+        List<string> log = new();
+        using var law = new NativeLawResponseModComposition(
+            new LocalPressureHostLifecycleAdapter(log.Add), _ => new InMemoryHeat(), log.Add, log.Add, log.Add);
+        S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
+        var heat = law.LocalPressureRuntime.Service;
+        heat.PumpReadiness();
+        // The law readers and the dispatch as Release1Module.BuildChief hands them over.
+        var chief = new Release1ChiefService(
+            _world, law.ChiefObserver, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
+            new Release1ChiefEpochReader((out Guid s, out long l) => { s = heat.SessionEpoch; l = heat.LoadEpoch; return heat.Phase == LocalPressureRuntimePhase.Active; }),
+            log.Add, () => 0, null, day => day, () => true,
+            new S1ApiChapter3PlayerExposureReader(log.Add), new S1ApiChapter3CurfewReader(log.Add), new S1ApiChapter3WantedWriter(log.Add),
+            new Chapter3ForcedWantedDispatch(law.HostAdapter!, law.LawResponseAdapter, log.Add), new S1ApiChapter3PursuitHold(log.Add));
+        var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
+        player.CurrentProperty = null;
+        var station = Il2CppScheduleOne.Map.PoliceStation.GetClosestPoliceStation(player.transform.position);
+        (int officers, int cars) = (station.OfficerPool.Count, station.deployedVehicleCount);
+
+        _world.Minutes = 7 * 1440;
+        chief.Update();
+        chief.QaSetLockdown(true);
+        _world.Minutes = 8 * 1440 + 100;
+        chief.Update();
+        Il2CppScheduleOne.Law.CurfewManager.Instance.IsCurrentlyActive = true;
+        _world.Minutes = 8 * 1440 + 1260;
+        chief.Update();
+
+        Assert.Equal(Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.Arresting, player.CrimeData.CurrentPursuitLevel);
+        Assert.Equal((officers - 2, cars + 1, 1), (station.OfficerPool.Count, station.deployedVehicleCount, chief.Record!.ForcedWantedDispatches));
+        player.CrimeData.TimeSinceSighted = 55f;
+        _world.Minutes += 1;
+        chief.Update();
+        Assert.Equal(player.CrimeData.SearchTime - Release1ChiefLedger.ForcedWantedHoldMarginSeconds, player.CrimeData.TimeSinceSighted);
+        Assert.True(chief.QaForcedWantedSnapshot() is { Held: true, Warned: true, Fires: 1, Outdoors: true });
+    }
+
+    private sealed class InMemoryHeat : ILocalPressureStateRepository
+    {
+        public OrganizedCrime.Persistence.LocalPressureStoreLoadResult Load() =>
+            new(true, OrganizedCrime.Persistence.LocalPressureStoreLoadStatus.Empty, Array.Empty<LocalPressureState>(),
+                OrganizedCrime.Persistence.LocalPressureCodecFailureReason.None, "empty");
+
+        public OrganizedCrime.Persistence.LocalPressureStoreUpdateResult Update(OrganizedCrime.Persistence.LocalPressurePlayerRecord record) =>
+            new(true, OrganizedCrime.Persistence.LocalPressureStoreUpdateStatus.Updated, OrganizedCrime.Persistence.LocalPressureCodecFailureReason.None, "ok");
     }
 
     [Fact]
