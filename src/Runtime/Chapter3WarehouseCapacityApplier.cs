@@ -1,5 +1,4 @@
 using System;
-using OrganizedCrime.Runtime.Composition;
 
 namespace OrganizedCrime.Runtime
 {

@@ -41,11 +41,6 @@ namespace OrganizedCrime.Runtime
         Release1PostBenziesUnlockReadStatus TryRead(out Release1PostBenziesUnlockSnapshot snapshot);
     }
 
-    public interface IRelease1StoryHostContext
-    {
-        Release1StoryHostContextReadStatus TryRead(out Release1StoryHostContextSnapshot snapshot);
-    }
-
     // The shared-world cartel facts Chapter 3 asks of the post-Benzies layer.
     public interface IRelease1CartelStatusSource
     {

@@ -1,0 +1,32 @@
+using OrganizedCrime.Model;
+
+namespace OrganizedCrime.Runtime;
+
+/// <summary>
+/// A native property of the map that the mod takes over at runtime: it is found by its code, and
+/// every property-local coordinate of the warehouse definitions is read in its transform.
+/// </summary>
+public sealed record RuntimePropertyDefinition(
+    string PropertyCode,
+    FishWarehousePoint NpcSpawnLocal)
+{
+    public static RuntimePropertyDefinition FishWarehouse { get; } = new(
+        "oc_fishwarehouse",
+        new FishWarehousePoint(-12.0f, 0.0f, 0.5f));
+
+    /// <summary>
+    /// The live native property with this code, or null while the world has none.
+    /// </summary>
+    public Il2CppScheduleOne.Property.Property? FindNative()
+    {
+        foreach (var property in Il2CppScheduleOne.Property.Property.Properties)
+        {
+            if (property != null && property.PropertyCode == PropertyCode)
+            {
+                return property;
+            }
+        }
+
+        return null;
+    }
+}
