@@ -107,7 +107,7 @@ namespace OrganizedCrime.Runtime
         {
             if (_disposed) return;
             if (!IsHost()) return;
-            var gameMinutes = _world.TryReadCanonicalTotalMinutes(out var minutes) == Chapter3CheckpointWorldStatus.Ok
+            var gameMinutes = _world.TryReadCanonicalTotalMinutes(out var minutes) == Release1SmallCourtesyWorldReadStatus.Ready
                 ? (double?)minutes : null;
             // The throttle is fed the state revision as well as the clock, with -1 when there is
             // no state. A revision change can therefore let a pass through even when the clock is
@@ -292,7 +292,7 @@ namespace OrganizedCrime.Runtime
                 return new Chapter3QaResult(false, "Chapter 3 QA checkpoint pick refused: Chapter 3 is not active.");
             if (!IsHost())
                 return new Chapter3QaResult(false, "Chapter 3 QA checkpoint pick refused: not host.");
-            if (_world.TryReadCanonicalTotalMinutes(out var minutes) != Chapter3CheckpointWorldStatus.Ok)
+            if (_world.TryReadCanonicalTotalMinutes(out var minutes) != Release1SmallCourtesyWorldReadStatus.Ready)
                 return new Chapter3QaResult(false, "Chapter 3 QA checkpoint pick refused: the clock could not be read.");
             return PickCore((int)Math.Floor(minutes / 1440.0));
         }
@@ -407,8 +407,8 @@ namespace OrganizedCrime.Runtime
                 yield return $"checkpoint {entry.Label} officer {officer.RosterHandle} stack: {stack}; active {diagnostics.ActiveName}.";
                 var target = diagnostics.Checkpoint.Kind switch
                 {
-                    OcCheckpointKind.Ours => "OC",
-                    OcCheckpointKind.Native => "native",
+                    OcCheckpointKind.OwnedBlockade => "OC",
+                    OcCheckpointKind.OtherCheckpoint => "native",
                     OcCheckpointKind.None => "none",
                     _ => "unknown",
                 };
@@ -455,7 +455,7 @@ namespace OrganizedCrime.Runtime
         /// </summary>
         private Chapter3QaResult PickCore(int today)
         {
-            if (_world.TryReadProductionActivity(out var activity) != Chapter3CheckpointWorldStatus.Ok)
+            if (_world.TryReadProductionActivity(out var activity) != Release1SmallCourtesyWorldReadStatus.Ready)
             {
                 WarnOnce("pick-snapshot", "Checkpoint pick skipped: the production snapshot could not be read.");
                 return new Chapter3QaResult(false, "Checkpoint pick skipped: the production snapshot could not be read.");
@@ -680,7 +680,7 @@ namespace OrganizedCrime.Runtime
                 if (managed.OfficerHandles[i] == NoHandle)
                 {
                     var requestStatus = _roster.TryRequest($"{managed.OwnerPrefix}:{managed.Label}:{i}", wants, out var handle);
-                    if (requestStatus != OcOfficerRequestStatus.Ok)
+                    if (requestStatus != OcOfficerRequestStatus.Accepted)
                     {
                         WarnOnce("officers-" + managed.Label,
                             $"Checkpoint {managed.Label}: officer request refused ({requestStatus}).");
@@ -711,12 +711,12 @@ namespace OrganizedCrime.Runtime
                         var stateOk = _roster.TryReadBehaviourState(managed.OfficerHandles[i], out var active, out var ours);
                         if (stateOk) managed.OfficerActiveName[i] = active;
                         var boundOk = _roster.TryReadBoundState(managed.OfficerHandles[i], native, out var bound);
-                        var ourCheckpoint = boundOk && bound.CheckpointKind == OcCheckpointKind.Ours;
+                        var ourCheckpoint = boundOk && bound.CheckpointKind == OcCheckpointKind.OwnedBlockade;
                         if (_roster.TryReadClonePosition(managed.OfficerHandles[i], out var clone))
                             managed.OfficerDistanceM[i] = boundOk && bound.StandPoint is { } boundStand
                                 ? DistanceM(clone, boundStand)
                                 : DistanceM(clone, stand);
-                        if (boundOk && bound.CheckpointKind == OcCheckpointKind.Native)
+                        if (boundOk && bound.CheckpointKind == OcCheckpointKind.OtherCheckpoint)
                             WarnOnce($"native-leak-{managed.Label}-{i}",
                                 $"Checkpoint {managed.Label} officer {i} sits on a native checkpoint.");
                         // Warns when the checkpoint behaviour is enabled but a foreign behaviour

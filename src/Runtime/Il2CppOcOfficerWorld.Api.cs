@@ -41,7 +41,7 @@ public sealed partial class Il2CppOcOfficerWorld
             var unbind = _patrols.TryUnbind(clone, out detail);
             // If the patrol unbind fails, its status and detail are returned and no checkpoint
             // bind is tried, leaving the clone on its patrol.
-            if (unbind is not OcOfficerWorldStatus.Success) return unbind;
+            if (unbind is not OcOfficerWorldStatus.Ok) return unbind;
         }
 
         return _duty.TryBindToCheckpoint(clone, nativeCheckpoint, standPoint, out detail);
@@ -62,7 +62,7 @@ public sealed partial class Il2CppOcOfficerWorld
             var unbind = _patrols.TryUnbind(clone, out detail);
             // A failed unbind stops removal, so the clone stays spawned and still bound rather
             // than half removed.
-            if (unbind is not OcOfficerWorldStatus.Success) return unbind;
+            if (unbind is not OcOfficerWorldStatus.Ok) return unbind;
         }
         return _spawner.TryRemoveClone(clone, out detail);
     }

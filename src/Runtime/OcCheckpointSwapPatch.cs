@@ -51,9 +51,9 @@ internal static class OcCheckpointSwapPatch
                 _log?.Invoke($"OC checkpoint swap missed its own {methodName} hook.");
                 return false;
             }
-            // Harmony argument order is prefix, postfix, transpiler, finalizer, IL manipulator;
-            // both nulls are the unused transpiler and manipulator.
-            harmony.Patch(original, new HarmonyMethod(prefix), new HarmonyMethod(postfix), null, new HarmonyMethod(finalizer), null);
+            // Harmony argument order is prefix, postfix, transpiler, finalizer; the null is the
+            // unused transpiler.
+            harmony.Patch(original, new HarmonyMethod(prefix), new HarmonyMethod(postfix), null, new HarmonyMethod(finalizer));
             return true;
         }
         catch (System.Exception e)

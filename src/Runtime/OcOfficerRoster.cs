@@ -363,6 +363,23 @@ namespace OrganizedCrime.Runtime
             return clones;
         }
 
+        /// <summary>
+        /// Copies of the occupied slots in handle order; the handle is the slot index.
+        /// </summary>
+        public System.Collections.Generic.IReadOnlyList<OcOfficerSlotSnapshot> Snapshot()
+        {
+            System.Collections.Generic.List<OcOfficerSlotSnapshot> snapshots =
+                new System.Collections.Generic.List<OcOfficerSlotSnapshot>();
+            for (int i = 0; i < _slots.Length; i++)
+            {
+                OcOfficerSlot? slot = _slots[i];
+                if (slot != null)
+                    snapshots.Add(new OcOfficerSlotSnapshot(i, slot.OwnerKey, slot.State, slot.CloneId,
+                        slot.Attempts, slot.Position, slot.KnockedOutGameMinutes, slot.LiveClone is not null));
+            }
+            return snapshots;
+        }
+
         private OcOfficerSlot? GetSlot(int handle)
         {
             // Out-of-range handles, including the -1 from a refused request, read as empty slots,

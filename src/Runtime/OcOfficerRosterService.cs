@@ -359,7 +359,7 @@ namespace OrganizedCrime.Runtime
             // early exit clears the timers, so a stall window only ever measures time spent with
             // the template ready.
             OcOfficerSlotSnapshot[] pending = _roster.Snapshot()
-                .Where(slot => slot.State is OcOfficerSlotState.Queued or OcOfficerSlotState.Spawning).ToArray();
+                .Where(slot => slot.State is OcOfficerSlotState.Requested or OcOfficerSlotState.Spawning).ToArray();
             if (_disposed || _saveSuspended || pending.Length == 0 ||
                 !IsHostSafe() || TryReadTemplate(out OcOfficerTemplateStatus template) != OcOfficerWorldStatus.Ok ||
                 !template.Registered)

@@ -135,9 +135,9 @@ internal sealed class Chapter3PatrolService : IDisposable
             if (_bound.TryGetValue(entry.Slot.Handle, out var liveBinding) &&
                 liveBinding.Clone == entry.Slot.CloneId && liveBinding.Position == target) continue;
             var status = _roster.TryBindPatrol(entry.Slot.Handle, entry.Duty, target, out string detail);
-            if (status == OcOfficerWorldStatus.Accepted)
+            if (status == OcOfficerWorldStatus.Ok)
                 _bound[entry.Slot.Handle] = (entry.Slot.CloneId, target);
-            ActionTaken(status == OcOfficerWorldStatus.Accepted ? null : $"{status}: {detail}");
+            ActionTaken(status == OcOfficerWorldStatus.Ok ? null : $"{status}: {detail}");
             return;
         }
     }
@@ -152,7 +152,7 @@ internal sealed class Chapter3PatrolService : IDisposable
         // A handle the world rejects is treated as unavailable and released on the next action;
         // other read failures count as held.
         if (status == OcOfficerWorldStatus.InvalidHandle) return new SlotRead(slot, duty, true, false, false);
-        if (status != OcOfficerWorldStatus.Accepted) return new SlotRead(slot, duty, false, true, false);
+        if (status != OcOfficerWorldStatus.Ok) return new SlotRead(slot, duty, false, true, false);
         // Busy is reported only while available, and Held mirrors Busy.
         return new SlotRead(slot, duty, state.Unavailable, !state.Unavailable && state.Busy, !state.Unavailable && state.Busy);
     }
@@ -191,7 +191,7 @@ internal sealed class Chapter3PatrolService : IDisposable
         var snapshot = _roster.Snapshot();
         var patrol = snapshot.Where(IsOurs).Select(ReadSlot).ToArray();
         var duties = _roster.PatrolDuties();
-        int responding = duties.Keys.Count(h => _roster.TryReadPatrolState(h, out var state) == OcOfficerWorldStatus.Accepted && !state.Unavailable && state.Busy);
+        int responding = duties.Keys.Count(h => _roster.TryReadPatrolState(h, out var state) == OcOfficerWorldStatus.Ok && !state.Unavailable && state.Busy);
         int foot = duties.Values.Count(d => d == OcPatrolDuty.Foot), vehicle = duties.Values.Count(d => d == OcPatrolDuty.Vehicle);
         int occupied = _roster.OccupiedCount;
         // Occupancy may exceed a cap that has just been lowered; officers responding keep their

@@ -8,7 +8,7 @@ public static class UnityLife
 {
     // Alive only when the reference is set and Unity does not report it
     // destroyed; any failure counts as not alive.
-    public static bool IsAlive(Object value)
+    public static bool IsAlive(this Object value)
     {
         try
         {

@@ -129,6 +129,33 @@ internal sealed class Il2CppOcPatrolNative(OcOfficerWorldContext context) : IOcP
 		catch{return;}
 		finally{if(!_deploymentWarned){_deploymentWarned=true;try{_context._warn($"OC patrol DeployVehicle returned no live car or threw: deployed before={countBefore}, after={after}, after recovery={recovered}; return is unproven, check patrol status.");}catch{}}}
 	}
+	/// <summary>
+	/// Copied duties are switched off first, so only the patrol runs; the clone then joins the
+	/// group and its foot patrol is enabled. Throws when the patrol does not end up enabled.
+	/// </summary>
+	public void StartFoot(OcOfficerCloneRef clone,object group)
+	{
+		var officer=OwnedOfficer(clone);var patrolGroup=(PatrolGroup)group;
+		OcOfficerDutyBinder.SuppressForPatrol(officer);
+		var behaviour=officer.FootPatrolBehaviour;if(!UnityLife.IsAlive(behaviour))throw new InvalidOperationException("Clone has no FootPatrolBehaviour.");
+		if(!patrolGroup.Members.Contains(officer))patrolGroup.Members.Add(officer);
+		behaviour._Group_k__BackingField=patrolGroup;behaviour.Enable();
+		if(!behaviour.Enabled)throw new InvalidOperationException("Foot patrol did not enable.");
+	}
+	/// <summary>
+	/// The clone is given the leased car and the route, gets in, and its vehicle patrol is enabled;
+	/// Stop undoes each of these.
+	/// </summary>
+	public void StartVehicle(OcOfficerCloneRef clone,OcPatrolRoute route,object car)
+	{
+		var officer=OwnedOfficer(clone);var lease=(CarLease)car;
+		if(!UnityLife.IsAlive(lease.Car))throw new InvalidOperationException("Leased car is unavailable.");
+		OcOfficerDutyBinder.SuppressForPatrol(officer);
+		var behaviour=officer.VehiclePatrolBehaviour;if(!UnityLife.IsAlive(behaviour))throw new InvalidOperationException("Clone has no VehiclePatrolBehaviour.");
+		officer._AssignedVehicle_k__BackingField=lease.Car;behaviour.Vehicle=lease.Car;behaviour.Route=(VehiclePatrolRoute)route.Native;
+		officer.EnterVehicle(lease.Car);behaviour.Enable();
+		if(!behaviour.Enabled)throw new InvalidOperationException("Vehicle patrol did not enable.");
+	}
 	public OcOfficerWorldStatus PrepareForPatrol(OcOfficerCloneRef clone,out string detail)=>OcOfficerDutyBinder.PrepareForPatrol(OwnedOfficer(clone),out detail);
 	public void Stop(OcOfficerCloneRef clone,OcPatrolDuty duty,object group,object car)
 	{

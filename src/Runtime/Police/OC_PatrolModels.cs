@@ -106,3 +106,9 @@ internal interface IOcPatrolWorld
         return 0;
     }
 }
+
+/// <summary>
+/// Live state of a patrolling clone: Unavailable when knocked out or dead, Busy when some other
+/// behaviour (pursuit, combat) has taken over from the patrol.
+/// </summary>
+internal sealed record OcPatrolCloneState(bool Unavailable, bool Busy);

@@ -50,8 +50,8 @@ internal sealed class OcOfficerDiagnostics
         // missing=root even if the officer is still alive.
         if (!_context._ownCloneRoots.TryGetValue(clone.Pointer, out var root) || !UnityLife.IsAlive(root)) return "dependencies: missing=root";
         if (!OcOfficerSpawner.TryGetOfficer(clone, out var officer) || officer is null) return "dependencies: missing=clone";
-        // assignedCheckpointNull is always passed as false from this class.
-        return OcOfficerNativeLifetime.Dependencies(root, officer, assignedCheckpointNull: false);
+        // The clones read here have woken long ago, so their combat has started.
+        return OcOfficerNativeLifetime.Dependencies(root, officer, awaitingCombatStart: false);
     }
 
     /// <summary>

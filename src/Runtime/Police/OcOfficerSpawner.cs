@@ -98,7 +98,7 @@ namespace OrganizedCrime.Runtime.Police
                     "activation threw (" + activationError.GetType().Name + "); "
                     + preActivationApplyInputs, out detail); }
                 List<string> awakeFaults = ValidateAwake(officer);
-                string dependencies = OcOfficerNativeLifetime.Dependencies(instance, officer, require: true);
+                string dependencies = OcOfficerNativeLifetime.Dependencies(instance, officer, awaitingCombatStart: true);
                 // Dependencies are accepted only when the report begins with the exact ordinal
                 // prefix "dependencies: ok;"; any other text becomes an awake fault.
                 if (!dependencies.StartsWith("dependencies: ok;", StringComparison.Ordinal))

@@ -70,3 +70,10 @@ public interface IHoldRoomWorld {
     Release1SmallCourtesyWorldMutationStatus TrySetHoldRoomSlotLocked(string closetGuid, int slotIndex, bool locked);
     Release1SmallCourtesyWorldMutationStatus TryChangeHoldRoomSlotCashBalance(string closetGuid, int slotIndex, float amount);
 }
+
+/// <summary>
+/// The clock and production reads a mission-scale feature needs together: the Chapter 3
+/// checkpoints pick their property from production activity and pace themselves by game minutes.
+/// </summary>
+public interface IProductionActivityMissionWorld : IGameTimeWorld, IProductionActivityWorld {
+}
