@@ -62,3 +62,134 @@ public class FishWarehouseTests : IDisposable
         Assert.False(applied);
     }
 }
+
+/// <summary>
+/// The warehouse runtime joined as WarehouseModule joins it (property host, readiness, employee
+/// home placement, lamp QA through the host, Chapter 3's capacity applier) on the game stand-in.
+/// </summary>
+[Collection("World")]
+public sealed class FishWarehouseWorldTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-fish-").FullName;
+    private readonly List<string> _log = new();
+    private readonly RuntimePropertyHost _host = new();
+    private readonly FishWarehouseRuntimeService _runtime;
+    private readonly Chapter3WarehouseCapacityApplier _capacity;
+    private int _tier = 12;
+
+    public FishWarehouseWorldTests()
+    {
+        OrganizedCrimeLog.Receipt = _log.Add;
+        _host.EmployeeCapacitySource = new FishWarehouseEmployeeCapacitySource(() => _tier, () => 0);
+        _runtime = new FishWarehouseRuntimeService(_host, RuntimePropertyReadiness.IsFishWarehouseReady, _host.TryPlaceEmployeeHome, _log.Add, _host);
+        _capacity = new Chapter3WarehouseCapacityApplier(_host);
+        var save = Path.Combine(_root, "Saves", "76561190000000003", "SaveGame_1");
+        Directory.CreateDirectory(save);
+        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(save);
+        _runtime.Update();
+    }
+
+    public void Dispose()
+    {
+        OrganizedCrimeLog.Receipt = _ => { };
+        _runtime.PrepareForLoad();
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance?.ExitToMenu();
+        Directory.Delete(_root, true);
+    }
+
+    private static Il2CppScheduleOne.Property.Property Native =>
+        RuntimePropertyDefinition.FishWarehouse.FindNative()!;
+
+    private static void StandAt(float x, float y, float z) =>
+        Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerMovement>.Instance
+            .Teleport(Native.transform.TransformPoint(new UnityEngine.Vector3(x, y, z)), false);
+
+    [Fact]
+    public void TheStoryPurchaseBuildsTheOwnedWarehouse()
+    {
+        Assert.True(_runtime.CanAcquireForStory);
+        Assert.True(_runtime.TryAcquireForStory());
+
+        Assert.True(_runtime.OwnershipUnlocked);
+        Assert.True(Native.IsOwned);
+        Assert.Contains(Native, Il2CppScheduleOne.Property.Property.OwnedProperties);
+        Assert.Equal(new FishWarehouseSaveState(true), _runtime.CaptureSaveState());
+        Assert.True(_host.CanRestoreDeliveries);
+        Assert.Contains(_log, line => line.StartsWith("OC-109 warehouse lighting enabled: lamps=4", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void ALoadedOwnedSaveRebuildsTheWarehouseAndAPreloadReleasesIt()
+    {
+        _runtime.ApplyLoadedSaveState(new FishWarehouseSaveState(true));
+        Assert.True(_runtime.OwnershipUnlocked);
+        Assert.Equal(RuntimePropertyLifecycleState.Spawned, _runtime.State);
+
+        Assert.True(_runtime.PrepareForLoad());
+        Assert.False(Native.IsOwned);
+        Assert.Equal(RuntimePropertyLifecycleState.Unavailable, _runtime.State);
+    }
+
+    [Fact]
+    public void TheLampKeysTuneTheLampsAndLogThem()
+    {
+        _runtime.TryAcquireForStory();
+        StandAt(-3f, 0f, 1f);
+
+        Assert.True(_runtime.TryLightingAddLamp());
+        Assert.True(_runtime.TryLightingRaiseLamp());
+        Assert.True(_runtime.TryLightingDimLamps());
+        Assert.True(_runtime.TryLightingToggleLampYaw());
+        Assert.True(_runtime.TryLightingLogLayout());
+        Assert.True(_runtime.TryLightingRemoveLamp());
+
+        Assert.Contains("OC-109 lamp 4 height 4.75", _log);
+        Assert.Contains(_log, line => line.StartsWith("OC-109 removed lamp", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void PlayerSpawnsAreSetAndMoveOnlyToTheirSideOfTheWall()
+    {
+        _runtime.TryAcquireForStory();
+        Assert.True(_capacity.TryReadPlayerSpawns(out var spawns));
+        Assert.Equal((1.2, 9.9, true), (Math.Round(spawns.ExteriorX, 2), Math.Round(spawns.ExteriorZ, 2), spawns.ExteriorRetained));
+        Assert.Equal((-8.4, 4.8, true), (Math.Round(spawns.InteriorX, 2), Math.Round(spawns.InteriorZ, 2), spawns.InteriorRetained));
+
+        StandAt(-2f, 0f, 2f);
+        Assert.False(_capacity.TryMovePlayerSpawnToPlayer(true, out var refused));
+        Assert.Contains("stand outside", refused);
+        Assert.True(_capacity.TryMovePlayerSpawnToPlayer(false, out _));
+        _capacity.TryReadPlayerSpawns(out spawns);
+        Assert.Equal((-2.0, 2.0), (Math.Round(spawns.InteriorX, 2), Math.Round(spawns.InteriorZ, 2)));
+    }
+
+    [Fact]
+    public void CapacityFollowsTheChapter3TierAndBoundsTheHomes()
+    {
+        _tier = 2;
+        _runtime.TryAcquireForStory();
+        Assert.True(_capacity.TryReadLive(out var capacity, out var idle));
+        Assert.Equal((2, 12), (capacity, idle));
+
+        Assert.False(_capacity.TryApplyCapacity(5));
+        Assert.True(_capacity.TryReadLive(out capacity, out _));
+        Assert.Equal(2, capacity);
+
+        Assert.True(_runtime.TryPlaceEmployeeHome());
+        Assert.True(_runtime.TryPlaceEmployeeHome());
+        Assert.False(_runtime.TryPlaceEmployeeHome());
+    }
+
+    [Fact]
+    public void TheDeveloperLifecycleNeedsUnlockingAndNeverGrantsOwnership()
+    {
+        Assert.False(_runtime.ToggleDeveloperLifecycle());
+        Assert.True(_runtime.TryUnlockDeveloperLifecycle());
+
+        Assert.True(_runtime.ToggleDeveloperLifecycle());
+        Assert.Equal(RuntimePropertyLifecycleState.Spawned, _runtime.State);
+        Assert.False(_runtime.OwnershipUnlocked);
+        Assert.True(_runtime.ToggleDeveloperLifecycle());
+        Assert.Equal(RuntimePropertyLifecycleState.Unavailable, _runtime.State);
+    }
+}
