@@ -170,6 +170,192 @@ internal sealed class Chapter3RaidFeature
             "raid cap skip armed for one successful raid.");
     }
 
+    /// <summary>
+    /// One host poll of Raid Day. A raid in progress seizes its planned slots one by one, ends at
+    /// its deadline and then applies cooling. Otherwise a queued QA raid, or an automatic raid on a
+    /// Critical evening between 18:00 and 23:00, picks the richest site, waits until the player has
+    /// been away from it for ten minutes (unless forced), and freezes a plan of a quarter of its
+    /// stock. At most one successful raid a week.
+    /// </summary>
+    internal void PollLocked()
+    {
+        var input = ReadInput();
+        if (!Ready(input) || input.Minutes is not { } now || !Chapter3Sweep.ValidMinutes(now))
+            return;
+        var raid = _ctx.State!.Raid;
+        if (raid is { Completed: false })
+        {
+            ReportConfirmedPreStock(raid);
+            for (var i = 0; i < raid.Slots.Count && !_ctx.State.Raid!.Completed; i++)
+            {
+                if (_ctx.State.Raid.Slots[i].State is Chapter3RaidRemovalState.Planned or Chapter3RaidRemovalState.Pending)
+                    Take(i);
+            }
+            if (!_ctx.State.Raid!.Completed &&
+                _ctx.State.Raid.Slots.All(s => s.State is not (Chapter3RaidRemovalState.Planned or Chapter3RaidRemovalState.Pending)))
+                Set(_ctx.State.Raid with { Completed = true });
+            if (!_ctx.State.Raid!.Completed)
+                EndIfExpired(now);
+            if (_ctx.State.Raid!.Completed)
+            {
+                _target = null;
+                _forcedRaid = null;
+                Finish();
+            }
+            return;
+        }
+        // Cooling of a finished raid is retried until the heat runtime confirms it.
+        if (raid is { Completed: true })
+            Finish();
+
+        long evening = (long)Math.Floor(now / 1_440);
+        var minute = now % 1_440;
+        if (_evening != evening)
+        {
+            _evening = evening;
+            _abandoned = false;
+            _target = null;
+        }
+        string? code;
+        bool forceAway;
+        double deadline;
+        if (_queued is { } queued)
+        {
+            _attemptIsQa = true;
+            if (now >= queued.Evening)
+            {
+                _queued = null;
+                _target = null;
+                Refuse("queued raid expired before it could start", RefusalCategory.Expired);
+                return;
+            }
+            (code, forceAway, deadline) = queued;
+        }
+        else
+        {
+            _attemptIsQa = false;
+            if (_refusalEvening != evening)
+            {
+                _refusalEvening = evening;
+                _refusalKey = null;
+            }
+            // Automatic raids wait silently outside the window, below Critical, or once the
+            // evening was given up.
+            if (_abandoned || minute < WindowStart || minute >= WindowEnd ||
+                input.Tier != LocalPressureTier.Critical)
+                return;
+            (code, forceAway, deadline) = (_target, false, evening * 1_440d + WindowEnd);
+        }
+
+        if (SafetyRefusal(input, now) is { } unsafeNow)
+        {
+            Refuse(unsafeNow.Reason, unsafeNow.Category);
+            return;
+        }
+        if (!_skipCap && _ctx.State.LastRaidSuccessMinutes is { } success && now < success + WeekMinutes)
+        {
+            Abandon(_queued is not null);
+            Refuse($"weekly cap; next raid after minute {Number(success + WeekMinutes)}", RefusalCategory.Cap);
+            return;
+        }
+        if (!_skipCap && raid is { } last && now < last.StartMinutes + WeekMinutes &&
+            last.Slots.Any(s => s.State == Chapter3RaidRemovalState.Ambiguous))
+        {
+            Abandon(_queued is not null);
+            Refuse($"raid {last.Id} is held ambiguous", RefusalCategory.Ambiguous);
+            return;
+        }
+
+        Chapter3RaidSite? site;
+        try
+        {
+            if (code is null)
+            {
+                var sites = _world.Read(Chapter3RaidExclusions.From(_ctx.State));
+                if (sites.Select(s => s.Code).Distinct(StringComparer.Ordinal).Count() != sites.Count)
+                {
+                    Refuse("site census unavailable", RefusalCategory.Census);
+                    return;
+                }
+                code = Chapter3RaidPlanner.Pick(sites)?.Code;
+                if (code is null)
+                {
+                    Abandon(_queued is not null);
+                    Refuse("no site holds raidable stock", RefusalCategory.NoPlan);
+                    return;
+                }
+            }
+            _target = code;
+            if (!_seizure.IsRestored(code))
+            {
+                Refuse("storage restoration incomplete", RefusalCategory.Restoration);
+                return;
+            }
+            site = ReadSite(code, now, out var clear);
+            if (site is null)
+            {
+                Refuse($"site {code} unavailable", RefusalCategory.UnknownSite);
+                return;
+            }
+            if (!clear && !forceAway)
+            {
+                Refuse($"waiting for the player to stay away from {site.Name}", RefusalCategory.Occupancy);
+                return;
+            }
+        }
+        catch
+        {
+            Refuse("site census unavailable", RefusalCategory.Census);
+            return;
+        }
+
+        var plan = site.StockKnown ? Chapter3RaidPlanner.Plan(site) : null;
+        if (plan is null)
+        {
+            Abandon(_queued is not null);
+            Refuse($"nothing to seize at {site.Name}", RefusalCategory.NoPlan);
+            return;
+        }
+        var id = $"raid-{_ctx.State.Revision + 1L}-{now.ToString("R", CultureInfo.InvariantCulture)}";
+        var slots = new List<Chapter3RaidRemoval>();
+        foreach (var take in plan.Takes)
+        {
+            // The container total per fingerprint is frozen with the plan, so a later read-back
+            // can tell this raid's removal from stock the player moved.
+            if (!TryReadTotal(site.Code, take, out var total))
+            {
+                Refuse($"stock of {site.Name} unreadable", RefusalCategory.Census);
+                return;
+            }
+            slots.Add(new Chapter3RaidRemoval(take) { PreFingerprintTotal = total });
+        }
+        var journal = new Chapter3RaidJournal(id, site.Code, site.Name, now, deadline,
+            plan.TotalUnits, plan.Budget, slots);
+        try { journal.Validate(); }
+        catch (ArgumentException)
+        {
+            Refuse($"stock of {site.Name} changed while planning", RefusalCategory.Census);
+            return;
+        }
+        _queued = null;
+        _lastRefusal = null;
+        _refusalKey = null;
+        if (forceAway) _forcedRaid = id;
+        Set(journal);
+        _ctx.Log($"Chapter 3 raid {id} started at {site.Name}: {plan.PlannedUnits} of {plan.TotalUnits} units planned.");
+    }
+
+    /// <summary>
+    /// A refusal that cannot clear this evening ends the evening's automatic attempt; a queued QA
+    /// raid is dropped instead.
+    /// </summary>
+    private void Abandon(bool queued)
+    {
+        if (queued) _queued = null;
+        else _abandoned = true;
+        _target = null;
+    }
+
     private static string Number(double minutes) =>
         minutes.ToString("0.##", CultureInfo.InvariantCulture);
 
