@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using OrganizedCrime.Infrastructure;
 using OrganizedCrime.Model;
 using OrganizedCrime.Runtime.Release1.World;
 

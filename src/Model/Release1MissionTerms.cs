@@ -1,0 +1,111 @@
+namespace OrganizedCrime.Model;
+
+/// <summary>The accepted terms of one Small Courtesy attempt.</summary>
+public sealed record Release1SmallCourtesyAssignment(
+    string MissionKey,
+    int Attempt,
+    Release1SmallCourtesyAssignmentMode Mode,
+    string AuthorizationCorrelationId)
+{
+    public void Validate()
+    {
+        Release1AssignmentRules.RequireHeader(MissionKey, "release1.small-courtesy", Attempt, AuthorizationCorrelationId);
+        if (!Enum.IsDefined(Mode)) throw new ArgumentException("Assignment mode was unknown.");
+    }
+}
+
+/// <summary>The accepted terms of one Wrong Address attempt.</summary>
+public sealed record Release1WrongAddressAssignment(
+    string MissionKey,
+    int Attempt,
+    Release1WrongAddressAssignmentMode Mode,
+    string AuthorizationCorrelationId)
+{
+    public void Validate()
+    {
+        Release1AssignmentRules.RequireHeader(MissionKey, "release1.wrong-address", Attempt, AuthorizationCorrelationId);
+        if (!Enum.IsDefined(Mode)) throw new ArgumentException("Assignment mode was unknown.");
+    }
+}
+
+/// <summary>The accepted terms of one Keep the Lights Off attempt.</summary>
+public sealed record Release1KeepTheLightsOffAssignment(
+    string MissionKey,
+    int Attempt,
+    Release1KeepTheLightsOffAssignmentMode Mode,
+    string AuthorizationCorrelationId)
+{
+    public void Validate()
+    {
+        Release1AssignmentRules.RequireHeader(MissionKey, "release1.keep-the-lights-off", Attempt, AuthorizationCorrelationId);
+        if (!Enum.IsDefined(Mode)) throw new ArgumentException("Assignment mode was unknown.");
+    }
+}
+
+/// <summary>The accepted terms of one The Envelope attempt.</summary>
+public sealed record Release1TheEnvelopeAssignment(
+    string MissionKey,
+    int Attempt,
+    Release1TheEnvelopeAssignmentMode Mode,
+    string AuthorizationCorrelationId)
+{
+    public void Validate()
+    {
+        Release1AssignmentRules.RequireHeader(MissionKey, "release1.the-envelope", Attempt, AuthorizationCorrelationId);
+        if (!Enum.IsDefined(Mode)) throw new ArgumentException("Assignment mode was unknown.");
+    }
+}
+
+/// <summary>
+/// How far one Room With No Name attempt got: staged at the drop, taken into custody, stowed in
+/// the hold room, and held for the full window. A flag once set never clears within the attempt.
+/// </summary>
+public sealed record Release1RoomWithNoNameProgress(
+    int Attempt,
+    bool Staged,
+    bool Custody,
+    bool Stowed,
+    bool HoldSatisfied)
+{
+    public void Validate()
+    {
+        if (Attempt < 1) throw new ArgumentException($"Progress attempt {Attempt} was below 1.");
+    }
+}
+
+/// <summary>Whether the goods of one Short Notice attempt were seen spread over several slots.</summary>
+public sealed record Release1ShortNoticeProgress(int Attempt, bool SpreadNoticed)
+{
+    public void Validate()
+    {
+        if (Attempt < 1) throw new ArgumentException($"Progress attempt {Attempt} was below 1.");
+    }
+}
+
+/// <summary>Whether the cash of one The Envelope attempt was seen spread over several slots.</summary>
+public sealed record Release1TheEnvelopeProgress(int Attempt, bool SpreadNoticed)
+{
+    public void Validate()
+    {
+        if (Attempt < 1) throw new ArgumentException($"Progress attempt {Attempt} was below 1.");
+    }
+}
+
+/// <summary>
+/// The quiet window of one Keep the Lights Off attempt: when the area was first confirmed clear,
+/// and since when a breach has stood, both in canonical game minutes.
+/// </summary>
+public sealed record Release1KeepTheLightsOffProgress(
+    int Attempt,
+    double? ClearConfirmedAtGameMinutes,
+    double? BreachSincePassGameMinutes)
+{
+    public void Validate()
+    {
+        if (Attempt < 1) throw new ArgumentException($"Progress attempt {Attempt} was below 1.");
+        if (ClearConfirmedAtGameMinutes is { } clear && (!double.IsFinite(clear) || clear < 0d)
+            || BreachSincePassGameMinutes is { } breach && (!double.IsFinite(breach) || breach < 0d))
+            throw new ArgumentException("Keep the Lights Off window minutes were not finite, non-negative game minutes.");
+    }
+}
+

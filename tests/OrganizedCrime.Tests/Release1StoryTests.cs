@@ -1,0 +1,194 @@
+using OrganizedCrime.Model;
+using OrganizedCrime.Persistence;
+using OrganizedCrime.Runtime;
+using OrganizedCrime.Runtime.Release1.Missions;
+
+namespace OrganizedCrime.Tests;
+
+public sealed class Release1StoryTests : IDisposable
+{
+    private readonly string _save = Directory.CreateTempSubdirectory("oc-story-").FullName;
+    private readonly HostContext _host;
+
+    public Release1StoryTests() => _host = new HostContext(_save);
+
+    public void Dispose() => Directory.Delete(_save, true);
+
+    private string StoryFile => Path.Combine(_save, "OrganizedCrime", "release1-story.json");
+
+    /// <summary>The runtime with the repository factory the composition root hands it.</summary>
+    private Release1StoryRuntimeService Loaded()
+    {
+        var story = new Release1StoryRuntimeService(_host, folder =>
+        {
+            Assert.True(Release1StorySavePath.TryCreate(folder, out var path, out var result), result.Message);
+            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
+        });
+        story.OnPreLoad();
+        Assert.Equal(Release1StoryRuntimeRejectReason.None, story.OnLoadComplete().RejectReason);
+        return story;
+    }
+
+    private static Release1StoryRuntimeCommandResult Step(
+        Release1StoryRuntimeService story,
+        string mission,
+        Release1TransitionKind kind,
+        Release1CompletionTiming? timing = null)
+    {
+        var command = story.CreateCommand(mission, kind, $"{mission}-{kind}-{story.State!.Revision}")!;
+        return story.TryExecute(command with { CompletionTiming = timing });
+    }
+
+    private static Release1StoryRuntimeCommandResult AcceptSmallCourtesy(
+        Release1StoryRuntimeService story,
+        Release1SmallCourtesyAssignmentMode mode,
+        Release1TransitionKind kind)
+    {
+        var descriptor = Release1MissionDescriptors.SmallCourtesy;
+        var command = story.CreateCommand(descriptor.MissionKey, kind, "accept-" + story.State!.Revision, descriptor.TermsVersion)!;
+        var assignment = new Release1SmallCourtesyAssignment(descriptor.MissionKey, command.Attempt, mode, command.CorrelationId);
+        return story.TryAccept(descriptor, command, assignment);
+    }
+
+    [Fact]
+    public void A_mission_moves_from_locked_through_acceptance_to_satisfied_and_opens_the_next()
+    {
+        var story = Loaded();
+        const string courtesy = "release1.small-courtesy";
+
+        Assert.Equal(Release1StoryRuntimeRejectReason.InvalidTransition, Step(story, courtesy, Release1TransitionKind.MissionOffered).RejectReason);
+        Assert.True(Step(story, courtesy, Release1TransitionKind.Release1Recognized).Accepted);
+        Assert.True(Step(story, courtesy, Release1TransitionKind.MissionOffered).Accepted);
+        // Acceptance stores the assignment and activates the primary mission in one go.
+        var accepted = AcceptSmallCourtesy(story, Release1SmallCourtesyAssignmentMode.Primary, Release1TransitionKind.MissionAccepted);
+        Assert.True(accepted.Accepted, accepted.Message);
+        Assert.Equal(Release1MissionState.Active, story.State!.Missions[0].State);
+        Assert.Single(story.State.SmallCourtesyAssignments);
+        Assert.True(File.Exists(StoryFile));
+
+        Assert.Equal(Release1StoryRuntimeRejectReason.InvalidTransition, Step(story, courtesy, Release1TransitionKind.MissionCompleted).RejectReason);
+        Assert.True(Step(story, courtesy, Release1TransitionKind.MissionCompleted, Release1CompletionTiming.OnTime).Accepted);
+        Assert.Equal(Release1MissionOutcome.OnTime, story.State!.Missions[0].Outcome);
+        Assert.True(Step(story, "release1.wrong-address", Release1TransitionKind.MissionOffered).Accepted);
+
+        // The same command again is a no-op, not a second step.
+        var replay = story.CreateCommand("release1.wrong-address", Release1TransitionKind.MissionDeferred, "defer-1")!;
+        Assert.True(story.TryExecute(replay).Accepted);
+        Assert.Equal(Release1StoryCommandStatus.NoOp, story.TryExecute(replay).Status);
+    }
+
+    [Fact]
+    public void An_abandoned_mission_is_made_good_and_a_failed_make_good_leaves_a_recovery()
+    {
+        var story = Loaded();
+        const string courtesy = "release1.small-courtesy";
+        Step(story, courtesy, Release1TransitionKind.Release1Recognized);
+        Step(story, courtesy, Release1TransitionKind.MissionOffered);
+        AcceptSmallCourtesy(story, Release1SmallCourtesyAssignmentMode.Primary, Release1TransitionKind.MissionAccepted);
+
+        Assert.True(Step(story, courtesy, Release1TransitionKind.MissionAbandoned).Accepted);
+        Assert.True(Step(story, courtesy, Release1TransitionKind.MakeGoodOffered).Accepted);
+        // A make-good needs no activation, so its acceptance reports the stored stage as a no-op.
+        Assert.Equal(Release1StoryCommandStatus.NoOp, AcceptSmallCourtesy(story, Release1SmallCourtesyAssignmentMode.MakeGood, Release1TransitionKind.MakeGoodAccepted).Status);
+        Assert.Equal(Release1MissionState.MakeGoodActive, story.State!.Missions[0].State);
+        Assert.True(Step(story, courtesy, Release1TransitionKind.MakeGoodFailed).Accepted);
+        Assert.Equal(Release1RecoveryMode.GuaranteedRecovery, story.State!.Missions[0].RecoveryMode);
+        AcceptSmallCourtesy(story, Release1SmallCourtesyAssignmentMode.Recovery, Release1TransitionKind.RecoveryAccepted);
+
+        var mission = story.State!.Missions[0];
+        Assert.Equal((Release1MissionState.RecoveryActive, 3), (mission.State, mission.Attempt));
+        Assert.Equal(new[] { 1, 2, 3 }, story.State.SmallCourtesyAssignments.Select(a => a.Attempt));
+    }
+
+    [Fact]
+    public void The_story_is_saved_to_its_sidecar_and_a_deferred_mission_is_reoffered_on_load()
+    {
+        var story = Loaded();
+        const string courtesy = "release1.small-courtesy";
+        Step(story, courtesy, Release1TransitionKind.Release1Recognized);
+        Step(story, courtesy, Release1TransitionKind.MissionOffered);
+        Step(story, courtesy, Release1TransitionKind.MissionDeferred);
+        Assert.False(File.Exists(StoryFile));
+        Assert.Equal(Release1StoryRuntimeRejectReason.None, story.OnSaveStart().RejectReason);
+        Assert.Equal(Release1StoryRuntimeRejectReason.None, story.OnSaveComplete().RejectReason);
+        var saved = story.State;
+
+        _host.LoadEpoch++;
+        var reloaded = Loaded();
+        var mission = reloaded.State!.Missions[0];
+        Assert.Equal((Release1MissionState.Offered, 2), (mission.State, mission.Attempt));
+        Assert.Equal(saved!.Revision + 1, reloaded.State.Revision);
+    }
+
+    [Fact]
+    public void A_story_file_of_another_player_is_refused_and_kept_as_it_was()
+    {
+        var story = Loaded();
+        Step(story, "release1.small-courtesy", Release1TransitionKind.Release1Recognized);
+        story.OnSaveStart();
+        story.OnSaveComplete();
+        var before = File.ReadAllText(StoryFile);
+
+        _host.PlayerId = "someone-else";
+        story.OnPreLoad();
+        var load = story.OnLoadComplete();
+        Assert.Equal(Release1StoryRuntimeRejectReason.IdentityMismatch, load.RejectReason);
+        Assert.Equal(Release1StoryRuntimePhase.Quarantined, load.Phase);
+        var refused = story.TryExecute(new Release1StoryCommand(
+            Guid.Empty, 0, "someone-else", "release1.small-courtesy", 1, Release1TransitionKind.MissionOffered, "r", "c", null));
+        Assert.Equal(Release1StoryRuntimeRejectReason.Quarantined, refused.RejectReason);
+        Assert.Equal(Release1StoryRuntimeRejectReason.Quarantined, story.OnSaveStart().RejectReason);
+        Assert.Equal(before, File.ReadAllText(StoryFile));
+    }
+
+    [Theory]
+    [InlineData("{ not json", "EmptyOrMalformedJson")]
+    [InlineData("{\"schemaVersion\":2,\"story\":{}}", "UnsupportedSchema")]
+    [InlineData("{\"schemaVersion\":1,\"story\":{},\"extra\":1}", "UnknownField")]
+    public void A_damaged_story_file_is_refused_with_its_reason_and_its_bytes_survive_a_save(string contents, string reason)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(StoryFile)!);
+        File.WriteAllText(StoryFile, contents);
+        var story = new Release1StoryRuntimeService(_host, OcStoryRepository);
+
+        story.OnPreLoad();
+        var load = story.OnLoadComplete();
+        Assert.Equal(Release1StoryRuntimeRejectReason.SidecarLoadFailed, load.RejectReason);
+        Assert.Contains(reason, load.Message);
+        Assert.Equal(Release1StoryRuntimeRejectReason.Quarantined, story.OnSaveStart().RejectReason);
+        Assert.Equal(contents, File.ReadAllText(StoryFile));
+
+        static IRelease1StoryRepository OcStoryRepository(string? folder)
+        {
+            Release1StorySavePath.TryCreate(folder, out var path, out _);
+            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
+        }
+    }
+
+    [Fact]
+    public void A_command_from_an_earlier_load_is_refused()
+    {
+        var story = Loaded();
+        var stale = story.CreateCommand("release1.small-courtesy", Release1TransitionKind.Release1Recognized, "recognized")!;
+        _host.LoadEpoch++;
+        story.OnPreLoad();
+        story.OnLoadComplete();
+
+        Assert.Equal(Release1StoryRuntimeRejectReason.StaleEpoch, story.TryExecute(stale).RejectReason);
+    }
+
+    private sealed class HostContext(string folder) : IRelease1StoryHostContext
+    {
+        private readonly Guid _session = Guid.NewGuid();
+
+        public long LoadEpoch { get; set; } = 1;
+
+        public string PlayerId { get; set; } = "host-1";
+
+        public Release1StoryHostContextReadStatus TryRead(out Release1StoryHostContextSnapshot snapshot)
+        {
+            snapshot = new Release1StoryHostContextSnapshot(_session, LoadEpoch, PlayerId, folder);
+            return Release1StoryHostContextReadStatus.Ready;
+        }
+    }
+}
