@@ -1,8 +1,12 @@
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.Law;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Police;
+using OrganizedCrime.Chief;
+using OrganizedCrime.Model;
 using OrganizedCrime.Runtime;
+using OrganizedCrime.Runtime.Release1.World;
 
 namespace OrganizedCrime.Tests;
 
@@ -17,23 +21,56 @@ public sealed class PoliceTests : IDisposable
     private readonly List<string> _log = new();
     private readonly OcOfficerRosterService _roster;
     private readonly int _natives;
+    private readonly ChiefTests.World _chiefWorld = new() { Cash = 100000, Folder = Directory.CreateTempSubdirectory("oc-police-").FullName };
+    private readonly Dictionary<string, LocalPressureTier> _heat = new() { ["host"] = LocalPressureTier.Quiet };
+    private readonly Mission _mission = new();
+    private readonly Host _host = new();
+    private readonly Release1ChiefService _chief;
+    private readonly Chapter3CheckpointService _checkpoints;
 
     public PoliceTests()
     {
         WorldScene.Build("76561190000000003");
         _natives = PoliceOfficer.Officers.Count;
         _roster = new OcOfficerRosterService(new Il2CppOcOfficerWorld(_log.Add), null, _log.Add);
+        var law = new ChiefTests.Law();
+        var observer = new LocalPressureChiefObserver();
+        observer.ResetForEpoch(Guid.Empty, 1);
+        _chiefWorld.Minutes = Mission.Now;
+        _chief = new Release1ChiefService(
+            _chiefWorld, observer,
+            new Release1ChiefLedgerReader(id => _heat.TryGetValue(id, out var t) ? LocalPressureState.Empty(id) with { Heat = LocalPressureRules.FloorOf(t) } : null),
+            new Release1ChiefLedgerWiper(_ => true),
+            new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
+            _ => { }, () => 3, law, day => day, () => true, law, law, law, law, law, (_, _) => true);
+        _checkpoints = new Chapter3CheckpointService(_host, _chief, _mission, new Il2CppChapter3CheckpointWorld(_log.Add, _log.Add), _roster, _log.Add);
+        Assert.True(OcCheckpointSwapPatch.Apply(new HarmonyLib.Harmony("oc.tests.police"), _log.Add));
     }
 
     public void Dispose()
     {
+        _checkpoints.Dispose();
         _roster.Dispose();
         WorldScene.TearDown();
+        Directory.Delete(_chiefWorld.Folder!, true);
     }
 
     private void Tick(int frames)
     {
         for (var i = 0; i < frames; i++) _roster.Update();
+    }
+
+    /// <summary>Game minutes pass one at a time, each a frame of the chief, checkpoints and roster.</summary>
+    private void Play(int minutes)
+    {
+        for (var i = 0; i < minutes; i++)
+        {
+            NetworkSingleton<TimeManager>.Instance.AddMinutes(1);
+            _chiefWorld.Minutes = Mission.Now;
+            _chief.Update();
+            _checkpoints.Update();
+            _roster.Update();
+        }
     }
 
     private static PoliceOfficer Clone(OcOfficerSlotSnapshot slot) =>
@@ -87,5 +124,92 @@ public sealed class PoliceTests : IDisposable
         Assert.Equal(OcOfficerRequestStatus.Accepted, _roster.TryRequest("t:8", here, out _));
         Assert.Equal(OcOfficerRequestStatus.Accepted, _roster.TryRequest("t:9", here, out _));
         Assert.Equal(OcOfficerRequestStatus.RefusedCap, _roster.TryRequest("t:10", here, out _));
+    }
+
+    [Fact]
+    public void CheckpointsGoUpAroundTheBusiestPropertyAtWatchedHeatAndTheirOfficersBindAtTheirPosts()
+    {
+        UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>(true).Single(p => p.PropertyCode == "dockswarehouse").SetOwned();
+        _mission.Busy("dockswarehouse");
+        _checkpoints.OnLoadComplete();
+        Play(1);
+        Assert.Equal("dockswarehouse", _host.Target.PropertyCode);
+        Assert.Empty(_checkpoints.Snapshot().Managed);
+
+        // The next day's pick waits for 06:00.
+        _mission.Busy("motelroom");
+        Play(1440 - 7 * 60 + 6 * 60 - 2);
+        Assert.Equal("dockswarehouse", _host.Target.PropertyCode);
+        Play(1);
+        Assert.Equal(("motelroom", 1), (_host.Target.PropertyCode, _host.Target.PickDay));
+
+        _heat["host"] = LocalPressureTier.Watched;
+        Play(30);
+        var checkpoint = Assert.Single(_checkpoints.Snapshot().Managed);
+        Assert.Equal(2, checkpoint.Officers.Count);
+        Assert.All(checkpoint.Officers, officer => Assert.Equal(Chapter3BindState.Bound, officer.BindState));
+        Assert.All(checkpoint.Officers, officer => Assert.InRange(officer.DistanceM!.Value, 0, 3));
+        Assert.Equal(2, _roster.Snapshot().Count(s => s.OwnerKey.StartsWith("checkpoint:" + checkpoint.Label)));
+        // The swap patch staffed the OC checkpoint, not the native Western one, and put it back.
+        var western = NetworkSingleton<CheckpointManager>.Instance.WesternCheckpoint;
+        Assert.Equal("Western Checkpoint Site", western.transform.parent.name);
+        Assert.Empty(western.AssignedNPCs);
+        Assert.All(_roster.Snapshot(), s =>
+        {
+            var post = Clone(s).CheckpointBehaviour.Checkpoint;
+            Assert.True(post != western && post.AssignedNPCs.Contains(Clone(s)));
+        });
+
+        _heat["host"] = LocalPressureTier.Quiet;
+        Play(3);
+        Assert.Empty(_checkpoints.Snapshot().Managed);
+        Assert.Empty(_roster.Snapshot());
+    }
+
+    private sealed class Host : IChapter3CheckpointHost
+    {
+        public Chapter3CheckpointTarget Target = new(null, null);
+        public Chapter3State State { get; } = new("host", Chapter3Phase.Active, 0, 0, 1);
+        public Chapter3CheckpointTarget ReadCheckpointTarget() => Target;
+        public bool TryWriteCheckpointTarget(Chapter3CheckpointTarget target) { Target = target; return true; }
+    }
+
+    /// <summary>The stand-in's clock, and production activity with one busy owned property.</summary>
+    private sealed class Mission : IProductionActivityMissionWorld
+    {
+        private string _busy = string.Empty;
+
+        public static double Now
+        {
+            get
+            {
+                var clock = NetworkSingleton<TimeManager>.Instance;
+                return clock.ElapsedDays * 1440d + clock.CurrentTime / 100 * 60 + clock.CurrentTime % 100;
+            }
+        }
+
+        public void Busy(string code) => _busy = code;
+
+        public Release1SmallCourtesyWorldReadStatus TryReadCanonicalTotalMinutes(out double totalMinutes)
+        {
+            totalMinutes = Now;
+            return Release1SmallCourtesyWorldReadStatus.Ready;
+        }
+
+        public Release1SmallCourtesyWorldReadStatus TryReadContext(out Release1StoryHostContextSnapshot context)
+        {
+            context = new Release1StoryHostContextSnapshot(Guid.Empty, 1, "host", "save");
+            return Release1SmallCourtesyWorldReadStatus.Ready;
+        }
+
+        public Release1SmallCourtesyWorldReadStatus TryReadProductionActivity(out Release1ProductionActivitySnapshot activity)
+        {
+            activity = new Release1ProductionActivitySnapshot(new[] { "motelroom", "dockswarehouse" }
+                .Select(code => new Release1ProductionPropertySnapshot(code, code,
+                    code == _busy ? new[] { new Release1ProductionEmployeeSnapshot("e", true) } : Array.Empty<Release1ProductionEmployeeSnapshot>(),
+                    Array.Empty<Release1ProductionStationSnapshot>()))
+                .ToArray());
+            return Release1SmallCourtesyWorldReadStatus.Ready;
+        }
     }
 }
