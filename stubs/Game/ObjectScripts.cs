@@ -11,6 +11,32 @@ namespace Il2CppScheduleOne.EntityFramework
         public System.Guid GUID = System.Guid.NewGuid();
         public bool IsDestroyed;
         public Property.Property ParentProperty;
+
+        /// <summary>The item kind it was built from ("bed", "packagingstation"...).</summary>
+        public string ItemID = string.Empty;
+    }
+
+    /// <summary>Placing buildable items into a property's build grid.</summary>
+    public static class GridPlacement
+    {
+        /// <summary>A spot is placeable when it lies in the owned property's bounds.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static bool CanPlace(Property.Property property, Vector3 worldPosition) =>
+            property != null && property.IsOwned && property.DoBoundsContainPoint(worldPosition);
+
+        /// <summary>Builds the item at the spot (beds as beds); null where it cannot be placed.</summary>
+        public static BuildableItem TryPlace(Property.Property property, string itemId, Vector3 worldPosition)
+        {
+            if (!CanPlace(property, worldPosition)) return null;
+            var holder = new GameObject(itemId);
+            holder.transform.SetParent(property.transform, false);
+            holder.transform.position = worldPosition;
+            BuildableItem item = itemId == "bed" ? holder.AddComponent<ObjectScripts.BedItem>() : holder.AddComponent<BuildableItem>();
+            item.ItemID = itemId;
+            item.ParentProperty = property;
+            property.BuildableItems.Add(item);
+            return item;
+        }
     }
 }
 

@@ -1,7 +1,9 @@
 // Stand-in for the game's Il2CppScheduleOne.Persistence: the load manager (loads a save folder and
 // sets up the world), the save manager, and the saved world storage records and their loader
-// (.Datas, .Loaders). A save folder holds Game.json (clock, money, owned properties, cartel) and
-// WorldStorageEntities/<guid>.json (one per world storage entity with contents).
+// (.Datas, .Loaders). A save folder holds Game.json (clock, money, owned properties, cartel),
+// WorldStorageEntities/<guid>.json (one per world storage entity with contents) and
+// Properties/<code>.json (each owned property's placed objects and employees) and Deliveries.json
+// (the deliveries in play).
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Il2CppScheduleOne.DevUtilities;
@@ -45,6 +47,14 @@ namespace Il2CppScheduleOne.Persistence
             var loader = new WorldStorageEntityLoader();
             foreach (var data in WorldStorageEntityData.ReadAll(LoadedGameFolderPath))
                 loader.Load(data);
+            var propertyLoader = new PropertyLoader();
+            foreach (var path in PropertyData.Paths(LoadedGameFolderPath))
+                propertyLoader.Load(path);
+            var deliveries = Delivery.DeliveryManager.Instance;
+            var deliveryPath = System.IO.Path.Combine(LoadedGameFolderPath, "Deliveries.json");
+            if (deliveries != null && System.IO.File.Exists(deliveryPath))
+                foreach (var delivery in JsonSerializer.Deserialize<Delivery.DeliveryInstance[]>(System.IO.File.ReadAllText(deliveryPath)) ?? System.Array.Empty<Delivery.DeliveryInstance>())
+                    deliveries.RestoreDelivery(delivery);
             IsLoading = false;
             IsGameLoaded = true;
         }
@@ -73,6 +83,10 @@ namespace Il2CppScheduleOne.Persistence
                 System.IO.Directory.CreateDirectory(folder);
                 GameData.FromWorld().Write(folder);
                 WorldStorageEntityData.WriteAll(folder);
+                PropertyData.WriteAll(folder);
+                if (Delivery.DeliveryManager.Instance != null)
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "Deliveries.json"),
+                        JsonSerializer.Serialize(Delivery.DeliveryManager.Instance.Deliveries.ToArray()));
             }
             finally
             {
@@ -150,6 +164,83 @@ namespace Il2CppScheduleOne.Persistence
 
 namespace Il2CppScheduleOne.Persistence.Datas
 {
+    /// <summary>An owned property's saved record: its placed objects and its employees.</summary>
+    public class PropertyData
+    {
+        public string PropertyCode { get; set; } = string.Empty;
+        public System.Collections.Generic.List<BuildableItemData> Objects { get; set; } = new();
+        public System.Collections.Generic.List<EmployeeData> Employees { get; set; } = new();
+
+        internal static System.Collections.Generic.IEnumerable<string> Paths(string folder)
+        {
+            var directory = System.IO.Path.Combine(folder, "Properties");
+            return System.IO.Directory.Exists(directory)
+                ? System.IO.Directory.GetFiles(directory, "*.json").OrderBy(f => f, System.StringComparer.Ordinal).ToArray()
+                : System.Array.Empty<string>();
+        }
+
+        /// <summary>
+        /// Writes each owned property's record; a property whose save string comes back empty
+        /// writes nothing, so its file keeps what it held.
+        /// </summary>
+        internal static void WriteAll(string folder)
+        {
+            var directory = System.IO.Path.Combine(folder, "Properties");
+            System.IO.Directory.CreateDirectory(directory);
+            foreach (var property in Property.Property.Properties)
+            {
+                if (property == null || !property.IsOwned) continue;
+                var json = property.GetSaveString();
+                if (string.IsNullOrEmpty(json)) continue;
+                System.IO.File.WriteAllText(System.IO.Path.Combine(directory, property.PropertyCode + ".json"), json);
+            }
+        }
+
+        internal static PropertyData From(Property.Property property)
+        {
+            var data = new PropertyData { PropertyCode = property.PropertyCode };
+            var order = 0;
+            foreach (var item in property.BuildableItems)
+            {
+                if (item == null) continue;
+                data.Objects.Add(new BuildableItemData { GUID = item.GUID.ToString("D"), ItemID = item.ItemID, GridGUID = property.PropertyCode, LoadOrder = order++ });
+            }
+            foreach (var npc in property.Employees)
+            {
+                if (npc is not Employees.Employee employee) continue;
+                var record = new EmployeeData
+                {
+                    GUID = employee.BakedGUID, DataType = employee.DataType, FirstName = employee.FirstName,
+                    PaidForToday = employee.PaidForToday, BedGUID = employee.Bed != null ? employee.Bed.GUID.ToString("D") : string.Empty,
+                };
+                foreach (var station in employee.Stations)
+                    if (station != null) record.StationGUIDs.Add(station.GUID.ToString("D"));
+                data.Employees.Add(record);
+            }
+            return data;
+        }
+    }
+
+    /// <summary>One placed object of a property.</summary>
+    public class BuildableItemData
+    {
+        public string GUID { get; set; } = string.Empty;
+        public string ItemID { get; set; } = string.Empty;
+        public string GridGUID { get; set; } = string.Empty;
+        public int LoadOrder { get; set; }
+    }
+
+    /// <summary>One employee of a property; <see cref="DataType"/> names the employee kind.</summary>
+    public class EmployeeData
+    {
+        public string GUID { get; set; } = string.Empty;
+        public string DataType { get; set; } = string.Empty;
+        public string FirstName { get; set; } = string.Empty;
+        public bool PaidForToday { get; set; }
+        public string BedGUID { get; set; } = string.Empty;
+        public System.Collections.Generic.List<string> StationGUIDs { get; set; } = new();
+    }
+
     /// <summary>The saved contents of one world storage entity.</summary>
     public class WorldStorageEntityData
     {
@@ -228,6 +319,57 @@ namespace Il2CppScheduleOne.Persistence.Datas
 namespace Il2CppScheduleOne.Persistence.Loaders
 {
     /// <summary>Puts saved contents back into the world storage entity with the saved GUID; records for unknown GUIDs are dropped.</summary>
+    /// <summary>Reads one saved property record and puts its objects and employees back into the property.</summary>
+    public class PropertyLoader : Il2CppSystem.Object
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Load(string mainPath)
+        {
+            var data = JsonSerializer.Deserialize<PropertyData>(System.IO.File.ReadAllText(mainPath));
+            if (data == null) return;
+            Property.Property property = null;
+            foreach (var candidate in Property.Property.Properties)
+                if (candidate != null && candidate.PropertyCode == data.PropertyCode) property = candidate;
+            if (property == null) return;
+            Apply(property, data);
+        }
+
+        /// <summary>
+        /// Builds the record's objects (beds as beds) and employees into the property; ones the
+        /// scene already holds (same GUID) are kept as they are.
+        /// </summary>
+        public static void Apply(Property.Property property, PropertyData data)
+        {
+            foreach (var item in data.Objects.OrderBy(o => o.LoadOrder))
+            {
+                if (property.BuildableItems.ToArray().Any(b => b != null && b.GUID.ToString("D") == item.GUID)) continue;
+                var holder = new GameObject(item.ItemID);
+                holder.transform.SetParent(property.transform, false);
+                EntityFramework.BuildableItem built = item.ItemID == "bed"
+                    ? holder.AddComponent<ObjectScripts.BedItem>()
+                    : holder.AddComponent<EntityFramework.BuildableItem>();
+                built.GUID = System.Guid.TryParse(item.GUID, out var guid) ? guid : System.Guid.NewGuid();
+                built.ItemID = item.ItemID;
+                built.ParentProperty = property;
+                property.BuildableItems.Add(built);
+            }
+            foreach (var record in data.Employees)
+            {
+                if (property.Employees.ToArray().Any(e => e != null && e.BakedGUID == record.GUID)) continue;
+                var employee = Employees.Employee.Spawn(property, record.DataType, record.GUID, record.FirstName);
+                if (employee == null) continue;
+                employee.PaidForToday = record.PaidForToday;
+                foreach (var item in property.BuildableItems)
+                {
+                    if (item == null) continue;
+                    var id = item.GUID.ToString("D");
+                    if (id == record.BedGUID && item is ObjectScripts.BedItem bed) employee.Bed = bed;
+                    else if (record.StationGUIDs.Contains(id)) employee.Stations.Add(item);
+                }
+            }
+        }
+    }
+
     public class WorldStorageEntityLoader : Il2CppSystem.Object
     {
         [MethodImpl(MethodImplOptions.NoInlining)]

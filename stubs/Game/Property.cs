@@ -29,6 +29,10 @@ public class Property : MonoBehaviour
     public int EmployeeCapacity;
     public Il2CppSystem.Collections.Generic.List<NPC> Employees = new();
     public Il2CppReferenceArray<Transform> EmployeeIdlePoints = new(0);
+    public Il2CppSystem.Collections.Generic.List<LoadingDock> LoadingDocks = new();
+
+    /// <summary>Where the management clipboard hangs its world-space UI for this property.</summary>
+    public Transform WorldspaceUIContainer;
 
     protected virtual void Awake()
     {
@@ -40,6 +44,11 @@ public class Property : MonoBehaviour
         Properties.Remove(this);
         OwnedProperties.Remove(this);
     }
+
+    /// <summary>The property's saved record (placed objects and employees) as JSON.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public virtual string GetSaveString() =>
+        System.Text.Json.JsonSerializer.Serialize(Persistence.Datas.PropertyData.From(this));
 
     /// <summary>The player now owns this property.</summary>
     public virtual void SetOwned()
@@ -81,5 +90,39 @@ public class Business : Property
     {
         IsOwned = true;
         if (!OwnedBusinesses.Contains(this)) OwnedBusinesses.Add(this);
+    }
+}
+
+/// <summary>
+/// A loading dock where delivery vans park; the dynamic occupant is the van parked there now.
+/// Every awake dock is in <see cref="All"/>, and the game refreshes them each minute.
+/// </summary>
+public class LoadingDock : MonoBehaviour
+{
+    public static Il2CppSystem.Collections.Generic.List<LoadingDock> All { get; set; } = new();
+
+    public const float ParkingRadius = 4f;
+
+    public Property ParentProperty;
+    public Vehicles.LandVehicle DynamicOccupant;
+
+    private void Awake()
+    {
+        if (!All.Contains(this)) All.Add(this);
+    }
+
+    private void OnDestroy() => All.Remove(this);
+
+    /// <summary>Forgets a van that is no longer parked within the dock's radius.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RefreshOccupant()
+    {
+        if (DynamicOccupant != null && Vector3.Distance(DynamicOccupant.transform.position, transform.position) > ParkingRadius)
+            DynamicOccupant = null;
+    }
+
+    public static void RefreshAll()
+    {
+        foreach (var dock in All.ToArray()) if (dock != null) dock.RefreshOccupant();
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for the game's Il2CppScheduleOne.UI: the black screen overlay and the hospital bill screen.
+// Stand-in for the game's Il2CppScheduleOne.UI: the black screen overlay, the hospital bill screen and
+// the HUD's top banner line.
 using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.UI;
@@ -20,4 +21,19 @@ public class HospitalBillScreen : Singleton<HospitalBillScreen>
     public bool arrested;
 
     public void Open() => isOpen = true;
+}
+
+/// <summary>The on-screen HUD; its banner shows one line of text at the top of the screen.</summary>
+public class HUD : Singleton<HUD>
+{
+    public string bannerText = string.Empty;
+    public bool bannerVisible;
+
+    public void ShowBanner(string text)
+    {
+        bannerText = text ?? string.Empty;
+        bannerVisible = true;
+    }
+
+    public void HideBanner() => bannerVisible = false;
 }

@@ -11,6 +11,9 @@ public class LandVehicle : MonoBehaviour
     public Il2CppSystem.Collections.Generic.List<NPC> OccupantNPCs = new();
     public VehicleAgent Agent;
 
+    /// <summary>The van's cargo space; a delivery van carries its goods here.</summary>
+    public Storage.StorageEntity Storage;
+
     public void AddNPCOccupant(NPC npc)
     {
         if (npc != null && !OccupantNPCs.Contains(npc)) OccupantNPCs.Add(npc);

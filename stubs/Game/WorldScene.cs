@@ -73,6 +73,7 @@ public static class WorldScene
         Property.Property.OwnedProperties.Clear();
         Property.Business.OwnedBusinesses.Clear();
         WorldStorageEntity.All.Clear();
+        Property.LoadingDock.All.Clear();
         Economy.DeadDrop.DeadDrops.Clear();
         Player.PlayerList.Clear();
         Player.Local = null;
@@ -170,6 +171,10 @@ public static class WorldScene
         UI.BlackOverlay.Instance = managers.AddComponent<UI.BlackOverlay>();
         UI.HospitalBillScreen.Instance = managers.AddComponent<UI.HospitalBillScreen>();
         SaveManager.Instance = managers.AddComponent<SaveManager>();
+        UI.HUD.Instance = managers.AddComponent<UI.HUD>();
+        Delivery.DeliveryManager.Instance = managers.AddComponent<Delivery.DeliveryManager>();
+        Management.ManagementClipboard.Instance = managers.AddComponent<Management.ManagementClipboard>();
+        clock.onMinutePass += Property.LoadingDock.RefreshAll;
     }
 
     private static void BuildPlayer(GameObject root, string playerCode)
