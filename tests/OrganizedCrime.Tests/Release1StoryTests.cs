@@ -192,3 +192,63 @@ public sealed class Release1StoryTests : IDisposable
         }
     }
 }
+
+/// <summary>The story on the game stand-in's loaded save, read through the HQ's host context adapter.</summary>
+[Collection("World")]
+public sealed class Release1StoryWorldTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-story-world-").FullName;
+    private readonly SyndicateHqHostContextAdapter _host = new();
+    private readonly Release1StoryRuntimeService _story;
+
+    public Release1StoryWorldTests()
+    {
+        var save = Path.Combine(_root, "Saves", "76561190000000003", "SaveGame_1");
+        Directory.CreateDirectory(save);
+        _story = new Release1StoryRuntimeService(_host, folder =>
+        {
+            Release1StorySavePath.TryCreate(folder, out var path, out _);
+            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
+        });
+        _host.BeginLoad();
+        _story.OnPreLoad();
+        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(save);
+        Assert.Equal(Release1StoryRuntimeRejectReason.None, _story.OnLoadComplete().RejectReason);
+    }
+
+    public void Dispose()
+    {
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance?.ExitToMenu();
+        Directory.Delete(_root, true);
+    }
+
+    [Fact]
+    public void F8_recognizes_the_story_once_and_the_hq_opens_when_room_with_no_name_is_offered()
+    {
+        var unlock = new Release1StorySyndicateHqUnlockAuthority(_host, _story);
+        Assert.False(unlock.IsUnlocked(out _));
+
+        Assert.Equal(Release1StoryRecognitionStatus.Recognized, Release1StoryOwnerQaRecognitionHarness.TryRecognize(_host, _story).Status);
+        Assert.Equal(Release1StoryRecognitionStatus.AlreadyRecognized, Release1StoryOwnerQaRecognitionHarness.TryRecognize(_host, _story).Status);
+
+        Walk(Release1MissionDescriptors.SmallCourtesy, (key, attempt, correlation) =>
+            new Release1SmallCourtesyAssignment(key, attempt, Release1SmallCourtesyAssignmentMode.Primary, correlation));
+        Walk(Release1MissionDescriptors.WrongAddress, (key, attempt, correlation) =>
+            new Release1WrongAddressAssignment(key, attempt, Release1WrongAddressAssignmentMode.Primary, correlation));
+        Assert.False(unlock.IsUnlocked(out _));
+        var offer = _story.CreateCommand("release1.room-with-no-name", Release1TransitionKind.MissionOffered, "rwnn-offer")!;
+        Assert.True(_story.TryExecute(offer).Accepted);
+        Assert.True(unlock.IsUnlocked(out var reason), reason);
+    }
+
+    private void Walk<TAssignment, TMode>(
+        Release1MissionDescriptor<TAssignment, TMode> descriptor,
+        Func<string, int, string, TAssignment> assignment)
+    {
+        Assert.True(_story.TryExecute(_story.CreateCommand(descriptor.MissionKey, Release1TransitionKind.MissionOffered, descriptor.MissionKey + "-offer")!).Accepted);
+        var accept = _story.CreateCommand(descriptor.MissionKey, Release1TransitionKind.MissionAccepted, descriptor.MissionKey + "-accept", descriptor.TermsVersion)!;
+        Assert.True(_story.TryAccept(descriptor, accept, assignment(descriptor.MissionKey, accept.Attempt, accept.CorrelationId)).Accepted);
+        var done = _story.CreateCommand(descriptor.MissionKey, Release1TransitionKind.MissionCompleted, descriptor.MissionKey + "-done")!;
+        Assert.True(_story.TryExecute(done with { CompletionTiming = Release1CompletionTiming.Late }).Accepted);
+    }
+}
