@@ -241,6 +241,20 @@ public sealed class Release1StoryWorldTests : IDisposable
         Assert.True(unlock.IsUnlocked(out var reason), reason);
     }
 
+    [Fact]
+    public void The_post_benzies_unlock_opens_once_the_cartel_is_truced_or_defeated()
+    {
+        var reader = new Release1PostBenziesUnlockReader(_host, new S1CartelStatusSource());
+        var cartel = Il2CppScheduleOne.Cartel.Cartel.Instance;
+        cartel.Status = Il2Cpp.ECartelStatus.Hostile;
+        Assert.Equal(Release1PostBenziesUnlockReadStatus.Ready, reader.TryRead(out var hostile));
+        Assert.False(hostile.Unlocked);
+
+        cartel.Status = Il2Cpp.ECartelStatus.Defeated;
+        reader.TryRead(out var defeated);
+        Assert.Equal((Release1CartelStatus.Defeated, true), (defeated.CartelStatus, defeated.Unlocked));
+    }
+
     private void Walk<TAssignment, TMode>(
         Release1MissionDescriptor<TAssignment, TMode> descriptor,
         Func<string, int, string, TAssignment> assignment)
