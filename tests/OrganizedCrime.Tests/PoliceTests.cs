@@ -1,11 +1,14 @@
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Law;
+using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Police;
 using OrganizedCrime.Chief;
 using OrganizedCrime.Model;
 using OrganizedCrime.Runtime;
+using OrganizedCrime.Runtime.Chapter3;
+using OrganizedCrime.Runtime.Police;
 using OrganizedCrime.Runtime.Release1.World;
 
 namespace OrganizedCrime.Tests;
@@ -164,6 +167,39 @@ public sealed class PoliceTests : IDisposable
         Play(3);
         Assert.Empty(_checkpoints.Snapshot().Managed);
         Assert.Empty(_roster.Snapshot());
+    }
+
+    [Fact]
+    public void AutomaticPatrolsFollowTheTierAndQaPatrolsWalkFromThePlayer()
+    {
+        var tier = LocalPressureTier.Critical;
+        var target = new OcOfficerPosition(-20f, 0f, -30f);
+        using var patrols = new Chapter3PatrolService(_roster,
+            () => new Chapter3PatrolInput(true, true, Mission.Now, tier, false, false, target, 0), _log.Add, _log.Add);
+        NetworkSingleton<TimeManager>.Instance.AddMinutes(12 * 60);
+        var station = PoliceStation.PoliceStations[0];
+        var freeCars = station.AvailableVehicleCount;
+        for (var i = 0; i < 40; i++) { patrols.Poll(); _roster.Update(); }
+
+        var duties = _roster.PatrolDuties();
+        Assert.Equal(new[] { OcPatrolDuty.Foot, OcPatrolDuty.Vehicle }, duties.Values.OrderBy(d => d));
+        Assert.Contains("profile=critical", patrols.Status()[0]);
+        var officers = _roster.Snapshot().Select(Clone).ToArray();
+        Assert.Contains(officers, o => o.FootPatrolBehaviour.Enabled && o.FootPatrolBehaviour.Group.Route.RouteName == "Downtown Beat");
+        Assert.Contains(officers, o => o.VehiclePatrolBehaviour.Enabled && o.CurrentVehicle != null && o.VehiclePatrolBehaviour.Route.RouteName == "Docks Loop");
+        Assert.Equal(freeCars - 1, station.AvailableVehicleCount);
+
+        tier = LocalPressureTier.Quiet;
+        for (var i = 0; i < 20; i++) { patrols.Poll(); _roster.Update(); }
+        Assert.Empty(_roster.Snapshot());
+        Assert.Equal(freeCars, station.AvailableVehicleCount);
+
+        Assert.True(_roster.QaPatrolHere(OcPatrolDuty.Foot).Ok);
+        Tick(3);
+        Assert.Contains(_roster.QaPatrolStatus(), line => line.Contains("duty=Foot") && line.Contains("state=bound"));
+        Assert.True(_roster.QaPatrolStop().Ok);
+        Tick(3);
+        Assert.Equal(_natives, PoliceOfficer.Officers.Count);
     }
 
     private sealed class Host : IChapter3CheckpointHost
