@@ -118,6 +118,30 @@ public sealed class PoliceTests : IDisposable
     }
 
     [Fact]
+    public void ASlotThatFailsThreeTimesRetriesWithAFreshCloneAfterThirtyGameMinutes()
+    {
+        using var roster = new OcOfficerRosterService(new Il2CppOcOfficerWorld(_log.Add), "t", _log.Add);
+        // An NPC already answering to the first clone id makes that clone's identity fail.
+        var imposter = new UnityEngine.GameObject("imposter").AddComponent<Il2CppScheduleOne.NPCs.NPC>();
+        imposter.ID = "oc_officer_t_1";
+        Assert.Equal(OcOfficerRequestStatus.Accepted, roster.TryRequest("qa:0", new OcOfficerPosition(0f, 0f, 0f), out var handle));
+        for (var i = 0; i < 100; i++) roster.Update();
+        var failed = roster.Snapshot()[handle];
+        Assert.Equal((OcOfficerSlotState.Failed, 3), (failed.State, failed.Attempts));
+        Assert.Equal(_natives, PoliceOfficer.Officers.Count);
+
+        NetworkSingleton<TimeManager>.Instance.AddMinutes(29);
+        roster.Update();
+        Assert.Equal(OcOfficerSlotState.Failed, roster.Snapshot()[handle].State);
+        NetworkSingleton<TimeManager>.Instance.AddMinutes(1);
+        roster.Update();
+        roster.Update();
+        var retried = roster.Snapshot()[handle];
+        Assert.Equal((OcOfficerSlotState.Active, "oc_officer_t_2"), (retried.State, retried.CloneId));
+        UnityEngine.Object.Destroy(imposter.gameObject);
+    }
+
+    [Fact]
     public void TheCapIsEightUnlessPatrolsRaiseItToTen()
     {
         var here = new OcOfficerPosition(0f, 0f, 0f);
