@@ -44,6 +44,8 @@ public sealed class FishWarehousePersistenceService
     /// </summary>
     public FishWarehouseSaveState? CurrentState { get; private set; }
 
+    internal string? ActiveSaveFolder => _activeSaveFolder();
+
     public bool RequiresSnapshotProtection =>
         _snapshots.HasSnapshot && _lifecycle.Phase != FishWarehouseReplayPhase.Complete;
 
@@ -91,24 +93,30 @@ public sealed class FishWarehousePersistenceService
     }
 
     /// <summary>
-    /// Records how far the replay has come, so a save made during it knows where it stood.
+    /// Records how far the replay has come, so a save made during it knows where it stood. During
+    /// the vanilla load (before the sidecar is applied) the stored state is the base.
     /// </summary>
     public bool TryPersistReplayCheckpoint(FishWarehouseReplayPhase phase)
     {
         var folder = _activeSaveFolder();
-        if (folder is null || CurrentState is null)
+        var current = CurrentState;
+        if (folder is null || (current is null && !_store.TryRead(folder, out current, out _)))
         {
             return false;
         }
 
-        var state = CurrentState with { ReplayCheckpoint = phase };
+        var state = current with { ReplayCheckpoint = phase };
         if (!_store.TryWrite(folder, state, out var reason))
         {
             _log($"Fish Warehouse replay checkpoint {phase} was not written: {reason}");
             return false;
         }
 
-        CurrentState = state;
+        if (CurrentState is not null)
+        {
+            CurrentState = state;
+        }
+
         return true;
     }
 

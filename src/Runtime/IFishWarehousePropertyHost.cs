@@ -9,6 +9,11 @@ public interface IFishWarehousePropertyHost : IFishWarehouseLightingOwnerQa
     bool IsSpawned { get; }
 
     /// <summary>
+    /// The native property while it is taken over, for the replay to load into.
+    /// </summary>
+    Il2CppScheduleOne.Property.Property? NativeProperty { get; }
+
+    /// <summary>
     /// Takes the native property over for the player, with its spawns, employee points and
     /// lighting; a failure leaves nothing half-attached.
     /// </summary>

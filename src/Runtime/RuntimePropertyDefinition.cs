@@ -8,11 +8,17 @@ namespace OrganizedCrime.Runtime;
 /// </summary>
 public sealed record RuntimePropertyDefinition(
     string PropertyCode,
-    FishWarehousePoint NpcSpawnLocal)
+    FishWarehousePoint NpcSpawnLocal,
+    FishWarehouseDockDefinition Dock)
 {
+    /// <summary>
+    /// Employees arrive at the west end by their idle block; delivery vans park at the dock in
+    /// the street frontage east of the player's arrival point.
+    /// </summary>
     public static RuntimePropertyDefinition FishWarehouse { get; } = new(
         "oc_fishwarehouse",
-        new FishWarehousePoint(-12.0f, 0.0f, 0.5f));
+        new FishWarehousePoint(-12.0f, 0.0f, 0.5f),
+        new FishWarehouseDockDefinition("OC_FishWarehouse_Dock", 6.0f, 10.0f, 4.0f, 6.0f, 0.0f));
 
     /// <summary>
     /// The live native property with this code, or null while the world has none.

@@ -44,6 +44,8 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
 
     public bool IsSpawned => _property != null && _property.IsOwned;
 
+    public Il2CppScheduleOne.Property.Property? NativeProperty => IsSpawned ? _property : null;
+
     public bool CanRestoreDeliveries => IsSpawned && IsEmployeeInfrastructureReady;
 
     public bool IsEmployeeInfrastructureReady =>
@@ -81,6 +83,8 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
             }
 
             AttachEmployeeInfrastructure(property, definition);
+            AttachDock(property, definition.Dock);
+            FishWarehouseManagementCanvasPatch.SetTargetProperty(property);
             _lighting = new FishWarehouseLightingHost();
             _lighting.TryActivate(property.transform, FishWarehouseLightingDefinition.Default, Log);
             property.SetOwned();
@@ -110,11 +114,31 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
         infrastructure.EmployeeCapacity = ClampCapacity(ReadTierCapacity());
     }
 
+    private void AttachDock(Il2CppScheduleOne.Property.Property property, FishWarehouseDockDefinition definition)
+    {
+        var holder = new GameObject(definition.Name);
+        holder.transform.SetParent(property.transform, false);
+        holder.transform.localPosition = new Vector3(definition.CenterX, 0f, definition.CenterZ);
+        holder.transform.localRotation = Quaternion.Euler(0f, definition.YawDegrees, 0f);
+        _dock = holder.AddComponent<Il2CppScheduleOne.Property.LoadingDock>();
+        _dock.ParentProperty = property;
+        property.LoadingDocks.Add(_dock);
+    }
+
+    private Il2CppScheduleOne.Property.LoadingDock? _dock;
+
     public bool TryUnload(out string reason)
     {
         reason = string.Empty;
         try
         {
+            FishWarehouseManagementCanvasPatch.SetTargetProperty(null);
+            if (_dock != null)
+            {
+                _property?.LoadingDocks.Remove(_dock);
+                UnityEngine.Object.Destroy(_dock.gameObject);
+            }
+
             _lighting?.Dispose();
             _spawns?.Dispose();
             _infrastructure?.Teardown();
@@ -148,6 +172,7 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
             _infrastructure = null;
             _idlePoints.Clear();
             _homes.Clear();
+            _dock = null;
             if (_managementContainer != null)
             {
                 UnityEngine.Object.Destroy(_managementContainer);
@@ -272,7 +297,8 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
     }
 
     /// <summary>
-    /// Places one employee bed in the home row by the west wall, up to the employee capacity.
+    /// Places one employee bed through the game's build grid in the home row by the west wall, up
+    /// to the employee capacity.
     /// </summary>
     public bool TryPlaceEmployeeHome()
     {
@@ -289,30 +315,35 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
             return false;
         }
 
-        var home = new GameObject($"OC_FishWarehouse_EmployeeHome_{_homes.Count:00}");
-        home.transform.SetParent(_property.transform, false);
-        home.transform.localPosition = new Vector3(HomeRowStartX + (HomeSpacing * _homes.Count), 0f, HomeRowZ);
-        var bed = home.AddComponent<BedItem>();
-        bed.ParentProperty = _property;
-        _property.BuildableItems.Add(bed);
+        var spot = _property.transform.TransformPoint(new Vector3(HomeRowStartX + (HomeSpacing * _homes.Count), 0f, HomeRowZ));
+        if (Il2CppScheduleOne.EntityFramework.GridPlacement.TryPlace(_property, "bed", spot) is not BedItem bed)
+        {
+            Log("Fish Warehouse employee home refused: the build grid did not take the bed.");
+            return false;
+        }
+
         _homes.Add(bed);
         Log($"Fish Warehouse employee home placed: homes={_homes.Count}.");
         return true;
     }
 
     /// <summary>
-    /// The management canvas hangs its world-space UI for a property under that property's
-    /// container; the runtime property has none of its own, so one is made when it is missing.
+    /// The management clipboard hangs its world-space UI for a property under that property's
+    /// container; the runtime warehouse has none of its own, so one is made when the clipboard is
+    /// open on it.
     /// </summary>
     public void EnsureManagementWorldspaceUiContainerForOpenCanvas()
     {
-        if (_property == null || _managementContainer != null)
+        var clipboard = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Management.ManagementClipboard>.Instance;
+        if (_property == null || clipboard == null || !clipboard.IsOpen || clipboard.CurrentProperty != _property
+            || _property.WorldspaceUIContainer != null)
         {
             return;
         }
 
         _managementContainer = new GameObject(ManagementContainerName);
         _managementContainer.transform.SetParent(_property.transform, false);
+        _property.WorldspaceUIContainer = _managementContainer.transform;
     }
 
     private GameObject? _managementContainer;

@@ -64,37 +64,94 @@ public class FishWarehouseTests : IDisposable
 }
 
 /// <summary>
-/// The warehouse runtime joined as WarehouseModule joins it (property host, readiness, employee
-/// home placement, lamp QA through the host, Chapter 3's capacity applier) on the game stand-in.
+/// The warehouse joined as WarehouseModule joins it (patches, property host, runtime service,
+/// sidecar persistence, capture, replay operations and service, Chapter 3's capacity applier) on
+/// the game stand-in, with the lifecycle steps run in LifecycleTables' order.
 /// </summary>
 [Collection("World")]
 public sealed class FishWarehouseWorldTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("oc-fish-").FullName;
+    private readonly string _save;
     private readonly List<string> _log = new();
+    private readonly HarmonyLib.Harmony _harmony = new("oc.tests.fish");
     private readonly RuntimePropertyHost _host = new();
     private readonly FishWarehouseRuntimeService _runtime;
+    private readonly FishWarehousePersistenceService _persistence;
+    private readonly FishWarehousePropertyCaptureService _capture;
+    private readonly FishWarehousePersistenceReplayService _replay;
     private readonly Chapter3WarehouseCapacityApplier _capacity;
     private int _tier = 12;
 
     public FishWarehouseWorldTests()
     {
         OrganizedCrimeLog.Receipt = _log.Add;
-        _host.EmployeeCapacitySource = new FishWarehouseEmployeeCapacitySource(() => _tier, () => 0);
+        _save = Path.Combine(_root, "Saves", "76561190000000003", "SaveGame_1");
+        Directory.CreateDirectory(_save);
+        FishWarehouseManagementCanvasPatch.Apply(_harmony);
+        FishWarehouseNativeGridPlacementPatches.Apply(_harmony);
+        FishWarehouseDockOccupantRefreshPatch.Apply(_harmony);
+        FishWarehouseDeliveryRestorePatch.Apply(_harmony, () => _host.CanRestoreDeliveries, _log.Add);
         _runtime = new FishWarehouseRuntimeService(_host, RuntimePropertyReadiness.IsFishWarehouseReady, _host.TryPlaceEmployeeHome, _log.Add, _host);
+        var snapshots = new FishWarehousePropertySnapshotStore();
+        FishWarehousePropertyCaptureService? capture = null;
+        var lifecycle = new FishWarehouseReplayLifecycle(checkpoint =>
+            capture?.GetRecoveryPrerequisites(checkpoint) ?? new FishWarehouseCaptureRecoveryPrerequisites(false, false, false, false));
+        _persistence = new FishWarehousePersistenceService(new FishWarehouseSaveStore(), () => _save,
+            _runtime.CaptureSaveState, _runtime.ApplyLoadedSaveState, _log.Add, snapshots, lifecycle);
+        _capture = capture = new FishWarehousePropertyCaptureService(snapshots, new FishWarehouseNativePropertySnapshotInspector(), _persistence, lifecycle, _log.Add);
+        _host.EmployeeCapacitySource = new FishWarehouseEmployeeCapacitySource(() => _tier, () => _capture.CapturedEmployeeRecords.Count);
         _capacity = new Chapter3WarehouseCapacityApplier(_host);
-        var save = Path.Combine(_root, "Saves", "76561190000000003", "SaveGame_1");
-        Directory.CreateDirectory(save);
-        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(save);
-        _runtime.Update();
+        var operations = new FishWarehousePersistenceReplayOperations(_host, _runtime, _persistence, _capture, _log.Add);
+        _replay = new FishWarehousePersistenceReplayService(lifecycle, () => _save, _capture.TryRecoverAtLoadComplete,
+            _persistence.HandleLoadComplete, () => _persistence.CurrentState, operations, _persistence.TryPersistReplayCheckpoint,
+            resetLifecycle: () =>
+            {
+                _capture.ResetRuntimeReferences();
+                operations.ResetRuntimeReferences();
+                _persistence.PrimeStateForLoad();
+            },
+            resetDeliveryRestoreState: FishWarehouseDeliveryRestorePatch.Reset,
+            prepareRuntimeForLoad: () => _runtime.PrepareForLoad(),
+            log: _log.Add);
+        FishWarehousePropertyLoadCapturePatch.Apply(_harmony, () => true, () => _save, _capture, _log.Add);
+        FishWarehouseNativePropertyWriteGuardPatch.Apply(_harmony, () => true, () => _capture.IsDegraded);
+        Load();
     }
 
     public void Dispose()
     {
         OrganizedCrimeLog.Receipt = _ => { };
         _runtime.PrepareForLoad();
+        FishWarehouseManagementCanvasPatch.SetTargetProperty(null);
+        FishWarehouseDeliveryRestorePatch.Reset();
+        FishWarehousePropertyLoadCapturePatch.Reset();
+        FishWarehouseNativePropertyWriteGuardPatch.Reset();
+        _harmony.UnpatchAll("oc.tests.fish");
         Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance?.ExitToMenu();
         Directory.Delete(_root, true);
+    }
+
+    /// <summary>pre-load/fish-warehouse, the game's load, load-complete/fish-warehouse, one frame.</summary>
+    private void Load()
+    {
+        _replay.PrepareForLoad();
+        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(_save);
+        _replay.HandleLoadComplete();
+        Frame();
+    }
+
+    private void Save()
+    {
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance.Save();
+        FishWarehousePersistenceReplayService.RunIfAuthoritativeHost(true, _persistence.HandleSaveComplete);
+    }
+
+    /// <summary>WarehouseUpdate then ReplayUpdate, as the host's frame runs them.</summary>
+    private void Frame()
+    {
+        _runtime.Update();
+        _replay.Update();
     }
 
     private static Il2CppScheduleOne.Property.Property Native =>
