@@ -8,6 +8,7 @@ namespace OrganizedCrime.Runtime;
 /// </summary>
 public sealed class Release1ChiefComposition : IDisposable
 {
+    private const string ChiefMissionKey = "release1.chief-campbell";
     private readonly object?[] _owned;
 
     public Release1ChiefComposition(
@@ -32,7 +33,8 @@ public sealed class Release1ChiefComposition : IDisposable
     {
         Service = new Release1ChiefService(
             world, observer, ledgerReader, ledgerWiper, epochReader, log, readCovePriorJobs, checkpointWorld,
-            chapterDayForAbsoluteDay, currentHost, wantedReader, curfewReader, wantedWriter, forcedWantedDispatch, pursuitHold);
+            chapterDayForAbsoluteDay, currentHost, wantedReader, curfewReader, wantedWriter, forcedWantedDispatch, pursuitHold,
+            (kind, receipt) => story?.CreateCommand(ChiefMissionKey, kind, receipt) is { } command && story.TryExecute(command).Accepted);
         SweepPresentation = mode == Release1PresentationMode.Native ? chiefNative : null;
         _owned = new object?[] { wantedReader, curfewReader, wantedWriter, forcedWantedDispatch, pursuitHold };
     }
