@@ -14,25 +14,38 @@ public class ChiefTests : IDisposable
     private readonly LocalPressureChiefObserver _observer = new();
     private readonly Dictionary<string, LocalPressureTier> _heat = new();
     private readonly List<string> _wiped = new();
-    private readonly List<(Release1TransitionKind, string)> _receipts = new();
+    private readonly Phone _phone = new();
     private int _jobs;
 
     public ChiefTests() => _world.Folder = _save;
 
     public void Dispose() => Directory.Delete(_save, true);
 
+    /// <summary>The Chief as Release1Module.BuildChief composes him, with no story (so no receipts) and a fake phone.</summary>
     private Release1ChiefService Build()
     {
         _observer.ResetForEpoch(Guid.Empty, 1);
-        var service = new Release1ChiefService(
-            _world, _observer,
+        var chief = new Release1ChiefComposition(
+            null!,
+            _world,
+            _observer,
             new Release1ChiefLedgerReader(id => _heat.TryGetValue(id, out var t) ? LocalPressureState.Empty(id) with { Heat = LocalPressureRules.FloorOf(t) } : null),
             new Release1ChiefLedgerWiper(id => { _wiped.Add(id); return true; }),
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
-            _ => { }, () => _jobs, _law, day => day, () => true, _law, _law, _law, _law, _law,
-            (kind, receipt) => { _receipts.Add((kind, receipt)); return true; });
-        service.Update();
-        return service;
+            Release1PresentationMode.Native,
+            _phone,
+            _ => { },
+            readCovePriorJobs: () => _jobs,
+            checkpointWorld: _law,
+            chapterDayForAbsoluteDay: day => day,
+            currentHost: () => true,
+            wantedReader: _law,
+            curfewReader: _law,
+            wantedWriter: _law,
+            forcedWantedDispatch: _law,
+            pursuitHold: _law);
+        chief.Update();
+        return chief.Service;
     }
 
     private void Heat(LocalPressureTier from, LocalPressureTier to) =>
@@ -59,14 +72,13 @@ public class ChiefTests : IDisposable
         _world.Cash = 20000;
         Assert.Equal(Release1ChiefPaymentStatus.Unaffordable, chief.TryPayDemand(out _));
         Assert.Equal(Release1ChiefState.DemandOpen, chief.Record.State);
+        // The player pays from the Chief's phone decision.
         _world.Cash = 40000;
-        Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryPayDemand(out _));
+        Assert.Equal(new[] { "Pay $35000", "Decline" }, _phone.Decision!.Options.Select(o => o.Label));
+        _phone.Decision.Options[0].OnChosen();
         Assert.Equal((Release1ChiefState.Settled, 5000f), (chief.Record.State, _world.Cash));
         Assert.Equal(new[] { "host" }, _wiped);
-        var (kind, receipt) = Assert.Single(_receipts);
-        Assert.Equal(Release1TransitionKind.ChiefPaymentAccepted, kind);
-        Assert.StartsWith("chief-campbell-cash-native-v1-r3-", receipt);
-        Assert.Equal(new[] { receipt }, chief.Record.AcceptedLogicalCorrelations);
+        Assert.Contains(_phone.Messages, m => m.StartsWith("collection is due: $25000"));
     }
 
     [Fact]
@@ -137,6 +149,23 @@ public class ChiefTests : IDisposable
         Assert.Null(chief.Record);
         chief.Update();
         Assert.Equal((Release1ChiefState.Declined, 1), (chief.Record!.State, chief.Record.DeclineRepliesSent));
+    }
+
+    internal sealed class Phone : IRelease1NativePresentation
+    {
+        public readonly List<string> Messages = new();
+        public Release1LabeledDecision? Decision;
+
+        public void OnPreLoad() { }
+        public void OnSaveStart() { }
+        public Release1NativePresentationStatus TryEnsureContact() => Release1NativePresentationStatus.Succeeded;
+        public Release1NativePresentationStatus TrySendMessage(string text) { Messages.Add(text); return Release1NativePresentationStatus.Succeeded; }
+        public Release1NativePresentationStatus TryClearDecision() { Decision = null; return Release1NativePresentationStatus.Succeeded; }
+        public Release1NativePresentationStatus TrySetLabeledDecision(Release1LabeledDecision decision) { Decision = decision; return Release1NativePresentationStatus.Succeeded; }
+        public Release1NativePresentationStatus TryReadDecision(out Release1ObservedDecision? decision) { decision = null; return Release1NativePresentationStatus.Missing; }
+        public Release1NativePresentationStatus TryReadQuest(string questId, out Release1ObservedQuest? quest) { quest = null; return Release1NativePresentationStatus.Missing; }
+        public Release1NativePresentationStatus TryEndQuest(string questId) => Release1NativePresentationStatus.Missing;
+        public Release1NativePresentationStatus TryApplyQuest(Release1DesiredQuest quest) => Release1NativePresentationStatus.Missing;
     }
 
     internal sealed class World : IChiefWorld
@@ -252,10 +281,11 @@ public sealed class ChiefWorldTests : IDisposable
         var highway = Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation.HighwayCheckpoint;
         _checkpoints.SetCheckpointEnabled(highway, true, 1);
         var law = new ChiefTests.Law();
-        var chief = new Release1ChiefService(
-            _world, null, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
+        var chief = new Release1ChiefComposition(
+            null!, _world, null, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
-            _ => { }, () => 3, new S1ApiRelease1ProtectionCheckpointWorld(), day => day, () => true, law, law, law, law, law);
+            Release1PresentationMode.ImguiFallback, null, _ => { }, () => 3, new S1ApiRelease1ProtectionCheckpointWorld(),
+            day => day, () => true, law, law, law, law, law).Service;
         _world.Minutes = 3 * 1440;
         chief.Update();
         Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryBuyProtection(out _));
@@ -291,12 +321,13 @@ public sealed class ChiefWorldTests : IDisposable
         var heat = law.LocalPressureRuntime.Service;
         heat.PumpReadiness();
         // The law readers and the dispatch as Release1Module.BuildChief hands them over.
-        var chief = new Release1ChiefService(
-            _world, law.ChiefObserver, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
+        using var composition = new Release1ChiefComposition(
+            null!, _world, law.ChiefObserver, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = heat.SessionEpoch; l = heat.LoadEpoch; return heat.Phase == LocalPressureRuntimePhase.Active; }),
-            log.Add, () => 0, null, day => day, () => true,
+            Release1PresentationMode.ImguiFallback, null, log.Add, () => 0, null, day => day, () => true,
             new S1ApiChapter3PlayerExposureReader(log.Add), new S1ApiChapter3CurfewReader(log.Add), new S1ApiChapter3WantedWriter(log.Add),
             new Chapter3ForcedWantedDispatch(law.HostAdapter!, law.LawResponseAdapter, log.Add), new S1ApiChapter3PursuitHold(log.Add));
+        var chief = composition.Service;
         var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
         player.CurrentProperty = null;
         var station = Il2CppScheduleOne.Map.PoliceStation.GetClosestPoliceStation(player.transform.position);

@@ -34,7 +34,8 @@ public sealed class Release1ChiefComposition : IDisposable
         Service = new Release1ChiefService(
             world, observer, ledgerReader, ledgerWiper, epochReader, log, readCovePriorJobs, checkpointWorld,
             chapterDayForAbsoluteDay, currentHost, wantedReader, curfewReader, wantedWriter, forcedWantedDispatch, pursuitHold,
-            (kind, receipt) => story?.CreateCommand(ChiefMissionKey, kind, receipt) is { } command && story.TryExecute(command).Accepted);
+            (kind, receipt) => story?.CreateCommand(ChiefMissionKey, kind, receipt) is { } command && story.TryExecute(command).Accepted,
+            mode == Release1PresentationMode.Native ? chiefNative : null);
         SweepPresentation = mode == Release1PresentationMode.Native ? chiefNative : null;
         _owned = new object?[] { wantedReader, curfewReader, wantedWriter, forcedWantedDispatch, pursuitHold };
     }
@@ -45,13 +46,21 @@ public sealed class Release1ChiefComposition : IDisposable
 
     public void Update() => Service.Update();
 
-    public void OnSaveStart() => Service.OnSaveStart();
+    public void OnSaveStart()
+    {
+        Service.OnSaveStart();
+        SweepPresentation?.OnSaveStart();
+    }
 
     public void OnSaveComplete()
     {
     }
 
-    public void OnPreLoad() => Service.OnPreLoad();
+    public void OnPreLoad()
+    {
+        Service.OnPreLoad();
+        SweepPresentation?.OnPreLoad();
+    }
 
     /// <summary>The ledger is read on the next host frame, once the loaded save's host context is ready.</summary>
     public void OnLoadComplete()

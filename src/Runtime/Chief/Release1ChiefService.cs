@@ -40,6 +40,9 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     private readonly IChapter3ForcedWantedDispatch _dispatch;
     private readonly IChapter3PursuitHold _pursuit;
     private readonly Func<Release1TransitionKind, string, bool>? _recordReceipt;
+    private readonly IRelease1NativePresentation? _native;
+    private readonly Queue<string> _outbox = new();
+    private string? _shownDecision;
     private string? _playerId;
     private string? _saveFolder;
     private bool _dirty;
@@ -63,7 +66,8 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         IChapter3WantedWriter? wantedWriter,
         IChapter3ForcedWantedDispatch forcedWantedDispatch,
         IChapter3PursuitHold pursuitHold,
-        Func<Release1TransitionKind, string, bool>? recordReceipt = null)
+        Func<Release1TransitionKind, string, bool>? recordReceipt = null,
+        IRelease1NativePresentation? native = null)
     {
         _world = world ?? throw new ArgumentNullException(nameof(world));
         _observer = observer;
@@ -81,6 +85,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         _dispatch = forcedWantedDispatch;
         _pursuit = pursuitHold;
         _recordReceipt = recordReceipt;
+        _native = native;
     }
 
     /// <summary>Null until a save's ledger is loaded on the host.</summary>
@@ -147,6 +152,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         KeepCheckpointsForCover(today);
         Apply(Release1ChiefLedger.WarnForcedWanted(Record, now));
         RunForcedWanted(now);
+        Present(today);
     }
 
     /// <summary>Pays the open demand at its round's price; a payment that fails goes back to the open demand.</summary>
@@ -443,7 +449,55 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     private void Say(string line)
     {
         Lines.Add(line);
+        _outbox.Enqueue(line);
         _log("Chief Campbell: " + line);
+    }
+
+    /// <summary>
+    /// Sends the Chief's pending lines from his phone contact and keeps one decision on offer: pay
+    /// or decline an open demand, or buy a week of cover once offered and affordable to bank.
+    /// A line or decision the phone is not ready for is tried again next frame.
+    /// </summary>
+    private void Present(int today)
+    {
+        if (_native is null || _native.TryEnsureContact() != Release1NativePresentationStatus.Succeeded)
+            return;
+        while (_outbox.Count > 0 && _native.TrySendMessage(Release1PlayerCopy.Normalize(_outbox.Peek())) == Release1NativePresentationStatus.Succeeded)
+            _outbox.Dequeue();
+        Release1LabeledDecision? desired = DesiredDecision(today);
+        if (desired?.Id == _shownDecision)
+            return;
+        var status = desired is null ? _native.TryClearDecision() : _native.TrySetLabeledDecision(desired);
+        if (status == Release1NativePresentationStatus.Succeeded)
+            _shownDecision = desired?.Id;
+    }
+
+    private Release1LabeledDecision? DesiredDecision(int today)
+    {
+        Release1ChiefRecord record = Record!;
+        if (record.State == Release1ChiefState.DemandOpen)
+        {
+            int price = Release1ChiefDemandLadder.For(record.DemandRound);
+            return new Release1LabeledDecision(
+                $"chief-demand-r{record.DemandRound}",
+                $"Chief Campbell wants ${price}.",
+                new[]
+                {
+                    new Release1LabeledDecisionOption($"Pay ${price}", () => TryPayDemand(out _)),
+                    new Release1LabeledDecisionOption("Decline", () => TryDecline(out _)),
+                });
+        }
+
+        if (record.ProtectionOffered && !Release1ChiefLedger.IsUnpaid(record) &&
+            Release1ChiefLedger.ProtectionRoom(record, today) >= Release1ChiefProtection.CoverDaysPerPurchase)
+        {
+            return new Release1LabeledDecision(
+                $"chief-protection-{record.ProtectedUntilDay?.ToString() ?? "none"}",
+                "Chief Campbell offers a week of looking the other way.",
+                new[] { new Release1LabeledDecisionOption($"Buy a week (${Release1ChiefProtection.ProtectionWeeklyPrice})", () => TryBuyProtection(out _)) });
+        }
+
+        return null;
     }
 
     private static Release1ChiefPaymentStatus Refuse(Release1ChiefPaymentStatus status, string text, out string reason)
