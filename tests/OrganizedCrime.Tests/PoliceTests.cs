@@ -194,6 +194,23 @@ public sealed class PoliceTests : IDisposable
     }
 
     [Fact]
+    public void QaCheckpointSpotHereIsStaffedAndCleared()
+    {
+        var here = _checkpoints.QaSpotHere("here");
+        Assert.True(here.Ok, here.Message);
+        Assert.StartsWith("new Chapter3CheckpointSpot(\"here\", 0.00f, 1.60f, 0.00f, 0.00f),", here.Message);
+        Assert.False(_checkpoints.QaSpawnTest("nowhere").Ok);
+        Play(10);
+        var test = Assert.Single(_checkpoints.Snapshot().Tests);
+        Assert.All(test.Officers, officer => Assert.Equal(Chapter3BindState.Bound, officer.BindState));
+        Assert.Contains(_checkpoints.QaStatus(), line => line.Contains("here") && line.Contains("2 bound"));
+        Assert.True(_checkpoints.QaClearTests().Ok);
+        Play(3);
+        Assert.Empty(_checkpoints.Snapshot().Tests);
+        Assert.Equal(_natives, PoliceOfficer.Officers.Count);
+    }
+
+    [Fact]
     public void AutomaticPatrolsFollowTheTierAndQaPatrolsWalkFromThePlayer()
     {
         var tier = LocalPressureTier.Critical;
