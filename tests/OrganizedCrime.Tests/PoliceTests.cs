@@ -187,7 +187,9 @@ public sealed class PoliceTests : IDisposable
             Assert.True(post != western && post.AssignedNPCs.Contains(Clone(s)));
         });
 
-        _heat["host"] = LocalPressureTier.Quiet;
+        // Bought protection takes the checkpoint down although the heat stays Watched.
+        Assert.True(_chief.QaProtectionOffer().Ok);
+        Assert.Equal(Release1ChiefPaymentStatus.Paid, _chief.TryBuyProtection(out _));
         Play(3);
         Assert.Empty(_checkpoints.Snapshot().Managed);
         Assert.Empty(_roster.Snapshot());
