@@ -113,6 +113,9 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         _playerId = null;
         _saveFolder = null;
         _dirty = false;
+        // The phone is reset with the load, so lines and the decision are sent afresh for the next save.
+        _outbox.Clear();
+        _shownDecision = null;
     }
 
     internal void OnSaveStart()
