@@ -125,8 +125,6 @@ internal static class FishWarehouseDeliveryRestorePatch
             prefix: new HarmonyMethod(typeof(FishWarehouseDeliveryRestorePatch), nameof(Prefix)));
     }
 
-    public static int HeldCount => Held.Count;
-
     /// <summary>
     /// Restores every held delivery now; one that is held again (the property still cannot
     /// receive it) makes the flush unsuccessful.
@@ -155,11 +153,13 @@ internal static class FishWarehouseDeliveryRestorePatch
         return new FishWarehouseDeliveryRestoreFlushResult(Held.Count == 0, released, Held.Count == 0 ? null : "the warehouse cannot receive deliveries yet.");
     }
 
+    /// <summary>
+    /// Drops what is held from the last load. It runs before every load as well as at teardown,
+    /// so the readiness check stays in place until the next Apply replaces it.
+    /// </summary>
     public static void Reset()
     {
         Held.Clear();
-        _isReady = null;
-        _log = null;
     }
 
     private static bool Prefix(DeliveryInstance delivery)

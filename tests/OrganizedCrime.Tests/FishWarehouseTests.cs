@@ -249,4 +249,129 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Assert.True(_runtime.ToggleDeveloperLifecycle());
         Assert.Equal(RuntimePropertyLifecycleState.Unavailable, _runtime.State);
     }
+
+    private string NativeRecord => Path.Combine(_save, "Properties", RuntimePropertyDefinition.FishWarehouse.PropertyCode + ".json");
+
+    /// <summary>An owned warehouse with a bed, one employee of each kind and a delivery on its way, saved.</summary>
+    private void SaveStaffedWarehouse()
+    {
+        _runtime.TryAcquireForStory();
+        Assert.True(_runtime.TryPlaceEmployeeHome());
+        var bed = Native.BuildableItems[0];
+        var kinds = new[] { "BotanistData", "ChemistData", "CleanerData", "PackagerData" };
+        for (var i = 0; i < kinds.Length; i++)
+        {
+            var employee = Il2CppScheduleOne.Employees.Employee.Spawn(Native, kinds[i], $"00000000-0000-0000-0000-00000000000{i}", "Staff" + i);
+            employee.Bed = i == 0 ? (Il2CppScheduleOne.ObjectScripts.BedItem)bed : null!;
+        }
+
+        Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries.Add(
+            new Il2CppScheduleOne.Delivery.DeliveryInstance { DeliveryID = "d1", DestinationCode = RuntimePropertyDefinition.FishWarehouse.PropertyCode });
+        Save();
+    }
+
+    private List<FishWarehouseReplayPhase> RunReplay()
+    {
+        var phases = new List<FishWarehouseReplayPhase>();
+        for (var frame = 0; frame < 20 && !phases.Contains(FishWarehouseReplayPhase.Complete); frame++)
+        {
+            Frame();
+            Assert.True(new FishWarehouseSaveStore().TryRead(_save, out var state, out _));
+            if (phases.LastOrDefault() != state.ReplayCheckpoint)
+            {
+                phases.Add(state.ReplayCheckpoint);
+            }
+        }
+
+        return phases;
+    }
+
+    [Fact]
+    public void ALoadedWarehouseIsCapturedAndReplayedThroughEveryPhase()
+    {
+        SaveStaffedWarehouse();
+        Load();
+
+        Assert.Equal(FishWarehousePropertyCaptureState.Captured, _capture.State);
+        Assert.Empty(Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries);
+        Assert.Equal(
+            new[] { FishWarehouseReplayPhase.ObjectsReplayed, FishWarehouseReplayPhase.NavigationReady, FishWarehouseReplayPhase.EmployeesReplayed,
+                FishWarehouseReplayPhase.DeliveriesReleased, FishWarehouseReplayPhase.Complete },
+            RunReplay().SkipWhile(phase => phase < FishWarehouseReplayPhase.ObjectsReplayed));
+
+        Assert.Equal(new[] { "Botanist", "Chemist", "Cleaner", "Packager" },
+            Native.Employees.ToArray().Select(npc => npc.GetType().Name));
+        Assert.Equal("bed", Native.BuildableItems.ToArray().Single().ItemID);
+        Assert.Same(Native.BuildableItems[0], ((Il2CppScheduleOne.Employees.Employee)Native.Employees[0]).Bed);
+        Assert.Equal("d1", Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries.Single().DeliveryID);
+        Assert.False(_replay.RequiresSnapshotProtection);
+    }
+
+    [Fact]
+    public void TheStaffReturnBannerCountsEmployeesInAndGoesAway()
+    {
+        SaveStaffedWarehouse();
+        Load();
+        var hud = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.UI.HUD>.Instance;
+        var shown = new List<string>();
+        for (var frame = 0; frame < 20; frame++)
+        {
+            Frame();
+            if (hud.bannerVisible && !shown.Contains(hud.bannerText))
+            {
+                shown.Add(hud.bannerText);
+            }
+        }
+
+        Assert.Equal(new[] { 1, 2, 3 }.Select(n => $"Organized Crime: warehouse employees loading ({n}/4)"), shown);
+        Assert.False(hud.bannerVisible);
+    }
+
+    [Fact]
+    public void ADegradedCaptureKeepsTheNativeRecordFromBeingOverwritten()
+    {
+        SaveStaffedWarehouse();
+        File.WriteAllText(NativeRecord, "{\"PropertyCode\":\"oc_fishwarehouse\",\"Objects\":[{}]}");
+        Load();
+        Assert.Equal(FishWarehousePropertyCaptureState.Protected, _capture.State);
+        Assert.True(_capture.IsDegraded);
+
+        Save();
+
+        Assert.Equal("{\"PropertyCode\":\"oc_fishwarehouse\",\"Objects\":[{}]}", File.ReadAllText(NativeRecord));
+        Assert.True(File.Exists(Path.Combine(_save, "OrganizedCrime", FishWarehousePropertyCaptureService.ProtectedCopyFileName)));
+    }
+
+    [Fact]
+    public void AVanWithCargoKeepsItsPlaceAtTheWarehouseDock()
+    {
+        _runtime.TryAcquireForStory();
+        var dock = Native.LoadingDocks[0];
+        var van = new UnityEngine.GameObject("Van").AddComponent<Il2CppScheduleOne.Vehicles.LandVehicle>();
+        van.Storage = van.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
+        van.Storage.SetSlotCount(2);
+        van.transform.position = dock.transform.position + new UnityEngine.Vector3(20f, 0f, 0f);
+        dock.DynamicOccupant = van;
+
+        Il2CppScheduleOne.Property.LoadingDock.RefreshAll();
+        Assert.Null(dock.DynamicOccupant);
+
+        van.Storage.InsertItem(Il2CppScheduleOne.Registry.GetItem("cash").GetDefaultInstance(1));
+        dock.DynamicOccupant = van;
+        Il2CppScheduleOne.Property.LoadingDock.RefreshAll();
+        Assert.Same(van, dock.DynamicOccupant);
+    }
+
+    [Fact]
+    public void TheClipboardOpensOnTheWarehouseAndGetsItsUiContainer()
+    {
+        _runtime.TryAcquireForStory();
+        StandAt(-13f, 0f, -3f);
+        var clipboard = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Management.ManagementClipboard>.Instance;
+        clipboard.Open();
+        Assert.Same(Native, clipboard.CurrentProperty);
+
+        _host.EnsureManagementWorldspaceUiContainerForOpenCanvas();
+        Assert.NotNull(Native.WorldspaceUIContainer);
+    }
 }
