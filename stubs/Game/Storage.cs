@@ -12,6 +12,9 @@ public class StorageEntity : MonoBehaviour
     public bool HasChanged;
     public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new();
 
+    /// <summary>Raised when the player closes the storage's menu; the host invokes it.</summary>
+    public UnityEngine.Events.UnityEvent onClosed = new();
+
     /// <summary>Sets the slot count (existing slots keep their contents).</summary>
     public void SetSlotCount(int count)
     {

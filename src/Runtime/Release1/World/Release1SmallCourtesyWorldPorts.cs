@@ -77,3 +77,10 @@ public interface IHoldRoomWorld {
 /// </summary>
 public interface IProductionActivityMissionWorld : IGameTimeWorld, IProductionActivityWorld {
 }
+
+/// <summary>
+/// The dead-drop world a Release 1 delivery mission runs on: the same clock, catalog, slot,
+/// staging and close reads as Chapter 3's deliveries.
+/// </summary>
+public interface IDeliveryMissionWorld : IChapter3DeliveryWorld {
+}
