@@ -96,3 +96,48 @@ public sealed record Release1TheEnvelopeClosetPlan(
         return true;
     }
 }
+
+/// <summary>
+/// The cash read from one closet's slots; Readable is false when any of its cash reads failed.
+/// </summary>
+public sealed record Release1TheEnvelopeClosetCash(
+    string ClosetGuid,
+    bool Readable,
+    IReadOnlyList<Release1TheEnvelopeCashSlot> Slots);
+
+/// <summary>
+/// Whether the cash for a payment sits in exactly one readable closet of a ready hold room, and
+/// whether it covers the amount. Cash found in several closets is Spread, so a plan never draws
+/// from two closets.
+/// </summary>
+public static class Release1TheEnvelopeClosetClassifier
+{
+    public static Release1TheEnvelopeClosetObservation Classify(
+        Release1HoldRoomSnapshot? room,
+        IReadOnlyList<Release1TheEnvelopeClosetCash> cash,
+        int expectedClosetCount,
+        int amount,
+        out string? holdingClosetGuid,
+        out double total)
+    {
+        holdingClosetGuid = null;
+        total = 0d;
+        if (room is null || room.Readiness != Release1HoldRoomReadiness.Ready
+            || room.Closets.Count != expectedClosetCount)
+            return Release1TheEnvelopeClosetObservation.RoomNotReady;
+        if (cash is null || cash.Count != room.Closets.Count
+            || cash.Any(c => c is null || !c.Readable
+                || !room.Closets.Any(closet => string.Equals(closet.ClosetGuid, c.ClosetGuid, StringComparison.Ordinal))))
+            return Release1TheEnvelopeClosetObservation.ClosetUnreadable;
+        var holding = cash.Where(c => c.Slots.Sum(s => s.Balance) > 0d).ToArray();
+        if (holding.Length == 0)
+            return Release1TheEnvelopeClosetObservation.NoCash;
+        if (holding.Length > 1)
+            return Release1TheEnvelopeClosetObservation.Spread;
+        holdingClosetGuid = holding[0].ClosetGuid;
+        total = holding[0].Slots.Sum(s => s.Balance);
+        return total >= amount
+            ? Release1TheEnvelopeClosetObservation.Sufficient
+            : Release1TheEnvelopeClosetObservation.Shortfall;
+    }
+}

@@ -76,7 +76,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             try
             {
                 System.Collections.Generic.IReadOnlyList<Chapter3DemandStationSnapshot> read;
-                if (world.TryReadWarehouseStations(out read) != Release1SmallCourtesyWorldMutationStatus.Applied || read == null)
+                if (world.TryReadWarehouseStations(out read) != Release1SmallCourtesyWorldReadStatus.Ready || read == null)
                 {
                     HoldDemandLocked("count", "Chapter 3 demand holding: the warehouse stations were unreadable.");
                     return false;
@@ -231,7 +231,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             Chapter3DemandWorldProductInfo info;
             try
             {
-                if (world.TryReadProductInfo(productId, out info) != Release1SmallCourtesyWorldMutationStatus.Applied || info == null)
+                if (world.TryReadProductInfo(productId, out info) != Release1SmallCourtesyWorldReadStatus.Ready || info == null)
                 {
                     HoldDemandIssueLocked(quiet, "product", productId + " would not read.", out message);
                     return false;
@@ -357,7 +357,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             try
             {
                 System.Collections.Generic.IReadOnlyList<Chapter3DemandLockerSlot> read;
-                if (world.TryReadFamilyLockerSlots(out read) != Release1SmallCourtesyWorldMutationStatus.Applied || read == null)
+                if (world.TryReadFamilyLockerSlots(out read) != Release1SmallCourtesyWorldReadStatus.Ready || read == null)
                     return false;
                 slots = Enumerable.ToArray(Enumerable.Where(read, slot => slot != null));
                 return true;
@@ -476,7 +476,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             // A zero credit skips the cash call entirely. On a failed credit the pending removal
             // stays on the demand, so the next poll confirms it on re-read and retries only the
             // credit, never the removal.
-            if (credit > 0 && _ctx.CreditLocked(credit) != Release1SmallCourtesyWorldMutationStatus.Applied)
+            if (credit > 0 && _ctx.CreditLocked(credit) != Chapter3WalletCredit.Credited)
             {
                 HoldDemandHandoverLocked("unpaid", $"Chapter 3 demand {demand.DemandId} holding: ${credit:N0} unpaid; retrying without re-removing the product.");
                 return;

@@ -73,7 +73,7 @@ internal sealed class Chapter3ShutdownFeature
         // After the deadline no window progress is made. Failure then comes only through Fail.
         if(day>job.DeadlineDay)return;
 
-        switch(Release1ConditionWindow.Decide(observed==Chapter3ShutdownObservation.Quiet?Release1WindowObservation.Quiet:Release1WindowObservation.Bad,new Release1WindowProgress(run.QuietSince,run.BreachSince,run.QuietComplete),now,Profile)) {
+        switch(Release1ConditionWindow.Decide(observed==Chapter3ShutdownObservation.Quiet?Release1WindowObservation.Clean:Release1WindowObservation.Breached,new Release1WindowProgress(run.QuietSince,run.BreachSince,run.QuietComplete),now,Profile)) {
           case Release1WindowDecision.OpenWindow:Set(run with{QuietSince=now});_ctx.Log($"Chapter 3 shutdown job {job.JobId}: {run.PropertyName} quiet window started.");return;
           case Release1WindowDecision.RecordBreach:Set(run with{BreachSince=now,BreachObservations=1});_ctx.Log($"Chapter 3 shutdown job {job.JobId}: work observed at {now:0.##}; readable sustained work after 60 minutes fails.");return;
           case Release1WindowDecision.ClearBreach:Set(run with{BreachSince=null,BreachObservations=0});return;

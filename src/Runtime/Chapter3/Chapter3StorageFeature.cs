@@ -115,7 +115,7 @@ internal sealed class Chapter3StorageFeature
             // room read can neither start nor break the hold window. A breach has 60 minutes to
             // heal before the hold elapses.
             switch (Release1ConditionWindow.Decide(
-                observation switch { Release1HoldObservation.Held => Release1WindowObservation.Clean, Release1HoldObservation.Missing => Release1WindowObservation.Breached, _ => Release1WindowObservation.Unreadable },
+                observation switch { Release1HoldObservation.Held => Release1WindowObservation.Clean, Release1HoldObservation.Missing => Release1WindowObservation.Breached, _ => Release1WindowObservation.Unknown },
                 new Release1WindowProgress(run.StowedAt, run.MissingSince, run.Released),
                 now, new Release1WindowProfile(run.HoldMinutes, 60d, Release1WindowHealPolicy.HealBeforeElapse)))
             {
