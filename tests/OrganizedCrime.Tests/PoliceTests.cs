@@ -142,6 +142,19 @@ public sealed class PoliceTests : IDisposable
     }
 
     [Fact]
+    public void ATemplateFaultRebuildsTheTemplateThreeTimesAnHourBeforeItCountsAgainstTheSlot()
+    {
+        // Officers without a dialogue handler copy into clones that fail their awake validation.
+        foreach (var officer in PoliceOfficer.Officers) officer.DialogueHandler = null;
+        Assert.Equal(OcOfficerRequestStatus.Accepted, _roster.TryRequest("qa:0", new OcOfficerPosition(0f, 0f, 0f), out var handle));
+        for (var i = 0; i < 100; i++) _roster.Update();
+        Assert.Equal(3, _log.Count(line => line.Contains("template rebuilt, attempt not counted")));
+        Assert.Contains(_log, line => line.Contains("rebuild cap (3 per game hour) reached"));
+        Assert.Equal((OcOfficerSlotState.Failed, 3), (_roster.Snapshot()[handle].State, _roster.Snapshot()[handle].Attempts));
+        Assert.Equal(_natives, PoliceOfficer.Officers.Count);
+    }
+
+    [Fact]
     public void TheCapIsEightUnlessPatrolsRaiseItToTen()
     {
         var here = new OcOfficerPosition(0f, 0f, 0f);
