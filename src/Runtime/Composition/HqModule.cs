@@ -1,6 +1,5 @@
 using OrganizedCrime.Model;
 using OrganizedCrime.Runtime.Chapter3;
-using OrganizedCrime.Runtime.Integrations.S1;
 
 namespace OrganizedCrime.Runtime.Composition;
 

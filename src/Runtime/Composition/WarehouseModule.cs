@@ -1,9 +1,6 @@
 using System;
-using OrganizedCrime.Story;
 using OrganizedCrime.Persistence;
 using OrganizedCrime.Runtime.Release1.World;
-using OrganizedCrime.Runtime.World;
-using OrganizedCrime.Runtime.Contracts;
 
 namespace OrganizedCrime.Runtime.Composition;
 
