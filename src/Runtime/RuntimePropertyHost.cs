@@ -11,9 +11,9 @@ namespace OrganizedCrime.Runtime;
 
 /// <summary>
 /// Takes over the map's native Fish Warehouse property for the player, and owns the pieces the
-/// mod hangs on it: player spawns, employee spawn and idle points, capacity and the
-/// OC-109 lighting. The lamp QA bodies live in FishWarehouseLampTuningQa and share the
-/// _property/_lighting context held here.
+/// mod hangs on it: player spawns, employee spawn and idle points, capacity, the loading dock, the
+/// OC-109 lighting and the OC-110 garage jambs. The lamp QA bodies live in
+/// FishWarehouseLampTuningQa and share the _property/_lighting context held here.
 /// </summary>
 public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
 {
@@ -23,6 +23,7 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
 
     internal Il2CppScheduleOne.Property.Property? _property;
     internal FishWarehouseLightingHost? _lighting;
+    private FishWarehouseGarageJambHost? _jambs;
     private readonly FishWarehouseLampTuningQa _lampQa;
     private FishWarehousePlayerSpawnHost<Transform>? _spawns;
     private FishWarehousePropertyInfrastructureTarget? _infrastructure;
@@ -87,6 +88,8 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
             FishWarehouseManagementCanvasPatch.SetTargetProperty(property);
             _lighting = new FishWarehouseLightingHost();
             _lighting.TryActivate(property.transform, FishWarehouseLightingDefinition.Default, Log);
+            _jambs = new FishWarehouseGarageJambHost();
+            _jambs.TryActivate(property.transform, FishWarehouseInteriorClosureDefinition.GarageOpening, null!, Log);
             property.SetOwned();
             return true;
         }
@@ -140,6 +143,7 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
             }
 
             _lighting?.Dispose();
+            _jambs?.Dispose();
             _spawns?.Dispose();
             _infrastructure?.Teardown();
             foreach (var home in _homes)
@@ -168,6 +172,7 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
         finally
         {
             _lighting = null;
+            _jambs = null;
             _spawns = null;
             _infrastructure = null;
             _idlePoints.Clear();

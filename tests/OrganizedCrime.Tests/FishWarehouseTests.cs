@@ -173,6 +173,7 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Assert.Equal(new FishWarehouseSaveState(true), _runtime.CaptureSaveState());
         Assert.True(_host.CanRestoreDeliveries);
         Assert.Contains(_log, line => line.StartsWith("OC-109 warehouse lighting enabled: lamps=4", StringComparison.Ordinal));
+        Assert.Contains(_log, line => line.StartsWith("OC-110 garage jambs: count=3", StringComparison.Ordinal));
     }
 
     [Fact]
