@@ -17,6 +17,7 @@ public static class GameConsole
         ["buy"] = "buy <property code>: pay the price online and own the property",
         ["arrest"] = "arrest: the police take the player into custody",
         ["crime"] = "crime [name]: a witness sees the player commit a crime and calls the police",
+        ["close"] = "close <dead drop name>: open that dead drop's storage and close it again",
     };
 
     /// <summary>Runs a built-in command; false when the first word names none.</summary>
@@ -31,6 +32,7 @@ public static class GameConsole
             "interact" => WorldScene.Interact(argument) ? $"interacted with {argument}." : $"nothing named '{argument}' to interact with.",
             "buy" => Buy(argument),
             "arrest" => Player.Local == null ? "no player." : Arrest(Player.Local),
+            "close" => CloseDrop(argument),
             _ => WorldScene.WitnessCallsPolice(argument.Length > 0 ? argument : "Assault") ? "a witness called the police." : "no witness around.",
         }));
         return true;
@@ -49,6 +51,18 @@ public static class GameConsole
             return $"bought {property.PropertyName} for {property.Price}.";
         }
         return $"no property with code '{code}'.";
+    }
+
+    private static string CloseDrop(string name)
+    {
+        foreach (var drop in Economy.DeadDrop.DeadDrops)
+        {
+            if (drop == null || drop.Storage == null || !string.Equals(drop.DeadDropName, name, StringComparison.OrdinalIgnoreCase)) continue;
+            drop.Storage.Open();
+            drop.Storage.Close();
+            return $"opened and closed the dead drop {drop.DeadDropName}.";
+        }
+        return $"no dead drop named '{name}'.";
     }
 
     private static string Arrest(Player player)

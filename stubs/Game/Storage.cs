@@ -11,6 +11,20 @@ public class StorageEntity : MonoBehaviour
     public string StorageEntityName = "Storage";
     public bool HasChanged;
     public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new();
+    public bool IsOpened;
+
+    /// <summary>Fired when the player closes this storage.</summary>
+    public UnityEngine.Events.UnityEvent onClosed = new();
+
+    /// <summary>The player opens the storage to look inside.</summary>
+    public void Open() => IsOpened = true;
+
+    /// <summary>The player closes the storage; <see cref="onClosed"/> fires.</summary>
+    public void Close()
+    {
+        IsOpened = false;
+        onClosed.Invoke();
+    }
 
     /// <summary>Raised when the player closes the storage's menu; the host invokes it.</summary>
     public UnityEngine.Events.UnityEvent onClosed = new();
