@@ -26,9 +26,6 @@ public class StorageEntity : MonoBehaviour
         onClosed.Invoke();
     }
 
-    /// <summary>Raised when the player closes the storage's menu; the host invokes it.</summary>
-    public UnityEngine.Events.UnityEvent onClosed = new();
-
     /// <summary>Sets the slot count (existing slots keep their contents).</summary>
     public void SetSlotCount(int count)
     {
