@@ -140,8 +140,8 @@ public sealed class SyndicateHqDoorObserver : ISyndicateHqDoorSource
         var shells = new List<string>();
         foreach (var door in UnityEngine.Object.FindObjectsOfType<InteractableObject>(false))
         {
-            var shell = FindShell(door.transform);
-            if (door == null || shell is null)
+            var shell = door == null ? null : FindShell(door.transform);
+            if (shell is null)
             {
                 continue;
             }

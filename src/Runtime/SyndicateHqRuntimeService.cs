@@ -34,6 +34,7 @@ public sealed class SyndicateHqRuntimeService
     private string _notice = string.Empty;
     private float _noticeLeft;
     private bool _suspendedForSave;
+    private SyndicateHqVector3 _savedInside;
 
     public SyndicateHqRuntimeService(
         IRelease1StoryHostContext context,
@@ -156,9 +157,11 @@ public sealed class SyndicateHqRuntimeService
             host.LoadEpoch,
             host.PlayerId);
         State = SyndicateHqEntryState.Entering;
-        if (!_interior.TryGetEntrySpawn(out var spawn) || !_transport.TryTeleport(spawn, out var reason))
+        var reason = "the interior is not built.";
+        if (!_interior.TryGetEntrySpawn(out var spawn) || !_transport.TryTeleport(spawn, out reason))
         {
             _return = null;
+            _warn("Syndicate HQ entry failed: " + reason);
             ShowNotice(SyndicateHqEntryState.Faulted, "The HQ could not be entered.");
             return false;
         }
@@ -181,10 +184,11 @@ public sealed class SyndicateHqRuntimeService
 
         State = SyndicateHqEntryState.Exiting;
         var path = ReturnPath(out var target);
-        if (path == SyndicateHqReturnPath.NoSafeReturn || !_transport.TryTeleport(target, out var reason))
+        var reason = "no safe return position was found.";
+        if (path == SyndicateHqReturnPath.NoSafeReturn || !_transport.TryTeleport(target, out reason))
         {
             State = SyndicateHqEntryState.Inside;
-            _warn("Syndicate HQ exit found no safe return position.");
+            _warn("Syndicate HQ exit failed: " + reason);
             return false;
         }
 
@@ -241,8 +245,6 @@ public sealed class SyndicateHqRuntimeService
             _savedInside = inside;
         }
     }
-
-    private SyndicateHqVector3 _savedInside;
 
     public void OnSaveComplete()
     {
