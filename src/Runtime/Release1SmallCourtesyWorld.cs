@@ -15,9 +15,8 @@ public interface IRelease1ProductionWorld
 /// <summary>
 /// The one world object of a composition. It serves the Release 1 missions, the Chief and
 /// Chapter 3 through their own ports, so all of them read and change the world the same way.
-/// Its members already cover Chapter 3's IChapter3World (the wallet and the delivery world), which
-/// joins this list once Chapter 3's interfaces are in the build.
+/// Chapter 3 gets it as its IChapter3World (the wallet and the delivery world).
 /// </summary>
-public interface IRelease1SmallCourtesyWorld : IRelease1ProductionWorld, IChiefWorld
+public interface IRelease1SmallCourtesyWorld : IRelease1ProductionWorld, IChiefWorld, IChapter3World
 {
 }

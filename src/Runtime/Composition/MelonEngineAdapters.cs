@@ -5,6 +5,7 @@ using OrganizedCrime.Model;
 using OrganizedCrime.Persistence;
 using OrganizedCrime.Runtime.Chapter3;
 using OrganizedCrime.Runtime.Platform;
+using OrganizedCrime.Runtime.Release1.Phone;
 using UnityEngine;
 
 namespace OrganizedCrime.Runtime.Composition;
