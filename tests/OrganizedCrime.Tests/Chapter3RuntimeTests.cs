@@ -23,6 +23,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     private readonly Drops _world = new();
     private readonly Chapter3DayClockAdapter _clock;
     private readonly Chapter3RuntimeService _service;
+    private bool _owned;
 
     public Chapter3RuntimeTests()
     {
@@ -38,7 +39,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
             new Chapter3StoryGate(() => null!),
             _clock,
             _log.Add,
-            new Chapter3WarehouseOwnership(() => false));
+            new Chapter3WarehouseOwnership(() => _owned));
         _service.Wallet = new Chapter3Wallet(_world);
         _service.DeadDropWorld = _world;
         Load(context);
@@ -129,6 +130,31 @@ public sealed class Chapter3RuntimeTests : IDisposable
         _service.OnPreLoad();
         Assert.Equal(Chapter3RuntimeRejectReason.None, _service.OnLoadComplete().RejectReason);
         Assert.Equal(saved, State);
+    }
+
+    [Fact]
+    public void WeeklyCutIsBilledPaidWithNellsButtonOrMissedIntoAMakeGoodThatEscalates()
+    {
+        _owned = true;
+        _world.Cash = 100_000f;
+        Assert.True(_service.TryQaStartNow());
+        PassDays(7);
+        var cut = Assert.Single(State.Cuts.Entries);
+        Assert.Equal((Chapter3WeeklyCutTuning.CutAmount, Chapter3WeeklyCutStatus.Due), (cut.Amount, cut.Status));
+
+        Assert.Equal(Chapter3MoneyOutcome.Applied, _service.TryPayCut(cut.WeekIndex).Outcome);
+        Assert.Equal(Chapter3WeeklyCutStatus.Paid, State.Cuts.Entries.Single().Status);
+        Assert.Equal(70_000f, _world.Cash);
+
+        PassDays(7 + Chapter3WeeklyCutTuning.GraceDays + 1);
+        Assert.Equal(Chapter3WeeklyCutStatus.Missed, State.Cuts.Entries.Last().Status);
+        var debt = Assert.Single(State.Ledger.Entries);
+        Assert.Equal(Chapter3WeeklyCutTuning.CutAmount * 125 / 100, debt.Amount);
+        PassDays(Chapter3MakeGoodTuning.DueDays + 1);
+        Assert.Equal(Chapter3MakeGoodStage.WarningDue, State.Ledger.Entries.Single().Stage);
+        Assert.True(_service.QaRecordWarning(debt.Id).Ok);
+        PassDays(Chapter3MakeGoodTuning.WarningToBeatingDays);
+        Assert.Equal(Chapter3MakeGoodStage.BeatingDue, State.Ledger.Entries.Single().Stage);
     }
 
     [Fact]
