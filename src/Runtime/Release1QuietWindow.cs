@@ -46,8 +46,8 @@ public static class Release1QuietWindow
     }
 
     /// <summary>
-    /// Anything other than Clear or Present, including undefined values, is read as Unreadable
-    /// rather than as clean or breached.
+    /// Anything other than Clear or Present, including undefined values, is read as Unknown, which holds
+    /// the window rather than counting as clean or breached.
     /// </summary>
     private static Release1WindowObservation Observe(
         Release1QuietCensusObservation observation)
@@ -56,7 +56,7 @@ public static class Release1QuietWindow
         {
             Release1QuietCensusObservation.Clear => Release1WindowObservation.Clean,
             Release1QuietCensusObservation.Present => Release1WindowObservation.Breached,
-            _ => Release1WindowObservation.Unreadable,
+            _ => Release1WindowObservation.Unknown,
         };
     }
 }

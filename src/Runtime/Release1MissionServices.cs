@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OrganizedCrime.Model;
+using OrganizedCrime.Runtime.Release1.Missions;
+
+namespace OrganizedCrime.Runtime;
+
+/// <summary>What the quiet-area census saw: no production running, production running, or no reading.</summary>
+public enum Release1QuietCensusObservation
+{
+    Clear,
+    Present,
+    Unreadable
+}
+
+/// <summary>What the quiet window asks of Keep the Lights Off on this pass.</summary>
+public enum Release1QuietDecision
+{
+    None,
+    ConfirmClear,
+    ClearBreach,
+    RecordBreach,
+    Complete,
+    FailWindow,
+    Hold
+}
+
+/// <summary>Shared steps of the mission services: the running mission and story commands for it.</summary>
+internal static class Release1MissionSteps
+{
+    public static Release1MissionRecord? Running(Release1StoryState? state, string missionKey)
+    {
+        var index = Release1MissionCatalog.IndexOf(missionKey);
+        var mission = state is null || index < 0 ? null : state.Missions[index];
+        return mission?.State is Release1MissionState.Active or Release1MissionState.MakeGoodActive or Release1MissionState.RecoveryActive
+            ? mission
+            : null;
+    }
+
+    /// <summary>Completes the running stage, or fails it with the failure of its own kind; written to the story file at once.</summary>
+    public static Release1StoryRuntimeCommandResult Finish(Release1StoryRuntimeService story, Release1MissionRecord mission, bool completed)
+    {
+        var kind = completed
+            ? Release1TransitionKind.MissionCompleted
+            : mission.State switch
+            {
+                Release1MissionState.MakeGoodActive => Release1TransitionKind.MakeGoodFailed,
+                Release1MissionState.RecoveryActive => Release1TransitionKind.RecoveryFailed,
+                _ => Release1TransitionKind.RequiredFailure
+            };
+        var command = story.CreateCommand(mission.MissionKey, kind, $"{mission.MissionKey}-{kind}-{mission.Attempt}");
+        return command is null
+            ? new(Release1StoryCommandStatus.Rejected, Release1StoryRuntimeRejectReason.Inactive, null, "Story is not active.")
+            : story.TryExecute(completed ? command with { CompletionTiming = Release1CompletionTiming.OnTime } : command, persistImmediately: true);
+    }
+}
+
+public sealed class Release1KeepTheLightsOffComposition
+{
+    public Release1KeepTheLightsOffComposition(Release1KeepTheLightsOffMissionService service)
+    {
+        Service = service ?? throw new ArgumentNullException(nameof(service));
+    }
+
+    public Release1KeepTheLightsOffMissionService Service { get; }
+}
+
+/// <summary>
+/// Keep the Lights Off: once accepted, no production may run at any owned property for 72 game
+/// hours. The window opens at the first clear reading; production seen running opens a breach,
+/// which heals if the lights go off within the grace and fails the stage if it outlasts it.
+/// </summary>
+public sealed class Release1KeepTheLightsOffMissionService
+{
+    public const string MissionKey = "release1.keep-the-lights-off";
+    public const double WindowGameMinutes = 72d * 60d;
+    private readonly Release1StoryRuntimeService _story;
+    private readonly IRelease1ProductionWorld _world;
+    private readonly Action<string> _log;
+
+    public Release1KeepTheLightsOffMissionService(Release1StoryRuntimeService story, IRelease1ProductionWorld world, Action<string> log)
+    {
+        _story = story ?? throw new ArgumentNullException(nameof(story));
+        _world = world ?? throw new ArgumentNullException(nameof(world));
+        _log = log ?? (_ => { });
+    }
+
+    public OrganizedCrimeTimingReceipts Timing { get; set; } = OrganizedCrimeTimingReceipts.Disabled;
+
+    /// <summary>The last decision of the quiet window, for the owner's production gate proof.</summary>
+    public Release1QuietDecision LastDecision { get; private set; } = Release1QuietDecision.None;
+
+    public void Update() => Timing.Measure("release1.keep-the-lights-off", UpdateCore);
+
+    public void OnPreLoad() => LastDecision = Release1QuietDecision.None;
+
+    private void UpdateCore()
+    {
+        var state = _story.State;
+        var mission = Release1MissionSteps.Running(state, MissionKey);
+        if (mission is null || _world.TryReadCanonicalTotalMinutes(out var now) != Release1SmallCourtesyWorldReadStatus.Ready)
+        {
+            return;
+        }
+
+        var observation = _world.TryReadProductionActivity(out var activity) != Release1SmallCourtesyWorldReadStatus.Ready
+            ? Release1QuietCensusObservation.Unreadable
+            : activity.Properties.Any(property => property.Stations.Any(station => station.Running))
+                ? Release1QuietCensusObservation.Present
+                : Release1QuietCensusObservation.Clear;
+        var progress = state!.KeepTheLightsOffProgress.FirstOrDefault(entry => entry.Attempt == mission.Attempt)
+            ?? new Release1KeepTheLightsOffProgress(mission.Attempt, null, null);
+        LastDecision = Release1QuietWindow.Decide(observation, progress, now, WindowGameMinutes);
+        Release1KeepTheLightsOffProgress? next = LastDecision switch
+        {
+            Release1QuietDecision.ConfirmClear => progress with { ClearConfirmedAtGameMinutes = now },
+            Release1QuietDecision.RecordBreach => progress with { BreachSincePassGameMinutes = now },
+            Release1QuietDecision.ClearBreach => progress with { BreachSincePassGameMinutes = null },
+            _ => null
+        };
+        if (next is not null)
+        {
+            _story.TrySetProgress(Release1MissionDescriptors.KeepTheLightsOffProgress, next);
+        }
+        else if (LastDecision is Release1QuietDecision.Complete or Release1QuietDecision.FailWindow)
+        {
+            var result = Release1MissionSteps.Finish(_story, mission, LastDecision == Release1QuietDecision.Complete);
+            _log($"Keep the Lights Off {(LastDecision == Release1QuietDecision.Complete ? "kept" : "broken")}: {result.Status}.");
+        }
+    }
+}
+
+public sealed class Release1TheEnvelopeComposition
+{
+    public Release1TheEnvelopeComposition(Release1TheEnvelopeMissionService service)
+    {
+        Service = service ?? throw new ArgumentNullException(nameof(service));
+    }
+
+    public Release1TheEnvelopeMissionService Service { get; }
+}
+
+/// <summary>
+/// The Envelope: once accepted, the player leaves the envelope's cash in the HQ hold room's
+/// closets. When the closets hold the amount, the family takes exactly that much, slot by slot,
+/// and the mission is satisfied. Cash left over several closets is noted as spread. The quest
+/// marks the HQ door while the envelope is open.
+/// </summary>
+public sealed class Release1TheEnvelopeMissionService
+{
+    public const string MissionKey = "release1.the-envelope";
+    public const string QuestId = "release1.the-envelope";
+    public const int Amount = 5000;
+    private readonly Release1StoryRuntimeService _story;
+    private readonly IRelease1ProductionWorld _world;
+    private readonly IRelease1NativePresentation? _native;
+    private readonly Func<Release1WorldPoint?> _anchor;
+    private readonly Action<string> _log;
+    private int? _questAttempt;
+
+    public Release1TheEnvelopeMissionService(
+        Release1StoryRuntimeService story,
+        IRelease1ProductionWorld world,
+        IRelease1NativePresentation? native,
+        Func<Release1WorldPoint?> anchor,
+        Action<string> log)
+    {
+        _story = story ?? throw new ArgumentNullException(nameof(story));
+        _world = world ?? throw new ArgumentNullException(nameof(world));
+        _native = native;
+        _anchor = anchor ?? (() => null);
+        _log = log ?? (_ => { });
+    }
+
+    public OrganizedCrimeTimingReceipts Timing { get; set; } = OrganizedCrimeTimingReceipts.Disabled;
+
+    public void Update() => Timing.Measure("release1.the-envelope", UpdateCore);
+
+    public void OnPreLoad() => _questAttempt = null;
+
+    private void UpdateCore()
+    {
+        var state = _story.State;
+        var mission = Release1MissionSteps.Running(state, MissionKey);
+        if (mission is null)
+        {
+            if (_questAttempt is not null && _native?.TryEndQuest(QuestId) == Release1NativePresentationStatus.Succeeded) _questAttempt = null;
+            return;
+        }
+
+        if (_questAttempt != mission.Attempt && _native is not null
+            && _native.TryApplyQuest(new Release1DesiredQuest(QuestId, Release1TheEnvelopeQuest.DisplayTitle,
+                [new Release1DesiredEntry($"Leave ${Amount} in the HQ hold room", Release1DesiredEntryState.Active, _anchor())])) == Release1NativePresentationStatus.Succeeded)
+        {
+            _questAttempt = mission.Attempt;
+        }
+
+        if (_world.TryReadHoldRoom(out var room) != Release1SmallCourtesyWorldReadStatus.Ready || room.Readiness != Release1HoldRoomReadiness.Ready)
+        {
+            return;
+        }
+
+        var cash = new List<(string Closet, int Slot, float Balance)>();
+        foreach (var closet in room.Closets)
+        {
+            for (var slot = 0; slot < closet.SlotCount; slot++)
+            {
+                if (_world.TryReadHoldRoomSlotCashBalance(closet.ClosetGuid, slot, out var balance) == Release1SmallCourtesyWorldReadStatus.Ready && balance > 0f)
+                {
+                    cash.Add((closet.ClosetGuid, slot, balance));
+                }
+            }
+        }
+
+        if (cash.Select(entry => entry.Closet).Distinct(StringComparer.Ordinal).Count() > 1)
+        {
+            _story.TrySetProgress(Release1MissionDescriptors.TheEnvelopeProgress, new Release1TheEnvelopeProgress(mission.Attempt, true));
+        }
+
+        if (cash.Sum(entry => entry.Balance) < Amount)
+        {
+            return;
+        }
+
+        float remaining = Amount;
+        foreach (var (closet, slot, balance) in cash)
+        {
+            var take = Math.Min(balance, remaining);
+            if (_world.TryChangeHoldRoomSlotCashBalance(closet, slot, -take) != Release1SmallCourtesyWorldMutationStatus.Applied)
+            {
+                _log($"The Envelope could not take cash from closet {closet} slot {slot}; holding.");
+                return;
+            }
+
+            remaining -= take;
+            if (remaining <= 0f) break;
+        }
+
+        var result = Release1MissionSteps.Finish(_story, mission, completed: true);
+        _log($"The Envelope was collected: {result.Status}.");
+    }
+}

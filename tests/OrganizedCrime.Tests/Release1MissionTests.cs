@@ -1,0 +1,154 @@
+using Il2CppScheduleOne.Calling;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.Persistence;
+using OrganizedCrime.Model;
+using OrganizedCrime.Persistence;
+using OrganizedCrime.Runtime;
+using OrganizedCrime.Runtime.Release1.Phone;
+using UnityEngine;
+
+namespace OrganizedCrime.Tests;
+
+/// <summary>
+/// The Release 1 production as Release1Module builds it (unlock reader over the cartel, S1API call
+/// queue, the courtesy world over the HQ storage) on the game stand-in's loaded save, in the
+/// IMGUI fallback mode.
+/// </summary>
+[Collection("World")]
+public sealed class Release1MissionTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-missions-").FullName;
+    private readonly string _save;
+    private readonly List<string> _log = new();
+    private readonly HarmonyLib.Harmony _harmony = new("oc.tests.release1");
+    private readonly SyndicateHqHostContextAdapter _host = new();
+    private readonly SyndicateHqNativeStorageRuntime _storage;
+    private Release1StoryRuntimeService _story = null!;
+    private Release1ProductionComposition _production = null!;
+
+    public Release1MissionTests()
+    {
+        _save = Path.Combine(_root, "Saves", "76561190000000004", "SaveGame_1");
+        Directory.CreateDirectory(_save);
+        _storage = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
+    }
+
+    public void Dispose()
+    {
+        _production?.Dispose();
+        _storage.Dispose();
+        Release1LockdownGatePatch.Reset();
+        _harmony.UnpatchAll("oc.tests.release1");
+        Singleton<LoadManager>.Instance?.ExitToMenu();
+        Directory.Delete(_root, true);
+    }
+
+    /// <summary>Loads the save, optionally over a story file written first.</summary>
+    private void Load(Release1StoryState? story = null)
+    {
+        if (story is not null)
+        {
+            Release1StorySavePath.TryCreate(_save, out var path, out _);
+            Assert.True(new Release1StoryStateStore(path!).TryUpdate(story, out var written), written.Message);
+        }
+
+        _story = new Release1StoryRuntimeService(_host, folder =>
+        {
+            Release1StorySavePath.TryCreate(folder, out var path, out _);
+            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
+        });
+        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
+        _production = new Release1ProductionComposition(
+            _story,
+            new Release1PostBenziesUnlockReader(_host, new S1CartelStatusSource()),
+            new S1ApiRelease1PhoneCallQueue(),
+            world,
+            _log.Add,
+            presentationMode: Release1PresentationMode.ImguiFallback,
+            nativePresentation: null,
+            envelopeAnchorProvider: () => null,
+            unlockProofHasAdvanced: () => false);
+        _host.BeginLoad();
+        _story.OnPreLoad();
+        _production.OnPreLoad();
+        LoadManager.Boot().LoadGame(_save);
+        Assert.Equal(Release1StoryRuntimeRejectReason.None, _story.OnLoadComplete().RejectReason);
+        _production.OnLoadComplete();
+    }
+
+    private void Frame(KeyCode key = KeyCode.None)
+    {
+        if (key != KeyCode.None) Input.PressNextFrame(key);
+        Time.Advance(0.1f);
+        _production.Update();
+        _production.OnGUI();
+    }
+
+    private static Release1StoryState Satisfied(int count)
+    {
+        var initial = Release1StoryState.CreateInitial("76561190000000004");
+        return initial with
+        {
+            Revision = 1,
+            Recognized = true,
+            Missions = initial.Missions.Select((mission, index) => index < count ? mission with { State = Release1MissionState.Satisfied } : mission).ToArray()
+        };
+    }
+
+    [Fact]
+    public void The_first_mission_is_offered_by_phone_once_the_cartel_is_beaten_and_accepted_at_the_card()
+    {
+        Load();
+        Frame();
+        Assert.False(_story.State!.Recognized);
+
+        Il2CppScheduleOne.Cartel.Cartel.Instance.Status = Il2Cpp.ECartelStatus.Truced;
+        Frame();
+        Assert.Equal(Release1MissionState.Offered, _story.State!.Missions[0].State);
+        Assert.Equal("Unknown Number", Assert.Single(Singleton<CallManager>.Instance.QueuedCalls).CallerName);
+        Assert.Contains(Release1PayphoneBanner.Text, GUI.Drawn);
+
+        Frame(KeyCode.Y);
+        Assert.Equal(Release1MissionState.Active, _story.State!.Missions[0].State);
+        Assert.Single(_story.State.SmallCourtesyAssignments);
+        Frame();
+        Assert.DoesNotContain(Release1PayphoneBanner.Text, GUI.Drawn);
+        // The next offer waits for Small Courtesy to be satisfied.
+        Assert.Equal(Release1MissionState.Locked, _story.State.Missions[1].State);
+    }
+
+    [Fact]
+    public void A_deferred_offer_rings_again_after_a_load()
+    {
+        Load(Satisfied(1));
+        Frame();
+        Frame(KeyCode.N);
+        Assert.Equal(Release1MissionState.Deferred, _story.State!.Missions[1].State);
+        _story.OnSaveStart();
+        _story.OnSaveComplete();
+
+        Load();
+        Assert.Equal((Release1MissionState.Offered, 2), (_story.State!.Missions[1].State, _story.State.Missions[1].Attempt));
+    }
+
+    [Fact]
+    public void Keep_the_lights_off_is_kept_when_no_cook_runs_for_seventy_two_hours()
+    {
+        Load(Satisfied(4));
+        Frame();
+        Frame(KeyCode.Y);
+        Assert.Equal(Release1MissionState.Active, _story.State!.Missions[4].State);
+
+        Frame();
+        var opened = Assert.Single(_story.State!.KeepTheLightsOffProgress);
+        Assert.NotNull(opened.ClearConfirmedAtGameMinutes);
+
+        NetworkSingleton<TimeManager>.Instance.AddMinutes(72 * 60);
+        Frame();
+        Assert.Equal((Release1MissionState.Satisfied, Release1MissionOutcome.OnTime), (_story.State!.Missions[4].State, _story.State.Missions[4].Outcome));
+        // The Envelope is offered next.
+        Frame();
+        Assert.Equal(Release1MissionState.Offered, _story.State!.Missions[5].State);
+    }
+}
