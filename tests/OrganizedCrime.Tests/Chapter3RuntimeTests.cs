@@ -10,9 +10,8 @@ namespace OrganizedCrime.Tests;
 
 /// <summary>
 /// Chapter 3 built as Chapter3Module.BuildCore and BuildWallet build it (host context, sidecar
-/// repository, story gate, S1API day clock, wallet and dead-drop world), on the game stand-in's
-/// loaded save. The dead-drop world is a small in-memory port, as the Release 1 courtesy world is
-/// not in the build yet.
+/// repository, story gate, S1API day clock, the Release 1 courtesy world as wallet and dead-drop
+/// world), on the game stand-in's loaded save.
 /// </summary>
 [Collection("World")]
 public sealed class Chapter3RuntimeTests : IDisposable
@@ -20,7 +19,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("oc-ch3-").FullName;
     private readonly string _save;
     private readonly List<string> _log = new();
-    private readonly Drops _world = new();
+    private readonly HarmonyLib.Harmony _harmony = new("oc.tests.ch3");
     private readonly Chapter3DayClockAdapter _clock;
     private readonly Chapter3RuntimeService _service;
     private bool _owned;
@@ -40,8 +39,10 @@ public sealed class Chapter3RuntimeTests : IDisposable
             _clock,
             _log.Add,
             new Chapter3WarehouseOwnership(() => _owned));
-        _service.Wallet = new Chapter3Wallet(_world);
-        _service.DeadDropWorld = _world;
+        var world = new S1ApiRelease1SmallCourtesyWorld(
+            context, new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add), _log.Add, _harmony);
+        _service.Wallet = new Chapter3Wallet(world);
+        _service.DeadDropWorld = world;
         Load(context);
     }
 
@@ -49,6 +50,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     {
         _service.Dispose();
         _clock.Dispose();
+        _harmony.UnpatchAll("oc.tests.ch3");
         Singleton<LoadManager>.Instance?.ExitToMenu();
         Directory.Delete(_root, true);
     }
@@ -62,6 +64,22 @@ public sealed class Chapter3RuntimeTests : IDisposable
         S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
         Assert.Equal(Chapter3RuntimeRejectReason.None, _service.OnLoadComplete().RejectReason);
     }
+
+    private static float Cash
+    {
+        get => Il2CppScheduleOne.Money.MoneyManager.Instance.cashBalance;
+        set => Il2CppScheduleOne.Money.MoneyManager.Instance.cashBalance = value;
+    }
+
+    private static Il2CppScheduleOne.Storage.WorldStorageEntity Drop(string guid)
+        => Il2CppScheduleOne.Economy.DeadDrop.DeadDrops.ToArray().Single(d => d.GUID.ToString("D") == guid).Storage;
+
+    private static void Put(string drop, string productId, int bricks)
+        => Drop(drop).ItemSlots[0].SetStoredItem(new Il2CppScheduleOne.Product.ProductItemInstance(
+            Il2CppScheduleOne.Registry.GetItem(productId), bricks, Il2CppScheduleOne.ItemFramework.EQuality.Standard,
+            (Il2CppScheduleOne.Product.Packaging.PackagingDefinition)Il2CppScheduleOne.Registry.GetItem("brick")));
+
+    private static int Bricks(string drop) => Drop(drop).ItemSlots.ToArray().Sum(slot => slot.Quantity);
 
     private static void PassDays(int days) => GameClock.Instance.AddMinutes(days * 1440);
 
@@ -97,21 +115,22 @@ public sealed class Chapter3RuntimeTests : IDisposable
         var job = AcceptDeadDrop();
         var delivery = job.Delivery!;
         Assert.Equal(Chapter3JobTuning.BricksForReward(job.Reward), delivery.BrickCount);
-        Assert.Equal("og-kush", delivery.ProductId);
+        Assert.Equal("cocaine", delivery.ProductId);
         Assert.Equal("brick", delivery.PackagingId);
+        var cash = Cash;
 
-        _world.Put(delivery.DropGuid, "green-crack", "brick", delivery.BrickCount);
-        _world.Close(delivery.DropGuid);
+        Put(delivery.DropGuid, "meth", delivery.BrickCount);
+        Drop(delivery.DropGuid).Close();
         Assert.Same(job, State.JobBoard.ActiveJob);
 
-        _world.Clear(delivery.DropGuid);
-        _world.Put(delivery.DropGuid, "og-kush", "brick", delivery.BrickCount);
-        _world.Close(delivery.DropGuid);
+        Drop(delivery.DropGuid).ItemSlots[0].ClearStoredInstance();
+        Put(delivery.DropGuid, "cocaine", delivery.BrickCount);
+        Drop(delivery.DropGuid).Close();
 
         Assert.Null(State.JobBoard.ActiveJob);
         Assert.Equal(1, State.JobBoard.SuccessfulJobs);
-        Assert.Equal(1000f + job.Reward, _world.Cash);
-        Assert.Equal(0, _world.Bricks(delivery.DropGuid));
+        Assert.Equal(cash + job.Reward, Cash);
+        Assert.Equal(0, Bricks(delivery.DropGuid));
     }
 
     [Fact]
@@ -136,7 +155,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     public void WeeklyCutIsBilledPaidWithNellsButtonOrMissedIntoAMakeGoodThatEscalates()
     {
         _owned = true;
-        _world.Cash = 100_000f;
+        Cash = 100_000f;
         Assert.True(_service.TryQaStartNow());
         PassDays(7);
         var cut = Assert.Single(State.Cuts.Entries);
@@ -144,7 +163,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
 
         Assert.Equal(Chapter3MoneyOutcome.Applied, _service.TryPayCut(cut.WeekIndex).Outcome);
         Assert.Equal(Chapter3WeeklyCutStatus.Paid, State.Cuts.Entries.Single().Status);
-        Assert.Equal(70_000f, _world.Cash);
+        Assert.Equal(70_000f, Cash);
 
         PassDays(7 + Chapter3WeeklyCutTuning.GraceDays + 1);
         Assert.Equal(Chapter3WeeklyCutStatus.Missed, State.Cuts.Entries.Last().Status);
@@ -184,85 +203,5 @@ public sealed class Chapter3RuntimeTests : IDisposable
 
         Assert.Contains(replies, line => line.Contains("accepted offer 1"));
         Assert.Contains(replies, line => line.StartsWith("job: #1"));
-    }
-
-    /// <summary>The wallet and the dead drops: five slots a drop, cash on hand, the close hook.</summary>
-    private sealed class Drops : IChapter3World
-    {
-        private readonly Dictionary<string, Release1SmallCourtesySlotSnapshot[]> _drops = new()
-        {
-            ["drop-a"] = Empty(), ["drop-b"] = Empty(), ["drop-c"] = Empty(),
-        };
-        private readonly Dictionary<string, Action<string>> _closed = new();
-
-        public float Cash = 1000f;
-
-        private static Release1SmallCourtesySlotSnapshot[] Empty()
-            => Enumerable.Range(0, 5).Select(i => new Release1SmallCourtesySlotSnapshot(i, null, null, 0, false)).ToArray();
-
-        public void Put(string drop, string product, string packaging, int quantity)
-            => _drops[drop][0] = new(0, product, packaging, quantity, true);
-
-        public void Clear(string drop) => _drops[drop] = Empty();
-
-        public int Bricks(string drop) => _drops[drop].Sum(s => s.Quantity);
-
-        public void Close(string drop) => _closed[drop](drop);
-
-        public Release1SmallCourtesyWorldReadStatus TryReadCashBalance(out float balance) { balance = Cash; return Release1SmallCourtesyWorldReadStatus.Ready; }
-        public Release1SmallCourtesyWorldMutationStatus TryDebitCashBalance(float signedAmount, int maximum) { Cash += signedAmount; return Release1SmallCourtesyWorldMutationStatus.Applied; }
-        public Release1SmallCourtesyWorldMutationStatus TryChangeCashBalance(float amount) { Cash += amount; return Release1SmallCourtesyWorldMutationStatus.Applied; }
-
-        public Release1SmallCourtesyWorldReadStatus TryReadCanonicalTotalMinutes(out double totalMinutes)
-        {
-            var clock = GameClock.Instance;
-            totalMinutes = clock.ElapsedDays * 1440d + S1API.GameTime.TimeManager.GetMinutesFrom24HourTime(clock.CurrentTime);
-            return Release1SmallCourtesyWorldReadStatus.Ready;
-        }
-
-        public Release1SmallCourtesyWorldReadStatus TryReadContext(out Release1StoryHostContextSnapshot context) { context = default!; return Release1SmallCourtesyWorldReadStatus.Unavailable; }
-
-        public Release1SmallCourtesyWorldReadStatus TryReadDeadDrops(out IReadOnlyList<Release1SmallCourtesyDropCandidate> drops)
-        {
-            drops = _drops.Select(d => new Release1SmallCourtesyDropCandidate(d.Key, d.Key, "", 1, 2, 3, d.Value.All(s => s.Quantity == 0))).ToArray();
-            return Release1SmallCourtesyWorldReadStatus.Ready;
-        }
-
-        public Release1SmallCourtesyWorldReadStatus TryReadPackaging(Release1SmallCourtesyPackageKind kind, out Release1SmallCourtesyPackagingCandidate packaging)
-        { packaging = new("brick", "Brick"); return Release1SmallCourtesyWorldReadStatus.Ready; }
-
-        public Release1SmallCourtesyWorldReadStatus TryReadProducts(out IReadOnlyList<Release1SmallCourtesyProductCandidate> products)
-        {
-            products = new Release1SmallCourtesyProductCandidate[] { new("og-kush", "OG Kush", 60, true), new("green-crack", "Green Crack", 40, true) };
-            return Release1SmallCourtesyWorldReadStatus.Ready;
-        }
-
-        public Release1SmallCourtesyWorldMutationStatus TryReadDeadDropSlots(string deadDropGuid, out IReadOnlyList<Release1SmallCourtesySlotSnapshot> slots)
-        { slots = _drops[deadDropGuid].ToArray(); return Release1SmallCourtesyWorldMutationStatus.Applied; }
-
-        public Release1SmallCourtesyWorldMutationStatus TryInsertPackagedProduct(string deadDropGuid, int slotIndex, string productId, string packagingId, int quantity, out string message)
-        { _drops[deadDropGuid][slotIndex] = new(slotIndex, productId, packagingId, quantity, true); message = ""; return Release1SmallCourtesyWorldMutationStatus.Applied; }
-
-        public Release1SmallCourtesyWorldMutationStatus TryChangeSlotQuantity(string deadDropGuid, int slotIndex, int delta)
-        {
-            var slot = _drops[deadDropGuid][slotIndex];
-            var left = slot.Quantity + delta;
-            _drops[deadDropGuid][slotIndex] = left == 0 ? new(slotIndex, null, null, 0, false) : slot with { Quantity = left };
-            return Release1SmallCourtesyWorldMutationStatus.Applied;
-        }
-
-        public Release1SmallCourtesyWorldMutationStatus TrySetSlotLocked(string deadDropGuid, int slotIndex, bool locked) => Release1SmallCourtesyWorldMutationStatus.Applied;
-
-        public Release1SmallCourtesyWorldMutationStatus TrySubscribeDeadDropClosed(string deadDropGuid, Action<string> onClosed, out IRelease1SmallCourtesyDropSubscription subscription)
-        {
-            _closed[deadDropGuid] = onClosed;
-            subscription = new Subscription(deadDropGuid);
-            return Release1SmallCourtesyWorldMutationStatus.Applied;
-        }
-
-        private sealed record Subscription(string DeadDropGuid) : IRelease1SmallCourtesyDropSubscription
-        {
-            public void Dispose() { }
-        }
     }
 }
