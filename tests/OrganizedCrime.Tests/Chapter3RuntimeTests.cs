@@ -134,6 +134,41 @@ public sealed class Chapter3RuntimeTests : IDisposable
     }
 
     [Fact]
+    public void RecoveredPackagesPayAtTheHandoffAndAnExpiredEmergencySupplyOpensAMakeGood()
+    {
+        Assert.True(_service.TryQaStartNow());
+        Assert.True(_service.TryDeclineOffer().Applied);
+        PassDays(3);
+        Assert.Equal(Chapter3JobType.PackageRecovery, State.JobBoard.OpenOffer!.JobType);
+        Assert.True(_service.TryAcceptOffer().Applied);
+        var job = State.JobBoard.ActiveJob!;
+        var route = job.Recovery!;
+        Assert.Equal(route.BrickCount, Bricks(route.Pickup.Guid));
+        var cash = Cash;
+
+        var staged = Drop(route.Pickup.Guid).ItemSlots[route.StagedSlotIndex];
+        var bricks = staged.ItemInstance;
+        staged.ClearStoredInstance();
+        Drop(route.Pickup.Guid).Close();
+        Drop(route.Handoff.Guid).ItemSlots[0].SetStoredItem(bricks);
+        Drop(route.Handoff.Guid).Close();
+        Assert.Null(State.JobBoard.ActiveJob);
+        Assert.Equal(cash + job.Reward, Cash);
+
+        PassDays(3);
+        Assert.True(_service.QaOfferEmergency().Ok);
+        Assert.Equal(Chapter3JobType.EmergencySupply, State.JobBoard.OpenOffer!.JobType);
+        Assert.True(_service.TryAcceptOffer().Applied);
+        Assert.Equal(720, _service.QaEmergencyMinutesLeft());
+        GameClock.Instance.AddMinutes(720);
+        _service.PollEmergencyExpiry();
+
+        Assert.Null(State.JobBoard.ActiveJob);
+        Assert.IsType<Chapter3FailedJobSource>(Assert.Single(State.Ledger.Entries).Source);
+        Assert.Equal(cash + job.Reward, Cash);
+    }
+
+    [Fact]
     public void ALateDeliveryFailsAndOpensAMakeGoodThatSurvivesASaveAndLoad()
     {
         var job = AcceptDeadDrop();
