@@ -81,13 +81,14 @@ public sealed class FishWarehouseRuntimeService
     public FishWarehouseSaveState CaptureSaveState() => new(OwnershipUnlocked);
 
     /// <summary>
-    /// A loaded owned state builds the property as soon as the world is ready; an unowned or
-    /// missing one leaves the warehouse to be bought.
+    /// A loaded owned state builds the property as soon as the world is ready (or owns the one
+    /// already built); an unowned or missing one leaves the warehouse to be bought.
     /// </summary>
     public void ApplyLoadedSaveState(FishWarehouseSaveState? state)
     {
-        OwnershipUnlocked = false;
-        _spawnOwnedWhenReady = state?.Owned == true;
+        var owned = state?.Owned == true;
+        OwnershipUnlocked = owned && State == RuntimePropertyLifecycleState.Spawned;
+        _spawnOwnedWhenReady = owned && !OwnershipUnlocked;
         Update();
     }
 
