@@ -22,6 +22,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.ch3");
     private readonly Chapter3DayClockAdapter _clock;
     private readonly Chapter3RuntimeService _service;
+    private readonly Chapter3OvernightLineAdapter _overnight;
     private bool _owned;
 
     public Chapter3RuntimeTests()
@@ -43,11 +44,13 @@ public sealed class Chapter3RuntimeTests : IDisposable
             context, new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add), _log.Add, _harmony);
         _service.Wallet = new Chapter3Wallet(world);
         _service.DeadDropWorld = world;
+        _overnight = new Chapter3OvernightLineAdapter(_service, _log.Add);
         Load(context);
     }
 
     public void Dispose()
     {
+        _overnight.Dispose();
         _service.Dispose();
         _clock.Dispose();
         _harmony.UnpatchAll("oc.tests.ch3");
@@ -184,6 +187,20 @@ public sealed class Chapter3RuntimeTests : IDisposable
         _service.OnPreLoad();
         Assert.Equal(Chapter3RuntimeRejectReason.None, _service.OnLoadComplete().RejectReason);
         Assert.Equal(saved, State);
+    }
+
+    [Fact]
+    public void SleepingTheNightBeforeADeadlineShowsNellsOvernightLine()
+    {
+        AcceptDeadDrop();
+        var sleep = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.GameTime.SleepController>.Instance;
+        sleep.StartSleep();
+        Assert.Empty(sleep.SleepEvents.ToArray());
+        sleep.EndSleep();
+
+        sleep.StartSleep();
+        var line = Assert.IsType<Il2CppScheduleOne.UI.SleepMessage.SleepMessage>(Assert.Single(sleep.SleepEvents.ToArray()));
+        Assert.Equal("The family's job is still waiting on you.", line.Text);
     }
 
     [Fact]
