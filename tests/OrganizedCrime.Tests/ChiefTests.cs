@@ -245,23 +245,33 @@ public class ChiefTests : IDisposable
     }
 }
 
-/// <summary>The Chief's gates on the game stand-in: the patched game methods called as the game calls them.</summary>
+/// <summary>
+/// The Chief on the game stand-in with the Release 1 courtesy world as his IChiefWorld (clock, host
+/// context, lockdown, wallet), and the patched game methods called as the game calls them.
+/// </summary>
 [Collection("World")]
 public sealed class ChiefWorldTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("oc-chief-world-").FullName;
-    private readonly ChiefTests.World _world = new() { Cash = 100000 };
+    private readonly List<string> _log = new();
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.chief");
+    private readonly S1ApiRelease1SmallCourtesyWorld _world;
     private readonly Il2CppScheduleOne.Law.CheckpointManager _checkpoints;
     private readonly Il2CppScheduleOne.Law.LawManager _law;
 
     public ChiefWorldTests()
     {
-        _world.Folder = Path.Combine(_root, "Saves", "76561190000000002", "SaveGame_1");
-        Directory.CreateDirectory(_world.Folder);
-        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(_world.Folder);
+        string save = Path.Combine(_root, "Saves", "76561190000000002", "SaveGame_1");
+        Directory.CreateDirectory(save);
+        var context = new SyndicateHqHostContextAdapter();
+        context.BeginLoad();
+        Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(save);
+        S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
+        _world = new S1ApiRelease1SmallCourtesyWorld(
+            context, new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add), _log.Add, _harmony);
         _checkpoints = Il2CppScheduleOne.Law.CheckpointManager.Instance;
         _law = Il2CppScheduleOne.Law.LawManager.Instance;
+        Il2CppScheduleOne.Money.MoneyManager.Instance.cashBalance = 100000;
     }
 
     public void Dispose()
@@ -272,8 +282,22 @@ public sealed class ChiefWorldTests : IDisposable
         Directory.Delete(_root, true);
     }
 
+    private static void At(int day, int time)
+    {
+        var clock = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance;
+        clock.ElapsedDays = day;
+        clock.CurrentTime = time;
+    }
+
     private bool Up(Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation location) =>
         _checkpoints.GetCheckpoint(location).ActivationState == Il2CppScheduleOne.Police.RoadCheckpoint.ECheckpointState.Enabled;
+
+    private Release1ChiefComposition Compose(
+        LocalPressureChiefObserver? observer, Release1ChiefEpochReader epochs, IChapter3PlayerExposureReader exposure,
+        IChapter3CurfewReader curfew, IChapter3WantedWriter wanted, IChapter3ForcedWantedDispatch dispatch, IChapter3PursuitHold hold) =>
+        new(null!, _world, observer, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true), epochs,
+            Release1PresentationMode.ImguiFallback, null, _log.Add, () => 3, new S1ApiRelease1ProtectionCheckpointWorld(),
+            day => day, () => true, exposure, curfew, wanted, dispatch, hold);
 
     [Fact]
     public void WhileCoveredCallsAreDroppedPatrolsSkipByTheirCoinAndCheckpointsStayDown()
@@ -281,14 +305,12 @@ public sealed class ChiefWorldTests : IDisposable
         var highway = Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation.HighwayCheckpoint;
         _checkpoints.SetCheckpointEnabled(highway, true, 1);
         var law = new ChiefTests.Law();
-        var chief = new Release1ChiefComposition(
-            null!, _world, null, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
-            new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
-            Release1PresentationMode.ImguiFallback, null, _ => { }, () => 3, new S1ApiRelease1ProtectionCheckpointWorld(),
-            day => day, () => true, law, law, law, law, law).Service;
-        _world.Minutes = 3 * 1440;
+        var chief = Compose(null, new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
+            law, law, law, law, law).Service;
+        At(3, 900);
         chief.Update();
         Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryBuyProtection(out _));
+        Assert.Equal(70000f, Il2CppScheduleOne.Money.MoneyManager.Instance.cashBalance);
         Assert.False(Up(highway));
 
         // As Release1Module.BuildProtectionGates configures and applies them.
@@ -314,41 +336,58 @@ public sealed class ChiefWorldTests : IDisposable
     [Fact]
     public void ForcedWantedSetsArrestingSendsTwoOfficersByCarAndHoldsThePursuit()
     {
-        List<string> log = new();
         using var law = new NativeLawResponseModComposition(
-            new LocalPressureHostLifecycleAdapter(log.Add), _ => new InMemoryHeat(), log.Add, log.Add, log.Add);
+            new LocalPressureHostLifecycleAdapter(_log.Add), _ => new InMemoryHeat(), _log.Add, _log.Add, _log.Add);
         S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
         var heat = law.LocalPressureRuntime.Service;
         heat.PumpReadiness();
         // The law readers and the dispatch as Release1Module.BuildChief hands them over.
-        using var composition = new Release1ChiefComposition(
-            null!, _world, law.ChiefObserver, new Release1ChiefLedgerReader(_ => null), new Release1ChiefLedgerWiper(_ => true),
+        using var composition = Compose(
+            law.ChiefObserver,
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = heat.SessionEpoch; l = heat.LoadEpoch; return heat.Phase == LocalPressureRuntimePhase.Active; }),
-            Release1PresentationMode.ImguiFallback, null, log.Add, () => 0, null, day => day, () => true,
-            new S1ApiChapter3PlayerExposureReader(log.Add), new S1ApiChapter3CurfewReader(log.Add), new S1ApiChapter3WantedWriter(log.Add),
-            new Chapter3ForcedWantedDispatch(law.HostAdapter!, law.LawResponseAdapter, log.Add), new S1ApiChapter3PursuitHold(log.Add));
+            new S1ApiChapter3PlayerExposureReader(_log.Add), new S1ApiChapter3CurfewReader(_log.Add), new S1ApiChapter3WantedWriter(_log.Add),
+            new Chapter3ForcedWantedDispatch(law.HostAdapter!, law.LawResponseAdapter, _log.Add), new S1ApiChapter3PursuitHold(_log.Add));
         var chief = composition.Service;
         var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
         player.CurrentProperty = null;
         var station = Il2CppScheduleOne.Map.PoliceStation.GetClosestPoliceStation(player.transform.position);
         (int officers, int cars) = (station.OfficerPool.Count, station.deployedVehicleCount);
 
-        _world.Minutes = 7 * 1440;
-        chief.Update();
+        At(7, 800);
+        composition.Update();
         chief.QaSetLockdown(true);
-        _world.Minutes = 8 * 1440 + 100;
-        chief.Update();
+        At(8, 940);
+        composition.Update();
         Il2CppScheduleOne.Law.CurfewManager.Instance.IsCurrentlyActive = true;
-        _world.Minutes = 8 * 1440 + 1260;
-        chief.Update();
+        At(8, 2100);
+        composition.Update();
 
         Assert.Equal(Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.Arresting, player.CrimeData.CurrentPursuitLevel);
         Assert.Equal((officers - 2, cars + 1, 1), (station.OfficerPool.Count, station.deployedVehicleCount, chief.Record!.ForcedWantedDispatches));
         player.CrimeData.TimeSinceSighted = 55f;
-        _world.Minutes += 1;
-        chief.Update();
+        At(8, 2101);
+        composition.Update();
         Assert.Equal(player.CrimeData.SearchTime - Release1ChiefLedger.ForcedWantedHoldMarginSeconds, player.CrimeData.TimeSinceSighted);
         Assert.True(chief.QaForcedWantedSnapshot() is { Held: true, Warned: true, Fires: 1, Outdoors: true });
+    }
+
+    [Fact]
+    public void TheChiefsLockdownKeepsCheckpointsUpThroughTheCourtesyWorldUntilLifted()
+    {
+        var docks = Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation.Docks;
+        _checkpoints.SetCheckpointEnabled(docks, true, 1);
+        var law = new ChiefTests.Law();
+        var chief = Compose(null, new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
+            law, law, law, law, law).Service;
+        At(7, 800);
+        chief.Update();
+        Assert.True(chief.QaSetLockdown(true).Ok);
+        _checkpoints.SetCheckpointEnabled(docks, false, 0);
+        // MelonEngineAdapters.IsLockdownActive (the End key's direction) reads this flag.
+        Assert.True(Up(docks) && Release1LockdownGatePatch.LockdownActive);
+        Assert.True(chief.QaSetLockdown(false).Ok);
+        _checkpoints.SetCheckpointEnabled(docks, false, 0);
+        Assert.False(Up(docks) || Release1LockdownGatePatch.LockdownActive);
     }
 
     private sealed class InMemoryHeat : ILocalPressureStateRepository
@@ -359,18 +398,5 @@ public sealed class ChiefWorldTests : IDisposable
 
         public OrganizedCrime.Persistence.LocalPressureStoreUpdateResult Update(OrganizedCrime.Persistence.LocalPressurePlayerRecord record) =>
             new(true, OrganizedCrime.Persistence.LocalPressureStoreUpdateStatus.Updated, OrganizedCrime.Persistence.LocalPressureCodecFailureReason.None, "ok");
-    }
-
-    [Fact]
-    public void AnEngagedLockdownKeepsCheckpointsUpUntilReleased()
-    {
-        var docks = Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation.Docks;
-        _checkpoints.SetCheckpointEnabled(docks, true, 1);
-        Assert.True(Release1LockdownGatePatch.Engage(_harmony, _ => { }));
-        _checkpoints.SetCheckpointEnabled(docks, false, 0);
-        Assert.True(Up(docks) && Release1LockdownGatePatch.LockdownActive);
-        Release1LockdownGatePatch.Release();
-        _checkpoints.SetCheckpointEnabled(docks, false, 0);
-        Assert.False(Up(docks));
     }
 }
