@@ -151,4 +151,36 @@ public sealed class Release1MissionTests : IDisposable
         Frame();
         Assert.Equal(Release1MissionState.Offered, _story.State!.Missions[5].State);
     }
+
+    [Fact]
+    public void The_staging_keys_stage_a_package_dump_it_and_short_it()
+    {
+        Load();
+        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
+        Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
+            (Il2CppScheduleOne.Product.ProductDefinition)Il2CppScheduleOne.Registry.GetItem("ogkush"));
+
+        var staged = Release1WrongAddressStagingHarness.TryStage(world);
+        Assert.Equal(Release1HarnessStatus.Succeeded, staged.Status);
+        var dumped = Release1WrongAddressStagingHarness.TryDump(world).Lines;
+        Assert.Contains(dumped, line => line.Contains("packaging brick quantity 1", StringComparison.Ordinal));
+        // One unit is too few to take two from, so the quantity proof refuses.
+        Assert.Equal(Release1HarnessStatus.Refused, Release1ShortNoticeQuantityHarness.TryDecrementByTwo(world).Status);
+    }
+
+    [Fact]
+    public void The_end_key_toggles_the_lockdown_and_the_dump_keys_read_the_world()
+    {
+        Load();
+        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
+
+        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryEngageLockdown(out _));
+        Assert.True(Release1LockdownGatePatch.LockdownActive);
+        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryReleaseLockdown(out _));
+        Assert.False(Release1LockdownGatePatch.LockdownActive);
+
+        Assert.StartsWith("registered npcs: ", Release1NpcRegistryDumpHarness.TryDump().Lines[0]);
+        Assert.StartsWith("owned properties: ", Release1KeepTheLightsOffProductionGateHarness.TryDumpProductionActivity(world).Lines[0]);
+        Assert.Equal(Release1HarnessStatus.Succeeded, Release1RoomWithNoNameHoldRoomHarness.TryDump(world).Status);
+    }
 }
