@@ -152,7 +152,7 @@ public static class Chapter3ArthurHarness
             return lines;
         }
         lines.Add($"read {read}");
-        // A null snapshot is treated like a failed read, even when the status says Succeeded.
+        // A null snapshot is treated like a failed read, even when the status says Ready.
         if (read != Chapter3ArthurReadStatus.Ready || snapshot == null)
         {
             return lines;

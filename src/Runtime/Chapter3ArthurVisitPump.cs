@@ -145,9 +145,9 @@ public sealed class Chapter3ArthurVisitPump
         _verifyDone = false;
         _preSpawnMoveLogged = false;
         _deadline = now + MaxSeconds;
-        // Gates are reset to now, so the first reconcile read happens a full interval after the
-        // load rather than at once.
-        _retryGate.Reset(now);
+        // The retry gate opens one interval from now, so the first reconcile read happens a full
+        // interval after the load rather than at once; the HQ gates open at once.
+        _retryGate.Reset(now + RetryIntervalSeconds);
         _resumesLeft = MaxWalkResumes;
         _hqAttemptGate.Reset(now);
         _hqMaintainGate.Reset(now);

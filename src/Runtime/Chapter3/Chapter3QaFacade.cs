@@ -1075,7 +1075,7 @@ public sealed class Chapter3QaFacade
             // The visit-stage gate: the triggers drive Arthur's animator,
             // so they only make sense while he is out.
             var pumpState = _ctx.ArthurPump.State;
-            // Animation triggers are accepted only while Arthur is Departing or Arrived.
+            // Animation triggers are accepted only while Arthur is Coming or Arrived.
             if (pumpState is not (Chapter3ArthurVisitState.Coming or Chapter3ArthurVisitState.Arrived))
                 return new[] { $"Chapter 3 QA beat probe anim refused: Arthur is {_ctx.ArthurPump.State}, not out on a visit." };
             var playResult = world.TryPlayAnimationTrigger(trigger, out var detail);
@@ -1122,7 +1122,7 @@ public sealed class Chapter3QaFacade
             }
             if (_ctx.VisitProgress is not null)
                 return QaRefused("Chapter 3 QA arthur visit refused: a visit is already running.");
-            // A visit starts only from Idle or AtHq; any other pump state means Arthur is already
+            // A visit starts only from Parked or AtHq; any other pump state means Arthur is already
             // out.
             if (_ctx.ArthurPump.State is not (Chapter3ArthurVisitState.Parked or Chapter3ArthurVisitState.AtHq))
                 return QaRefused($"Chapter 3 QA arthur visit refused: Arthur is {_ctx.ArthurPump.State}, not parked.");
