@@ -5,7 +5,6 @@ using OrganizedCrime.Model;
 using OrganizedCrime.Persistence;
 using OrganizedCrime.Runtime;
 using OrganizedCrime.Runtime.Platform;
-using OrganizedCrime.Runtime.Release1.World;
 using UnityEngine;
 using GameClock = Il2CppScheduleOne.GameTime.TimeManager;
 using GameNpc = Il2CppScheduleOne.NPCs.NPC;
@@ -16,8 +15,7 @@ namespace OrganizedCrime.Tests;
 /// Arthur through Chapter 3 as Chapter3Module wires him (BuildCore: Arthur runtime, response
 /// patch, real-time clock, beat probe and beating worlds; BuildPresence; BuildDemand: visit
 /// conditions and phone), on the game stand-in's loaded save, with the frame slot ArthurPoll.
-/// The wallet and clock world is a small in-memory port, as the courtesy world does not yet
-/// serve Chapter 3 in the build.
+/// BuildWallet's world is the Release 1 courtesy world, over the same HQ storage as the HQ.
 /// </summary>
 [Collection("World")]
 public sealed class Chapter3ArthurTests : IDisposable
@@ -29,7 +27,6 @@ public sealed class Chapter3ArthurTests : IDisposable
     private readonly SyndicateHqHostContextAdapter _context = new();
     private readonly Chapter3DayClockAdapter _clock;
     private readonly Release1PayphoneBanner _banner = new();
-    private readonly Wallet _world = new();
     private readonly Unlock _unlock = new();
     private readonly SyndicateHqRuntimeService _hqRuntime;
     private readonly SyndicateHqRuntimeComposition _hq;
@@ -54,9 +51,10 @@ public sealed class Chapter3ArthurTests : IDisposable
         _service.ArthurClock = static () => Time.realtimeSinceStartup;
         _service.BeatProbeWorld = new S1ApiChapter3BeatProbeWorld(_log.Add, FishNetHostGate.IsHostNow);
         _service.BeatingWorld = new S1ApiChapter3BeatingWorld(_log.Add, FishNetHostGate.IsHostNow);
-        _service.Wallet = new Chapter3Wallet(_world);
-        _service.DeadDropWorld = _world;
         var storage = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
+        var world = new S1ApiRelease1SmallCourtesyWorld(_context, storage, _log.Add, _harmony);
+        _service.Wallet = new Chapter3Wallet(world);
+        _service.DeadDropWorld = world;
         SyndicateHqRuntimeService? runtime = null;
         var observer = new SyndicateHqDoorObserver((fingerprint, generation) => runtime?.HandleDoorInteraction(fingerprint, generation), _log.Add);
         runtime = new SyndicateHqRuntimeService(_context, _unlock, observer, new SyndicateHqInteriorRuntime(_log.Add, storage),
@@ -356,32 +354,5 @@ public sealed class Chapter3ArthurTests : IDisposable
             reason = Open ? string.Empty : "closed";
             return Open;
         }
-    }
-
-    /// <summary>The wallet and the canonical clock; no dead drops.</summary>
-    private sealed class Wallet : IChapter3World
-    {
-        public float Cash = 1000f;
-
-        public Release1SmallCourtesyWorldReadStatus TryReadCashBalance(out float balance) { balance = Cash; return Release1SmallCourtesyWorldReadStatus.Ready; }
-        public Release1SmallCourtesyWorldMutationStatus TryDebitCashBalance(float signedAmount, int maximum) { Cash += signedAmount; return Release1SmallCourtesyWorldMutationStatus.Applied; }
-        public Release1SmallCourtesyWorldMutationStatus TryChangeCashBalance(float amount) { Cash += amount; return Release1SmallCourtesyWorldMutationStatus.Applied; }
-
-        public Release1SmallCourtesyWorldReadStatus TryReadCanonicalTotalMinutes(out double totalMinutes)
-        {
-            var clock = GameClock.Instance;
-            totalMinutes = clock.ElapsedDays * 1440d + clock.CurrentTime / 100 * 60 + clock.CurrentTime % 100;
-            return Release1SmallCourtesyWorldReadStatus.Ready;
-        }
-
-        public Release1SmallCourtesyWorldReadStatus TryReadContext(out Release1StoryHostContextSnapshot context) { context = default!; return Release1SmallCourtesyWorldReadStatus.Unavailable; }
-        public Release1SmallCourtesyWorldReadStatus TryReadDeadDrops(out IReadOnlyList<Release1SmallCourtesyDropCandidate> drops) { drops = []; return Release1SmallCourtesyWorldReadStatus.Unavailable; }
-        public Release1SmallCourtesyWorldReadStatus TryReadPackaging(Release1SmallCourtesyPackageKind kind, out Release1SmallCourtesyPackagingCandidate packaging) { packaging = default!; return Release1SmallCourtesyWorldReadStatus.Unavailable; }
-        public Release1SmallCourtesyWorldReadStatus TryReadProducts(out IReadOnlyList<Release1SmallCourtesyProductCandidate> products) { products = []; return Release1SmallCourtesyWorldReadStatus.Unavailable; }
-        public Release1SmallCourtesyWorldMutationStatus TryReadDeadDropSlots(string deadDropGuid, out IReadOnlyList<Release1SmallCourtesySlotSnapshot> slots) { slots = []; return Release1SmallCourtesyWorldMutationStatus.Unavailable; }
-        public Release1SmallCourtesyWorldMutationStatus TryInsertPackagedProduct(string deadDropGuid, int slotIndex, string productId, string packagingId, int quantity, out string message) { message = ""; return Release1SmallCourtesyWorldMutationStatus.Unavailable; }
-        public Release1SmallCourtesyWorldMutationStatus TryChangeSlotQuantity(string deadDropGuid, int slotIndex, int delta) => Release1SmallCourtesyWorldMutationStatus.Unavailable;
-        public Release1SmallCourtesyWorldMutationStatus TrySetSlotLocked(string deadDropGuid, int slotIndex, bool locked) => Release1SmallCourtesyWorldMutationStatus.Unavailable;
-        public Release1SmallCourtesyWorldMutationStatus TrySubscribeDeadDropClosed(string deadDropGuid, Action<string> onClosed, out IRelease1SmallCourtesyDropSubscription subscription) { subscription = null!; return Release1SmallCourtesyWorldMutationStatus.Unavailable; }
     }
 }
