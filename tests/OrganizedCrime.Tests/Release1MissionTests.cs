@@ -38,8 +38,8 @@ public sealed class Release1MissionTests : IDisposable
     {
         _production?.Dispose();
         _storage.Dispose();
+        // The lockdown gate patches the game once per process, so it is reset but not unpatched.
         Release1LockdownGatePatch.Reset();
-        _harmony.UnpatchAll("oc.tests.release1");
         Singleton<LoadManager>.Instance?.ExitToMenu();
         Directory.Delete(_root, true);
     }
