@@ -120,7 +120,7 @@ public sealed class Chapter3ArthurTests : IDisposable
     private Chapter3MakeGood Debt => Assert.Single(_service.State.Ledger.Entries);
 
     /// <summary>A started chapter whose save carries an unpaid make-good, three days on, at the given time.</summary>
-    private void OverdueAt(int hhmm, int days = 3)
+    private void OverdueAt(int hhmm)
     {
         Assert.True(_service.TryQaStartNow());
         var state = _service.State;
@@ -132,7 +132,7 @@ public sealed class Chapter3ArthurTests : IDisposable
         Load();
         Frames(2f);
         var clock = GameClock.Instance;
-        clock.AddMinutes(days * 1440 - clock.CurrentTime / 100 * 60 - clock.CurrentTime % 100 + hhmm / 100 * 60 + hhmm % 100);
+        clock.AddMinutes(3 * 1440 + hhmm / 100 * 60 + hhmm % 100 - (clock.CurrentTime / 100 * 60 + clock.CurrentTime % 100));
     }
 
     [Fact]
@@ -187,6 +187,19 @@ public sealed class Chapter3ArthurTests : IDisposable
         Assert.DoesNotContain(_log, line => line.StartsWith("Chapter 3 Arthur visit says line"));
         Assert.Null(Debt.WarningDeliveredDay);
         Assert.Equal(0, _service.State.ArthurWarningFollowups);
+    }
+
+    [Fact]
+    public void APlayerWhoWalksOffMidLinesIsCountedAsRanOff()
+    {
+        OverdueAt(1830);
+        Frames(3f);
+        PlayerSingleton<PlayerMovement>.Instance.Teleport(new Vector3(40f, 1f, 0f), false);
+        Frames(3f);
+
+        Assert.Contains(_log, line => line.StartsWith("Chapter 3 Arthur warning visit delivered (the player moved 40.0 m away); Nell's ran-off text"));
+        Assert.Equal((1, 0), (_service.State.ArthurRanOffs, _service.State.ArthurWarningFollowups));
+        Assert.Equal(3, Debt.WarningDeliveredDay);
     }
 
     [Fact]
