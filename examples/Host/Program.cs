@@ -77,9 +77,11 @@ static MelonMod? CreateMod(Assembly assembly)
     return (MelonMod)Activator.CreateInstance(info.SystemType)!;
 }
 
-// The game loads the save folder and sets up its world between S1API's two load events.
+// The game loads the save folder and sets up its world between S1API's two load events. A folder
+// that does not exist yet is a new game, whose save folder the game makes first.
 void Load(string folder)
 {
+    Directory.CreateDirectory(folder);
     GameLifecycle.RaisePreLoad();
     LoadManager.Boot().LoadGame(folder);
     GameLifecycle.RaiseLoadComplete();
