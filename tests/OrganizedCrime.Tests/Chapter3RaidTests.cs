@@ -1,0 +1,145 @@
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Persistence;
+using OrganizedCrime.Model;
+using OrganizedCrime.Persistence;
+using OrganizedCrime.Runtime;
+using OrganizedCrime.Runtime.Chapter3;
+
+namespace OrganizedCrime.Tests;
+
+/// <summary>
+/// Raid Day as OcCompositionRoot and Chapter3Module wire it: the HQ storage restored through its
+/// load patch, the Il2Cpp raid world over the owned properties and the HQ, and the raid inputs and
+/// heat cooling handed to Chapter 3, on the game stand-in's loaded save (the motel room's rack
+/// holds ten baggies of OG Kush).
+/// </summary>
+[Collection("World")]
+public sealed class Chapter3RaidTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-raid-").FullName;
+    private readonly List<string> _log = new();
+    private readonly List<string> _cooled = new();
+    private readonly HarmonyLib.Harmony _harmony = new("oc.tests.raid");
+    private readonly SyndicateHqNativeStorageRuntime _storage;
+    private readonly SyndicateHqRuntimeComposition _hq;
+    private readonly Chapter3DayClockAdapter _clock;
+    private readonly Chapter3RuntimeService _service;
+    private bool _protected;
+
+    public Chapter3RaidTests()
+    {
+        var save = Path.Combine(_root, "Saves", "76561190000000004", "SaveGame_1");
+        Directory.CreateDirectory(save);
+        _storage = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
+        Assert.True(SyndicateHqStorageLoadPatch.Apply(_harmony, _storage, new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
+        var context = new SyndicateHqHostContextAdapter();
+        SyndicateHqRuntimeService? runtime = null;
+        var observer = new SyndicateHqDoorObserver((fingerprint, generation) => runtime?.HandleDoorInteraction(fingerprint, generation), _log.Add);
+        runtime = new SyndicateHqRuntimeService(context, new Shut(), observer, new SyndicateHqInteriorRuntime(_log.Add, _storage),
+            new SyndicateHqNativePlayerTransport(_log.Add), _log.Add);
+        _hq = new SyndicateHqRuntimeComposition(runtime, context.BeginLoad);
+        _clock = new Chapter3DayClockAdapter(_log.Add);
+        _service = new Chapter3RuntimeService(
+            context,
+            folder => Chapter3SavePath.TryCreate(folder, out var path, out var failed)
+                ? new Chapter3StateStoreRepository(new Chapter3StateStore(path!))
+                : throw new InvalidOperationException(failed.Message),
+            new Chapter3StoryGate(() => null!),
+            _clock,
+            _log.Add);
+        _service.WireRaidWorld(new Il2CppChapter3RaidWorld(_storage, () => true, () => new Release1WorldPoint(0f, 0f, 0f), runtime, _log.Add)
+        {
+            RestorationReady = () => true,
+        });
+        _service.WireRaids(
+            () => new Chapter3RaidInput(true, Minutes, LocalPressureTier.Critical, _protected, false),
+            id => { _cooled.Add(id); return true; },
+            id => _cooled.Contains(id));
+
+        SyndicateHqStorageLoadPatch.BeginLoadCycle();
+        _hq.OnPreLoad();
+        _service.OnPreLoad();
+        LoadManager.Boot().LoadGame(save);
+        var prepared = _hq.PrepareLoadComplete();
+        SyndicateHqStorageLoadPatch.CompleteAfterVanillaLoad();
+        if (prepared) _hq.OnLoadComplete();
+        S1API.Lifecycle.GameLifecycle.RaiseLoadComplete();
+        Assert.Equal(Chapter3RuntimeRejectReason.None, _service.OnLoadComplete().RejectReason);
+        Assert.True(_service.TryQaStartNow());
+    }
+
+    public void Dispose()
+    {
+        _service.Dispose();
+        _clock.Dispose();
+        _storage.MarkTeardown();
+        _hq.TryDispose();
+        SyndicateHqStorageLoadPatch.Reset();
+        _storage.Dispose();
+        _harmony.UnpatchAll("oc.tests.raid");
+        Singleton<LoadManager>.Instance?.ExitToMenu();
+        Directory.Delete(_root, true);
+    }
+
+    private static double Minutes
+    {
+        get
+        {
+            var clock = Il2CppScheduleOne.GameTime.TimeManager.Instance;
+            return clock.ElapsedDays * 1440d + S1API.GameTime.TimeManager.GetMinutesFrom24HourTime(clock.CurrentTime);
+        }
+    }
+
+    private static int Baggies => Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray()
+        .Single(p => p.PropertyCode == "motelroom").BuildableItems.ToArray()
+        .Select(item => item.TryCast<Il2CppScheduleOne.ObjectScripts.PlaceableStorageEntity>())
+        .Where(storage => storage != null)
+        .Sum(storage => storage!.StorageEntity.ItemSlots.ToArray().Sum(slot => slot.Quantity));
+
+    private IReadOnlyList<string> Qa(params string[] words) => Chapter3QaCommand.Execute(_service, words, qaEnabled: true);
+
+    [Fact]
+    public void AQueuedRaidSeizesAQuarterOfTheRichestSiteCoolsAndLeavesANotice()
+    {
+        Assert.Contains("motelroom", string.Join("\n", Qa("raid", "preview")));
+
+        Assert.Contains("queued", Qa("raid", "now", "motelroom", "force-away").Single());
+        _service.PollProductionDemand();
+        _service.PollProductionDemand();
+
+        var raid = _service.State.Raid!;
+        Assert.True(raid.Completed);
+        Assert.Equal((10L, 2L, 2L), (raid.TotalUnits, raid.Budget, raid.ActualUnits));
+        Assert.Equal(8, Baggies);
+        Assert.Equal(raid.Id, Assert.Single(_cooled));
+        Assert.Equal(raid.StartMinutes, _service.State.LastRaidSuccessMinutes);
+        Assert.Contains(_service.GetPresentationPlan(false).Messages, message => message.Text == raid.NoticeText);
+
+        // A week's cap holds the next raid off.
+        Assert.Contains("queued", Qa("raid", "now", "motelroom", "force-away").Single());
+        _service.PollProductionDemand();
+        Assert.Contains("weekly cap", string.Join("\n", Qa("raid", "status")));
+        Assert.Equal(8, Baggies);
+    }
+
+    [Fact]
+    public void ProtectionRefusesARaidAndNothingIsTaken()
+    {
+        _protected = true;
+        Qa("raid", "now", "motelroom", "force-away");
+        _service.PollProductionDemand();
+
+        Assert.Null(_service.State.Raid);
+        Assert.Contains("raid refused: protection active.", Qa("raid", "status"));
+        Assert.Equal(10, Baggies);
+    }
+
+    private sealed class Shut : ISyndicateHqUnlockAuthority
+    {
+        public bool IsUnlocked(out string reason)
+        {
+            reason = "The family has not opened this door to you.";
+            return false;
+        }
+    }
+}
