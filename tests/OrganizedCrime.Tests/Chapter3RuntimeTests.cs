@@ -229,6 +229,37 @@ public sealed class Chapter3RuntimeTests : IDisposable
     }
 
     [Fact]
+    public void EveryOcCh3SubCommandAnswers()
+    {
+        Assert.True(_service.TryQaStartNow());
+        var commands = new[]
+        {
+            "status", "offer emergency", "accept", "deliver", "fail", "pay #1", "warn 1", "paycut 1", "weekpass",
+            "offer shutdown", "offer cash", "offer storage", "warehouse", "warehouse spawns", "warehouse spawn here exterior",
+            "demand now", "demand eligible", "demand eligible ogkush", "demand fresh", "demand fresh 3", "demand expire",
+            "capacity", "capacity unlock", "capacity set 2", "capacity here", "notice show", "notice hide",
+            "protection offer", "protection lapse", "protection status", "lockdown on", "lockdown off", "lockdown age 2",
+            "wanted status", "officers status", "officers spawn 2", "officers clear", "checkpoint status",
+            "checkpoint spot here a", "checkpoint test a", "checkpoint clear", "checkpoint pick", "heat Critical",
+            "patrol foot here", "patrol vehicle here", "patrol stop", "patrol status", "patrol auto on", "patrol auto off",
+            "sweep start", "sweep end", "sweep skipcap", "sweep status", "raid preview", "raid now", "raid skipcap",
+            "raid status", "shutdown hold 5", "shutdown expire", "shutdown status", "storage hold done", "storage expire",
+            "storage status", "cash status", "cash expire", "arthur status", "arthur hq auto", "beat probe snapshot",
+        };
+
+        foreach (var command in commands)
+        {
+            var reply = Chapter3QaCommand.Execute(_service, command.Split(' '), qaEnabled: true);
+            Assert.NotEmpty(reply);
+            Assert.DoesNotContain("Unknown oc_ch3", reply[0]);
+        }
+        var status = Chapter3QaCommand.Execute(_service, new[] { "status" }, qaEnabled: true);
+        Assert.Contains(status, line => line.StartsWith("make-good #1"));
+        Assert.Contains("Unknown oc_ch3 subcommand: 'dance'.", Chapter3QaCommand.Execute(_service, new[] { "dance" }, qaEnabled: true)[0]);
+        Assert.Equal("Chapter 3 QA commands are disabled: OwnerQaKeys is off.", Chapter3QaCommand.Execute(_service, new[] { "status" }, false).Single());
+    }
+
+    [Fact]
     public void OwnerQaCommandTypedInTheGameConsoleAcceptsAndReportsStatus()
     {
         var previous = Directory.GetCurrentDirectory();
