@@ -10,7 +10,7 @@ namespace OrganizedCrime.Tests;
 /// <summary>
 /// Raid Day as OcCompositionRoot and Chapter3Module wire it: the HQ storage restored through its
 /// load patch, the Il2Cpp raid world over the owned properties and the HQ, and the raid inputs and
-/// heat cooling handed to Chapter 3, on the game stand-in's loaded save (the motel room's rack
+/// heat cooling handed to Chapter 3 (and the sweep input), on the game stand-in's loaded save (the motel room's rack
 /// holds ten baggies of OG Kush).
 /// </summary>
 [Collection("World")]
@@ -132,6 +132,26 @@ public sealed class Chapter3RaidTests : IDisposable
         Assert.Null(_service.State.Raid);
         Assert.Contains("raid refused: protection active.", Qa("raid", "status"));
         Assert.Equal(10, Baggies);
+    }
+
+    [Fact]
+    public void ASweepAtCriticalHeatStartsTheNextMorningAndHoldsRaidsOff()
+    {
+        _service.WireSweeps(() => new Chapter3SweepInput(true, Minutes, LocalPressureTier.Critical, false), null!);
+        Assert.True(_service.TryWriteCheckpointTarget(new Chapter3CheckpointTarget("motelroom", 0)));
+        _service.PollProductionDemand();
+        var sweep = _service.State.Sweep!;
+        Assert.Equal((1800d, (double?)null), (sweep.PlannedStartMinutes, sweep.ActiveStartMinutes));
+
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes(23 * 60);
+        _service.PollProductionDemand();
+        Assert.Equal(1800d, _service.State.Sweep!.ActiveStartMinutes);
+        Assert.Contains("sweep", string.Join("\n", Qa("sweep", "status")));
+
+        Qa("raid", "now", "motelroom", "force-away");
+        _service.PollProductionDemand();
+        Assert.Null(_service.State.Raid);
+        Assert.Contains(Qa("raid", "status"), line => line.StartsWith("raid refused: sweep active"));
     }
 
     private sealed class Shut : ISyndicateHqUnlockAuthority
