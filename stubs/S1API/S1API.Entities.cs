@@ -96,6 +96,21 @@ public abstract class NPC
     /// <summary>Walks to the point.</summary>
     public void Goto(Vector3 position) => S1NPC.Movement.SetDestination(position);
 
+    private readonly List<string> _messages = new();
+
+    /// <summary>Host: the texts this NPC has sent the player, oldest first.</summary>
+    public IReadOnlyList<string> Messages => _messages;
+
+    /// <summary>Host: the replies offered with the latest message (none after a plain message).</summary>
+    public IReadOnlyList<S1API.Messaging.Response> Responses { get; private set; } = Array.Empty<S1API.Messaging.Response>();
+
+    /// <summary>Sends the player a phone message, with the replies the player can pick.</summary>
+    public void SendTextMessage(string message, S1API.Messaging.Response[]? responses = null)
+    {
+        _messages.Add(message);
+        Responses = responses ?? Array.Empty<S1API.Messaging.Response>();
+    }
+
     /// <summary>Sets the prefab up before the body is built; the base does nothing.</summary>
     protected virtual void ConfigurePrefab(NPCPrefabBuilder builder)
     {

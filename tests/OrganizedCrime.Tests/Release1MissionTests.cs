@@ -45,7 +45,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     /// <summary>Loads the save, optionally over a story file written first.</summary>
-    private void Load(Release1StoryState? story = null)
+    private void Load(Release1StoryState? story = null, IRelease1NativePresentation? native = null)
     {
         if (story is not null)
         {
@@ -65,13 +65,14 @@ public sealed class Release1MissionTests : IDisposable
             new S1ApiRelease1PhoneCallQueue(),
             world,
             _log.Add,
-            presentationMode: Release1PresentationMode.ImguiFallback,
-            nativePresentation: null,
+            presentationMode: native is null ? Release1PresentationMode.ImguiFallback : Release1PresentationMode.Native,
+            nativePresentation: native,
             envelopeAnchorProvider: () => null,
             unlockProofHasAdvanced: () => false);
         _host.BeginLoad();
         _story.OnPreLoad();
         _production.OnPreLoad();
+        native?.OnPreLoad();
         LoadManager.Boot().LoadGame(_save);
         Assert.Equal(Release1StoryRuntimeRejectReason.None, _story.OnLoadComplete().RejectReason);
         _production.OnLoadComplete();
@@ -182,5 +183,23 @@ public sealed class Release1MissionTests : IDisposable
         Assert.StartsWith("registered npcs: ", Release1NpcRegistryDumpHarness.TryDump().Lines[0]);
         Assert.StartsWith("owned properties: ", Release1KeepTheLightsOffProductionGateHarness.TryDumpProductionActivity(world).Lines[0]);
         Assert.Equal(Release1HarnessStatus.Succeeded, Release1RoomWithNoNameHoldRoomHarness.TryDump(world).Status);
+    }
+
+    [Fact]
+    public void An_offer_comes_as_the_contacts_message_and_is_accepted_by_its_reply()
+    {
+        var native = new S1ApiRelease1NativePresentation(Release1QuestPersistencePolicy.SessionOnly, _log.Add);
+        Load(Satisfied(5), native);
+        Frame();
+
+        var contact = S1API.Entities.NPC.All.OfType<Release1FamilyContactNpc>().Single();
+        Assert.Equal(new[] { "Accept", "Not now" }, contact.Responses.Select(response => response.Text));
+        contact.Responses[0].OnTriggered!();
+        Assert.Equal(Release1MissionState.Active, _story.State!.Missions[5].State);
+
+        // The Envelope's quest marks the job in the quest log while it is open.
+        Frame();
+        Assert.True(native.TryReadQuest(Release1TheEnvelopeMissionService.QuestId, out var quest) == Release1NativePresentationStatus.Succeeded
+            && quest!.EntryStates.SequenceEqual(new[] { Release1DesiredEntryState.Active }));
     }
 }
