@@ -8,13 +8,13 @@ using OrganizedCrime.Runtime.Chapter3;
 namespace OrganizedCrime.Tests;
 
 /// <summary>
-/// Raid Day as OcCompositionRoot and Chapter3Module wire it: the HQ storage restored through its
-/// load patch, the Il2Cpp raid world over the owned properties and the HQ, and the raid inputs and
-/// heat cooling handed to Chapter 3 (and the sweep input), on the game stand-in's loaded save (the motel room's rack
-/// holds ten baggies of OG Kush).
+/// Chapter 3 over the HQ as OcCompositionRoot and Chapter3Module wire it: the HQ storage restored
+/// through its load patch, the courtesy world as wallet, the family locker as cash world, the Il2Cpp
+/// raid world over the owned properties and the HQ, and the raid and sweep inputs and heat cooling,
+/// on the game stand-in's loaded save (the motel room's rack holds ten baggies of OG Kush).
 /// </summary>
 [Collection("World")]
-public sealed class Chapter3RaidTests : IDisposable
+public sealed class Chapter3HqWorldTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("oc-raid-").FullName;
     private readonly List<string> _log = new();
@@ -26,7 +26,7 @@ public sealed class Chapter3RaidTests : IDisposable
     private readonly Chapter3RuntimeService _service;
     private bool _protected;
 
-    public Chapter3RaidTests()
+    public Chapter3HqWorldTests()
     {
         var save = Path.Combine(_root, "Saves", "76561190000000004", "SaveGame_1");
         Directory.CreateDirectory(save);
@@ -47,6 +47,10 @@ public sealed class Chapter3RaidTests : IDisposable
             new Chapter3StoryGate(() => null!),
             _clock,
             _log.Add);
+        var world = new S1ApiRelease1SmallCourtesyWorld(context, _storage, _log.Add, _harmony);
+        _service.Wallet = new Chapter3Wallet(world);
+        _service.DeadDropWorld = world;
+        _service.WireCashWorld(new Chapter3CashStorageWorld(_storage));
         _service.WireRaidWorld(new Il2CppChapter3RaidWorld(_storage, () => true, () => new Release1WorldPoint(0f, 0f, 0f), runtime, _log.Add)
         {
             RestorationReady = () => true,
@@ -152,6 +156,48 @@ public sealed class Chapter3RaidTests : IDisposable
         _service.PollProductionDemand();
         Assert.Null(_service.State.Raid);
         Assert.Contains(Qa("raid", "status"), line => line.StartsWith("raid refused: sweep active"));
+    }
+
+    [Fact]
+    public void ACashMovementPaysBackTheAdvanceAndTheRewardOnceTheStacksAreInTheFamilyLocker()
+    {
+        // The day's offer pays above 17,000, an advance of ten stacks that J's eight slots cannot
+        // take, so the QA proposal is made on a clear board.
+        Assert.True(_service.TryDeclineOffer().Applied);
+        Assert.StartsWith("cash QA queued", Qa("offer", "cash").Single());
+        _service.PollEmergencyExpiry();
+        var run = _service.State.JobBoard.OpenOffer!.CashMovement!;
+        Assert.True(_service.TryAcceptOffer().Applied);
+        var job = _service.State.JobBoard.ActiveJob!;
+        var money = Il2CppScheduleOne.Money.MoneyManager.Instance;
+        money.cashBalance = run.Advance;
+
+        var locker = Il2CppScheduleOne.Storage.WorldStorageEntity.All.ToArray().Single(e => e.GUID.ToString("D") == Chapter3CashMovement.FamilyLockerGuid);
+        for (var stack = 0; stack < run.Stacks; stack++)
+        {
+            money.cashBalance -= 1000f;
+            locker.InsertItem(new Il2CppScheduleOne.ItemFramework.CashInstance(Il2CppScheduleOne.Registry.GetItem("cash"), 1000f));
+        }
+        _service.PollEmergencyExpiry();
+        _service.PollEmergencyExpiry();
+
+        Assert.Null(_service.State.JobBoard.ActiveJob);
+        Assert.Equal(job.JobId, _service.State.JobBoard.LastCompletedJob!.JobId);
+        Assert.Equal(run.Advance + job.Reward, money.cashBalance);
+        Assert.Equal(0f, locker.ItemSlots.ToArray().Sum(slot => (slot.ItemInstance as Il2CppScheduleOne.ItemFramework.CashInstance)?.Balance ?? 0f));
+    }
+
+    [Fact]
+    public void ACashMovementLeftPastItsDeadlineFailsIntoAMakeGood()
+    {
+        Assert.True(_service.TryDeclineOffer().Applied);
+        Qa("offer", "cash");
+        _service.PollEmergencyExpiry();
+        Assert.True(_service.TryAcceptOffer().Applied);
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes(3 * 1440);
+
+        Assert.Null(_service.State.JobBoard.ActiveJob);
+        Assert.IsType<Chapter3FailedJobSource>(Assert.Single(_service.State.Ledger.Entries).Source);
     }
 
     private sealed class Shut : ISyndicateHqUnlockAuthority
