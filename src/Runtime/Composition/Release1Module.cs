@@ -1,15 +1,9 @@
 using System;
 using OrganizedCrime.Chief;
-using OrganizedCrime.HQ;
 using OrganizedCrime.Model;
-using OrganizedCrime.Player;
 using OrganizedCrime.Runtime.Release1.World;
 using OrganizedCrime.Runtime.Release1;
 using OrganizedCrime.Persistence;
-using OrganizedCrime.Runtime.Release1.Native;
-using OrganizedCrime.Runtime.World;
-using OrganizedCrime.Runtime.Contracts;
-using OrganizedCrime.Story;
 
 namespace OrganizedCrime.Runtime.Composition;
 
