@@ -50,6 +50,7 @@ public sealed class Chapter3HqWorldTests : IDisposable
         var world = new S1ApiRelease1SmallCourtesyWorld(context, _storage, _log.Add, _harmony);
         _service.Wallet = new Chapter3Wallet(world);
         _service.DeadDropWorld = world;
+        _service.WireStorageRoom(() => _storage.ReadHoldRoom(), () => null!);
         _service.WireCashWorld(new Chapter3CashStorageWorld(_storage));
         _service.WireRaidWorld(new Il2CppChapter3RaidWorld(_storage, () => true, () => new Release1WorldPoint(0f, 0f, 0f), runtime, _log.Add)
         {
@@ -199,6 +200,41 @@ public sealed class Chapter3HqWorldTests : IDisposable
         Assert.Null(_service.State.JobBoard.ActiveJob);
         Assert.IsType<Chapter3FailedJobSource>(Assert.Single(_service.State.Ledger.Entries).Source);
     }
+
+    [Fact]
+    public void AStorageRunHeldInAnHqClosetForItsWindowPaysAtTheHandoff()
+    {
+        Assert.Contains("queued", Qa("offer", "storage").Single());
+        _service.PollEmergencyExpiry();
+        Assert.True(_service.TryAcceptOffer().Applied);
+        var job = _service.State.JobBoard.ActiveJob!;
+        var route = job.StorageRun!.Route;
+        var money = Il2CppScheduleOne.Money.MoneyManager.Instance;
+        var cash = money.cashBalance;
+
+        var pickup = Drop(route.Pickup.Guid).ItemSlots[route.StagedSlotIndex];
+        var bricks = pickup.ItemInstance;
+        pickup.ClearStoredInstance();
+        Il2CppScheduleOne.Storage.WorldStorageEntity.All.ToArray()
+            .Single(e => e.GUID == SyndicateHqStorageContract.Definitions[0].Guid).InsertItem(bricks);
+        _service.PollEmergencyExpiry();
+        _service.PollEmergencyExpiry();
+        Assert.NotNull(_service.State.JobBoard.ActiveJob!.StorageRun!.StowedAt);
+
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes((int)job.StorageRun.HoldMinutes);
+        _service.PollEmergencyExpiry();
+        Assert.True(_service.State.JobBoard.ActiveJob!.StorageRun!.Released);
+        Il2CppScheduleOne.Storage.WorldStorageEntity.All.ToArray()
+            .Single(e => e.GUID == SyndicateHqStorageContract.Definitions[0].Guid).ItemSlots[0].ClearStoredInstance();
+        Drop(route.Handoff.Guid).ItemSlots[0].SetStoredItem(bricks);
+        Drop(route.Handoff.Guid).Close();
+
+        Assert.Null(_service.State.JobBoard.ActiveJob);
+        Assert.Equal(cash + job.Reward, money.cashBalance);
+    }
+
+    private static Il2CppScheduleOne.Storage.WorldStorageEntity Drop(string guid)
+        => Il2CppScheduleOne.Economy.DeadDrop.DeadDrops.ToArray().Single(d => d.GUID.ToString("D") == guid).Storage;
 
     private sealed class Shut : ISyndicateHqUnlockAuthority
     {
