@@ -172,6 +172,24 @@ public sealed class Chapter3RuntimeTests : IDisposable
     }
 
     [Fact]
+    public void NellsOfferAndButtonsReachThePhoneAndHerAcceptButtonAcceptsTheJob()
+    {
+        var native = new S1ApiRelease1NativePresentation(Release1QuestPersistencePolicy.SessionOnly, _log.Add);
+        var projector = new Chapter3PresentationProjector(_service, () => _service.GetPresentationPlan(false), native,
+            new Chapter3PresentationCommandRouter(_service), _log.Add, () => false);
+        Assert.True(_service.TryQaStartNow());
+        projector.Reconcile();
+
+        var nell = S1API.Entities.NPC.All.OfType<Release1FamilyContactNpc>().Single();
+        Assert.Contains(nell.Messages, message => message.StartsWith("Got work if you want it"));
+        nell.Responses.Single(response => response.Text.StartsWith("Accept")).OnTriggered!();
+
+        Assert.NotNull(State.JobBoard.ActiveJob);
+        Assert.True(native.TryReadQuest(Chapter3QuestCopy.QuestKey, out var quest) == Release1NativePresentationStatus.Succeeded
+            && quest!.EntryStates.Contains(Release1DesiredEntryState.Active));
+    }
+
+    [Fact]
     public void ALateDeliveryFailsAndOpensAMakeGoodThatSurvivesASaveAndLoad()
     {
         var job = AcceptDeadDrop();
