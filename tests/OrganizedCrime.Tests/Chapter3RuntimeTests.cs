@@ -24,6 +24,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     private readonly Chapter3RuntimeService _service;
     private readonly Chapter3OvernightLineAdapter _overnight;
     private bool _owned;
+    private readonly FishWarehouseRuntimeService _warehouse;
 
     public Chapter3RuntimeTests()
     {
@@ -31,6 +32,8 @@ public sealed class Chapter3RuntimeTests : IDisposable
         Directory.CreateDirectory(_save);
         var context = new SyndicateHqHostContextAdapter();
         _clock = new Chapter3DayClockAdapter(_log.Add);
+        var host = new RuntimePropertyHost();
+        _warehouse = new FishWarehouseRuntimeService(host, RuntimePropertyReadiness.IsFishWarehouseReady, host.TryPlaceEmployeeHome, _log.Add, host);
         _service = new Chapter3RuntimeService(
             context,
             folder => Chapter3SavePath.TryCreate(folder, out var path, out var failed)
@@ -39,7 +42,8 @@ public sealed class Chapter3RuntimeTests : IDisposable
             new Chapter3StoryGate(() => null!),
             _clock,
             _log.Add,
-            new Chapter3WarehouseOwnership(() => _owned));
+            new Chapter3WarehouseOwnership(() => _owned || _warehouse.OwnershipUnlocked));
+        _service.WarehouseAcquisition = new Chapter3WarehouseAcquisition(_warehouse, () => true);
         var world = new S1ApiRelease1SmallCourtesyWorld(
             context, new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add), _log.Add, _harmony);
         _service.Wallet = new Chapter3Wallet(world);
@@ -50,6 +54,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
 
     public void Dispose()
     {
+        _warehouse.PrepareForLoad();
         _overnight.Dispose();
         _service.Dispose();
         _clock.Dispose();
@@ -219,6 +224,41 @@ public sealed class Chapter3RuntimeTests : IDisposable
         sleep.StartSleep();
         var line = Assert.IsType<Il2CppScheduleOne.UI.SleepMessage.SleepMessage>(Assert.Single(sleep.SleepEvents.ToArray()));
         Assert.Equal("The family's job is still waiting on you.", line.Text);
+    }
+
+    [Fact]
+    public void FiveSuccessesFromDay18OpenTheWarehouseOfferBoughtFor300kAndBuiltAtSleep()
+    {
+        Assert.True(_service.TryQaStartNow());
+        while (State.JobBoard.SuccessfulJobs < Chapter3JobTuning.WarehouseEligibilitySuccesses)
+        {
+            if (State.JobBoard.OpenOffer is { JobType: Chapter3JobType.DeadDrop })
+            {
+                Assert.True(_service.TryAcceptOffer().Applied);
+                Assert.True(_service.QaDeliverActiveJob().Ok);
+            }
+            else if (State.JobBoard.OpenOffer is not null)
+            {
+                Assert.True(_service.TryDeclineOffer().Applied);
+            }
+            PassDays(1);
+        }
+        PassDays(1);
+        Assert.InRange(State.WarehouseOffer!.OpenedDay, Chapter3JobTuning.WarehouseEligibilityDay, int.MaxValue);
+
+        Cash = 300_000f;
+        _warehouse.Update();
+        Assert.Equal(Chapter3MoneyOutcome.Applied, _service.TryBuyWarehouse().Outcome);
+        Assert.Equal(0f, Cash);
+        Assert.False(_warehouse.OwnershipUnlocked);
+        var sleep = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.GameTime.SleepController>.Instance;
+        sleep.StartSleep();
+        sleep.BeginBuildPhase();
+        _service.PollPendingWarehouseBuild(() => sleep.CurrentPhase == Il2CppScheduleOne.GameTime.SleepController.EPhase.Build);
+        sleep.EndSleep();
+
+        Assert.True(_warehouse.OwnershipUnlocked);
+        Assert.Equal(1, State.WarehouseCapacityTier);
     }
 
     [Fact]
