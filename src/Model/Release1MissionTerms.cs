@@ -14,17 +14,31 @@ public sealed record Release1SmallCourtesyAssignment(
     }
 }
 
-/// <summary>The accepted terms of one Wrong Address attempt.</summary>
+/// <summary>
+/// The accepted terms of one Wrong Address attempt: the package (one packaged unit) and its route,
+/// from the drop it was wrongly left in to the drop it belongs in.
+/// </summary>
 public sealed record Release1WrongAddressAssignment(
     string MissionKey,
     int Attempt,
     Release1WrongAddressAssignmentMode Mode,
-    string AuthorizationCorrelationId)
+    string AuthorizationCorrelationId,
+    string ProductId,
+    string PackagingId,
+    string WrongDropGuid,
+    string WrongDropName,
+    string RightDropGuid,
+    string RightDropName)
 {
     public void Validate()
     {
         Release1AssignmentRules.RequireHeader(MissionKey, "release1.wrong-address", Attempt, AuthorizationCorrelationId);
         if (!Enum.IsDefined(Mode)) throw new ArgumentException("Assignment mode was unknown.");
+        if (string.IsNullOrWhiteSpace(ProductId) || string.IsNullOrWhiteSpace(PackagingId)
+            || string.IsNullOrWhiteSpace(WrongDropGuid) || string.IsNullOrWhiteSpace(RightDropGuid)
+            || WrongDropName is null || RightDropName is null
+            || string.Equals(WrongDropGuid, RightDropGuid, StringComparison.Ordinal))
+            throw new ArgumentException("Wrong Address needs a package and two different drops.");
     }
 }
 

@@ -61,6 +61,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         Phone = new Release1PhoneCallService(phone ?? throw new ArgumentNullException(nameof(phone)), Banner, log);
         KeepTheLightsOff = new Release1KeepTheLightsOffComposition(new Release1KeepTheLightsOffMissionService(story, world, log));
         TheEnvelope = new Release1TheEnvelopeComposition(new Release1TheEnvelopeMissionService(story, world, nativePresentation, envelopeAnchorProvider, log));
+        WrongAddress = new Release1WrongAddressComposition(story, world, Phone, log);
     }
 
     public OrganizedCrimeTimingReceipts Timing { get; set; } = OrganizedCrimeTimingReceipts.Disabled;
@@ -73,6 +74,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     public Release1KeepTheLightsOffComposition KeepTheLightsOff { get; }
 
     public Release1TheEnvelopeComposition TheEnvelope { get; }
+
+    public Release1WrongAddressComposition WrongAddress { get; }
 
     /// <summary>The mission whose offer waits for an answer, if any.</summary>
     public string? OfferedMissionKey => FindOffer(_story.State)?.MissionKey;
@@ -89,6 +92,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
             Recognize();
             OfferNext();
             PresentOffer();
+            WrongAddress.Update();
             KeepTheLightsOff.Service.Update();
             TheEnvelope.Service.Update();
         });
@@ -147,6 +151,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         Phone.Reset();
         _presentedOffer = null;
+        WrongAddress.OnPreLoad();
         KeepTheLightsOff.Service.OnPreLoad();
         TheEnvelope.Service.OnPreLoad();
     }
@@ -155,15 +160,12 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         // A call that was waiting when the save was written rings again after the load.
         _presentedOffer = null;
+        WrongAddress.OnLoadComplete();
     }
 
-    public void OnSaveStart()
-    {
-    }
+    public void OnSaveStart() => WrongAddress.OnSaveStart();
 
-    public void OnSaveComplete()
-    {
-    }
+    public void OnSaveComplete() => WrongAddress.OnSaveComplete();
 
     public void OnPreSceneChange()
     {
@@ -174,6 +176,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         if (_disposed) return;
         _disposed = true;
+        WrongAddress.Dispose();
         Banner.Dispose();
     }
 
@@ -284,7 +287,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
             "release1.small-courtesy" => Accept(Release1MissionDescriptors.SmallCourtesy, kind, stage, (attempt, mode, correlation) =>
                 new Release1SmallCourtesyAssignment(offer.MissionKey, attempt, mode, correlation)),
             "release1.wrong-address" => Accept(Release1MissionDescriptors.WrongAddress, kind, stage, (attempt, mode, correlation) =>
-                new Release1WrongAddressAssignment(offer.MissionKey, attempt, mode, correlation)),
+                WrongAddress.Service.TrySelect(mode, attempt, correlation, out var selected) == Release1WrongAddressSelectionStatus.Selected ? selected : null),
             "release1.keep-the-lights-off" => Accept(Release1MissionDescriptors.KeepTheLightsOff, kind, stage, (attempt, mode, correlation) =>
                 new Release1KeepTheLightsOffAssignment(offer.MissionKey, attempt, mode, correlation)),
             "release1.the-envelope" => Accept(Release1MissionDescriptors.TheEnvelope, kind, stage, (attempt, mode, correlation) =>

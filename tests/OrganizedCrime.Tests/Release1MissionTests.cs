@@ -202,4 +202,27 @@ public sealed class Release1MissionTests : IDisposable
         Assert.True(native.TryReadQuest(Release1TheEnvelopeMissionService.QuestId, out var quest) == Release1NativePresentationStatus.Succeeded
             && quest!.EntryStates.SequenceEqual(new[] { Release1DesiredEntryState.Active }));
     }
+
+    [Fact]
+    public void Wrong_address_stages_the_package_and_is_satisfied_when_the_player_moves_it_to_the_right_drop()
+    {
+        Load(Satisfied(1));
+        Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
+            (Il2CppScheduleOne.Product.ProductDefinition)Il2CppScheduleOne.Registry.GetItem("ogkush"));
+        Frame();
+        Frame(KeyCode.Y);
+        var route = Assert.Single(_story.State!.WrongAddressAssignments);
+        Frame();
+        Assert.Contains(Singleton<CallManager>.Instance.QueuedCalls, call => call.Stages.Any(stage => stage.Contains(route.RightDropName, StringComparison.Ordinal)));
+
+        // The player carries the package from the wrong drop to the right one.
+        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
+        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryChangeSlotQuantity(route.WrongDropGuid, 0, -1));
+        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryInsertPackagedProduct(route.RightDropGuid, 0, route.ProductId, route.PackagingId, 1, out _));
+        Frame();
+
+        Assert.Equal(Release1MissionState.Satisfied, _story.State!.Missions[1].State);
+        world.TryReadDeadDropSlots(route.RightDropGuid, out var slots);
+        Assert.All(slots, slot => Assert.Equal(0, slot.Quantity));
+    }
 }

@@ -234,7 +234,7 @@ public sealed class Release1StoryWorldTests : IDisposable
         Walk(Release1MissionDescriptors.SmallCourtesy, (key, attempt, correlation) =>
             new Release1SmallCourtesyAssignment(key, attempt, Release1SmallCourtesyAssignmentMode.Primary, correlation));
         Walk(Release1MissionDescriptors.WrongAddress, (key, attempt, correlation) =>
-            new Release1WrongAddressAssignment(key, attempt, Release1WrongAddressAssignmentMode.Primary, correlation));
+            new Release1WrongAddressAssignment(key, attempt, Release1WrongAddressAssignmentMode.Primary, correlation, "ogkush", "brick", "a", "A", "b", "B"));
         Assert.False(unlock.IsUnlocked(out _));
         var offer = _story.CreateCommand("release1.room-with-no-name", Release1TransitionKind.MissionOffered, "rwnn-offer")!;
         Assert.True(_story.TryExecute(offer).Accepted);
