@@ -48,6 +48,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
             context, new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add), _log.Add, _harmony);
         _service.Wallet = new Chapter3Wallet(world);
         _service.DeadDropWorld = world;
+        _service.WireShutdownWorld(world);
         _overnight = new Chapter3OvernightLineAdapter(_service, _log.Add);
         Load(context);
     }
@@ -192,6 +193,36 @@ public sealed class Chapter3RuntimeTests : IDisposable
         Assert.NotNull(State.JobBoard.ActiveJob);
         Assert.True(native.TryReadQuest(Chapter3QuestCopy.QuestKey, out var quest) == Release1NativePresentationStatus.Succeeded
             && quest!.EntryStates.Contains(Release1DesiredEntryState.Active));
+    }
+
+    [Fact]
+    public void AShutdownPaysOnceTheCookingStopsForTwelveQuietHours()
+    {
+        var motel = Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray().Single(p => p.PropertyCode == "motelroom");
+        var cauldron = new UnityEngine.GameObject("Cauldron").AddComponent<Il2CppScheduleOne.ObjectScripts.Cauldron>();
+        cauldron.isCooking = true;
+        motel.BuildableItems.Add(cauldron);
+        Assert.True(_service.TryQaStartNow());
+        Assert.True(_service.TryDeclineOffer().Applied);
+        Assert.Contains("queued", Chapter3QaCommand.Execute(_service, new[] { "offer", "shutdown" }, qaEnabled: true).Single());
+        _service.PollEmergencyExpiry();
+        Assert.Equal("motelroom", State.JobBoard.OpenOffer!.Shutdown!.PropertyCode);
+        Assert.True(_service.TryAcceptOffer().Applied);
+        var job = State.JobBoard.ActiveJob!;
+        var cash = Cash;
+
+        _service.PollEmergencyExpiry();
+        Assert.Null(State.JobBoard.ActiveJob!.Shutdown!.QuietSince);
+        cauldron.isCooking = false;
+        GameClock.Instance.AddMinutes(1);
+        _service.PollEmergencyExpiry();
+        GameClock.Instance.AddMinutes(720);
+        _service.PollEmergencyExpiry();
+        _service.PollEmergencyExpiry();
+
+        Assert.Null(State.JobBoard.ActiveJob);
+        Assert.NotNull(State.JobBoard.LastCompletedJob!.Shutdown);
+        Assert.Equal(cash + job.Reward, Cash);
     }
 
     [Fact]
