@@ -241,3 +241,53 @@ public sealed class Release1TheEnvelopeMissionService
         _log($"The Envelope was collected: {result.Status}.");
     }
 }
+
+/// <summary>
+/// Short Notice: once accepted, the player stocks the assigned drop with the assigned quantity of
+/// the product in its packaging. Exactly that stack in one slot satisfies the mission: the family
+/// takes it and pays its asking value times the reward multiplier in cash. The right goods spread
+/// over several slots are noted, and wait until they lie in one stack.
+/// </summary>
+public sealed class Release1ShortNoticeMissionService
+{
+    public const string MissionKey = "release1.short-notice";
+    private readonly Release1StoryRuntimeService _story;
+    private readonly IRelease1ProductionWorld _world;
+    private readonly Action<string> _log;
+
+    public Release1ShortNoticeMissionService(Release1StoryRuntimeService story, IRelease1ProductionWorld world, Action<string> log)
+    {
+        _story = story ?? throw new ArgumentNullException(nameof(story));
+        _world = world ?? throw new ArgumentNullException(nameof(world));
+        _log = log ?? (_ => { });
+    }
+
+    public void Update()
+    {
+        var state = _story.State;
+        var mission = Release1MissionSteps.Running(state, MissionKey);
+        var assignment = mission is null ? null : state!.ShortNoticeAssignments.FirstOrDefault(candidate => candidate.Attempt == mission.Attempt);
+        if (mission is null || assignment is null
+            || _world.TryReadDeadDropSlots(assignment.DropGuid, out var slots) != Release1SmallCourtesyWorldMutationStatus.Applied)
+        {
+            return;
+        }
+
+        var goods = new Release1ConsignmentFingerprint(assignment.ProductId, assignment.PackagingId, assignment.Quantity);
+        if (Release1ConsignmentClassifier.Classify(slots, goods, out var slot) != Release1ContainerObservation.ExactlyOne)
+        {
+            if (Release1ConsignmentClassifier.CountIdentityMatches(slots, goods, out _) > 1)
+                _story.TrySetProgress(Release1MissionDescriptors.ShortNoticeProgress, new Release1ShortNoticeProgress(mission.Attempt, true));
+            return;
+        }
+
+        if (_world.TryChangeSlotQuantity(assignment.DropGuid, slot, -assignment.Quantity) != Release1SmallCourtesyWorldMutationStatus.Applied) return;
+        var price = _world.TryReadProducts(out var products) == Release1SmallCourtesyWorldReadStatus.Ready
+            ? products.FirstOrDefault(product => product.ProductId == assignment.ProductId)?.AskingPrice ?? 0d
+            : 0d;
+        var reward = Release1RewardMath.QuoteWholeDollars((float)(price * assignment.Quantity), (decimal)assignment.RewardMultiplier);
+        if (reward is > 0f) _world.TryChangeCashBalance(reward.Value);
+        var result = Release1MissionSteps.Finish(_story, mission, completed: true);
+        _log($"Short Notice stocked at {assignment.DropName}; paid {reward ?? 0f}: {result.Status}.");
+    }
+}

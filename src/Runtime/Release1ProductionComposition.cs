@@ -62,6 +62,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         KeepTheLightsOff = new Release1KeepTheLightsOffComposition(new Release1KeepTheLightsOffMissionService(story, world, log));
         TheEnvelope = new Release1TheEnvelopeComposition(new Release1TheEnvelopeMissionService(story, world, nativePresentation, envelopeAnchorProvider, log));
         WrongAddress = new Release1WrongAddressComposition(story, world, Phone, log);
+        ShortNotice = new Release1ShortNoticeMissionService(story, world, log);
     }
 
     public OrganizedCrimeTimingReceipts Timing { get; set; } = OrganizedCrimeTimingReceipts.Disabled;
@@ -76,6 +77,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     public Release1TheEnvelopeComposition TheEnvelope { get; }
 
     public Release1WrongAddressComposition WrongAddress { get; }
+
+    public Release1ShortNoticeMissionService ShortNotice { get; }
 
     /// <summary>The mission whose offer waits for an answer, if any.</summary>
     public string? OfferedMissionKey => FindOffer(_story.State)?.MissionKey;
@@ -93,6 +96,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
             OfferNext();
             PresentOffer();
             WrongAddress.Update();
+            ShortNotice.Update();
             KeepTheLightsOff.Service.Update();
             TheEnvelope.Service.Update();
         });

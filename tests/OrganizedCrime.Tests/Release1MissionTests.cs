@@ -225,4 +225,30 @@ public sealed class Release1MissionTests : IDisposable
         world.TryReadDeadDropSlots(route.RightDropGuid, out var slots);
         Assert.All(slots, slot => Assert.Equal(0, slot.Quantity));
     }
+
+    [Fact]
+    public void Short_notice_is_paid_when_the_drop_holds_the_whole_stack()
+    {
+        Load(Satisfied(3));
+        Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
+            (Il2CppScheduleOne.Product.ProductDefinition)Il2CppScheduleOne.Registry.GetItem("ogkush"));
+        Frame();
+        Frame(KeyCode.Y);
+        var order = Assert.Single(_story.State!.ShortNoticeAssignments);
+        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
+        world.TryReadCashBalance(out var before);
+
+        // Two stacks of five are noted as spread and not yet accepted.
+        world.TryInsertPackagedProduct(order.DropGuid, 0, order.ProductId, order.PackagingId, order.Quantity / 2, out _);
+        world.TryInsertPackagedProduct(order.DropGuid, 1, order.ProductId, order.PackagingId, order.Quantity / 2, out _);
+        Frame();
+        Assert.True(Assert.Single(_story.State!.ShortNoticeProgress).SpreadNoticed);
+
+        world.TryChangeSlotQuantity(order.DropGuid, 1, -order.Quantity / 2);
+        world.TryChangeSlotQuantity(order.DropGuid, 0, order.Quantity / 2);
+        Frame();
+        Assert.Equal(Release1MissionState.Satisfied, _story.State!.Missions[3].State);
+        world.TryReadCashBalance(out var after);
+        Assert.True(after > before);
+    }
 }
