@@ -201,36 +201,57 @@ public sealed class Chapter3HqWorldTests : IDisposable
         Assert.IsType<Chapter3FailedJobSource>(Assert.Single(_service.State.Ledger.Entries).Source);
     }
 
-    [Fact]
-    public void AStorageRunHeldInAnHqClosetForItsWindowPaysAtTheHandoff()
+    private static Il2CppScheduleOne.Storage.WorldStorageEntity ClosetA => Il2CppScheduleOne.Storage.WorldStorageEntity.All.ToArray()
+        .Single(e => e.GUID == SyndicateHqStorageContract.Definitions[0].Guid);
+
+    /// <summary>A storage run accepted, its bricks taken from the pickup and stowed in closet A.</summary>
+    private Chapter3ActiveJob StowStorageRun(out Il2CppScheduleOne.ItemFramework.ItemInstance bricks)
     {
         Assert.Contains("queued", Qa("offer", "storage").Single());
         _service.PollEmergencyExpiry();
         Assert.True(_service.TryAcceptOffer().Applied);
-        var job = _service.State.JobBoard.ActiveJob!;
-        var route = job.StorageRun!.Route;
-        var money = Il2CppScheduleOne.Money.MoneyManager.Instance;
-        var cash = money.cashBalance;
-
+        var route = _service.State.JobBoard.ActiveJob!.StorageRun!.Route;
         var pickup = Drop(route.Pickup.Guid).ItemSlots[route.StagedSlotIndex];
-        var bricks = pickup.ItemInstance;
+        bricks = pickup.ItemInstance;
         pickup.ClearStoredInstance();
-        Il2CppScheduleOne.Storage.WorldStorageEntity.All.ToArray()
-            .Single(e => e.GUID == SyndicateHqStorageContract.Definitions[0].Guid).InsertItem(bricks);
+        ClosetA.InsertItem(bricks);
         _service.PollEmergencyExpiry();
         _service.PollEmergencyExpiry();
         Assert.NotNull(_service.State.JobBoard.ActiveJob!.StorageRun!.StowedAt);
+        return _service.State.JobBoard.ActiveJob;
+    }
 
-        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes((int)job.StorageRun.HoldMinutes);
+    [Fact]
+    public void AStorageRunHeldInAnHqClosetForItsWindowPaysAtTheHandoff()
+    {
+        var money = Il2CppScheduleOne.Money.MoneyManager.Instance;
+        var cash = money.cashBalance;
+        var job = StowStorageRun(out var bricks);
+
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes((int)job.StorageRun!.HoldMinutes);
         _service.PollEmergencyExpiry();
         Assert.True(_service.State.JobBoard.ActiveJob!.StorageRun!.Released);
-        Il2CppScheduleOne.Storage.WorldStorageEntity.All.ToArray()
-            .Single(e => e.GUID == SyndicateHqStorageContract.Definitions[0].Guid).ItemSlots[0].ClearStoredInstance();
-        Drop(route.Handoff.Guid).ItemSlots[0].SetStoredItem(bricks);
-        Drop(route.Handoff.Guid).Close();
+        ClosetA.ItemSlots[0].ClearStoredInstance();
+        Drop(job.StorageRun.Route.Handoff.Guid).ItemSlots[0].SetStoredItem(bricks);
+        Drop(job.StorageRun.Route.Handoff.Guid).Close();
 
         Assert.Null(_service.State.JobBoard.ActiveJob);
         Assert.Equal(cash + job.Reward, money.cashBalance);
+    }
+
+    [Fact]
+    public void AStackTakenOutOfTheHqForAnHourFailsTheStorageRunIntoAMakeGood()
+    {
+        var job = StowStorageRun(out _);
+
+        ClosetA.ItemSlots[0].ClearStoredInstance();
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes(10);
+        _service.PollEmergencyExpiry();
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes(60);
+        _service.PollEmergencyExpiry();
+
+        Assert.Null(_service.State.JobBoard.ActiveJob);
+        Assert.Equal(job.Reward, Assert.Single(_service.State.Ledger.Entries).Amount);
     }
 
     private static Il2CppScheduleOne.Storage.WorldStorageEntity Drop(string guid)

@@ -195,11 +195,10 @@ public sealed class Chapter3RuntimeTests : IDisposable
             && quest!.EntryStates.Contains(Release1DesiredEntryState.Active));
     }
 
-    [Fact]
-    public void AShutdownPaysOnceTheCookingStopsForTwelveQuietHours()
+    private Chapter3ActiveJob AcceptShutdown(out Il2CppScheduleOne.ObjectScripts.Cauldron cauldron)
     {
         var motel = Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray().Single(p => p.PropertyCode == "motelroom");
-        var cauldron = new UnityEngine.GameObject("Cauldron").AddComponent<Il2CppScheduleOne.ObjectScripts.Cauldron>();
+        cauldron = new UnityEngine.GameObject("Cauldron").AddComponent<Il2CppScheduleOne.ObjectScripts.Cauldron>();
         cauldron.isCooking = true;
         motel.BuildableItems.Add(cauldron);
         Assert.True(_service.TryQaStartNow());
@@ -208,14 +207,21 @@ public sealed class Chapter3RuntimeTests : IDisposable
         _service.PollEmergencyExpiry();
         Assert.Equal("motelroom", State.JobBoard.OpenOffer!.Shutdown!.PropertyCode);
         Assert.True(_service.TryAcceptOffer().Applied);
-        var job = State.JobBoard.ActiveJob!;
-        var cash = Cash;
-
         _service.PollEmergencyExpiry();
         Assert.Null(State.JobBoard.ActiveJob!.Shutdown!.QuietSince);
         cauldron.isCooking = false;
         GameClock.Instance.AddMinutes(1);
         _service.PollEmergencyExpiry();
+        Assert.NotNull(State.JobBoard.ActiveJob!.Shutdown!.QuietSince);
+        return State.JobBoard.ActiveJob;
+    }
+
+    [Fact]
+    public void AShutdownPaysOnceTheCookingStopsForTwelveQuietHours()
+    {
+        var cash = Cash;
+        var job = AcceptShutdown(out _);
+
         GameClock.Instance.AddMinutes(720);
         _service.PollEmergencyExpiry();
         _service.PollEmergencyExpiry();
@@ -223,6 +229,21 @@ public sealed class Chapter3RuntimeTests : IDisposable
         Assert.Null(State.JobBoard.ActiveJob);
         Assert.NotNull(State.JobBoard.LastCompletedJob!.Shutdown);
         Assert.Equal(cash + job.Reward, Cash);
+    }
+
+    [Fact]
+    public void CookingAgainForAnHourInTheQuietWindowFailsTheShutdownIntoAMakeGood()
+    {
+        var job = AcceptShutdown(out var cauldron);
+
+        cauldron.isCooking = true;
+        GameClock.Instance.AddMinutes(10);
+        _service.PollEmergencyExpiry();
+        GameClock.Instance.AddMinutes(60);
+        _service.PollEmergencyExpiry();
+
+        Assert.Null(State.JobBoard.ActiveJob);
+        Assert.Equal(job.Reward, Assert.Single(State.Ledger.Entries).Amount);
     }
 
     [Fact]
