@@ -1,0 +1,80 @@
+using System.Reflection;
+
+namespace OrganizedCrime.Tests;
+
+/// <summary>
+/// Runs examples/Host itself: its entry point reads the script from standard input and writes what
+/// the mod and the game print to standard output, in a working directory that holds the owner's
+/// UserData/MelonPreferences.cfg.
+/// </summary>
+[Collection("World")]
+public sealed class HostStartTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-host-").FullName;
+    private readonly string _save;
+
+    public HostStartTests() => _save = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    [Fact]
+    public void The_host_starts_the_mod_saves_and_a_second_run_reads_the_save_back()
+    {
+        // The QA start key opens Chapter 3 on day 0; a day later its first offer is on the board.
+        var first = RunHost(ownerQaKeys: true, $"load {_save}", "wait 1", "key Minus", "wait 1440", "oc_ch3 status", "save", "quit");
+
+        Assert.Contains(first, line => line.Contains("v1.0.0 ready; diagnostics=on"));
+        Assert.Contains(StatusLines(first), line => line.Contains("offer: #1"));
+        Assert.Contains("chapter3.json", Directory.GetFiles(Path.Combine(_save, "OrganizedCrime")).Select(Path.GetFileName));
+        foreach (var name in new[] { "OnPreLoad", "OnLoadComplete", "OnSaveStart", "OnSaveComplete", "OnPreSceneChange" })
+            Assert.Null(typeof(S1API.Lifecycle.GameLifecycle).GetField(name, BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null));
+
+        var second = RunHost(ownerQaKeys: true, $"load {_save}", "wait 1", "oc_ch3 status", "quit");
+        Assert.DoesNotContain(second, line => line.Contains("rejected") || line.Contains("[Error]"));
+        Assert.Equal(StatusLines(first), StatusLines(second));
+    }
+
+    [Fact]
+    public void Owner_qa_keys_switch_the_qa_keys_and_the_oc_ch3_command_on()
+    {
+        string[] script = { $"load {_save}", "key Minus", "oc_ch3 status", "quit" };
+
+        var off = RunHost(ownerQaKeys: false, script);
+        Assert.Contains(off, line => line.Contains("ready; diagnostics=off"));
+        Assert.DoesNotContain(off, line => line.Contains("Chapter 3 QA start key pressed."));
+        Assert.Contains(off, line => line.Contains("unknown command 'oc_ch3'") || line.Contains("OwnerQaKeys is off"));
+
+        var on = RunHost(ownerQaKeys: true, script);
+        Assert.Contains(on, line => line.Contains("Chapter 3 QA start key pressed."));
+        Assert.NotEmpty(StatusLines(on));
+    }
+
+    /// <summary>What the oc_ch3 command answered, between the console line and the next host line.</summary>
+    private static List<string> StatusLines(IReadOnlyList<string> output) =>
+        output.SkipWhile(line => !line.StartsWith("> oc_ch3"))
+            .Skip(1)
+            .TakeWhile(line => !line.StartsWith("> "))
+            .ToList();
+
+    private List<string> RunHost(bool ownerQaKeys, params string[] script)
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "UserData"));
+        File.WriteAllText(Path.Combine(_root, "UserData", "MelonPreferences.cfg"), $"[OrganizedCrime]\nOwnerQaKeys = {(ownerQaKeys ? "true" : "false")}\n");
+        var previous = (Directory.GetCurrentDirectory(), Console.In, Console.Out);
+        var output = new StringWriter();
+        try
+        {
+            Directory.SetCurrentDirectory(_root);
+            Console.SetIn(new StringReader(string.Join("\n", script) + "\n"));
+            Console.SetOut(output);
+            Assembly.Load("Host").EntryPoint!.Invoke(null, new object[] { Array.Empty<string>() });
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(previous.Item1);
+            Console.SetIn(previous.Item2);
+            Console.SetOut(previous.Item3);
+        }
+        return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+    }
+}
