@@ -46,12 +46,18 @@ public sealed class Chapter3HqWorldTests : IDisposable
                 : throw new InvalidOperationException(failed.Message),
             new Chapter3StoryGate(() => null!),
             _clock,
-            _log.Add);
+            _log.Add,
+            new Chapter3WarehouseOwnership(() => true));
         var world = new S1ApiRelease1SmallCourtesyWorld(context, _storage, _log.Add, _harmony);
         _service.Wallet = new Chapter3Wallet(world);
         _service.DeadDropWorld = world;
         _service.WireStorageRoom(() => _storage.ReadHoldRoom(), () => null!);
         _service.WireCashWorld(new Chapter3CashStorageWorld(_storage));
+        _service.DemandWorld = new S1ApiChapter3ProductionDemandWorld(_storage,
+            () => observer.CurrentFingerprint is { Position.IsFinite: true } door
+                ? new Release1WorldPoint(door.Position.X, door.Position.Y, door.Position.Z)
+                : null!,
+            () => true, _log.Add);
         _service.WireRaidWorld(new Il2CppChapter3RaidWorld(_storage, () => true, () => new Release1WorldPoint(0f, 0f, 0f), runtime, _log.Add)
         {
             RestorationReady = () => true,
@@ -256,6 +262,37 @@ public sealed class Chapter3HqWorldTests : IDisposable
 
     private static Il2CppScheduleOne.Storage.WorldStorageEntity Drop(string guid)
         => Il2CppScheduleOne.Economy.DeadDrop.DeadDrops.ToArray().Single(d => d.GUID.ToString("D") == guid).Storage;
+
+    [Fact]
+    public void AWeeklyDemandIsFilledFromTheFamilyLocker()
+    {
+        Assert.True(Qa("demand", "eligible", "ogkush").Single().Length > 0);
+        Assert.True(_service.QaDemandNow().Ok, string.Join("\n", _log.TakeLast(3)));
+        var demand = _service.State.ActiveDemand!;
+        Assert.Equal("ogkush", demand.ProductId);
+        // Only units made in the warehouse count; QA credits what its stations would have made.
+        Assert.True(_service.QaDemandFreshAdd(demand.Quantity).Ok);
+
+        var locker = Il2CppScheduleOne.Storage.WorldStorageEntity.All.ToArray().Single(e => e.GUID.ToString("D") == Chapter3CashMovement.FamilyLockerGuid);
+        locker.InsertItem(new Il2CppScheduleOne.Product.ProductItemInstance(Il2CppScheduleOne.Registry.GetItem("ogkush"), demand.Quantity,
+            Il2CppScheduleOne.ItemFramework.EQuality.Standard, null!));
+        _service.PollProductionDemand();
+        _service.PollProductionDemand();
+
+        Assert.True(_service.State.ActiveDemand is null, string.Join("\n", _log.TakeLast(4)));
+        Assert.Equal(1, _service.State.DemandsCompleted);
+    }
+
+    [Fact]
+    public void AnExpiredDemandBillsItsShortfall()
+    {
+        Qa("demand", "eligible", "ogkush");
+        Assert.True(_service.QaDemandNow().Ok);
+        Assert.True(_service.QaDemandExpire().Ok);
+
+        Assert.Null(_service.State.ActiveDemand);
+        Assert.IsType<Chapter3MissedDemandSource>(Assert.Single(_service.State.Ledger.Entries).Source);
+    }
 
     private sealed class Shut : ISyndicateHqUnlockAuthority
     {
