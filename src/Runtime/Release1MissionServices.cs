@@ -291,3 +291,91 @@ public sealed class Release1ShortNoticeMissionService
         _log($"Short Notice stocked at {assignment.DropName}; paid {reward ?? 0f}: {result.Status}.");
     }
 }
+
+/// <summary>
+/// Room With No Name: the consignment is staged at the legacy drop; the player takes it into
+/// custody, stows it in one closet of the HQ hold room and leaves it there for the hold hours; then
+/// it goes on to the Syndicate drop, where the family takes it and pays its value times the reward
+/// multiplier. Each step is recorded in the attempt's progress, so a load resumes where it stood;
+/// the hold is timed again from the load, since only its completion is on file.
+/// </summary>
+public sealed class Release1RoomWithNoNameMissionService
+{
+    public const string MissionKey = "release1.room-with-no-name";
+    private readonly Release1StoryRuntimeService _story;
+    private readonly IRelease1ProductionWorld _world;
+    private readonly Action<string> _log;
+    private double? _heldSince;
+
+    public Release1RoomWithNoNameMissionService(Release1StoryRuntimeService story, IRelease1ProductionWorld world, Action<string> log)
+    {
+        _story = story ?? throw new ArgumentNullException(nameof(story));
+        _world = world ?? throw new ArgumentNullException(nameof(world));
+        _log = log ?? (_ => { });
+    }
+
+    public void OnPreLoad() => _heldSince = null;
+
+    public void Update()
+    {
+        var state = _story.State;
+        var mission = Release1MissionSteps.Running(state, MissionKey);
+        var assignment = mission is null ? null : state!.RoomWithNoNameAssignments.FirstOrDefault(candidate => candidate.Attempt == mission.Attempt);
+        if (mission is null || assignment is null) return;
+        var progress = state!.RoomWithNoNameProgress.FirstOrDefault(entry => entry.Attempt == mission.Attempt)
+            ?? new Release1RoomWithNoNameProgress(mission.Attempt, false, false, false, false);
+        var goods = new Release1ConsignmentFingerprint(assignment.ProductId, assignment.PackagingId, assignment.Quantity);
+        var next = progress;
+
+        if (!progress.Staged)
+        {
+            if (Count(assignment.LegacyDropGuid, goods) is not 0) return;
+            if (_world.TryInsertPackagedProduct(assignment.LegacyDropGuid, 0, assignment.ProductId, assignment.PackagingId, assignment.Quantity, out var message)
+                != Release1SmallCourtesyWorldMutationStatus.Applied)
+            {
+                _log("Room With No Name could not stage the consignment: " + message);
+                return;
+            }
+
+            next = progress with { Staged = true };
+        }
+        else if (!progress.Custody)
+        {
+            if (Count(assignment.LegacyDropGuid, goods) is 0) next = progress with { Custody = true };
+        }
+        else if (!progress.HoldSatisfied)
+        {
+            var held = _world.TryReadHoldRoom(out var room) == Release1SmallCourtesyWorldReadStatus.Ready
+                && Release1HoldRoomClassifier.Classify(room, goods, SyndicateHqStorageContract.Definitions.Count, out _) == Release1HoldObservation.Held;
+            if (!held || _world.TryReadCanonicalTotalMinutes(out var now) != Release1SmallCourtesyWorldReadStatus.Ready)
+            {
+                _heldSince = null;
+                return;
+            }
+
+            _heldSince ??= now;
+            next = progress with { Stowed = true, HoldSatisfied = now - _heldSince.Value >= assignment.HoldHours * 60d };
+        }
+        else if (_world.TryReadDeadDropSlots(assignment.SyndicateDropGuid, out var slots) == Release1SmallCourtesyWorldMutationStatus.Applied
+            && Release1ConsignmentClassifier.Classify(slots, goods, out var slot) == Release1ContainerObservation.ExactlyOne
+            && _world.TryChangeSlotQuantity(assignment.SyndicateDropGuid, slot, -assignment.Quantity) == Release1SmallCourtesyWorldMutationStatus.Applied)
+        {
+            var price = _world.TryReadProducts(out var products) == Release1SmallCourtesyWorldReadStatus.Ready
+                ? products.FirstOrDefault(product => product.ProductId == assignment.ProductId)?.AskingPrice ?? 0d
+                : 0d;
+            var reward = Release1RewardMath.QuoteWholeDollars((float)(price * assignment.Quantity), (decimal)assignment.RewardMultiplier);
+            if (reward is > 0f) _world.TryChangeCashBalance(reward.Value);
+            var result = Release1MissionSteps.Finish(_story, mission, completed: true);
+            _log($"Room With No Name delivered to {assignment.SyndicateDropName}; paid {reward ?? 0f}: {result.Status}.");
+            return;
+        }
+
+        if (next != progress) _story.TrySetProgress(Release1MissionDescriptors.RoomWithNoNameProgress, next);
+    }
+
+    /// <summary>How many slots of the drop hold the consignment's product and packaging; null when unreadable.</summary>
+    private int? Count(string dropGuid, Release1ConsignmentFingerprint goods) =>
+        _world.TryReadDeadDropSlots(dropGuid, out var slots) == Release1SmallCourtesyWorldMutationStatus.Applied
+            ? Release1ConsignmentClassifier.CountIdentityMatches(slots, goods, out _)
+            : null;
+}

@@ -63,6 +63,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         TheEnvelope = new Release1TheEnvelopeComposition(new Release1TheEnvelopeMissionService(story, world, nativePresentation, envelopeAnchorProvider, log));
         WrongAddress = new Release1WrongAddressComposition(story, world, Phone, log);
         ShortNotice = new Release1ShortNoticeMissionService(story, world, log);
+        RoomWithNoName = new Release1RoomWithNoNameMissionService(story, world, log);
     }
 
     public OrganizedCrimeTimingReceipts Timing { get; set; } = OrganizedCrimeTimingReceipts.Disabled;
@@ -80,6 +81,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
 
     public Release1ShortNoticeMissionService ShortNotice { get; }
 
+    public Release1RoomWithNoNameMissionService RoomWithNoName { get; }
+
     /// <summary>The mission whose offer waits for an answer, if any.</summary>
     public string? OfferedMissionKey => FindOffer(_story.State)?.MissionKey;
 
@@ -96,6 +99,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
             OfferNext();
             PresentOffer();
             WrongAddress.Update();
+            RoomWithNoName.Update();
             ShortNotice.Update();
             KeepTheLightsOff.Service.Update();
             TheEnvelope.Service.Update();
@@ -156,6 +160,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         Phone.Reset();
         _presentedOffer = null;
         WrongAddress.OnPreLoad();
+        RoomWithNoName.OnPreLoad();
         KeepTheLightsOff.Service.OnPreLoad();
         TheEnvelope.Service.OnPreLoad();
     }

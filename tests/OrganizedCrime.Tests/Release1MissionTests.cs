@@ -22,6 +22,7 @@ public sealed class Release1MissionTests : IDisposable
     private readonly string _save;
     private readonly List<string> _log = new();
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.release1");
+    private readonly HarmonyLib.Harmony _hqPatch = new("oc.tests.release1.hq");
     private readonly SyndicateHqHostContextAdapter _host = new();
     private readonly SyndicateHqNativeStorageRuntime _storage;
     private Release1StoryRuntimeService _story = null!;
@@ -37,7 +38,10 @@ public sealed class Release1MissionTests : IDisposable
     public void Dispose()
     {
         _production?.Dispose();
+        _storage.MarkTeardown();
+        SyndicateHqStorageLoadPatch.Reset();
         _storage.Dispose();
+        _hqPatch.UnpatchAll("oc.tests.release1.hq");
         // The lockdown gate patches the game once per process, so it is reset but not unpatched.
         Release1LockdownGatePatch.Reset();
         Singleton<LoadManager>.Instance?.ExitToMenu();
@@ -45,7 +49,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     /// <summary>Loads the save, optionally over a story file written first.</summary>
-    private void Load(Release1StoryState? story = null, IRelease1NativePresentation? native = null)
+    private void Load(Release1StoryState? story = null, IRelease1NativePresentation? native = null, bool holdRoom = false)
     {
         if (story is not null)
         {
@@ -73,7 +77,13 @@ public sealed class Release1MissionTests : IDisposable
         _story.OnPreLoad();
         _production.OnPreLoad();
         native?.OnPreLoad();
+        if (holdRoom) SyndicateHqStorageLoadPatch.BeginLoadCycle();
         LoadManager.Boot().LoadGame(_save);
+        if (holdRoom)
+        {
+            SyndicateHqStorageLoadPatch.CompleteAfterVanillaLoad();
+            Assert.True(new SyndicateHqInteriorRuntime(_log.Add, _storage).TryEnsureBuilt(out var reason), reason);
+        }
         Assert.Equal(Release1StoryRuntimeRejectReason.None, _story.OnLoadComplete().RejectReason);
         _production.OnLoadComplete();
     }
@@ -250,5 +260,60 @@ public sealed class Release1MissionTests : IDisposable
         Assert.Equal(Release1MissionState.Satisfied, _story.State!.Missions[3].State);
         world.TryReadCashBalance(out var after);
         Assert.True(after > before);
+    }
+
+    [Fact]
+    public void Room_with_no_name_is_staged_held_in_the_hq_and_paid_at_the_syndicate_drop()
+    {
+        Assert.True(SyndicateHqStorageLoadPatch.Apply(_hqPatch, _storage, new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
+        Load(Satisfied(2), holdRoom: true);
+        Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
+            (Il2CppScheduleOne.Product.ProductDefinition)Il2CppScheduleOne.Registry.GetItem("ogkush"));
+        Frame();
+        Frame(KeyCode.Y);
+        var job = Assert.Single(_story.State!.RoomWithNoNameAssignments);
+        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
+        Frame();
+        Assert.True(Assert.Single(_story.State!.RoomWithNoNameProgress).Staged);
+
+        // The player takes the consignment and stows it in closet A.
+        world.TryChangeSlotQuantity(job.LegacyDropGuid, 0, -job.Quantity);
+        Frame();
+        var closet = Il2CppScheduleOne.Storage.WorldStorageEntity.All.First(entity => entity.GUID == SyndicateHqStorageContract.Definitions[0].Guid);
+        closet.ItemSlots[0].SetStoredItem(new Il2CppScheduleOne.Product.ProductItemInstance(
+            Il2CppScheduleOne.Registry.GetItem(job.ProductId), job.Quantity, Il2CppScheduleOne.ItemFramework.EQuality.Standard,
+            (Il2CppScheduleOne.Product.Packaging.PackagingDefinition)Il2CppScheduleOne.Registry.GetItem(job.PackagingId)));
+        Frame();
+        NetworkSingleton<TimeManager>.Instance.AddMinutes(job.HoldHours * 60);
+        Frame();
+        Assert.True(_story.State!.RoomWithNoNameProgress.Single() is { Custody: true, Stowed: true, HoldSatisfied: true });
+
+        // Then on to the Syndicate drop.
+        closet.ItemSlots[0].ClearStoredInstance();
+        world.TryInsertPackagedProduct(job.SyndicateDropGuid, 0, job.ProductId, job.PackagingId, job.Quantity, out _);
+        Frame();
+        Assert.Equal(Release1MissionState.Satisfied, _story.State!.Missions[2].State);
+    }
+
+    [Fact]
+    public void The_envelope_is_collected_once_the_hold_room_holds_its_cash()
+    {
+        Assert.True(SyndicateHqStorageLoadPatch.Apply(_hqPatch, _storage, new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
+        Load(Satisfied(5), holdRoom: true);
+        Frame();
+        Frame(KeyCode.Y);
+        var closet = SyndicateHqStorageContract.Definitions[0].Guid;
+        Il2CppScheduleOne.Storage.WorldStorageEntity.All.First(entity => entity.GUID == closet)
+            .InsertItem(Il2CppScheduleOne.Registry.GetItem("cash").GetDefaultInstance(1));
+        _storage.TryChangeClosetSlotCashBalance(closet.ToString("D"), 0, Release1TheEnvelopeMissionService.Amount - 1000);
+        Frame();
+        Assert.Equal(Release1MissionState.Active, _story.State!.Missions[5].State);
+
+        _storage.TryChangeClosetSlotCashBalance(closet.ToString("D"), 0, 1500);
+        Frame();
+        Assert.Equal(Release1MissionState.Satisfied, _story.State!.Missions[5].State);
+        _storage.TryReadClosetSlotCashBalance(closet.ToString("D"), 0, out var left);
+        // A fresh cash item holds $1, so $5,501 lay there and $501 stays.
+        Assert.Equal(501f, left);
     }
 }
