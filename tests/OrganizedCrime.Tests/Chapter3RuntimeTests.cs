@@ -25,6 +25,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     private readonly Chapter3OvernightLineAdapter _overnight;
     private bool _owned;
     private readonly FishWarehouseRuntimeService _warehouse;
+    private readonly RuntimePropertyHost _capacityHost;
 
     public Chapter3RuntimeTests()
     {
@@ -34,6 +35,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
         _clock = new Chapter3DayClockAdapter(_log.Add);
         var host = new RuntimePropertyHost();
         _warehouse = new FishWarehouseRuntimeService(host, RuntimePropertyReadiness.IsFishWarehouseReady, host.TryPlaceEmployeeHome, _log.Add, host);
+        _capacityHost = host;
         _service = new Chapter3RuntimeService(
             context,
             folder => Chapter3SavePath.TryCreate(folder, out var path, out var failed)
@@ -44,6 +46,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
             _log.Add,
             new Chapter3WarehouseOwnership(() => _owned || _warehouse.OwnershipUnlocked));
         _service.WarehouseAcquisition = new Chapter3WarehouseAcquisition(_warehouse, () => true);
+        _service.WarehouseCapacity = new Chapter3WarehouseCapacityApplier(_capacityHost);
         var world = new S1ApiRelease1SmallCourtesyWorld(
             context, new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add), _log.Add, _harmony);
         _service.Wallet = new Chapter3Wallet(world);
@@ -279,7 +282,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
     }
 
     [Fact]
-    public void FiveSuccessesFromDay18OpenTheWarehouseOfferBoughtFor300kAndBuiltAtSleep()
+    public void FiveSuccessesFromDay18OpenTheWarehouseOfferBoughtFor300kBuiltAtSleepAndGrownByTier()
     {
         Assert.True(_service.TryQaStartNow());
         while (State.JobBoard.SuccessfulJobs < Chapter3JobTuning.WarehouseEligibilitySuccesses)
@@ -310,7 +313,14 @@ public sealed class Chapter3RuntimeTests : IDisposable
         sleep.EndSleep();
 
         Assert.True(_warehouse.OwnershipUnlocked);
-        Assert.Equal(1, State.WarehouseCapacityTier);
+        Assert.Equal(Chapter3WarehouseCapacityTiers.Tier1Capacity, _service.ReadWarehouseTierCapacity());
+
+        // A completed order opens tier 2, bought with Nell's button.
+        Assert.Equal(Chapter3MoneyOutcome.NotPayable, _service.TryBuyWarehouseCapacity().Outcome);
+        Assert.True(_service.QaCapacityUnlock().Ok);
+        Cash = Chapter3PaymentTuning.CapacityPriceForTier(2);
+        Assert.Equal(Chapter3MoneyOutcome.Applied, _service.TryBuyWarehouseCapacity().Outcome);
+        Assert.Equal((2, 16, 0f), (State.WarehouseCapacityTier, _service.ReadWarehouseTierCapacity(), Cash));
     }
 
     [Fact]
