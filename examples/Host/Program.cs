@@ -13,11 +13,12 @@ using S1API.Console;
 using S1API.Lifecycle;
 using UnityEngine;
 
-const string Usage = "load <save folder> | save | wait <game minutes> | sleep | key <KeyCode> | quit | any other line goes to the game console";
+const string Usage = "load <save folder> | save | wait <game minutes> | sleep | key <KeyCode> | quit | any other line goes to the game console (oc_ch3 ..., reply <text>, interact <object>, buy <property code>, close <dead drop>, arrest, crime [name])";
 
 var mod = CreateMod(Assembly.Load("OrganizedCrime"));
 mod?.OnInitializeMelon();
 var screen = new List<string>();
+var phoneSeen = new Dictionary<S1API.Entities.NPC, int>();
 
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -56,6 +57,7 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine($"[Host] unknown command '{words[0]}' ({Usage})");
             break;
     }
+    ShowPhone();
 }
 
 Quit:
@@ -142,6 +144,23 @@ void Frame(float seconds)
         foreach (var text in drawn.Except(screen))
             Console.WriteLine($"[Screen] {text}");
         screen = drawn.ToList();
+    }
+}
+
+// What the player's phone shows: the messages NPCs sent since the last action, and the replies
+// offered with the latest one (the console's "reply <text>" taps one).
+void ShowPhone()
+{
+    foreach (var npc in S1API.Entities.NPC.All.ToArray())
+    {
+        phoneSeen.TryGetValue(npc, out int seen);
+        if (npc.Messages.Count <= seen)
+            continue;
+        foreach (var message in npc.Messages.Skip(seen))
+            Console.WriteLine($"[Phone] {npc.ID}: {message}");
+        if (npc.Responses.Count > 0)
+            Console.WriteLine($"[Phone] replies: {string.Join(" | ", npc.Responses.Select(r => r.Text))}");
+        phoneSeen[npc] = npc.Messages.Count;
     }
 }
 

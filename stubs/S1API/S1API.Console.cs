@@ -2,7 +2,8 @@
 // commands and the registry that keeps them.
 //
 // Host drive member: CustomConsoleRegistry.Execute(string line) is what the game console calls
-// with each typed line; it hands the line to the registered command of that name.
+// with each typed line; it hands the line to the registered command of that name. One command is
+// there from the start, "reply <text>": the player taps that reply on the phone (see PhoneReplyCommand).
 // Register(BaseConsoleCommand) stays static and non-public: the mod finds it by reflection.
 using System;
 using System.Collections.Generic;
@@ -28,7 +29,7 @@ public abstract class BaseConsoleCommand
 public static class CustomConsoleRegistry
 {
     private static readonly Dictionary<string, BaseConsoleCommand> Commands =
-        new(StringComparer.OrdinalIgnoreCase);
+        new(StringComparer.OrdinalIgnoreCase) { ["reply"] = new PhoneReplyCommand() };
 
     /// <summary>Keeps the command; a later command with the same word replaces the earlier one.</summary>
     internal static void Register(BaseConsoleCommand command)
@@ -59,5 +60,38 @@ public static class CustomConsoleRegistry
         words.RemoveAt(0);
         command.ExecuteCommand(words);
         return true;
+    }
+}
+
+/// <summary>
+/// The player's tap on a phone reply, as a console line: "reply Accept" picks the reply with that
+/// text (or label) among those offered with an NPC's latest message.
+/// </summary>
+internal sealed class PhoneReplyCommand : BaseConsoleCommand
+{
+    public override string CommandWord => "reply";
+
+    public override string CommandDescription => "Taps a reply offered with an NPC's latest phone message.";
+
+    public override string ExampleUsage => "reply Accept";
+
+    public override void ExecuteCommand(List<string> args)
+    {
+        var choice = string.Join(" ", args);
+        foreach (var npc in S1API.Entities.NPC.All.ToArray())
+        {
+            var response = npc?.Responses.FirstOrDefault(r =>
+                string.Equals(r.Text, choice, StringComparison.OrdinalIgnoreCase) || string.Equals(r.Label, choice, StringComparison.OrdinalIgnoreCase));
+            if (response is null)
+            {
+                continue;
+            }
+
+            System.Console.WriteLine($"[Phone] replied '{response.Text}' to {npc!.ID}.");
+            response.OnTriggered?.Invoke();
+            return;
+        }
+
+        System.Console.WriteLine($"[Phone] no reply '{choice}' is offered.");
     }
 }
