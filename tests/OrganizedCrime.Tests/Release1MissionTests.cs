@@ -316,4 +316,26 @@ public sealed class Release1MissionTests : IDisposable
         // A fresh cash item holds $1, so $5,501 lay there and $501 stays.
         Assert.Equal(501f, left);
     }
+
+    [Fact]
+    public void A_cook_left_running_past_the_grace_fails_keep_the_lights_off_and_a_make_good_is_offered()
+    {
+        Load(Satisfied(4));
+        Frame();
+        Frame(KeyCode.Y);
+        Frame();
+        var motel = Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray().Single(property => property.PropertyCode == "motelroom");
+        var cauldron = new GameObject("Cauldron").AddComponent<Il2CppScheduleOne.ObjectScripts.Cauldron>();
+        cauldron.isCooking = true;
+        motel.BuildableItems.Add(cauldron);
+        Frame();
+        Assert.NotNull(Assert.Single(_story.State!.KeepTheLightsOffProgress).BreachSincePassGameMinutes);
+
+        NetworkSingleton<TimeManager>.Instance.AddMinutes((int)Release1QuietWindow.BreachGraceGameMinutes);
+        Frame();
+        Frame();
+        var mission = _story.State!.Missions[4];
+        Assert.Equal((Release1MissionState.MakeGoodOffered, Release1MissionOutcome.RequiredFailure, 2), (mission.State, mission.Outcome, mission.Attempt));
+        Assert.Equal(2, Singleton<CallManager>.Instance.QueuedCalls.Count);
+    }
 }
