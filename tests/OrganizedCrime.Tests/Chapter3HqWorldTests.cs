@@ -49,8 +49,7 @@ public sealed class Chapter3HqWorldTests : IDisposable
             _log.Add,
             new Chapter3WarehouseOwnership(() => true));
         var world = new S1ApiRelease1SmallCourtesyWorld(context, _storage, _log.Add, _harmony);
-        _service.Wallet = new Chapter3Wallet(world);
-        _service.DeadDropWorld = world;
+        OrganizedCrime.Runtime.Composition.Chapter3Module.BuildWallet(new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_harmony, _log.Add), _service, world);
         _service.WireStorageRoom(() => _storage.ReadHoldRoom(), () => null!);
         _service.WireCashWorld(new Chapter3CashStorageWorld(_storage));
         _service.DemandWorld = new S1ApiChapter3ProductionDemandWorld(_storage,

@@ -9,9 +9,10 @@ using GameClock = Il2CppScheduleOne.GameTime.TimeManager;
 namespace OrganizedCrime.Tests;
 
 /// <summary>
-/// Chapter 3 built as Chapter3Module.BuildCore and BuildWallet build it (host context, sidecar
-/// repository, story gate, S1API day clock, the Release 1 courtesy world as wallet and dead-drop
-/// world), on the game stand-in's loaded save.
+/// Chapter 3 built as Chapter3Module.BuildCore builds it (host context, sidecar repository, story
+/// gate, S1API day clock, overnight line; Arthur has his own tests) and by Chapter3Module.BuildWallet (the
+/// Release 1 courtesy world as wallet, dead-drop and shutdown world), with the warehouse
+/// acquisition and capacity WarehouseModule hands over, on the game stand-in's loaded save.
 /// </summary>
 [Collection("World")]
 public sealed class Chapter3RuntimeTests : IDisposable
@@ -49,9 +50,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
         _service.WarehouseCapacity = new Chapter3WarehouseCapacityApplier(_capacityHost);
         var world = new S1ApiRelease1SmallCourtesyWorld(
             context, new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add), _log.Add, _harmony);
-        _service.Wallet = new Chapter3Wallet(world);
-        _service.DeadDropWorld = world;
-        _service.WireShutdownWorld(world);
+        OrganizedCrime.Runtime.Composition.Chapter3Module.BuildWallet(new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_harmony, _log.Add), _service, world);
         _overnight = new Chapter3OvernightLineAdapter(_service, _log.Add);
         Load(context);
     }
