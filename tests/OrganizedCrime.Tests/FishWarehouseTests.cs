@@ -64,9 +64,9 @@ public class FishWarehouseTests : IDisposable
 }
 
 /// <summary>
-/// The warehouse joined as WarehouseModule joins it (patches, property host, runtime service,
-/// sidecar persistence, capture, replay operations and service, Chapter 3's capacity applier) on
-/// the game stand-in, with the lifecycle steps run in LifecycleTables' order.
+/// The warehouse built through WarehouseModule (patches, property host, runtime service, sidecar
+/// persistence, capture, replay operations and service, and what it hands Chapter 3) on the game
+/// stand-in, with the lifecycle steps run in LifecycleTables' order on the host.
 /// </summary>
 [Collection("World")]
 public sealed class FishWarehouseWorldTests : IDisposable
@@ -75,83 +75,76 @@ public sealed class FishWarehouseWorldTests : IDisposable
     private readonly string _save;
     private readonly List<string> _log = new();
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.fish");
-    private readonly RuntimePropertyHost _host = new();
-    private readonly FishWarehouseRuntimeService _runtime;
-    private readonly FishWarehousePersistenceService _persistence;
-    private readonly FishWarehousePropertyCaptureService _capture;
-    private readonly FishWarehousePersistenceReplayService _replay;
-    private readonly Chapter3WarehouseCapacityApplier _capacity;
-    private int _tier = 12;
+    private readonly OrganizedCrime.Runtime.Composition.MelonEngineAdapters _engine;
+    private readonly OrganizedCrime.Runtime.Composition.OcCompositionRoot _oc;
+    private readonly Chapter3DayClockAdapter _clock;
+    private readonly Chapter3RuntimeService _chapter3;
 
     public FishWarehouseWorldTests()
     {
         OrganizedCrimeLog.Receipt = _log.Add;
         _save = Path.Combine(_root, "Saves", "76561190000000003", "SaveGame_1");
         Directory.CreateDirectory(_save);
-        FishWarehouseManagementCanvasPatch.Apply(_harmony);
-        FishWarehouseNativeGridPlacementPatches.Apply(_harmony);
-        FishWarehouseDockOccupantRefreshPatch.Apply(_harmony);
-        FishWarehouseDeliveryRestorePatch.Apply(_harmony, () => _host.CanRestoreDeliveries, _log.Add);
-        _runtime = new FishWarehouseRuntimeService(_host, RuntimePropertyReadiness.IsFishWarehouseReady, _host.TryPlaceEmployeeHome, _log.Add, _host);
-        var snapshots = new FishWarehousePropertySnapshotStore();
-        FishWarehousePropertyCaptureService? capture = null;
-        var lifecycle = new FishWarehouseReplayLifecycle(checkpoint =>
-            capture?.GetRecoveryPrerequisites(checkpoint) ?? new FishWarehouseCaptureRecoveryPrerequisites(false, false, false, false));
-        _persistence = new FishWarehousePersistenceService(new FishWarehouseSaveStore(), () => _save,
-            _runtime.CaptureSaveState, _runtime.ApplyLoadedSaveState, _log.Add, snapshots, lifecycle);
-        _capture = capture = new FishWarehousePropertyCaptureService(snapshots, new FishWarehouseNativePropertySnapshotInspector(), _persistence, lifecycle, _log.Add);
-        _host.EmployeeCapacitySource = new FishWarehouseEmployeeCapacitySource(() => _tier, () => _capture.CapturedEmployeeRecords.Count);
-        _capacity = new Chapter3WarehouseCapacityApplier(_host);
-        var operations = new FishWarehousePersistenceReplayOperations(_host, _runtime, _persistence, _capture, _log.Add);
-        _replay = new FishWarehousePersistenceReplayService(lifecycle, () => _save, _capture.TryRecoverAtLoadComplete,
-            _persistence.HandleLoadComplete, () => _persistence.CurrentState, operations, _persistence.TryPersistReplayCheckpoint,
-            resetLifecycle: () =>
-            {
-                _capture.ResetRuntimeReferences();
-                operations.ResetRuntimeReferences();
-                _persistence.PrimeStateForLoad();
-            },
-            resetDeliveryRestoreState: FishWarehouseDeliveryRestorePatch.Reset,
-            prepareRuntimeForLoad: () => _runtime.PrepareForLoad(),
-            log: _log.Add);
-        FishWarehousePropertyLoadCapturePatch.Apply(_harmony, () => true, () => _save, _capture, _log.Add);
-        FishWarehouseNativePropertyWriteGuardPatch.Apply(_harmony, () => true, () => _capture.IsDegraded);
+        _engine = new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_harmony, _log.Add);
+        _oc = new OrganizedCrime.Runtime.Composition.OcCompositionRoot(_engine, _log.Add, _log.Add);
+        _clock = new Chapter3DayClockAdapter(_log.Add);
+        _chapter3 = new Chapter3RuntimeService(
+            new SyndicateHqHostContextAdapter(),
+            OrganizedCrime.Runtime.Composition.OcCompositionRoot.CreateChapter3StateRepository,
+            new Chapter3StoryGate(() => null!),
+            _clock,
+            _log.Add,
+            new Chapter3WarehouseOwnership(() => _oc.WarehouseRuntime?.OwnershipUnlocked == true));
+        OrganizedCrime.Runtime.Composition.WarehouseModule.Build(_oc, _engine, _chapter3, _log.Add, _log.Add);
         Load();
     }
 
+    private FishWarehouseRuntimeService Runtime => _oc.WarehouseRuntime!;
+
+    private RuntimePropertyHost Host => (RuntimePropertyHost)_oc.PropertyHost!;
+
+    private FishWarehousePropertyCaptureService Capture => _oc.WarehouseCapture!;
+
+    private FishWarehousePersistenceReplayService Replay => _oc.WarehouseReplay!;
+
+    /// <summary>The warehouse part of OcCompositionRoot.Teardown.</summary>
     public void Dispose()
     {
         OrganizedCrimeLog.Receipt = _ => { };
-        _runtime.PrepareForLoad();
-        FishWarehouseManagementCanvasPatch.SetTargetProperty(null);
-        FishWarehouseDeliveryRestorePatch.Reset();
-        FishWarehousePropertyLoadCapturePatch.Reset();
-        FishWarehouseNativePropertyWriteGuardPatch.Reset();
+        Runtime.PrepareForLoad();
+        _engine.ClearWarehouseManagementTarget();
+        _engine.ResetWarehouseDeliveryRestore();
+        _engine.ResetWarehouseLoadCapture();
+        _engine.ResetWarehouseWriteGuard();
+        Capture.Reset();
+        _chapter3.Dispose();
+        _clock.Dispose();
         _harmony.UnpatchAll("oc.tests.fish");
         Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance?.ExitToMenu();
         Directory.Delete(_root, true);
     }
 
-    /// <summary>pre-load/fish-warehouse, the game's load, load-complete/fish-warehouse, one frame.</summary>
+    /// <summary>pre-load/fish-warehouse, the game's load, load-complete/fish-warehouse on the host, one frame.</summary>
     private void Load()
     {
-        _replay.PrepareForLoad();
+        Replay.PrepareForLoad();
         Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(_save);
-        _replay.HandleLoadComplete();
+        FishWarehousePersistenceReplayService.RunIfAuthoritativeHost(_engine.IsHost(), Replay.HandleLoadComplete);
         Frame();
     }
 
+    /// <summary>The game's save, then save-complete/fish-warehouse on the host.</summary>
     private void Save()
     {
         Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance.Save();
-        FishWarehousePersistenceReplayService.RunIfAuthoritativeHost(true, _persistence.HandleSaveComplete);
+        FishWarehousePersistenceReplayService.RunIfAuthoritativeHost(_engine.IsHost(), () => _oc.WarehousePersistence!.HandleSaveComplete());
     }
 
     /// <summary>WarehouseUpdate then ReplayUpdate, as the host's frame runs them.</summary>
     private void Frame()
     {
-        _runtime.Update();
-        _replay.Update();
+        Runtime.Update();
+        Replay.Update();
     }
 
     private static Il2CppScheduleOne.Property.Property Native =>
@@ -164,14 +157,15 @@ public sealed class FishWarehouseWorldTests : IDisposable
     [Fact]
     public void TheStoryPurchaseBuildsTheOwnedWarehouse()
     {
-        Assert.True(_runtime.CanAcquireForStory);
-        Assert.True(_runtime.TryAcquireForStory());
+        Assert.True(_chapter3.WarehouseAcquisition.CanAcquire());
+        Assert.True(_chapter3.WarehouseAcquisition.TryAcquire());
+        Assert.True(_chapter3.WarehouseAcquisition.IsOwnershipSettled());
 
-        Assert.True(_runtime.OwnershipUnlocked);
+        Assert.True(Runtime.OwnershipUnlocked);
         Assert.True(Native.IsOwned);
         Assert.Contains(Native, Il2CppScheduleOne.Property.Property.OwnedProperties);
-        Assert.Equal(new FishWarehouseSaveState(true), _runtime.CaptureSaveState());
-        Assert.True(_host.CanRestoreDeliveries);
+        Assert.Equal(new FishWarehouseSaveState(true), Runtime.CaptureSaveState());
+        Assert.True(Host.CanRestoreDeliveries);
         Assert.Contains(_log, line => line.StartsWith("OC-109 warehouse lighting enabled: lamps=4", StringComparison.Ordinal));
         Assert.Contains(_log, line => line.StartsWith("OC-110 garage jambs: count=3", StringComparison.Ordinal));
     }
@@ -179,27 +173,27 @@ public sealed class FishWarehouseWorldTests : IDisposable
     [Fact]
     public void ALoadedOwnedSaveRebuildsTheWarehouseAndAPreloadReleasesIt()
     {
-        _runtime.ApplyLoadedSaveState(new FishWarehouseSaveState(true));
-        Assert.True(_runtime.OwnershipUnlocked);
-        Assert.Equal(RuntimePropertyLifecycleState.Spawned, _runtime.State);
+        Runtime.ApplyLoadedSaveState(new FishWarehouseSaveState(true));
+        Assert.True(Runtime.OwnershipUnlocked);
+        Assert.Equal(RuntimePropertyLifecycleState.Spawned, Runtime.State);
 
-        Assert.True(_runtime.PrepareForLoad());
+        Assert.True(Runtime.PrepareForLoad());
         Assert.False(Native.IsOwned);
-        Assert.Equal(RuntimePropertyLifecycleState.Unavailable, _runtime.State);
+        Assert.Equal(RuntimePropertyLifecycleState.Unavailable, Runtime.State);
     }
 
     [Fact]
     public void TheLampKeysTuneTheLampsAndLogThem()
     {
-        _runtime.TryAcquireForStory();
+        Runtime.TryAcquireForStory();
         StandAt(-3f, 0f, 1f);
 
-        Assert.True(_runtime.TryLightingAddLamp());
-        Assert.True(_runtime.TryLightingRaiseLamp());
-        Assert.True(_runtime.TryLightingDimLamps());
-        Assert.True(_runtime.TryLightingToggleLampYaw());
-        Assert.True(_runtime.TryLightingLogLayout());
-        Assert.True(_runtime.TryLightingRemoveLamp());
+        Assert.True(Runtime.TryLightingAddLamp());
+        Assert.True(Runtime.TryLightingRaiseLamp());
+        Assert.True(Runtime.TryLightingDimLamps());
+        Assert.True(Runtime.TryLightingToggleLampYaw());
+        Assert.True(Runtime.TryLightingLogLayout());
+        Assert.True(Runtime.TryLightingRemoveLamp());
 
         Assert.Contains("OC-109 lamp 4 height 4.75", _log);
         Assert.Contains(_log, line => line.StartsWith("OC-109 removed lamp", StringComparison.Ordinal));
@@ -208,47 +202,45 @@ public sealed class FishWarehouseWorldTests : IDisposable
     [Fact]
     public void PlayerSpawnsAreSetAndMoveOnlyToTheirSideOfTheWall()
     {
-        _runtime.TryAcquireForStory();
-        Assert.True(_capacity.TryReadPlayerSpawns(out var spawns));
+        Runtime.TryAcquireForStory();
+        Assert.True(_chapter3.WarehouseCapacity.TryReadPlayerSpawns(out var spawns));
         Assert.Equal((1.2, 9.9, true), (Math.Round(spawns.ExteriorX, 2), Math.Round(spawns.ExteriorZ, 2), spawns.ExteriorRetained));
         Assert.Equal((-8.4, 4.8, true), (Math.Round(spawns.InteriorX, 2), Math.Round(spawns.InteriorZ, 2), spawns.InteriorRetained));
 
         StandAt(-2f, 0f, 2f);
-        Assert.False(_capacity.TryMovePlayerSpawnToPlayer(true, out var refused));
+        Assert.False(_chapter3.WarehouseCapacity.TryMovePlayerSpawnToPlayer(true, out var refused));
         Assert.Contains("stand outside", refused);
-        Assert.True(_capacity.TryMovePlayerSpawnToPlayer(false, out _));
-        _capacity.TryReadPlayerSpawns(out spawns);
+        Assert.True(_chapter3.WarehouseCapacity.TryMovePlayerSpawnToPlayer(false, out _));
+        _chapter3.WarehouseCapacity.TryReadPlayerSpawns(out spawns);
         Assert.Equal((-2.0, 2.0), (Math.Round(spawns.InteriorX, 2), Math.Round(spawns.InteriorZ, 2)));
     }
 
     [Fact]
     public void CapacityFollowsTheChapter3TierAndBoundsTheHomes()
     {
-        _tier = 2;
-        _runtime.TryAcquireForStory();
-        Assert.True(_capacity.TryReadLive(out var capacity, out var idle));
-        Assert.Equal((2, 12), (capacity, idle));
+        Runtime.TryAcquireForStory();
+        var capacity = _chapter3.WarehouseCapacity;
+        Assert.True(capacity.TryReadLive(out var live, out var idle));
+        Assert.Equal((12, 12), (live, idle));
+        Assert.False(capacity.TryApplyCapacity(20));
+        Assert.True(capacity.TryApplyCapacity(2));
 
-        Assert.False(_capacity.TryApplyCapacity(5));
-        Assert.True(_capacity.TryReadLive(out capacity, out _));
-        Assert.Equal(2, capacity);
-
-        Assert.True(_runtime.TryPlaceEmployeeHome());
-        Assert.True(_runtime.TryPlaceEmployeeHome());
-        Assert.False(_runtime.TryPlaceEmployeeHome());
+        Assert.True(Runtime.TryPlaceEmployeeHome());
+        Assert.True(Runtime.TryPlaceEmployeeHome());
+        Assert.False(Runtime.TryPlaceEmployeeHome());
     }
 
     [Fact]
     public void TheDeveloperLifecycleNeedsUnlockingAndNeverGrantsOwnership()
     {
-        Assert.False(_runtime.ToggleDeveloperLifecycle());
-        Assert.True(_runtime.TryUnlockDeveloperLifecycle());
+        Assert.False(Runtime.ToggleDeveloperLifecycle());
+        Assert.True(Runtime.TryUnlockDeveloperLifecycle());
 
-        Assert.True(_runtime.ToggleDeveloperLifecycle());
-        Assert.Equal(RuntimePropertyLifecycleState.Spawned, _runtime.State);
-        Assert.False(_runtime.OwnershipUnlocked);
-        Assert.True(_runtime.ToggleDeveloperLifecycle());
-        Assert.Equal(RuntimePropertyLifecycleState.Unavailable, _runtime.State);
+        Assert.True(Runtime.ToggleDeveloperLifecycle());
+        Assert.Equal(RuntimePropertyLifecycleState.Spawned, Runtime.State);
+        Assert.False(Runtime.OwnershipUnlocked);
+        Assert.True(Runtime.ToggleDeveloperLifecycle());
+        Assert.Equal(RuntimePropertyLifecycleState.Unavailable, Runtime.State);
     }
 
     private string NativeRecord => Path.Combine(_save, "Properties", RuntimePropertyDefinition.FishWarehouse.PropertyCode + ".json");
@@ -256,8 +248,8 @@ public sealed class FishWarehouseWorldTests : IDisposable
     /// <summary>An owned warehouse with a bed, one employee of each kind and a delivery on its way, saved.</summary>
     private void SaveStaffedWarehouse()
     {
-        _runtime.TryAcquireForStory();
-        Assert.True(_runtime.TryPlaceEmployeeHome());
+        Runtime.TryAcquireForStory();
+        Assert.True(Runtime.TryPlaceEmployeeHome());
         var bed = Native.BuildableItems[0];
         var kinds = new[] { "BotanistData", "ChemistData", "CleanerData", "PackagerData" };
         for (var i = 0; i < kinds.Length; i++)
@@ -293,7 +285,7 @@ public sealed class FishWarehouseWorldTests : IDisposable
         SaveStaffedWarehouse();
         Load();
 
-        Assert.Equal(FishWarehousePropertyCaptureState.Captured, _capture.State);
+        Assert.Equal(FishWarehousePropertyCaptureState.Captured, Capture.State);
         Assert.Empty(Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries);
         Assert.Equal(
             new[] { FishWarehouseReplayPhase.ObjectsReplayed, FishWarehouseReplayPhase.NavigationReady, FishWarehouseReplayPhase.EmployeesReplayed,
@@ -305,7 +297,7 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Assert.Equal("bed", Native.BuildableItems.ToArray().Single().ItemID);
         Assert.Same(Native.BuildableItems[0], ((Il2CppScheduleOne.Employees.Employee)Native.Employees[0]).Bed);
         Assert.Equal("d1", Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries.Single().DeliveryID);
-        Assert.False(_replay.RequiresSnapshotProtection);
+        Assert.False(Replay.RequiresSnapshotProtection);
     }
 
     [Fact]
@@ -334,8 +326,8 @@ public sealed class FishWarehouseWorldTests : IDisposable
         SaveStaffedWarehouse();
         File.WriteAllText(NativeRecord, "{\"PropertyCode\":\"oc_fishwarehouse\",\"Objects\":[{}]}");
         Load();
-        Assert.Equal(FishWarehousePropertyCaptureState.Protected, _capture.State);
-        Assert.True(_capture.IsDegraded);
+        Assert.Equal(FishWarehousePropertyCaptureState.Protected, Capture.State);
+        Assert.True(Capture.IsDegraded);
 
         Save();
 
@@ -346,7 +338,7 @@ public sealed class FishWarehouseWorldTests : IDisposable
     [Fact]
     public void AVanWithCargoKeepsItsPlaceAtTheWarehouseDock()
     {
-        _runtime.TryAcquireForStory();
+        Runtime.TryAcquireForStory();
         var dock = Native.LoadingDocks[0];
         var van = new UnityEngine.GameObject("Van").AddComponent<Il2CppScheduleOne.Vehicles.LandVehicle>();
         van.Storage = van.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
@@ -366,13 +358,13 @@ public sealed class FishWarehouseWorldTests : IDisposable
     [Fact]
     public void TheClipboardOpensOnTheWarehouseAndGetsItsUiContainer()
     {
-        _runtime.TryAcquireForStory();
+        Runtime.TryAcquireForStory();
         StandAt(-13f, 0f, -3f);
         var clipboard = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Management.ManagementClipboard>.Instance;
         clipboard.Open();
         Assert.Same(Native, clipboard.CurrentProperty);
 
-        _host.EnsureManagementWorldspaceUiContainerForOpenCanvas();
+        Host.EnsureManagementWorldspaceUiContainerForOpenCanvas();
         Assert.NotNull(Native.WorldspaceUIContainer);
     }
 }

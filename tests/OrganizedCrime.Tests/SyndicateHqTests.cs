@@ -6,14 +6,15 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Storage;
 using OrganizedCrime.Model;
 using OrganizedCrime.Runtime;
+using OrganizedCrime.Runtime.Release1.Missions;
 using UnityEngine;
 
 namespace OrganizedCrime.Tests;
 
 /// <summary>
-/// The HQ built as HqModule builds it (storage, load patch, observer, interior, runtime,
-/// composition) on the game stand-in's world, with the lifecycle steps run in LifecycleTables'
-/// order.
+/// The HQ built through HqModule (storage, load patch, observer, interior, runtime with the
+/// story's unlock, composition) on the game stand-in's world, with the lifecycle steps run in
+/// LifecycleTables' order.
 /// </summary>
 [Collection("World")]
 public sealed class SyndicateHqTests : IDisposable
@@ -23,7 +24,9 @@ public sealed class SyndicateHqTests : IDisposable
     private readonly string _save;
     private readonly List<string> _log = new();
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.hq");
-    private readonly Unlock _unlock = new();
+    private readonly OrganizedCrime.Runtime.Composition.MelonEngineAdapters _engine;
+    private readonly SyndicateHqHostContextAdapter _context = new();
+    private readonly Release1StoryRuntimeService _story;
     private readonly SyndicateHqNativeStorageRuntime _storage;
     private readonly SyndicateHqDoorObserver _observer;
     private readonly SyndicateHqRuntimeService _runtime;
@@ -33,24 +36,25 @@ public sealed class SyndicateHqTests : IDisposable
     {
         _save = Path.Combine(_root, "Saves", "76561190000000002", "SaveGame_1");
         Directory.CreateDirectory(_save);
-        _storage = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
-        Assert.True(SyndicateHqStorageLoadPatch.Apply(_harmony, _storage, new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
-        var context = new SyndicateHqHostContextAdapter();
-        SyndicateHqRuntimeService? runtime = null;
-        _observer = new SyndicateHqDoorObserver((fingerprint, generation) => runtime?.HandleDoorInteraction(fingerprint, generation), _log.Add);
-        var interior = new SyndicateHqInteriorRuntime(_log.Add, _storage);
-        runtime = new SyndicateHqRuntimeService(context, _unlock, _observer, interior, new SyndicateHqNativePlayerTransport(_log.Add), _log.Add);
-        _runtime = runtime;
-        _hq = new SyndicateHqRuntimeComposition(runtime, context.BeginLoad);
+        OrganizedCrimeLog.Receipt = _log.Add;
+        _engine = new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_harmony, _log.Add);
+        var root = new OrganizedCrime.Runtime.Composition.OcCompositionRoot(_engine, _log.Add, _log.Add) { HqContext = _context };
+        _storage = OrganizedCrime.Runtime.Composition.HqModule.BuildStorage(root, _engine, _log.Add);
+        OrganizedCrime.Runtime.Composition.HqModule.ApplyStorageLoadPatch(_engine, _storage, _log.Add);
+        _story = new Release1StoryRuntimeService(_context, OrganizedCrime.Runtime.Composition.OcCompositionRoot.CreateRelease1StoryRepository);
+        var hq = OrganizedCrime.Runtime.Composition.HqModule.BuildRuntime(root, _engine, _context, _story, _storage, _log.Add);
+        (_observer, _runtime, _hq) = (hq.Observer, hq.Runtime, hq.Composition);
         Load();
     }
 
     public void Dispose()
     {
+        OrganizedCrimeLog.Receipt = _ => { };
         _storage.MarkTeardown();
         _hq.TryDispose();
-        SyndicateHqStorageLoadPatch.Reset();
+        _engine.ResetHqStorageLoad();
         _storage.Dispose();
+        _story.Dispose();
         _harmony.UnpatchAll("oc.tests.hq");
         Singleton<LoadManager>.Instance?.ExitToMenu();
         Directory.Delete(_root, true);
@@ -58,15 +62,38 @@ public sealed class SyndicateHqTests : IDisposable
 
     private void Load()
     {
-        SyndicateHqStorageLoadPatch.BeginLoadCycle();
+        _engine.BeginHqLoadCycle();
         _hq.OnPreLoad();
+        _story.OnPreLoad();
         LoadManager.Boot().LoadGame(_save);
         var prepared = _hq.PrepareLoadComplete();
-        SyndicateHqStorageLoadPatch.CompleteAfterVanillaLoad();
+        _story.OnLoadComplete();
+        _engine.CompleteHqLoad();
         if (prepared)
         {
             _hq.OnLoadComplete();
         }
+    }
+
+    /// <summary>The story up to Room With No Name's offer, which opens the HQ door.</summary>
+    private void OpenTheDoor()
+    {
+        Release1StoryOwnerQaRecognitionHarness.TryRecognize(_context, _story);
+        Walk(Release1MissionDescriptors.SmallCourtesy, (key, attempt, correlation) =>
+            new Release1SmallCourtesyAssignment(key, attempt, Release1SmallCourtesyAssignmentMode.Primary, correlation));
+        Walk(Release1MissionDescriptors.WrongAddress, (key, attempt, correlation) =>
+            new Release1WrongAddressAssignment(key, attempt, Release1WrongAddressAssignmentMode.Primary, correlation, "ogkush", "brick", "a", "A", "b", "B"));
+        Assert.True(_story.TryExecute(_story.CreateCommand("release1.room-with-no-name", Release1TransitionKind.MissionOffered, "rwnn-offer")!).Accepted);
+    }
+
+    private void Walk<TAssignment, TMode>(
+        Release1MissionDescriptor<TAssignment, TMode> descriptor, Func<string, int, string, TAssignment> assignment)
+    {
+        Assert.True(_story.TryExecute(_story.CreateCommand(descriptor.MissionKey, Release1TransitionKind.MissionOffered, descriptor.MissionKey + "-offer")!).Accepted);
+        var accept = _story.CreateCommand(descriptor.MissionKey, Release1TransitionKind.MissionAccepted, descriptor.MissionKey + "-accept", descriptor.TermsVersion)!;
+        Assert.True(_story.TryAccept(descriptor, accept, assignment(descriptor.MissionKey, accept.Attempt, accept.CorrelationId)).Accepted);
+        var done = _story.CreateCommand(descriptor.MissionKey, Release1TransitionKind.MissionCompleted, descriptor.MissionKey + "-done")!;
+        Assert.True(_story.TryExecute(done with { CompletionTiming = Release1CompletionTiming.Late }).Accepted);
     }
 
     private void Frame(KeyCode key = KeyCode.None)
@@ -86,7 +113,7 @@ public sealed class SyndicateHqTests : IDisposable
     [Fact]
     public void TheUnlockedDoorTakesThePlayerInAndBackToWhereHeStood()
     {
-        _unlock.Open = true;
+        OpenTheDoor();
         var outside = new Vector3(90.5f, 1f, -30.5f);
         PlayerSingleton<PlayerMovement>.Instance.Teleport(outside, false);
 
@@ -117,7 +144,7 @@ public sealed class SyndicateHqTests : IDisposable
         WorldScene.Interact(Door);
         Frame(KeyCode.E);
         Assert.Equal(SyndicateHqEntryState.LockedPrompt, _runtime.State);
-        Assert.Contains("The family has not opened this door to you.", GUI.Drawn);
+        Assert.Contains("[Esc] Close", GUI.Drawn);
         Assert.Equal(before, PlayerAt);
     }
 
@@ -147,7 +174,8 @@ public sealed class SyndicateHqTests : IDisposable
     public void StorageStaysInertWithoutTheExactLoadMethod()
     {
         var inert = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
-        Assert.False(SyndicateHqStorageLoadPatch.Apply(_harmony, new Chapter3Only(), new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
+        OrganizedCrime.Runtime.Composition.HqModule.ApplyStorageLoadPatch(_engine, new Chapter3Only(), _log.Add);
+        Assert.Contains("[Organized Crime] Native Syndicate HQ storage will remain inert because its exact vanilla load prefix was unavailable.", _log);
         Assert.Equal(Release1HoldRoomReadiness.NotReady, inert.ReadHoldRoom().Readiness);
         Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Unavailable,
             inert.TrySetClosetSlotLocked(SyndicateHqStorageContract.Definitions[0].Guid.ToString("D"), 0, true));
@@ -165,7 +193,6 @@ public sealed class SyndicateHqTests : IDisposable
     [Fact]
     public void TeardownLeavesNoListenerOnTheDoor()
     {
-        _unlock.Open = true;
         Assert.Equal(1, _observer.SubscriptionCount);
         Assert.True(_hq.TryDispose());
         Assert.Equal(0, _observer.SubscriptionCount);
@@ -173,18 +200,6 @@ public sealed class SyndicateHqTests : IDisposable
         Frame(KeyCode.E);
         Assert.Equal(SyndicateHqEntryState.Disposed, _runtime.State);
         Assert.Null(GameObject.Find(SyndicateHqInteriorDefinition.RootName));
-    }
-
-    /// <summary>The story's unlock, as Release 1 reports it.</summary>
-    private sealed class Unlock : ISyndicateHqUnlockAuthority
-    {
-        public bool Open { get; set; }
-
-        public bool IsUnlocked(out string reason)
-        {
-            reason = Open ? string.Empty : "The family has not opened this door to you.";
-            return Open;
-        }
     }
 
     /// <summary>A hold-room storage that is not the native one, so the load patch has nothing to serve.</summary>
