@@ -133,6 +133,25 @@ public sealed class Chapter3HqWorldTests : IDisposable
     }
 
     [Fact]
+    public void StockMovedAfterThePlanMakesTheRaidAmbiguousAndNothingIsSeized()
+    {
+        Qa("raid", "now", "motelroom", "force-away");
+        _service.PollProductionDemand();
+        Assert.False(_service.State.Raid!.Completed);
+        var rack = Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray().Single(p => p.PropertyCode == "motelroom")
+            .BuildableItems.ToArray().Select(item => item.TryCast<Il2CppScheduleOne.ObjectScripts.PlaceableStorageEntity>()).First(s => s != null)!;
+        rack.StorageEntity.ItemSlots[0].ChangeQuantity(-1);
+
+        _service.PollProductionDemand();
+
+        var raid = _service.State.Raid!;
+        Assert.True(raid.Completed);
+        Assert.Contains(raid.Slots, slot => slot.State == Chapter3RaidRemovalState.Ambiguous);
+        Assert.Equal((0L, 9), (raid.ActualUnits, Baggies));
+        Assert.Empty(_cooled);
+    }
+
+    [Fact]
     public void ProtectionRefusesARaidAndNothingIsTaken()
     {
         _protected = true;
