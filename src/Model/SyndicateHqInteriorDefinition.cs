@@ -44,11 +44,6 @@ public static class SyndicateHqInteriorDefinition
 
     public const float ExitPromptRange = 1.8f;
 
-    /// <summary>
-    /// Closets stand on the floor (their base at the floor top), the lamp hangs centred.
-    /// </summary>
-    public static SyndicateHqNativePropAnchor ClosetAnchor => SyndicateHqNativePropAnchor.Floor;
-
     public static IEnumerable<SyndicateHqInteriorPrimitive> Primitives { get; } = new[]
     {
         new SyndicateHqInteriorPrimitive("Floor", new(0f, -Wall / 2f, 0f), new(2f * HalfWidth, Wall, 2f * HalfDepth), SyndicateHqMaterialRole.Floor),

@@ -26,8 +26,6 @@ public static class SyndicateHqStorageContract
 {
     public const int SlotsPerCloset = 8;
 
-    public const string FamilyLockerName = "HQ_PlayerLocker_J";
-
     public static IReadOnlyList<SyndicateHqStorageDefinition> Definitions { get; } = new[]
     {
         Closet("A", "5f1c0a01-8d2e-4c1b-9a11-0c5e0b7a0001", -6.2f, -4.2f, 0f),

@@ -87,7 +87,7 @@ public sealed class FishWarehousePersistenceReplayService
 
         if (!_lifecycle.CanRecoverFrom(_lifecycle.Phase))
         {
-            _lifecycle.Fail("the capture behind the checkpoint is incomplete.");
+            _lifecycle.Fail();
             _log("Fish Warehouse replay did not start: the capture behind the checkpoint is incomplete.");
             return;
         }
@@ -141,7 +141,7 @@ public sealed class FishWarehousePersistenceReplayService
         }
         else if (result.State == FishWarehouseReplayOperationState.Failed)
         {
-            _lifecycle.Fail(result.FailureReason ?? "a replay step failed.");
+            _lifecycle.Fail();
             _persistCheckpoint(FishWarehouseReplayPhase.Failed);
             _log($"Fish Warehouse replay failed before {next}: {result.FailureReason}");
         }

@@ -19,8 +19,6 @@ public sealed class FishWarehouseReplayLifecycle
 
     public FishWarehouseReplayPhase Phase { get; private set; } = FishWarehouseReplayPhase.Inactive;
 
-    public string? FailureReason { get; private set; }
-
     public bool IsActive => Phase is not (FishWarehouseReplayPhase.Inactive or FishWarehouseReplayPhase.Complete or FishWarehouseReplayPhase.Failed);
 
     public bool TryAdvance(FishWarehouseReplayPhase next)
@@ -37,15 +35,12 @@ public sealed class FishWarehouseReplayLifecycle
         return true;
     }
 
-    public void Fail(string reason)
+    public void Fail()
     {
-        if (!IsActive)
+        if (IsActive)
         {
-            return;
+            Phase = FishWarehouseReplayPhase.Failed;
         }
-
-        FailureReason = reason;
-        Phase = FishWarehouseReplayPhase.Failed;
     }
 
     public bool CanRecoverFrom(FishWarehouseReplayPhase checkpoint) =>
@@ -54,6 +49,5 @@ public sealed class FishWarehouseReplayLifecycle
     public void Reset()
     {
         Phase = FishWarehouseReplayPhase.Inactive;
-        FailureReason = null;
     }
 }
