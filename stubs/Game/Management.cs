@@ -17,10 +17,4 @@ public class ManagementClipboard : Singleton<ManagementClipboard>
         IsOpen = true;
         CurrentProperty = PlayerScripts.Player.Local != null ? PlayerScripts.Player.Local.CurrentProperty : null;
     }
-
-    public void Close()
-    {
-        IsOpen = false;
-        CurrentProperty = null;
-    }
 }
