@@ -1,16 +1,27 @@
 namespace OrganizedCrime.Model;
 
-/// <summary>The accepted terms of one Small Courtesy attempt.</summary>
+/// <summary>
+/// The accepted terms of one Small Courtesy attempt: the packaged product the family asks for and
+/// the empty drop it is to be left in.
+/// </summary>
 public sealed record Release1SmallCourtesyAssignment(
     string MissionKey,
     int Attempt,
     Release1SmallCourtesyAssignmentMode Mode,
-    string AuthorizationCorrelationId)
+    string AuthorizationCorrelationId,
+    string ProductId,
+    string PackagingId,
+    int Quantity,
+    string DropGuid,
+    string DropName)
 {
     public void Validate()
     {
         Release1AssignmentRules.RequireHeader(MissionKey, "release1.small-courtesy", Attempt, AuthorizationCorrelationId);
         if (!Enum.IsDefined(Mode)) throw new ArgumentException("Assignment mode was unknown.");
+        if (string.IsNullOrWhiteSpace(ProductId) || string.IsNullOrWhiteSpace(PackagingId) || Quantity < 1
+            || string.IsNullOrWhiteSpace(DropGuid) || DropName is null)
+            throw new ArgumentException("Small Courtesy needs goods and a drop.");
     }
 }
 

@@ -38,6 +38,33 @@ internal static class Release1MissionSteps
             : null;
     }
 
+    /// <summary>
+    /// Takes exactly the ordered stack from the drop and pays its asking value times the multiplier
+    /// (the default courtesy rate when none is given); false while the drop does not hold it.
+    /// </summary>
+    public static bool TryCollect(IRelease1ProductionWorld world, string dropGuid, Release1ConsignmentFingerprint goods, double? multiplier, out float reward)
+    {
+        reward = 0f;
+        if (world.TryReadDeadDropSlots(dropGuid, out var slots) != Release1SmallCourtesyWorldMutationStatus.Applied
+            || Release1ConsignmentClassifier.Classify(slots, goods, out var slot) != Release1ContainerObservation.ExactlyOne
+            || world.TryChangeSlotQuantity(dropGuid, slot, -goods.Quantity) != Release1SmallCourtesyWorldMutationStatus.Applied)
+        {
+            return false;
+        }
+
+        var price = world.TryReadProducts(out var products) == Release1SmallCourtesyWorldReadStatus.Ready
+            ? products.FirstOrDefault(product => product.ProductId == goods.ProductId)?.AskingPrice ?? 0d
+            : 0d;
+        var value = (float)(price * goods.Quantity);
+        var quote = multiplier is { } rate ? Release1RewardMath.QuoteWholeDollars(value, (decimal)rate) : Release1RewardMath.QuoteWholeDollars(value);
+        if (quote is > 0f && world.TryChangeCashBalance(quote.Value) == Release1SmallCourtesyWorldMutationStatus.Applied)
+        {
+            reward = quote.Value;
+        }
+
+        return true;
+    }
+
     /// <summary>Completes the running stage, or fails it with the failure of its own kind; written to the story file at once.</summary>
     public static Release1StoryRuntimeCommandResult Finish(Release1StoryRuntimeService story, Release1MissionRecord mission, bool completed)
     {
@@ -274,21 +301,15 @@ public sealed class Release1ShortNoticeMissionService
         }
 
         var goods = new Release1ConsignmentFingerprint(assignment.ProductId, assignment.PackagingId, assignment.Quantity);
-        if (Release1ConsignmentClassifier.Classify(slots, goods, out var slot) != Release1ContainerObservation.ExactlyOne)
+        if (!Release1MissionSteps.TryCollect(_world, assignment.DropGuid, goods, assignment.RewardMultiplier, out var reward))
         {
             if (Release1ConsignmentClassifier.CountIdentityMatches(slots, goods, out _) > 1)
                 _story.TrySetProgress(Release1MissionDescriptors.ShortNoticeProgress, new Release1ShortNoticeProgress(mission.Attempt, true));
             return;
         }
 
-        if (_world.TryChangeSlotQuantity(assignment.DropGuid, slot, -assignment.Quantity) != Release1SmallCourtesyWorldMutationStatus.Applied) return;
-        var price = _world.TryReadProducts(out var products) == Release1SmallCourtesyWorldReadStatus.Ready
-            ? products.FirstOrDefault(product => product.ProductId == assignment.ProductId)?.AskingPrice ?? 0d
-            : 0d;
-        var reward = Release1RewardMath.QuoteWholeDollars((float)(price * assignment.Quantity), (decimal)assignment.RewardMultiplier);
-        if (reward is > 0f) _world.TryChangeCashBalance(reward.Value);
         var result = Release1MissionSteps.Finish(_story, mission, completed: true);
-        _log($"Short Notice stocked at {assignment.DropName}; paid {reward ?? 0f}: {result.Status}.");
+        _log($"Short Notice stocked at {assignment.DropName}; paid {reward}: {result.Status}.");
     }
 }
 
@@ -378,4 +399,69 @@ public sealed class Release1RoomWithNoNameMissionService
         _world.TryReadDeadDropSlots(dropGuid, out var slots) == Release1SmallCourtesyWorldMutationStatus.Applied
             ? Release1ConsignmentClassifier.CountIdentityMatches(slots, goods, out _)
             : null;
+}
+
+/// <summary>
+/// Small Courtesy: the family's first ask. Once accepted, the player leaves one brick of the
+/// priciest product they know in the chosen empty drop; the family takes it and pays for it at the
+/// courtesy rate.
+/// </summary>
+public sealed class Release1SmallCourtesyMissionService
+{
+    public const string MissionKey = "release1.small-courtesy";
+    private readonly Release1StoryRuntimeService _story;
+    private readonly IRelease1ProductionWorld _world;
+    private readonly Action<string> _log;
+
+    public Release1SmallCourtesyMissionService(Release1StoryRuntimeService story, IRelease1ProductionWorld world, Action<string> log)
+    {
+        _story = story ?? throw new ArgumentNullException(nameof(story));
+        _world = world ?? throw new ArgumentNullException(nameof(world));
+        _log = log ?? (_ => { });
+    }
+
+    /// <summary>Draws the ask for an acceptance: the priciest discovered product, one brick, and the empty drop the correlation picks.</summary>
+    public Release1SmallCourtesyAssignmentSelectionStatus TrySelect(
+        Release1SmallCourtesyAssignmentMode mode,
+        int attempt,
+        string correlationId,
+        out Release1SmallCourtesyAssignment? assignment)
+    {
+        assignment = null;
+        if (_world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready
+            || _world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready
+            || _world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready)
+        {
+            return Release1SmallCourtesyAssignmentSelectionStatus.InvalidInput;
+        }
+
+        var product = products.Where(candidate => candidate.IsDiscovered)
+            .OrderByDescending(candidate => candidate.AskingPrice)
+            .ThenBy(candidate => candidate.ProductId, StringComparer.Ordinal)
+            .FirstOrDefault();
+        if (product is null) return Release1SmallCourtesyAssignmentSelectionStatus.NoDiscoveredProduct;
+        try
+        {
+            if (!Release1DeadDropSelection.TryChooseSingle(drops, correlationId, out var drop))
+                return Release1SmallCourtesyAssignmentSelectionStatus.NoEmptyDeadDrop;
+            assignment = new Release1SmallCourtesyAssignment(MissionKey, attempt, mode, correlationId, product.ProductId, packaging.PackagingId, 1, drop!.Guid, drop.Name);
+            return Release1SmallCourtesyAssignmentSelectionStatus.Selected;
+        }
+        catch (ArgumentException)
+        {
+            return Release1SmallCourtesyAssignmentSelectionStatus.InvalidInput;
+        }
+    }
+
+    public void Update()
+    {
+        var state = _story.State;
+        var mission = Release1MissionSteps.Running(state, MissionKey);
+        var assignment = mission is null ? null : state!.SmallCourtesyAssignments.FirstOrDefault(candidate => candidate.Attempt == mission.Attempt);
+        if (mission is null || assignment is null) return;
+        var goods = new Release1ConsignmentFingerprint(assignment.ProductId, assignment.PackagingId, assignment.Quantity);
+        if (!Release1MissionSteps.TryCollect(_world, assignment.DropGuid, goods, null, out var reward)) return;
+        var result = Release1MissionSteps.Finish(_story, mission, completed: true);
+        _log($"Small Courtesy left at {assignment.DropName}; paid {reward}: {result.Status}.");
+    }
 }

@@ -62,6 +62,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         KeepTheLightsOff = new Release1KeepTheLightsOffComposition(new Release1KeepTheLightsOffMissionService(story, world, log));
         TheEnvelope = new Release1TheEnvelopeComposition(new Release1TheEnvelopeMissionService(story, world, nativePresentation, envelopeAnchorProvider, log));
         WrongAddress = new Release1WrongAddressComposition(story, world, Phone, log);
+        SmallCourtesy = new Release1SmallCourtesyMissionService(story, world, log);
         ShortNotice = new Release1ShortNoticeMissionService(story, world, log);
         RoomWithNoName = new Release1RoomWithNoNameMissionService(story, world, log);
     }
@@ -78,6 +79,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     public Release1TheEnvelopeComposition TheEnvelope { get; }
 
     public Release1WrongAddressComposition WrongAddress { get; }
+
+    public Release1SmallCourtesyMissionService SmallCourtesy { get; }
 
     public Release1ShortNoticeMissionService ShortNotice { get; }
 
@@ -98,6 +101,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
             Recognize();
             OfferNext();
             PresentOffer();
+            SmallCourtesy.Update();
             WrongAddress.Update();
             RoomWithNoName.Update();
             ShortNotice.Update();
@@ -294,7 +298,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         return offer.MissionKey switch
         {
             "release1.small-courtesy" => Accept(Release1MissionDescriptors.SmallCourtesy, kind, stage, (attempt, mode, correlation) =>
-                new Release1SmallCourtesyAssignment(offer.MissionKey, attempt, mode, correlation)),
+                SmallCourtesy.TrySelect(mode, attempt, correlation, out var selected) == Release1SmallCourtesyAssignmentSelectionStatus.Selected ? selected : null),
             "release1.wrong-address" => Accept(Release1MissionDescriptors.WrongAddress, kind, stage, (attempt, mode, correlation) =>
                 WrongAddress.Service.TrySelect(mode, attempt, correlation, out var selected) == Release1WrongAddressSelectionStatus.Selected ? selected : null),
             "release1.keep-the-lights-off" => Accept(Release1MissionDescriptors.KeepTheLightsOff, kind, stage, (attempt, mode, correlation) =>

@@ -108,7 +108,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void The_first_mission_is_offered_by_phone_once_the_cartel_is_beaten_and_accepted_at_the_card()
+    public void The_first_mission_is_offered_by_phone_once_the_cartel_is_beaten_accepted_at_the_card_and_paid_at_the_drop()
     {
         Load();
         Frame();
@@ -120,13 +120,24 @@ public sealed class Release1MissionTests : IDisposable
         Assert.Equal("Unknown Number", Assert.Single(Singleton<CallManager>.Instance.QueuedCalls).CallerName);
         Assert.Contains(Release1PayphoneBanner.Text, GUI.Drawn);
 
+        Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
+            (Il2CppScheduleOne.Product.ProductDefinition)Il2CppScheduleOne.Registry.GetItem("ogkush"));
         Frame(KeyCode.Y);
         Assert.Equal(Release1MissionState.Active, _story.State!.Missions[0].State);
-        Assert.Single(_story.State.SmallCourtesyAssignments);
+        var ask = Assert.Single(_story.State.SmallCourtesyAssignments);
         Frame();
         Assert.DoesNotContain(Release1PayphoneBanner.Text, GUI.Drawn);
         // The next offer waits for Small Courtesy to be satisfied.
         Assert.Equal(Release1MissionState.Locked, _story.State.Missions[1].State);
+
+        // The player leaves the brick in the drop; the family takes it and pays for it.
+        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
+        world.TryReadCashBalance(out var before);
+        world.TryInsertPackagedProduct(ask.DropGuid, 0, ask.ProductId, ask.PackagingId, ask.Quantity, out _);
+        Frame();
+        Assert.Equal(Release1MissionState.Satisfied, _story.State!.Missions[0].State);
+        world.TryReadCashBalance(out var after);
+        Assert.True(after > before);
     }
 
     [Fact]

@@ -46,7 +46,7 @@ public sealed class Release1StoryTests : IDisposable
     {
         var descriptor = Release1MissionDescriptors.SmallCourtesy;
         var command = story.CreateCommand(descriptor.MissionKey, kind, "accept-" + story.State!.Revision, descriptor.TermsVersion)!;
-        var assignment = new Release1SmallCourtesyAssignment(descriptor.MissionKey, command.Attempt, mode, command.CorrelationId);
+        var assignment = new Release1SmallCourtesyAssignment(descriptor.MissionKey, command.Attempt, mode, command.CorrelationId, "ogkush", "brick", 1, "drop", "Drop");
         return story.TryAccept(descriptor, command, assignment);
     }
 
@@ -232,7 +232,7 @@ public sealed class Release1StoryWorldTests : IDisposable
         Assert.Equal(Release1StoryRecognitionStatus.AlreadyRecognized, Release1StoryOwnerQaRecognitionHarness.TryRecognize(_host, _story).Status);
 
         Walk(Release1MissionDescriptors.SmallCourtesy, (key, attempt, correlation) =>
-            new Release1SmallCourtesyAssignment(key, attempt, Release1SmallCourtesyAssignmentMode.Primary, correlation));
+            new Release1SmallCourtesyAssignment(key, attempt, Release1SmallCourtesyAssignmentMode.Primary, correlation, "ogkush", "brick", 1, "drop", "Drop"));
         Walk(Release1MissionDescriptors.WrongAddress, (key, attempt, correlation) =>
             new Release1WrongAddressAssignment(key, attempt, Release1WrongAddressAssignmentMode.Primary, correlation, "ogkush", "brick", "a", "A", "b", "B"));
         Assert.False(unlock.IsUnlocked(out _));
