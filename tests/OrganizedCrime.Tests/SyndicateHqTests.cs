@@ -80,7 +80,7 @@ public sealed class SyndicateHqTests : IDisposable
     {
         Release1StoryOwnerQaRecognitionHarness.TryRecognize(_context, _story);
         Walk(Release1MissionDescriptors.SmallCourtesy, (key, attempt, correlation) =>
-            new Release1SmallCourtesyAssignment(key, attempt, Release1SmallCourtesyAssignmentMode.Primary, correlation));
+            new Release1SmallCourtesyAssignment(key, attempt, Release1SmallCourtesyAssignmentMode.Primary, correlation, "ogkush", "brick", 1, "drop", "Drop"));
         Walk(Release1MissionDescriptors.WrongAddress, (key, attempt, correlation) =>
             new Release1WrongAddressAssignment(key, attempt, Release1WrongAddressAssignmentMode.Primary, correlation, "ogkush", "brick", "a", "A", "b", "B"));
         Assert.True(_story.TryExecute(_story.CreateCommand("release1.room-with-no-name", Release1TransitionKind.MissionOffered, "rwnn-offer")!).Accepted);
