@@ -171,6 +171,23 @@ public sealed class SyndicateHqTests : IDisposable
     }
 
     [Fact]
+    public void RaidsReadAndLockTheHoldRoomSlotsTheStoryFills()
+    {
+        var guid = SyndicateHqStorageContract.Definitions[0].Guid;
+        var closet = WorldStorageEntity.All.Single(entity => entity.GUID == guid);
+        closet.InsertItem(new Il2CppScheduleOne.Product.ProductItemInstance(
+            Registry.GetItem("ogkush"), 3, EQuality.Standard, Registry.GetItem("brick") as Il2CppScheduleOne.Product.Packaging.PackagingDefinition));
+
+        Assert.True(((OrganizedCrime.Runtime.Chapter3.IChapter3RaidHqSlotReader)_storage).TryReadRaidSlot(guid.ToString("D"), 0, out var read));
+        Assert.Equal((3, "ogkush|brick|20|quality=Standard"), (read!.Quantity, read.Fingerprint));
+        var slot = _storage.ReadHoldRoom().Closets[0].Slots[0];
+        Assert.Equal(("ogkush", "brick", true), (slot.ProductId, slot.PackagingId, slot.IsPackaged));
+        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, _storage.TrySetClosetSlotLocked(guid.ToString("D"), 0, true));
+        Assert.True(closet.ItemSlots[0].IsRemovalLocked);
+        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Rejected, _storage.TryChangeClosetSlotQuantity(guid.ToString("D"), 0, -4));
+    }
+
+    [Fact]
     public void StorageStaysInertWithoutTheExactLoadMethod()
     {
         var inert = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
