@@ -76,12 +76,15 @@ namespace Il2CppScheduleOne.Avatar
     /// <summary>The catalog of avatar objects (accessories, layers) by id.</summary>
     public static class AvatarObjectLibrary
     {
-        private static readonly System.Collections.Generic.Dictionary<string, UnityEngine.Object> Objects = new(System.StringComparer.Ordinal);
+        private static readonly System.Collections.Generic.Dictionary<string, UnityEngine.Object> Objects = new(System.StringComparer.OrdinalIgnoreCase);
 
         public static bool TryGetAvatarObjectById(string id, out UnityEngine.Object avatarObject)
         {
             avatarObject = null;
             return id != null && Objects.TryGetValue(id, out avatarObject) && avatarObject != null;
         }
+
+        /// <summary>World setup: lists an avatar object under its id.</summary>
+        internal static void Register(string id, UnityEngine.Object avatarObject) => Objects[id] = avatarObject;
     }
 }

@@ -42,6 +42,7 @@ public static class WorldScene
     {
         TearDown();
         BuildItems();
+        LoadAvatarAssets();
         var managers = Root("@Managers");
         BuildManagers(managers);
         var ground = Root("Ground");
@@ -149,6 +150,46 @@ public static class WorldScene
         foreach (var (id, name, quantity) in new[] { ("baggie", "Baggie", 1), ("jar", "Jar", 5), ("brick", "Brick", 20) })
             Registry.Register(new PackagingDefinition { ID = id, Name = name, Quantity = quantity, name = name });
         Registry.Register(new CashDefinition { ID = "cash", Name = "Cash", name = "Cash" });
+    }
+
+    /// <summary>
+    /// The avatar assets of the game's resources: hair and accessory prefabs and face/body layers,
+    /// each known by its resource path and listed in the avatar object catalog.
+    /// </summary>
+    private static void LoadAvatarAssets()
+    {
+        foreach (var path in new[]
+                 {
+                     "Avatar/Hair/bowlcut/BowlCut",
+                     "Avatar/Accessories/FacialHair/Chevron/Chevron",
+                     "Avatar/Accessories/Head/FlatCap/FlatCap",
+                     "Avatar/Accessories/Chest/Blazer/Blazer",
+                     "Avatar/Accessories/Feet/DressShoes/DressShoes",
+                     "Avatar/Accessories/Waist/Belt/Belt",
+                     "Avatar/Accessories/Neck/GoldChain/GoldChain",
+                 })
+        {
+            if (Resources.Load<GameObject>(path) != null) continue;
+            var prefab = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
+            prefab.SetActive(false);
+            prefab.AddComponent<AvatarFramework.Accessory>().AvatarObjectEquivalent = prefab;
+            Resources.Add(path, prefab);
+            Avatar.AvatarObjectLibrary.Register(path, prefab);
+        }
+        foreach (var path in new[]
+                 {
+                     "Avatar/Layers/Face/Face_Agitated",
+                     "Avatar/Layers/Face/OldPersonWrinkles",
+                     "Avatar/Layers/Top/ButtonUp",
+                     "Avatar/Layers/Bottom/Jeans",
+                 })
+        {
+            if (Resources.Load<AvatarFramework.AvatarLayer>(path) != null) continue;
+            var layer = new AvatarFramework.AvatarLayer { name = path.Substring(path.LastIndexOf('/') + 1) };
+            layer.AvatarObjectEquivalent = layer;
+            Resources.Add(path, layer);
+            Avatar.AvatarObjectLibrary.Register(path, layer);
+        }
     }
 
     private static void BuildManagers(GameObject managers)
