@@ -250,3 +250,51 @@ public sealed class LawWorldTests : IDisposable
         public void ResetOfficerPoolWarnings() { }
     }
 }
+
+/// <summary>Heat and the Chief as the mod composes them (LawModule, Release1Module.BuildChief), driven through examples/Host.</summary>
+[Collection("World")]
+public sealed class LawHostTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-law-host-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    [Fact]
+    public void AnArrestAndQaHeatReachTheChiefAndBothAreSavedAndReadBack()
+    {
+        string save = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
+        var first = RunHost($"load {save}", "wait 1", "arrest", "wait 1", "oc_ch3 status", "oc_ch3 heat Critical", "wait 1",
+            "oc_ch3 protection offer", "oc_ch3 protection status", "save", "quit");
+        Assert.Contains(first, l => l.Contains("heat 76561198000000001: 30 (Noticed)"));
+        Assert.Contains(first, l => l.Contains("Law response at 76561198000000001: Dispatched"));
+        Assert.Contains(first, l => l.Contains("Town is locked down until I'm paid."));
+        Assert.Contains(first, l => l.Contains("protection: offered yes, until none, covered now no"));
+
+        var second = RunHost($"load {save}", "wait 1", "oc_ch3 status", "oc_ch3 wanted status", "quit");
+        Assert.Contains(second, l => l.Contains("heat 76561198000000001: 75 (Critical)"));
+        Assert.Contains(second, l => l.Contains("wanted: lockdown engaged"));
+    }
+
+    private List<string> RunHost(params string[] script)
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "UserData"));
+        File.WriteAllText(Path.Combine(_root, "UserData", "MelonPreferences.cfg"), "[OrganizedCrime]\nOwnerQaKeys = true\n");
+        var previous = (Directory.GetCurrentDirectory(), Console.In, Console.Out);
+        var output = new StringWriter();
+        try
+        {
+            Directory.SetCurrentDirectory(_root);
+            Console.SetIn(new StringReader(string.Join("\n", script) + "\n"));
+            Console.SetOut(output);
+            System.Reflection.Assembly.Load("Host").EntryPoint!.Invoke(null, new object[] { Array.Empty<string>() });
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(previous.Item1);
+            Console.SetIn(previous.Item2);
+            Console.SetOut(previous.Item3);
+        }
+
+        return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+    }
+}

@@ -352,8 +352,34 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
             case Release1ChiefAction.ChargeLateFee:
                 Say($"you're late. It's ${Release1ChiefDemandLadder.For(next.DemandRound)} now.");
                 return;
+            case Release1ChiefAction.RecordWatchLine:
+                Say("people are starting to talk about you. Pay up before it gets worse.");
+                return;
+            case Release1ChiefAction.ReplyDeclined:
+                Say("that's a mistake. The price only goes up.");
+                return;
+            case Release1ChiefAction.OfferProtection:
+                Say($"you've been busy. For ${Release1ChiefProtection.ProtectionWeeklyPrice} a week my people look the other way.");
+                return;
+            case Release1ChiefAction.RefuseProtection:
+                Say("settle what you owe first, then we talk protection.");
+                return;
+            case Release1ChiefAction.ApplyProtection:
+                Say($"you're covered until day {next.ProtectedUntilDay}.");
+                return;
+            case Release1ChiefAction.WarnProtectionEnding:
+                Say("your cover runs out tomorrow.");
+                return;
+            case Release1ChiefAction.NoticeProtectionLapse:
+                Say("your cover has run out.");
+                return;
+            case Release1ChiefAction.WarnForcedWanted:
+                Say("still nothing? Be off the streets at night, or my officers will find you.");
+                return;
+            case Release1ChiefAction.FireForcedWanted:
+                Say("I warned you. They're coming.");
+                return;
             default:
-                Say(action.ToString());
                 return;
         }
     }
