@@ -11,9 +11,10 @@ using UnityEngine;
 namespace OrganizedCrime.Tests;
 
 /// <summary>
-/// The Release 1 production as Release1Module builds it (unlock reader over the cartel, S1API call
-/// queue, the courtesy world over the HQ storage) on the game stand-in's loaded save, in the
-/// IMGUI fallback mode.
+/// The Release 1 story, world and production as Release1Module builds them with the real engine
+/// adapters (unlock reader over the cartel, S1API call queue, the courtesy world over the HQ
+/// storage HqModule builds) on the game stand-in's loaded save, in the IMGUI fallback mode unless
+/// a test asks for the native phone.
 /// </summary>
 [Collection("World")]
 public sealed class Release1MissionTests : IDisposable
@@ -24,6 +25,8 @@ public sealed class Release1MissionTests : IDisposable
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.release1");
     private readonly HarmonyLib.Harmony _hqPatch = new("oc.tests.release1.hq");
     private readonly SyndicateHqHostContextAdapter _host = new();
+    private readonly OrganizedCrime.Runtime.Composition.MelonEngineAdapters _engine;
+    private readonly OrganizedCrime.Runtime.Composition.OcCompositionRoot _composition;
     private readonly SyndicateHqNativeStorageRuntime _storage;
     private Release1StoryRuntimeService _story = null!;
     private Release1ProductionComposition _production = null!;
@@ -32,14 +35,17 @@ public sealed class Release1MissionTests : IDisposable
     {
         _save = Path.Combine(_root, "Saves", "76561190000000004", "SaveGame_1");
         Directory.CreateDirectory(_save);
-        _storage = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
+        // The engine patches through its own Harmony id, which Dispose unpatches with the storage load patch.
+        _engine = new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_hqPatch, _log.Add);
+        _composition = new OrganizedCrime.Runtime.Composition.OcCompositionRoot(_engine, _log.Add, _log.Add) { HqContext = _host };
+        _storage = OrganizedCrime.Runtime.Composition.HqModule.BuildStorage(_composition, _engine, _log.Add);
     }
 
     public void Dispose()
     {
         _production?.Dispose();
         _storage.MarkTeardown();
-        SyndicateHqStorageLoadPatch.Reset();
+        _engine.ResetHqStorageLoad();
         _storage.Dispose();
         _hqPatch.UnpatchAll("oc.tests.release1.hq");
         // The lockdown gate patches the game once per process, so it is reset but not unpatched.
@@ -57,31 +63,21 @@ public sealed class Release1MissionTests : IDisposable
             Assert.True(new Release1StoryStateStore(path!).TryUpdate(story, out var written), written.Message);
         }
 
-        _story = new Release1StoryRuntimeService(_host, folder =>
-        {
-            Release1StorySavePath.TryCreate(folder, out var path, out _);
-            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
-        });
-        var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
-        _production = new Release1ProductionComposition(
-            _story,
-            new Release1PostBenziesUnlockReader(_host, new S1CartelStatusSource()),
-            new S1ApiRelease1PhoneCallQueue(),
-            world,
-            _log.Add,
-            presentationMode: native is null ? Release1PresentationMode.ImguiFallback : Release1PresentationMode.Native,
-            nativePresentation: native,
-            envelopeAnchorProvider: () => null,
-            unlockProofHasAdvanced: () => false);
+        _story = OrganizedCrime.Runtime.Composition.Release1Module.BuildStory(_engine, _host);
+        var world = OrganizedCrime.Runtime.Composition.Release1Module.BuildWorld(_engine, _host, _storage);
+        _production = OrganizedCrime.Runtime.Composition.Release1Module.BuildProduction(
+            _composition, _engine, _story, _host, world,
+            native is null ? Release1PresentationMode.ImguiFallback : Release1PresentationMode.Native,
+            native, () => null, _log.Add);
         _host.BeginLoad();
         _story.OnPreLoad();
         _production.OnPreLoad();
         native?.OnPreLoad();
-        if (holdRoom) SyndicateHqStorageLoadPatch.BeginLoadCycle();
+        if (holdRoom) _engine.BeginHqLoadCycle();
         LoadManager.Boot().LoadGame(_save);
         if (holdRoom)
         {
-            SyndicateHqStorageLoadPatch.CompleteAfterVanillaLoad();
+            _engine.CompleteHqLoad();
             Assert.True(new SyndicateHqInteriorRuntime(_log.Add, _storage).TryEnsureBuilt(out var reason), reason);
         }
         Assert.Equal(Release1StoryRuntimeRejectReason.None, _story.OnLoadComplete().RejectReason);
@@ -209,7 +205,7 @@ public sealed class Release1MissionTests : IDisposable
     [Fact]
     public void An_offer_comes_as_the_contacts_message_and_is_accepted_by_its_reply()
     {
-        var native = new S1ApiRelease1NativePresentation(Release1QuestPersistencePolicy.SessionOnly, _log.Add);
+        var native = OrganizedCrime.Runtime.Composition.Release1Module.BuildRelease1Native(_engine, Release1PresentationMode.Native, _log.Add)!;
         Load(Satisfied(5), native);
         Frame();
 
@@ -276,7 +272,7 @@ public sealed class Release1MissionTests : IDisposable
     [Fact]
     public void Room_with_no_name_is_staged_held_in_the_hq_and_paid_at_the_syndicate_drop()
     {
-        Assert.True(SyndicateHqStorageLoadPatch.Apply(_hqPatch, _storage, new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
+        OrganizedCrime.Runtime.Composition.HqModule.ApplyStorageLoadPatch(_engine, _storage, _log.Add);
         Load(Satisfied(2), holdRoom: true);
         Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
             (Il2CppScheduleOne.Product.ProductDefinition)Il2CppScheduleOne.Registry.GetItem("ogkush"));
@@ -309,7 +305,7 @@ public sealed class Release1MissionTests : IDisposable
     [Fact]
     public void The_envelope_is_collected_once_the_hold_room_holds_its_cash()
     {
-        Assert.True(SyndicateHqStorageLoadPatch.Apply(_hqPatch, _storage, new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
+        OrganizedCrime.Runtime.Composition.HqModule.ApplyStorageLoadPatch(_engine, _storage, _log.Add);
         Load(Satisfied(5), holdRoom: true);
         Frame();
         Frame(KeyCode.Y);

@@ -16,14 +16,10 @@ public sealed class Release1StoryTests : IDisposable
 
     private string StoryFile => Path.Combine(_save, "OrganizedCrime", "release1-story.json");
 
-    /// <summary>The runtime with the repository factory the composition root hands it.</summary>
+    /// <summary>The runtime as Release1Module.BuildStory makes it, with the composition root's repository factory.</summary>
     private Release1StoryRuntimeService Loaded()
     {
-        var story = new Release1StoryRuntimeService(_host, folder =>
-        {
-            Assert.True(Release1StorySavePath.TryCreate(folder, out var path, out var result), result.Message);
-            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
-        });
+        var story = new Release1StoryRuntimeService(_host, OrganizedCrime.Runtime.Composition.OcCompositionRoot.CreateRelease1StoryRepository);
         story.OnPreLoad();
         Assert.Equal(Release1StoryRuntimeRejectReason.None, story.OnLoadComplete().RejectReason);
         return story;
@@ -149,7 +145,7 @@ public sealed class Release1StoryTests : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(StoryFile)!);
         File.WriteAllText(StoryFile, contents);
-        var story = new Release1StoryRuntimeService(_host, OcStoryRepository);
+        var story = new Release1StoryRuntimeService(_host, OrganizedCrime.Runtime.Composition.OcCompositionRoot.CreateRelease1StoryRepository);
 
         story.OnPreLoad();
         var load = story.OnLoadComplete();
@@ -157,12 +153,6 @@ public sealed class Release1StoryTests : IDisposable
         Assert.Contains(reason, load.Message);
         Assert.Equal(Release1StoryRuntimeRejectReason.Quarantined, story.OnSaveStart().RejectReason);
         Assert.Equal(contents, File.ReadAllText(StoryFile));
-
-        static IRelease1StoryRepository OcStoryRepository(string? folder)
-        {
-            Release1StorySavePath.TryCreate(folder, out var path, out _);
-            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
-        }
     }
 
     [Fact]
@@ -205,11 +195,8 @@ public sealed class Release1StoryWorldTests : IDisposable
     {
         var save = Path.Combine(_root, "Saves", "76561190000000003", "SaveGame_1");
         Directory.CreateDirectory(save);
-        _story = new Release1StoryRuntimeService(_host, folder =>
-        {
-            Release1StorySavePath.TryCreate(folder, out var path, out _);
-            return new Release1StoryStateStoreRepository(new Release1StoryStateStore(path!));
-        });
+        _story = OrganizedCrime.Runtime.Composition.Release1Module.BuildStory(
+            new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(new HarmonyLib.Harmony("oc.tests.story"), _ => { }), _host);
         _host.BeginLoad();
         _story.OnPreLoad();
         Il2CppScheduleOne.Persistence.LoadManager.Boot().LoadGame(save);
