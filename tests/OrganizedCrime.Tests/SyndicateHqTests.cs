@@ -25,6 +25,7 @@ public sealed class SyndicateHqTests : IDisposable
     private readonly List<string> _log = new();
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.hq");
     private readonly OrganizedCrime.Runtime.Composition.MelonEngineAdapters _engine;
+    private readonly OrganizedCrime.Runtime.Composition.OcCompositionRoot _oc;
     private readonly SyndicateHqHostContextAdapter _context = new();
     private readonly Release1StoryRuntimeService _story;
     private readonly SyndicateHqNativeStorageRuntime _storage;
@@ -38,11 +39,11 @@ public sealed class SyndicateHqTests : IDisposable
         Directory.CreateDirectory(_save);
         OrganizedCrimeLog.Receipt = _log.Add;
         _engine = new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_harmony, _log.Add);
-        var root = new OrganizedCrime.Runtime.Composition.OcCompositionRoot(_engine, _log.Add, _log.Add) { HqContext = _context };
-        _storage = OrganizedCrime.Runtime.Composition.HqModule.BuildStorage(root, _engine, _log.Add);
+        _oc = new OrganizedCrime.Runtime.Composition.OcCompositionRoot(_engine, _log.Add, _log.Add) { HqContext = _context };
+        _storage = OrganizedCrime.Runtime.Composition.HqModule.BuildStorage(_oc, _engine, _log.Add);
         OrganizedCrime.Runtime.Composition.HqModule.ApplyStorageLoadPatch(_engine, _storage, _log.Add);
         _story = new Release1StoryRuntimeService(_context, OrganizedCrime.Runtime.Composition.OcCompositionRoot.CreateRelease1StoryRepository);
-        var hq = OrganizedCrime.Runtime.Composition.HqModule.BuildRuntime(root, _engine, _context, _story, _storage, _log.Add);
+        var hq = OrganizedCrime.Runtime.Composition.HqModule.BuildRuntime(_oc, _engine, _context, _story, _storage, _log.Add);
         (_observer, _runtime, _hq) = (hq.Observer, hq.Runtime, hq.Composition);
         Load();
     }
@@ -199,12 +200,18 @@ public sealed class SyndicateHqTests : IDisposable
     }
 
     [Fact]
-    public void TheDoorFingerprintIsWhereTheNightclubDoorStands()
+    public void TheNightclubDoorsPositionReachesChapter3sDemandWorld()
     {
-        var fingerprint = _observer.CurrentFingerprint!;
-        Assert.Equal(new SyndicateHqVector3(90f, 1f, -31.8f), fingerprint.Position);
-        Assert.Equal("Nightclub", fingerprint.ShellPath);
-        Assert.True(_observer.IsCurrent(fingerprint, _observer.Generation));
+        var clock = new Chapter3DayClockAdapter(_log.Add);
+        using var chapter3 = new Chapter3RuntimeService(_context, OrganizedCrime.Runtime.Composition.OcCompositionRoot.CreateChapter3StateRepository,
+            new Chapter3StoryGate(() => null!), clock, _log.Add, new Chapter3WarehouseOwnership(() => false));
+        OrganizedCrime.Runtime.Composition.Chapter3Module.BuildDemand(
+            _oc, _engine, chapter3, _storage, () => _observer, new Release1PayphoneBanner(), _log.Add);
+
+        Assert.True(chapter3.DemandWorld.TryReadHqDoor(out var x, out var y, out var z));
+        Assert.Equal((90f, 1f, -31.8f), (x, y, z));
+        Assert.Equal("Nightclub", _observer.CurrentFingerprint!.ShellPath);
+        clock.Dispose();
     }
 
     [Fact]
