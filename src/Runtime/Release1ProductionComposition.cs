@@ -227,6 +227,14 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
                 _log($"Release 1 {copy.Title} offered ({kind}): {reason}");
             }
         }
+
+        // With The Envelope settled, Chief Campbell's account opens; he speaks for himself through
+        // his own service, so the story only records that he is met and then takes his receipts.
+        var chief = state.Missions[Copy.Count];
+        if (chief.State == Release1MissionState.Locked && state.Missions[Copy.Count - 1].State == Release1MissionState.Satisfied)
+        {
+            Execute(chief.MissionKey, Release1TransitionKind.MissionOffered, $"{chief.MissionKey}-{Release1TransitionKind.MissionOffered}-{chief.Attempt}");
+        }
     }
 
     private void PresentOffer()

@@ -322,6 +322,9 @@ public sealed class Release1MissionTests : IDisposable
         _storage.TryReadClosetSlotCashBalance(closet.ToString("D"), 0, out var left);
         // A fresh cash item holds $1, so $5,501 lay there and $501 stays.
         Assert.Equal(501f, left);
+        // Chief Campbell's account opens once The Envelope is settled.
+        Frame();
+        Assert.Equal(Release1MissionState.Offered, _story.State!.Missions[6].State);
     }
 
     [Fact]
