@@ -270,9 +270,11 @@ public sealed class LawHostTests : IDisposable
         Assert.Contains(first, l => l.Contains("Town is locked down until I'm paid."));
         Assert.Contains(first, l => l.Contains("protection: offered yes, until none, covered now no"));
 
-        var second = RunHost($"load {save}", "wait 1", "oc_ch3 status", "oc_ch3 wanted status", "quit");
+        var second = RunHost($"load {save}", "wait 1", "oc_ch3 status", "oc_ch3 wanted status", "key End", "wait 1", "quit");
         Assert.Contains(second, l => l.Contains("heat 76561198000000001: 75 (Critical)"));
         Assert.Contains(second, l => l.Contains("wanted: lockdown engaged"));
+        // The saved lockdown is back on the game, so the End key releases it.
+        Assert.Contains(second, l => l.Contains("OC-73 lockdown gate: checkpoints may stand down again."));
     }
 
     private List<string> RunHost(params string[] script)

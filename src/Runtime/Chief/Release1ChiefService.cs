@@ -109,6 +109,9 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
 
     internal void OnPreLoad()
     {
+        // The game's lockdown gate is process-wide: a lockdown belongs to the save it was engaged in.
+        if (Record is { LockdownEngaged: true })
+            _world.TryReleaseLockdown(out _);
         Record = null;
         _playerId = null;
         _saveFolder = null;
@@ -314,6 +317,9 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         _saveFolder = context.ActiveSaveFolder;
         Record = loaded ?? new Release1ChiefRecord { State = Release1ChiefState.Adopted };
         _dirty = loaded is null;
+        // A lockdown saved as engaged is put back on the game, which starts every load without one.
+        if (Record.LockdownEngaged && _world.TryEngageLockdown(out string reason) != Release1SmallCourtesyWorldMutationStatus.Applied)
+            _log($"Chief Campbell's saved lockdown was not re-engaged: {reason}");
         return true;
     }
 
