@@ -14,9 +14,11 @@ using OrganizedCrime.Runtime.Release1.World;
 namespace OrganizedCrime.Tests;
 
 /// <summary>
-/// OC police officers, checkpoints and patrols, built as Chapter3Module builds them (roster over the
-/// Il2Cpp officer world, checkpoint service over the Il2Cpp checkpoint world, patrol service over the
-/// roster) on the game stand-in's world.
+/// OC police officers, checkpoints and patrols over the worlds and swap patch the engine adapters give
+/// Chapter3Module (roster over the officer world, checkpoint service over the checkpoint world, patrol
+/// service over the roster) on the game stand-in's world. The Chief and the chapter 3 host are made by
+/// hand here, so a test can set heat and the checkpoint target directly; PoliceHostTests runs the
+/// module's own wiring.
 /// </summary>
 [Collection("World")]
 public sealed class PoliceTests : IDisposable
@@ -35,7 +37,8 @@ public sealed class PoliceTests : IDisposable
     {
         WorldScene.Build("76561190000000003");
         _natives = PoliceOfficer.Officers.Count;
-        _roster = new OcOfficerRosterService(new Il2CppOcOfficerWorld(_log.Add), null, _log.Add);
+        var engine = new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(new HarmonyLib.Harmony("oc.tests.police"), _log.Add);
+        _roster = new OcOfficerRosterService(engine.CreateOfficerWorld(_log.Add), null, _log.Add);
         var law = new ChiefTests.Law();
         var observer = new LocalPressureChiefObserver();
         observer.ResetForEpoch(Guid.Empty, 1);
@@ -46,8 +49,8 @@ public sealed class PoliceTests : IDisposable
             new Release1ChiefLedgerWiper(_ => true),
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
             _ => { }, () => 3, law, day => day, () => true, law, law, law, law, law, (_, _) => true);
-        _checkpoints = new Chapter3CheckpointService(_host, _chief, _mission, new Il2CppChapter3CheckpointWorld(_log.Add, _log.Add), _roster, _log.Add);
-        Assert.True(OcCheckpointSwapPatch.Apply(new HarmonyLib.Harmony("oc.tests.police"), _log.Add));
+        _checkpoints = new Chapter3CheckpointService(_host, _chief, _mission, engine.CreateCheckpointWorld(_log.Add, _log.Add), _roster, _log.Add);
+        Assert.True(engine.ApplyCheckpointSwap(_log.Add));
     }
 
     public void Dispose()
@@ -303,5 +306,36 @@ public sealed class PoliceTests : IDisposable
                 .ToArray());
             return Release1SmallCourtesyWorldReadStatus.Ready;
         }
+    }
+}
+
+/// <summary>
+/// Patrols as Chapter3Module.BuildCheckpoints wires them (ReadPatrolInput over the Chief and the heat
+/// runtime), in the whole mod driven through examples/Host.
+/// </summary>
+[Collection("World")]
+public sealed class PoliceHostTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("oc-police-host-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    [Fact]
+    public void InterceptOfficersAreAskedForByTierAndNoneWhileTheChiefCoversThePlayer()
+    {
+        string save = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
+        Directory.CreateDirectory(save);
+        // Cash for the Chief's first demand and a week of his cover.
+        File.WriteAllText(Path.Combine(save, "Game.json"), "{\"CurrentTime\":700,\"CashBalance\":100000}");
+        var output = LawHostTests.RunHost(_root, $"load {save}", "key Minus",
+            "oc_ch3 heat Watched", "wait 1", "oc_ch3 patrol status",
+            "reply Pay $25000", "oc_ch3 protection offer", "wait 1", "reply Buy a week ($30000)",
+            "oc_ch3 heat Critical", "wait 1", "oc_ch3 patrol status",
+            "oc_ch3 protection lapse", "wait 1", "oc_ch3 patrol status", "quit");
+
+        Assert.Contains(output, line => line.Contains("you're covered until day 7."));
+        var desired = output.Where(line => line.Contains("checkpoint desired="))
+            .Select(line => line.Split("checkpoint desired=")[1].Split(' ')[0]);
+        Assert.Equal(new[] { "2", "0", "6" }, desired);
     }
 }
