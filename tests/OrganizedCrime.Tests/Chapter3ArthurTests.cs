@@ -37,15 +37,7 @@ public sealed class Chapter3ArthurTests : IDisposable
         _save = Path.Combine(_root, "Saves", "76561190000000013", "SaveGame_1");
         Directory.CreateDirectory(_save);
         _clock = new Chapter3DayClockAdapter(_log.Add);
-        _service = new Chapter3RuntimeService(
-            _context,
-            folder => Chapter3SavePath.TryCreate(folder, out var path, out var failed)
-                ? new Chapter3StateStoreRepository(new Chapter3StateStore(path!))
-                : throw new InvalidOperationException(failed.Message),
-            new Chapter3StoryGate(() => null!),
-            _clock,
-            _log.Add,
-            new Chapter3WarehouseOwnership(() => false));
+        _service = Chapter3TestSetup.Service(_context, _clock, _log.Add, () => false);
         _service.ArthurWorld = new S1ApiChapter3ArthurRuntime(_log.Add, FishNetHostGate.IsHostNow);
         Assert.True(Chapter3ArthurResponsePatch.Apply(_harmony, _log.Add));
         _service.ArthurClock = static () => Time.realtimeSinceStartup;
@@ -55,12 +47,8 @@ public sealed class Chapter3ArthurTests : IDisposable
         var world = new S1ApiRelease1SmallCourtesyWorld(_context, storage, _log.Add, _harmony);
         _service.Wallet = new Chapter3Wallet(world);
         _service.DeadDropWorld = world;
-        SyndicateHqRuntimeService? runtime = null;
-        var observer = new SyndicateHqDoorObserver((fingerprint, generation) => runtime?.HandleDoorInteraction(fingerprint, generation), _log.Add);
-        runtime = new SyndicateHqRuntimeService(_context, _unlock, observer, new SyndicateHqInteriorRuntime(_log.Add, storage),
-            new SyndicateHqNativePlayerTransport(_log.Add), _log.Add);
+        (var runtime, _, _hq) = Chapter3TestSetup.Hq(_context, _unlock, storage, _log.Add);
         _hqRuntime = runtime;
-        _hq = new SyndicateHqRuntimeComposition(runtime, _context.BeginLoad);
         _service.HqPresence = new Chapter3SyndicateHqPresence(() => _service.Phase == Chapter3RuntimePhase.Active, () => runtime.IsInside);
         _service.BeatingHq = new Chapter3SyndicateHqExit(() => runtime.IsInside, () => runtime.TryExit());
         _service.VisitConditions = new S1ApiChapter3ArthurVisitConditions(_log.Add);

@@ -33,21 +33,9 @@ public sealed class Chapter3HqWorldTests : IDisposable
         _storage = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
         Assert.True(SyndicateHqStorageLoadPatch.Apply(_harmony, _storage, new SyndicateHqStorageLoadContextAdapter(), _log.Add, _log.Add));
         var context = new SyndicateHqHostContextAdapter();
-        SyndicateHqRuntimeService? runtime = null;
-        var observer = new SyndicateHqDoorObserver((fingerprint, generation) => runtime?.HandleDoorInteraction(fingerprint, generation), _log.Add);
-        runtime = new SyndicateHqRuntimeService(context, new Shut(), observer, new SyndicateHqInteriorRuntime(_log.Add, _storage),
-            new SyndicateHqNativePlayerTransport(_log.Add), _log.Add);
-        _hq = new SyndicateHqRuntimeComposition(runtime, context.BeginLoad);
+        (var runtime, var observer, _hq) = Chapter3TestSetup.Hq(context, new Shut(), _storage, _log.Add);
         _clock = new Chapter3DayClockAdapter(_log.Add);
-        _service = new Chapter3RuntimeService(
-            context,
-            folder => Chapter3SavePath.TryCreate(folder, out var path, out var failed)
-                ? new Chapter3StateStoreRepository(new Chapter3StateStore(path!))
-                : throw new InvalidOperationException(failed.Message),
-            new Chapter3StoryGate(() => null!),
-            _clock,
-            _log.Add,
-            new Chapter3WarehouseOwnership(() => true));
+        _service = Chapter3TestSetup.Service(context, _clock, _log.Add, () => true);
         var world = new S1ApiRelease1SmallCourtesyWorld(context, _storage, _log.Add, _harmony);
         OrganizedCrime.Runtime.Composition.Chapter3Module.BuildWallet(new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_harmony, _log.Add), _service, world);
         _service.WireStorageRoom(() => _storage.ReadHoldRoom(), () => null!);

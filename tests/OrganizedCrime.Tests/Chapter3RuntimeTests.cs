@@ -37,15 +37,7 @@ public sealed class Chapter3RuntimeTests : IDisposable
         var host = new RuntimePropertyHost();
         _warehouse = new FishWarehouseRuntimeService(host, RuntimePropertyReadiness.IsFishWarehouseReady, host.TryPlaceEmployeeHome, _log.Add, host);
         _capacityHost = host;
-        _service = new Chapter3RuntimeService(
-            context,
-            folder => Chapter3SavePath.TryCreate(folder, out var path, out var failed)
-                ? new Chapter3StateStoreRepository(new Chapter3StateStore(path!))
-                : throw new InvalidOperationException(failed.Message),
-            new Chapter3StoryGate(() => null!),
-            _clock,
-            _log.Add,
-            new Chapter3WarehouseOwnership(() => _owned || _warehouse.OwnershipUnlocked));
+        _service = Chapter3TestSetup.Service(context, _clock, _log.Add, () => _owned || _warehouse.OwnershipUnlocked);
         _service.WarehouseAcquisition = new Chapter3WarehouseAcquisition(_warehouse, () => true);
         _service.WarehouseCapacity = new Chapter3WarehouseCapacityApplier(_capacityHost);
         var world = new S1ApiRelease1SmallCourtesyWorld(
@@ -405,5 +397,25 @@ public sealed class Chapter3RuntimeTests : IDisposable
 
         Assert.Contains(replies, line => line.Contains("accepted offer 1"));
         Assert.Contains(replies, line => line.StartsWith("job: #1"));
+    }
+}
+
+/// <summary>
+/// What the Chapter 3 test classes build alike: the service as Chapter3Module.BuildCore builds it
+/// (the composition root's sidecar repository, a story gate with no story, the day clock), and the
+/// HQ runtime behind its door observer as HqModule.BuildRuntime joins them.
+/// </summary>
+internal static class Chapter3TestSetup
+{
+    public static Chapter3RuntimeService Service(SyndicateHqHostContextAdapter context, Chapter3DayClockAdapter clock, Action<string> log, Func<bool> owned)
+        => new(context, OrganizedCrime.Runtime.Composition.OcCompositionRoot.CreateChapter3StateRepository, new Chapter3StoryGate(() => null!), clock, log, new Chapter3WarehouseOwnership(owned));
+
+    public static (SyndicateHqRuntimeService Runtime, SyndicateHqDoorObserver Door, SyndicateHqRuntimeComposition Composition) Hq(
+        SyndicateHqHostContextAdapter context, ISyndicateHqUnlockAuthority unlock, SyndicateHqNativeStorageRuntime storage, Action<string> log)
+    {
+        SyndicateHqRuntimeService? runtime = null;
+        var door = new SyndicateHqDoorObserver((fingerprint, generation) => runtime?.HandleDoorInteraction(fingerprint, generation), log);
+        runtime = new SyndicateHqRuntimeService(context, unlock, door, new SyndicateHqInteriorRuntime(log, storage), new SyndicateHqNativePlayerTransport(log), log);
+        return (runtime, door, new SyndicateHqRuntimeComposition(runtime, context.BeginLoad));
     }
 }
