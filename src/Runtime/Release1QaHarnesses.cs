@@ -18,6 +18,18 @@ public enum Release1HarnessStatus
 public sealed record Release1HarnessResult(Release1HarnessStatus Status, IReadOnlyList<string> Lines)
 {
     internal static Release1HarnessResult Of(Release1HarnessStatus status, List<string> lines) => new(status, lines.ToArray());
+
+    /// <summary>A proof that changed the world succeeded only where the world applied the change.</summary>
+    internal static Release1HarnessResult Of(Release1SmallCourtesyWorldMutationStatus status, List<string> lines)
+        => Of(status == Release1SmallCourtesyWorldMutationStatus.Applied ? Release1HarnessStatus.Succeeded : Release1HarnessStatus.Refused, lines);
+
+    /// <summary>A proof whose world could not be read prints only that.</summary>
+    internal static Release1HarnessResult Unavailable(string line) => new(Release1HarnessStatus.Unavailable, new[] { line });
+
+    /// <summary>Lists the slots that hold anything, each after the place it is in, for the dump proofs.</summary>
+    internal static void AddStockedSlots(List<string> lines, string place, IEnumerable<Release1SmallCourtesySlotSnapshot> slots)
+        => lines.AddRange(slots.Where(slot => slot.Quantity > 0)
+            .Select(slot => $"{place} slot {slot.SlotIndex} product {slot.ProductId} packaging {slot.PackagingId ?? "none"} quantity {slot.Quantity}"));
 }
 
 /// <summary>
@@ -33,8 +45,7 @@ public static class Release1WrongAddressStagingHarness
             || world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready
             || world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready)
         {
-            lines.Add("the catalog could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
+            return Release1HarnessResult.Unavailable("the catalog could not be read.");
         }
 
         var product = products.Where(candidate => candidate.IsDiscovered).OrderByDescending(candidate => candidate.AskingPrice).FirstOrDefault();
@@ -48,17 +59,14 @@ public static class Release1WrongAddressStagingHarness
 
         var status = world.TryInsertPackagedProduct(drop.Guid, 0, product.ProductId, packaging.PackagingId, 1, out var message);
         lines.Add($"stage {product.ProductId} in {packaging.PackagingId} at {drop.Name} ({drop.Guid}) slot 0: {status}: {message}");
-        return Release1HarnessResult.Of(status == Release1SmallCourtesyWorldMutationStatus.Applied ? Release1HarnessStatus.Succeeded : Release1HarnessStatus.Refused, lines);
+        return Release1HarnessResult.Of(status, lines);
     }
 
     public static Release1HarnessResult TryDump(IDeliveryMissionWorld world)
     {
         var lines = new List<string>();
         if (world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready)
-        {
-            lines.Add("dead drops could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
-        }
+            return Release1HarnessResult.Unavailable("dead drops could not be read.");
 
         lines.Add($"dead drops read: {drops.Count}");
         foreach (var drop in drops)
@@ -69,10 +77,7 @@ public static class Release1WrongAddressStagingHarness
                 continue;
             }
 
-            foreach (var slot in slots.Where(slot => slot.Quantity > 0))
-            {
-                lines.Add($"drop {drop.Name} ({drop.Guid}) slot {slot.SlotIndex} product {slot.ProductId} packaging {slot.PackagingId ?? "none"} quantity {slot.Quantity}");
-            }
+            Release1HarnessResult.AddStockedSlots(lines, $"drop {drop.Name} ({drop.Guid})", slots);
         }
 
         return Release1HarnessResult.Of(Release1HarnessStatus.Succeeded, lines);
@@ -86,19 +91,13 @@ public static class Release1RoomWithNoNameHoldRoomHarness
     {
         var lines = new List<string>();
         if (world.TryReadHoldRoom(out var room) != Release1SmallCourtesyWorldReadStatus.Ready)
-        {
-            lines.Add("the hold room could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
-        }
+            return Release1HarnessResult.Unavailable("the hold room could not be read.");
 
         lines.Add($"hold room {room.Readiness} with {room.Closets.Count} closets");
         foreach (var closet in room.Closets)
         {
             lines.Add($"closet {closet.ClosetGuid} slots {closet.SlotCount}");
-            foreach (var slot in closet.Slots.Where(slot => slot.Quantity > 0))
-            {
-                lines.Add($"closet {closet.ClosetGuid} slot {slot.SlotIndex} product {slot.ProductId} packaging {slot.PackagingId ?? "none"} quantity {slot.Quantity}");
-            }
+            Release1HarnessResult.AddStockedSlots(lines, $"closet {closet.ClosetGuid}", closet.Slots);
         }
 
         return Release1HarnessResult.Of(Release1HarnessStatus.Succeeded, lines);
@@ -115,10 +114,7 @@ public static class Release1ShortNoticeQuantityHarness
     {
         var lines = new List<string>();
         if (world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready)
-        {
-            lines.Add("dead drops could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
-        }
+            return Release1HarnessResult.Unavailable("dead drops could not be read.");
 
         foreach (var drop in drops)
         {
@@ -127,7 +123,7 @@ public static class Release1ShortNoticeQuantityHarness
             if (slot is null) continue;
             var status = world.TryChangeSlotQuantity(drop.Guid, slot.SlotIndex, -2);
             lines.Add($"drop {drop.Name} slot {slot.SlotIndex} {slot.ProductId} quantity {slot.Quantity} -> {slot.Quantity - 2}: {status}");
-            return Release1HarnessResult.Of(status == Release1SmallCourtesyWorldMutationStatus.Applied ? Release1HarnessStatus.Succeeded : Release1HarnessStatus.Refused, lines);
+            return Release1HarnessResult.Of(status, lines);
         }
 
         lines.Add("no dead drop slot held two packaged units.");
@@ -146,10 +142,7 @@ public static class Release1TheEnvelopeCashGateHarness
     {
         var lines = new List<string>();
         if (world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready)
-        {
-            lines.Add("dead drops could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
-        }
+            return Release1HarnessResult.Unavailable("dead drops could not be read.");
 
         foreach (var drop in drops)
         {
@@ -165,7 +158,7 @@ public static class Release1TheEnvelopeCashGateHarness
 
                 var status = world.TryChangeDeadDropSlotCashBalance(drop.Guid, slot.SlotIndex, -1f);
                 lines.Add($"drop {drop.Name} slot {slot.SlotIndex} cash {balance.ToString("0.##", CultureInfo.InvariantCulture)} -> -1: {status}");
-                return Release1HarnessResult.Of(status == Release1SmallCourtesyWorldMutationStatus.Applied ? Release1HarnessStatus.Succeeded : Release1HarnessStatus.Refused, lines);
+                return Release1HarnessResult.Of(status, lines);
             }
         }
 
@@ -185,10 +178,7 @@ public static class Release1TheEnvelopeClosetCashGateHarness
     {
         var lines = new List<string>();
         if (world.TryReadHoldRoom(out var room) != Release1SmallCourtesyWorldReadStatus.Ready)
-        {
-            lines.Add("the hold room could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
-        }
+            return Release1HarnessResult.Unavailable("the hold room could not be read.");
 
         foreach (var closet in room.Closets)
         {
@@ -203,7 +193,7 @@ public static class Release1TheEnvelopeClosetCashGateHarness
 
                 var status = world.TryChangeHoldRoomSlotCashBalance(closet.ClosetGuid, slot, -1f);
                 lines.Add($"closet {closet.ClosetGuid} slot {slot} cash {balance.ToString("0.##", CultureInfo.InvariantCulture)} -> -1: {status}");
-                return Release1HarnessResult.Of(status == Release1SmallCourtesyWorldMutationStatus.Applied ? Release1HarnessStatus.Succeeded : Release1HarnessStatus.Refused, lines);
+                return Release1HarnessResult.Of(status, lines);
             }
         }
 
@@ -222,10 +212,7 @@ public static class Release1KeepTheLightsOffProductionGateHarness
     {
         var lines = new List<string>();
         if (world.TryReadProductionActivity(out var activity) != Release1SmallCourtesyWorldReadStatus.Ready)
-        {
-            lines.Add("production activity could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
-        }
+            return Release1HarnessResult.Unavailable("production activity could not be read.");
 
         lines.Add($"owned properties: {activity.Properties.Count}");
         foreach (var property in activity.Properties)
@@ -241,10 +228,7 @@ public static class Release1KeepTheLightsOffProductionGateHarness
     {
         var lines = new List<string>();
         if (world.TryReadProductionActivity(out var activity) != Release1SmallCourtesyWorldReadStatus.Ready)
-        {
-            lines.Add("production activity could not be read.");
-            return Release1HarnessResult.Of(Release1HarnessStatus.Unavailable, lines);
-        }
+            return Release1HarnessResult.Unavailable("production activity could not be read.");
 
         var working = activity.Properties.SelectMany(property => property.Employees).ToDictionary(employee => employee.EmployeeId, employee => employee.IsAnyWorkInProgress, StringComparer.Ordinal);
         try
