@@ -38,6 +38,13 @@ internal static class Release1MissionSteps
             : null;
     }
 
+    /// <summary>The family's ask: the priciest discovered product, ties going to the ordinal-first id so list order never decides.</summary>
+    public static Release1SmallCourtesyProductCandidate? Priciest(IEnumerable<Release1SmallCourtesyProductCandidate> products)
+        => products.Where(candidate => candidate.IsDiscovered)
+            .OrderByDescending(candidate => candidate.AskingPrice)
+            .ThenBy(candidate => candidate.ProductId, StringComparer.Ordinal)
+            .FirstOrDefault();
+
     /// <summary>
     /// Takes exactly the ordered stack from the drop and pays its asking value times the multiplier
     /// (the default courtesy rate when none is given); false while the drop does not hold it.
@@ -435,10 +442,7 @@ public sealed class Release1SmallCourtesyMissionService
             return Release1SmallCourtesyAssignmentSelectionStatus.InvalidInput;
         }
 
-        var product = products.Where(candidate => candidate.IsDiscovered)
-            .OrderByDescending(candidate => candidate.AskingPrice)
-            .ThenBy(candidate => candidate.ProductId, StringComparer.Ordinal)
-            .FirstOrDefault();
+        var product = Release1MissionSteps.Priciest(products);
         if (product is null) return Release1SmallCourtesyAssignmentSelectionStatus.NoDiscoveredProduct;
         try
         {

@@ -54,10 +54,7 @@ public sealed class Release1WrongAddressMissionService : IDisposable
             return Release1WrongAddressSelectionStatus.InvalidInput;
         }
 
-        var product = products.Where(candidate => candidate.IsDiscovered)
-            .OrderByDescending(candidate => candidate.AskingPrice)
-            .ThenBy(candidate => candidate.ProductId, StringComparer.Ordinal)
-            .FirstOrDefault();
+        var product = Release1MissionSteps.Priciest(products);
         if (product is null) return Release1WrongAddressSelectionStatus.NoDiscoveredProduct;
         try
         {
