@@ -279,16 +279,7 @@ public static class WorldScene
         officer._NPCData_k__BackingField = new NPCData();
         global::Il2Cpp.GUIDManager.RegisterObject(new Il2CppSystem.Guid(officer.BakedGUID), officer);
 
-        var movement = root.AddComponent<NPCMovement>();
-        movement._agent = root.AddComponent<NavMeshAgent>();
-        movement._npc = officer;
-        var speed = root.AddComponent<NPCSpeedController>();
-        speed.Movement = movement;
-        movement._speedController = speed;
-        officer._Movement_k__BackingField = movement;
-        var health = root.AddComponent<NPCHealth>();
-        health._npc = officer;
-        officer.Health = health;
+        AddMovementAndHealth(root, officer);
         officer.Inventory = root.AddComponent<NPCInventory>();
         officer.AggressionController = root.AddComponent<AggressionController>();
         officer.RelationData = new NPCRelationData();
@@ -334,6 +325,21 @@ public static class WorldScene
         var schedule = Behaviour<ScheduleBehaviour>(behaviourObject, officer, "Schedule", 10);
         schedule.EnabledOnAwake = true;
         return officer;
+    }
+
+    /// <summary>An NPC's movement (nav agent and speed controller) and health, joined both ways as the game joins them.</summary>
+    private static void AddMovementAndHealth(GameObject root, NPC npc)
+    {
+        var movement = root.AddComponent<NPCMovement>();
+        movement._agent = root.AddComponent<NavMeshAgent>();
+        movement._npc = npc;
+        var speed = root.AddComponent<NPCSpeedController>();
+        speed.Movement = movement;
+        movement._speedController = speed;
+        npc._Movement_k__BackingField = movement;
+        var health = root.AddComponent<NPCHealth>();
+        health._npc = npc;
+        npc.Health = health;
     }
 
     private static T Equippable<T>(GameObject hand, string name, AvatarFramework.Avatar avatar) where T : AvatarEquippable, new()
@@ -569,16 +575,7 @@ public static class WorldScene
         npc.FirstName = "Jessi";
         npc.LastName = "Waters";
         npc.BakedGUID = StableGuid("npc:" + npc.ID).ToString("D");
-        var movement = root.AddComponent<NPCMovement>();
-        movement._agent = root.AddComponent<NavMeshAgent>();
-        movement._npc = npc;
-        var speed = root.AddComponent<NPCSpeedController>();
-        speed.Movement = movement;
-        movement._speedController = speed;
-        npc._Movement_k__BackingField = movement;
-        var health = root.AddComponent<NPCHealth>();
-        health._npc = npc;
-        npc.Health = health;
+        AddMovementAndHealth(root, npc);
         var responses = root.AddComponent<NPCResponses>();
         responses.npc = npc;
         npc.Responses = responses;
