@@ -84,26 +84,35 @@ public sealed record Release1TheEnvelopeAssignment(
 /// <summary>
 /// How far one Room With No Name attempt got: staged at the drop, taken into custody, stowed in
 /// the hold room, and held for the full window. A flag once set never clears within the attempt.
+/// The acceptance time, in canonical game minutes, is what the deadline counts from.
 /// </summary>
 public sealed record Release1RoomWithNoNameProgress(
     int Attempt,
     bool Staged,
     bool Custody,
     bool Stowed,
-    bool HoldSatisfied)
+    bool HoldSatisfied,
+    double? AcceptedAtGameMinutes = null)
 {
     public void Validate()
     {
         if (Attempt < 1) throw new ArgumentException($"Progress attempt {Attempt} was below 1.");
+        if (AcceptedAtGameMinutes is { } accepted && (!double.IsFinite(accepted) || accepted < 0d))
+            throw new ArgumentException("Acceptance time was not a finite, non-negative game minute.");
     }
 }
 
-/// <summary>Whether the goods of one Short Notice attempt were seen spread over several slots.</summary>
-public sealed record Release1ShortNoticeProgress(int Attempt, bool SpreadNoticed)
+/// <summary>
+/// Whether the goods of one Short Notice attempt were seen spread over several slots, and when it
+/// was accepted (canonical game minutes), which its deadline counts from.
+/// </summary>
+public sealed record Release1ShortNoticeProgress(int Attempt, bool SpreadNoticed, double? AcceptedAtGameMinutes = null)
 {
     public void Validate()
     {
         if (Attempt < 1) throw new ArgumentException($"Progress attempt {Attempt} was below 1.");
+        if (AcceptedAtGameMinutes is { } accepted && (!double.IsFinite(accepted) || accepted < 0d))
+            throw new ArgumentException("Acceptance time was not a finite, non-negative game minute.");
     }
 }
 

@@ -10,23 +10,31 @@ namespace OrganizedCrime.Runtime;
 
 /// <summary>
 /// The <c>Family Work</c> quest during Chapter 3: desired job entries appear here as native
-/// numbered entries under one quest.
+/// numbered entries under one quest. A Release 1 mission's quest is the same kind of quest under
+/// the mission's title.
 /// </summary>
 public sealed class Chapter3JobQuest : Quest
 {
     private readonly List<QuestEntry> _entries;
+    private readonly string _title;
+    private readonly string _description;
 
     public Chapter3JobQuest()
+        : this("Family Work", "Jobs for the family, through Nell.")
     {
-        string title = Release1PlayerCopy.Normalize("Family Work");
+    }
+
+    public Chapter3JobQuest(string title, string description)
+    {
+        _title = title;
+        _description = description;
         // The quest always keeps at least this first entry, which is made from the constructor.
-        _entries = new List<QuestEntry> { AddEntry(title) };
+        _entries = new List<QuestEntry> { AddEntry(Title) };
     }
 
     public int EntryCount => _entries.Count;
-    protected override string Title => Release1PlayerCopy.Normalize("Family Work");
-    protected override string Description => Release1PlayerCopy.Normalize(
-        "Jobs for the family, through Nell.");
+    protected override string Title => Release1PlayerCopy.Normalize(_title);
+    protected override string Description => Release1PlayerCopy.Normalize(_description);
 
     /// <summary>Applies the native-prefix-projectable desired quest; never withdraws entries.</summary>
     public void Project(Release1DesiredQuest quest)
@@ -38,7 +46,7 @@ public sealed class Chapter3JobQuest : Quest
         {
             // New entries start with the quest title as a placeholder; ApplyEntry sets their real
             // text straight away.
-            _entries.Add(AddEntry(Release1PlayerCopy.Normalize("Family Work")));
+            _entries.Add(AddEntry(Title));
         }
 
         if (quest.Entries.Count != _entries.Count)

@@ -72,8 +72,20 @@ internal static class Release1MissionSteps
         return true;
     }
 
-    /// <summary>Completes the running stage, or fails it with the failure of its own kind; written to the story file at once.</summary>
-    public static Release1StoryRuntimeCommandResult Finish(Release1StoryRuntimeService story, Release1MissionRecord mission, bool completed)
+    /// <summary>
+    /// Whether a stage finished now is past its deadline, counted in game minutes from its
+    /// acceptance; never for a stage without a deadline or an acceptance time on file.
+    /// </summary>
+    public static bool IsLate(IRelease1ProductionWorld world, double? acceptedAtGameMinutes, double? deadlineGameMinutes) =>
+        acceptedAtGameMinutes is { } accepted && deadlineGameMinutes is { } deadline
+        && world.TryReadCanonicalTotalMinutes(out var now) == Release1SmallCourtesyWorldReadStatus.Ready
+        && now - accepted > deadline;
+
+    /// <summary>
+    /// Completes the running stage on time or late, or fails it with the failure of its own kind;
+    /// written to the story file at once.
+    /// </summary>
+    public static Release1StoryRuntimeCommandResult Finish(Release1StoryRuntimeService story, Release1MissionRecord mission, bool completed, bool late = false)
     {
         var kind = completed
             ? Release1TransitionKind.MissionCompleted
@@ -86,7 +98,7 @@ internal static class Release1MissionSteps
         var command = story.CreateCommand(mission.MissionKey, kind, $"{mission.MissionKey}-{kind}-{mission.Attempt}");
         return command is null
             ? new(Release1StoryCommandStatus.Rejected, Release1StoryRuntimeRejectReason.Inactive, null, "Story is not active.")
-            : story.TryExecute(completed ? command with { CompletionTiming = Release1CompletionTiming.OnTime } : command, persistImmediately: true);
+            : story.TryExecute(completed ? command with { CompletionTiming = late ? Release1CompletionTiming.Late : Release1CompletionTiming.OnTime } : command, persistImmediately: true);
     }
 }
 
@@ -178,8 +190,7 @@ public sealed class Release1TheEnvelopeComposition
 /// <summary>
 /// The Envelope: once accepted, the player leaves the envelope's cash in the HQ hold room's
 /// closets. When the closets hold the amount, the family takes exactly that much, slot by slot,
-/// and the mission is satisfied. Cash left over several closets is noted as spread. The quest
-/// marks the HQ door while the envelope is open.
+/// and the mission is satisfied. Cash left over several closets is noted as spread.
 /// </summary>
 public sealed class Release1TheEnvelopeMissionService
 {
@@ -188,22 +199,12 @@ public sealed class Release1TheEnvelopeMissionService
     public const int Amount = 5000;
     private readonly Release1StoryRuntimeService _story;
     private readonly IRelease1ProductionWorld _world;
-    private readonly IRelease1NativePresentation? _native;
-    private readonly Func<Release1WorldPoint?> _anchor;
     private readonly Action<string> _log;
-    private int? _questAttempt;
 
-    public Release1TheEnvelopeMissionService(
-        Release1StoryRuntimeService story,
-        IRelease1ProductionWorld world,
-        IRelease1NativePresentation? native,
-        Func<Release1WorldPoint?> anchor,
-        Action<string> log)
+    public Release1TheEnvelopeMissionService(Release1StoryRuntimeService story, IRelease1ProductionWorld world, Action<string> log)
     {
         _story = story ?? throw new ArgumentNullException(nameof(story));
         _world = world ?? throw new ArgumentNullException(nameof(world));
-        _native = native;
-        _anchor = anchor ?? (() => null);
         _log = log ?? (_ => { });
     }
 
@@ -211,26 +212,11 @@ public sealed class Release1TheEnvelopeMissionService
 
     public void Update() => Timing.Measure("release1.the-envelope", UpdateCore);
 
-    public void OnPreLoad() => _questAttempt = null;
-
     private void UpdateCore()
     {
         var state = _story.State;
         var mission = Release1MissionSteps.Running(state, MissionKey);
-        if (mission is null)
-        {
-            if (_questAttempt is not null && _native?.TryEndQuest(QuestId) == Release1NativePresentationStatus.Succeeded) _questAttempt = null;
-            return;
-        }
-
-        if (_questAttempt != mission.Attempt && _native is not null
-            && _native.TryApplyQuest(new Release1DesiredQuest(QuestId, Release1TheEnvelopeQuest.DisplayTitle,
-                [new Release1DesiredEntry($"Leave ${Amount} in the HQ hold room", Release1DesiredEntryState.Active, _anchor())])) == Release1NativePresentationStatus.Succeeded)
-        {
-            _questAttempt = mission.Attempt;
-        }
-
-        if (_world.TryReadHoldRoom(out var room) != Release1SmallCourtesyWorldReadStatus.Ready || room.Readiness != Release1HoldRoomReadiness.Ready)
+        if (mission is null || _world.TryReadHoldRoom(out var room) != Release1SmallCourtesyWorldReadStatus.Ready || room.Readiness != Release1HoldRoomReadiness.Ready)
         {
             return;
         }
@@ -279,8 +265,9 @@ public sealed class Release1TheEnvelopeMissionService
 /// <summary>
 /// Short Notice: once accepted, the player stocks the assigned drop with the assigned quantity of
 /// the product in its packaging. Exactly that stack in one slot satisfies the mission: the family
-/// takes it and pays its asking value times the reward multiplier in cash. The right goods spread
-/// over several slots are noted, and wait until they lie in one stack.
+/// takes it and pays its asking value times the reward multiplier in cash, and the mission counts
+/// as late when stocked past its deadline. The right goods spread over several slots are noted,
+/// and wait until they lie in one stack.
 /// </summary>
 public sealed class Release1ShortNoticeMissionService
 {
@@ -301,22 +288,24 @@ public sealed class Release1ShortNoticeMissionService
         var state = _story.State;
         var mission = Release1MissionSteps.Running(state, MissionKey);
         var assignment = mission is null ? null : state!.ShortNoticeAssignments.FirstOrDefault(candidate => candidate.Attempt == mission.Attempt);
-        if (mission is null || assignment is null
-            || _world.TryReadDeadDropSlots(assignment.DropGuid, out var slots) != Release1SmallCourtesyWorldMutationStatus.Applied)
-        {
-            return;
-        }
+        if (mission is null || assignment is null) return;
+        // The first pass that sees the stage running is the one that accepted it; its deadline runs from there.
+        var progress = state!.ShortNoticeProgress.FirstOrDefault(entry => entry.Attempt == mission.Attempt) ?? new Release1ShortNoticeProgress(mission.Attempt, false);
+        if (progress.AcceptedAtGameMinutes is null && _world.TryReadCanonicalTotalMinutes(out var accepted) == Release1SmallCourtesyWorldReadStatus.Ready)
+            _story.TrySetProgress(Release1MissionDescriptors.ShortNoticeProgress, progress = progress with { AcceptedAtGameMinutes = accepted });
+        if (_world.TryReadDeadDropSlots(assignment.DropGuid, out var slots) != Release1SmallCourtesyWorldMutationStatus.Applied) return;
 
         var goods = new Release1ConsignmentFingerprint(assignment.ProductId, assignment.PackagingId, assignment.Quantity);
         if (!Release1MissionSteps.TryCollect(_world, assignment.DropGuid, goods, assignment.RewardMultiplier, out var reward))
         {
             if (Release1ConsignmentClassifier.CountIdentityMatches(slots, goods, out _) > 1)
-                _story.TrySetProgress(Release1MissionDescriptors.ShortNoticeProgress, new Release1ShortNoticeProgress(mission.Attempt, true));
+                _story.TrySetProgress(Release1MissionDescriptors.ShortNoticeProgress, progress with { SpreadNoticed = true });
             return;
         }
 
-        var result = Release1MissionSteps.Finish(_story, mission, completed: true);
-        _log($"Short Notice stocked at {assignment.DropName}; paid {reward}: {result.Status}.");
+        var late = Release1MissionSteps.IsLate(_world, progress.AcceptedAtGameMinutes, assignment.DeadlineGameMinutes);
+        var result = Release1MissionSteps.Finish(_story, mission, completed: true, late);
+        _log($"Short Notice stocked at {assignment.DropName}{(late ? " late" : string.Empty)}; paid {reward}: {result.Status}.");
     }
 }
 
@@ -324,8 +313,9 @@ public sealed class Release1ShortNoticeMissionService
 /// Room With No Name: the consignment is staged at the legacy drop; the player takes it into
 /// custody, stows it in one closet of the HQ hold room and leaves it there for the hold hours; then
 /// it goes on to the Syndicate drop, where the family takes it and pays its value times the reward
-/// multiplier. Each step is recorded in the attempt's progress, so a load resumes where it stood;
-/// the hold is timed again from the load, since only its completion is on file.
+/// multiplier; delivered past the deadline, the mission counts as late. Each step is recorded in
+/// the attempt's progress, so a load resumes where it stood; the hold is timed again from the
+/// load, since only its completion is on file.
 /// </summary>
 public sealed class Release1RoomWithNoNameMissionService
 {
@@ -352,6 +342,9 @@ public sealed class Release1RoomWithNoNameMissionService
         if (mission is null || assignment is null) return;
         var progress = state!.RoomWithNoNameProgress.FirstOrDefault(entry => entry.Attempt == mission.Attempt)
             ?? new Release1RoomWithNoNameProgress(mission.Attempt, false, false, false, false);
+        // The first pass that sees the stage running is the one that accepted it; its deadline runs from there.
+        if (progress.AcceptedAtGameMinutes is null && _world.TryReadCanonicalTotalMinutes(out var accepted) == Release1SmallCourtesyWorldReadStatus.Ready)
+            _story.TrySetProgress(Release1MissionDescriptors.RoomWithNoNameProgress, progress = progress with { AcceptedAtGameMinutes = accepted });
         var goods = new Release1ConsignmentFingerprint(assignment.ProductId, assignment.PackagingId, assignment.Quantity);
         var next = progress;
 
@@ -393,8 +386,9 @@ public sealed class Release1RoomWithNoNameMissionService
                 : 0d;
             var reward = Release1RewardMath.QuoteWholeDollars((float)(price * assignment.Quantity), (decimal)assignment.RewardMultiplier);
             if (reward is > 0f) _world.TryChangeCashBalance(reward.Value);
-            var result = Release1MissionSteps.Finish(_story, mission, completed: true);
-            _log($"Room With No Name delivered to {assignment.SyndicateDropName}; paid {reward ?? 0f}: {result.Status}.");
+            var late = Release1MissionSteps.IsLate(_world, progress.AcceptedAtGameMinutes, assignment.DeadlineGameMinutes);
+            var result = Release1MissionSteps.Finish(_story, mission, completed: true, late);
+            _log($"Room With No Name delivered to {assignment.SyndicateDropName}{(late ? " late" : string.Empty)}; paid {reward ?? 0f}: {result.Status}.");
             return;
         }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using OrganizedCrime.Model;
 using OrganizedCrime.Runtime.Release1.Missions;
-using UnityEngine;
 
 namespace OrganizedCrime.Runtime;
 
@@ -18,25 +16,10 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     /// <summary>The fixed receipt of the unlock's recognition, so a repeated unlock read is a replay.</summary>
     public const string RecognitionReceipt = "release1-post-benzies-recognized-v1";
 
-    private static readonly IReadOnlyDictionary<string, (string Title, string[] Call)> Copy =
-        new Dictionary<string, (string, string[])>(StringComparer.Ordinal)
-        {
-            ["release1.small-courtesy"] = ("Small Courtesy", ["The family noticed how you handled Benzies.", "We have a small courtesy to ask. Interested?"]),
-            ["release1.wrong-address"] = ("Wrong Address", ["A package went to the wrong address.", "We need someone quiet to put it right."]),
-            ["release1.room-with-no-name"] = ("Room With No Name", ["There is a room that does not exist on any plan.", "Something has to sit in it for a while."]),
-            ["release1.short-notice"] = ("Short Notice", ["Short notice, I know.", "A drop needs stocking before the day is out."]),
-            ["release1.keep-the-lights-off"] = ("Keep the Lights Off", ["Things are warm right now.", "Keep every cook cold for three days."]),
-            ["release1.the-envelope"] = ("The Envelope", ["Time to settle up.", "Leave an envelope in the hold room."])
-        };
-
     private readonly Release1StoryRuntimeService _story;
     private readonly IRelease1PostBenziesUnlockReader _unlock;
     private readonly IRelease1ProductionWorld _world;
     private readonly Action<string> _log;
-    private readonly Release1PresentationMode _mode;
-    private readonly IRelease1NativePresentation? _native;
-    private readonly Func<bool> _unlockProofHasAdvanced;
-    private string? _presentedOffer;
     private bool _disposed;
 
     public Release1ProductionComposition(
@@ -54,17 +37,15 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         _unlock = unlock ?? throw new ArgumentNullException(nameof(unlock));
         _world = world ?? throw new ArgumentNullException(nameof(world));
         _log = log ?? throw new ArgumentNullException(nameof(log));
-        _mode = presentationMode;
-        _native = nativePresentation;
-        _unlockProofHasAdvanced = unlockProofHasAdvanced ?? (() => false);
         Banner = new Release1PayphoneBanner();
         Phone = new Release1PhoneCallService(phone ?? throw new ArgumentNullException(nameof(phone)), Banner, log);
         KeepTheLightsOff = new Release1KeepTheLightsOffComposition(new Release1KeepTheLightsOffMissionService(story, world, log));
-        TheEnvelope = new Release1TheEnvelopeComposition(new Release1TheEnvelopeMissionService(story, world, nativePresentation, envelopeAnchorProvider, log));
+        TheEnvelope = new Release1TheEnvelopeComposition(new Release1TheEnvelopeMissionService(story, world, log));
         WrongAddress = new Release1WrongAddressComposition(story, world, Phone, log);
         SmallCourtesy = new Release1SmallCourtesyMissionService(story, world, log);
         ShortNotice = new Release1ShortNoticeMissionService(story, world, log);
         RoomWithNoName = new Release1RoomWithNoNameMissionService(story, world, log);
+        Projector = new Release1PresentationProjector(story, world, this, presentationMode, nativePresentation, envelopeAnchorProvider, unlockProofHasAdvanced, log);
     }
 
     public OrganizedCrimeTimingReceipts Timing { get; set; } = OrganizedCrimeTimingReceipts.Disabled;
@@ -86,8 +67,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
 
     public Release1RoomWithNoNameMissionService RoomWithNoName { get; }
 
-    /// <summary>The mission whose offer waits for an answer, if any.</summary>
-    public string? OfferedMissionKey => FindOffer(_story.State)?.MissionKey;
+    /// <summary>The offer decision and the running mission's quest, as the player is shown them.</summary>
+    public Release1PresentationProjector Projector { get; }
 
     public void Update()
     {
@@ -100,13 +81,13 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         {
             Recognize();
             OfferNext();
-            PresentOffer();
             SmallCourtesy.Update();
             WrongAddress.Update();
             RoomWithNoName.Update();
             ShortNotice.Update();
             KeepTheLightsOff.Service.Update();
             TheEnvelope.Service.Update();
+            Projector.Reconcile();
         });
     }
 
@@ -118,13 +99,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         }
 
         Banner.OnGUI();
-        var offer = FindOffer(_story.State);
-        if (_mode == Release1PresentationMode.ImguiFallback && offer is not null)
-        {
-            GUI.Box(
-                new Rect((Screen.width - 520f) / 2f, Screen.height - 160f, 520f, 120f),
-                new GUIContent { text = Release1PlayerCopy.Normalize($"{Copy[offer.MissionKey].Title}: {string.Join(" ", Copy[offer.MissionKey].Call)}   [Y] Accept   [N] Not now") });
-        }
+        Projector.OnGUI();
     }
 
     /// <summary>Accepts, defers or reviews the offered mission; false when nothing changed.</summary>
@@ -132,7 +107,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         if (_disposed || command is null) return false;
         var state = _story.State;
-        var offer = FindOffer(state);
+        var offer = Release1PresentationProjector.FindOffer(state);
         if (offer is null || offer.MissionKey != command.MissionKey)
         {
             return false;
@@ -142,7 +117,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         {
             case Release1PresentationChoice.Accept:
                 var accepted = Accept(offer);
-                _log($"Release 1 {Copy[offer.MissionKey].Title} acceptance: {accepted.Status} {accepted.Message}");
+                _log($"Release 1 {Release1PresentationProjector.Copy[offer.MissionKey].Title} acceptance: {accepted.Status} {accepted.Message}");
                 if (accepted.Status == Release1StoryCommandStatus.Rejected) return false;
                 EndOffer(offer);
                 return true;
@@ -154,7 +129,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
                 EndOffer(offer);
                 return true;
             default:
-                _log($"Release 1 {Copy[offer.MissionKey].Title}: {string.Join(" ", Copy[offer.MissionKey].Call)}");
+                var copy = Release1PresentationProjector.Copy[offer.MissionKey];
+                _log($"Release 1 {copy.Title}: {string.Join(" ", copy.Call)}");
                 return true;
         }
     }
@@ -162,17 +138,21 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     public void OnPreLoad()
     {
         Phone.Reset();
-        _presentedOffer = null;
+        Projector.OnPreLoad();
         WrongAddress.OnPreLoad();
         RoomWithNoName.OnPreLoad();
         KeepTheLightsOff.Service.OnPreLoad();
-        TheEnvelope.Service.OnPreLoad();
     }
 
     public void OnLoadComplete()
     {
-        // A call that was waiting when the save was written rings again after the load.
-        _presentedOffer = null;
+        // A call that was waiting when the save was written rings again after the load; a
+        // recovery never rang, so it does not either.
+        if (!_disposed && Release1PresentationProjector.FindOffer(_story.State) is { State: not Release1MissionState.RecoveryAvailable } offer)
+        {
+            Ring(offer.MissionKey, Receipt(offer), "rings again");
+        }
+
         WrongAddress.OnLoadComplete();
     }
 
@@ -209,7 +189,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         var state = _story.State;
         if (state is null || !state.Recognized) return;
-        for (var index = 0; index < Copy.Count; index++)
+        var count = Release1PresentationProjector.Copy.Count;
+        for (var index = 0; index < count; index++)
         {
             var mission = state.Missions[index];
             var kind = mission.State switch
@@ -222,69 +203,32 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
             var receipt = $"{mission.MissionKey}-{kind}-{mission.Attempt}";
             if (Execute(mission.MissionKey, kind.Value, receipt).Accepted)
             {
-                var copy = Copy[mission.MissionKey];
-                Phone.TryCall(receipt, new Release1PhoneCallRequest("Unknown Number", copy.Call), out var reason);
-                _log($"Release 1 {copy.Title} offered ({kind}): {reason}");
+                Ring(mission.MissionKey, receipt, $"offered ({kind})");
             }
         }
 
         // With The Envelope settled, Chief Campbell's account opens; he speaks for himself through
         // his own service, so the story only records that he is met and then takes his receipts.
-        var chief = state.Missions[Copy.Count];
-        if (chief.State == Release1MissionState.Locked && state.Missions[Copy.Count - 1].State == Release1MissionState.Satisfied)
+        var chief = state.Missions[count];
+        if (chief.State == Release1MissionState.Locked && state.Missions[count - 1].State == Release1MissionState.Satisfied)
         {
             Execute(chief.MissionKey, Release1TransitionKind.MissionOffered, $"{chief.MissionKey}-{Release1TransitionKind.MissionOffered}-{chief.Attempt}");
         }
     }
 
-    private void PresentOffer()
+    /// <summary>The family calls about the mission; the payphone banner shows while the call waits.</summary>
+    private void Ring(string missionKey, string receipt, string what)
     {
-        var offer = FindOffer(_story.State);
-        if (offer is null) return;
-        if (_mode == Release1PresentationMode.ImguiFallback)
-        {
-            if (Input.GetKeyDown(KeyCode.Y)) TryInvoke(new Release1PresentationCommand(offer.MissionKey, Release1PresentationChoice.Accept));
-            else if (Input.GetKeyDown(KeyCode.N)) TryInvoke(new Release1PresentationCommand(offer.MissionKey, Release1PresentationChoice.Defer));
-            return;
-        }
-
-        // While Chapter 3's plan holds the phone decision, Release 1 leaves the decision alone.
-        var id = $"{offer.MissionKey}-{offer.State}-{offer.Attempt}";
-        if (_native is null || _presentedOffer == id || _unlockProofHasAdvanced()) return;
-        var copy = Copy[offer.MissionKey];
-        if (_native.TryEnsureContact() != Release1NativePresentationStatus.Succeeded
-            || _native.TrySendMessage(Release1PlayerCopy.Normalize(string.Join(" ", copy.Call))) != Release1NativePresentationStatus.Succeeded)
-        {
-            return;
-        }
-
-        var key = offer.MissionKey;
-        Release1LabeledDecisionOption[] options = offer.State == Release1MissionState.RecoveryAvailable
-            ? [new("Accept", () => TryInvoke(new(key, Release1PresentationChoice.Accept)))]
-            :
-            [
-                new("Accept", () => TryInvoke(new(key, Release1PresentationChoice.Accept))),
-                new("Not now", () => TryInvoke(new(key, Release1PresentationChoice.Defer)))
-            ];
-        if (_native.TrySetLabeledDecision(new Release1LabeledDecision(id, copy.Title, options)) == Release1NativePresentationStatus.Succeeded)
-        {
-            _presentedOffer = id;
-        }
+        var copy = Release1PresentationProjector.Copy[missionKey];
+        Phone.TryCall(receipt, new Release1PhoneCallRequest("Unknown Number", copy.Call), out var reason);
+        _log($"Release 1 {copy.Title} {what}: {reason}");
     }
 
-    private void EndOffer(Release1MissionRecord offer)
-    {
-        Banner.End($"{offer.MissionKey}-{(offer.State == Release1MissionState.MakeGoodOffered ? Release1TransitionKind.MakeGoodOffered : Release1TransitionKind.MissionOffered)}-{offer.Attempt}");
-        if (_presentedOffer is not null)
-        {
-            _native?.TryClearDecision();
-            _presentedOffer = null;
-        }
-    }
+    /// <summary>The receipt the waiting offer's call was placed under.</summary>
+    private static string Receipt(Release1MissionRecord offer) =>
+        $"{offer.MissionKey}-{(offer.State == Release1MissionState.MakeGoodOffered ? Release1TransitionKind.MakeGoodOffered : Release1TransitionKind.MissionOffered)}-{offer.Attempt}";
 
-    private static Release1MissionRecord? FindOffer(Release1StoryState? state) =>
-        state?.Missions.Take(Copy.Count).FirstOrDefault(mission => mission.State is
-            Release1MissionState.Offered or Release1MissionState.MakeGoodOffered or Release1MissionState.RecoveryAvailable);
+    private void EndOffer(Release1MissionRecord offer) => Banner.End(Receipt(offer));
 
     private Release1StoryRuntimeCommandResult Execute(string missionKey, Release1TransitionKind kind, string receipt, bool persist = false)
     {

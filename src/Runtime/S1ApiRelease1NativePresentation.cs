@@ -181,6 +181,7 @@ public sealed class S1ApiRelease1NativePresentation : IRelease1NativePresentatio
                 {
                     Release1TheEnvelopeMissionService.QuestId => new Release1TheEnvelopeQuest(),
                     "chapter3.job" => new Chapter3JobQuest(),
+                    _ when Release1MissionCatalog.IndexOf(quest.Key) >= 0 => new Chapter3JobQuest(quest.Title, "Work for the family."),
                     _ => null!
                 };
                 if (shown is null) return Release1NativePresentationStatus.Missing;

@@ -148,6 +148,9 @@ public sealed class Release1MissionTests : IDisposable
 
         Load();
         Assert.Equal((Release1MissionState.Offered, 2), (_story.State!.Missions[1].State, _story.State.Missions[1].Attempt));
+        Assert.Equal("Unknown Number", Assert.Single(Singleton<CallManager>.Instance.QueuedCalls).CallerName);
+        Frame();
+        Assert.Contains(Release1PayphoneBanner.Text, GUI.Drawn);
     }
 
     [Fact]
@@ -264,9 +267,45 @@ public sealed class Release1MissionTests : IDisposable
         world.TryChangeSlotQuantity(order.DropGuid, 1, -order.Quantity / 2);
         world.TryChangeSlotQuantity(order.DropGuid, 0, order.Quantity / 2);
         Frame();
-        Assert.Equal(Release1MissionState.Satisfied, _story.State!.Missions[3].State);
+        Assert.Equal((Release1MissionState.Satisfied, Release1MissionOutcome.OnTime), (_story.State!.Missions[3].State, _story.State.Missions[3].Outcome));
         world.TryReadCashBalance(out var after);
         Assert.True(after > before);
+    }
+
+    [Fact]
+    public void Short_notice_stocked_past_its_deadline_is_late()
+    {
+        Load(Satisfied(3));
+        Frame();
+        Frame(KeyCode.Y);
+        Frame();
+        var order = Assert.Single(_story.State!.ShortNoticeAssignments);
+        NetworkSingleton<TimeManager>.Instance.AddMinutes(721);
+        new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony)
+            .TryInsertPackagedProduct(order.DropGuid, 0, order.ProductId, order.PackagingId, order.Quantity, out _);
+        Frame();
+        Assert.Equal((Release1MissionState.Satisfied, Release1MissionOutcome.Late), (_story.State!.Missions[3].State, _story.State.Missions[3].Outcome));
+    }
+
+    [Fact]
+    public void The_projectors_plan_holds_the_waiting_offer_then_the_accepted_terms_as_quest_rows()
+    {
+        Load(Satisfied(3));
+        Frame();
+        var offer = _production.Projector.LastPlan!.Decision!;
+        Assert.Equal("Short Notice", offer.Prompt);
+        Assert.Equal(new[] { "Accept", "Not now" }, offer.Options.Select(option => option.Label));
+        Assert.Null(_production.Projector.LastPlan.Quest);
+
+        Frame(KeyCode.Y);
+        Frame();
+        var plan = _production.Projector.LastPlan!;
+        Assert.Null(plan.Decision);
+        // The priciest known product; accepted at 07:00 on the first day, it is due twelve game hours later.
+        var order = Assert.Single(_story.State!.ShortNoticeAssignments);
+        Assert.Equal(
+            new[] { $"Leave 10 bricks of Cocaine in one stack at {order.DropName}", "Due by day 0, 19:00" },
+            plan.Quest!.Entries.Select(entry => entry.Text));
     }
 
     [Fact]

@@ -73,11 +73,11 @@ internal static class Chapter3Module
             Action<string> probeLog = message => log("[Organized Crime] " + message);
             var projector = new Chapter3PresentationProjector(
                 chapter3Service,
-                () => chapter3Service.GetPresentationPlan(root.Production?.OfferedMissionKey is not null),
+                () => chapter3Service.GetPresentationPlan(root.Production?.Projector?.LastPlan?.Decision is not null),
                 native,
                 new Chapter3PresentationCommandRouter(chapter3Service),
                 probeLog,
-                () => root.Production?.OfferedMissionKey is not null);
+                () => root.Production?.Projector?.LastPlan?.Decision is not null);
             engine.CompositionTrace?.Add("step:Chapter3.Projector");
             return projector;
         }
