@@ -203,7 +203,11 @@ namespace Il2CppScheduleOne.Persistence.Datas
             foreach (var item in property.BuildableItems)
             {
                 if (item == null) continue;
-                data.Objects.Add(new BuildableItemData { GUID = item.GUID.ToString("D"), ItemID = item.ItemID, GridGUID = property.PropertyCode, LoadOrder = order++ });
+                data.Objects.Add(new BuildableItemData
+                {
+                    GUID = item.GUID.ToString("D"), ItemID = item.ItemID, GridGUID = property.PropertyCode, LoadOrder = order++,
+                    Cook = ObjectScripts.StationCook.Read(item),
+                });
             }
             foreach (var npc in property.Employees)
             {
@@ -228,6 +232,9 @@ namespace Il2CppScheduleOne.Persistence.Datas
         public string ItemID { get; set; } = string.Empty;
         public string GridGUID { get; set; } = string.Empty;
         public int LoadOrder { get; set; }
+
+        /// <summary>A production station's running cook (its product id); null while idle.</summary>
+        public string Cook { get; set; }
     }
 
     /// <summary>One employee of a property; <see cref="DataType"/> names the employee kind.</summary>
@@ -335,8 +342,8 @@ namespace Il2CppScheduleOne.Persistence.Loaders
         }
 
         /// <summary>
-        /// Builds the record's objects (beds as beds) and employees into the property; ones the
-        /// scene already holds (same GUID) are kept as they are.
+        /// Builds the record's objects (each as the kind its item ID names) and employees into the
+        /// property; ones the scene already holds (same GUID) are kept as they are.
         /// </summary>
         public static void Apply(Property.Property property, PropertyData data)
         {
@@ -345,12 +352,10 @@ namespace Il2CppScheduleOne.Persistence.Loaders
                 if (property.BuildableItems.ToArray().Any(b => b != null && b.GUID.ToString("D") == item.GUID)) continue;
                 var holder = new GameObject(item.ItemID);
                 holder.transform.SetParent(property.transform, false);
-                EntityFramework.BuildableItem built = item.ItemID == "bed"
-                    ? holder.AddComponent<ObjectScripts.BedItem>()
-                    : holder.AddComponent<EntityFramework.BuildableItem>();
+                var built = EntityFramework.GridPlacement.Build(holder, item.ItemID);
                 built.GUID = System.Guid.TryParse(item.GUID, out var guid) ? guid : System.Guid.NewGuid();
-                built.ItemID = item.ItemID;
                 built.ParentProperty = property;
+                if (item.Cook != null) ObjectScripts.StationCook.Set(built, item.Cook);
                 property.BuildableItems.Add(built);
             }
             foreach (var record in data.Employees)
