@@ -13,7 +13,7 @@ using S1API.Console;
 using S1API.Lifecycle;
 using UnityEngine;
 
-const string Usage = "load <save folder> | save | wait <game minutes> | sleep | key <KeyCode> | quit | any other line goes to the game console (oc_ch3 ..., reply <text>, interact <object>, buy <property code>, close <dead drop>, arrest, crime [name])";
+const string Usage = "load <save folder> | save | wait <game minutes> | sleep | key <KeyCode> | quit | any other line goes to the game console (oc_ch3 ..., reply <text>, interact <object>, buy <property code>, close <dead drop>, arrest, crime [name], put <storage> <item id> <quantity> [packaging], take <storage> <item id> [quantity], cash <change>, online <change>, place <property code> <item id>, cook|stop <property code> <station> [product id], walk <property code>|out, punch <npc id>)";
 
 var mod = CreateMod(Assembly.Load("OrganizedCrime"));
 mod?.OnInitializeMelon();
