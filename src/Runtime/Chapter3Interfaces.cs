@@ -142,6 +142,42 @@ namespace OrganizedCrime.Runtime
         bool TryOpenBill(out string reason);
     }
 
+    // --- Checkpoints and pursuit ---------------------------------------------
+
+    public interface IChapter3CheckpointHost
+    {
+        Chapter3State State { get; }
+        Chapter3CheckpointTarget ReadCheckpointTarget();
+        bool TryWriteCheckpointTarget(Chapter3CheckpointTarget target);
+    }
+
+    public interface IChapter3CheckpointWorld
+    {
+        bool IsHost { get; }
+        Chapter3CheckpointWorldStatus TryReadOwnedPropertyPositions(out IReadOnlyList<Chapter3OwnedPropertyPosition> positions);
+        Chapter3CheckpointWorldStatus TryReadLastVisitedPropertyCode(out string propertyCode);
+        Chapter3CheckpointWorldStatus TryReadNativeCheckpointPositions(out IReadOnlyList<Chapter3NativeCheckpointPosition> positions);
+        /// <summary>
+        /// The handle returned here is the key for despawn, native lookup and stand points. A
+        /// status of InvalidHandle exists for a handle these calls cannot use.
+        /// </summary>
+        Chapter3CheckpointWorldStatus TrySpawnCheckpoint(string label, float x, float y, float z, float yawDegrees, out string handle);
+        Chapter3CheckpointWorldStatus TryDespawnCheckpoint(string handle);
+        /// <summary>
+        /// Typed object, keeping game types out of the signature.
+        /// IOcOfficerWorld.TryBindToCheckpoint accepts the same object type.
+        /// </summary>
+        Chapter3CheckpointWorldStatus TryReadSpawnedNative(string handle, out object nativeCheckpoint);
+        Chapter3CheckpointWorldStatus TrySetNativeCheckpoint(string location, bool enabled);
+        Chapter3CheckpointWorldStatus TryReadPlayerCameraPose(out Chapter3CameraPose pose);
+        Chapter3CheckpointWorldStatus TryReadStandPoints(string handle, out IReadOnlyList<Chapter3StandPoint> points);
+    }
+
+    public interface IChapter3CurfewReader
+    {
+        bool TryReadActive(out bool active);
+    }
+
     public interface IChapter3DayClock
     {
         /// <summary>
@@ -152,6 +188,14 @@ namespace OrganizedCrime.Runtime
         bool TryReadElapsedDays(out int elapsedDays);
     }
 
+    public interface IChapter3ForcedWantedDispatch
+    {
+        /// <summary>
+        /// sessionEpoch and loadEpoch together tag the dispatch.
+        /// ILocalPressureTierTransitionSink.ResetForEpoch and custody evidence take the same pair.
+        /// </summary>
+        bool TryDispatch(string playerId, Guid sessionEpoch, long loadEpoch, string correlationId, out NativeLawResponseResult result);
+    }
 
     public interface IChapter3HqPresence
     {
@@ -159,6 +203,10 @@ namespace OrganizedCrime.Runtime
         bool PlayerInsideHq { get; }
     }
 
+    public interface IChapter3PlayerExposureReader
+    {
+        bool TryRead(out Chapter3PlayerExposure exposure);
+    }
 
     public interface IChapter3PresentationCommandSink
     {
@@ -185,15 +233,67 @@ namespace OrganizedCrime.Runtime
         bool TryReadHqDoor(out float x, out float y, out float z);
     }
 
+    public interface IChapter3PursuitHold
+    {
+        bool TryRead(out int pursuitLevel, out float timeSinceSighted, out float searchTime);
+        /// <summary>
+        /// Only timeSinceSighted can be written; level and search time are read-only here.
+        /// </summary>
+        bool TryWriteTimeSinceSighted(float value);
+    }
 
     public interface IChapter3StoryGate
     {
         bool IsEnvelopeSatisfied();
     }
 
+    public interface IChapter3WantedWriter
+    {
+        /// <summary>
+        /// Returns the level as well as success, so it can be compared with
+        /// Chapter3PursuitLevels.Arresting (2).
+        /// </summary>
+        bool TrySetArresting(out int readBackLevel);
+    }
 
     public interface IChapter3WarehouseOwnership
     {
         bool IsOwned();
+    }
+
+    // --- HQ-door fingerprint source ------------------------------------------
+
+    public interface ISyndicateHqDoorSource
+    {
+        SyndicateHqDoorFingerprint CurrentFingerprint { get; }
+
+        long Generation { get; }
+
+        int SubscriptionCount { get; }
+
+        bool TryResolveFresh(out SyndicateHqDoorFingerprint fingerprint);
+
+        bool TryAttach();
+
+        bool Detach();
+
+        /// <summary>
+        /// Checks a fingerprint together with a generation, so the fingerprint and Generation
+        /// should be read at the same time.
+        /// </summary>
+        bool IsCurrent(SyndicateHqDoorFingerprint fingerprint, long generation);
+
+        bool TryDispose();
+
+        void EvictRetainedForLoad();
+    }
+
+    public interface ISyndicateHqListenerRegistration
+    {
+        string StableIdentity { get; }
+        /// <summary>
+        /// Removal can fail; the out string carries the failure.
+        /// </summary>
+        bool TryRemove(out string failure);
     }
 }

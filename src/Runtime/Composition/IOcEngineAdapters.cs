@@ -108,3 +108,11 @@ internal interface IOcEngineAdapters {
     void UnsubscribeLoadComplete(Action handler);
     void UnsubscribePreSceneChange(Action handler);
 }
+
+/// <summary>
+/// Explicit values keep the numbering stable if members are reordered.
+/// </summary>
+internal enum LifecycleStepKind {
+    Timed = 0,
+    Untimed = 1
+}

@@ -6,11 +6,3 @@ namespace OrganizedCrime.Runtime.Composition;
 /// A named startup step. Kind defaults to Timed when the caller does not give one.
 /// </summary>
 internal sealed record LifecycleStep(string Name, Action Run, LifecycleStepKind Kind = LifecycleStepKind.Timed);
-
-/// <summary>
-/// Explicit values keep the numbering stable if members are reordered.
-/// </summary>
-internal enum LifecycleStepKind {
-    Timed = 0,
-    Untimed = 1
-}
