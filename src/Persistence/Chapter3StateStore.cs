@@ -8,7 +8,7 @@ namespace OrganizedCrime.Persistence
     {
         private readonly SidecarStore<Chapter3SaveEnvelope> _store;
         private readonly ISidecarFileSystem _fileSystem;
-        public Chapter3StateStore(Chapter3SavePath savePath, IChapter3FileSystem fileSystem = null)
+        public Chapter3StateStore(Chapter3SavePath savePath, ISidecarFileSystem fileSystem = null)
         {
             SavePath = savePath ?? throw new ArgumentNullException(nameof(savePath));
             _fileSystem = fileSystem ?? new SidecarDefaultFileSystem();

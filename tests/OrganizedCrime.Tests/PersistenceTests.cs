@@ -10,7 +10,7 @@ public sealed class PersistenceTests : IDisposable
 
     public void Dispose() => Directory.Delete(_save, true);
 
-    private Chapter3StateStore Store(IChapter3FileSystem? fileSystem = null)
+    private Chapter3StateStore Store(ISidecarFileSystem? fileSystem = null)
     {
         Assert.True(Chapter3SavePath.TryCreate(_save, out var path, out _));
         return new Chapter3StateStore(path!, fileSystem);
@@ -137,7 +137,7 @@ public sealed class PersistenceTests : IDisposable
     }
 
     /// <summary>The real file system, except that the final replace fails.</summary>
-    private sealed class FailingReplace : IChapter3FileSystem
+    private sealed class FailingReplace : ISidecarFileSystem
     {
         private readonly SidecarDefaultFileSystem _real = new();
         public string? Temporary { get; private set; }

@@ -1,5 +1,4 @@
 using System.Text;
-using OrganizedCrime.Persistence;
 
 namespace OrganizedCrime.Core.Persistence;
 
@@ -8,7 +7,7 @@ namespace OrganizedCrime.Core.Persistence;
 /// own folder and is then moved over the target, so a reader sees either the old or the new file,
 /// never a partly written one.
 /// </summary>
-public sealed class SidecarDefaultFileSystem : IChapter3FileSystem
+public sealed class SidecarDefaultFileSystem : ISidecarFileSystem
 {
     public bool FileExists(string path) => File.Exists(path);
 
