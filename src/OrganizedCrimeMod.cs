@@ -62,13 +62,6 @@ public sealed class OrganizedCrimeMod : MelonMod
             message => LoggerInstance.Error(message),
             () =>
             {
-                // The static log hooks go back to doing nothing, so no later caller logs through
-                // this policy or the root's sinks once they are gone.
-                OrganizedCrimeLog.Warning = _ => { };
-                OrganizedCrimeLog.Receipt = _ => { };
-                OrganizedCrimeLog.DiagnosticSink = null;
-                OrganizedCrimeLog.FlushWarningSummaries = () => { };
-                OrganizedCrimeLog.CommandResponse = _ => { };
                 _root = null;
                 _logging = null;
                 _initialized = false;

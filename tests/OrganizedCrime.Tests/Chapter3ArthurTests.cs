@@ -208,7 +208,8 @@ public sealed class Chapter3ArthurTests : IDisposable
 
         var call = Assert.Single(Singleton<Il2CppScheduleOne.Calling.CallManager>.Instance.QueuedCalls);
         Assert.Equal(("Arthur Selby", Chapter3ArthurCopy.PhoneWarning(500)), (call.CallerName, Assert.Single(call.Stages)));
-        Assert.Equal("oc11-ch3-arthur-call-warning-day-5", _banner.ShownCorrelationId);
+        _banner.OnGUI();
+        Assert.Contains(Release1PayphoneBanner.Text, GUI.Drawn);
         Assert.Equal(5, Debt.WarningDeliveredDay);
         Assert.Contains(_log, line => line.StartsWith("Chapter 3 Arthur warning call delivered: called as Arthur Selby"));
         Assert.DoesNotContain(_log, line => line.Contains("visit started"));

@@ -74,6 +74,8 @@ public sealed class HostStartTests : IDisposable
             Directory.SetCurrentDirectory(previous.Item1);
             Console.SetIn(previous.Item2);
             Console.SetOut(previous.Item3);
+            // The mod leaves its diagnostic sink set when it stops; later tests log through their own.
+            OrganizedCrime.Runtime.OrganizedCrimeLog.DiagnosticSink = null;
         }
         return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
     }

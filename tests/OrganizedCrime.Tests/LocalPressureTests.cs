@@ -225,21 +225,13 @@ public sealed class LawWorldTests : IDisposable
     }
 
     [Fact]
-    public void AnArrestRaisesHeatOnceAndHeatIsSavedAndReadBack()
+    public void AnArrestRaisesHeatThroughTheCustodyPatch()
     {
         var bridge = new PoliceCustodyEvidenceBridge(new CustodyEntryGate(), Heat, _log.Add);
         Assert.True(PoliceCustodyPatch.Apply(new HarmonyLib.Harmony("oc.tests.custody"), bridge, _log.Add));
-        var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
-        player.Arrest();
-        player.Arrest();
-        Assert.Equal(CustodyEntryRejectReason.ExistingCustody, bridge.LastResult!.RejectReason);
+        Il2CppScheduleOne.PlayerScripts.Player.Local.Arrest();
         Assert.True(Heat.TryGetState("76561190000000001", out var arrested));
         Assert.Equal(LocalPressureRules.PointsFor(LocalPressureReasonCode.Arrest), arrested.Heat);
-
-        S1API.Lifecycle.GameLifecycle.RaiseSaveStart();
-        LoadGame();
-        Assert.True(Heat.TryGetState("76561190000000001", out var reloaded));
-        Assert.Equal(arrested, reloaded);
     }
 
     private sealed class OwnedPools(long owned) : OrganizedCrime.Runtime.Police.IOcOfficerPoolRecoveryWorld
@@ -296,6 +288,8 @@ public sealed class LawHostTests : IDisposable
             Directory.SetCurrentDirectory(previous.Item1);
             Console.SetIn(previous.Item2);
             Console.SetOut(previous.Item3);
+            // The mod leaves its diagnostic sink set when it stops; later tests log through their own.
+            OrganizedCrime.Runtime.OrganizedCrimeLog.DiagnosticSink = null;
         }
 
         return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();

@@ -91,9 +91,6 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     /// <summary>Null until a save's ledger is loaded on the host.</summary>
     public Release1ChiefRecord? Record { get; private set; }
 
-    /// <summary>The Chief's lines to the player, newest last; the native presentation shows them.</summary>
-    public List<string> Lines { get; } = new();
-
     public bool IsProtected() =>
         Record is { } record && TryReadNow(out double now) && Release1ChiefLedger.IsProtected(record, Today(now));
 
@@ -483,7 +480,6 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
 
     private void Say(string line)
     {
-        Lines.Add(line);
         _outbox.Enqueue(line);
         _log("Chief Campbell: " + line);
     }

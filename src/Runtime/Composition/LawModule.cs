@@ -29,24 +29,16 @@ internal static class LawModule
         return law;
     }
 
-    public static PoliceCustodyEvidenceBridge? BuildCustodyBridge(
-        IOcEngineAdapters engine, LocalPressureRuntimeComposition? localPressure, Action<string> warn)
+    public static PoliceCustodyEvidenceBridge BuildCustodyBridge(
+        IOcEngineAdapters engine, LocalPressureRuntimeComposition localPressure, Action<string> warn)
     {
         Action<string> bridgeWarn = message => warn("[Organized Crime] " + message);
-        // Without heat there is nothing for custody evidence to raise, so no bridge is built and the
-        // patch is applied with none.
-        if (localPressure is null)
-        {
-            bridgeWarn("Custody evidence is off: no heat runtime.");
-            return null;
-        }
-
         var bridge = new PoliceCustodyEvidenceBridge(new CustodyEntryGate(), localPressure.Service, bridgeWarn);
         engine.CompositionTrace?.Add("step:Law.Bridge");
         return bridge;
     }
 
-    public static void ApplyCustodyPatch(IOcEngineAdapters engine, PoliceCustodyEvidenceBridge? bridge, Action<string> warn)
+    public static void ApplyCustodyPatch(IOcEngineAdapters engine, PoliceCustodyEvidenceBridge bridge, Action<string> warn)
     {
         Action<string> bridgeWarn = message => warn("[Organized Crime] " + message);
         // Any failure to apply the custody patch is reported only through bridgeWarn.

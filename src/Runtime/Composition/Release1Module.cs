@@ -104,7 +104,7 @@ internal static class Release1Module
         Release1StoryRuntimeService story,
         IChiefWorld world,
         NativeLawResponseModComposition law,
-        LocalPressureRuntimeComposition? localPressure,
+        LocalPressureRuntimeComposition localPressure,
         Release1PresentationMode mode,
         Action<string> warn)
     {
@@ -114,9 +114,7 @@ internal static class Release1Module
             : null;
         // The ledger reader, wiper and epoch reader all drive the same service
         // instance, so they cannot disagree on its state.
-        // Heat may be missing (OcCompositionRoot passes whatever BuildLaw set); the Chief then reads
-        // no heat, wipes nothing and reports no active epoch.
-        LocalPressureRuntimeService? localPressureService = localPressure?.Service;
+        LocalPressureRuntimeService localPressureService = localPressure.Service;
         Release1ChiefComposition chief = new(
             story,
             world,
@@ -124,24 +122,24 @@ internal static class Release1Module
             new Release1ChiefLedgerReader(playerId =>
             {
                 // A player with no recorded state reads as null, not as a default state.
-                return localPressureService is not null && localPressureService.TryGetState(playerId, out LocalPressureState? result)
+                return localPressureService.TryGetState(playerId, out LocalPressureState? result)
                     ? result
                     : null;
             }),
             new Release1ChiefLedgerWiper(
-                playerId => localPressureService?.TryApplyRecordWipe(
+                playerId => localPressureService.TryApplyRecordWipe(
                     playerId,
                     localPressureService.SessionEpoch,
-                    localPressureService.LoadEpoch) == true),
+                    localPressureService.LoadEpoch)),
             new Release1ChiefEpochReader((out Guid sessionEpoch, out long loadEpoch) =>
             {
                 // Epochs are read each time the delegate runs, so the wiper and this reader always
                 // see the service's current session and load epoch.
-                sessionEpoch = localPressureService?.SessionEpoch ?? Guid.Empty;
-                loadEpoch = localPressureService?.LoadEpoch ?? 0;
+                sessionEpoch = localPressureService.SessionEpoch;
+                loadEpoch = localPressureService.LoadEpoch;
                 // Epochs are reported even when inactive; a true result only means the phase is
                 // Active.
-                return localPressureService?.Phase == LocalPressureRuntimePhase.Active;
+                return localPressureService.Phase == LocalPressureRuntimePhase.Active;
             }),
             mode,
             chiefNative,

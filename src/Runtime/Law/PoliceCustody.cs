@@ -51,8 +51,6 @@ public sealed class PoliceCustodyEvidenceBridge : IDisposable
         _warn = warn ?? throw new ArgumentNullException(nameof(warn));
     }
 
-    public CustodyEntryResult? LastResult { get; private set; }
-
     /// <summary>The patch's entry point: tags the entry with the active epochs and passes it on.</summary>
     public CustodyEntryResult? OnPlayerTakenIntoCustody(string? playerId, string propertyCode, bool existingCustody)
     {
@@ -95,7 +93,6 @@ public sealed class PoliceCustodyEvidenceBridge : IDisposable
 
         if (!result.Accepted)
             _warn($"Custody entry for '{occurrence.PlayerId}' refused: {result.RejectReason}.");
-        LastResult = result;
         return result;
     }
 

@@ -14,8 +14,6 @@ internal static class Release1LockdownGatePatch
 
     public static bool LockdownActive { get; private set; }
 
-    public static long DisablesBlocked { get; private set; }
-
     public static bool Engage(Harmony harmony, Action<string> log)
     {
         if (!_patched)
@@ -48,17 +46,7 @@ internal static class Release1LockdownGatePatch
 
     public static void Release() => LockdownActive = false;
 
-    public static void Reset()
-    {
-        LockdownActive = false;
-        DisablesBlocked = 0;
-    }
+    public static void Reset() => LockdownActive = false;
 
-    private static bool SetCheckpointEnabledPrefix(bool __1)
-    {
-        if (!LockdownActive || __1)
-            return true;
-        DisablesBlocked++;
-        return false;
-    }
+    private static bool SetCheckpointEnabledPrefix(bool __1) => !LockdownActive || __1;
 }

@@ -113,8 +113,6 @@ namespace OrganizedCrime.Runtime
         private string? _shown;
         private bool _disposed;
 
-        public string? ShownCorrelationId => _shown;
-
         public bool TryShow(string correlationId)
         {
             if (_disposed || string.IsNullOrWhiteSpace(correlationId) || correlationId == _shown)
