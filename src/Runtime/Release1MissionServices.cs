@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using OrganizedCrime.Model;
 using OrganizedCrime.Runtime.Release1.Missions;
+using OrganizedCrime.Runtime.Release1.World;
 
 namespace OrganizedCrime.Runtime;
 
@@ -36,6 +37,20 @@ internal static class Release1MissionSteps
         return mission?.State is Release1MissionState.Active or Release1MissionState.MakeGoodActive or Release1MissionState.RecoveryActive
             ? mission
             : null;
+    }
+
+    /// <summary>The products, drops and brick packaging an ask is drawn from; false while any is unread.</summary>
+    public static bool ReadCatalog(
+        IProductCatalogWorld world,
+        out IReadOnlyList<Release1SmallCourtesyProductCandidate> products,
+        out IReadOnlyList<Release1SmallCourtesyDropCandidate> drops,
+        out Release1SmallCourtesyPackagingCandidate packaging)
+    {
+        drops = Array.Empty<Release1SmallCourtesyDropCandidate>();
+        packaging = null!;
+        return world.TryReadProducts(out products) == Release1SmallCourtesyWorldReadStatus.Ready
+            && world.TryReadDeadDrops(out drops) == Release1SmallCourtesyWorldReadStatus.Ready
+            && world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out packaging) == Release1SmallCourtesyWorldReadStatus.Ready;
     }
 
     /// <summary>The family's ask: the priciest discovered product, ties going to the ordinal-first id so list order never decides.</summary>
@@ -435,9 +450,7 @@ public sealed class Release1SmallCourtesyMissionService
         out Release1SmallCourtesyAssignment? assignment)
     {
         assignment = null;
-        if (_world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready
-            || _world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready
-            || _world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready)
+        if (!Release1MissionSteps.ReadCatalog(_world, out var products, out var drops, out var packaging))
         {
             return Release1SmallCourtesyAssignmentSelectionStatus.InvalidInput;
         }

@@ -21,12 +21,12 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     private static readonly IReadOnlyDictionary<string, (string Title, string[] Call)> Copy =
         new Dictionary<string, (string, string[])>(StringComparer.Ordinal)
         {
-            ["release1.small-courtesy"] = ("Small Courtesy", ["The family noticed how you handled Benzies.", "We have a small courtesy to ask. Interested?"]),
-            ["release1.wrong-address"] = ("Wrong Address", ["A package went to the wrong address.", "We need someone quiet to put it right."]),
-            ["release1.room-with-no-name"] = ("Room With No Name", ["There is a room that does not exist on any plan.", "Something has to sit in it for a while."]),
-            ["release1.short-notice"] = ("Short Notice", ["Short notice, I know.", "A drop needs stocking before the day is out."]),
-            ["release1.keep-the-lights-off"] = ("Keep the Lights Off", ["Things are warm right now.", "Keep every cook cold for three days."]),
-            ["release1.the-envelope"] = ("The Envelope", ["Time to settle up.", "Leave an envelope in the hold room."])
+            [Release1SmallCourtesyMissionService.MissionKey] = (Release1MissionDescriptors.SmallCourtesy.DisplayName, ["The family noticed how you handled Benzies.", "We have a small courtesy to ask. Interested?"]),
+            [Release1WrongAddressMissionService.MissionKey] = (Release1MissionDescriptors.WrongAddress.DisplayName, ["A package went to the wrong address.", "We need someone quiet to put it right."]),
+            [Release1RoomWithNoNameMissionService.MissionKey] = (Release1MissionDescriptors.RoomWithNoName.DisplayName, ["There is a room that does not exist on any plan.", "Something has to sit in it for a while."]),
+            [Release1ShortNoticeMissionService.MissionKey] = (Release1MissionDescriptors.ShortNotice.DisplayName, ["Short notice, I know.", "A drop needs stocking before the day is out."]),
+            [Release1KeepTheLightsOffMissionService.MissionKey] = (Release1MissionDescriptors.KeepTheLightsOff.DisplayName, ["Things are warm right now.", "Keep every cook cold for three days."]),
+            [Release1TheEnvelopeMissionService.MissionKey] = (Release1MissionDescriptors.TheEnvelope.DisplayName, ["Time to settle up.", "Leave an envelope in the hold room."])
         };
 
     private readonly Release1StoryRuntimeService _story;
@@ -197,7 +197,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         if (_story.State is not { Recognized: false }) return;
         if (_unlock.TryRead(out var unlock) != Release1PostBenziesUnlockReadStatus.Ready || !unlock.Unlocked) return;
-        var result = Execute("release1.small-courtesy", Release1TransitionKind.Release1Recognized, RecognitionReceipt, persist: true);
+        var result = Execute(Release1SmallCourtesyMissionService.MissionKey, Release1TransitionKind.Release1Recognized, RecognitionReceipt, persist: true);
         _log($"Release 1 recognized after the cartel was {unlock.CartelStatus}: {result.Status}.");
     }
 
@@ -305,21 +305,21 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         };
         return offer.MissionKey switch
         {
-            "release1.small-courtesy" => Accept(Release1MissionDescriptors.SmallCourtesy, kind, stage, (attempt, mode, correlation) =>
+            Release1SmallCourtesyMissionService.MissionKey => Accept(Release1MissionDescriptors.SmallCourtesy, kind, stage, (attempt, mode, correlation) =>
                 SmallCourtesy.TrySelect(mode, attempt, correlation, out var selected) == Release1SmallCourtesyAssignmentSelectionStatus.Selected ? selected : null),
-            "release1.wrong-address" => Accept(Release1MissionDescriptors.WrongAddress, kind, stage, (attempt, mode, correlation) =>
+            Release1WrongAddressMissionService.MissionKey => Accept(Release1MissionDescriptors.WrongAddress, kind, stage, (attempt, mode, correlation) =>
                 WrongAddress.Service.TrySelect(mode, attempt, correlation, out var selected) == Release1WrongAddressSelectionStatus.Selected ? selected : null),
-            "release1.keep-the-lights-off" => Accept(Release1MissionDescriptors.KeepTheLightsOff, kind, stage, (attempt, mode, correlation) =>
+            Release1KeepTheLightsOffMissionService.MissionKey => Accept(Release1MissionDescriptors.KeepTheLightsOff, kind, stage, (attempt, mode, correlation) =>
                 new Release1KeepTheLightsOffAssignment(offer.MissionKey, attempt, mode, correlation)),
-            "release1.the-envelope" => Accept(Release1MissionDescriptors.TheEnvelope, kind, stage, (attempt, mode, correlation) =>
+            Release1TheEnvelopeMissionService.MissionKey => Accept(Release1MissionDescriptors.TheEnvelope, kind, stage, (attempt, mode, correlation) =>
                 new Release1TheEnvelopeAssignment(offer.MissionKey, attempt, mode, correlation)),
-            "release1.room-with-no-name" => Accept(Release1MissionDescriptors.RoomWithNoName, kind, stage, (attempt, mode, correlation) =>
-                ReadCatalog(out var products, out var drops, out var packaging)
+            Release1RoomWithNoNameMissionService.MissionKey => Accept(Release1MissionDescriptors.RoomWithNoName, kind, stage, (attempt, mode, correlation) =>
+                Release1MissionSteps.ReadCatalog(_world, out var products, out var drops, out var packaging)
                 && Release1RoomWithNoNameAssignmentSelector.TrySelect(products, drops, mode, attempt, correlation, packaging.PackagingId, packaging.PackagingName, out var selected, out _)
                     ? selected
                     : null),
             _ => Accept(Release1MissionDescriptors.ShortNotice, kind, stage, (attempt, mode, correlation) =>
-                ReadCatalog(out var products, out var drops, out var packaging)
+                Release1MissionSteps.ReadCatalog(_world, out var products, out var drops, out var packaging)
                 && Release1ShortNoticeAssignmentSelector.TrySelect(products, drops, mode, attempt, correlation, packaging.PackagingId, packaging.PackagingName, Release1ShortNoticeValueConvention.PerUnit, out var selected, out _)
                     ? selected
                     : null)
@@ -348,17 +348,5 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         return assignment is null
             ? new(Release1StoryCommandStatus.Rejected, Release1StoryRuntimeRejectReason.InvalidTransition, _story.State, "No assignment could be drawn from the world.")
             : _story.TryAccept(descriptor, command, assignment);
-    }
-
-    private bool ReadCatalog(
-        out IReadOnlyList<Release1SmallCourtesyProductCandidate> products,
-        out IReadOnlyList<Release1SmallCourtesyDropCandidate> drops,
-        out Release1SmallCourtesyPackagingCandidate packaging)
-    {
-        drops = Array.Empty<Release1SmallCourtesyDropCandidate>();
-        packaging = null!;
-        return _world.TryReadProducts(out products) == Release1SmallCourtesyWorldReadStatus.Ready
-            && _world.TryReadDeadDrops(out drops) == Release1SmallCourtesyWorldReadStatus.Ready
-            && _world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out packaging) == Release1SmallCourtesyWorldReadStatus.Ready;
     }
 }

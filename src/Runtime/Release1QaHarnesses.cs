@@ -41,14 +41,12 @@ public static class Release1WrongAddressStagingHarness
     public static Release1HarnessResult TryStage(IDeliveryMissionWorld world)
     {
         var lines = new List<string>();
-        if (world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready
-            || world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready
-            || world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready)
+        if (!Release1MissionSteps.ReadCatalog(world, out var products, out var drops, out var packaging))
         {
             return Release1HarnessResult.Unavailable("the catalog could not be read.");
         }
 
-        var product = products.Where(candidate => candidate.IsDiscovered).OrderByDescending(candidate => candidate.AskingPrice).FirstOrDefault();
+        var product = Release1MissionSteps.Priciest(products);
         var drop = drops.FirstOrDefault(candidate => candidate.IsEmpty);
         lines.Add($"dead drops read: {drops.Count}");
         if (product is null || drop is null)

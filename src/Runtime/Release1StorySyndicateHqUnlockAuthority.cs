@@ -1,4 +1,5 @@
 using OrganizedCrime.Model;
+using OrganizedCrime.Runtime.Release1.Missions;
 
 namespace OrganizedCrime.Runtime;
 
@@ -9,7 +10,6 @@ namespace OrganizedCrime.Runtime;
 /// </summary>
 public sealed class Release1StorySyndicateHqUnlockAuthority : ISyndicateHqUnlockAuthority
 {
-    private const string HoldRoomMission = "release1.room-with-no-name";
     private readonly IRelease1StoryHostContext _context;
     private readonly Release1StoryRuntimeService _story;
 
@@ -38,14 +38,14 @@ public sealed class Release1StorySyndicateHqUnlockAuthority : ISyndicateHqUnlock
                 return false;
             }
 
-            var mission = state.Missions[Release1MissionCatalog.IndexOf(HoldRoomMission)];
+            var mission = state.Missions[Release1MissionCatalog.IndexOf(Release1RoomWithNoNameMissionService.MissionKey)];
             if (mission.State == Release1MissionState.Locked)
             {
-                reason = "Room With No Name has not been offered yet.";
+                reason = Release1MissionDescriptors.RoomWithNoName.DisplayName + " has not been offered yet.";
                 return false;
             }
 
-            reason = "Room With No Name has been offered.";
+            reason = Release1MissionDescriptors.RoomWithNoName.DisplayName + " has been offered.";
             return true;
         }
         catch (Exception exception)

@@ -47,9 +47,7 @@ public sealed class Release1WrongAddressMissionService : IDisposable
         out Release1WrongAddressAssignment? assignment)
     {
         assignment = null;
-        if (_world.TryReadProducts(out var products) != Release1SmallCourtesyWorldReadStatus.Ready
-            || _world.TryReadDeadDrops(out var drops) != Release1SmallCourtesyWorldReadStatus.Ready
-            || _world.TryReadPackaging(Release1SmallCourtesyPackageKind.Brick, out var packaging) != Release1SmallCourtesyWorldReadStatus.Ready)
+        if (!Release1MissionSteps.ReadCatalog(_world, out var products, out var drops, out var packaging))
         {
             return Release1WrongAddressSelectionStatus.InvalidInput;
         }
