@@ -4,7 +4,6 @@ using Il2CppScheduleOne.PlayerScripts;
 using OrganizedCrime.Model;
 using OrganizedCrime.Persistence;
 using OrganizedCrime.Runtime;
-using OrganizedCrime.Runtime.Platform;
 using UnityEngine;
 using GameClock = Il2CppScheduleOne.GameTime.TimeManager;
 using GameNpc = Il2CppScheduleOne.NPCs.NPC;
@@ -25,7 +24,7 @@ public sealed class Chapter3ArthurTests : IDisposable
     private readonly List<string> _log = new();
     private readonly HarmonyLib.Harmony _harmony = new("oc.tests.arthur");
     private readonly SyndicateHqHostContextAdapter _context = new();
-    private readonly Chapter3DayClockAdapter _clock;
+    private readonly OrganizedCrime.Runtime.Composition.OcCompositionRoot _oc;
     private readonly Release1PayphoneBanner _banner = new();
     private readonly Unlock _unlock = new();
     private readonly SyndicateHqRuntimeService _hqRuntime;
@@ -36,23 +35,16 @@ public sealed class Chapter3ArthurTests : IDisposable
     {
         _save = Path.Combine(_root, "Saves", "76561190000000013", "SaveGame_1");
         Directory.CreateDirectory(_save);
-        _clock = new Chapter3DayClockAdapter(_log.Add);
-        _service = Chapter3TestSetup.Service(_context, _clock, _log.Add, () => false);
-        _service.ArthurWorld = new S1ApiChapter3ArthurRuntime(_log.Add, FishNetHostGate.IsHostNow);
-        Assert.True(Chapter3ArthurResponsePatch.Apply(_harmony, _log.Add));
-        _service.ArthurClock = static () => Time.realtimeSinceStartup;
-        _service.BeatProbeWorld = new S1ApiChapter3BeatProbeWorld(_log.Add, FishNetHostGate.IsHostNow);
-        _service.BeatingWorld = new S1ApiChapter3BeatingWorld(_log.Add, FishNetHostGate.IsHostNow);
+        var engine = new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(_harmony, _log.Add);
+        // The mod's logging policy takes the "[Organized Crime]" prefix off, as it does in the game.
+        var logging = new OcLoggingPolicy(_log.Add, _log.Add);
+        _oc = new OrganizedCrime.Runtime.Composition.OcCompositionRoot(engine, logging.Information, logging.Warning);
+        _service = OrganizedCrime.Runtime.Composition.Chapter3Module.BuildCore(_oc, engine, _context, null!, _oc.Warn, _oc.Log).Service;
         var storage = new SyndicateHqNativeStorageRuntime(new SyndicateHqNativeStorageBoundary(), _log.Add, _log.Add);
-        var world = new S1ApiRelease1SmallCourtesyWorld(_context, storage, _log.Add, _harmony);
-        _service.Wallet = new Chapter3Wallet(world);
-        _service.DeadDropWorld = world;
-        (var runtime, _, _hq) = Chapter3TestSetup.Hq(_context, _unlock, storage, _log.Add);
-        _hqRuntime = runtime;
-        _service.HqPresence = new Chapter3SyndicateHqPresence(() => _service.Phase == Chapter3RuntimePhase.Active, () => runtime.IsInside);
-        _service.BeatingHq = new Chapter3SyndicateHqExit(() => runtime.IsInside, () => runtime.TryExit());
-        _service.VisitConditions = new S1ApiChapter3ArthurVisitConditions(_log.Add);
-        _service.ArthurPhone = new S1ApiChapter3ArthurPhone(_banner, FishNetHostGate.IsHostNow, _log.Add);
+        OrganizedCrime.Runtime.Composition.Chapter3Module.BuildWallet(engine, _service, new S1ApiRelease1SmallCourtesyWorld(_context, storage, _log.Add, _harmony));
+        (_hqRuntime, var door, _hq) = Chapter3TestSetup.Hq(_context, _unlock, storage, _log.Add);
+        OrganizedCrime.Runtime.Composition.Chapter3Module.BuildPresence(engine, _oc, _service, _hqRuntime);
+        OrganizedCrime.Runtime.Composition.Chapter3Module.BuildDemand(_oc, engine, _service, storage, () => door, _banner, _oc.Warn);
         Load();
     }
 
@@ -60,7 +52,8 @@ public sealed class Chapter3ArthurTests : IDisposable
     {
         _service.Dispose();
         _hq.TryDispose();
-        _clock.Dispose();
+        _oc.OvernightLine!.Dispose();
+        _oc.Engine.DisposeDayClock(_oc.DayClock!);
         _harmony.UnpatchAll("oc.tests.arthur");
         Singleton<LoadManager>.Instance?.ExitToMenu();
         Directory.Delete(_root, true);

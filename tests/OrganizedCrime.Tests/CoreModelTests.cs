@@ -7,7 +7,7 @@ public sealed class CoreModelTests
     private const string Locker = "6f1c2a10-0c3e-4b5e-9a41-2d7f0e51a00a";
 
     [Fact]
-    public void A_cash_plan_takes_slots_in_order_and_survives_its_saved_text()
+    public void ACashPlanTakesSlotsInOrderAndSurvivesItsSavedText()
     {
         var cash = new[]
         {
@@ -34,14 +34,14 @@ public sealed class CoreModelTests
     [InlineData("v1|" + Locker + "|1:1000:0;1:1000:0")]
     [InlineData("v2|" + Locker + "|1:1000:0")]
     [InlineData("v1|" + Locker + "|1:x:0")]
-    public void A_cash_plan_that_does_not_fit_the_closet_is_unreadable(string? text)
+    public void ACashPlanThatDoesNotFitTheClosetIsUnreadable(string? text)
         => Assert.False(Release1TheEnvelopeClosetPlan.TryParse(text, Locker, out _));
 
     private static Release1SmallCourtesyDropCandidate Drop(string guid, bool empty = true)
         => new(guid, "Drop " + guid, "", 1, 0, 2, empty);
 
     [Fact]
-    public void Drops_are_chosen_among_empty_ones_the_same_way_whatever_the_list_order()
+    public void DropsAreChosenAmongEmptyOnesTheSameWayWhateverTheListOrder()
     {
         var drops = new[] { Drop("a"), Drop("b", empty: false), Drop("c"), Drop("d") };
 
@@ -59,7 +59,7 @@ public sealed class CoreModelTests
     }
 
     [Fact]
-    public void A_hold_room_holds_a_consignment_only_as_one_exact_packaged_stack()
+    public void AHoldRoomHoldsAConsignmentOnlyAsOneExactPackagedStack()
     {
         var fingerprint = new Release1ConsignmentFingerprint("meth", "brick", 3);
         static Release1SmallCourtesySlotSnapshot Slot(int index, string packaging, int quantity)

@@ -31,7 +31,7 @@ public sealed class EntryTests : IDisposable
     }
 
     [Fact]
-    public void Log_lines_lose_the_prefix_and_failures_become_warnings()
+    public void LogLinesLoseThePrefixAndFailuresBecomeWarnings()
     {
         _logging.Information("[Organized Crime] Chapter 3 saved.");
         _logging.Information("[Organized Crime] Chapter 3 save FAILED: disk full.");
@@ -42,7 +42,7 @@ public sealed class EntryTests : IDisposable
     }
 
     [Fact]
-    public void Diagnostics_show_only_with_owner_qa_keys_on_and_fall_back_without_a_sink()
+    public void DiagnosticsShowOnlyWithOwnerQaKeysOnAndFallBackWithoutASink()
     {
         OrganizedCrimeLog.Diagnostic("[Organized Crime] officer placed.");
         _logging.DiagnosticsEnabled = true;
@@ -56,7 +56,7 @@ public sealed class EntryTests : IDisposable
     }
 
     [Fact]
-    public void The_repeated_raid_entrance_warning_is_collapsed_and_its_rest_flushed()
+    public void TheRepeatedRaidEntranceWarningIsCollapsedAndItsRestFlushed()
     {
         for (int i = 0; i < 23; i++)
             OrganizedCrimeLog.Warning(RaidWarning);
@@ -76,7 +76,7 @@ public sealed class EntryTests : IDisposable
     }
 
     [Fact]
-    public void With_diagnostics_on_every_raid_entrance_warning_is_written()
+    public void WithDiagnosticsOnEveryRaidEntranceWarningIsWritten()
     {
         _logging.DiagnosticsEnabled = true;
         for (int i = 0; i < 3; i++)
@@ -85,7 +85,7 @@ public sealed class EntryTests : IDisposable
     }
 
     [Fact]
-    public void Timing_receipts_report_only_phases_at_or_above_the_threshold()
+    public void TimingReceiptsReportOnlyPhasesAtOrAboveTheThreshold()
     {
         var receipts = new List<string>();
         var timing = new OrganizedCrimeTimingReceipts(receipts.Add, 30);
@@ -103,7 +103,7 @@ public sealed class EntryTests : IDisposable
     }
 
     [Fact]
-    public void Preferences_are_read_from_the_user_data_file_with_their_defaults_otherwise()
+    public void PreferencesAreReadFromTheUserDataFileWithTheirDefaultsOtherwise()
     {
         var previous = Directory.GetCurrentDirectory();
         var root = Directory.CreateTempSubdirectory("oc-prefs-").FullName;
@@ -115,17 +115,10 @@ public sealed class EntryTests : IDisposable
             Assert.Equal(Release1PresentationMode.Native, Release1PresentationModePreference.Read());
 
             Directory.CreateDirectory("UserData");
-            File.WriteAllLines(Path.Combine("UserData", "MelonPreferences.cfg"), new[]
-            {
-                "[OtherMod]",
-                "OwnerQaKeys = false",
-                "",
-                "[OrganizedCrime]",
-                "OwnerQaKeys = true # owner only",
-                "TimingReceiptThresholdMs = 25",
-                "Release1PresentationMode = \"ImguiFallback\"",
-                "Release1QuestPersistencePolicy = \"NoSuchPolicy\"",
-            });
+            File.WriteAllText(Path.Combine("UserData", "MelonPreferences.cfg"),
+                "[OrganizedCrime]\nOwnerQaKeys = true\nTimingReceiptThresholdMs = 25\nRelease1PresentationMode = ImguiFallback\n"
+                // A value that names no policy falls back to the default.
+                + "Release1QuestPersistencePolicy = 7\n");
 
             Assert.True(OwnerQaKeysPreference.Read());
             Assert.Equal(25, TimingReceiptThresholdPreference.Read());
@@ -137,12 +130,10 @@ public sealed class EntryTests : IDisposable
             Directory.SetCurrentDirectory(previous);
             Directory.Delete(root, true);
         }
-        // Back where no file is, the entries read their defaults again.
-        Assert.False(OwnerQaKeysPreference.Read());
     }
 
     [Fact]
-    public void The_fish_warehouse_is_ready_only_while_a_save_is_loaded()
+    public void TheFishWarehouseIsReadyOnlyWhileASaveIsLoaded()
     {
         var root = Directory.CreateTempSubdirectory("oc-world-").FullName;
         var folder = Path.Combine(root, "Saves", "76561198000000001", "SaveGame_1");

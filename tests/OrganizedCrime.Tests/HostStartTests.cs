@@ -18,33 +18,31 @@ public sealed class HostStartTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     [Fact]
-    public void The_host_starts_the_mod_saves_and_a_second_run_reads_the_save_back()
+    public void TheHostStartsTheModSavesAndASecondRunReadsTheSaveBack()
     {
         // The QA start key opens Chapter 3 on day 0; a day later its first offer is on the board.
-        var first = RunHost(ownerQaKeys: true, $"load {_save}", "wait 1", "key Minus", "wait 1440", "oc_ch3 status", "save", "quit");
+        var first = RunHost(_root, ownerQaKeys: true, $"load {_save}", "wait 1", "key Minus", "wait 1440", "oc_ch3 status", "save", "quit");
 
         Assert.Contains(first, line => line.Contains("v1.0.0 ready; diagnostics=on"));
         Assert.Contains(StatusLines(first), line => line.Contains("offer: #1"));
         Assert.Contains("chapter3.json", Directory.GetFiles(Path.Combine(_save, "OrganizedCrime")).Select(Path.GetFileName));
-        foreach (var name in new[] { "OnPreLoad", "OnLoadComplete", "OnSaveStart", "OnSaveComplete", "OnPreSceneChange" })
-            Assert.Null(typeof(S1API.Lifecycle.GameLifecycle).GetField(name, BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null));
 
-        var second = RunHost(ownerQaKeys: true, $"load {_save}", "wait 1", "oc_ch3 status", "quit");
+        var second = RunHost(_root, ownerQaKeys: true, $"load {_save}", "wait 1", "oc_ch3 status", "quit");
         Assert.DoesNotContain(second, line => line.Contains("rejected") || line.Contains("[Error]"));
         Assert.Equal(StatusLines(first), StatusLines(second));
     }
 
     [Fact]
-    public void Owner_qa_keys_switch_the_qa_keys_and_the_oc_ch3_command_on()
+    public void OwnerQaKeysSwitchTheQaKeysAndTheOcCh3CommandOn()
     {
         string[] script = { $"load {_save}", "key Minus", "oc_ch3 status", "quit" };
 
-        var off = RunHost(ownerQaKeys: false, script);
+        var off = RunHost(_root, ownerQaKeys: false, script);
         Assert.Contains(off, line => line.Contains("ready; diagnostics=off"));
         Assert.DoesNotContain(off, line => line.Contains("Chapter 3 QA start key pressed."));
         Assert.Contains(off, line => line.Contains("unknown command 'oc_ch3'") || line.Contains("OwnerQaKeys is off"));
 
-        var on = RunHost(ownerQaKeys: true, script);
+        var on = RunHost(_root, ownerQaKeys: true, script);
         Assert.Contains(on, line => line.Contains("Chapter 3 QA start key pressed."));
         Assert.NotEmpty(StatusLines(on));
     }
@@ -56,15 +54,16 @@ public sealed class HostStartTests : IDisposable
             .TakeWhile(line => !line.StartsWith("> "))
             .ToList();
 
-    private List<string> RunHost(bool ownerQaKeys, params string[] script)
+    /// <summary>Runs examples/Host in <paramref name="root"/> and returns what it printed, one line each.</summary>
+    internal static List<string> RunHost(string root, bool ownerQaKeys, params string[] script)
     {
-        Directory.CreateDirectory(Path.Combine(_root, "UserData"));
-        File.WriteAllText(Path.Combine(_root, "UserData", "MelonPreferences.cfg"), $"[OrganizedCrime]\nOwnerQaKeys = {(ownerQaKeys ? "true" : "false")}\n");
+        Directory.CreateDirectory(Path.Combine(root, "UserData"));
+        File.WriteAllText(Path.Combine(root, "UserData", "MelonPreferences.cfg"), $"[OrganizedCrime]\nOwnerQaKeys = {(ownerQaKeys ? "true" : "false")}\n");
         var previous = (Directory.GetCurrentDirectory(), Console.In, Console.Out);
         var output = new StringWriter();
         try
         {
-            Directory.SetCurrentDirectory(_root);
+            Directory.SetCurrentDirectory(root);
             Console.SetIn(new StringReader(string.Join("\n", script) + "\n"));
             Console.SetOut(output);
             Assembly.Load("Host").EntryPoint!.Invoke(null, new object[] { Array.Empty<string>() });

@@ -255,43 +255,17 @@ public sealed class LawHostTests : IDisposable
     public void AnArrestAndQaHeatReachTheChiefAndBothAreSavedAndReadBack()
     {
         string save = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
-        var first = RunHost(_root, $"load {save}", "wait 1", "arrest", "wait 1", "oc_ch3 status", "oc_ch3 heat Critical", "wait 1",
+        var first = HostStartTests.RunHost(_root, ownerQaKeys: true, $"load {save}", "wait 1", "arrest", "wait 1", "oc_ch3 status", "oc_ch3 heat Critical", "wait 1",
             "oc_ch3 protection offer", "oc_ch3 protection status", "save", "quit");
         Assert.Contains(first, l => l.Contains("heat 76561198000000001: 30 (Noticed)"));
         Assert.Contains(first, l => l.Contains("Law response at 76561198000000001: Dispatched"));
         Assert.Contains(first, l => l.Contains("Town is locked down until I'm paid."));
         Assert.Contains(first, l => l.Contains("protection: offered yes, until none, covered now no"));
 
-        var second = RunHost(_root, $"load {save}", "wait 1", "oc_ch3 status", "oc_ch3 wanted status", "key End", "wait 1", "quit");
+        var second = HostStartTests.RunHost(_root, ownerQaKeys: true, $"load {save}", "wait 1", "oc_ch3 status", "oc_ch3 wanted status", "key End", "wait 1", "quit");
         Assert.Contains(second, l => l.Contains("heat 76561198000000001: 75 (Critical)"));
         Assert.Contains(second, l => l.Contains("wanted: lockdown engaged"));
         // The saved lockdown is back on the game, so the End key releases it.
         Assert.Contains(second, l => l.Contains("OC-73 lockdown gate: checkpoints may stand down again."));
-    }
-
-    /// <summary>Runs examples/Host in <paramref name="root"/> with OwnerQaKeys on and returns what it printed, one line each.</summary>
-    internal static List<string> RunHost(string root, params string[] script)
-    {
-        Directory.CreateDirectory(Path.Combine(root, "UserData"));
-        File.WriteAllText(Path.Combine(root, "UserData", "MelonPreferences.cfg"), "[OrganizedCrime]\nOwnerQaKeys = true\n");
-        var previous = (Directory.GetCurrentDirectory(), Console.In, Console.Out);
-        var output = new StringWriter();
-        try
-        {
-            Directory.SetCurrentDirectory(root);
-            Console.SetIn(new StringReader(string.Join("\n", script) + "\n"));
-            Console.SetOut(output);
-            System.Reflection.Assembly.Load("Host").EntryPoint!.Invoke(null, new object[] { Array.Empty<string>() });
-        }
-        finally
-        {
-            Directory.SetCurrentDirectory(previous.Item1);
-            Console.SetIn(previous.Item2);
-            Console.SetOut(previous.Item3);
-            // The mod leaves its diagnostic sink set when it stops; later tests log through their own.
-            OrganizedCrime.Runtime.OrganizedCrimeLog.DiagnosticSink = null;
-        }
-
-        return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
     }
 }

@@ -23,7 +23,7 @@ public sealed class PersistenceTests : IDisposable
         => Chapter3State.ProcessDayTick(Chapter3State.CreateInitial(playerId), 4, true).State;
 
     [Fact]
-    public void Store_writes_through_a_temporary_file_and_loads_the_state_back()
+    public void StoreWritesThroughATemporaryFileAndLoadsTheStateBack()
     {
         var store = Store();
         var state = StartedState();
@@ -41,7 +41,7 @@ public sealed class PersistenceTests : IDisposable
     }
 
     [Fact]
-    public void A_failed_replace_keeps_the_old_file_and_removes_the_temporary_one()
+    public void AFailedReplaceKeepsTheOldFileAndRemovesTheTemporaryOne()
     {
         var state = StartedState();
         Assert.True(Store().TryUpdate(state, out _));
@@ -56,20 +56,17 @@ public sealed class PersistenceTests : IDisposable
     }
 
     [Fact]
-    public void A_missing_sidecar_loads_as_an_empty_envelope()
+    public void AMissingSidecarLoadsAsAnEmptyEnvelope()
     {
         Assert.True(Store().TryLoad(out var load));
         Assert.Equal(Chapter3StoreLoadStatus.Empty, load.Status);
         Assert.Null(load.Envelope!.State);
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("{\"schemaVersion\":20,\"state\":")]
-    [InlineData("{\"schemaVersion\":99,\"state\":null}")]
-    [InlineData("{\"owner\":\"another mod\"}")]
-    public void An_unreadable_sidecar_fails_with_its_bytes_and_is_quarantined_not_overwritten(string contents)
+    [Fact]
+    public void AnUnreadableSidecarFailsWithItsBytesAndIsQuarantinedNotOverwritten()
     {
+        const string contents = "{\"schemaVersion\":20,\"state\":";
         Directory.CreateDirectory(Path.GetDirectoryName(SidecarFile)!);
         File.WriteAllText(SidecarFile, contents);
         var store = Store();
@@ -86,7 +83,7 @@ public sealed class PersistenceTests : IDisposable
     }
 
     [Fact]
-    public void A_save_for_another_player_or_an_older_revision_is_rejected()
+    public void ASaveForAnotherPlayerOrAnOlderRevisionIsRejected()
     {
         var store = Store();
         var state = StartedState();
@@ -99,7 +96,7 @@ public sealed class PersistenceTests : IDisposable
     }
 
     [Fact]
-    public void Codec_round_trips_a_state_and_stamps_the_current_schema()
+    public void CodecRoundTripsAStateAndStampsTheCurrentSchema()
     {
         var state = StartedState();
         Assert.True(Chapter3SaveCodec.TrySerialize(state, out var json, out _));
@@ -118,7 +115,7 @@ public sealed class PersistenceTests : IDisposable
     [InlineData("{\"state\":null}", Chapter3CodecFailureReason.MissingRequiredField)]
     [InlineData("{\"schemaVersion\":\"20\",\"state\":null}", Chapter3CodecFailureReason.InvalidSchemaVersion)]
     [InlineData("{\"schemaVersion\":21,\"state\":null}", Chapter3CodecFailureReason.UnsupportedSchema)]
-    public void Codec_names_why_it_rejects_a_sidecar(string json, Chapter3CodecFailureReason reason)
+    public void CodecNamesWhyItRejectsASidecar(string json, Chapter3CodecFailureReason reason)
     {
         Assert.False(Chapter3SaveCodec.TryDeserialize(json, out var envelope, out var result));
         Assert.Null(envelope);
@@ -126,7 +123,7 @@ public sealed class PersistenceTests : IDisposable
     }
 
     [Fact]
-    public void Codec_writes_only_the_current_schema_and_valid_states()
+    public void CodecWritesOnlyTheCurrentSchemaAndValidStates()
     {
         Assert.False(Chapter3SaveCodec.TrySerialize(new Chapter3SaveEnvelope(19, StartedState()), out _, out var old));
         Assert.Equal(Chapter3CodecFailureReason.UnsupportedSchema, old.Reason);

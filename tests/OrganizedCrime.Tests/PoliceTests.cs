@@ -327,7 +327,7 @@ public sealed class PoliceHostTests : IDisposable
         Directory.CreateDirectory(save);
         // Cash for the Chief's first demand and a week of his cover.
         File.WriteAllText(Path.Combine(save, "Game.json"), "{\"CurrentTime\":700,\"CashBalance\":100000}");
-        var output = LawHostTests.RunHost(_root, $"load {save}", "key Minus",
+        var output = HostStartTests.RunHost(_root, ownerQaKeys: true, $"load {save}", "key Minus",
             "oc_ch3 heat Watched", "wait 1", "oc_ch3 patrol status",
             "reply Pay $25000", "oc_ch3 protection offer", "wait 1", "reply Buy a week ($30000)",
             "oc_ch3 heat Critical", "wait 1", "oc_ch3 patrol status",

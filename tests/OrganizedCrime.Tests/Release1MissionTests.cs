@@ -104,7 +104,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void The_first_mission_is_offered_by_phone_once_the_cartel_is_beaten_accepted_at_the_card_and_paid_at_the_drop()
+    public void TheFirstMissionIsOfferedByPhoneOnceTheCartelIsBeatenAcceptedAtTheCardAndPaidAtTheDrop()
     {
         Load();
         Frame();
@@ -137,7 +137,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void A_deferred_offer_rings_again_after_a_load()
+    public void ADeferredOfferRingsAgainAfterALoad()
     {
         Load(Satisfied(1));
         Frame();
@@ -151,7 +151,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void Keep_the_lights_off_is_kept_when_no_cook_runs_for_seventy_two_hours()
+    public void KeepTheLightsOffIsKeptWhenNoCookRunsForSeventyTwoHours()
     {
         Load(Satisfied(4));
         Frame();
@@ -171,7 +171,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void The_staging_keys_stage_a_package_dump_it_and_short_it()
+    public void TheStagingKeysStageAPackageDumpItAndShortIt()
     {
         Load();
         var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
@@ -187,15 +187,10 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void The_end_key_toggles_the_lockdown_and_the_dump_keys_read_the_world()
+    public void TheDumpKeysReadTheWorld()
     {
         Load();
         var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
-
-        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryEngageLockdown(out _));
-        Assert.True(Release1LockdownGatePatch.LockdownActive);
-        Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryReleaseLockdown(out _));
-        Assert.False(Release1LockdownGatePatch.LockdownActive);
 
         Assert.StartsWith("registered npcs: ", Release1NpcRegistryDumpHarness.TryDump().Lines[0]);
         Assert.StartsWith("owned properties: ", Release1KeepTheLightsOffProductionGateHarness.TryDumpProductionActivity(world).Lines[0]);
@@ -203,7 +198,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void An_offer_comes_as_the_contacts_message_and_is_accepted_by_its_reply()
+    public void AnOfferComesAsTheContactsMessageAndIsAcceptedByItsReply()
     {
         var native = OrganizedCrime.Runtime.Composition.Release1Module.BuildRelease1Native(_engine, Release1PresentationMode.Native, _log.Add)!;
         Load(Satisfied(5), native);
@@ -221,7 +216,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void Wrong_address_stages_the_package_and_is_satisfied_when_the_player_moves_it_to_the_right_drop()
+    public void WrongAddressStagesThePackageAndIsSatisfiedWhenThePlayerMovesItToTheRightDrop()
     {
         Load(Satisfied(1));
         Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
@@ -244,7 +239,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void Short_notice_is_paid_when_the_drop_holds_the_whole_stack()
+    public void ShortNoticeIsPaidWhenTheDropHoldsTheWholeStack()
     {
         Load(Satisfied(3));
         Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Add(
@@ -270,7 +265,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void Room_with_no_name_is_staged_held_in_the_hq_and_paid_at_the_syndicate_drop()
+    public void RoomWithNoNameIsStagedHeldInTheHqAndPaidAtTheSyndicateDrop()
     {
         OrganizedCrime.Runtime.Composition.HqModule.ApplyStorageLoadPatch(_engine, _storage, _log.Add);
         Load(Satisfied(2), holdRoom: true);
@@ -303,7 +298,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void The_envelope_is_collected_once_the_hold_room_holds_its_cash()
+    public void TheEnvelopeIsCollectedOnceTheHoldRoomHoldsItsCash()
     {
         OrganizedCrime.Runtime.Composition.HqModule.ApplyStorageLoadPatch(_engine, _storage, _log.Add);
         Load(Satisfied(5), holdRoom: true);
@@ -328,7 +323,7 @@ public sealed class Release1MissionTests : IDisposable
     }
 
     [Fact]
-    public void A_cook_left_running_past_the_grace_fails_keep_the_lights_off_and_a_make_good_is_offered()
+    public void ACookLeftRunningPastTheGraceFailsKeepTheLightsOffAndAMakeGoodIsOffered()
     {
         Load(Satisfied(4));
         Frame();

@@ -47,7 +47,7 @@ public sealed class Release1StoryTests : IDisposable
     }
 
     [Fact]
-    public void A_mission_moves_from_locked_through_acceptance_to_satisfied_and_opens_the_next()
+    public void AMissionMovesFromLockedThroughAcceptanceToSatisfiedAndOpensTheNext()
     {
         var story = Loaded();
         const string courtesy = "release1.small-courtesy";
@@ -74,7 +74,7 @@ public sealed class Release1StoryTests : IDisposable
     }
 
     [Fact]
-    public void An_abandoned_mission_is_made_good_and_a_failed_make_good_leaves_a_recovery()
+    public void AnAbandonedMissionIsMadeGoodAndAFailedMakeGoodLeavesARecovery()
     {
         var story = Loaded();
         const string courtesy = "release1.small-courtesy";
@@ -97,7 +97,7 @@ public sealed class Release1StoryTests : IDisposable
     }
 
     [Fact]
-    public void The_story_is_saved_to_its_sidecar_and_a_deferred_mission_is_reoffered_on_load()
+    public void TheStoryIsSavedToItsSidecarAndADeferredMissionIsReofferedOnLoad()
     {
         var story = Loaded();
         const string courtesy = "release1.small-courtesy";
@@ -117,7 +117,7 @@ public sealed class Release1StoryTests : IDisposable
     }
 
     [Fact]
-    public void A_story_file_of_another_player_is_refused_and_kept_as_it_was()
+    public void AStoryFileOfAnotherPlayerIsRefusedAndKeptAsItWas()
     {
         var story = Loaded();
         Step(story, "release1.small-courtesy", Release1TransitionKind.Release1Recognized);
@@ -141,7 +141,7 @@ public sealed class Release1StoryTests : IDisposable
     [InlineData("{ not json", "EmptyOrMalformedJson")]
     [InlineData("{\"schemaVersion\":2,\"story\":{}}", "UnsupportedSchema")]
     [InlineData("{\"schemaVersion\":1,\"story\":{},\"extra\":1}", "UnknownField")]
-    public void A_damaged_story_file_is_refused_with_its_reason_and_its_bytes_survive_a_save(string contents, string reason)
+    public void ADamagedStoryFileIsRefusedWithItsReasonAndItsBytesSurviveASave(string contents, string reason)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(StoryFile)!);
         File.WriteAllText(StoryFile, contents);
@@ -156,7 +156,7 @@ public sealed class Release1StoryTests : IDisposable
     }
 
     [Fact]
-    public void A_command_from_an_earlier_load_is_refused()
+    public void ACommandFromAnEarlierLoadIsRefused()
     {
         var story = Loaded();
         var stale = story.CreateCommand("release1.small-courtesy", Release1TransitionKind.Release1Recognized, "recognized")!;
@@ -210,7 +210,7 @@ public sealed class Release1StoryWorldTests : IDisposable
     }
 
     [Fact]
-    public void F8_recognizes_the_story_once_and_the_hq_opens_when_room_with_no_name_is_offered()
+    public void F8RecognizesTheStoryOnceAndTheHqOpensWhenRoomWithNoNameIsOffered()
     {
         var unlock = new Release1StorySyndicateHqUnlockAuthority(_host, _story);
         Assert.False(unlock.IsUnlocked(out _));
@@ -229,7 +229,7 @@ public sealed class Release1StoryWorldTests : IDisposable
     }
 
     [Fact]
-    public void The_post_benzies_unlock_opens_once_the_cartel_is_truced_or_defeated()
+    public void ThePostBenziesUnlockOpensOnceTheCartelIsTrucedOrDefeated()
     {
         var reader = new Release1PostBenziesUnlockReader(_host, new S1CartelStatusSource());
         var cartel = Il2CppScheduleOne.Cartel.Cartel.Instance;

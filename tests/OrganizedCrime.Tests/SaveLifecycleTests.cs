@@ -68,7 +68,7 @@ public sealed class SaveLifecycleTests : IDisposable
     }
 
     [Fact]
-    public void A_ready_host_loads_the_sidecar_and_saves_changes_back()
+    public void AReadyHostLoadsTheSidecarAndSavesChangesBack()
     {
         var saved = PersistenceTests.StartedState();
         WriteSidecar(saved);
@@ -93,7 +93,7 @@ public sealed class SaveLifecycleTests : IDisposable
     [InlineData(Release1StoryHostContextReadStatus.Pending, SaveLifecycleOutcome.ContextPending, Phase.Detached)]
     [InlineData(Release1StoryHostContextReadStatus.NotAuthoritative, SaveLifecycleOutcome.NotAuthoritative, Phase.Detached)]
     [InlineData(Release1StoryHostContextReadStatus.UnsupportedMultiplayer, SaveLifecycleOutcome.ContextFaulted, Phase.Quarantined)]
-    public void A_host_context_that_is_not_ready_waits_or_quarantines(
+    public void AHostContextThatIsNotReadyWaitsOrQuarantines(
         Release1StoryHostContextReadStatus context, SaveLifecycleOutcome outcome, Phase phase)
     {
         _context = context;
@@ -105,7 +105,7 @@ public sealed class SaveLifecycleTests : IDisposable
     [Theory]
     [InlineData(true, SaveLifecycleOutcome.IdentityMismatch)]
     [InlineData(false, SaveLifecycleOutcome.LoadFailed)]
-    public void Another_players_or_an_unreadable_sidecar_is_quarantined_and_left_as_it_is(
+    public void AnotherPlayersOrAnUnreadableSidecarIsQuarantinedAndLeftAsItIs(
         bool foreignPlayer, SaveLifecycleOutcome outcome)
     {
         if (foreignPlayer)
@@ -127,7 +127,7 @@ public sealed class SaveLifecycleTests : IDisposable
     }
 
     [Fact]
-    public void A_save_the_store_refuses_quarantines_the_runtime()
+    public void ASaveTheStoreRefusesQuarantinesTheRuntime()
     {
         var saved = PersistenceTests.StartedState();
         WriteSidecar(saved);
