@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OrganizedCrime.Model;
+using OrganizedCrime.Runtime.Release1.Missions;
 using UnityEngine;
 
 namespace OrganizedCrime.Runtime;
@@ -23,12 +24,12 @@ public sealed class Release1PresentationProjector
     internal static readonly IReadOnlyDictionary<string, (string Title, string[] Call)> Copy =
         new Dictionary<string, (string, string[])>(StringComparer.Ordinal)
         {
-            ["release1.small-courtesy"] = ("Small Courtesy", ["The family noticed how you handled Benzies.", "We have a small courtesy to ask. Interested?"]),
-            ["release1.wrong-address"] = ("Wrong Address", ["A package went to the wrong address.", "We need someone quiet to put it right."]),
-            ["release1.room-with-no-name"] = ("Room With No Name", ["There is a room that does not exist on any plan.", "Something has to sit in it for a while."]),
-            ["release1.short-notice"] = ("Short Notice", ["Short notice, I know.", "A drop needs stocking before the day is out."]),
-            ["release1.keep-the-lights-off"] = ("Keep the Lights Off", ["Things are warm right now.", "Keep every cook cold for three days."]),
-            ["release1.the-envelope"] = ("The Envelope", ["Time to settle up.", "Leave an envelope in the hold room."])
+            [Release1SmallCourtesyMissionService.MissionKey] = (Release1MissionDescriptors.SmallCourtesy.DisplayName, ["The family noticed how you handled Benzies.", "We have a small courtesy to ask. Interested?"]),
+            [Release1WrongAddressMissionService.MissionKey] = (Release1MissionDescriptors.WrongAddress.DisplayName, ["A package went to the wrong address.", "We need someone quiet to put it right."]),
+            [Release1RoomWithNoNameMissionService.MissionKey] = (Release1MissionDescriptors.RoomWithNoName.DisplayName, ["There is a room that does not exist on any plan.", "Something has to sit in it for a while."]),
+            [Release1ShortNoticeMissionService.MissionKey] = (Release1MissionDescriptors.ShortNotice.DisplayName, ["Short notice, I know.", "A drop needs stocking before the day is out."]),
+            [Release1KeepTheLightsOffMissionService.MissionKey] = (Release1MissionDescriptors.KeepTheLightsOff.DisplayName, ["Things are warm right now.", "Keep every cook cold for three days."]),
+            [Release1TheEnvelopeMissionService.MissionKey] = (Release1MissionDescriptors.TheEnvelope.DisplayName, ["Time to settle up.", "Leave an envelope in the hold room."])
         };
 
     private readonly Release1StoryRuntimeService _story;
@@ -173,23 +174,23 @@ public sealed class Release1PresentationProjector
         const Release1DesiredEntryState active = Release1DesiredEntryState.Active;
         IReadOnlyList<Release1DesiredEntry>? rows = mission.MissionKey switch
         {
-            "release1.small-courtesy" => state!.SmallCourtesyAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } ask
+            Release1SmallCourtesyMissionService.MissionKey => state!.SmallCourtesyAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } ask
                 ? [new(Release1QuestCopy.LeaveEntryText(Release1QuestCopy.Goods(ask.Quantity, ask.PackagingId, ProductName(ask.ProductId)), ask.DropName), active)]
                 : null,
-            "release1.wrong-address" => state!.WrongAddressAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } route
+            Release1WrongAddressMissionService.MissionKey => state!.WrongAddressAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } route
                 ?
                 [
                     new(Release1QuestCopy.PickUpEntryText(Release1QuestCopy.Goods(1, route.PackagingId, ProductName(route.ProductId)), route.WrongDropName), active),
                     new(Chapter3QuestCopy.RecoveryHandoffEntryText(route.RightDropName), active)
                 ]
                 : null,
-            "release1.room-with-no-name" => state!.RoomWithNoNameAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } job
+            Release1RoomWithNoNameMissionService.MissionKey => state!.RoomWithNoNameAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } job
                 ? RoomWithNoNameRows(job, state.RoomWithNoNameProgress.FirstOrDefault(entry => entry.Attempt == mission.Attempt))
                 : null,
-            "release1.short-notice" => state!.ShortNoticeAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } order
+            Release1ShortNoticeMissionService.MissionKey => state!.ShortNoticeAssignments.FirstOrDefault(terms => terms.Attempt == mission.Attempt) is { } order
                 ? ShortNoticeRows(order, state.ShortNoticeProgress.FirstOrDefault(entry => entry.Attempt == mission.Attempt))
                 : null,
-            "release1.keep-the-lights-off" =>
+            Release1KeepTheLightsOffMissionService.MissionKey =>
             [
                 new(Release1QuestCopy.QuietEntryText(
                     Release1KeepTheLightsOffMissionService.WindowGameMinutes,
