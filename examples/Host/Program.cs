@@ -19,6 +19,9 @@ var mod = CreateMod(Assembly.Load("OrganizedCrime"));
 mod?.OnInitializeMelon();
 var screen = new List<string>();
 var phoneSeen = new Dictionary<S1API.Entities.NPC, int>();
+var callsSeen = new HashSet<Il2CppScheduleOne.Calling.PhoneCallData>();
+var questSeen = new Dictionary<(string Quest, int Entry), string>();
+string? banner = null;
 
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -58,6 +61,7 @@ while ((line = Console.ReadLine()) != null)
             break;
     }
     ShowPhone();
+    ShowGame();
 }
 
 Quit:
@@ -126,6 +130,8 @@ void Sleep()
     }
     sleep.StartSleep();
     Frame(1f);
+    foreach (var message in sleep.SleepEvents.OfType<Il2CppScheduleOne.UI.SleepMessage.SleepMessage>())
+        Console.WriteLine($"[Sleep] {message.Text}");
     sleep.BeginBuildPhase();
     Frame(1f);
     sleep.EndSleep();
@@ -145,6 +151,7 @@ void Frame(float seconds)
             Console.WriteLine($"[Screen] {text}");
         screen = drawn.ToList();
     }
+    ShowGame();
 }
 
 // What the player's phone shows: the messages NPCs sent since the last action, and the replies
@@ -162,6 +169,35 @@ void ShowPhone()
             Console.WriteLine($"[Phone] replies: {string.Join(" | ", npc.Responses.Select(r => r.Text))}");
         phoneSeen[npc] = npc.Messages.Count;
     }
+}
+
+// What else the game shows the player: each phone call as it is queued (caller and each stage's
+// text), each quest entry when it first shows or changes (the newest quest of a title counts), and
+// the HUD's top banner when it shows a new line.
+void ShowGame()
+{
+    var calls = Singleton<Il2CppScheduleOne.Calling.CallManager>.Instance;
+    if (calls != null)
+        foreach (var call in calls.QueuedCalls.Where(callsSeen.Add))
+            foreach (var stage in call.Stages)
+                Console.WriteLine($"[Call] {call.CallerName}: {stage}");
+    foreach (var quest in S1API.Quests.Quest.All.GroupBy(q => q.ShownTitle).Select(g => g.Last()))
+    {
+        for (int i = 0; i < quest.Entries.Count; i++)
+        {
+            var entry = quest.Entries[i];
+            string shown = $"{quest.ShownTitle} #{i + 1} {entry.State}: {entry.Title}";
+            if (questSeen.TryGetValue((quest.ShownTitle, i), out var last) && last == shown)
+                continue;
+            questSeen[(quest.ShownTitle, i)] = shown;
+            Console.WriteLine($"[Quest] {shown}");
+        }
+    }
+    var hud = Singleton<Il2CppScheduleOne.UI.HUD>.Instance;
+    string? text = hud != null && hud.bannerVisible ? hud.bannerText : null;
+    if (text is not null && text != banner)
+        Console.WriteLine($"[Banner] {text}");
+    banner = text;
 }
 
 static void PrintClock()

@@ -1,5 +1,6 @@
 // Stand-in for S1API's quest namespace (S1API.Quests): mod quests and their numbered entries.
-// A quest keeps its entries; an entry keeps its title, marker and state.
+// A quest keeps its entries; an entry keeps its title, marker and state. Host read members: Quest.All,
+// ShownTitle and Entries (what the player's quest list shows).
 using System.Collections.Generic;
 using S1API.Quests.Constants;
 using UnityEngine;
@@ -10,6 +11,20 @@ namespace S1API.Quests;
 public abstract class Quest
 {
     private readonly List<QuestEntry> _entries = new();
+
+    /// <summary>Host: every quest the mods made, oldest first.</summary>
+    public static readonly List<Quest> All = new();
+
+    protected Quest()
+    {
+        All.Add(this);
+    }
+
+    /// <summary>Host: the title the player's quest list shows.</summary>
+    public string ShownTitle => Title;
+
+    /// <summary>Host: the quest's entries, in their numbered order.</summary>
+    public IReadOnlyList<QuestEntry> Entries => _entries;
 
     protected abstract string Title { get; }
 
