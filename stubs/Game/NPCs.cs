@@ -261,7 +261,6 @@ namespace Il2CppScheduleOne.NPCs
     /// <summary>The NPC's relationship with the player; only its presence is read.</summary>
     public class NPCRelationData : Il2CppSystem.Object
     {
-        public float RelationDelta;
     }
 }
 
@@ -281,16 +280,14 @@ namespace Il2CppScheduleOne.NPCs.Framework
 
 namespace Il2CppScheduleOne.NPCs.Responses
 {
-    /// <summary>How the NPC reacts to events; an impact is remembered.</summary>
+    /// <summary>How the NPC reacts to events; its reaction to a hit is its own (no state is kept).</summary>
     public class NPCResponses : MonoBehaviour
     {
         public NPC npc;
-        public Impact LastImpact;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void ImpactReceived(Impact impact)
         {
-            LastImpact = impact;
         }
     }
 }
@@ -308,14 +305,13 @@ namespace Il2CppScheduleOne.NPCs.Schedules
     /// <summary>One entry of an NPC's daily schedule; present because the mod imports this namespace.</summary>
     public class NPCEvent : UnityEngine.MonoBehaviour
     {
-        public int StartTime;
     }
 }
 
 namespace Il2CppScheduleOne.NPCs.CharacterClasses
 {
-    /// <summary>Present because the mod imports this namespace: one named character's class.</summary>
-    public class OfficerCharacter : Il2CppScheduleOne.Police.PoliceOfficer
+    /// <summary>Present because the mod imports this namespace and uses no type of it; this one keeps it present.</summary>
+    public class CharacterClass : UnityEngine.MonoBehaviour
     {
     }
 }

@@ -17,8 +17,6 @@ namespace Il2CppScheduleOne.PlayerScripts
         public static Player Local { get; set; }
         public static Il2CppSystem.Collections.Generic.List<Player> PlayerList { get; set; } = new();
 
-        public string PlayerName = "Player";
-
         /// <summary>The player's identity code (the save folder's parent folder is named after it).</summary>
         public string PlayerCode = string.Empty;
 
@@ -99,12 +97,12 @@ namespace Il2CppScheduleOne.PlayerScripts
         }
     }
 
-    /// <summary>The local player's view; a jolt is counted, a reset levels the view.</summary>
+    /// <summary>The local player's view; a jolt shakes it (nothing is drawn), a reset levels it.</summary>
     public class PlayerCamera : PlayerSingleton<PlayerCamera>
     {
-        public int JoltCount;
-
-        public void JoltCamera() => JoltCount++;
+        public void JoltCamera()
+        {
+        }
 
         public void ResetRotation() => transform.localRotation = Quaternion.identity;
     }

@@ -1,13 +1,15 @@
-// Stand-in for S1API's law namespace (S1API.Law): checkpoints, curfew, wanted level, patrol route
-// wrappers and the player's crime data, over the game's law objects (Il2CppScheduleOne.Law
+// Stand-in for S1API's law namespace (S1API.Law): checkpoints, curfew, wanted level, the patrol route
+// wrapper and the player's crime data, over the game's law objects (Il2CppScheduleOne.Law
 // CheckpointManager and CurfewManager, the RoadCheckpoints, the patrol route components and the
 // player's crime data).
 //
 // CheckpointLocation names match the game's ECheckpointLocation names; a location is handed to
-// the game by its name. The route wrappers keep the game route in the non-public field S1Route,
-// which the mod reads by reflection. No PatrolGroup here: the mod's bare PatrolGroup is the game's.
+// the game by its name. The route wrapper (one for foot and vehicle routes) keeps the game route in
+// the non-public field S1Route, which the mod reads by reflection. No PatrolGroup here: the mod's
+// bare PatrolGroup is the game's.
 using System;
 using System.Linq;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using GameCheckpointManager = Il2CppScheduleOne.Law.CheckpointManager;
 using GameCrimeData = Il2CppScheduleOne.PlayerScripts.PlayerCrimeData;
@@ -133,48 +135,33 @@ public static class LawManager
     }
 
     /// <summary>Every foot patrol route in the scene, active or not.</summary>
-    public static FootPatrolRoute[] GetAllFootPatrolRoutes() =>
-        UnityEngine.Object.FindObjectsOfType<GameFootRoute>(true).Select(route => new FootPatrolRoute(route)).ToArray();
+    public static PatrolRoute[] GetAllFootPatrolRoutes() =>
+        UnityEngine.Object.FindObjectsOfType<GameFootRoute>(true).Select(route => new PatrolRoute(route, route.RouteName, route.Waypoints)).ToArray();
 
     /// <summary>Every vehicle patrol route in the scene, active or not.</summary>
-    public static VehiclePatrolRoute[] GetAllVehiclePatrolRoutes() =>
-        UnityEngine.Object.FindObjectsOfType<GameVehicleRoute>(true).Select(route => new VehiclePatrolRoute(route)).ToArray();
+    public static PatrolRoute[] GetAllVehiclePatrolRoutes() =>
+        UnityEngine.Object.FindObjectsOfType<GameVehicleRoute>(true).Select(route => new PatrolRoute(route, route.RouteName, route.Waypoints)).ToArray();
 }
 
-/// <summary>A foot patrol route: a name and waypoints.</summary>
-public sealed class FootPatrolRoute
+/// <summary>A patrol route, on foot or by car: a name and waypoints.</summary>
+public sealed class PatrolRoute
 {
-    // Read by the mod through reflection under this exact name.
-    private readonly GameFootRoute S1Route;
+    // Read by the mod through reflection under this exact name: the game's foot or vehicle route.
+    private readonly Component S1Route;
+    private readonly Il2CppReferenceArray<Transform> _waypoints;
 
-    internal FootPatrolRoute(GameFootRoute route)
+    internal PatrolRoute(Component route, string routeName, Il2CppReferenceArray<Transform> waypoints)
     {
         S1Route = route;
+        RouteName = routeName;
+        _waypoints = waypoints;
     }
 
-    public string RouteName => S1Route.RouteName;
+    public string RouteName { get; }
 
-    public int WaypointCount => S1Route.Waypoints?.Length ?? 0;
+    public int WaypointCount => _waypoints?.Length ?? 0;
 
-    public Vector3 GetWaypointPosition(int index) => S1Route.Waypoints[index].position;
-}
-
-/// <summary>A vehicle patrol route: a name and waypoints.</summary>
-public sealed class VehiclePatrolRoute
-{
-    // Read by the mod through reflection under this exact name.
-    private readonly GameVehicleRoute S1Route;
-
-    internal VehiclePatrolRoute(GameVehicleRoute route)
-    {
-        S1Route = route;
-    }
-
-    public string RouteName => S1Route.RouteName;
-
-    public int WaypointCount => S1Route.Waypoints?.Length ?? 0;
-
-    public Vector3 GetWaypointPosition(int index) => S1Route.Waypoints[index].position;
+    public Vector3 GetWaypointPosition(int index) => _waypoints[index].position;
 }
 
 /// <summary>The player's standing with the police: the game's crime data, wrapped.</summary>
