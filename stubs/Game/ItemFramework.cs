@@ -23,6 +23,9 @@ namespace Il2CppScheduleOne.ItemFramework
         public ItemDefinition Definition;
         public int Quantity;
 
+        /// <summary>The slot holding this instance, if any (it empties the slot when the instance runs out).</summary>
+        internal ItemSlot Slot;
+
         public ItemInstance(ItemDefinition definition, int quantity)
         {
             Definition = definition;
@@ -68,9 +71,14 @@ namespace Il2CppScheduleOne.ItemFramework
             Balance = balance;
         }
 
-        public void ChangeBalance(float amount) => Balance += amount;
+        public void ChangeBalance(float amount) => SetBalance(Balance + amount);
 
-        public void SetBalance(float balance) => Balance = balance;
+        /// <summary>Sets the balance; cash taken down to $0 is gone, so its slot is left empty.</summary>
+        public void SetBalance(float balance)
+        {
+            Balance = balance;
+            if (balance <= 0f && Slot != null && Slot.ItemInstance == this) Slot.ClearStoredInstance();
+        }
     }
 
     /// <summary>The definition of cash.</summary>
@@ -92,9 +100,17 @@ namespace Il2CppScheduleOne.ItemFramework
 
         public void SetIsRemovalLocked(bool locked) => IsRemovalLocked = locked;
 
-        public void SetStoredItem(ItemInstance instance) => ItemInstance = instance;
+        public void SetStoredItem(ItemInstance instance)
+        {
+            ItemInstance = instance;
+            if (instance != null) instance.Slot = this;
+        }
 
-        public void ClearStoredInstance() => ItemInstance = null;
+        public void ClearStoredInstance()
+        {
+            if (ItemInstance != null && ItemInstance.Slot == this) ItemInstance.Slot = null;
+            ItemInstance = null;
+        }
 
         /// <summary>Adds (or, negative, removes) units; an emptied slot holds nothing.</summary>
         public void ChangeQuantity(int change, bool _internal = false)
@@ -108,7 +124,7 @@ namespace Il2CppScheduleOne.ItemFramework
         {
             if (ItemInstance == null) return;
             ItemInstance.Quantity = quantity;
-            if (quantity <= 0) ItemInstance = null;
+            if (quantity <= 0) ClearStoredInstance();
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's Il2CppScheduleOne.Law: the checkpoint manager, the law manager (police
-// calls, foot and vehicle patrols) and the scheduled law activity instances that start them.
+// calls, foot and vehicle patrols), the scheduled law activity instances that start and end them
+// (officers go back to their station at the end) and the curfew, which follows the game clock.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Map;
@@ -104,7 +105,7 @@ public class CheckpointManager : NetworkSingleton<CheckpointManager>
             {
                 if (officer.CheckpointBehaviour != null && officer.CheckpointBehaviour.Enabled)
                     officer.CheckpointBehaviour.Disable();
-                PoliceStation.GetClosestPoliceStation(officer.transform.position)?.ReturnOfficer(officer);
+                PoliceStation.ReturnFromDuty(officer);
             }
         }
         assigned.Clear();
@@ -119,23 +120,17 @@ public class Crime : Il2CppSystem.Object
 
 /// <summary>
 /// The police side of the law: reports of crimes and the start of patrols. Scheduled law activity
-/// (the instances below) starts when the clock reaches each instance's start time.
+/// (the entries of <see cref="Schedule"/>) starts when the clock reaches each entry's start time and
+/// ends at its end time.
 /// </summary>
 public class LawManager : Singleton<LawManager>
 {
-    public int PoliceCallCount;
-    public Crime LastReportedCrime;
-    public System.Collections.Generic.List<PatrolInstance> FootPatrols = new();
-    public System.Collections.Generic.List<VehiclePatrolInstance> VehiclePatrols = new();
-    public System.Collections.Generic.List<SentryInstance> Sentries = new();
-    public System.Collections.Generic.List<CheckpointInstance> Checkpoints = new();
+    public System.Collections.Generic.List<LawActivity> Schedule = new();
 
     /// <summary>Someone called the police on the player: the police start investigating them.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PoliceCalled(Player target, Crime crime)
     {
-        PoliceCallCount++;
-        LastReportedCrime = crime;
         var data = target != null ? target.CrimeData : null;
         if (data != null && data.CurrentPursuitLevel == PlayerCrimeData.EPursuitLevel.None)
             data.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.Investigating);
@@ -187,22 +182,32 @@ public class LawManager : Singleton<LawManager>
         return officer;
     }
 
-    /// <summary>Starts every scheduled activity whose start time is <paramref name="time"/> (hhmm).</summary>
+    /// <summary>Ends every scheduled activity whose end time is <paramref name="time"/> (hhmm), then starts those starting then.</summary>
     public void OnMinutePass(int time)
     {
-        foreach (var patrol in FootPatrols.ToArray()) if (patrol.StartTime == time) patrol.StartPatrol();
-        foreach (var patrol in VehiclePatrols.ToArray()) if (patrol.StartTime == time) patrol.StartPatrol();
-        foreach (var sentry in Sentries.ToArray()) if (sentry.StartTime == time) sentry.StartEntry();
-        foreach (var checkpoint in Checkpoints.ToArray()) if (checkpoint.StartTime == time) checkpoint.EnableCheckpoint();
+        foreach (var activity in Schedule.ToArray()) if (activity.EndTime == time) activity.End();
+        foreach (var activity in Schedule.ToArray()) if (activity.StartTime == time) activity.Begin();
     }
 }
 
+/// <summary>One entry of the law schedule: it starts at <see cref="StartTime"/> and ends at <see cref="EndTime"/> (hhmm).</summary>
+public abstract class LawActivity : Il2CppSystem.Object
+{
+    public int StartTime;
+    public int EndTime;
+
+    /// <summary>Starts the activity through its kind's own start member.</summary>
+    internal abstract void Begin();
+
+    /// <summary>Ends the activity: the officers it sent out go back to their station.</summary>
+    internal abstract void End();
+}
+
 /// <summary>A scheduled foot patrol.</summary>
-public class PatrolInstance : Il2CppSystem.Object
+public class PatrolInstance : LawActivity
 {
     public FootPatrolRoute Route;
     public int Members = 2;
-    public int StartTime;
     public PatrolGroup ActiveGroup;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -211,13 +216,27 @@ public class PatrolInstance : Il2CppSystem.Object
         if (Singleton<LawManager>.InstanceExists)
             ActiveGroup = Singleton<LawManager>.Instance.StartFootpatrol(Route, Members);
     }
+
+    internal override void Begin() => StartPatrol();
+
+    internal override void End()
+    {
+        if (ActiveGroup == null) return;
+        foreach (var member in ActiveGroup.Members.ToArray())
+        {
+            if (member is not PoliceOfficer officer || officer == null) continue;
+            if (officer.FootPatrolBehaviour != null) officer.FootPatrolBehaviour.Disable();
+            PoliceStation.ReturnFromDuty(officer);
+        }
+        ActiveGroup.Members.Clear();
+        ActiveGroup = null;
+    }
 }
 
 /// <summary>A scheduled vehicle patrol.</summary>
-public class VehiclePatrolInstance : Il2CppSystem.Object
+public class VehiclePatrolInstance : LawActivity
 {
     public VehiclePatrolRoute Route;
-    public int StartTime;
     public PoliceOfficer ActiveOfficer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -226,14 +245,23 @@ public class VehiclePatrolInstance : Il2CppSystem.Object
         if (Singleton<LawManager>.InstanceExists)
             ActiveOfficer = Singleton<LawManager>.Instance.StartVehiclePatrol(Route);
     }
+
+    internal override void Begin() => StartPatrol();
+
+    internal override void End()
+    {
+        if (ActiveOfficer == null) return;
+        if (ActiveOfficer.VehiclePatrolBehaviour != null) ActiveOfficer.VehiclePatrolBehaviour.Disable();
+        PoliceStation.ReturnFromDuty(ActiveOfficer);
+        ActiveOfficer = null;
+    }
 }
 
 /// <summary>A scheduled sentry post: officers from the closest station stand guard at its position.</summary>
-public class SentryInstance : Il2CppSystem.Object
+public class SentryInstance : LawActivity
 {
     public Vector3 Position;
     public int Members = 1;
-    public int StartTime;
     public System.Collections.Generic.List<PoliceOfficer> Officers = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -249,14 +277,26 @@ public class SentryInstance : Il2CppSystem.Object
             if (officer.SentryBehaviour != null) officer.SentryBehaviour.Enable();
         }
     }
+
+    internal override void Begin() => StartEntry();
+
+    internal override void End()
+    {
+        foreach (var officer in Officers)
+        {
+            if (officer == null) continue;
+            if (officer.SentryBehaviour != null) officer.SentryBehaviour.Disable();
+            PoliceStation.ReturnFromDuty(officer);
+        }
+        Officers.Clear();
+    }
 }
 
 /// <summary>A scheduled checkpoint shift.</summary>
-public class CheckpointInstance : Il2CppSystem.Object
+public class CheckpointInstance : LawActivity
 {
     public CheckpointManager.ECheckpointLocation Location;
     public int Members = 2;
-    public int StartTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnableCheckpoint()
@@ -264,10 +304,32 @@ public class CheckpointInstance : Il2CppSystem.Object
         if (NetworkSingleton<CheckpointManager>.InstanceExists)
             NetworkSingleton<CheckpointManager>.Instance.SetCheckpointEnabled(Location, true, Members);
     }
+
+    internal override void Begin() => EnableCheckpoint();
+
+    /// <summary>The shift is over: the checkpoint is switched off, which sends its officers back.</summary>
+    internal override void End()
+    {
+        if (NetworkSingleton<CheckpointManager>.InstanceExists)
+            NetworkSingleton<CheckpointManager>.Instance.SetCheckpointEnabled(Location, false, 0);
+    }
 }
 
-/// <summary>The night curfew: whether it is in force now.</summary>
+/// <summary>
+/// The night curfew, in force from <see cref="StartTime"/> until <see cref="EndTime"/> the next
+/// morning (hhmm) by the game clock.
+/// </summary>
 public class CurfewManager : NetworkSingleton<CurfewManager>
 {
-    public bool IsCurrentlyActive;
+    public int StartTime = 2100;
+    public int EndTime = 600;
+
+    public bool IsCurrentlyActive
+    {
+        get
+        {
+            var clock = GameTime.TimeManager.Instance;
+            return clock != null && (clock.CurrentTime >= StartTime || clock.CurrentTime < EndTime);
+        }
+    }
 }

@@ -21,6 +21,9 @@ public class PoliceStation : MonoBehaviour
     public int deployedVehicleCount;
     public Transform SpawnPoint;
 
+    /// <summary>Officers this station sent after a player, until that pursuit ends.</summary>
+    private readonly System.Collections.Generic.List<PoliceOfficer> _dispatched = new();
+
     public int AvailableVehicleCount => Vehicles.Count - deployedVehicleCount;
 
     private void Awake()
@@ -63,8 +66,27 @@ public class PoliceStation : MonoBehaviour
     }
 
     /// <summary>
+    /// An officer whose duty ended (a patrol, a post, a pursuit) leaves the car it was given, which
+    /// goes back to its station, and goes back on standby at the station closest to it.
+    /// </summary>
+    internal static void ReturnFromDuty(PoliceOfficer officer)
+    {
+        if (officer == null) return;
+        var car = officer.AssignedVehicle;
+        if (car != null)
+        {
+            officer.ExitVehicle();
+            officer._AssignedVehicle_k__BackingField = null;
+            foreach (var station in PoliceStations)
+                if (station != null && station.deployedVehicles.Contains(car)) station.ReturnVehicle(car);
+        }
+        GetClosestPoliceStation(officer.transform.position)?.ReturnOfficer(officer);
+    }
+
+    /// <summary>
     /// Sends <paramref name="requiredOfficers"/> officers from standby after the target player (in a
-    /// car when asked and one is free); they start pursuing the player.
+    /// car when asked and one is free); they start pursuing the player, until the pursuit ends (see
+    /// <see cref="RecallOfficers"/>).
     /// </summary>
     public void Dispatch(int requiredOfficers, Player target, bool useVehicle)
     {
@@ -73,6 +95,7 @@ public class PoliceStation : MonoBehaviour
         {
             var officer = PullOfficer();
             if (officer == null) return;
+            _dispatched.Add(officer);
             if (car != null)
             {
                 officer._AssignedVehicle_k__BackingField = car;
@@ -82,6 +105,23 @@ public class PoliceStation : MonoBehaviour
             if (pursuit == null) continue;
             pursuit.TargetPlayer = target;
             pursuit.Enable();
+        }
+    }
+
+    /// <summary>The pursuit of <paramref name="target"/> is over: the officers sent after them stop and come back.</summary>
+    internal void RecallOfficers(Player target)
+    {
+        foreach (var officer in _dispatched.ToArray())
+        {
+            var pursuit = officer != null ? officer.PursuitBehaviour : null;
+            if (pursuit != null && pursuit.TargetPlayer != target) continue;
+            _dispatched.Remove(officer);
+            if (pursuit != null)
+            {
+                pursuit.TargetPlayer = null;
+                pursuit.Disable();
+            }
+            ReturnFromDuty(officer);
         }
     }
 

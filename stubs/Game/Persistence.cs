@@ -2,8 +2,8 @@
 // sets up the world), the save manager, and the saved world storage records and their loader
 // (.Datas, .Loaders). A save folder holds Game.json (clock, money, owned properties, cartel),
 // WorldStorageEntities/<guid>.json (one per world storage entity with contents) and
-// Properties/<code>.json (each owned property's placed objects and employees) and Deliveries.json
-// (the deliveries in play).
+// Properties/<code>.json (each owned property's placed objects, placed storage with its contents,
+// and employees) and Deliveries.json (the deliveries in play).
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Il2CppScheduleOne.DevUtilities;
@@ -203,7 +203,11 @@ namespace Il2CppScheduleOne.Persistence.Datas
             foreach (var item in property.BuildableItems)
             {
                 if (item == null) continue;
-                data.Objects.Add(new BuildableItemData { GUID = item.GUID.ToString("D"), ItemID = item.ItemID, GridGUID = property.PropertyCode, LoadOrder = order++ });
+                data.Objects.Add(new BuildableItemData
+                {
+                    GUID = item.GUID.ToString("D"), ItemID = item.ItemID, GridGUID = property.PropertyCode, LoadOrder = order++,
+                    Contents = BuildableItemData.StorageOf(item)?.GetContents(),
+                });
             }
             foreach (var npc in property.Employees)
             {
@@ -228,6 +232,18 @@ namespace Il2CppScheduleOne.Persistence.Datas
         public string ItemID { get; set; } = string.Empty;
         public string GridGUID { get; set; } = string.Empty;
         public int LoadOrder { get; set; }
+
+        /// <summary>A placed storage's contents; null for other objects.</summary>
+        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+        public System.Collections.Generic.List<SlotItemData> Contents { get; set; }
+
+        /// <summary>The storage of a placed storage item (shelf, safe); null for other objects.</summary>
+        internal static Storage.StorageEntity StorageOf(EntityFramework.BuildableItem item) => item switch
+        {
+            ObjectScripts.PlaceableStorageEntity placeable => placeable.StorageEntity,
+            ObjectScripts.SurfaceStorageEntity surface => surface.StorageEntity,
+            _ => null,
+        };
     }
 
     /// <summary>One employee of a property; <see cref="DataType"/> names the employee kind.</summary>
@@ -366,6 +382,14 @@ namespace Il2CppScheduleOne.Persistence.Loaders
                     if (id == record.BedGUID && item is ObjectScripts.BedItem bed) employee.Bed = bed;
                     else if (record.StationGUIDs.Contains(id)) employee.Stations.Add(item);
                 }
+            }
+            // Placed storage, built here or already in the scene, holds what it held when saved.
+            foreach (var item in data.Objects)
+            {
+                if (item.Contents == null) continue;
+                var placed = property.BuildableItems.ToArray().FirstOrDefault(b => b != null && b.GUID.ToString("D") == item.GUID);
+                var storage = placed != null ? BuildableItemData.StorageOf(placed) : null;
+                if (storage != null) storage.LoadContents(item.Contents);
             }
         }
     }

@@ -76,10 +76,18 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>Seconds the police search before giving up.</summary>
         public float SearchTime = 60f;
 
+        /// <summary>
+        /// Sets how hard the police are after the player. At None the pursuit is over: the officers
+        /// sent after the player stop and go back to their station.
+        /// </summary>
         public void SetPursuitLevel(EPursuitLevel level)
         {
             CurrentPursuitLevel = level;
             TimeSinceSighted = 0f;
+            if (level != EPursuitLevel.None) return;
+            var player = GetComponent<Player>();
+            foreach (var station in Map.PoliceStation.PoliceStations.ToArray())
+                if (station != null) station.RecallOfficers(player);
         }
 
         public float GetSearchTime() => SearchTime;

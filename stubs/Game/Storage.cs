@@ -33,6 +33,30 @@ public class StorageEntity : MonoBehaviour
         while (ItemSlots.Count > count) ItemSlots.RemoveAt(ItemSlots.Count - 1);
     }
 
+    /// <summary>Save and load: the contents of the non-empty slots, by slot index.</summary>
+    internal System.Collections.Generic.List<Persistence.Datas.SlotItemData> GetContents()
+    {
+        var contents = new System.Collections.Generic.List<Persistence.Datas.SlotItemData>();
+        for (var i = 0; i < ItemSlots.Count; i++)
+        {
+            var instance = ItemSlots[i].ItemInstance;
+            if (instance != null) contents.Add(Persistence.Datas.SlotItemData.From(i, instance));
+        }
+        return contents;
+    }
+
+    /// <summary>Save and load: replaces the contents with the saved ones.</summary>
+    internal void LoadContents(System.Collections.Generic.IEnumerable<Persistence.Datas.SlotItemData> contents)
+    {
+        foreach (var slot in ItemSlots) slot.ClearStoredInstance();
+        foreach (var item in contents)
+        {
+            if (item == null || item.SlotIndex < 0 || item.SlotIndex >= ItemSlots.Count) continue;
+            ItemSlots[item.SlotIndex].SetStoredItem(item.ToInstance());
+        }
+        HasChanged = false;
+    }
+
     /// <summary>Puts the instance in the first empty slot; false when every slot is taken.</summary>
     public bool InsertItem(ItemInstance instance)
     {
@@ -77,25 +101,10 @@ public class WorldStorageEntity : StorageEntity
     /// <summary>Replaces the contents with the saved ones.</summary>
     public void Load(Persistence.Datas.WorldStorageEntityData data)
     {
-        if (data == null) return;
-        foreach (var slot in ItemSlots) slot.ClearStoredInstance();
-        foreach (var item in data.Contents)
-        {
-            if (item == null || item.SlotIndex < 0 || item.SlotIndex >= ItemSlots.Count) continue;
-            ItemSlots[item.SlotIndex].SetStoredItem(item.ToInstance());
-        }
-        HasChanged = false;
+        if (data != null) LoadContents(data.Contents);
     }
 
     /// <summary>The saveable contents of this entity.</summary>
-    public Persistence.Datas.WorldStorageEntityData GetSaveData()
-    {
-        var data = new Persistence.Datas.WorldStorageEntityData { GUID = GUID.ToString("D") };
-        for (var i = 0; i < ItemSlots.Count; i++)
-        {
-            var instance = ItemSlots[i].ItemInstance;
-            if (instance != null) data.Contents.Add(Persistence.Datas.SlotItemData.From(i, instance));
-        }
-        return data;
-    }
+    public Persistence.Datas.WorldStorageEntityData GetSaveData() =>
+        new() { GUID = GUID.ToString("D"), Contents = GetContents() };
 }

@@ -423,18 +423,18 @@ public static class WorldScene
         return box;
     }
 
-    /// <summary>Patrol routes and the day's law schedule (patrols, a sentry and checkpoint shifts).</summary>
+    /// <summary>Patrol routes and the day's law schedule (patrols, a sentry and a checkpoint shift, each with its hours).</summary>
     private static void BuildLaw(GameObject root)
     {
         var law = LawManager.Instance;
         var foot = Route<FootPatrolRoute>(root, "Downtown Beat", new Vector3(40f, 0f, 40f), new Vector3(80f, 0f, 40f), new Vector3(80f, 0f, 80f));
         var northFoot = Route<FootPatrolRoute>(root, "North Beat", new Vector3(-30f, 0f, 150f), new Vector3(-60f, 0f, 180f));
         var car = Route<VehiclePatrolRoute>(root, "Docks Loop", new Vector3(-60f, 0f, 40f), new Vector3(-120f, 0f, 60f), new Vector3(-100f, 0f, 0f));
-        law.FootPatrols.Add(new PatrolInstance { Route = foot, Members = 2, StartTime = 1900 });
-        law.FootPatrols.Add(new PatrolInstance { Route = northFoot, Members = 1, StartTime = 2000 });
-        law.VehiclePatrols.Add(new VehiclePatrolInstance { Route = car, StartTime = 2100 });
-        law.Sentries.Add(new SentryInstance { Position = new Vector3(30f, 0f, 30f), Members = 1, StartTime = 2200 });
-        law.Checkpoints.Add(new CheckpointInstance { Location = CheckpointManager.ECheckpointLocation.Docks, Members = 2, StartTime = 2300 });
+        law.Schedule.Add(new PatrolInstance { Route = foot, Members = 2, StartTime = 1900, EndTime = 2100 });
+        law.Schedule.Add(new PatrolInstance { Route = northFoot, Members = 1, StartTime = 2000, EndTime = 2200 });
+        law.Schedule.Add(new VehiclePatrolInstance { Route = car, StartTime = 2100, EndTime = 2300 });
+        law.Schedule.Add(new SentryInstance { Position = new Vector3(30f, 0f, 30f), Members = 1, StartTime = 2200, EndTime = 200 });
+        law.Schedule.Add(new CheckpointInstance { Location = CheckpointManager.ECheckpointLocation.Docks, Members = 2, StartTime = 2300, EndTime = 500 });
     }
 
     private static T Route<T>(GameObject parent, string name, params Vector3[] points) where T : MonoBehaviour, new()

@@ -320,17 +320,18 @@ public sealed class ChiefWorldTests : IDisposable
         Assert.True(Release1ProtectionGatePatch.Apply(_harmony));
         _law.PoliceCalled(Il2CppScheduleOne.PlayerScripts.Player.Local, new Il2CppScheduleOne.Law.Crime());
         _checkpoints.SetCheckpointEnabled(highway, true, 1);
-        foreach (var patrol in _law.FootPatrols.ToArray())
+        var patrols = _law.Schedule.OfType<Il2CppScheduleOne.Law.PatrolInstance>().ToArray();
+        foreach (var patrol in patrols)
             patrol.StartPatrol();
         var counters = Release1ProtectionGateState.Snapshot();
-        Assert.Equal((0, false), (_law.PoliceCallCount, Up(highway)));
+        Assert.False(Up(highway));
         Assert.Equal((1L, 1L), (counters.CallsDropped, counters.CheckpointsBlocked));
-        Assert.Equal(_law.FootPatrols.Count, counters.FootPatrolsSkipped + counters.FootPatrolsRun);
+        Assert.Equal(patrols.Length, counters.FootPatrolsSkipped + counters.FootPatrolsRun);
 
         Assert.True(chief.QaProtectionLapse().Ok);
         Assert.True(Up(highway));
         _law.PoliceCalled(Il2CppScheduleOne.PlayerScripts.Player.Local, new Il2CppScheduleOne.Law.Crime());
-        Assert.Equal(1, _law.PoliceCallCount);
+        Assert.Equal(1L, Release1ProtectionGateState.Snapshot().CallsDropped);
     }
 
     [Fact]
@@ -358,7 +359,6 @@ public sealed class ChiefWorldTests : IDisposable
         chief.QaSetLockdown(true);
         At(8, 940);
         composition.Update();
-        Il2CppScheduleOne.Law.CurfewManager.Instance.IsCurrentlyActive = true;
         At(8, 2100);
         composition.Update();
 

@@ -277,6 +277,15 @@ public sealed class LawHostTests : IDisposable
         Assert.Contains(second, l => l.Contains("OC-73 lockdown gate: checkpoints may stand down again."));
     }
 
+    [Fact]
+    public void ALaterCriticalRiseSendsOfficersAgainOnceTheFirstPursuitEnded()
+    {
+        string save = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
+        var output = RunHost(_root, $"load {save}", "wait 1", "oc_ch3 heat Critical", "wait 1", "arrest",
+            "oc_ch3 heat Noticed", "wait 1", "oc_ch3 heat Critical", "quit");
+        Assert.Equal(2, output.Count(l => l.Contains("Law response at 76561198000000001: Dispatched")));
+    }
+
     /// <summary>Runs examples/Host in <paramref name="root"/> with OwnerQaKeys on and returns what it printed, one line each.</summary>
     internal static List<string> RunHost(string root, params string[] script)
     {
