@@ -17,8 +17,6 @@ namespace Il2CppScheduleOne.PlayerScripts
         public static Player Local { get; set; }
         public static Il2CppSystem.Collections.Generic.List<Player> PlayerList { get; set; } = new();
 
-        public string PlayerName = "Player";
-
         /// <summary>The player's identity code (the save folder's parent folder is named after it).</summary>
         public string PlayerCode = string.Empty;
 
@@ -78,10 +76,18 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>Seconds the police search before giving up.</summary>
         public float SearchTime = 60f;
 
+        /// <summary>
+        /// Sets how hard the police are after the player. At None the pursuit is over: the officers
+        /// sent after the player stop and go back to their station.
+        /// </summary>
         public void SetPursuitLevel(EPursuitLevel level)
         {
             CurrentPursuitLevel = level;
             TimeSinceSighted = 0f;
+            if (level != EPursuitLevel.None) return;
+            var player = GetComponent<Player>();
+            foreach (var station in Map.PoliceStation.PoliceStations.ToArray())
+                if (station != null) station.RecallOfficers(player);
         }
 
         public float GetSearchTime() => SearchTime;
@@ -99,12 +105,12 @@ namespace Il2CppScheduleOne.PlayerScripts
         }
     }
 
-    /// <summary>The local player's view; a jolt is counted, a reset levels the view.</summary>
+    /// <summary>The local player's view; a jolt shakes it (nothing is drawn), a reset levels it.</summary>
     public class PlayerCamera : PlayerSingleton<PlayerCamera>
     {
-        public int JoltCount;
-
-        public void JoltCamera() => JoltCount++;
+        public void JoltCamera()
+        {
+        }
 
         public void ResetRotation() => transform.localRotation = Quaternion.identity;
     }

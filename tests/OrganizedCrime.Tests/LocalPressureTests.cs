@@ -268,4 +268,13 @@ public sealed class LawHostTests : IDisposable
         // The saved lockdown is back on the game, so the End key releases it.
         Assert.Contains(second, l => l.Contains("OC-73 lockdown gate: checkpoints may stand down again."));
     }
+
+    [Fact]
+    public void ALaterCriticalRiseSendsOfficersAgainOnceTheFirstPursuitEnded()
+    {
+        string save = Path.Combine(_root, "Saves", "76561198000000001", "SaveGame_1");
+        var output = HostStartTests.RunHost(_root, ownerQaKeys: true, $"load {save}", "wait 1", "oc_ch3 heat Critical", "wait 1", "arrest",
+            "oc_ch3 heat Noticed", "wait 1", "oc_ch3 heat Critical", "quit");
+        Assert.Equal(2, output.Count(l => l.Contains("Law response at 76561198000000001: Dispatched")));
+    }
 }
