@@ -107,6 +107,8 @@ public sealed class S1ApiRelease1NativePresentation : IRelease1NativePresentatio
         try
         {
             _contact.SendTextMessage(Release1PlayerCopy.Normalize(text));
+            // A plain message takes the replies off the thread, so the decision is no longer offered.
+            _decision = null;
             return Release1NativePresentationStatus.Succeeded;
         }
         catch

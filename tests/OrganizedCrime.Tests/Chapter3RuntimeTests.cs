@@ -182,6 +182,9 @@ public sealed class Chapter3RuntimeTests : IDisposable
 
         var nell = S1API.Entities.NPC.All.OfType<Release1FamilyContactNpc>().Single();
         Assert.Contains(nell.Messages, message => message.StartsWith("Got work if you want it"));
+        // A plain message takes the buttons off the thread; the next pass offers them again.
+        native.TrySendMessage(Chapter3NellCopy.ArthurWarningFollowupText);
+        projector.Reconcile();
         nell.Responses.Single(response => response.Text.StartsWith("Accept")).OnTriggered!();
 
         Assert.NotNull(State.JobBoard.ActiveJob);

@@ -118,6 +118,17 @@ public class ChiefTests : IDisposable
     }
 
     [Fact]
+    public void TheOpenDemandIsOfferedAgainAfterHisNextLine()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        Heat(LocalPressureTier.Noticed, LocalPressureTier.Watched);
+        At(chief, 7 * Day + 1);
+        Assert.StartsWith("people are starting to talk", _phone.Messages[^1]);
+        Assert.Equal("chief-demand-r1", _phone.Decision?.Id);
+    }
+
+    [Fact]
     public void ProtectionIsOfferedAfterThreeJobsBanksToFourteenDaysWarnsAndLapses()
     {
         var chief = Build();
@@ -159,7 +170,8 @@ public class ChiefTests : IDisposable
         public void OnPreLoad() { }
         public void OnSaveStart() { }
         public Release1NativePresentationStatus TryEnsureContact() => Release1NativePresentationStatus.Succeeded;
-        public Release1NativePresentationStatus TrySendMessage(string text) { Messages.Add(text); return Release1NativePresentationStatus.Succeeded; }
+        // As on the game's phone, a plain message leaves no replies under it.
+        public Release1NativePresentationStatus TrySendMessage(string text) { Messages.Add(text); Decision = null; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TryClearDecision() { Decision = null; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TrySetLabeledDecision(Release1LabeledDecision decision) { Decision = decision; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TryReadDecision(out Release1ObservedDecision? decision) { decision = null; return Release1NativePresentationStatus.Missing; }
