@@ -15,6 +15,7 @@ public class ChiefTests : IDisposable
     private readonly Dictionary<string, LocalPressureTier> _heat = new();
     private readonly List<string> _wiped = new();
     private readonly Phone _phone = new();
+    private readonly List<string> _log = new();
     private int _jobs;
 
     public ChiefTests() => _world.Folder = _save;
@@ -34,7 +35,7 @@ public class ChiefTests : IDisposable
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
             Release1PresentationMode.Native,
             _phone,
-            _ => { },
+            _log.Add,
             readCovePriorJobs: () => _jobs,
             checkpointWorld: _law,
             chapterDayForAbsoluteDay: day => day,
@@ -160,6 +161,17 @@ public class ChiefTests : IDisposable
         Assert.Null(chief.Record);
         chief.Update();
         Assert.Equal((Release1ChiefState.Declined, 1), (chief.Record!.State, chief.Record.DeclineRepliesSent));
+    }
+
+    [Fact]
+    public void ARefusedLedgerIsReportedOnceALoad()
+    {
+        Directory.CreateDirectory(Path.Combine(_save, "OrganizedCrime"));
+        File.WriteAllText(Path.Combine(_save, "OrganizedCrime", "chief-campbell.json"), "{ not json");
+        var chief = Build();
+        At(chief, 1);
+        Assert.Null(chief.Record);
+        Assert.Single(_log, line => line.Contains("could not be read"));
     }
 
     internal sealed class Phone : IRelease1NativePresentation

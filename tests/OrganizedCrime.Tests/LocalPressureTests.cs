@@ -55,6 +55,15 @@ public class LocalPressureTests : IDisposable
     }
 
     [Fact]
+    public void BeforeALoadTheLiveHostAnswersThatNoFolderIsLoaded()
+    {
+        using var host = new LocalPressureHostLifecycleAdapter(_warnings.Add);
+        Assert.Equal(LocalPressureReadStatus.Succeeded, host.TryReadLifecycle(out var life));
+        Assert.Equal((null, null), (life.SaveFolder, life.GameMinutes));
+        Assert.Empty(_warnings);
+    }
+
+    [Fact]
     public void HeatDecaysOnlyPastItsPauses()
     {
         var service = Load();

@@ -47,6 +47,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     private string? _saveFolder;
     private bool _dirty;
     private bool _held;
+    private bool _refused;
     private float? _timeSinceSighted;
     private float? _searchTime;
 
@@ -116,6 +117,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         _playerId = null;
         _saveFolder = null;
         _dirty = false;
+        _refused = false;
         // The phone is reset with the load, so lines and the decision are sent afresh for the next save.
         _outbox.Clear();
         _shownDecision = null;
@@ -137,7 +139,8 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     {
         if (!_currentHost() || !TryReadNow(out double now))
             return;
-        if (Record is null && !TryLoadRecord())
+        // A refused ledger is read once per load: he stays away until the next one.
+        if (Record is null && (_refused || !TryLoadRecord()))
             return;
         int today = Today(now);
         if (Record!.LockdownEngaged)
@@ -310,6 +313,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         if (store is null || !store.TryLoad(context.PlayerId, out var loaded, out string message))
         {
             _log("Chief Campbell's ledger could not be read; he stays away this session.");
+            _refused = true;
             return false;
         }
 

@@ -51,6 +51,13 @@ public sealed class LocalPressureHostLifecycleAdapter : ILocalPressureRuntimeHos
         try
         {
             string? folder = _loads == 0 ? null : Singleton<LoadManager>.Instance?.LoadedGameFolderPath;
+            // With no save loaded there is no clock to read: the answer is that no folder is loaded.
+            if (folder is null)
+            {
+                snapshot = new LocalPressureHostLifecycleSnapshot(null, _loads, _saves, null, false);
+                return LocalPressureReadStatus.Succeeded;
+            }
+
             var crime = S1API.Entities.Player.Local?.CrimeData;
             double minutes = S1API.GameTime.TimeManager.ElapsedDays * 1440d +
                 S1API.GameTime.TimeManager.GetMinutesFrom24HourTime(S1API.GameTime.TimeManager.CurrentTime);
