@@ -170,13 +170,20 @@ public sealed class S1ApiRelease1NativePresentation : IRelease1NativePresentatio
         return Release1NativePresentationStatus.Succeeded;
     }
 
-    public Release1NativePresentationStatus TryEndQuest(string questId) =>
-        _quests.Remove(questId) ? Release1NativePresentationStatus.Succeeded : Release1NativePresentationStatus.Missing;
+    public Release1NativePresentationStatus TryEndQuest(string questId)
+    {
+        if (!_quests.Remove(questId, out var shown)) return Release1NativePresentationStatus.Missing;
+        ((S1API.Quests.Quest)shown).End();
+        return Release1NativePresentationStatus.Succeeded;
+    }
 
     public Release1NativePresentationStatus TryApplyQuest(Release1DesiredQuest quest)
     {
         try
         {
+            // The game's quest cannot withdraw entries, so one whose rows shrink is ended and begun afresh.
+            if (_quests.TryGetValue(quest.Key, out var old) && old is Chapter3JobQuest job && job.EntryCount > quest.Entries.Count)
+                TryEndQuest(quest.Key);
             if (!_quests.TryGetValue(quest.Key, out var shown))
             {
                 shown = quest.Key switch

@@ -1,5 +1,5 @@
 // Stand-in for S1API's quest namespace (S1API.Quests): mod quests and their numbered entries.
-// A quest keeps its entries; an entry keeps its title, marker and state.
+// A quest keeps its entries until it is ended; an entry keeps its title, marker and state.
 using System.Collections.Generic;
 using S1API.Quests.Constants;
 using UnityEngine;
@@ -14,6 +14,12 @@ public abstract class Quest
     protected abstract string Title { get; }
 
     protected abstract string Description { get; }
+
+    /// <summary>True once the quest has been ended and left the quest log.</summary>
+    public bool IsEnded { get; private set; }
+
+    /// <summary>Ends the quest: it leaves the quest log with its entries.</summary>
+    public void End() => IsEnded = true;
 
     /// <summary>Adds an entry, inactive and without a marker, at the end of the quest.</summary>
     protected QuestEntry AddEntry(string title)

@@ -192,6 +192,19 @@ public sealed class Chapter3RuntimeTests : IDisposable
             && quest!.EntryStates.Contains(Release1DesiredEntryState.Active));
     }
 
+    [Fact]
+    public void TheFamilyWorkQuestIsEndedAndBegunAfreshWhenItsRowsShrink()
+    {
+        var native = new S1ApiRelease1NativePresentation(Release1QuestPersistencePolicy.SessionOnly, _log.Add);
+        Release1DesiredQuest Rows(int count) => new(Chapter3QuestCopy.QuestKey, "Family Work",
+            Enumerable.Range(1, count).Select(row => new Release1DesiredEntry($"Row {row}", Release1DesiredEntryState.Active)).ToArray());
+        Assert.Equal(Release1NativePresentationStatus.Succeeded, native.TryApplyQuest(Rows(3)));
+
+        Assert.Equal(Release1NativePresentationStatus.Succeeded, native.TryApplyQuest(Rows(1)));
+        native.TryReadQuest(Chapter3QuestCopy.QuestKey, out var quest);
+        Assert.Equal(Release1DesiredEntryState.Active, Assert.Single(quest!.EntryStates));
+    }
+
     private Chapter3ActiveJob AcceptShutdown(out Il2CppScheduleOne.ObjectScripts.Cauldron cauldron)
     {
         var motel = Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray().Single(p => p.PropertyCode == "motelroom");
