@@ -199,6 +199,7 @@ public sealed class LawWorldTests : IDisposable
 
     public void Dispose()
     {
+        Release1ProtectionGateState.Reset();
         PoliceCustodyPatch.Reset();
         _law.Dispose();
         Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance?.ExitToMenu();
@@ -231,6 +232,19 @@ public sealed class LawWorldTests : IDisposable
         Assert.True(Heat.QaSetTier(LocalPressureTier.Critical).Ok);
         Assert.Equal(NativeLawResponseResultState.Dispatched, _law.Controller.LastResult!.State);
         Assert.Equal(standby - 3, station.OfficerPool.Count);
+    }
+
+    [Fact]
+    public void NoLawResponseGoesOutWhileTheChiefCoversThePlayer()
+    {
+        var station = Il2CppScheduleOne.Map.PoliceStation.GetClosestPoliceStation(Il2CppScheduleOne.PlayerScripts.Player.Local.transform.position);
+        int standby = station.OfficerPool.Count;
+        new OrganizedCrime.Runtime.Composition.MelonEngineAdapters(new HarmonyLib.Harmony("oc.tests.cover"), _log.Add)
+            .ConfigureProtectionGate(() => true, () => true, () => 0);
+
+        Assert.True(Heat.QaSetTier(LocalPressureTier.Critical).Ok);
+        Assert.Null(_law.Controller.LastResult);
+        Assert.Equal(standby, station.OfficerPool.Count);
     }
 
     [Fact]

@@ -37,7 +37,7 @@ public sealed record NativeLawResponseRequest(
 
 /// <summary>
 /// Sends native police when a player's heat rises to Critical: one request per rise, at the sole
-/// supported player, through the law-response adapter.
+/// supported player, through the law-response adapter, unless the Chief covers that player.
 /// </summary>
 public sealed class NativeLawResponseController : ILocalPressureTierTransitionSink
 {
@@ -66,6 +66,13 @@ public sealed class NativeLawResponseController : ILocalPressureTierTransitionSi
         if (_host.TryReadSupportedPlayers(out var players) != LocalPressureReadStatus.Succeeded || players.Count != 1 ||
             players[0].PlayerId != notification.PlayerId || players[0].SourcePlayer is null)
             return;
+        // The Chief's cover holds the response back, as his gate drops the game's police calls.
+        if (Release1ProtectionGateState.ShouldDropPoliceCall(players[0].IsLocalPlayer))
+        {
+            _log($"Law response at {notification.PlayerId}: held back while Chief Campbell covers the player.");
+            return;
+        }
+
         _requests++;
         LastResult = _adapter.TryRequest(new NativeLawResponseRequest(
             notification.SessionEpoch,
