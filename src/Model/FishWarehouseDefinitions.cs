@@ -52,13 +52,13 @@ public sealed record FishWarehouseGarageOverlapBoxHit(string Path);
 public sealed record FishWarehouseGarageTargetComponent(string Path, FishWarehouseGarageTargetComponentKind Kind);
 
 /// <summary>
-/// Where the warehouse's employees wait when idle: three rows of four at the west end, away from
-/// the interior arrival point and the dock.
+/// Where the warehouse's employees wait when idle: four rows of five at the west end, away from
+/// the interior arrival point and the dock, one point for each employee of the top capacity tier.
 /// </summary>
 public static class FishWarehouseEmployeeInfrastructureDefinition
 {
     public static IReadOnlyList<FishWarehousePoint> IdlePoints { get; } =
-        (from z in new[] { -5.5f, -4.0f, -2.5f }
-         from x in new[] { -14.0f, -12.5f, -11.0f, -9.5f }
+        (from z in new[] { -5.5f, -4.0f, -2.5f, -1.0f }
+         from x in new[] { -14.0f, -12.5f, -11.0f, -9.5f, -8.0f }
          select new FishWarehousePoint(x, 0.0f, z)).ToArray();
 }

@@ -221,13 +221,21 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Runtime.TryAcquireForStory();
         var capacity = _chapter3.WarehouseCapacity;
         Assert.True(capacity.TryReadLive(out var live, out var idle));
-        Assert.Equal((12, 12), (live, idle));
+        Assert.Equal((12, 20), (live, idle));
         Assert.False(capacity.TryApplyCapacity(20));
         Assert.True(capacity.TryApplyCapacity(2));
 
         Assert.True(Runtime.TryPlaceEmployeeHome());
         Assert.True(Runtime.TryPlaceEmployeeHome());
         Assert.False(Runtime.TryPlaceEmployeeHome());
+
+        // The top tier, held by an active Chapter 3 as Chapter3Module hands it to the root, seats 20.
+        _oc.Chapter3 = _chapter3;
+        Assert.Equal(Chapter3RuntimeRejectReason.None, _chapter3.OnLoadComplete().RejectReason);
+        Assert.True(_chapter3.TryQaStartNow());
+        Assert.True(_chapter3.QaCapacitySet(3).Ok);
+        Assert.True(capacity.TryReadLive(out live, out _));
+        Assert.Equal(20, live);
     }
 
     [Fact]
