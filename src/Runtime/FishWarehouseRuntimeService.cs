@@ -6,8 +6,8 @@ namespace OrganizedCrime.Runtime;
 
 /// <summary>
 /// Decides when the Fish Warehouse property exists: once the world is ready, when the story buys
-/// it, when a loaded save says it is owned, or (with the owner QA developer lifecycle unlocked)
-/// on the toggle key. Every move goes through RuntimePropertyLifecycle's edge table.
+/// it, when a loaded save says it is owned or the game sells it to the player, or (with the owner
+/// QA developer lifecycle unlocked) on the toggle key. Every move goes through RuntimePropertyLifecycle's edge table.
 /// </summary>
 public sealed class FishWarehouseRuntimeService
 {
@@ -49,6 +49,15 @@ public sealed class FishWarehouseRuntimeService
         if (State == RuntimePropertyLifecycleState.Unavailable && ReadReady())
         {
             Move(RuntimePropertyLifecycleState.Ready);
+        }
+
+        // A warehouse the game itself sold the player is taken over as owned, as a load takes over
+        // one saved as owned, so the story never sells it again.
+        if (State == RuntimePropertyLifecycleState.Ready && !_spawnOwnedWhenReady
+            && RuntimePropertyDefinition.FishWarehouse.FindNative()?.IsOwned == true)
+        {
+            _log("Fish Warehouse is owned in the game; taking it over as owned.");
+            _spawnOwnedWhenReady = true;
         }
 
         if (State == RuntimePropertyLifecycleState.Ready && _spawnOwnedWhenReady)

@@ -171,6 +171,17 @@ public sealed class FishWarehouseWorldTests : IDisposable
     }
 
     [Fact]
+    public void AWarehouseTheGameSellsDuringPlayIsTakenOverAsOwned()
+    {
+        Assert.False(_chapter3.WarehouseAcquisition.IsOwned());
+        Native.SetOwned();
+        Frame();
+
+        Assert.True(_chapter3.WarehouseAcquisition.IsOwned());
+        Assert.True(Host.CanRestoreDeliveries);
+    }
+
+    [Fact]
     public void ALoadedOwnedSaveRebuildsTheWarehouseAndAPreloadReleasesIt()
     {
         Runtime.ApplyLoadedSaveState(new FishWarehouseSaveState(true));
