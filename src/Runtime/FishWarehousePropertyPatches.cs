@@ -154,6 +154,20 @@ internal static class FishWarehouseDeliveryRestorePatch
     }
 
     /// <summary>
+    /// The game saves only the deliveries in play, so the held ones are put in play while it writes
+    /// its save (from save start to save complete) and held again after it.
+    /// </summary>
+    public static void ShowHeldToSave(bool saving)
+    {
+        var deliveries = Il2CppScheduleOne.DevUtilities.NetworkSingleton<DeliveryManager>.Instance?.Deliveries;
+        foreach (var delivery in Held)
+        {
+            if (saving) deliveries?.Add(delivery);
+            else deliveries?.Remove(delivery);
+        }
+    }
+
+    /// <summary>
     /// Drops what is held from the last load. It runs before every load as well as at teardown,
     /// so the readiness check stays in place until the next Apply replaces it.
     /// </summary>

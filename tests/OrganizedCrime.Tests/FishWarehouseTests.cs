@@ -320,6 +320,23 @@ public sealed class FishWarehouseWorldTests : IDisposable
     }
 
     [Fact]
+    public void DeliveriesHeldForTheReplayAreKeptByASaveDuringTheHoldAndArriveAfterTheNextLoad()
+    {
+        SaveStaffedWarehouse();
+        Load();
+        var deliveries = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries;
+        _oc.Lifecycle.HandleSaveStart();
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance.Save();
+        _oc.Lifecycle.HandleSaveComplete();
+        Assert.Contains("\"d1\"", File.ReadAllText(Path.Combine(_save, "Deliveries.json")));
+        Assert.Empty(deliveries);
+
+        Load();
+        RunReplay();
+        Assert.Equal("d1", Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries.Single().DeliveryID);
+    }
+
+    [Fact]
     public void TheStaffReturnBannerCountsEmployeesInAndGoesAway()
     {
         SaveStaffedWarehouse();

@@ -91,6 +91,8 @@ internal interface IOcEngineAdapters {
     void ResetCustody();
     void ClearWarehouseManagementTarget();
     void ResetWarehouseDeliveryRestore();
+    /// <summary>True at save start puts held warehouse deliveries where the game's save sees them; false at save complete holds them again.</summary>
+    void ShowHeldWarehouseDeliveriesToSave(bool saving);
     void ResetWarehouseLoadCapture();
     void ResetWarehouseWriteGuard();
     /// <summary>

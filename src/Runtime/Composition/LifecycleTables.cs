@@ -58,7 +58,11 @@ internal sealed class LifecycleTables
                 new LifecycleStep("save-complete/production", () => root.Production?.OnSaveComplete()),
                 new LifecycleStep("save-complete/chief", () => root.Chief?.OnSaveComplete()),
                 new LifecycleStep("save-complete/hq", () => root.Hq?.OnSaveComplete()),
-                new LifecycleStep("save-complete/fish-warehouse", () => root.WarehousePersistence?.HandleSaveComplete())
+                new LifecycleStep("save-complete/fish-warehouse", () =>
+                {
+                    engine.ShowHeldWarehouseDeliveriesToSave(false);
+                    root.WarehousePersistence?.HandleSaveComplete();
+                })
             ],
             SaveStart =
             [
@@ -77,7 +81,8 @@ internal sealed class LifecycleTables
                 new LifecycleStep("save-start/checkpoints", () => root.Checkpoints?.OnSaveStart()),
                 new LifecycleStep("save-start/production", () => root.Production?.OnSaveStart()),
                 new LifecycleStep("save-start/chief", () => root.Chief?.OnSaveStart()),
-                new LifecycleStep("save-start/hq", () => root.Hq?.OnSaveStart())
+                new LifecycleStep("save-start/hq", () => root.Hq?.OnSaveStart()),
+                new LifecycleStep("save-start/fish-warehouse", () => engine.ShowHeldWarehouseDeliveriesToSave(true))
             ],
             PreLoad =
             [

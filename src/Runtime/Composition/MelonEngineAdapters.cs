@@ -432,6 +432,11 @@ internal sealed class MelonEngineAdapters : IOcEngineAdapters
         FishWarehouseDeliveryRestorePatch.Reset();
     }
 
+    public void ShowHeldWarehouseDeliveriesToSave(bool saving)
+    {
+        FishWarehouseDeliveryRestorePatch.ShowHeldToSave(saving);
+    }
+
     public void ResetWarehouseLoadCapture()
     {
         FishWarehousePropertyLoadCapturePatch.Reset();
