@@ -62,14 +62,16 @@ public sealed record Release1SmallCourtesyPackagingCandidate(
 
 /// <summary>
 /// One storage slot as read from a drop, closet or locker. An empty slot has quantity 0 and no
-/// product; cash reads as the product id "cash".
+/// product; cash reads as the product id "cash". MonetaryValue is the price of one unit of a
+/// product held in an HQ closet (0 otherwise), which the HQ raid fingerprint keys on.
 /// </summary>
 public sealed record Release1SmallCourtesySlotSnapshot(
     int SlotIndex,
     string? ProductId,
     string? PackagingId,
     int Quantity,
-    bool IsPackaged)
+    bool IsPackaged,
+    float MonetaryValue = 0f)
 {
     public void Validate()
     {

@@ -81,11 +81,15 @@ public sealed class SyndicateHqNativeStorageBoundary
         {
             var packaging = PackagingId(product);
             return new Release1SmallCourtesySlotSnapshot(
-                index, product.Definition?.ID ?? item.ID, packaging, slot.Quantity, packaging is not null);
+                index, product.Definition?.ID ?? item.ID, packaging, slot.Quantity, packaging is not null, MonetaryValue(product));
         }
 
         return new Release1SmallCourtesySlotSnapshot(index, item.ID, null, slot.Quantity, false);
     }
+
+    /// <summary>The price of one unit of the product, read alike for the hold-room snapshot and the raid slot read.</summary>
+    internal static float MonetaryValue(Il2CppScheduleOne.Product.ProductItemInstance product) =>
+        product.Definition?.TryCast<Il2CppScheduleOne.Product.ProductDefinition>()?.Price ?? 0f;
 
     internal static string? PackagingId(Il2CppScheduleOne.Product.ProductItemInstance product)
     {

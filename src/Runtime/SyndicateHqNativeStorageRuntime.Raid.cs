@@ -14,7 +14,8 @@ public sealed partial class SyndicateHqNativeStorageRuntime : IChapter3RaidHqSlo
     }
 
     /// <summary>
-    /// The raid ledger's slot form: "id|packaging|units per package|quality=...", with an empty
+    /// The raid ledger's HQ slot form: "id|packaging|units per package|value=..." (the unit price in
+    /// round-trip invariant form, as the raid world's HQ read plans the take), with an empty
     /// slot reading as success without a fingerprint and any other item as "non-product". An
     /// unresolvable packaging fails the read rather than guessing one unit.
     /// </summary>
@@ -60,7 +61,8 @@ public sealed partial class SyndicateHqNativeStorageRuntime : IChapter3RaidHqSlo
             return false;
         }
 
-        var fingerprint = $"{id}|{packagingId}|{units}|quality={product.Quality}";
+        var value = SyndicateHqNativeStorageBoundary.MonetaryValue(product).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+        var fingerprint = $"{id}|{packagingId}|{units}|value={value}";
         read = new Chapter3RaidSlotRead(quantity, fingerprint, fingerprint);
         return true;
     }

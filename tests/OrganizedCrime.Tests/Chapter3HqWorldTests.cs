@@ -121,6 +121,21 @@ public sealed class Chapter3HqWorldTests : IDisposable
     }
 
     [Fact]
+    public void AnHqRaidSeizesWithTheHqValueFingerprint()
+    {
+        ClosetA.InsertItem(new Il2CppScheduleOne.Product.ProductItemInstance(Il2CppScheduleOne.Registry.GetItem("meth"), 8,
+            Il2CppScheduleOne.ItemFramework.EQuality.Standard, (Il2CppScheduleOne.Product.Packaging.PackagingDefinition)Il2CppScheduleOne.Registry.GetItem("baggie")));
+        Assert.Contains("queued", Qa("raid", "now", "oc_syndicatehq", "force-away").Single());
+        _service.PollProductionDemand();
+        _service.PollProductionDemand();
+
+        var raid = _service.State.Raid!;
+        Assert.True(raid.Completed);
+        Assert.Equal("meth|baggie|1|value=70", Assert.Single(raid.Slots).Take.Fingerprint);
+        Assert.Equal((2L, 6), (raid.ActualUnits, ClosetA.ItemSlots[0].Quantity));
+    }
+
+    [Fact]
     public void StockMovedAfterThePlanMakesTheRaidAmbiguousAndNothingIsSeized()
     {
         Qa("raid", "now", "motelroom", "force-away");

@@ -180,7 +180,7 @@ public sealed class SyndicateHqTests : IDisposable
             Registry.GetItem("ogkush"), 3, EQuality.Standard, Registry.GetItem("brick") as Il2CppScheduleOne.Product.Packaging.PackagingDefinition));
 
         Assert.True(((OrganizedCrime.Runtime.Chapter3.IChapter3RaidHqSlotReader)_storage).TryReadRaidSlot(guid.ToString("D"), 0, out var read));
-        Assert.Equal((3, "ogkush|brick|20|quality=Standard"), (read!.Quantity, read.Fingerprint));
+        Assert.Equal((3, "ogkush|brick|20|value=38"), (read!.Quantity, read.Fingerprint));
         var slot = _storage.ReadHoldRoom().Closets[0].Slots[0];
         Assert.Equal(("ogkush", "brick", true), (slot.ProductId, slot.PackagingId, slot.IsPackaged));
         Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, _storage.TrySetClosetSlotLocked(guid.ToString("D"), 0, true));

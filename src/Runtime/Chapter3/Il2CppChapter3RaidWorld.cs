@@ -625,12 +625,10 @@ namespace OrganizedCrime.Runtime.Chapter3
                             if (!package.IsAlive() || package.Quantity < 1) throw new InvalidOperationException("HQ packaging unreadable.");
                             amount = package.Quantity;
                         }
-                        // The fingerprint is the one the HQ slot reader gives, so the seizure's
-                        // slot and container read-backs compare against the planned take.
-                        if (_hqStorage is not IChapter3RaidHqSlotReader reader
-                            || !reader.TryReadRaidSlot(closet.ClosetGuid, slot.SlotIndex, out var read)
-                            || read?.Fingerprint is not { } fingerprint)
-                            throw new InvalidOperationException("HQ slot unreadable.");
+                        // The HQ fingerprint keys on monetary value written in round-trip
+                        // invariant form, not on quality. HQ and property fingerprints therefore
+                        // never match each other.
+                        var fingerprint = $"{slot.ProductId}|{packageId}|{amount}|value={slot.MonetaryValue.ToString("R", System.Globalization.CultureInfo.InvariantCulture)}";
                         var eligible = Chapter3RaidEligibility.Capture(
                             new Chapter3RaidSlot(new Chapter3RaidSlotIdentity(guid, slot.SlotIndex), fingerprint, slot.ProductId, packageId, slot.Quantity, amount),
                             exclusions);
