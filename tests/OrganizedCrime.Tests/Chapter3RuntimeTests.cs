@@ -182,11 +182,27 @@ public sealed class Chapter3RuntimeTests : IDisposable
 
         var nell = S1API.Entities.NPC.All.OfType<Release1FamilyContactNpc>().Single();
         Assert.Contains(nell.Messages, message => message.StartsWith("Got work if you want it"));
+        // A plain message takes the buttons off the thread; the next pass offers them again.
+        native.TrySendMessage(Chapter3NellCopy.ArthurWarningFollowupText);
+        projector.Reconcile();
         nell.Responses.Single(response => response.Text.StartsWith("Accept")).OnTriggered!();
 
         Assert.NotNull(State.JobBoard.ActiveJob);
         Assert.True(native.TryReadQuest(Chapter3QuestCopy.QuestKey, out var quest) == Release1NativePresentationStatus.Succeeded
             && quest!.EntryStates.Contains(Release1DesiredEntryState.Active));
+    }
+
+    [Fact]
+    public void TheFamilyWorkQuestIsEndedAndBegunAfreshWhenItsRowsShrink()
+    {
+        var native = new S1ApiRelease1NativePresentation(Release1QuestPersistencePolicy.SessionOnly, _log.Add);
+        Release1DesiredQuest Rows(int count) => new(Chapter3QuestCopy.QuestKey, "Family Work",
+            Enumerable.Range(1, count).Select(row => new Release1DesiredEntry($"Row {row}", Release1DesiredEntryState.Active)).ToArray());
+        Assert.Equal(Release1NativePresentationStatus.Succeeded, native.TryApplyQuest(Rows(3)));
+
+        Assert.Equal(Release1NativePresentationStatus.Succeeded, native.TryApplyQuest(Rows(1)));
+        native.TryReadQuest(Chapter3QuestCopy.QuestKey, out var quest);
+        Assert.Equal(Release1DesiredEntryState.Active, Assert.Single(quest!.EntryStates));
     }
 
     private Chapter3ActiveJob AcceptShutdown(out Il2CppScheduleOne.ObjectScripts.Cauldron cauldron)

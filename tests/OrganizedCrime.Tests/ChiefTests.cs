@@ -15,6 +15,7 @@ public class ChiefTests : IDisposable
     private readonly Dictionary<string, LocalPressureTier> _heat = new();
     private readonly List<string> _wiped = new();
     private readonly Phone _phone = new();
+    private readonly List<string> _log = new();
     private int _jobs;
 
     public ChiefTests() => _world.Folder = _save;
@@ -34,7 +35,7 @@ public class ChiefTests : IDisposable
             new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
             Release1PresentationMode.Native,
             _phone,
-            _ => { },
+            _log.Add,
             readCovePriorJobs: () => _jobs,
             checkpointWorld: _law,
             chapterDayForAbsoluteDay: day => day,
@@ -118,6 +119,17 @@ public class ChiefTests : IDisposable
     }
 
     [Fact]
+    public void TheOpenDemandIsOfferedAgainAfterHisNextLine()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        Heat(LocalPressureTier.Noticed, LocalPressureTier.Watched);
+        At(chief, 7 * Day + 1);
+        Assert.StartsWith("people are starting to talk", _phone.Messages[^1]);
+        Assert.Equal("chief-demand-r1", _phone.Decision?.Id);
+    }
+
+    [Fact]
     public void ProtectionIsOfferedAfterThreeJobsBanksToFourteenDaysWarnsAndLapses()
     {
         var chief = Build();
@@ -151,6 +163,17 @@ public class ChiefTests : IDisposable
         Assert.Equal((Release1ChiefState.Declined, 1), (chief.Record!.State, chief.Record.DeclineRepliesSent));
     }
 
+    [Fact]
+    public void ARefusedLedgerIsReportedOnceALoad()
+    {
+        Directory.CreateDirectory(Path.Combine(_save, "OrganizedCrime"));
+        File.WriteAllText(Path.Combine(_save, "OrganizedCrime", "chief-campbell.json"), "{ not json");
+        var chief = Build();
+        At(chief, 1);
+        Assert.Null(chief.Record);
+        Assert.Single(_log, line => line.Contains("could not be read"));
+    }
+
     internal sealed class Phone : IRelease1NativePresentation
     {
         public readonly List<string> Messages = new();
@@ -159,7 +182,8 @@ public class ChiefTests : IDisposable
         public void OnPreLoad() { }
         public void OnSaveStart() { }
         public Release1NativePresentationStatus TryEnsureContact() => Release1NativePresentationStatus.Succeeded;
-        public Release1NativePresentationStatus TrySendMessage(string text) { Messages.Add(text); return Release1NativePresentationStatus.Succeeded; }
+        // As on the game's phone, a plain message leaves no replies under it.
+        public Release1NativePresentationStatus TrySendMessage(string text) { Messages.Add(text); Decision = null; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TryClearDecision() { Decision = null; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TrySetLabeledDecision(Release1LabeledDecision decision) { Decision = decision; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TryReadDecision(out Release1ObservedDecision? decision) { decision = null; return Release1NativePresentationStatus.Missing; }

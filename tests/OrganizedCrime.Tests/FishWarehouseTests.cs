@@ -171,6 +171,17 @@ public sealed class FishWarehouseWorldTests : IDisposable
     }
 
     [Fact]
+    public void AWarehouseTheGameSellsDuringPlayIsTakenOverAsOwned()
+    {
+        Assert.False(_chapter3.WarehouseAcquisition.IsOwned());
+        Native.SetOwned();
+        Frame();
+
+        Assert.True(_chapter3.WarehouseAcquisition.IsOwned());
+        Assert.True(Host.CanRestoreDeliveries);
+    }
+
+    [Fact]
     public void ALoadedOwnedSaveRebuildsTheWarehouseAndAPreloadReleasesIt()
     {
         Runtime.ApplyLoadedSaveState(new FishWarehouseSaveState(true));
@@ -221,13 +232,21 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Runtime.TryAcquireForStory();
         var capacity = _chapter3.WarehouseCapacity;
         Assert.True(capacity.TryReadLive(out var live, out var idle));
-        Assert.Equal((12, 12), (live, idle));
+        Assert.Equal((12, 20), (live, idle));
         Assert.False(capacity.TryApplyCapacity(20));
         Assert.True(capacity.TryApplyCapacity(2));
 
         Assert.True(Runtime.TryPlaceEmployeeHome());
         Assert.True(Runtime.TryPlaceEmployeeHome());
         Assert.False(Runtime.TryPlaceEmployeeHome());
+
+        // The top tier, held by an active Chapter 3 as Chapter3Module hands it to the root, seats 20.
+        _oc.Chapter3 = _chapter3;
+        Assert.Equal(Chapter3RuntimeRejectReason.None, _chapter3.OnLoadComplete().RejectReason);
+        Assert.True(_chapter3.TryQaStartNow());
+        Assert.True(_chapter3.QaCapacitySet(3).Ok);
+        Assert.True(capacity.TryReadLive(out live, out _));
+        Assert.Equal(20, live);
     }
 
     [Fact]
@@ -298,6 +317,23 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Assert.Same(Native.BuildableItems[0], ((Il2CppScheduleOne.Employees.Employee)Native.Employees[0]).Bed);
         Assert.Equal("d1", Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries.Single().DeliveryID);
         Assert.False(Replay.RequiresSnapshotProtection);
+    }
+
+    [Fact]
+    public void DeliveriesHeldForTheReplayAreKeptByASaveDuringTheHoldAndArriveAfterTheNextLoad()
+    {
+        SaveStaffedWarehouse();
+        Load();
+        var deliveries = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries;
+        _oc.Lifecycle.HandleSaveStart();
+        Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.SaveManager>.Instance.Save();
+        _oc.Lifecycle.HandleSaveComplete();
+        Assert.Contains("\"d1\"", File.ReadAllText(Path.Combine(_save, "Deliveries.json")));
+        Assert.Empty(deliveries);
+
+        Load();
+        RunReplay();
+        Assert.Equal("d1", Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Delivery.DeliveryManager>.Instance.Deliveries.Single().DeliveryID);
     }
 
     [Fact]
