@@ -132,6 +132,9 @@ public sealed class Release1PresentationProjector
             return;
         }
 
+        // A tap or a later message takes the buttons off the thread; an offer still waiting is presented again.
+        if (_presentedOffer is not null && _native!.TryReadDecision(out var offered) == Release1NativePresentationStatus.Succeeded && offered?.Id != _presentedOffer)
+            _presentedOffer = null;
         // While Chapter 3's plan holds the phone decision, Release 1 leaves the decision alone.
         if (_presentedOffer == decision.Id || _decisionOwnedElsewhere()) return;
         if (_native!.TryEnsureContact() != Release1NativePresentationStatus.Succeeded

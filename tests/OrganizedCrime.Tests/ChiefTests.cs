@@ -119,13 +119,20 @@ public class ChiefTests : IDisposable
     }
 
     [Fact]
-    public void TheOpenDemandIsOfferedAgainAfterHisNextLine()
+    public void TheOpenDemandIsOfferedAgainAfterHisNextLineAndAfterAnUnpaidTap()
     {
         var chief = Build();
         At(chief, 7 * Day);
         Heat(LocalPressureTier.Noticed, LocalPressureTier.Watched);
         At(chief, 7 * Day + 1);
         Assert.StartsWith("people are starting to talk", _phone.Messages[^1]);
+        Assert.Equal("chief-demand-r1", _phone.Decision?.Id);
+
+        // The tap takes the replies off the thread; with too little cash the demand stays open.
+        var tapped = _phone.Decision!;
+        _phone.Decision = null;
+        tapped.Options[0].OnChosen();
+        At(chief, 7 * Day + 2);
         Assert.Equal("chief-demand-r1", _phone.Decision?.Id);
     }
 
@@ -186,7 +193,11 @@ public class ChiefTests : IDisposable
         public Release1NativePresentationStatus TrySendMessage(string text) { Messages.Add(text); Decision = null; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TryClearDecision() { Decision = null; return Release1NativePresentationStatus.Succeeded; }
         public Release1NativePresentationStatus TrySetLabeledDecision(Release1LabeledDecision decision) { Decision = decision; return Release1NativePresentationStatus.Succeeded; }
-        public Release1NativePresentationStatus TryReadDecision(out Release1ObservedDecision? decision) { decision = null; return Release1NativePresentationStatus.Missing; }
+        public Release1NativePresentationStatus TryReadDecision(out Release1ObservedDecision? decision)
+        {
+            decision = Decision is null ? null : new Release1ObservedDecision(Decision.Id, Decision.Options.Select(option => option.Label).ToArray());
+            return Release1NativePresentationStatus.Succeeded;
+        }
         public Release1NativePresentationStatus TryReadQuest(string questId, out Release1ObservedQuest? quest) { quest = null; return Release1NativePresentationStatus.Missing; }
         public Release1NativePresentationStatus TryEndQuest(string questId) => Release1NativePresentationStatus.Missing;
         public Release1NativePresentationStatus TryApplyQuest(Release1DesiredQuest quest) => Release1NativePresentationStatus.Missing;

@@ -498,11 +498,11 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         if (_native is null || _native.TryEnsureContact() != Release1NativePresentationStatus.Succeeded)
             return;
         while (_outbox.Count > 0 && _native.TrySendMessage(Release1PlayerCopy.Normalize(_outbox.Peek())) == Release1NativePresentationStatus.Succeeded)
-        {
             _outbox.Dequeue();
-            // A plain line takes his replies off the thread, so the decision is offered again after it.
+        // A later line or a tap takes his replies off the thread: a decision still open (one he refused,
+        // say, unpaid for) is offered again.
+        if (_shownDecision is not null && _native.TryReadDecision(out var offered) == Release1NativePresentationStatus.Succeeded && offered is null)
             _shownDecision = null;
-        }
         Release1LabeledDecision? desired = DesiredDecision(today);
         if (desired?.Id == _shownDecision)
             return;
