@@ -203,7 +203,8 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
             var receipt = $"{mission.MissionKey}-{kind}-{mission.Attempt}";
             if (Execute(mission.MissionKey, kind.Value, receipt).Accepted)
             {
-                Ring(mission.MissionKey, receipt, $"offered ({kind})");
+                // A make-good offer starts the next attempt; its call goes under the offer's own receipt.
+                Ring(mission.MissionKey, Receipt(_story.State!.Missions[index]), $"offered ({kind})");
             }
         }
 

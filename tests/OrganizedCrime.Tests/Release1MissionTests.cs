@@ -381,5 +381,11 @@ public sealed class Release1MissionTests : IDisposable
         var mission = _story.State!.Missions[4];
         Assert.Equal((Release1MissionState.MakeGoodOffered, Release1MissionOutcome.RequiredFailure, 2), (mission.State, mission.Outcome, mission.Attempt));
         Assert.Equal(2, Singleton<CallManager>.Instance.QueuedCalls.Count);
+
+        // Answering the make-good ends its call, so the payphone banner goes.
+        Frame(KeyCode.Y);
+        Frame();
+        Assert.Equal(Release1MissionState.MakeGoodActive, _story.State!.Missions[4].State);
+        Assert.DoesNotContain(Release1PayphoneBanner.Text, GUI.Drawn);
     }
 }
