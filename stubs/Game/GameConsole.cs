@@ -113,7 +113,7 @@ public static class GameConsole
         var property = FindProperty(name);
         if (property != null)
             foreach (var item in property.BuildableItems)
-                if (item is PlaceableStorageEntity placed && placed.StorageEntity != null) return placed.StorageEntity;
+                if (Persistence.Datas.BuildableItemData.StorageOf(item) is { } placed && placed != null) return placed;
         return null;
     }
 
