@@ -116,6 +116,15 @@ public sealed record Release1ShortNoticeProgress(int Attempt, bool SpreadNoticed
     }
 }
 
+/// <summary>Whether the package of one Wrong Address attempt was staged in the wrong drop; it is staged once.</summary>
+public sealed record Release1WrongAddressProgress(int Attempt, bool Staged)
+{
+    public void Validate()
+    {
+        if (Attempt < 1) throw new ArgumentException($"Progress attempt {Attempt} was below 1.");
+    }
+}
+
 /// <summary>Whether the cash of one The Envelope attempt was seen spread over several slots.</summary>
 public sealed record Release1TheEnvelopeProgress(int Attempt, bool SpreadNoticed)
 {

@@ -77,6 +77,7 @@ public sealed record Release1StoryState(
     public IReadOnlyList<Release1ShortNoticeAssignment> ShortNoticeAssignments { get; init; } = [];
     public IReadOnlyList<Release1KeepTheLightsOffAssignment> KeepTheLightsOffAssignments { get; init; } = [];
     public IReadOnlyList<Release1TheEnvelopeAssignment> TheEnvelopeAssignments { get; init; } = [];
+    public IReadOnlyList<Release1WrongAddressProgress> WrongAddressProgress { get; init; } = [];
     public IReadOnlyList<Release1RoomWithNoNameProgress> RoomWithNoNameProgress { get; init; } = [];
     public IReadOnlyList<Release1ShortNoticeProgress> ShortNoticeProgress { get; init; } = [];
     public IReadOnlyList<Release1KeepTheLightsOffProgress> KeepTheLightsOffProgress { get; init; } = [];
@@ -124,6 +125,7 @@ public sealed record Release1StoryState(
         ValidateAttempts(ShortNoticeAssignments, "release1.short-notice", a => a.MissionKey, a => a.Attempt, a => a.Validate());
         ValidateAttempts(KeepTheLightsOffAssignments, "release1.keep-the-lights-off", a => a.MissionKey, a => a.Attempt, a => a.Validate());
         ValidateAttempts(TheEnvelopeAssignments, "release1.the-envelope", a => a.MissionKey, a => a.Attempt, a => a.Validate());
+        ValidateAttempts(WrongAddressProgress, null, _ => null, p => p.Attempt, p => p.Validate());
         ValidateAttempts(RoomWithNoNameProgress, null, _ => null, p => p.Attempt, p => p.Validate());
         ValidateAttempts(ShortNoticeProgress, null, _ => null, p => p.Attempt, p => p.Validate());
         ValidateAttempts(KeepTheLightsOffProgress, null, _ => null, p => p.Attempt, p => p.Validate());
@@ -168,6 +170,7 @@ public sealed record Release1StoryState(
         && ShortNoticeAssignments.SequenceEqual(other.ShortNoticeAssignments)
         && KeepTheLightsOffAssignments.SequenceEqual(other.KeepTheLightsOffAssignments)
         && TheEnvelopeAssignments.SequenceEqual(other.TheEnvelopeAssignments)
+        && WrongAddressProgress.SequenceEqual(other.WrongAddressProgress)
         && RoomWithNoNameProgress.SequenceEqual(other.RoomWithNoNameProgress)
         && ShortNoticeProgress.SequenceEqual(other.ShortNoticeProgress)
         && KeepTheLightsOffProgress.SequenceEqual(other.KeepTheLightsOffProgress)

@@ -129,7 +129,8 @@ public static class Release1StoryTransitions
                 moved = From(mission, Release1MissionState.Abandoned, Release1MissionState.MakeGoodOffered, ref refusal, nextAttempt: true);
                 break;
             case Release1TransitionKind.MakeGoodDeferred:
-                moved = From(mission, Release1MissionState.MakeGoodOffered, Release1MissionState.Abandoned, ref refusal);
+                // A put-off make-good keeps its offer and attempt; it is offered again on the next load.
+                moved = From(mission, Release1MissionState.MakeGoodOffered, Release1MissionState.MakeGoodOffered, ref refusal);
                 break;
             case Release1TransitionKind.MakeGoodAccepted:
                 moved = From(mission, Release1MissionState.MakeGoodOffered, Release1MissionState.MakeGoodActive, ref refusal);

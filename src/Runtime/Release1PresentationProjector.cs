@@ -40,6 +40,7 @@ public sealed class Release1PresentationProjector
     private readonly Func<Release1WorldPoint?> _anchor;
     private readonly Func<bool> _decisionOwnedElsewhere;
     private readonly Action<string> _log;
+    private readonly HashSet<(string MissionKey, int Attempt)> _putOff = new();
     private string? _presentedOffer;
     private string? _questKey;
     private string[]? _questRows;
@@ -100,6 +101,7 @@ public sealed class Release1PresentationProjector
     /// <summary>The scene's phone decision and quests go with it, so the next pass presents afresh.</summary>
     public void OnPreLoad()
     {
+        _putOff.Clear();
         _presentedOffer = null;
         _questKey = null;
         _questRows = null;
@@ -107,9 +109,16 @@ public sealed class Release1PresentationProjector
     }
 
     /// <summary>The first mission whose offer waits for an answer, if any.</summary>
-    public static Release1MissionRecord? FindOffer(Release1StoryState? state) =>
-        state?.Missions.Take(Copy.Count).FirstOrDefault(mission => mission.State is
-            Release1MissionState.Offered or Release1MissionState.MakeGoodOffered or Release1MissionState.RecoveryAvailable);
+    public Release1MissionRecord? FindOffer(Release1StoryState? state) =>
+        state?.Missions.Take(Copy.Count).FirstOrDefault(mission => (mission.State is
+            Release1MissionState.Offered or Release1MissionState.MakeGoodOffered or Release1MissionState.RecoveryAvailable)
+            && !_putOff.Contains((mission.MissionKey, mission.Attempt)));
+
+    /// <summary>
+    /// An offer the player put off waits unanswered until the next load offers it again; a
+    /// make-good keeps its state and attempt meanwhile, as a deferred offer waits in Deferred.
+    /// </summary>
+    public void PutOff(Release1MissionRecord offer) => _putOff.Add((offer.MissionKey, offer.Attempt));
 
     private Release1LabeledDecision Decision(Release1MissionRecord offer)
     {

@@ -107,7 +107,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         if (_disposed || command is null) return false;
         var state = _story.State;
-        var offer = Release1PresentationProjector.FindOffer(state);
+        var offer = Projector.FindOffer(state);
         if (offer is null || offer.MissionKey != command.MissionKey)
         {
             return false;
@@ -126,6 +126,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
                 if (offer.State == Release1MissionState.RecoveryAvailable) return false;
                 var deferred = Execute(offer.MissionKey, kind, $"{offer.MissionKey}-{kind}-{offer.Attempt}");
                 if (!deferred.Accepted) return false;
+                Projector.PutOff(offer);
                 EndOffer(offer);
                 return true;
             default:
@@ -148,7 +149,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
     {
         // A call that was waiting when the save was written rings again after the load; a
         // recovery never rang, so it does not either.
-        if (!_disposed && Release1PresentationProjector.FindOffer(_story.State) is { State: not Release1MissionState.RecoveryAvailable } offer)
+        if (!_disposed && Projector.FindOffer(_story.State) is { State: not Release1MissionState.RecoveryAvailable } offer)
         {
             Ring(offer.MissionKey, Receipt(offer), "rings again");
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OrganizedCrime.Model;
+using OrganizedCrime.Runtime.Release1.Missions;
 using OrganizedCrime.Runtime.Release1.World;
 
 namespace OrganizedCrime.Runtime;
@@ -10,7 +11,8 @@ namespace OrganizedCrime.Runtime;
 /// Wrong Address: a package of the family's went to the wrong dead drop. Once the mission is
 /// active the package is staged in the wrong drop and the player is told the route by phone; the
 /// mission is satisfied when exactly the package lies in the right drop, and the family takes it.
-/// The package is staged only while neither drop holds it, so a load never stages it twice.
+/// The package is staged once an attempt: the attempt's progress keeps that it was, so neither a
+/// package the player carries nor a load stages it again.
 /// </summary>
 public sealed class Release1WrongAddressMissionService : IDisposable
 {
@@ -107,19 +109,24 @@ public sealed class Release1WrongAddressMissionService : IDisposable
             return;
         }
 
-        if (wrongSlot >= 0) return;
-        var staged = _world.TryInsertPackagedProduct(assignment.WrongDropGuid, 0, assignment.ProductId, assignment.PackagingId, 1, out var message);
-        if (staged != Release1SmallCourtesyWorldMutationStatus.Applied)
+        if (state!.WrongAddressProgress.Any(progress => progress.Attempt == mission.Attempt && progress.Staged)) return;
+        if (wrongSlot < 0)
         {
-            _log($"Wrong Address could not stage the package: {staged}: {message}");
-            return;
+            var staged = _world.TryInsertPackagedProduct(assignment.WrongDropGuid, 0, assignment.ProductId, assignment.PackagingId, 1, out var message);
+            if (staged != Release1SmallCourtesyWorldMutationStatus.Applied)
+            {
+                _log($"Wrong Address could not stage the package: {staged}: {message}");
+                return;
+            }
+
+            _phone.TryCall(
+                $"{MissionKey}-route-{mission.Attempt}",
+                new Release1PhoneCallRequest("Unknown Number", [$"It went to {assignment.WrongDropName}.", $"It belongs at {assignment.RightDropName}. Move it."]),
+                out _);
+            Feedback?.Invoke($"The package is at {assignment.WrongDropName}; it belongs at {assignment.RightDropName}.");
         }
 
-        _phone.TryCall(
-            $"{MissionKey}-route-{mission.Attempt}",
-            new Release1PhoneCallRequest("Unknown Number", [$"It went to {assignment.WrongDropName}.", $"It belongs at {assignment.RightDropName}. Move it."]),
-            out _);
-        Feedback?.Invoke($"The package is at {assignment.WrongDropName}; it belongs at {assignment.RightDropName}.");
+        _story.TrySetProgress(Release1MissionDescriptors.WrongAddressProgress, new Release1WrongAddressProgress(mission.Attempt, true));
     }
 
     public void Dispose() => _disposed = true;

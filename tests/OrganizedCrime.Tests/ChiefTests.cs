@@ -106,9 +106,13 @@ public class ChiefTests : IDisposable
         At(chief, 7 * Day + 2);
         Assert.True(chief.ReadLockdownEngaged() && _world.Lockdown);
         Assert.Equal(7 * Day + 2, chief.Record.LockdownEngagedAtMinutes);
+        // A second rise while locked down keeps the first stamp, so the lockdown's age runs on.
+        Heat(LocalPressureTier.Watched, LocalPressureTier.Critical);
+        At(chief, 7 * Day + 3);
+        Assert.Equal(7 * Day + 2, chief.Record.LockdownEngagedAtMinutes);
 
         Heat(LocalPressureTier.Watched, LocalPressureTier.Noticed);
-        At(chief, 7 * Day + 3);
+        At(chief, 7 * Day + 4);
         Assert.False(chief.ReadLockdownEngaged() || _world.Lockdown);
         Assert.Equal(1, chief.Record.CooledLifts);
 
@@ -116,6 +120,24 @@ public class ChiefTests : IDisposable
         _world.Cash = 25000;
         chief.TryPayDemand(out _);
         Assert.Equal((1, false), (chief.Record.PaidLifts, _world.Lockdown));
+    }
+
+    [Fact]
+    public void ADeclinedDebtIsStillPaidFromThePhoneAndLiftsTheLockdown()
+    {
+        var chief = Build();
+        At(chief, 7 * Day);
+        var tapped = _phone.Decision!;
+        _phone.Decision = null;
+        tapped.Options[1].OnChosen();
+        Heat(LocalPressureTier.Watched, LocalPressureTier.Critical);
+        At(chief, 7 * Day + 1);
+        Assert.True(_world.Lockdown);
+        Assert.Equal(new[] { "Pay $25000" }, _phone.Decision!.Options.Select(o => o.Label));
+
+        _world.Cash = 25000;
+        _phone.Decision.Options[0].OnChosen();
+        Assert.Equal((Release1ChiefState.Settled, false), (chief.Record!.State, _world.Lockdown));
     }
 
     [Fact]

@@ -230,9 +230,17 @@ public sealed class Release1MissionTests : IDisposable
         Frame();
         Assert.Contains(Singleton<CallManager>.Instance.QueuedCalls, call => call.Stages.Any(stage => stage.Contains(route.RightDropName, StringComparison.Ordinal)));
 
-        // The player carries the package from the wrong drop to the right one.
+        // The player carries the package from the wrong drop to the right one; it is staged once
+        // an attempt, so neither the carry nor a load puts a second one in the wrong drop.
         var world = new S1ApiRelease1SmallCourtesyWorld(_host, _storage, null, _harmony);
         Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryChangeSlotQuantity(route.WrongDropGuid, 0, -1));
+        Frame();
+        _story.OnSaveStart();
+        _story.OnSaveComplete();
+        Load();
+        Frame();
+        world.TryReadDeadDropSlots(route.WrongDropGuid, out var wrong);
+        Assert.All(wrong, slot => Assert.Equal(0, slot.Quantity));
         Assert.Equal(Release1SmallCourtesyWorldMutationStatus.Applied, world.TryInsertPackagedProduct(route.RightDropGuid, 0, route.ProductId, route.PackagingId, 1, out _));
         Frame();
 
@@ -382,10 +390,21 @@ public sealed class Release1MissionTests : IDisposable
         Assert.Equal((Release1MissionState.MakeGoodOffered, Release1MissionOutcome.RequiredFailure, 2), (mission.State, mission.Outcome, mission.Attempt));
         Assert.Equal(2, Singleton<CallManager>.Instance.QueuedCalls.Count);
 
+        // "Not now" puts the make-good off at its attempt; the next load offers it again.
+        Frame(KeyCode.N);
+        Frame();
+        Assert.Equal((Release1MissionState.MakeGoodOffered, 2), (_story.State!.Missions[4].State, _story.State.Missions[4].Attempt));
+        Assert.DoesNotContain(Release1PayphoneBanner.Text, GUI.Drawn);
+        _story.OnSaveStart();
+        _story.OnSaveComplete();
+        Load();
+        Frame();
+        Assert.Contains(Release1PayphoneBanner.Text, GUI.Drawn);
+
         // Answering the make-good ends its call, so the payphone banner goes.
         Frame(KeyCode.Y);
         Frame();
-        Assert.Equal(Release1MissionState.MakeGoodActive, _story.State!.Missions[4].State);
+        Assert.Equal((Release1MissionState.MakeGoodActive, 2), (_story.State!.Missions[4].State, _story.State.Missions[4].Attempt));
         Assert.DoesNotContain(Release1PayphoneBanner.Text, GUI.Drawn);
     }
 }

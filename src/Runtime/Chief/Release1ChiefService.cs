@@ -401,7 +401,8 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
             return;
         }
 
-        Apply(record with { LockdownEngaged = true, LockdownEngagedAtMinutes = null, Revision = record.Revision + 1 }, Release1ChiefAction.None);
+        // A lockdown announced again while engaged keeps its first stamp, and with it its age.
+        Apply(record with { LockdownEngaged = true, Revision = record.Revision + 1 }, Release1ChiefAction.None);
         if (TryReadNow(out double now))
             Apply(Release1ChiefLedger.StampLockdownEngaged(Record!, now));
     }
@@ -514,17 +515,17 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     private Release1LabeledDecision? DesiredDecision(int today)
     {
         Release1ChiefRecord record = Record!;
-        if (record.State == Release1ChiefState.DemandOpen)
+        // A declined debt is still owed: it can be paid, but declined only while the demand is open.
+        if (Release1ChiefLedger.IsUnpaid(record))
         {
             int price = Release1ChiefDemandLadder.For(record.DemandRound);
-            return new Release1LabeledDecision(
-                $"chief-demand-r{record.DemandRound}",
-                $"Chief Campbell wants ${price}.",
-                new[]
-                {
-                    new Release1LabeledDecisionOption($"Pay ${price}", () => TryPayDemand(out _)),
-                    new Release1LabeledDecisionOption("Decline", () => TryDecline(out _)),
-                });
+            var pay = new Release1LabeledDecisionOption($"Pay ${price}", () => TryPayDemand(out _));
+            return record.State == Release1ChiefState.DemandOpen
+                ? new Release1LabeledDecision(
+                    $"chief-demand-r{record.DemandRound}",
+                    $"Chief Campbell wants ${price}.",
+                    new[] { pay, new Release1LabeledDecisionOption("Decline", () => TryDecline(out _)) })
+                : new Release1LabeledDecision($"chief-demand-r{record.DemandRound}-declined", $"Chief Campbell wants ${price}.", new[] { pay });
         }
 
         if (record.ProtectionOffered && !Release1ChiefLedger.IsUnpaid(record) &&

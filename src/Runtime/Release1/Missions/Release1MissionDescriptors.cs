@@ -221,6 +221,23 @@ namespace OrganizedCrime.Runtime.Release1.Missions
                         : "Room With No Name progress flags cannot regress within an attempt.",
                 (left, right) => left == right);
 
+        internal static readonly Release1MissionProgressDescriptor<Model.Release1WrongAddressProgress> WrongAddressProgress =
+            new(
+                "Wrong Address",
+                state => state.WrongAddressProgress,
+                (state, progress) => state with
+                {
+                    WrongAddressProgress = progress,
+                    Revision = state.Revision + 1
+                },
+                (state, next) => state.WrongAddressAssignments.Any(assignment => assignment.Attempt == next.Attempt),
+                next => next.Validate(),
+                progress => progress.Attempt,
+                (existing, next) => existing.Staged && !next.Staged
+                    ? "Wrong Address staging cannot be withdrawn within an attempt."
+                    : null,
+                (left, right) => left == right);
+
         internal static readonly Release1MissionProgressDescriptor<Model.Release1ShortNoticeProgress> ShortNoticeProgress =
             new(
                 "Short Notice",
