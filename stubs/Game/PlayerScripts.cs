@@ -1,5 +1,6 @@
-// Stand-in for the game's Il2CppScheduleOne.PlayerScripts (and .Health): the player, their crime
-// data, health, movement, camera and inventory.
+// Stand-in for the game's Il2CppScheduleOne.PlayerScripts (and .Health): the player (an arrest holds
+// him until the next morning), their crime data (a pursuit ends once the police lose the player),
+// health, movement, camera and inventory.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
@@ -40,12 +41,18 @@ namespace Il2CppScheduleOne.PlayerScripts
             if (Local == this) Local = null;
         }
 
-        /// <summary>The player is taken into custody: arrested, and the pursuit ends.</summary>
+        /// <summary>The player is taken into custody until the next morning: arrested, and the pursuit ends.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Arrest()
         {
             IsArrested = true;
             if (CrimeData != null) CrimeData.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.None);
+        }
+
+        /// <summary>Each game minute: custody ends at the clock's wake time, so the player is released.</summary>
+        internal void OnMinutePass(int time)
+        {
+            if (time == GameTime.TimeManager.WakeTime) IsArrested = false;
         }
 
         /// <summary>The player punches an NPC: the NPC receives the impact.</summary>
@@ -70,7 +77,7 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         public EPursuitLevel CurrentPursuitLevel;
 
-        /// <summary>Seconds since the police last saw the player.</summary>
+        /// <summary>Seconds since the police last saw the player; it grows each frame of a pursuit (nothing on the stand-in sights the player).</summary>
         public float TimeSinceSighted;
 
         /// <summary>Seconds the police search before giving up.</summary>
@@ -84,13 +91,33 @@ namespace Il2CppScheduleOne.PlayerScripts
         {
             CurrentPursuitLevel = level;
             TimeSinceSighted = 0f;
-            if (level != EPursuitLevel.None) return;
+            if (level == EPursuitLevel.None) RecallOfficers();
+        }
+
+        public float GetSearchTime() => SearchTime;
+
+        /// <summary>
+        /// Each frame of a pursuit the police go longer without seeing the player; once that passes the
+        /// search time they give up and the pursuit ends. Without a pursuit, officers still sent at the
+        /// player (a dispatch at a player nobody pursues, or one in custody) have none to join and go back.
+        /// </summary>
+        private void Update()
+        {
+            if (CurrentPursuitLevel == EPursuitLevel.None)
+            {
+                RecallOfficers();
+                return;
+            }
+            TimeSinceSighted += Time.deltaTime;
+            if (TimeSinceSighted > GetSearchTime()) SetPursuitLevel(EPursuitLevel.None);
+        }
+
+        private void RecallOfficers()
+        {
             var player = GetComponent<Player>();
             foreach (var station in Map.PoliceStation.PoliceStations.ToArray())
                 if (station != null) station.RecallOfficers(player);
         }
-
-        public float GetSearchTime() => SearchTime;
     }
 
     /// <summary>Moves the local player.</summary>

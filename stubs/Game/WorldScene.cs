@@ -234,6 +234,8 @@ public static class WorldScene
         var camera = Child(root, "Camera", new Vector3(0f, 0.6f, 0f));
         PlayerSingleton<PlayerCamera>.Instance = camera.AddComponent<PlayerCamera>();
         Player.Local = player;
+        var clock = TimeManager.Instance;
+        clock.onMinutePass += () => player.OnMinutePass(clock.CurrentTime);
     }
 
     private static void SpawnPlayer()

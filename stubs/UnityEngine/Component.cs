@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.Component, Behaviour and MonoBehaviour (CoreModule): parts attached to a
 // GameObject. Game classes derive from MonoBehaviour and are attached with GameObject.AddComponent<T>().
 // As in Unity, a MonoBehaviour's own parameterless Awake() runs the first time its game object is active
-// in the hierarchy, and OnDestroy() when it is destroyed after having woken.
+// in the hierarchy, Update() once each frame while it is enabled and active, and OnDestroy() when it is
+// destroyed after having woken.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
@@ -71,10 +72,13 @@ public class MonoBehaviour : Behaviour
     public void StopAllCoroutines() { }
 }
 
-/// <summary>Sends Unity's script messages (Awake, OnDestroy) to the methods of those names that scripts declare.</summary>
+/// <summary>Sends Unity's script messages (Awake, Update, OnDestroy) to the methods of those names that scripts declare.</summary>
 internal static class ScriptMessages
 {
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, string), System.Reflection.MethodInfo?> Methods = new();
+
+    /// <summary>Woken scripts that declare Update, in the order they woke.</summary>
+    private static readonly List<MonoBehaviour> Updating = new();
 
     /// <summary>Wakes every not-yet-woken script in the active part of the hierarchy under <paramref name="root"/>.</summary>
     internal static void AwakeActive(GameObject root)
@@ -84,7 +88,22 @@ internal static class ScriptMessages
             if (script.Awoken) continue;
             script.Awoken = true;
             Send(script, "Awake");
+            if (Methods.GetOrAdd((script.GetType(), "Update"), static key => Find(key.Item1, key.Item2)) is null) continue;
+            lock (Updating) Updating.Add(script);
         }
+    }
+
+    /// <summary>A frame: every woken script that declares Update, is enabled and is active in the hierarchy gets it; destroyed ones drop out.</summary>
+    internal static void UpdateAll()
+    {
+        MonoBehaviour[] scripts;
+        lock (Updating)
+        {
+            Updating.RemoveAll(script => script.IsDestroyed);
+            scripts = Updating.ToArray();
+        }
+        foreach (var script in scripts)
+            if (!script.IsDestroyed && script.enabled && script.gameObject.activeInHierarchy) Send(script, "Update");
     }
 
     /// <summary>Calls the script's parameterless instance method of that name; a throw is logged, as Unity does, not passed on.</summary>

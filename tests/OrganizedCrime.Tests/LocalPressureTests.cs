@@ -257,6 +257,56 @@ public sealed class LawWorldTests : IDisposable
         Assert.Equal(LocalPressureRules.PointsFor(LocalPressureReasonCode.Arrest), arrested.Heat);
     }
 
+    [Fact]
+    public void CustodyEndsTheNextMorningSoALaterArrestRaisesHeatAgain()
+    {
+        var bridge = new PoliceCustodyEvidenceBridge(new CustodyEntryGate(), Heat, _log.Add);
+        Assert.True(PoliceCustodyPatch.Apply(new HarmonyLib.Harmony("oc.tests.custody"), bridge, _log.Add));
+        var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
+        int points = LocalPressureRules.PointsFor(LocalPressureReasonCode.Arrest);
+        player.Arrest();
+        player.Arrest();
+        Assert.True(Heat.TryGetState("76561190000000001", out var sameCustody));
+        Assert.Equal(points, sameCustody.Heat);
+
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes(24 * 60);
+        Assert.False(player.IsArrested);
+        player.Arrest();
+        Assert.True(Heat.TryGetState("76561190000000001", out var newCustody));
+        Assert.Equal(2 * points, newCustody.Heat);
+    }
+
+    [Fact]
+    public void OfficersSentAtAPlayerNobodyPursuesGoBackAtTheNextFrame()
+    {
+        var station = Il2CppScheduleOne.Map.PoliceStation.GetClosestPoliceStation(Il2CppScheduleOne.PlayerScripts.Player.Local.transform.position);
+        int standby = station.OfficerPool.Count;
+        Assert.True(Heat.QaSetTier(LocalPressureTier.Critical).Ok);
+        Assert.Equal(standby - 3, station.OfficerPool.Count);
+
+        UnityEngine.Time.Advance(1f);
+        Assert.Equal(standby, station.OfficerPool.Count);
+    }
+
+    [Fact]
+    public void APursuitEndsOnceThePoliceGoLongerThanTheSearchTimeWithoutSightingThePlayer()
+    {
+        var player = Il2CppScheduleOne.PlayerScripts.Player.Local;
+        var station = Il2CppScheduleOne.Map.PoliceStation.GetClosestPoliceStation(player.transform.position);
+        int standby = station.OfficerPool.Count;
+        player.CrimeData.SetPursuitLevel(Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.Arresting);
+        station.Dispatch(2, player, true);
+
+        for (int second = 0; second < player.CrimeData.SearchTime; second++)
+            UnityEngine.Time.Advance(1f);
+        Assert.Equal((Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.Arresting, standby - 2),
+            (player.CrimeData.CurrentPursuitLevel, station.OfficerPool.Count));
+
+        UnityEngine.Time.Advance(1f);
+        Assert.Equal((Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.None, standby, 0),
+            (player.CrimeData.CurrentPursuitLevel, station.OfficerPool.Count, station.deployedVehicleCount));
+    }
+
     private sealed class OwnedPools(long owned) : OrganizedCrime.Runtime.Police.IOcOfficerPoolRecoveryWorld
     {
         public bool IsOwnedOfficer(long pointer) => pointer == owned;
