@@ -24,7 +24,10 @@ public sealed record SyndicateHqStorageDefinition(
 /// </summary>
 public static class SyndicateHqStorageContract
 {
-    public const int SlotsPerCloset = 8;
+    /// <summary>
+    /// Ten, so the family locker takes the largest cash advance (ten $1,000 stacks, one a slot).
+    /// </summary>
+    public const int SlotsPerCloset = 10;
 
     public static IReadOnlyList<SyndicateHqStorageDefinition> Definitions { get; } = new[]
     {

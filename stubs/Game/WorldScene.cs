@@ -423,7 +423,11 @@ public static class WorldScene
         return box;
     }
 
-    /// <summary>Patrol routes and the day's law schedule (patrols, a sentry and a checkpoint shift, each with its hours).</summary>
+    /// <summary>
+    /// Patrol routes and the day's law schedule (patrols, a sentry and checkpoint shifts, each with
+    /// its hours): the Docks checkpoint at night, and by day one officer at each of the Highway,
+    /// Raven Creek, Northtown and Fishbridge checkpoints, so those are manned at some hour too.
+    /// </summary>
     private static void BuildLaw(GameObject root)
     {
         var law = LawManager.Instance;
@@ -435,6 +439,12 @@ public static class WorldScene
         law.Schedule.Add(new VehiclePatrolInstance { Route = car, StartTime = 2100, EndTime = 2300 });
         law.Schedule.Add(new SentryInstance { Position = new Vector3(30f, 0f, 30f), Members = 1, StartTime = 2200, EndTime = 200 });
         law.Schedule.Add(new CheckpointInstance { Location = CheckpointManager.ECheckpointLocation.Docks, Members = 2, StartTime = 2300, EndTime = 500 });
+        foreach (var location in new[]
+                 {
+                     CheckpointManager.ECheckpointLocation.HighwayCheckpoint, CheckpointManager.ECheckpointLocation.RavenCreekCheckpoint,
+                     CheckpointManager.ECheckpointLocation.NorthtownCheckpoint, CheckpointManager.ECheckpointLocation.Fishbridge,
+                 })
+            law.Schedule.Add(new CheckpointInstance { Location = location, Members = 1, StartTime = 800, EndTime = 1800 });
     }
 
     private static T Route<T>(GameObject parent, string name, params Vector3[] points) where T : MonoBehaviour, new()

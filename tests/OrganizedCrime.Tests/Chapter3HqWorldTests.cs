@@ -189,12 +189,11 @@ public sealed class Chapter3HqWorldTests : IDisposable
     [Fact]
     public void ACashMovementPaysBackTheAdvanceAndTheRewardOnceTheStacksAreInTheFamilyLocker()
     {
-        // The day's offer pays above 17,000, an advance of ten stacks that J's eight slots cannot
-        // take, so the QA proposal is made on a clear board.
-        Assert.True(_service.TryDeclineOffer().Applied);
+        // The day's offer pays above 17,000: an advance of ten stacks, one a slot of J.
         Assert.StartsWith("cash QA queued", Qa("offer", "cash").Single());
         _service.PollEmergencyExpiry();
         var run = _service.State.JobBoard.OpenOffer!.CashMovement!;
+        Assert.Equal(10, run.Stacks);
         Assert.True(_service.TryAcceptOffer().Applied);
         var job = _service.State.JobBoard.ActiveJob!;
         var money = Il2CppScheduleOne.Money.MoneyManager.Instance;

@@ -338,15 +338,16 @@ public sealed class ChiefWorldTests : IDisposable
     public void WhileCoveredCallsAreDroppedPatrolsSkipByTheirCoinAndCheckpointsStayDown()
     {
         var highway = Il2CppScheduleOne.Law.CheckpointManager.ECheckpointLocation.HighwayCheckpoint;
-        _checkpoints.SetCheckpointEnabled(highway, true, 1);
         var law = new ChiefTests.Law();
         var chief = Compose(null, new Release1ChiefEpochReader((out Guid s, out long l) => { s = Guid.Empty; l = 1; return true; }),
             law, law, law, law, law).Service;
-        At(3, 900);
+        // The law schedule's 08:00 shifts man the four checkpoints the cover records.
+        At(3, 759);
+        Il2CppScheduleOne.GameTime.TimeManager.Instance.AddMinutes(1);
         chief.Update();
         Assert.Equal(Release1ChiefPaymentStatus.Paid, chief.TryBuyProtection(out _));
         Assert.Equal(70000f, Il2CppScheduleOne.Money.MoneyManager.Instance.cashBalance);
-        Assert.False(Up(highway));
+        Assert.Equal((0xF, false), (chief.Record!.CheckpointMaskBeforeCover, Up(highway)));
 
         // As Release1Module.BuildProtectionGates configures and applies them.
         Release1ProtectionGateState.IsCovered = chief.IsProtected;
