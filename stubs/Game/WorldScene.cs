@@ -50,8 +50,8 @@ public static class WorldScene
         groundBox.center = new Vector3(0f, -0.5f, 0f);
         groundBox.size = new Vector3(4000f, 1f, 4000f);
         BuildPlayer(Root("Player"), playerCode);
-        BuildPoliceStation(Root("Police Station"), "Police Station", new Vector3(60f, 0f, 20f), 4, 2);
-        BuildPoliceStation(Root("North Police Station"), "North Police Station", new Vector3(-20f, 0f, 160f), 3, 1);
+        BuildPoliceStation(Root("Police Station"), "Police Station", new Vector3(60f, 0f, 20f), 6, 2);
+        BuildPoliceStation(Root("North Police Station"), "North Police Station", new Vector3(-20f, 0f, 160f), 5, 1);
         BuildCheckpoints(Root("Checkpoints"));
         BuildLaw(Root("Law"));
         BuildProperties(Root("Properties"));
