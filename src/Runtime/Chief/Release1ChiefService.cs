@@ -519,13 +519,12 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         if (Release1ChiefLedger.IsUnpaid(record))
         {
             int price = Release1ChiefDemandLadder.For(record.DemandRound);
+            bool open = record.State == Release1ChiefState.DemandOpen;
             var pay = new Release1LabeledDecisionOption($"Pay ${price}", () => TryPayDemand(out _));
-            return record.State == Release1ChiefState.DemandOpen
-                ? new Release1LabeledDecision(
-                    $"chief-demand-r{record.DemandRound}",
-                    $"Chief Campbell wants ${price}.",
-                    new[] { pay, new Release1LabeledDecisionOption("Decline", () => TryDecline(out _)) })
-                : new Release1LabeledDecision($"chief-demand-r{record.DemandRound}-declined", $"Chief Campbell wants ${price}.", new[] { pay });
+            return new Release1LabeledDecision(
+                open ? $"chief-demand-r{record.DemandRound}" : $"chief-demand-r{record.DemandRound}-declined",
+                $"Chief Campbell wants ${price}.",
+                open ? new[] { pay, new Release1LabeledDecisionOption("Decline", () => TryDecline(out _)) } : new[] { pay });
         }
 
         if (record.ProtectionOffered && !Release1ChiefLedger.IsUnpaid(record) &&
