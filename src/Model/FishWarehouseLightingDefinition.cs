@@ -72,8 +72,8 @@ public sealed class FishWarehouseLightingDefinition
         if (lamp.Intensity <= 0f || lamp.Range <= 0f)
             return false;
 
-        // Only an upper limit is enforced here, and a lamp at exactly 5.5 is rejected.
-        if (lamp.HeightY >= MaxTuningHeight)
+        // Only an upper limit is enforced here, and a lamp at exactly 5.5 is accepted.
+        if (lamp.HeightY > MaxTuningHeight)
             return false;
 
         GetHalfExtents(lamp.Yaw, out var halfX, out var halfZ);
