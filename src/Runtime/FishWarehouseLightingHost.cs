@@ -53,6 +53,7 @@ public sealed class FishWarehouseLightingHost
 
         try
         {
+            _lamps.Clear();
             _root = new GameObject(LampRootName);
             _root.transform.SetParent(propertyRoot, false);
             _root.transform.localPosition = Vector3.zero;
