@@ -104,8 +104,12 @@ namespace OrganizedCrime.Runtime.Police
                 if (!dependencies.StartsWith("dependencies: ok;", StringComparison.Ordinal))
                     awakeFaults.Add(dependencies);
                 if (awakeFaults.Count > 0)
+                {
+                    RemoveSpawnedClone(officer, instance, top);
+                    instance = null;
                     return _templates.FaultTemplate(template, "awake validation: "
                         + string.Join("; ", awakeFaults) + "; " + preActivationApplyInputs, out detail);
+                }
                 string officerIdentity;
                 if (!TryAssignCloneId(officer, template.Officer, cloneId, out officerIdentity))
                 {
