@@ -31,7 +31,7 @@ internal sealed record Chapter3CashMovement(
     internal void Validate(int reward, bool offered)
     {
         // Rewards run 15000..20000 in steps of 500, and the advance must match the reward's tier.
-        if (reward < 15000 || reward > 20000 || reward % 500 != 0 ||
+        if (reward < Chapter3JobTuning.MinReward || reward > Chapter3JobTuning.MaxReward || reward % Chapter3JobTuning.RewardStep != 0 ||
             Advance != AdvanceForReward(reward))
             throw new ArgumentException("Cash movement terms were invalid.");
         if (Plan == null)

@@ -331,7 +331,7 @@ public sealed record Chapter3JobBoard
             // Exact equality on doubles. An accept time of 600 needs an expiry of exactly 1320,
             // and any drift from rounding is rejected.
             if (expiresMinutes !=
-               acceptedMinutes + (12d * 60d))
+               acceptedMinutes + Chapter3JobTuning.EmergencySupplyWindowMinutes)
                throw new ArgumentException(
                   "Chapter 3 job window was not twelve hours.",
                   nameof(ActiveJob));

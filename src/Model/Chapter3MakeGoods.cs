@@ -52,7 +52,7 @@ public static class Chapter3MakeGoods
 
         // Integer math truncates: a cut of 1,000 gives 1,250, a cut of 3 gives 3. Cuts above about
         // 17 million overflow int before the divide.
-        var due = cutAmount * 125 / 100;
+        var due = cutAmount * Chapter3MakeGoodTuning.MissedCutPercent / 100;
         return Open(ledger, new Chapter3MissedCutSource(weekIndex), due, chapterDay);
     }
 
@@ -127,7 +127,7 @@ public static class Chapter3MakeGoods
                 && entry.Stage == Chapter3MakeGoodStage.None
                 && entry.WarningDeliveredDay is { } warningDay
                 && entry.BeatingDeliveredDay is null
-                && chapterDay >= warningDay + 2)
+                && chapterDay >= warningDay + Chapter3MakeGoodTuning.WarningToBeatingDays)
             {
                 entry = entry with { Stage = Chapter3MakeGoodStage.BeatingDue };
                 entries[index] = entry;
@@ -300,7 +300,7 @@ public static class Chapter3MakeGoods
             source,
             amount,
             chapterDay,
-            chapterDay + 2,
+            chapterDay + Chapter3MakeGoodTuning.DueDays,
             Chapter3MakeGoodStatus.Open,
             Chapter3MakeGoodStage.None,
             null,

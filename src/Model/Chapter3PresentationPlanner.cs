@@ -251,10 +251,10 @@ public static class Chapter3PresentationPlanner
             actions.Add(new Chapter3DecisionOption("Decline", new Chapter3DeclineCommand()));
         }
         // The buy button is hidden while any make-good is opened or overdue, so debt is settled
-        // before the purchase. The 300000 matches the price in the offer text.
+        // before the purchase. The label shows the same price as the offer text.
         if (IsWarehouseButtonShown(state))
             actions.Add(new Chapter3DecisionOption(
-                Chapter3NellCopy.BuyWarehouseLabel(300000),
+                Chapter3NellCopy.BuyWarehouseLabel(Chapter3PaymentTuning.WarehousePrice),
                 new Chapter3BuyWarehouseCommand()));
         int? capacityTier = CapacityOfferTier(state);
         if (capacityTier.HasValue)

@@ -30,7 +30,7 @@ internal sealed record Chapter3Shutdown(
         // The reward must lie from 15000 to 20000 in steps of 500, so 15500 passes and 15250
         // fails.
         if (string.IsNullOrWhiteSpace(PropertyCode) || string.IsNullOrWhiteSpace(PropertyName) ||
-            reward < 15000 || reward > 20000 || reward % 500 != 0)
+            reward < Chapter3JobTuning.MinReward || reward > Chapter3JobTuning.MaxReward || reward % Chapter3JobTuning.RewardStep != 0)
         {
             throw new ArgumentException("Shutdown terms were invalid.");
         }

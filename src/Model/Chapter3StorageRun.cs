@@ -26,7 +26,7 @@ internal sealed record Chapter3StorageRun(Chapter3PackageRecovery Route,double H
   Route.Validate();
   // Reward must be 15,000 to 20,000 in steps of 500, and brick count and hold must match that
   // reward.
-  if(reward<15_000||reward>20_000||reward%500!=0||Route.BrickCount!=Chapter3JobTuning.BricksForReward(reward)||HoldMinutes!=HoldForReward(reward))throw new System.ArgumentException("Storage run terms were invalid.");
+  if(reward<Chapter3JobTuning.MinReward||reward>Chapter3JobTuning.MaxReward||reward%Chapter3JobTuning.RewardStep!=0||Route.BrickCount!=Chapter3JobTuning.BricksForReward(reward)||HoldMinutes!=HoldForReward(reward))throw new System.ArgumentException("Storage run terms were invalid.");
   foreach(var value in new double?[]{StowedAt,MissingSince,CreditBefore})if(value is not null&&(!double.IsFinite(value.Value)||value.Value<0))throw new System.ArgumentException("Storage run progress was invalid.");
   // Stowing needs custody and a closet together. Release needs stowing. Missing time cannot be
   // earlier than stowing or fall after release. The pending slot must store exactly the route's

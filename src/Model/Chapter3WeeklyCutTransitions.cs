@@ -26,9 +26,9 @@ public static class Chapter3WeeklyCutTransitions
         // 10.
         var due = new Chapter3WeeklyCut(
             weekIndex,
-            30000,
+            Chapter3WeeklyCutTuning.CutAmount,
             chapterDay,
-            chapterDay + 2,
+            chapterDay + Chapter3WeeklyCutTuning.GraceDays,
             Chapter3WeeklyCutStatus.Due);
 
         return new Chapter3WeeklyCutTransition(
