@@ -20,7 +20,7 @@ internal sealed record Chapter3StorageRun(Chapter3PackageRecovery Route,double H
  /// <summary>
  /// Two-brick rewards hold for 720 minutes; every other brick count holds for 1440.
  /// </summary>
- internal static double HoldForReward(int reward)=>Chapter3JobTuning.BricksForReward(reward)==2?720:1440;
+ internal static double HoldForReward(int reward)=>Chapter3JobTuning.BricksForReward(reward)==Chapter3JobTuning.SmallBrickCount?720:1440;
  internal void Validate(int reward,bool offered){
   System.ArgumentNullException.ThrowIfNull(Route,nameof(Route));
   Route.Validate();

@@ -18,5 +18,5 @@ public sealed record Chapter3SaveEnvelope(int SchemaVersion, Chapter3State State
     /// readers must null-check State before use.
     /// </summary>
     public static Chapter3SaveEnvelope CreateEmpty() =>
-        new(20, State: null!);
+        new(Chapter3SaveCodec.CurrentSchemaVersion, State: null!);
 }

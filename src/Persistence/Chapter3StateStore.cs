@@ -36,7 +36,7 @@ namespace OrganizedCrime.Persistence
         /// runs.
         /// </summary>
         public bool TryUpdate(Chapter3State state, out Chapter3StoreUpdateResult result)
-            => TryUpdate(new Chapter3SaveEnvelope(20, state), out result);
+            => TryUpdate(new Chapter3SaveEnvelope(Chapter3SaveCodec.CurrentSchemaVersion, state), out result);
 
         public bool TryUpdate(Chapter3SaveEnvelope incoming, out Chapter3StoreUpdateResult result)
         {
