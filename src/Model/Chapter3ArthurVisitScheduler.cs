@@ -1,3 +1,5 @@
+using OrganizedCrime.Core.Time;
+
 namespace OrganizedCrime.Model;
 
 /// <summary>
@@ -95,7 +97,7 @@ public static class Chapter3ArthurVisitScheduler
             throw new ArgumentOutOfRangeException(nameof(chapterDay));
         }
 
-        if (minuteOfDay is < 0 or >= 1440)
+        if (minuteOfDay is < 0 or >= GameClock.MinutesPerDay)
         {
             throw new ArgumentOutOfRangeException(nameof(minuteOfDay));
         }

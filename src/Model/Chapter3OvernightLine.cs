@@ -1,3 +1,5 @@
+using OrganizedCrime.Core.Time;
+
 namespace OrganizedCrime.Model;
 
 public static class Chapter3OvernightLine
@@ -23,8 +25,8 @@ public static class Chapter3OvernightLine
         // Raid line shows on the raid's start day and the day after; minutes divide by 1440 per
         // day, e.g. start minute 2900 gives day 2, shown on days 2 and 3.
         if (raid is { Completed: true, ActualUnits: > 0 }
-            && day >= Math.Floor(raid.StartMinutes / 1440d)
-            && day <= Math.Floor(raid.StartMinutes / 1440d) + 1d)
+            && day >= Math.Floor(raid.StartMinutes / GameClock.MinutesPerDay)
+            && day <= Math.Floor(raid.StartMinutes / GameClock.MinutesPerDay) + 1d)
             return $"Police have hit {raid.SiteName}. Nell has the details.";
         if (state.IsWarehouseOfferEligible()) return "Nell has something bigger in mind for you.";
         // Job and demand reminders fire when due today, tomorrow or already overdue.

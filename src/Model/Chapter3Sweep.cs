@@ -1,3 +1,5 @@
+using OrganizedCrime.Core.Time;
+
 namespace OrganizedCrime.Model;
 
 /// <summary>
@@ -8,10 +10,10 @@ public sealed record Chapter3Sweep(string Id,string TargetCode,double PlannedSta
   if(string.IsNullOrWhiteSpace(Id)||string.IsNullOrWhiteSpace(TargetCode)||!ValidMinutes(PlannedStartMinutes))throw new System.ArgumentException("Invalid sweep identity, target or planned start.");
   // Receipt and warning time come as a pair, and the planned start is at least 1440 minutes after
   // the warning.
-  if((WarningReceipt is null)==WarningMinutes.HasValue||(WarningReceipt is not null&&(string.IsNullOrWhiteSpace(WarningReceipt)||!Small))||(WarningMinutes is not null&&(!ValidMinutes(WarningMinutes.Value)||PlannedStartMinutes<WarningMinutes+1440)))throw new System.ArgumentException("Invalid sweep warning receipt or delay.");
+  if((WarningReceipt is null)==WarningMinutes.HasValue||(WarningReceipt is not null&&(string.IsNullOrWhiteSpace(WarningReceipt)||!Small))||(WarningMinutes is not null&&(!ValidMinutes(WarningMinutes.Value)||PlannedStartMinutes<WarningMinutes+GameClock.MinutesPerDay)))throw new System.ArgumentException("Invalid sweep warning receipt or delay.");
   // The active window lasts exactly 1440 minutes, starts no earlier than planned, and for a small
   // sweep starts at least a day after its warning.
-  if(ActiveStartMinutes.HasValue!=ActiveEndMinutes.HasValue||(ActiveStartMinutes is not null&&(!ValidMinutes(ActiveStartMinutes.Value)||ActiveEndMinutes!=ActiveStartMinutes+1440||ActiveStartMinutes<PlannedStartMinutes||(Small&&!(ActiveStartMinutes>=WarningMinutes+1440)))))throw new System.ArgumentException("Invalid sweep active interval.");
+  if(ActiveStartMinutes.HasValue!=ActiveEndMinutes.HasValue||(ActiveStartMinutes is not null&&(!ValidMinutes(ActiveStartMinutes.Value)||ActiveEndMinutes!=ActiveStartMinutes+GameClock.MinutesPerDay||ActiveStartMinutes<PlannedStartMinutes||(Small&&!(ActiveStartMinutes>=WarningMinutes+GameClock.MinutesPerDay)))))throw new System.ArgumentException("Invalid sweep active interval.");
  }
  internal static bool ValidMinutes(double value)=>double.IsFinite(value)&&value>=0;
 }

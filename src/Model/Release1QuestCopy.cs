@@ -1,3 +1,5 @@
+using OrganizedCrime.Core.Time;
+
 namespace OrganizedCrime.Model;
 
 /// <summary>
@@ -41,6 +43,6 @@ public static class Release1QuestCopy
     private static string GameTime(double totalMinutes)
     {
         var minutes = (long)Math.Floor(totalMinutes);
-        return $"day {minutes / 1440}, {minutes % 1440 / 60:00}:{minutes % 60:00}";
+        return $"day {minutes / GameClock.MinutesPerDay}, {minutes % GameClock.MinutesPerDay / 60:00}:{minutes % 60:00}";
     }
 }
