@@ -437,7 +437,7 @@ public static class Chapter3PresentationPlanner
                     : board.OpenOffer.JobType == Chapter3JobType.EmergencySupply
                         ? Chapter3NellCopy.EmergencySupplyOfferText(
                             board.OpenOffer.ProductName, Chapter3JobTuning.BricksForReward(board.OpenOffer.Reward))
-                        : Chapter3NellCopy.OfferText(board.OpenOffer.JobType, board.OpenOffer.Reward, 2);
+                        : Chapter3NellCopy.OfferText(board.OpenOffer.JobType, board.OpenOffer.Reward, Chapter3JobTuning.CompletionDeadlineDays);
         if (board.ActiveJob != null && scope == $"job-{board.ActiveJob.JobId}-accepted")
             return board.ActiveJob.Shutdown != null
                 ? "Good. Nobody works there until I call. Don't trash product, just stop the fucking operation."
