@@ -79,10 +79,10 @@ public sealed class FishWarehouseLightingDefinition
         GetHalfExtents(lamp.Yaw, out var halfX, out var halfZ);
         // Each bar edge, not its centre, must fall within ±11.6 by ±6.9 plus a small tolerance. A
         // yaw-0 bar at X 10.6 spans 9.6 to 11.6 and passes.
-        return lamp.X - halfX >= -11.6001005f
-            && lamp.X + halfX <= 11.6001005f
-            && lamp.Z - halfZ >= -6.9001f
-            && lamp.Z + halfZ <= 6.9001f;
+        return lamp.X - halfX >= -(FishWarehousePropertyBoundsDefinition.MaxX + BoundaryEpsilon)
+            && lamp.X + halfX <= FishWarehousePropertyBoundsDefinition.MaxX + BoundaryEpsilon
+            && lamp.Z - halfZ >= -(FishWarehousePropertyBoundsDefinition.MaxZ + BoundaryEpsilon)
+            && lamp.Z + halfZ <= FishWarehousePropertyBoundsDefinition.MaxZ + BoundaryEpsilon;
     }
 
     private static bool Overlaps(FishWarehouseLightingLamp left, FishWarehouseLightingLamp right)
