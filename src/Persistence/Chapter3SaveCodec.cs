@@ -743,18 +743,18 @@ public static class Chapter3SaveCodec
             return false;
         // GetProperty is safe here because RequireFields above made activeJob mandatory on the
         // board at every version.
-        var legacyJob = board.GetProperty("activeJob");
-        if (legacyJob.ValueKind == JsonValueKind.Object
-            && !ValidateNested(legacyJob, "delivery", DeliveryFields, out result))
+        var activeJob = board.GetProperty("activeJob");
+        if (activeJob.ValueKind == JsonValueKind.Object
+            && !ValidateNested(activeJob, "delivery", DeliveryFields, out result))
             return false;
-        if (legacyJob.ValueKind == JsonValueKind.Object
-            && !ValidateNested(legacyJob, "recovery", RecoveryFields, out result))
+        if (activeJob.ValueKind == JsonValueKind.Object
+            && !ValidateNested(activeJob, "recovery", RecoveryFields, out result))
             return false;
         if (version >= 17)
         {
             // Below 17, a storageRun key is already rejected by the field sets, so its inner shape
             // is only checked from 17 on.
-            if (!ValidateStorage(board.GetProperty("openOffer"), out result) || !ValidateStorage(legacyJob, out result)) return false;
+            if (!ValidateStorage(board.GetProperty("openOffer"), out result) || !ValidateStorage(activeJob, out result)) return false;
         }
         // lastCompletedJob is only required on boards from version 6 on, so below 6 this check
         // only runs if the field happens to be there. Before 18 it uses the V17 completion shape.
@@ -923,12 +923,12 @@ public static class Chapter3SaveCodec
     /// field in its set is both allowed and required.
     /// </summary>
     private static bool ValidateNested(
-        JsonElement boardElement,
+        JsonElement parent,
         string property,
         HashSet<string> fields,
         out Chapter3CodecResult result)
     {
-        if (!boardElement.TryGetProperty(property, out var element))
+        if (!parent.TryGetProperty(property, out var element))
         {
             result = Chapter3CodecResult.Success();
             return true;
