@@ -66,13 +66,13 @@ internal sealed record Chapter3CashMovement(
         try
         {
             room.Validate();
-            var l = room.Closets.SingleOrDefault(c => c.ClosetGuid == FamilyLockerGuid);
-            if (l == null) return false;
+            var closet = room.Closets.SingleOrDefault(c => c.ClosetGuid == FamilyLockerGuid);
+            if (closet == null) return false;
             // Slot indices must be exactly 0..SlotCount-1 with no gaps or duplicates; SlotCount 3
             // needs indices {0,1,2}.
-            if (!l.Slots.Select(s => s.SlotIndex).OrderBy(i => i).SequenceEqual(Enumerable.Range(0, l.SlotCount)))
+            if (!closet.Slots.Select(s => s.SlotIndex).OrderBy(i => i).SequenceEqual(Enumerable.Range(0, closet.SlotCount)))
                 return false;
-            locker = l;
+            locker = closet;
             return true;
         }
         catch (ArgumentException) { return false; }

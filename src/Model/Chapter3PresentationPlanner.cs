@@ -239,9 +239,9 @@ public static class Chapter3PresentationPlanner
     private static List<Chapter3DecisionOption> DecisionOptions(Chapter3State state, int chapterDay)
     {
         var actions = new List<Chapter3DecisionOption>();
-        var make = MostUrgentMakeGood(state);
-        if (make != null) actions.Add(new Chapter3DecisionOption(
-            Chapter3NellCopy.PayLabel(make.Amount), new Chapter3PayMakeGoodCommand(make.Id)));
+        var makeGood = MostUrgentMakeGood(state);
+        if (makeGood != null) actions.Add(new Chapter3DecisionOption(
+            Chapter3NellCopy.PayLabel(makeGood.Amount), new Chapter3PayMakeGoodCommand(makeGood.Id)));
         var cut = OldestDueCut(state);
         if (cut != null) actions.Add(new Chapter3DecisionOption(
             Chapter3NellCopy.PayLabel(cut.Amount), new Chapter3PayCutCommand(cut.WeekIndex)));
@@ -280,11 +280,11 @@ public static class Chapter3PresentationPlanner
         if (warehouse != null) return warehouse;
         int? capacityTier = CapacityOfferTier(state);
         if (capacityTier.HasValue) return $"capacity-{capacityTier.Value}-offer";
-        var make = MostUrgentMakeGood(state);
+        var makeGood = MostUrgentMakeGood(state);
         // Overdue make-goods outrank opened ones, so the prompt follows the same entry the pay
         // button targets.
-        if (make != null) return make.Status == Chapter3MakeGoodStatus.Overdue
-            ? $"mg-{make.Id}-overdue" : $"mg-{make.Id}-opened";
+        if (makeGood != null) return makeGood.Status == Chapter3MakeGoodStatus.Overdue
+            ? $"mg-{makeGood.Id}-overdue" : $"mg-{makeGood.Id}-opened";
         var cut = OldestDueCut(state);
         if (cut != null) return $"cut-{cut.WeekIndex}-due";
         if (state.JobBoard.ActiveJob is { } job)
@@ -522,7 +522,7 @@ public static class Chapter3PresentationPlanner
     /// </summary>
     private static string KeyFor(Chapter3JobBoard board, Chapter3DecisionOption option) => option.Command switch
     {
-        Chapter3PayMakeGoodCommand make => $"mg{make.MakeGoodId}",
+        Chapter3PayMakeGoodCommand makeGood => $"mg{makeGood.MakeGoodId}",
         Chapter3PayCutCommand cut => $"cut{cut.WeekIndex}",
         Chapter3AcceptCommand => $"offer{board.OpenOffer!.OfferId}a",
         Chapter3DeclineCommand => $"offer{board.OpenOffer!.OfferId}d",

@@ -37,21 +37,21 @@ internal sealed record Chapter3RaidJournal(string Id, string SiteCode, string Si
         var ids = new HashSet<Chapter3RaidSlotIdentity>(); string? last = null; long actual = 0; int pending = 0;
         foreach (var s in Slots)
         {
-            if (s?.Take is not { } k || k.Identity.StorageGuid == Guid.Empty || k.Identity.SlotIndex < 0 || !ids.Add(k.Identity) || string.IsNullOrWhiteSpace(k.Fingerprint)
-                || k.Packages < 1 || k.PreQuantity < k.Packages || k.Units < k.Packages || k.Units % k.Packages != 0
-                || (s.PreFingerprintTotal is { } total && total < k.PreQuantity) || !Enum.IsDefined(s.State))
+            if (s?.Take is not { } take || take.Identity.StorageGuid == Guid.Empty || take.Identity.SlotIndex < 0 || !ids.Add(take.Identity) || string.IsNullOrWhiteSpace(take.Fingerprint)
+                || take.Packages < 1 || take.PreQuantity < take.Packages || take.Units < take.Packages || take.Units % take.Packages != 0
+                || (s.PreFingerprintTotal is { } total && total < take.PreQuantity) || !Enum.IsDefined(s.State))
                 throw new ArgumentException("Invalid raid slot receipt.");
-            var t = $"{k.Identity.StorageGuid:D}/{k.Identity.SlotIndex:D10}";
+            var orderKey = $"{take.Identity.StorageGuid:D}/{take.Identity.SlotIndex:D10}";
             // Slots must be strictly ascending by GUID text then zero-padded slot index; padding
             // to ten digits makes ordinal order match numeric order, so slot 9 sorts before slot
             // 10.
-            if (last is not null && StringComparer.Ordinal.Compare(last, t) >= 0) throw new ArgumentException("Raid slots must retain frozen GUID/slot order.");
-            last = t;
+            if (last is not null && StringComparer.Ordinal.Compare(last, orderKey) >= 0) throw new ArgumentException("Raid slots must retain frozen GUID/slot order.");
+            last = orderKey;
             // Written as a subtraction from the remaining budget so the running total cannot
             // overflow; with TotalUnits 103 the budget is 25 and the plan may hold at most 25
             // units.
-            if (k.Units > Budget - actual) throw new ArgumentException("Raid plan exceeds its budget.");
-            actual += k.Units; if (s.State == Chapter3RaidRemovalState.Pending) pending++;
+            if (take.Units > Budget - actual) throw new ArgumentException("Raid plan exceeds its budget.");
+            actual += take.Units; if (s.State == Chapter3RaidRemovalState.Pending) pending++;
         }
         foreach (var group in Slots.GroupBy(s => (s.Take.Identity.StorageGuid, s.Take.Fingerprint)))
         {

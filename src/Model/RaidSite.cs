@@ -192,7 +192,7 @@ internal static class Chapter3RaidEligibility
 	/// <summary>
 	/// Single throws at type initialisation if the locker definition is missing or listed twice.
 	/// </summary>
-	private static readonly Guid Family = SyndicateHqStorageContract.Definitions
+	private static readonly Guid FamilyLockerGuid = SyndicateHqStorageContract.Definitions
 		.Single(definition => definition.Name == "HQ_PlayerLocker_J")
 		.Guid;
 
@@ -206,7 +206,7 @@ internal static class Chapter3RaidEligibility
 	/// </summary>
 	internal static bool Allows(Chapter3RaidSlot slot, Chapter3RaidExclusions exclusions)
 	{
-		return slot.Identity.StorageGuid != Family
+		return slot.Identity.StorageGuid != FamilyLockerGuid
 			&& slot.Identity.StorageGuid != Guid.Empty
 			&& slot.Identity.SlotIndex >= 0
 			&& slot.Quantity > 0

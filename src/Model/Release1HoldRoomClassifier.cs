@@ -22,7 +22,7 @@ public static class Release1HoldRoomClassifier
             return Release1HoldObservation.RoomNotReady;
         }
 
-        var exactMatchClosetCount = 0;
+        var exactMatchSlotCount = 0;
         var ambiguousClosetSeen = false;
         string? singleMatchingClosetGuid = null;
         // Sorting only fixes the visiting order; the stored guid is used only when the total is
@@ -34,7 +34,7 @@ public static class Release1HoldRoomClassifier
             {
                 // Matches are counted per slot, so two matching slots in one closet also make the
                 // room ambiguous.
-                exactMatchClosetCount += matches;
+                exactMatchSlotCount += matches;
                 singleMatchingClosetGuid ??= closet.ClosetGuid;
             }
 
@@ -47,12 +47,12 @@ public static class Release1HoldRoomClassifier
 
         // A stack with another quantity makes the room ambiguous even when it also holds exactly
         // one match.
-        if (ambiguousClosetSeen || exactMatchClosetCount > 1)
+        if (ambiguousClosetSeen || exactMatchSlotCount > 1)
         {
             return Release1HoldObservation.Ambiguous;
         }
 
-        if (exactMatchClosetCount == 0)
+        if (exactMatchSlotCount == 0)
         {
             return Release1HoldObservation.Missing;
         }
