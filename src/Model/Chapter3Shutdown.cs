@@ -52,7 +52,7 @@ internal sealed record Chapter3Shutdown(
             (BreachSince is null && BreachObservations != 0) ||
             BreachObservations < 0 || (QuietComplete && QuietSince is null) || (QuietComplete && BreachSince is not null) ||
             (CreditBefore is not null && !QuietComplete) || (CreditAmbiguous && CreditBefore is null) ||
-            (Paid && (CreditBefore is null || CreditAmbiguous != false)) ||
+            (Paid && (CreditBefore is null || CreditAmbiguous)) ||
             (offered && !(QuietSince is null && BreachSince is null && !QuietComplete && CreditBefore is null && !Paid)))
         {
             throw new ArgumentException("Shutdown progress was inconsistent.");

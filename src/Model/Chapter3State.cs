@@ -348,7 +348,7 @@ public sealed record Chapter3State
             throw new ArgumentException(
                 "Chapter 3 last processed elapsed day was invalid.",
                 nameof(LastProcessedElapsedDay));
-        // The null-forgiving operator is safe at this point because the check at line 300 has
+        // The null-forgiving operator is safe at this point because the Active check above has
         // already thrown if an Active state had no start day.
         if (Phase == Chapter3Phase.Active &&
             LastProcessedElapsedDay < StartElapsedDay!.Value)

@@ -43,9 +43,8 @@ public sealed class Chapter3SavePath
                 out var inner,
                 out var failure))
         {
-            // The failure is non-null whenever validation returns false; its reason is translated
-            // into this store's own enum.
-            result = Chapter3SavePathResult.Failure(Map(failure!.Reason), failure.Message);
+            // The failure's reason is translated into this store's own enum.
+            result = Chapter3SavePathResult.Failure(Map(failure.Reason), failure.Message);
             return false;
         }
 

@@ -65,7 +65,6 @@ public static class Release1StoryCodec
 
     public static bool TryDeserialize(string json, out Release1StoryEnvelope? envelope, out Release1StoryCodecResult result)
     {
-        envelope = null;
         result = Decode(json, out envelope);
         return result.Succeeded;
     }
