@@ -102,32 +102,32 @@ internal sealed class Chapter3PatrolService : IDisposable
 
         // Held officers are kept unconditionally, so they count toward the target and the per-duty
         // limits before any free officer is weighed.
-        var extras = reads.Where(s => s.Held).ToList();
+        var kept = reads.Where(s => s.Held).ToList();
         foreach (var entry in reads.Where(s => !s.Held))
         {
             int max = entry.Duty == OcPatrolDuty.Foot ? _profile.Foot : _profile.Vehicle;
             // Free officers beyond the patrol target or the duty's profile limit are released one
             // per action, which drains the surplus gradually.
-            if (extras.Count >= patrolTarget || extras.Count(s => s.Duty == entry.Duty) >= max)
+            if (kept.Count >= patrolTarget || kept.Count(s => s.Duty == entry.Duty) >= max)
             {
                 Release(entry.Slot.Handle); return;
             }
-            extras.Add(entry);
+            kept.Add(entry);
         }
 
         // Without a finite target nothing is requested or bound; releases above still run.
         if (input.Target is not OcOfficerPosition target || !target.IsFinite) return;
-        if (extras.Count < patrolTarget && _roster.OccupiedCount < _cap)
+        if (kept.Count < patrolTarget && _roster.OccupiedCount < _cap)
         {
             // Foot duty is filled up to its profile count before vehicle duty is requested.
-            var duty = extras.Count(s => s.Duty == OcPatrolDuty.Foot) < _profile.Foot ? OcPatrolDuty.Foot : OcPatrolDuty.Vehicle;
+            var duty = kept.Count(s => s.Duty == OcPatrolDuty.Foot) < _profile.Foot ? OcPatrolDuty.Foot : OcPatrolDuty.Vehicle;
             // Serial numbers make each owner key unique. The duty is embedded in the key because
             // ReadSlot later recovers the duty from it.
             ActionTaken(_roster.TryRequest($"{OwnerPrefix}{duty}:{_serial++}", target, out _).ToString() is var result
                 && result != nameof(OcOfficerRequestStatus.Accepted) ? result : null);
             return;
         }
-        foreach (var entry in extras)
+        foreach (var entry in kept)
         {
             if (entry.Held || entry.Slot.State != OcOfficerSlotState.Active) continue;
             // A binding is skipped only when both the clone and the target are unchanged, so a

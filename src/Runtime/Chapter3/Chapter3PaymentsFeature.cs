@@ -83,9 +83,9 @@ internal sealed class Chapter3PaymentsFeature
     // a positive one must pass the debit facade.
     internal Chapter3MoneyResult TryPayCutLocked(int weekIndex)
     {
-        // PresentationCommandReady supplies the manager handle that Pay needs. After this point
+        // PresentationCommandReady supplies the chapter day that Pay needs. After this point
         // the code reads State with no null check, so the guard has to stand in for one.
-        if (!_ctx.PresentationCommandReady(out var managerHandle))
+        if (!_ctx.PresentationCommandReady(out var chapterDay))
         {
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);
         }
@@ -103,7 +103,7 @@ internal sealed class Chapter3PaymentsFeature
         }
         if (cut.Amount <= 0)
         {
-            var settled = Chapter3WeeklyCutTransitions.Pay(_ctx.State.Cuts, weekIndex, managerHandle);
+            var settled = Chapter3WeeklyCutTransitions.Pay(_ctx.State.Cuts, weekIndex, chapterDay);
             _ctx.State = _ctx.State with { Cuts = settled.Cuts, Revision = _ctx.State.Revision + 1 };
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.Applied, 0);
         }
@@ -118,7 +118,7 @@ internal sealed class Chapter3PaymentsFeature
             _ctx.Log($"Chapter 3 week {weekIndex} cut short: the wallet cannot cover ${cut.Amount:N0}.");
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.Short, 0);
         }
-        var transition = Chapter3WeeklyCutTransitions.Pay(_ctx.State.Cuts, weekIndex, managerHandle);
+        var transition = Chapter3WeeklyCutTransitions.Pay(_ctx.State.Cuts, weekIndex, chapterDay);
         // Same-instance check as for make-goods. The debit has already gone through, so the caller
         // is told the amount that was charged even though the cuts stay unchanged.
         if (ReferenceEquals(transition.Cuts, _ctx.State.Cuts))
@@ -139,7 +139,7 @@ internal sealed class Chapter3PaymentsFeature
     // as it was, so a short wallet never consumes the extension.
     internal Chapter3MoneyResult TryBuyTimeLocked()
     {
-        if (!_ctx.PresentationCommandReady(out var managerHandle))
+        if (!_ctx.PresentationCommandReady(out var chapterDay))
         {
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);
         }
@@ -151,7 +151,7 @@ internal sealed class Chapter3PaymentsFeature
         // The board is priced and extended before any money moves. Only extension.Board is
         // committed, and only on the success paths. Every refusal below leaves State.JobBoard
         // untouched, so the single extension stays available.
-        var extension = Chapter3JobScheduler.TryExtendDeadline(_ctx.State.JobBoard, active.JobId, managerHandle);
+        var extension = Chapter3JobScheduler.TryExtendDeadline(_ctx.State.JobBoard, active.JobId, chapterDay);
         if (!extension.Extended)
         {
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);

@@ -1133,10 +1133,10 @@ public sealed class Chapter3QaFacade
             if (!_arthur.StartVisitLocked(parsed, chapterDay, out var fail))
                 return QaRefused("Chapter 3 QA arthur visit refused: " + fail);
             // The series facts, read off the state the host samples.
-            var startAttempt = _ctx.State.ArthurVisitPending == parsed
+            var missed = _ctx.State.ArthurVisitPending == parsed
                 ? _ctx.State.ArthurVisitMissedEvenings
                 : 0;
-            _arthur.SetVisitSeriesLocked(parsed, startAttempt, chapterDay);
+            _arthur.SetVisitSeriesLocked(parsed, missed, chapterDay);
             return QaOk("Chapter 3 QA arthur visit: forced the " + Chapter3FeatureContext.DescribeVisitKind(parsed) + " visit.");
         }
     }

@@ -178,12 +178,12 @@ internal sealed class Chapter3StorageFeature
     {
         // Fail does nothing once payout reconciliation has begun (Reconciling true), so a late
         // expiry cannot cancel a job that may already be credited.
-        if (!Ready() || _ctx.State.JobBoard.ActiveJob is not { StorageRun.Reconciling: false } job) return; if (job.StorageRun is not { } route) return;
+        if (!Ready() || _ctx.State.JobBoard.ActiveJob is not { StorageRun.Reconciling: false } job) return; if (job.StorageRun is not { } run) return;
         var transition = Chapter3JobScheduler.Complete(_ctx.State.JobBoard, job.JobId, false, chapterDay);
         _ctx.State = _ctx.State with { JobBoard = transition.Board, Revision = _ctx.State.Revision + 1L };
         // The ledger effects of the failed completion are applied before the staged route is
         // cleaned up.
-        _delivery.ApplyLedgerTickLocked(transition.Effects, chapterDay); _delivery.CleanupStorageLocked(job.JobId, route.Route);
+        _delivery.ApplyLedgerTickLocked(transition.Effects, chapterDay); _delivery.CleanupStorageLocked(job.JobId, run.Route);
         _delivery.DisposeDropSubscriptionsLocked(); _ctx.LoggedDeliveryHolds.ClearAll(); _ctx.Log($"Chapter 3 storage job {job.JobId} failed; reward-sized make-good opened.");
     }
     private static Release1ConsignmentFingerprint Fingerprint(Chapter3PackageRecovery route) => new(route.ProductId, route.PackagingId, route.BrickCount);

@@ -524,11 +524,11 @@ namespace OrganizedCrime.Runtime.Chapter3
                 {
                     throw new InvalidOperationException("Storage object unavailable.");
                 }
-                var runtime = _wrappers.Get(guid, storage.Pointer.ToInt64(),
+                var slots = _wrappers.Get(guid, storage.Pointer.ToInt64(),
                     () => S1API.Storages.StorageInstance.FromGameObject(storageObject)).Slots;
-                for (int s = 0; s < runtime.Length; s++)
+                for (int s = 0; s < slots.Length; s++)
                 {
-                    var occupant = runtime[s] ?? throw new InvalidOperationException("Slot unavailable.");
+                    var occupant = slots[s] ?? throw new InvalidOperationException("Slot unavailable.");
                     if (occupant.Quantity == 0) continue;
                     // Non-product items are skipped, so they never become raid slots.
                     if ((occupant.ItemInstance ?? throw new InvalidOperationException("Occupied slot unreadable.")) is not S1API.Products.ProductInstance product) continue;
@@ -557,17 +557,17 @@ namespace OrganizedCrime.Runtime.Chapter3
                             amount = packaging.Quantity;
                         }
                     }
-                    var packageId = product.Definition.ID;
-                    var fingerprint = $"{packageId}|{pkg}|{amount}|quality={product.Quality}";
+                    var productId = product.Definition.ID;
+                    var fingerprint = $"{productId}|{pkg}|{amount}|quality={product.Quality}";
                     var observed = new Chapter3RaidSlot(new Chapter3RaidSlotIdentity(guid, s),
                         fingerprint,
-                        packageId,
+                        productId,
                         pkg,
                         occupant.Quantity,
                         amount);
                     // Runs after the slot object is built, but an invalid slot still throws before
                     // it can be captured.
-                    if (amount < 1 || string.IsNullOrWhiteSpace(packageId))
+                    if (amount < 1 || string.IsNullOrWhiteSpace(productId))
                     {
                         throw new InvalidOperationException("Product packaging unreadable.");
                     }
@@ -681,12 +681,12 @@ namespace OrganizedCrime.Runtime.Chapter3
                 var current = player.CurrentProperty;
                 // A live CurrentProperty means the player's property is known. A non-null but dead
                 // reference makes presence Unknown instead of being treated as outside.
-                bool knownOutside = current.IsAlive();
-                if (!Finite(position) || (!knownOutside && current != null))
+                bool currentKnown = current.IsAlive();
+                if (!Finite(position) || (!currentKnown && current != null))
                 {
                     return Chapter3RaidPresence.Unknown;
                 }
-                if (knownOutside && current == property)
+                if (currentKnown && current == property)
                 {
                     return Chapter3RaidPresence.Inside;
                 }
