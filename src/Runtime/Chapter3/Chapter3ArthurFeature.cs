@@ -369,8 +369,6 @@ namespace OrganizedCrime.Runtime.Chapter3
                 _ctx.VisitProgress.Phase = Chapter3ArthurVisitEnginePhase.Beating; // the engine stops; the runtime owns the face
             }
 
-            int day = chapterDay;
-            // The day is captured by value so the record uses the day the beating began.
             _ctx.Beating = new Chapter3ArthurBeating(
                 world,
                 arthur,
@@ -380,7 +378,7 @@ namespace OrganizedCrime.Runtime.Chapter3
                 _ctx.ArthurPump.State,
                 _ctx.ArthurClock(),
                 _ctx.Log,
-                () => RecordBeatingLocked(kind, day),
+                () => RecordBeatingLocked(kind, chapterDay),
                 () => _ctx.Log("Chapter 3 Arthur beating: Nell's text is queued."),
                 ParkBeatingArthurLocked);
             _ctx.Log("Chapter 3 Arthur beating begins (" + (kind == Chapter3BeatingKind.Scheduled ? "scheduled" : "attack") + ").");

@@ -179,8 +179,8 @@ internal sealed class Chapter3CashFeature
         if (run.Paid) return true;
         if (_ctx.DeadDropWorld is not IWalletWorld wallet) return Hold(jobId, "wallet", "wallet world is unavailable");
         if (!TryWallet(out var before)) return Hold(jobId, "wallet-read", "wallet balance is unreadable");
-        int combined = run.Advance + reward; var expectedBefore = run.CreditBefore;
-        if (expectedBefore is { } known)
+        int combined = run.Advance + reward;
+        if (run.CreditBefore is { } known)
         {
             // A wallet already at the saved before-balance plus the combined amount means an
             // earlier credit landed, so it is confirmed without crediting again.

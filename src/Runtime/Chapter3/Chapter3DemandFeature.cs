@@ -132,8 +132,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             EvaluateDemandLocked(chapterDay.Value);
             var latest = LatestCutLocked();
             if (latest == null) return;
-            string ignored;
-            TryIssueDemandLocked(latest.WeekIndex, chapterDay.Value, latest, quiet: false, out ignored);
+            TryIssueDemandLocked(latest.WeekIndex, chapterDay.Value, latest, quiet: false, out _);
         }
 
         // The latest cut by week — the issuance anchor (spec §7.2, §10.4).

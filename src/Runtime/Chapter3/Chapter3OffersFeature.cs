@@ -422,7 +422,7 @@ internal sealed class Chapter3OffersFeature
         // LastTypeOffered and TypesSeen are built from the frozen type so the no-repeat rule sees
         // the storage offer. LastEmergencySupplyOfferId is restored from the board before the
         // tick.
-        var updated = board with
+        return board with
         {
             OpenOffer = frozen,
             LastTypeOffered = frozen.JobType,
@@ -431,7 +431,6 @@ internal sealed class Chapter3OffersFeature
                 : before.TypesSeen.Append(frozen.JobType).ToArray(),
             LastEmergencySupplyOfferId = before.LastEmergencySupplyOfferId
         };
-        return updated;
     }
 
     /// <summary>
@@ -475,7 +474,7 @@ internal sealed class Chapter3OffersFeature
         {
             return board;
         }
-        var updated = board with
+        return board with
         {
             OpenOffer = frozen,
             LastTypeOffered = frozen.JobType,
@@ -484,7 +483,6 @@ internal sealed class Chapter3OffersFeature
                 : before.TypesSeen.Append(frozen.JobType).ToArray(),
             LastEmergencySupplyOfferId = before.LastEmergencySupplyOfferId
         };
-        return updated;
     }
 
     /// <summary>
@@ -540,7 +538,7 @@ internal sealed class Chapter3OffersFeature
         {
             return board;
         }
-        var updated = board with
+        return board with
         {
             OpenOffer = frozen,
             LastTypeOffered = frozen.JobType,
@@ -549,6 +547,5 @@ internal sealed class Chapter3OffersFeature
                 : before.TypesSeen.Append(frozen.JobType).ToArray(),
             LastEmergencySupplyOfferId = before.LastEmergencySupplyOfferId
         };
-        return updated;
     }
 }

@@ -20,8 +20,7 @@ internal sealed class Chapter3RaidWrapperCache<T> where T : class
         }
         _wrappers.Remove(guid);
         // The stale entry is already removed, so a failed create leaves no entry for the guid.
-        var created = create() ?? throw new InvalidOperationException("API storage unavailable.");
-        var wrapper = created;
+        var wrapper = create() ?? throw new InvalidOperationException("API storage unavailable.");
         _wrappers.Add(guid, (pointer, wrapper));
         return wrapper;
     }

@@ -167,7 +167,7 @@ internal sealed class Chapter3StorageFeature
             // Persist the pre-credit receipt BEFORE the single balance write: a
             // host death after a successful credit then re-sees the exact
             // before+reward match above instead of crediting the reward twice.
-            Set(run with { CreditBefore = (double)cash });
+            Set(run with { CreditBefore = cash });
             var result = _ctx.CreditLocked(reward);
             return result == Chapter3WalletCredit.Credited || Unpaid($"credit-{result}", $"credit was {result.ToString().ToLowerInvariant()}; retrying without re-removing the bricks");
         }

@@ -735,9 +735,9 @@ namespace OrganizedCrime.Runtime.Chapter3
                             false,
                             false,
                             Vector3.Distance(position, new Vector3(
-                                (float)door.X,
-                                (float)door.Y,
-                                (float)door.Z)))
+                                door.X,
+                                door.Y,
+                                door.Z)))
                     },
                     _hq.IsInside,
                     !hasActiveEntryRole);
