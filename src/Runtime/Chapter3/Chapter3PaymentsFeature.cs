@@ -34,9 +34,9 @@ internal sealed class Chapter3PaymentsFeature
         }
         // 250000 is the per-payment ceiling, checked before the wallet is touched. An amount of
         // exactly 250000 is still allowed.
-        if (entry.Amount > 250000)
+        if (entry.Amount > Chapter3PaymentTuning.MaximumPayment)
         {
-            _ctx.Log($"Chapter 3 payment refused: make-good {id} asks ${entry.Amount:N0}, past the ${250000:N0} bound.");
+            _ctx.Log($"Chapter 3 payment refused: make-good {id} asks ${entry.Amount:N0}, past the ${Chapter3PaymentTuning.MaximumPayment:N0} bound.");
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);
         }
         // Zero and negative amounts both take the free path. A negative amount is never passed to
@@ -96,9 +96,9 @@ internal sealed class Chapter3PaymentsFeature
         {
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);
         }
-        if (cut.Amount > 250000)
+        if (cut.Amount > Chapter3PaymentTuning.MaximumPayment)
         {
-            _ctx.Log($"Chapter 3 payment refused: week {weekIndex} cut asks ${cut.Amount:N0}, past the ${250000:N0} bound.");
+            _ctx.Log($"Chapter 3 payment refused: week {weekIndex} cut asks ${cut.Amount:N0}, past the ${Chapter3PaymentTuning.MaximumPayment:N0} bound.");
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);
         }
         if (cut.Amount <= 0)
@@ -156,9 +156,9 @@ internal sealed class Chapter3PaymentsFeature
         {
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);
         }
-        if (extension.Cost > 250000)
+        if (extension.Cost > Chapter3PaymentTuning.MaximumPayment)
         {
-            _ctx.Log($"Chapter 3 payment refused: job {active.JobId} extension asks ${extension.Cost:N0}, past the ${250000:N0} bound.");
+            _ctx.Log($"Chapter 3 payment refused: job {active.JobId} extension asks ${extension.Cost:N0}, past the ${Chapter3PaymentTuning.MaximumPayment:N0} bound.");
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.NotPayable, 0);
         }
         // Logged effects are skipped on this path. Only the board and Revision are published.

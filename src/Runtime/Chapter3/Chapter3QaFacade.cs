@@ -601,7 +601,7 @@ public sealed class Chapter3QaFacade
             var tier = _ctx.State.WarehouseCapacityTier;
             // Tier 3 is the top; tiers outside 1 to 3 are not valid, per the message in
             // QaCapacitySet.
-            if (tier >= 3)
+            if (tier >= Chapter3WarehouseCapacityTiers.MaxTier)
                 return QaRefused("Chapter 3 QA capacity refused: already at the top tier.");
             var threshold = Chapter3WarehouseCapacityTiers.UnlockThresholdForTier(tier + 1);
             _ctx.State = _ctx.State with

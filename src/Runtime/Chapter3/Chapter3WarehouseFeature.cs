@@ -5,8 +5,6 @@ namespace OrganizedCrime.Runtime.Chapter3;
 
 internal sealed class Chapter3WarehouseFeature
 {
-    private const int WarehousePrice = 300000;
-
     private readonly Chapter3FeatureContext _ctx;
 
     public Chapter3WarehouseFeature(Chapter3FeatureContext ctx) =>
@@ -71,8 +69,8 @@ internal sealed class Chapter3WarehouseFeature
         // The same price is passed twice; Short means the wallet could not cover it and
         // Unavailable means no debit took place, and neither path changes ownership.
         Chapter3WalletDebit debit = _ctx.DebitLocked(
-            WarehousePrice,
-            WarehousePrice);
+            Chapter3PaymentTuning.WarehousePrice,
+            Chapter3PaymentTuning.WarehousePrice);
         if (debit == Chapter3WalletDebit.Unavailable)
         {
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.Unavailable, 0);
@@ -86,12 +84,12 @@ internal sealed class Chapter3WarehouseFeature
                 Revision = _ctx.State.Revision + 1,
             };
             _ctx.Log(
-                $"Chapter 3 warehouse purchase short: the wallet cannot cover ${WarehousePrice:N0}.");
+                $"Chapter 3 warehouse purchase short: the wallet cannot cover ${Chapter3PaymentTuning.WarehousePrice:N0}.");
             return new Chapter3MoneyResult(Chapter3MoneyOutcome.Short, 0);
         }
 
         _ctx.Log(
-            $"Chapter 3 warehouse purchased day {currentDay} for ${WarehousePrice:N0}; the build runs behind the next sleep or load.");
+            $"Chapter 3 warehouse purchased day {currentDay} for ${Chapter3PaymentTuning.WarehousePrice:N0}; the build runs behind the next sleep or load.");
         // The load window is disarmed so that only a sleep settles a purchase made in this
         // session; a load-armed poll would otherwise build it at once.
         _ctx.LoadBuildArmed = false;
@@ -102,7 +100,7 @@ internal sealed class Chapter3WarehouseFeature
         };
         // Only this path reports the full price as charged, and FailPendingWarehouseBuildLocked
         // refunds that same amount.
-        return new Chapter3MoneyResult(Chapter3MoneyOutcome.Applied, WarehousePrice);
+        return new Chapter3MoneyResult(Chapter3MoneyOutcome.Applied, Chapter3PaymentTuning.WarehousePrice);
     }
 
     // The warehouse capacity upgrade tier, gated on ownership and an attached warehouse.
@@ -221,7 +219,7 @@ internal sealed class Chapter3WarehouseFeature
         {
             // This default matches the capacity the live warehouse is assumed to have without a
             // chapter tier.
-            return 12;
+            return Chapter3WarehouseCapacityTiers.Tier1Capacity;
         }
 
         return Chapter3WarehouseCapacityTiers.CapacityForTier(_ctx.State.WarehouseCapacityTier);
@@ -390,19 +388,19 @@ internal sealed class Chapter3WarehouseFeature
     private void FailPendingWarehouseBuildLocked(Chapter3WarehouseOffer offer, string reason)
     {
         Chapter3WalletCredit credit = _ctx.CreditLocked(
-            WarehousePrice,
-            WarehousePrice);
+            Chapter3PaymentTuning.WarehousePrice,
+            Chapter3PaymentTuning.WarehousePrice);
         // The offer is reopened even when the refund fails, so the player can buy again after a
         // lost refund; the warning is the only record of that.
         if (credit != Chapter3WalletCredit.Credited)
         {
             OrganizedCrimeLog.Warning(
-                $"Chapter 3 warehouse build failed ({reason}) AND failed to refund ${WarehousePrice:N0}; the money is unaccounted.");
+                $"Chapter 3 warehouse build failed ({reason}) AND failed to refund ${Chapter3PaymentTuning.WarehousePrice:N0}; the money is unaccounted.");
         }
         else
         {
             OrganizedCrimeLog.Warning(
-                $"Chapter 3 warehouse build failed ({reason}); the ${WarehousePrice:N0} debit was refunded and the offer is open again.");
+                $"Chapter 3 warehouse build failed ({reason}); the ${Chapter3PaymentTuning.WarehousePrice:N0} debit was refunded and the offer is open again.");
         }
 
         _ctx.State = _ctx.State with
