@@ -238,7 +238,7 @@ internal sealed class Chapter3CashFeature
         var board = _ctx.State.JobBoard; if (board.ActiveJob is not null) { _ctx.Log("Cash QA offer refused: a job is active."); return; }
         // With no open offer, a QA proposal gets a reward of 15,000 plus 500 per step of the offer
         // id modulo 11; offer 3 gives 16,000, offer 12 goes back to 15,000.
-        var proposal = board.OpenOffer ?? new Chapter3JobOffer(board.NextOfferId, Chapter3JobType.CashMovement, 15_000 + (((board.NextOfferId - 1) % 11) * 500), day, day + 1);
+        var proposal = board.OpenOffer ?? new Chapter3JobOffer(board.NextOfferId, Chapter3JobType.CashMovement, Chapter3JobTuning.MinReward + (((board.NextOfferId - 1) % 11) * Chapter3JobTuning.RewardStep), day, day + Chapter3JobTuning.OfferResponseDays);
         if (!TryFreezeOffer(proposal, out var offer)) { _ctx.Log("Cash QA offer refused: J has cash, insufficient free slots, or an unreadable HQ."); return; }
         _ctx.State = _ctx.State with { JobBoard = board with { OpenOffer = offer, LastTypeOffered = offer.JobType, NextOfferId = Math.Max(board.NextOfferId, offer.OfferId + 1), TypesSeen = board.TypesSeen.Contains(offer.JobType) ? board.TypesSeen : board.TypesSeen.Append(offer.JobType).ToArray(), LastRefusedOfferId = null }, Revision = _ctx.State.Revision + 1 };
         _ctx.Log($"Cash QA offer {offer.OfferId}: {Chapter3NellCopy.CashOfferText(offer.CashMovement!, offer.Reward)}");

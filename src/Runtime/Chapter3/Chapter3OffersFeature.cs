@@ -144,7 +144,7 @@ internal sealed class Chapter3OffersFeature
                     AcceptedGameMinutes = emergencyAcceptedMinutes,
                     ExpiresGameMinutes = emergencyAcceptedMinutes is null
                         ? null
-                        : emergencyAcceptedMinutes.Value + 720d
+                        : emergencyAcceptedMinutes.Value + Chapter3JobTuning.EmergencySupplyWindowMinutes
                 }
             };
         }
@@ -168,7 +168,7 @@ internal sealed class Chapter3OffersFeature
         if (delivery is not null)
         {
             var suffix = board.ActiveJob!.JobType == Chapter3JobType.EmergencySupply
-                ? $"; {720} minutes to deliver."
+                ? $"; {Chapter3JobTuning.EmergencySupplyWindowMinutes} minutes to deliver."
                 : ".";
             _ctx.Log($"Chapter 3 job {board.ActiveJob.JobId} frozen: {delivery.BrickCount} bricks of {delivery.ProductName} at {delivery.DropName}" + suffix);
             _delivery.RefreshDropSubscriptionsLocked();

@@ -233,10 +233,10 @@ public sealed class Chapter3QaFacade
                     ? QaRefused($"Chapter 3 QA accept refused: Nell refused offer {offer.OfferId}; the offer stays open.")
                     : QaRefused("Chapter 3 QA accept refused: there is no open offer.");
             var job = _ctx.State.JobBoard.ActiveJob!;
-            // The "expires in" figure is the literal 720, not a reading of ExpiresGameMinutes or
-            // the clock; use QaEmergencyMinutesLeft for the live remainder.
+            // The "expires in" figure is the fixed EmergencySupplyWindowMinutes, not a reading of
+            // ExpiresGameMinutes or the clock; use QaEmergencyMinutesLeft for the live remainder.
             return QaOk(job.JobType == Chapter3JobType.EmergencySupply && job.ExpiresGameMinutes.HasValue
-                ? $"Chapter 3 QA: accepted offer {offer.OfferId} ({offer.JobType}); job {job.JobId} expires in {720} minutes"
+                ? $"Chapter 3 QA: accepted offer {offer.OfferId} ({offer.JobType}); job {job.JobId} expires in {Chapter3JobTuning.EmergencySupplyWindowMinutes} minutes"
                 : $"Chapter 3 QA: accepted offer {offer.OfferId} ({offer.JobType}); job {job.JobId} due day {job.DeadlineDay}");
         }
     }

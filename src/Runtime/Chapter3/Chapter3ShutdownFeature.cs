@@ -15,7 +15,7 @@ internal sealed class Chapter3ShutdownFeature
     /// The quiet window lasts 720 game minutes, and sustained work past 60 minutes fails the job,
     /// as the breach log states.
     /// </summary>
-    private static readonly Release1WindowProfile Profile = new(720, 60, Release1WindowHealPolicy.HealBeforeElapse);
+    private static readonly Release1WindowProfile Profile = new(Chapter3Shutdown.HoldMinutes, Chapter3Shutdown.GraceMinutes, Release1WindowHealPolicy.HealBeforeElapse);
     private readonly Chapter3FeatureContext _ctx;
     private readonly Chapter3DeliveryFeature _delivery;
     private readonly GameHourGate _convergence = new();
@@ -131,18 +131,18 @@ internal sealed class Chapter3ShutdownFeature
     /// <summary>
     /// Losing the site clears the job with no ledger effect and a two-day cooldown.
     /// </summary>
-    private void Cancel(Chapter3ActiveJob job,int day){Chapter3State s=_ctx.State!;_ctx.State=s with{JobBoard=s.JobBoard with{ActiveJob=null,CooldownUntilDay=day+2},Revision=s.Revision+1};_ctx.LoggedDeliveryHolds.ClearAll();_ctx.Log($"Chapter 3 shutdown job {job.JobId} cancelled: {job.Shutdown!.PropertyName} is no longer owned; no debt.");}
+    private void Cancel(Chapter3ActiveJob job,int day){Chapter3State s=_ctx.State!;_ctx.State=s with{JobBoard=s.JobBoard with{ActiveJob=null,CooldownUntilDay=day+Chapter3JobTuning.CooldownDays},Revision=s.Revision+1};_ctx.LoggedDeliveryHolds.ClearAll();_ctx.Log($"Chapter 3 shutdown job {job.JobId} cancelled: {job.Shutdown!.PropertyName} is no longer owned; no debt.");}
     internal void ClearQaForLoad(){while(_qa.TryDequeue(out _)){}_convergence.Clear();}
     /// <summary>
     /// Numeric holds must be finite and between 0 and 720, parsed with the invariant culture, so
     /// that "1,5" is not read as 15 in some locales.
     /// </summary>
-    internal Chapter3QaResult Queue(string command){if(!Ready())return new(false,"shutdown QA refused: canonical host Chapter 3 is not active.");if(command is not ("offer"or"expire"or"done")&&(!double.TryParse(command,NumberStyles.Float,CultureInfo.InvariantCulture,out double requested)||!double.IsFinite(requested)||requested is<0 or>720))return new(false,"Usage: oc_ch3 offer shutdown | shutdown hold <0-720|done> | shutdown expire | shutdown status");_qa.Enqueue(command);return new(true,$"shutdown QA queued: {command}; applies on the next host poll.");}
+    internal Chapter3QaResult Queue(string command){if(!Ready())return new(false,"shutdown QA refused: canonical host Chapter 3 is not active.");if(command is not ("offer"or"expire"or"done")&&(!double.TryParse(command,NumberStyles.Float,CultureInfo.InvariantCulture,out double requested)||!double.IsFinite(requested)||requested is<0 or>Chapter3Shutdown.HoldMinutes))return new(false,"Usage: oc_ch3 offer shutdown | shutdown hold <0-720|done> | shutdown expire | shutdown status");_qa.Enqueue(command);return new(true,$"shutdown QA queued: {command}; applies on the next host poll.");}
     /// <summary>
     /// The fallback reward steps by 500 through an 11-value cycle, from 15000 to 20000. Offer id 3
     /// gives 15000 + 2*500 = 16000.
     /// </summary>
-    private void ApplyQa(string command,int day){if(command=="offer"){Chapter3JobBoard board=_ctx.State!.JobBoard;if(board.ActiveJob is not null){_ctx.Log("Shutdown QA offer refused: a job is active.");return;}var baseOffer=board.OpenOffer??new Chapter3JobOffer(board.NextOfferId,Chapter3JobType.OperationalShutdown,15000+((board.NextOfferId-1)%11*500),day,day+1,null,null);if(!TryFreezeOffer(baseOffer,out Chapter3JobOffer offer)){_ctx.Log("Shutdown QA offer refused: no readable operating owned property.");return;}_ctx.State=_ctx.State with{JobBoard=board with{OpenOffer=offer,LastTypeOffered=offer.JobType,NextOfferId=Math.Max(board.NextOfferId,offer.OfferId+1),LastRefusedOfferId=null,TypesSeen=board.TypesSeen.Contains(offer.JobType)?board.TypesSeen:[.. board.TypesSeen,offer.JobType]},Revision=_ctx.State.Revision+1};_ctx.Log($"Shutdown QA offer {offer.OfferId}: {Chapter3NellCopy.ShutdownOfferText(offer.Shutdown!,offer.Reward)}");return;}
+    private void ApplyQa(string command,int day){if(command=="offer"){Chapter3JobBoard board=_ctx.State!.JobBoard;if(board.ActiveJob is not null){_ctx.Log("Shutdown QA offer refused: a job is active.");return;}var baseOffer=board.OpenOffer??new Chapter3JobOffer(board.NextOfferId,Chapter3JobType.OperationalShutdown,Chapter3JobTuning.MinReward+((board.NextOfferId-1)%11*Chapter3JobTuning.RewardStep),day,day+Chapter3JobTuning.OfferResponseDays,null,null);if(!TryFreezeOffer(baseOffer,out Chapter3JobOffer offer)){_ctx.Log("Shutdown QA offer refused: no readable operating owned property.");return;}_ctx.State=_ctx.State with{JobBoard=board with{OpenOffer=offer,LastTypeOffered=offer.JobType,NextOfferId=Math.Max(board.NextOfferId,offer.OfferId+1),LastRefusedOfferId=null,TypesSeen=board.TypesSeen.Contains(offer.JobType)?board.TypesSeen:[.. board.TypesSeen,offer.JobType]},Revision=_ctx.State.Revision+1};_ctx.Log($"Shutdown QA offer {offer.OfferId}: {Chapter3NellCopy.ShutdownOfferText(offer.Shutdown!,offer.Reward)}");return;}
         Chapter3ActiveJob? job=_ctx.State!.JobBoard.ActiveJob;Chapter3Shutdown? run=job?.Shutdown;if(job is null||run is null){_ctx.Log("Shutdown QA refused: no active shutdown job.");return;}
         // Expiry also checks ownership first, so a lost site cancels instead of opening a
         // make-good.
@@ -152,13 +152,13 @@ internal sealed class Chapter3ShutdownFeature
         if(run.Reconciling||run.BreachSince is not null||day>job.DeadlineDay||!_ctx.TryReadCanonicalMinutesLocked(out double now)||Chapter3ShutdownClassifier.Classify(Read(),run.PropertyCode,out _)!=Chapter3ShutdownObservation.Quiet){_ctx.Log("Shutdown QA hold refused: readable quiet target, clock and unreconciled job required.");return;}
         // With now = 1000 and a request of 120, start = 400, which leaves 120 of the 720 minutes.
         // A start below zero is refused.
-        double remaining=command=="done"?0:double.Parse(command,CultureInfo.InvariantCulture);double start=now-720+remaining;if(start<0){_ctx.Log("Shutdown QA hold refused: adjusted start precedes game time zero.");return;}
+        double remaining=command=="done"?0:double.Parse(command,CultureInfo.InvariantCulture);double start=now-Chapter3Shutdown.HoldMinutes+remaining;if(start<0){_ctx.Log("Shutdown QA hold refused: adjusted start precedes game time zero.");return;}
         Set(run with{QuietSince=start});_ctx.Log($"Shutdown QA quiet remaining {remaining:0.##} minutes.");
     }
     internal IReadOnlyList<string> Status(){if(!Ready())return["shutdown: canonical host Chapter 3 is not active."];Chapter3JobBoard board=_ctx.State!.JobBoard;Chapter3Shutdown? run=board.ActiveJob?.Shutdown??board.OpenOffer?.Shutdown??board.LastCompletedJob?.Shutdown;if(run is null)return["shutdown: none."];
         // Remaining time is clamped at zero, and it is only shown when both the start and the
         // clock are readable.
-        Chapter3ShutdownObservation observed=Chapter3ShutdownClassifier.Classify(Read(),run.PropertyCode,out Release1ProductionPropertySnapshot? production);bool live=_ctx.TryReadCanonicalMinutesLocked(out double now);string remaining=run.QuietComplete?"0":run.QuietSince is double start&&live?Number(Math.Max(0,start+720-now)):"unreadable/not started";
+        Chapter3ShutdownObservation observed=Chapter3ShutdownClassifier.Classify(Read(),run.PropertyCode,out Release1ProductionPropertySnapshot? production);bool live=_ctx.TryReadCanonicalMinutesLocked(out double now);string remaining=run.QuietComplete?"0":run.QuietSince is double start&&live?Number(Math.Max(0,start+Chapter3Shutdown.HoldMinutes-now)):"unreadable/not started";
         List<string> lines=[$"shutdown: target {run.PropertyName} ({run.PropertyCode}); activity {observed.ToString().ToLowerInvariant()}",$"shutdown: quiet start {Number(run.QuietSince)}; remaining {remaining} minutes; complete {run.QuietComplete}; paid {run.Paid}",$"shutdown: breach since {Number(run.BreachSince)}; breach observations {run.BreachObservations}; deadline {(board.ActiveJob?.Shutdown is null?"two days after accept/closed":$"day {board.ActiveJob!.DeadlineDay}")}",$"shutdown: credit before {Number(run.CreditBefore)}; ambiguous {run.CreditAmbiguous}"];
         if(production is not null){lines.Add($"shutdown: employees working {production.Employees.Count(e=>e.IsAnyWorkInProgress)}/{production.Employees.Count}");foreach(Release1ProductionStationKind kind in Enum.GetValues<Release1ProductionStationKind>()){var stations=production.Stations.Where(s=>s.Kind==kind).ToArray();lines.Add($"shutdown: {kind}: {(stations.Any(s=>s.Running)?"running":"idle")} ({stations.Count(s=>s.Running)}/{stations.Length})");}lines.AddRange(production.Stations.Select(s=>$"shutdown: {s.Kind} {s.StationGuid}: {(s.Running?"running":"idle")}"));}else lines.Add("shutdown: employees and monitored station kinds unreadable/unavailable");
         return lines;static string Number(double? value)=>value?.ToString("0.##",CultureInfo.InvariantCulture)??"none";}

@@ -202,7 +202,7 @@ internal sealed class Chapter3StorageFeature
             var board = _ctx.State.JobBoard; if (board.ActiveJob is not null) { _ctx.Log("Storage QA offer refused: a job is active."); return; }
             // A new test offer's reward cycles through 15000..20000 in steps of 500 by offer id.
             // For example, id 3 gives 15000 + 2*500 = 16000.
-            var requested = board.OpenOffer ?? new Chapter3JobOffer(board.NextOfferId, Chapter3JobType.TemporaryStorageSafehouse, 15000 + (board.NextOfferId - 1) % 11 * 500, chapterDay, chapterDay + 1);
+            var requested = board.OpenOffer ?? new Chapter3JobOffer(board.NextOfferId, Chapter3JobType.TemporaryStorageSafehouse, Chapter3JobTuning.MinReward + (board.NextOfferId - 1) % 11 * Chapter3JobTuning.RewardStep, chapterDay, chapterDay + Chapter3JobTuning.OfferResponseDays);
             if (!TryFreezeOffer(requested, out var offer)) { _ctx.Log("Storage QA offer refused: prerequisites unreadable or unavailable."); return; }
             // NextOfferId never moves backwards, and each job type is added to TypesSeen at most
             // once.
