@@ -216,7 +216,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             }
             // Timing is applied only after ownership is known, so a hard refusal
             // retries on the next pass (spec §10.4 / §13.4).
-            if (anchorCut != null && (_ctx.State.LastDemandWeek == weekIndex || chapterDay < anchorCut.DueDay + 3))
+            if (anchorCut != null && (_ctx.State.LastDemandWeek == weekIndex || chapterDay < anchorCut.DueDay + Chapter3DemandPolicy.IssueOffsetDays))
                 return false;
 
             string productId;
@@ -267,7 +267,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             // starting at zero.
             var demand = new Chapter3ProductionDemand(
                 "d" + _ctx.State.NextDemandId, productId, info.ProductName, type, quantity,
-                info.UnitValue, chapterDay, chapterDay + 3, 0, 0,
+                info.UnitValue, chapterDay, chapterDay + Chapter3DemandPolicy.DurationDays, 0, 0,
                 0, 0, 0,
                 anchorX, anchorY, anchorZ, null);
             _ctx.State = _ctx.State with
