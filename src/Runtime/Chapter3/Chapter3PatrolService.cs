@@ -19,7 +19,7 @@ internal sealed class Chapter3PatrolService : IDisposable
     private readonly Dictionary<int, (string Clone, OcOfficerPosition Position)> _bound = new();
     private Chapter3PatrolProfile _profile = Chapter3PatrolRules.None;
     private int _checkpointDesired;
-    private int _cap = 8;
+    private int _cap = Chapter3PatrolRules.OrdinaryCap;
     private bool _enabled = true;
     private long _poll;
     private long _nextAction;
@@ -71,7 +71,7 @@ internal sealed class Chapter3PatrolService : IDisposable
             ? Chapter3PatrolRules.Select(input.Tier, input.Protected, input.Lockdown, input.Minutes, input.Surge)
             : Chapter3PatrolRules.None;
         // Cap rises to 10 only in a lockdown that is not protected.
-        _cap = input.Lockdown && !input.Protected ? 10 : 8;
+        _cap = input.Lockdown && !input.Protected ? Chapter3PatrolRules.LockdownCap : Chapter3PatrolRules.OrdinaryCap;
         _checkpointDesired = Math.Max(0, input.CheckpointDesired);
         _roster.SetPatrolCapacity(_cap);
         var snapshot = _roster.Snapshot();
@@ -166,7 +166,7 @@ internal sealed class Chapter3PatrolService : IDisposable
 
     private void ActionTaken(string? failure)
     {
-        _nextAction = _poll + 5;
+        _nextAction = _poll + Chapter3PatrolRules.RetryPolls;
         // Only a changed failure is logged, which avoids repeating the same message each action; a
         // success resets this.
         if (failure is not null && failure != _lastFailure) _log("OC automatic patrol held: " + failure + ".");
