@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using OrganizedCrime.Core.Time;
 using OrganizedCrime.Model;
 
 namespace OrganizedCrime.Runtime.Chapter3
@@ -651,7 +652,7 @@ namespace OrganizedCrime.Runtime.Chapter3
 
             // Day and minute come from canonical minutes at 1440 per day: 4380 minutes with a
             // start day of 2 gives day 3 - 2 = 1 and minute 4380 % 1440 = 60.
-            int day = (int)Math.Floor(canonical / 1440d) - _ctx.State.StartElapsedDay.Value;
+            int day = (int)Math.Floor(canonical / GameClock.MinutesPerDay) - _ctx.State.StartElapsedDay.Value;
             // A canonical clock earlier than the start day reads as pre-start, so the scheduler
             // sees nothing owed rather than a negative day.
             if (day < 0)
@@ -660,7 +661,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             }
 
             chapterDay = day;
-            minuteOfDay = (int)(canonical % 1440d);
+            minuteOfDay = (int)(canonical % GameClock.MinutesPerDay);
             return true;
         }
 

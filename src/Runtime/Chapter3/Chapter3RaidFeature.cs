@@ -1,4 +1,5 @@
 using System.Globalization;
+using OrganizedCrime.Core.Time;
 using OrganizedCrime.Model;
 
 namespace OrganizedCrime.Runtime.Chapter3;
@@ -153,9 +154,9 @@ internal sealed class Chapter3RaidFeature
         // the end of today's window; for example, now=2000 (minute 560 of day 1) gives
         // now+300=2300. At minute 1100 of day 0 it gives 1380.
         _lastRefusal = null;
-        var minute = now % 1_440;
+        var minute = now % GameClock.MinutesPerDay;
         _queued = (code, forceAway, minute >= WindowStart && minute < WindowEnd
-            ? Math.Floor(now / 1_440) * 1_440 + WindowEnd
+            ? Math.Floor(now / GameClock.MinutesPerDay) * GameClock.MinutesPerDay + WindowEnd
             : now + WindowEnd - WindowStart);
         return new Chapter3QaResult(true, "raid now queued; QA: tier gate bypassed (current tier " + (input.Tier?.ToString() ?? "unknown") + "); protection, sweep, arrest, restoration and cap checks still apply.");
     }
@@ -208,8 +209,8 @@ internal sealed class Chapter3RaidFeature
         if (raid is { Completed: true })
             Finish();
 
-        long evening = (long)Math.Floor(now / 1_440);
-        var minute = now % 1_440;
+        long evening = (long)Math.Floor(now / GameClock.MinutesPerDay);
+        var minute = now % GameClock.MinutesPerDay;
         if (_evening != evening)
         {
             _evening = evening;
@@ -430,7 +431,7 @@ internal sealed class Chapter3RaidFeature
     {
         if (_ctx.State?.Sweep is { ActiveStartMinutes: { } sweepStart, ActiveEndMinutes: { } sweepEnd } &&
             now >= sweepStart && now < sweepEnd)
-            return ($"sweep active; end minutes={Number(sweepEnd)} (day {Math.Floor(sweepEnd / 1_440)}, {(int)(sweepEnd % 1_440) / 60:00}:{(int)(sweepEnd % 60):00})", RefusalCategory.Sweep);
+            return ($"sweep active; end minutes={Number(sweepEnd)} (day {Math.Floor(sweepEnd / GameClock.MinutesPerDay)}, {(int)(sweepEnd % GameClock.MinutesPerDay) / 60:00}:{(int)(sweepEnd % 60):00})", RefusalCategory.Sweep);
         // Null protection or arrest status refuses like true, so unknown state fails closed.
         if (input.Protected != false)
             return (input.Protected == true
