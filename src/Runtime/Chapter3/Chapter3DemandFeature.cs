@@ -4,7 +4,7 @@ using OrganizedCrime.Model;
 
 namespace OrganizedCrime.Runtime.Chapter3
 {
-    /// <summary>The demand-node feature (spec §10): the clear-by-delivering product
+    /// <summary>The demand-node feature: the clear-by-delivering product
     /// demand with its hand-over ritual (pay half), its weekly issuance, and its
     /// deadline evaluation. Every body runs under <see cref="Chapter3FeatureContext.Gate"/>
     /// — the facade's public methods hand their bodies to this feature, which mutates
@@ -38,7 +38,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             _ctx = ctx ?? throw new ArgumentNullException(nameof(ctx));
         }
 
-        /// <summary>One demand poll (spec §10.5): retry the locker-name rename
+        /// <summary>One demand poll: retry the locker-name rename
         /// until it holds, then merge the warehouse station read-back into the
         /// made-products set and the active demand's fresh count.</summary>
         internal void PollDemandLocked()
@@ -102,7 +102,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             if (result.EligibilityAdds.Count > 0)
             {
                 // The made set feeds only next week's pick — never the current
-                // active demand (spec §9.4).
+                // active demand.
                 state = state with { MadeProductIds = Enumerable.ToArray(Enumerable.Concat(state.MadeProductIds, result.EligibilityAdds)) };
                 foreach (var name in result.EligibilityAdds)
                     _ctx.Log("Chapter 3 demand eligibility: " + name + " was made in the warehouse.");
@@ -122,7 +122,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             return true;
         }
 
-        /// <summary>One demand-clock tick (spec §10.4): evaluate the active
+        /// <summary>One demand-clock tick: evaluate the active
         /// demand's deadline, then attempt issuance for the latest cut. Called
         /// under the gate from the day loop, after cut evaluation, strictly once
         /// per simulated ArthurDay.</summary>
@@ -135,7 +135,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             TryIssueDemandLocked(latest.WeekIndex, chapterDay.Value, latest, quiet: false, out _);
         }
 
-        // The latest cut by week — the issuance anchor (spec §7.2, §10.4).
+        // The latest cut by week — the issuance anchor.
         private Chapter3WeeklyCut LatestCutLocked()
         {
             Chapter3WeeklyCut latest = null;
@@ -176,7 +176,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             _ctx.Log($"Chapter 3 demand {demand.DemandId} missed: {shortfall} {demand.ProductName} short at full price.");
         }
 
-        // A demand ends by delivery only — at Delivered == Quantity (spec §10.6).
+        // A demand ends by delivery only — at Delivered == Quantity.
         private void CompleteDemandLocked(Chapter3ProductionDemand demand)
         {
             _ctx.State = _ctx.State with
@@ -215,7 +215,7 @@ namespace OrganizedCrime.Runtime.Chapter3
                 return false;
             }
             // Timing is applied only after ownership is known, so a hard refusal
-            // retries on the next pass (spec §10.4 / §13.4).
+            // retries on the next pass.
             if (anchorCut != null && (_ctx.State.LastDemandWeek == weekIndex || chapterDay < anchorCut.DueDay + Chapter3DemandPolicy.IssueOffsetDays))
                 return false;
 
@@ -249,8 +249,7 @@ namespace OrganizedCrime.Runtime.Chapter3
                 HoldDemandIssueLocked(quiet, "product", productId + " read back an unusable name or price.", out message);
                 return false;
             }
-            // The door anchors — rescue only, never consulted for completion
-            // (spec §10.4).
+            // The door anchors — rescue only, never consulted for completion.
             float anchorX, anchorY, anchorZ;
             try
             {
@@ -299,12 +298,12 @@ namespace OrganizedCrime.Runtime.Chapter3
                 _ctx.DemandHoldKey = null;
         }
 
-        // The §10.6 deliver-by-walking hand-over: read the locker → reconcile any
+        // The deliver-by-walking hand-over: read the locker → reconcile any
         // pending removal → determine the take from the demand's own counts plus the
         // read-back → remove it from the slot (sub-fence-locked) → credit cash ONLY
         // AFTER removal confirmation → update the demand. Runs from the ordinary
         // demand poll, so a missed screen close cannot strand a removed-but-uncredited
-        // package. No refund path exists — a confirmed removal is done (spec §10.6).
+        // package. No refund path exists — a confirmed removal is done.
         private void CheckDemandHandoverLocked(IChapter3ProductionDemandWorld world)
         {
             var demand = _ctx.State.ActiveDemand;
@@ -464,9 +463,9 @@ namespace OrganizedCrime.Runtime.Chapter3
             }
         }
 
-        // Rule 5 of the §10.6 invariant: cash is paid only for a CONFIRMED removal,
+        // Cash is paid only for a CONFIRMED removal,
         // with the real sequence recorded against this exact array index — no
-        // manufactured indices (spec §10.6).
+        // manufactured indices.
         private void CreditAndRecordTakeLocked(Chapter3ProductionDemand demand, int units)
         {
             // Integer division floors the half-value credit, so 3 units at 5 each give 15 / 2 = 7.
@@ -541,7 +540,7 @@ namespace OrganizedCrime.Runtime.Chapter3
         }
 
         // Internal so the Chapter3Runtime Release() path releases the record BEFORE
-        // unparenting may follow (spec §11.3).
+        // unparenting may follow.
         internal void ReleaseDemandSlotLockLocked()
         {
             if (_ctx.DemandLockedSlotIndex < 0) return;
@@ -558,7 +557,7 @@ namespace OrganizedCrime.Runtime.Chapter3
             catch { }
         }
 
-        // Deduped demand diagnostics (spec §13.4): the first occurrence of a key
+        // Deduped demand diagnostics: the first occurrence of a key
         // is logged, repeats while the hold stands are silent, and recovery clears
         // the key so a recurrence is logged again.
         private void HoldDemandLocked(string key, string line)

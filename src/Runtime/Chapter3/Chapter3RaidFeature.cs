@@ -127,7 +127,7 @@ internal sealed class Chapter3RaidFeature
             try
             {
                 sites = _world.Read(Chapter3RaidExclusions.From(_ctx.State));
-                // @task(ac4.task6.recognition.census-truth): unique census truth
+                // Unique census truth
                 // precedes an unknown manual code so corruption is not advice.
                 if (sites.Select(s => s.Code).Distinct(StringComparer.OrdinalIgnoreCase)
                         .Count() != sites.Count)
@@ -360,7 +360,7 @@ internal sealed class Chapter3RaidFeature
     private static string Number(double minutes) =>
         minutes.ToString("0.##", CultureInfo.InvariantCulture);
 
-    // @task(ac4.task6.recovery.confirmed-pre-stock): restored maps expose only
+    // Restored maps expose only
     // complete logical stock totals, so physical slot prestate is not claimed.
     private void ReportConfirmedPreStock(Chapter3RaidJournal? raid)
     {
@@ -372,7 +372,7 @@ internal sealed class Chapter3RaidFeature
         foreach (var slot in raid.Slots.Where(s =>
             s.State == Chapter3RaidRemovalState.Confirmed))
         {
-            // @qa(ac4.task9.checkpoints.reconcile): confirmed-before total read
+            // Confirmed-before total read
             // stays context-local and container-scoped; no custody is re-taken.
             if (slot.PreFingerprintTotal is not { } pre ||
                 !TryReadTotal(raid.SiteCode, slot.Take, out var current))
@@ -480,7 +480,7 @@ internal sealed class Chapter3RaidFeature
         read.Quantity == take.PreQuantity &&
         read.Fingerprint == take.Fingerprint;
 
-    // @task(ac4.task6.recovery.confirmed-pre-stock): a confirmed receipt has
+    // A confirmed receipt has
     // only native logical post-total evidence; this never grants package origin.
     private static long ConfirmedPackages(
         Chapter3RaidJournal raid, Chapter3RaidTake take) =>
@@ -509,7 +509,7 @@ internal sealed class Chapter3RaidFeature
         total = 0;
         try
         {
-            // @qa(ac4.task9.checkpoints.post-enumeration) scan the native inventory
+            // Scan the native inventory
             // by exact identity and the generated fingerprint; the take slot
             // alone is not enough to see innocent moves into other slots.
             if (_seizure is IChapter3RaidStorageReader reader)
@@ -598,7 +598,7 @@ internal sealed class Chapter3RaidFeature
             ChangeSlot(index, Chapter3RaidRemovalState.Pending);
             try { _seizure.Take(raid.SiteCode, take.Identity, take.Packages); }
             catch { }
-            // @task(ac4.task6.seizure.read-reconciled): TryTake's return is not
+            // TryTake's return is not
             // proof, and a present empty slot has no fresh fingerprint yet.
             if (!TryReadTotal(raid.SiteCode, take, out var after))
             { ReportSeizure(raid, take,
@@ -668,7 +668,7 @@ internal sealed class Chapter3RaidFeature
             // reports it absent. A null or true result keeps the journal as is.
             if (raid.CoolingApplied)
             {
-                // @qa(ac4.task9.checkpoints.cooling-truth): false means the
+                // False means the
                 // attempted upward red-tier mutation was absent/rejected; true
                 // means the same directive exists. Missing truth fails closed.
                 if (_coolingApplied?.Invoke(raid.Id) is not false)
