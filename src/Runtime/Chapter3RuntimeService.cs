@@ -745,10 +745,10 @@ namespace OrganizedCrime.Runtime
             _raid?.ResetTransient();
             // Emergency expiry on load is checked against the last processed day rather than the
             // clock. A null chapter day, meaning the chapter has not started, skips the check.
-            var epoch = _ctx.State.ChapterDayAt(_ctx.State.LastProcessedElapsedDay);
+            var chapterDay = _ctx.State.ChapterDayAt(_ctx.State.LastProcessedElapsedDay);
 
-            if (epoch is not null)
-                _delivery.CheckEmergencyExpiryLocked(epoch.Value);
+            if (chapterDay is not null)
+                _delivery.CheckEmergencyExpiryLocked(chapterDay.Value);
 
             _delivery.RefreshDropSubscriptionsLocked();
             // This arms a build of any warehouse batch that the loaded save left pending.
@@ -839,21 +839,21 @@ namespace OrganizedCrime.Runtime
                 }
 
                 // Expiry and dispatch consult the clock, not the last-processed marker.
-                var epoch = _ctx.State.ChapterDayAt(elapsedDays);
+                var chapterDay = _ctx.State.ChapterDayAt(elapsedDays);
 
-                if (epoch is not null)
+                if (chapterDay is not null)
                 {
                     // Delivery and recovery checks run before the storage poll, and the storage
                     // poll runs before emergency expiry.
-                    _delivery.CheckDeadDropDeliveryLocked(epoch.Value);
-                    _delivery.CheckRecoveryLocked(epoch.Value);
+                    _delivery.CheckDeadDropDeliveryLocked(chapterDay.Value);
+                    _delivery.CheckRecoveryLocked(chapterDay.Value);
 
                     // Storage first, so an item landing on the expiry day pays before the job is flattened.
-                    _ctx.Storage.Poll(epoch.Value);
-                    _ctx.Cash.Poll(epoch.Value);
-                    _ctx.Shutdown.Poll(epoch.Value);
+                    _ctx.Storage.Poll(chapterDay.Value);
+                    _ctx.Cash.Poll(chapterDay.Value);
+                    _ctx.Shutdown.Poll(chapterDay.Value);
 
-                    _delivery.CheckEmergencyExpiryLocked(epoch.Value);
+                    _delivery.CheckEmergencyExpiryLocked(chapterDay.Value);
                 }
 
                 // The day tick runs even when the chapter has not started, because ProcessDayTick
@@ -876,9 +876,9 @@ namespace OrganizedCrime.Runtime
                     return;
                 }
                 // Weekly payments need a started chapter; before day 0 the week pass does nothing.
-                if (_ctx.State.ChapterDayAt(elapsedDays) is not { } epoch)
+                if (_ctx.State.ChapterDayAt(elapsedDays) is not { } chapterDay)
                     return;
-                _payments.ProcessWeekPassLocked(OrganizedCrime.Runtime.Chapter3.Chapter3FeatureContext.WeekIndexAt(elapsedDays), epoch);
+                _payments.ProcessWeekPassLocked(OrganizedCrime.Runtime.Chapter3.Chapter3FeatureContext.WeekIndexAt(elapsedDays), chapterDay);
             }
         }
 
@@ -891,13 +891,13 @@ namespace OrganizedCrime.Runtime
                     return;
                 // This uses the last processed day, not the clock, so a QA call never moves time
                 // forward.
-                if (_ctx.State.ChapterDayAt(_ctx.State.LastProcessedElapsedDay) is not { } epoch)
+                if (_ctx.State.ChapterDayAt(_ctx.State.LastProcessedElapsedDay) is not { } chapterDay)
                     return;
-                _delivery.CheckEmergencyExpiryLocked(epoch);
+                _delivery.CheckEmergencyExpiryLocked(chapterDay);
                 // Storage shares the attention, and a flattened contract's QA haul dies with it.
-                _ctx.Storage.Poll(epoch);
-                _ctx.Cash.Poll(epoch);
-                _ctx.Shutdown.Poll(epoch);
+                _ctx.Storage.Poll(chapterDay);
+                _ctx.Cash.Poll(chapterDay);
+                _ctx.Shutdown.Poll(chapterDay);
             }
         }
 
@@ -1090,14 +1090,14 @@ namespace OrganizedCrime.Runtime
                 // Reporting an unfrozen quest mutates the logged-job marker, so it happens under
                 // the lock that this read already holds.
                 ReportUnfrozenQuestOnceLocked(_ctx.State.JobBoard.ActiveJob);
-                var bequeathed = _ctx.WarehouseAcquisition != null
+                var warehouseOwned = _ctx.WarehouseAcquisition != null
                     && _ctx.WarehouseAcquisition.IsOwned();
 
                 // Storage and cash overlay the base plan.
                 return _ctx.Cash.Project(_ctx.Storage.Project(Chapter3PresentationPlanner.Build(
                     _ctx.State,
                     release1HasNellDecision,
-                    bequeathed,
+                    warehouseOwned,
                     ReadProtectionSnapshotLocked(),
                     _demand.ReceiptReadyLocked())));
             }
@@ -1337,9 +1337,9 @@ namespace OrganizedCrime.Runtime
                 if (!_ctx.Clock.TryReadElapsedDays(out var elapsedDays) || elapsedDays == _ctx.LastOvernightLineElapsedDay)
                     return null;
 
-                if (_ctx.State.ChapterDayAt(elapsedDays) is not { } epoch)
+                if (_ctx.State.ChapterDayAt(elapsedDays) is not { } chapterDay)
                     return null;
-                var line = OrganizedCrime.Model.Chapter3OvernightLine.Select(_ctx.State, epoch);
+                var line = OrganizedCrime.Model.Chapter3OvernightLine.Select(_ctx.State, chapterDay);
 
                 if (line == null)
                     return null;
