@@ -43,7 +43,7 @@ public static class Chapter3QaCommand
                 }
 
                 if (args.Count == 2 && args[1].Equals("skipcap", StringComparison.OrdinalIgnoreCase))
-                    return new[] { target is IChapter3RaidSeizureQaTarget seizure2 ? seizure2.RaidSkipCap().Message : "raid: not supported." };
+                    return new[] { target is IChapter3RaidSeizureQaTarget seizure ? seizure.RaidSkipCap().Message : "raid: not supported." };
                 // Checked before "preview" because the preview guard below rejects anything that
                 // is not "preview" and would otherwise swallow "now".
                 if ((args.Count >= 2 && args.Count <= 4) && args[1].Equals("now", StringComparison.OrdinalIgnoreCase))

@@ -554,9 +554,9 @@ public sealed class FishWarehouseLightingHost
             // counts.
             var value = type.GetProperty("maxAdditionalLightsCount", MemberFlags)?.GetValue(pipeline)
                         ?? type.GetField("maxAdditionalLightsCount", MemberFlags)?.GetValue(pipeline);
-            if (value is int value2)
+            if (value is int count)
             {
-                maxLights = value2;
+                maxLights = count;
                 return true;
             }
 
