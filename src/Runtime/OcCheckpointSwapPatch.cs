@@ -100,15 +100,15 @@ internal static class OcCheckpointSwapPatch
     // Runs even if the original body throws, so the manager field is always put back.
     private static void SwapFinalizer(OcCheckpointSwap __state) => Restore(__state);
 
-    private static void Restore(OcCheckpointSwap __state)
+    private static void Restore(OcCheckpointSwap swap)
     {
         try
         {
-            if (__state is null || !__state.Swapped) return; // not-swapped paths must not touch the manager singleton
+            if (swap is null || !swap.Swapped) return; // not-swapped paths must not touch the manager singleton
             if (!NetworkSingleton<CheckpointManager>.InstanceExists) return;
             var manager = NetworkSingleton<CheckpointManager>.Instance;
             if (manager is null || (UnityEngine.Object)manager == (UnityEngine.Object)null) return;
-            if (OcCheckpointSwapState.EndSwap(__state, v => manager.WesternCheckpoint = (RoadCheckpoint)v!)) return;
+            if (OcCheckpointSwapState.EndSwap(swap, v => manager.WesternCheckpoint = (RoadCheckpoint)v!)) return;
             // Warns once per process; the flag is never reset.
             if (_restoreWarned) return;
             _restoreWarned = true;
