@@ -374,7 +374,7 @@ public sealed class Chapter3ArthurBeating
         // 52, 39 and 25 (each one a quarter of the 55-point gap). A player already at or below the
         // floor keeps the starting health.
         float target = _startHealth > floor
-            ? System.Math.Max(floor, _startHealth - (_startHealth - floor) * (_punchesDone + 1) / (float)PunchCount)
+            ? System.Math.Max(floor, _startHealth - (_startHealth - floor) * (_punchesDone + 1) / PunchCount)
             : _startHealth;
 
         if (!GuardedSetHealth(target, out string healthReason))

@@ -1500,7 +1500,7 @@ namespace OrganizedCrime.Runtime
             // order they arose in.
             foreach (var effect in effects)
             {
-                _ctx.Log($"{OrganizedCrime.Runtime.Chapter3.Chapter3FeatureContext.FormatEffect(effect)}");
+                _ctx.Log(OrganizedCrime.Runtime.Chapter3.Chapter3FeatureContext.FormatEffect(effect));
             }
 
             foreach (var cut in cutEffects)

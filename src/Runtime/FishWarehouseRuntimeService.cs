@@ -114,7 +114,7 @@ public sealed class FishWarehouseRuntimeService
         }
         else if (_host.IsSpawned)
         {
-            clean = _host.TryUnload(out var reason);
+            clean = _host.TryUnload(out _);
         }
 
         State = RuntimePropertyLifecycleState.Unavailable;

@@ -43,9 +43,9 @@ internal static class OcCheckpointSwapPatch
                 _log?.Invoke($"OC checkpoint swap missed CheckpointBehaviour.{methodName}; cloned officers cannot take checkpoint duty.");
                 return false;
             }
-            var prefix = AccessTools.Method(typeof(OcCheckpointSwapPatch), nameof(SwapPrefix)) as System.Reflection.MethodInfo;
-            var postfix = AccessTools.Method(typeof(OcCheckpointSwapPatch), nameof(SwapPostfix)) as System.Reflection.MethodInfo;
-            var finalizer = AccessTools.Method(typeof(OcCheckpointSwapPatch), nameof(SwapFinalizer)) as System.Reflection.MethodInfo;
+            var prefix = AccessTools.Method(typeof(OcCheckpointSwapPatch), nameof(SwapPrefix));
+            var postfix = AccessTools.Method(typeof(OcCheckpointSwapPatch), nameof(SwapPostfix));
+            var finalizer = AccessTools.Method(typeof(OcCheckpointSwapPatch), nameof(SwapFinalizer));
             if (prefix is null || postfix is null || finalizer is null)
             {
                 _log?.Invoke($"OC checkpoint swap missed its own {methodName} hook.");
