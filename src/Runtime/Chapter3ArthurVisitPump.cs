@@ -80,7 +80,7 @@ public sealed class Chapter3ArthurVisitPump
         _hqAttemptGate = new Core.Scheduling.IntervalGate(HqAttemptIntervalSeconds);
         // The maintain gate runs four times a second, faster than the attempt gate, because it
         // re-asserts a placement that is already holding.
-        _hqMaintainGate = new Core.Scheduling.IntervalGate(0.25f);
+        _hqMaintainGate = new Core.Scheduling.IntervalGate(Chapter3ArthurHqSpot.MaintainIntervalSeconds);
     }
 
     public Chapter3ArthurVisitState State { get; private set; } = Chapter3ArthurVisitState.Parked;
@@ -537,7 +537,7 @@ public sealed class Chapter3ArthurVisitPump
             _hqInteriorAbsent = false;
             // The maintain gate is pushed a quarter second ahead, so the first re-assert does not
             // come on the very next pump.
-            _hqMaintainGate.Reset(_realtimeSinceStartup() + 0.25f);
+            _hqMaintainGate.Reset(_realtimeSinceStartup() + Chapter3ArthurHqSpot.MaintainIntervalSeconds);
             return new Chapter3ArthurVisitStep(
                 Chapter3ArthurVisitOutcome.HqPlaced,
                 new[] { $"visit ended: the player entered the HQ; park {parked}: {parkDetail}; place {placed}: {placeDetail}" });
@@ -575,7 +575,7 @@ public sealed class Chapter3ArthurVisitPump
 
         State = Chapter3ArthurVisitState.AtHq;
         _hqInteriorAbsent = false;
-        _hqMaintainGate.Reset(now + 0.25f);
+        _hqMaintainGate.Reset(now + Chapter3ArthurHqSpot.MaintainIntervalSeconds);
         return new Chapter3ArthurVisitStep(
             Chapter3ArthurVisitOutcome.HqPlaced,
             new[] { "placed at the HQ spot: " + detail });
@@ -631,7 +631,7 @@ public sealed class Chapter3ArthurVisitPump
 
             // He keeps facing the player while he is in the room with them and close enough to be the thing they
             // are looking at; across the room he keeps the spot the door set.
-            if (PlayerInside() && snapshot.DistanceToPlayer <= 6f)
+            if (PlayerInside() && snapshot.DistanceToPlayer <= Chapter3ArthurHqSpot.FaceRangeMetres)
             {
                 world.TryFacePlayerAtHq(out _);
             }

@@ -30,7 +30,7 @@ public static class Chapter3ArthurWalkSpeed
         }
 
         // A 35% boost over the native walk speed: a native 2.0 m/s becomes 2.7 m/s.
-        var boosted = walkSpeed * 1.35f;
+        var boosted = walkSpeed * OrganizedCrime.Model.Chapter3ArthurTuning.VisitWalkSpeedFactor;
         if (!control.TryAddBoost(boosted, out var confirmed))
         {
             return "walk speed left native: the boost refused.";
@@ -38,7 +38,7 @@ public static class Chapter3ArthurWalkSpeed
 
         // Reports the speed the control confirmed, not the computed one, so a clamped boost shows
         // as it was applied.
-        return $"Arthur walk speed: {currentSpeed:0.00} -> {confirmed:0.00} m/s (x{1.35f:0.00}).";
+        return $"Arthur walk speed: {currentSpeed:0.00} -> {confirmed:0.00} m/s (x{OrganizedCrime.Model.Chapter3ArthurTuning.VisitWalkSpeedFactor:0.00}).";
     }
 
     /// <summary>

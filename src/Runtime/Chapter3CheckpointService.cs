@@ -116,7 +116,7 @@ namespace OrganizedCrime.Runtime
             // Day index from total minutes, 1440 per day. For example, 2000 minutes is day 1 at
             // 560 minutes into the day. An unreadable clock gives no day, so no pick happens that
             // pass.
-            int? today = gameMinutes is double resolved ? (int)Math.Floor(resolved / 1440.0) : null;
+            int? today = gameMinutes is double resolved ? (int)Math.Floor(resolved / OrganizedCrime.Core.Time.GameClock.MinutesPerDay) : null;
             MaybePick(gameMinutes, today);
             Reconcile(gameMinutes);
             foreach (var test in _tests.Values)
@@ -294,7 +294,7 @@ namespace OrganizedCrime.Runtime
                 return new Chapter3QaResult(false, "Chapter 3 QA checkpoint pick refused: not host.");
             if (_world.TryReadCanonicalTotalMinutes(out var minutes) != Release1SmallCourtesyWorldReadStatus.Ready)
                 return new Chapter3QaResult(false, "Chapter 3 QA checkpoint pick refused: the clock could not be read.");
-            return PickCore((int)Math.Floor(minutes / 1440.0));
+            return PickCore((int)Math.Floor(minutes / OrganizedCrime.Core.Time.GameClock.MinutesPerDay));
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ public sealed class Chapter3Wallet : IChapter3Wallet
     /// <summary>
     /// Without an explicit ceiling, 250,000 is the largest amount allowed.
     /// </summary>
-    public Chapter3WalletDebit TryDebit(int amount) => TryDebit(amount, 250_000);
+    public Chapter3WalletDebit TryDebit(int amount) => TryDebit(amount, OrganizedCrime.Model.Chapter3PaymentTuning.MaximumPayment);
 
     [SuppressMessage("Reliability", "CA1031:Do not catch general exception types", Justification = "Wallet reads and mutations fail closed at this narrow boundary.")]
     public Chapter3WalletDebit TryDebit(int amount, int maximum)
@@ -86,7 +86,7 @@ public sealed class Chapter3Wallet : IChapter3Wallet
         };
     }
 
-    public Chapter3WalletCredit TryCredit(int amount) => TryCredit(amount, 250_000);
+    public Chapter3WalletCredit TryCredit(int amount) => TryCredit(amount, OrganizedCrime.Model.Chapter3PaymentTuning.MaximumPayment);
 
     [SuppressMessage("Reliability", "CA1031:Do not catch general exception types", Justification = "Wallet reads, mutations and verifications fail closed.")]
     public Chapter3WalletCredit TryCredit(int amount, int maximum)

@@ -25,7 +25,7 @@ public sealed class FishWarehouseEmployeeCapacitySource : IFishWarehouseEmployee
         catch
         {
             // A throwing delegate falls back to 12; values it does return pass through unclamped.
-            return 12;
+            return OrganizedCrime.Model.Chapter3WarehouseCapacityTiers.Tier1Capacity;
         }
     }
 

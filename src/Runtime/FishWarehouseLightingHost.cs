@@ -157,7 +157,7 @@ public sealed class FishWarehouseLightingHost
             if (!UnityLife.IsAlive(lamp.Root)) return false;
             // The lower bound 3 keeps the bar below the 5.8 cable anchor so LayoutCables still has
             // a positive length; the upper bound comes from the layout definition.
-            newHeight = Clamp(lamp.HeightY + delta, 3f, FishWarehouseLightingDefinition.MaxTuningHeight);
+            newHeight = Clamp(lamp.HeightY + delta, FishWarehouseLightingDefinition.MinTuningHeight, FishWarehouseLightingDefinition.MaxTuningHeight);
             lamp.HeightY = newHeight;
             lamp.Root.transform.localPosition = new Vector3(lamp.X, newHeight, lamp.Z);
             LayoutCables(lamp);
@@ -178,7 +178,7 @@ public sealed class FishWarehouseLightingHost
             // The new level is taken from the most recent lamp and then written to every lamp, so
             // lamps that loaded with different intensities all snap to one shared value. Range is
             // 0.25 to 6; from 1.0 with delta -1.0 the result is 0.25.
-            newIntensity = Clamp(_lamps[^1].Intensity + delta, 0.25f, 6f);
+            newIntensity = Clamp(_lamps[^1].Intensity + delta, FishWarehouseLightingDefinition.MinIntensity, FishWarehouseLightingDefinition.MaxIntensity);
             foreach (var lamp in _lamps)
             {
                 lamp.Intensity = newIntensity;
@@ -275,7 +275,7 @@ public sealed class FishWarehouseLightingHost
 
         // The body is named like the game fixture's body renderer, so a renderer search by that
         // name finds these parts as well.
-        var body = CreatePart(lampRoot.transform, SourceBodyRendererName, Vector3.zero, new Vector3(2f, BarHeight, 0.5f));
+        var body = CreatePart(lampRoot.transform, SourceBodyRendererName, Vector3.zero, new Vector3(FishWarehouseLightingDefinition.BarLength, BarHeight, FishWarehouseLightingDefinition.BarWidth));
         SetSharedMaterial(body, materials.Body);
 
         var panel = CreatePart(lampRoot.transform, "Panel", new Vector3(0f, -0.06f, 0f), new Vector3(PanelLength, PanelThickness, PanelWidth));
