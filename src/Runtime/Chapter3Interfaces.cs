@@ -1,6 +1,6 @@
 #nullable enable annotations
 #nullable disable warnings
-// Interfaces the Chapter 3 Warehouse Steal slice injects.
+// Interfaces the Chapter 3 runtime injects.
 namespace OrganizedCrime.Runtime
 {
     using System;

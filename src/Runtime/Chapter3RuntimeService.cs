@@ -38,13 +38,13 @@ namespace OrganizedCrime.Runtime
         Persistence.Chapter3SaveEnvelope> _saveLifecycle;
     private readonly OrganizedCrime.Runtime.Chapter3.Chapter3QaFacade _qaFacade;
 
-        /// <summary>Release 2 · QA: attach the snapshot provider behind the pressure status read; an unwired
+        /// <summary>QA: attach the snapshot provider behind the pressure status read; an unwired
         /// provider reads as no lines. Pressure QA is read-only.</summary>
         internal void WirePressureStatus(Func<IReadOnlyList<string>> read) { _pressureQaStatus = read; }
         IReadOnlyList<string> IChapter3PressureQaTarget.PressureStatus()
         => _pressureQaStatus?.Invoke() ?? Array.Empty<string>();
 
-        /// <summary>Release 2 · Raid Day QA: build the raid feature once, and only when the attached raid world
+        /// <summary>Raid Day QA: build the raid feature once, and only when the attached raid world
         /// can also seize.</summary>
         internal void WireRaids(
             Func<OrganizedCrime.Runtime.Chapter3.Chapter3RaidInput> input,
@@ -66,7 +66,7 @@ namespace OrganizedCrime.Runtime
         IReadOnlyList<string> OrganizedCrime.Runtime.Chapter3.IChapter3RaidSeizureQaTarget.RaidStatus()
             => _raid?.Status() ?? new[] { "raid: not wired." };
 
-        /// <summary>Release 2 · Raid Day: attach the raid world and build its preview once.</summary>
+        /// <summary>Raid Day: attach the raid world and build its preview once.</summary>
         internal void WireRaidWorld(OrganizedCrime.Runtime.Chapter3.IChapter3RaidWorld world)
         {
             _raidWorld = world;
@@ -86,11 +86,11 @@ namespace OrganizedCrime.Runtime
                 ? (IReadOnlyList<string>)new[] { "raid preview refused: Chapter 3 is not active." }
                 : _raidPreview?.Preview(code) ?? new[] { "raid preview: not wired." };
 
-        /// <summary>Release 2 · Thirty-Three Minutes QA: queue a storage command with the storage feature.</summary>
+        /// <summary>Thirty-Three Minutes QA: queue a storage command with the storage feature.</summary>
         Chapter3QaResult OrganizedCrime.Runtime.Chapter3.IChapter3StorageQaTarget.StorageCommand(string command)
             => _ctx.Storage.Queue(command);
 
-        /// <summary>Release 2 · Thirty-Three Minutes QA: the storage feature's status read.</summary>
+        /// <summary>Thirty-Three Minutes QA: the storage feature's status read.</summary>
         IReadOnlyList<string> OrganizedCrime.Runtime.Chapter3.IChapter3StorageQaTarget.StorageStatus()
             => _ctx.Storage.Status();
 
@@ -114,7 +114,7 @@ namespace OrganizedCrime.Runtime
         IReadOnlyList<string> OrganizedCrime.Runtime.Chapter3.IChapter3ShutdownQaTarget.ShutdownStatus()
             => _ctx.Shutdown.Status();
 
-        /// <summary>Release 2 · Thirty-Three Minutes QA: attach the storage-room reader and its marker.</summary>
+        /// <summary>Thirty-Three Minutes QA: attach the storage-room reader and its marker.</summary>
         internal void WireStorageRoom(
             Func<Release1HoldRoomSnapshot> reader,
             Func<Release1WorldPoint> marker)
@@ -173,9 +173,9 @@ namespace OrganizedCrime.Runtime
             catch (Exception e) { return new[] { "patrol status: the roster threw (" + e.Message + ")." }; }
         }
 
-        // ----- NPC Patrols Phase 2: the sweep orchestrator -----
+        // ----- NPC Patrols: the sweep orchestrator -----
 
-        /// <summary>Release 2 · NPC Patrols Phase 2: attach the sweep orchestrator's input and presentation surface.</summary>
+        /// <summary>Attach the sweep orchestrator's input and presentation surface.</summary>
         internal void WireSweeps(Func<OrganizedCrime.Runtime.Chapter3.Chapter3SweepInput> read,
             IRelease1NativePresentation presentation)
             => _sweep.Wire(read, presentation);
@@ -188,7 +188,7 @@ namespace OrganizedCrime.Runtime
             _raidPreview?.Reset();
         }
 
-        /// <summary>Release 2 · NPC Patrols Phase 2: the sweep command and status tokens — one class, two boundary interfaces.</summary>
+        /// <summary>The sweep command and status tokens — one class, two boundary interfaces.</summary>
         Chapter3QaResult OrganizedCrime.Runtime.Chapter3.IChapter3SweepQaTarget.SweepCommand(string command)
             => _sweep.Queue(command);
         /// <summary>
@@ -557,7 +557,7 @@ namespace OrganizedCrime.Runtime
             _raidPreview?.Reset();
             return _saveLifecycle.OnSaveStart(); } }
 
-        /// <summary>Release 2 · Raid Day: completes the save under the service lock, then resumes the raid while Chapter 3 is active.</summary>
+        /// <summary>Raid Day: completes the save under the service lock, then resumes the raid while Chapter 3 is active.</summary>
         public Chapter3RuntimeLifecycleResult OnSaveComplete()
         { lock (_gate) { var r = _saveLifecycle.OnSaveComplete(); if (_ctx.Phase == Chapter3RuntimePhase.Active) _raid?.Resume(); return r; } }
 
@@ -882,7 +882,7 @@ namespace OrganizedCrime.Runtime
             }
         }
 
-        /// <summary>Release 2 · Dead Drop QA: settle the expiry tick from a QA god-command.</summary>
+        /// <summary>Dead Drop QA: settle the expiry tick from a QA god-command.</summary>
         public void PollEmergencyExpiry()
         {
             lock (_gate)
@@ -995,11 +995,11 @@ namespace OrganizedCrime.Runtime
 
         public Chapter3QaResult QaPayMakeGood(int id) => _qaFacade.QaPayMakeGood(id);
 
-        /// <summary>Release 2 · Inside Promise QA: record one warning through the facade.</summary>
+        /// <summary>Inside Promise QA: record one warning through the facade.</summary>
         public Chapter3QaResult QaRecordWarning(int id) => _qaFacade.QaRecordWarning(id);
 
 
-        /// <summary>Release 2 · Inside Promise QA: run the weekly ledger pass only.</summary>
+        /// <summary>Inside Promise QA: run the weekly ledger pass only.</summary>
         public Chapter3QaResult QaSimulateWeekPass() => _qaFacade.QaSimulateWeekPass();
 
         public Chapter3QaResult QaDeliverActiveJob() => _qaFacade.QaDeliverActiveJob();
@@ -1009,10 +1009,10 @@ namespace OrganizedCrime.Runtime
 
         public int? QaEmergencyMinutesLeft() => _qaFacade.QaEmergencyMinutesLeft();
 
-        /// <summary>Release 2 · The Warehouse QA: offer the warehouse on demand through the facade.</summary>
+        /// <summary>The Warehouse QA: offer the warehouse on demand through the facade.</summary>
         public Chapter3QaResult QaOfferWarehouse() => _qaFacade.QaOfferWarehouse();
 
-        /// <summary>Release 2 · The Warehouse QA: true iff the warehouse is owned. A facade read; no mutation.</summary>
+        /// <summary>The Warehouse QA: true iff the warehouse is owned. A facade read; no mutation.</summary>
         public bool QaWarehouseOwned() => _qaFacade.QaWarehouseOwned();
 
         /// <summary>Capacity QA: status, unlock, set a tier and place it here.</summary>
@@ -1057,7 +1057,7 @@ namespace OrganizedCrime.Runtime
         public Chapter3QaResult QaNoticeShow() => _qaFacade.QaNoticeShow();
         public Chapter3QaResult QaNoticeHide() => _qaFacade.QaNoticeHide();
 
-        /// <summary>Release 2 · Inside Promise QA: confirm one held Pay Cut through the facade.</summary>
+        /// <summary>Inside Promise QA: confirm one held Pay Cut through the facade.</summary>
         public Chapter3QaResult QaPayCut(int weekIndex) => _qaFacade.QaPayCut(weekIndex);
 
 
@@ -1192,7 +1192,7 @@ namespace OrganizedCrime.Runtime
             lock (_gate) return _payments.TryPayMakeGoodLocked(id);
         }
 
-        /// <summary>Release 2 · Inside Promise: confirm one held Pay Cut.</summary>
+        /// <summary>Inside Promise: confirm one held Pay Cut.</summary>
         public Chapter3MoneyResult TryPayCut(int weekIndex)
         {
             lock (_gate) return _payments.TryPayCutLocked(weekIndex);
@@ -1204,7 +1204,7 @@ namespace OrganizedCrime.Runtime
             lock (_gate) return _payments.TryBuyTimeLocked();
         }
 
-        /// <summary>Release 2 · The Warehouse: deliberately buy the warehouse.</summary>
+        /// <summary>The Warehouse: deliberately buy the warehouse.</summary>
         public Chapter3MoneyResult TryBuyWarehouse()
         {
             lock (_gate) return _warehouse.TryBuyWarehouseLocked();
@@ -1350,7 +1350,7 @@ namespace OrganizedCrime.Runtime
             }
         }
 
-        /// <summary>Release 2 · Arthur QA commands, forwarded to the facade.</summary>
+        /// <summary>Arthur QA commands, forwarded to the facade.</summary>
         public Chapter3QaResult QaArthurCome() => _qaFacade.QaArthurCome();
 
         public Chapter3QaResult QaArthurSay(string text) => _qaFacade.QaArthurSay(text);
@@ -1364,7 +1364,7 @@ namespace OrganizedCrime.Runtime
 
         public Chapter3QaResult QaArthurHqHere() => _qaFacade.QaArthurHqHere();
 
-        /// <summary>Release 2 · Arthur Beating QA: snapshot, invincibility and animation commands, forwarded to the facade.</summary>
+        /// <summary>Arthur Beating QA: snapshot, invincibility and animation commands, forwarded to the facade.</summary>
         public IReadOnlyList<string> QaBeatSnapshot() => _qaFacade.QaBeatSnapshot();
 
         public IReadOnlyList<string> QaBeatInvincible(bool on) => _qaFacade.QaBeatInvincible(on);
