@@ -239,9 +239,7 @@ public sealed class FishWarehouseLightingHost
 
         _lamps.Clear();
         _materials = null;
-        // Both checks compare the same field against null; the destroy call below runs whenever a
-        // root reference is held, even one Unity already destroyed.
-        if (_root != null && _root != null)
+        if (_root != null)
         {
             try
             {
