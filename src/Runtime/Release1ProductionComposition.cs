@@ -31,7 +31,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         Release1PresentationMode presentationMode,
         IRelease1NativePresentation? nativePresentation,
         Func<Release1WorldPoint?> envelopeAnchorProvider,
-        Func<bool> unlockProofHasAdvanced)
+        Func<bool> decisionOwnedElsewhere)
     {
         _story = story ?? throw new ArgumentNullException(nameof(story));
         _unlock = unlock ?? throw new ArgumentNullException(nameof(unlock));
@@ -45,7 +45,7 @@ public sealed class Release1ProductionComposition : IRelease1PresentationCommand
         SmallCourtesy = new Release1SmallCourtesyMissionService(story, world, log);
         ShortNotice = new Release1ShortNoticeMissionService(story, world, log);
         RoomWithNoName = new Release1RoomWithNoNameMissionService(story, world, log);
-        Projector = new Release1PresentationProjector(story, world, this, presentationMode, nativePresentation, envelopeAnchorProvider, unlockProofHasAdvanced, log);
+        Projector = new Release1PresentationProjector(story, world, this, presentationMode, nativePresentation, envelopeAnchorProvider, decisionOwnedElsewhere, log);
     }
 
     public OrganizedCrimeTimingReceipts Timing { get; set; } = OrganizedCrimeTimingReceipts.Disabled;

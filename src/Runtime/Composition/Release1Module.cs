@@ -85,7 +85,7 @@ internal static class Release1Module
 
                 return new Release1WorldPoint(fig.Position.X, fig.Position.Y, fig.Position.Z);
             },
-            unlockProofHasAdvanced: () => root.Chapter3Projector?.LastPlan?.Decision is not null);
+            decisionOwnedElsewhere: () => root.Chapter3Projector?.LastPlan?.Decision is not null);
         root.Production = production;
         engine.CompositionTrace?.Add("step:Release1.Production");
         // Story, production and both chapter services share the root's timing object, so they all
