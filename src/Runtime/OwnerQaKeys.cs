@@ -136,8 +136,8 @@ internal sealed class OwnerQaKeys
         {
             return;
         }
-        var first = Release1StoryOwnerQaRecognitionHarness.TryRecognize(hqAdapter, story);
-        _log($"[Organized Crime] OC-48 owner QA recognition: {first.Status}: {first.Message}");
+        var recognition = Release1StoryOwnerQaRecognitionHarness.TryRecognize(hqAdapter, story);
+        _log($"[Organized Crime] OC-48 owner QA recognition: {recognition.Status}: {recognition.Message}");
     }
 
     // Owner QA. Key: Minus. Starts Chapter 3 now through the Chapter 3 service; the
@@ -186,12 +186,12 @@ internal sealed class OwnerQaKeys
             {
                 // WorldStorageEntity.All may be null; that is logged as a count of 0. Null entries
                 // in it are skipped.
-                Il2CppSystem.Collections.Generic.List<WorldStorageEntity> drops = WorldStorageEntity.All;
-                var worldStorageCount = drops == null ? 0 : drops.Count;
+                Il2CppSystem.Collections.Generic.List<WorldStorageEntity> storages = WorldStorageEntity.All;
+                var worldStorageCount = storages == null ? 0 : storages.Count;
                 OrganizedCrimeLog.Diagnostic($"[Organized Crime] OC-52 staging proof: world storage entities: {worldStorageCount}", _log);
-                if (drops != null)
+                if (storages != null)
                 {
-                    foreach (var candidateStorage in drops)
+                    foreach (var candidateStorage in storages)
                     {
                         if (candidateStorage == null)
                         {
@@ -217,12 +217,12 @@ internal sealed class OwnerQaKeys
                         {
                             for (var slotIndex = 0; slotIndex < slots.Count; slotIndex++)
                             {
-                                var totalSlot = slots[slotIndex];
-                                if (totalSlot != null && totalSlot.Quantity > 0)
+                                var slot = slots[slotIndex];
+                                if (slot != null && slot.Quantity > 0)
                                 {
-                                    var instance = totalSlot.ItemInstance;
+                                    var instance = slot.ItemInstance;
                                     var id = instance == null ? "null" : instance.ID;
-                                    OrganizedCrimeLog.Diagnostic($"[Organized Crime] OC-52 staging proof: entity {candidateStorage.GUID} slot {slotIndex} id {id} quantity {totalSlot.Quantity}", _log);
+                                    OrganizedCrimeLog.Diagnostic($"[Organized Crime] OC-52 staging proof: entity {candidateStorage.GUID} slot {slotIndex} id {id} quantity {slot.Quantity}", _log);
                                 }
                             }
                         }
@@ -373,16 +373,16 @@ internal sealed class OwnerQaKeys
         if (lockdownWorld != null)
         {
             // The engine's current lockdown state picks the direction, so each press undoes the
-            // last one. Release is declared in the first branch and reused by the second.
+            // last one. The reason is declared in the first branch and reused by the second.
             var status = _engine.IsLockdownActive()
-                ? lockdownWorld.TryReleaseLockdown(out var release)
-                : lockdownWorld.TryEngageLockdown(out release);
+                ? lockdownWorld.TryReleaseLockdown(out var reason)
+                : lockdownWorld.TryEngageLockdown(out reason);
             _log($"[Organized Crime] OC-73 lockdown gate: status {status}");
             // The detail line is logged only when the world returned one; the status line is
             // always logged.
-            if (!string.IsNullOrEmpty(release))
+            if (!string.IsNullOrEmpty(reason))
             {
-                _log("[Organized Crime] OC-73 lockdown gate: " + release);
+                _log("[Organized Crime] OC-73 lockdown gate: " + reason);
             }
         }
     }
@@ -392,9 +392,9 @@ internal sealed class OwnerQaKeys
     {
         // This is the only handler with no root dependency, so it fires whenever the keys are
         // enabled.
-        var registryLines = Release1NpcRegistryDumpHarness.TryDump();
-        _log($"[Organized Crime] OC-56 npc registry: status {registryLines.Status}");
-        foreach (var line in registryLines.Lines)
+        var registry = Release1NpcRegistryDumpHarness.TryDump();
+        _log($"[Organized Crime] OC-56 npc registry: status {registry.Status}");
+        foreach (var line in registry.Lines)
         {
             _log("[Organized Crime] OC-56 npc registry: " + line);
         }
