@@ -6,7 +6,6 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.PlayerScripts.Health;
 using Il2CppScheduleOne.UI;
-using PlayerAlias = Il2CppScheduleOne.PlayerScripts.Player;
 
 namespace OrganizedCrime.Runtime;
 
@@ -65,7 +64,7 @@ public sealed class S1ApiChapter3BeatingWorld : IChapter3BeatingWorld, IDisposab
         {
             try
             {
-                PlayerAlias? player = PlayerAlias.Local;
+                Player? player = Player.Local;
                 return player is not null && player.IsSpawned;
             }
             catch
@@ -168,7 +167,7 @@ public sealed class S1ApiChapter3BeatingWorld : IChapter3BeatingWorld, IDisposab
                 return false;
             }
 
-            PlayerAlias? localPlayer = PlayerAlias.Local;
+            Player? localPlayer = Player.Local;
             if (localPlayer is null || localPlayer.IsSpawned == false)
             {
                 reason = "the local player is not spawned yet.";
@@ -439,7 +438,7 @@ public sealed class S1ApiChapter3BeatingWorld : IChapter3BeatingWorld, IDisposab
 
             // This may be null. The rotation step below tolerates that, because the teleport goes
             // through PlayerMovement.
-            PlayerAlias? localPlayer = PlayerAlias.Local;
+            Player? localPlayer = Player.Local;
             PlayerMovement? movement = TryResolveMovement();
             if (movement is null)
             {
@@ -573,7 +572,7 @@ public sealed class S1ApiChapter3BeatingWorld : IChapter3BeatingWorld, IDisposab
     private static PlayerHealth? TryGetSpawnedHealth(out string reason)
     {
         reason = string.Empty;
-        PlayerAlias? player = PlayerAlias.Local;
+        Player? player = Player.Local;
         if (player is null)
         {
             reason = "the local player was missing.";
