@@ -936,11 +936,9 @@ namespace OrganizedCrime.Runtime
             List<string> lines = new();
             lines.Add($"OC officers: {Count}/{_roster.Capacity} slots held (session {_sessionId}, {(IsHostSafe() ? "host" : "not host")}).");
 
-            // report aliases lines, so both names append to the same output list.
-            List<string> report = lines;
             if (TryReadTemplate(out OcOfficerTemplateStatus template) == OcOfficerWorldStatus.Ok)
             {
-                report.Add($"template: {template.TemplateId ?? "unknown"}, PrefabId {template.PrefabId}, {(template.Registered ? "registered" : template.Present ? "present, not registered" : "absent")}.");
+                lines.Add($"template: {template.TemplateId ?? "unknown"}, PrefabId {template.PrefabId}, {(template.Registered ? "registered" : template.Present ? "present, not registered" : "absent")}.");
             }
             else
             {
@@ -949,7 +947,7 @@ namespace OrganizedCrime.Runtime
 
             if (TryReadCounts(out OcOfficerNativeCounts counts) == OcOfficerWorldStatus.Ok)
             {
-                report.Add($"native: Officers {counts.Officers}, NPCRegistry {counts.Registry}.");
+                lines.Add($"native: Officers {counts.Officers}, NPCRegistry {counts.Registry}.");
             }
             else
             {
@@ -984,21 +982,21 @@ namespace OrganizedCrime.Runtime
                 if (slot.HasLiveClone && _world is IOcOfficerAttachmentDiagnostics attachments
                     && _roster.TryGetLiveClone(slot.Handle, out OcOfficerCloneRef attachmentClone))
                 {
-                    report.Add($"[{slot.Handle}] {slot.CloneId} {OcOfficerAttachmentStatus.Read(attachments, attachmentClone)}.");
+                    lines.Add($"[{slot.Handle}] {slot.CloneId} {OcOfficerAttachmentStatus.Read(attachments, attachmentClone)}.");
                 }
                 if (slot.HasLiveClone && _world is IOcOfficerDependencyWorld dependencies
                     && _roster.TryGetLiveClone(slot.Handle, out OcOfficerCloneRef dependencyClone))
                 {
-                    try { report.Add($"[{slot.Handle}] {slot.CloneId} pointer={dependencyClone.Pointer} {dependencies.ReadDependencies(dependencyClone)}."); }
-                    catch { report.Add($"[{slot.Handle}] {slot.CloneId} dependencies: unknown."); }
+                    try { lines.Add($"[{slot.Handle}] {slot.CloneId} pointer={dependencyClone.Pointer} {dependencies.ReadDependencies(dependencyClone)}."); }
+                    catch { lines.Add($"[{slot.Handle}] {slot.CloneId} dependencies: unknown."); }
                 }
             }
             if (_world is IOcOfficerDependencyWorld pooledDependencies)
             {
                 foreach (OcOfficerCloneRef orphan in _orphans)
                 {
-                    try { report.Add($"orphan pointer={orphan.Pointer} {pooledDependencies.ReadDependencies(orphan)}."); }
-                    catch { report.Add($"orphan pointer={orphan.Pointer} dependencies: unknown."); }
+                    try { lines.Add($"orphan pointer={orphan.Pointer} {pooledDependencies.ReadDependencies(orphan)}."); }
+                    catch { lines.Add($"orphan pointer={orphan.Pointer} dependencies: unknown."); }
                 }
             }
             return lines;
