@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppScheduleOne.Law;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.PlayerScripts;
@@ -304,7 +303,7 @@ internal static class Release1ProtectionGatePatch
             var local = Player.Local;
             return reported is not null
                 && local is not null
-                && ((Il2CppObjectBase)reported).Pointer == ((Il2CppObjectBase)local).Pointer;
+                && reported.Pointer == local.Pointer;
         }
         catch
         {
