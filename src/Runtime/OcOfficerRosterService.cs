@@ -465,7 +465,7 @@ namespace OrganizedCrime.Runtime
                 foreach (OcOfficerSlotSnapshot slot in snapshot)
                 {
                     if (slot.State == OcOfficerSlotState.KnockedOut && slot.KnockedOutGameMinutes is double since
-                        && minutes - since >= 120d)
+                        && minutes - since >= OcOfficerRoster.KnockoutRespawnMinutes)
                     {
                         ExpireKnockedOut(slot);
                         return;
