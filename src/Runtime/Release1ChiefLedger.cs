@@ -227,7 +227,7 @@ public static class Release1ChiefLedger
         // A lapsed end day counts as today, so expired protection gives the full room. With today
         // 3 and an end of 12, the room is 14 - 9 = 5.
         int until = Math.Max(today, record.ProtectedUntilDay ?? today);
-        return 14 - (until - today);
+        return Release1ChiefProtection.MaxBankedDays - (until - today);
     }
 
     /// <summary>Applies an observed event: opens or escalates a demand, or announces the lockdown.</summary>
@@ -462,7 +462,7 @@ public static class Release1ChiefLedger
         // of 8 gives 15. The 14-day room is checked by the caller through ProtectionRoom.
         int until = Math.Max(today, record.ProtectedUntilDay ?? today);
         return new Release1ChiefDecision(
-            record with { ProtectedUntilDay = until + 7, Revision = record.Revision + 1 },
+            record with { ProtectedUntilDay = until + Release1ChiefProtection.CoverDaysPerPurchase, Revision = record.Revision + 1 },
             Release1ChiefAction.ApplyProtection);
     }
 
