@@ -108,7 +108,7 @@ public static class Release1ChiefLedger
         // 1259 gives -1 and 2700 gives 1. The cast truncates and will overflow for huge readings.
         return (int)System.Math.Floor(
             (minutes - Release1ChiefLedger.ForcedWantedCurfewStartMinutes) /
-            Release1ChiefLedger.ForcedWantedWarningAgeMinutes);
+            OrganizedCrime.Core.Time.GameClock.MinutesPerDay);
     }
 
     /// <summary>True once a forced-wanted warning has been stamped or counted beyond the lifts.</summary>
