@@ -39,7 +39,7 @@ public sealed class S1ApiChapter3ArthurRuntime : IChapter3ArthurWorld, IChapter3
     private Vector3? _lastHqSpot;
     private ((float X, float Y, float Z) Local, float YawDegrees)? _hqSpotOverride;
 
-    private float _lastHqYaw = 180f;
+    private float _lastHqYaw = Chapter3ArthurHqSpot.YawDegrees;
 
     private readonly IChapter3ArthurSpeedControl _walkSpeed;
     private Vector3 _walkIssuedFrom;
@@ -651,7 +651,7 @@ public sealed class S1ApiChapter3ArthurRuntime : IChapter3ArthurWorld, IChapter3
     public Chapter3ArthurMutationStatus TryCaptureHqSpot(out (float X, float Y, float Z) local, out float yawDegrees, out string reason)
     {
         local = (0f, 0f, 0f);
-        yawDegrees = 180f;
+        yawDegrees = Chapter3ArthurHqSpot.YawDegrees;
         reason = "the HQ spot capture did not run.";
         if (_disposed)
         {
@@ -800,7 +800,7 @@ public sealed class S1ApiChapter3ArthurRuntime : IChapter3ArthurWorld, IChapter3
             // The local Y is not used. Height always comes from FloorTopY below, for both the
             // captured spot and the built-in spot.
             var localSpot = _hqSpotOverride?.Local ?? Chapter3ArthurHqSpot.Local;
-            var yawDegrees = _hqSpotOverride?.YawDegrees ?? 180f;
+            var yawDegrees = _hqSpotOverride?.YawDegrees ?? Chapter3ArthurHqSpot.YawDegrees;
             var origin = interior.transform.position;
             var spot = new Vector3(
                 origin.x + localSpot.X,
