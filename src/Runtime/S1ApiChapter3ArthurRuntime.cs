@@ -1455,8 +1455,7 @@ public sealed class S1ApiChapter3ArthurRuntime : IChapter3ArthurWorld, IChapter3
         catch
         {
         }
-        // Item2 is the Y of the built-in local spot.
-        return Chapter3ArthurHqSpot.Local.Item2;
+        return Chapter3ArthurHqSpot.Local.Y;
     }
 
     private static int CountRegistrations()
