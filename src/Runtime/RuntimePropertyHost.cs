@@ -188,7 +188,7 @@ public sealed class RuntimePropertyHost : IFishWarehousePropertyHost
         }
     }
 
-    private int ReadTierCapacity() => _capacitySource?.ReadTierCapacity() ?? 12;
+    private int ReadTierCapacity() => _capacitySource?.ReadTierCapacity() ?? Chapter3WarehouseCapacityTiers.Tier1Capacity;
 
     /// <summary>
     /// Capacity never drops below the employees still waiting to come back, never exceeds the
