@@ -126,7 +126,7 @@ internal sealed class OwnerQaKeys
         };
     }
 
-    // Owner QA (OC-48). Key: F8. Runs the recognition proof through the HQ context and
+    // Owner QA. Key: F8. Runs the recognition proof through the HQ context and
     // the story runtime; does nothing unless both are constructed.
     private void HandleRecognition()
     {
@@ -154,7 +154,7 @@ internal sealed class OwnerQaKeys
         chapter3.TryQaStartNow();
     }
 
-    // Owner QA (OC-52). Key: F9. QA ONLY.
+    // Owner QA. Key: F9. QA ONLY.
     private void HandleStagingStage()
     {
         var stagingWorld = _root.CourtesyWorld;
@@ -169,7 +169,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Owner QA (OC-52). Key: F10. The staging dump, followed by a read-only dump of every
+    // Owner QA. Key: F10. The staging dump, followed by a read-only dump of every
     // world storage entity and every dead drop.
     private void HandleStagingDump()
     {
@@ -269,7 +269,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Owner QA (OC-57). Key: F11. The hold-room dump; QA only.
+    // Owner QA. Key: F11. The hold-room dump; QA only.
     private void HandleHoldRoomDump()
     {
         var holdWorld = _root.CourtesyWorld;
@@ -284,7 +284,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Owner QA (OC-58). Key: F6. QA ONLY. Decrements the chosen product slot by two.
+    // Owner QA. Key: F6. QA ONLY. Decrements the chosen product slot by two.
     private void HandleQuantityDecrement()
     {
         var quantityWorld = _root.CourtesyWorld;
@@ -299,7 +299,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Owner QA (OC-60). Key: F1. QA ONLY. Alternates between decrementing the first cash
+    // Owner QA. Key: F1. QA ONLY. Alternates between decrementing the first cash
     // slot and dumping the cash slots.
     private void HandleCashGate()
     {
@@ -327,7 +327,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Owner QA (OC-61). Key: F2. QA ONLY. Closet cash gate, alternating like the cash gate.
+    // Owner QA. Key: F2. QA ONLY. Closet cash gate, alternating like the cash gate.
     private void HandleClosetCashGate()
     {
         var closetWorld = _root.CourtesyWorld;
@@ -346,7 +346,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Owner QA (OC-65). Key: Home. QA ONLY. Alternates between cross-checking unpaid
+    // Owner QA. Key: Home. QA ONLY. Alternates between cross-checking unpaid
     // employees and dumping production activity.
     private void HandleProductionGate()
     {
@@ -366,7 +366,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Development QA (OC-73). Key: End. QA ONLY. Manual engage/release toggle.
+    // Development QA. Key: End. QA ONLY. Manual engage/release toggle.
     private void HandleLockdownToggle()
     {
         var lockdownWorld = _root.CourtesyWorld;
@@ -387,7 +387,7 @@ internal sealed class OwnerQaKeys
         }
     }
 
-    // Owner QA (OC-56). Key: Insert. Diagnostic-only owner key.
+    // Owner QA. Key: Insert. Diagnostic-only owner key.
     private void HandleNpcRegistry()
     {
         // This is the only handler with no root dependency, so it fires whenever the keys are

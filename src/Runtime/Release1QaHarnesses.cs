@@ -33,7 +33,7 @@ public sealed record Release1HarnessResult(Release1HarnessStatus Status, IReadOn
 }
 
 /// <summary>
-/// Owner QA (OC-52, F9/F10): stages one packaged unit of the priciest discovered product in the
+/// Owner QA (F9/F10): stages one packaged unit of the priciest discovered product in the
 /// first empty dead drop, the way Wrong Address stages its package, and dumps every drop's slots.
 /// </summary>
 public static class Release1WrongAddressStagingHarness
@@ -82,7 +82,7 @@ public static class Release1WrongAddressStagingHarness
     }
 }
 
-/// <summary>Owner QA (OC-57, F11): the HQ hold room's closets and what each slot holds.</summary>
+/// <summary>Owner QA (F11): the HQ hold room's closets and what each slot holds.</summary>
 public static class Release1RoomWithNoNameHoldRoomHarness
 {
     public static Release1HarnessResult TryDump(IHoldRoomWorld world)
@@ -103,7 +103,7 @@ public static class Release1RoomWithNoNameHoldRoomHarness
 }
 
 /// <summary>
-/// Owner QA (OC-58, F6): takes two units from the first dead drop slot holding at least two
+/// Owner QA (F6): takes two units from the first dead drop slot holding at least two
 /// packaged units, as a player short-changing a Short Notice drop would.
 /// </summary>
 public static class Release1ShortNoticeQuantityHarness
@@ -129,7 +129,7 @@ public static class Release1ShortNoticeQuantityHarness
     }
 }
 
-/// <summary>Owner QA (OC-60, F1): cash in dead drop slots, dumped or the first one taken down by one dollar.</summary>
+/// <summary>Owner QA (F1): cash in dead drop slots, dumped or the first one taken down by one dollar.</summary>
 public static class Release1TheEnvelopeCashGateHarness
 {
     public static Release1HarnessResult TryDumpCashSlots(IRelease1ProductionWorld world) => Run(world, decrement: false);
@@ -165,7 +165,7 @@ public static class Release1TheEnvelopeCashGateHarness
     }
 }
 
-/// <summary>Owner QA (OC-61, F2): cash in the hold room's closet slots, dumped or the first one taken down by one dollar.</summary>
+/// <summary>Owner QA (F2): cash in the hold room's closet slots, dumped or the first one taken down by one dollar.</summary>
 public static class Release1TheEnvelopeClosetCashGateHarness
 {
     public static Release1HarnessResult TryDumpClosetCashSlots(IHoldRoomWorld world) => Run(world, decrement: false);
@@ -201,7 +201,7 @@ public static class Release1TheEnvelopeClosetCashGateHarness
 }
 
 /// <summary>
-/// Owner QA (OC-65, Home): the production Keep the Lights Off watches, and a cross-check of
+/// Owner QA (Home): the production Keep the Lights Off watches, and a cross-check of
 /// employees not paid today against whether they are working.
 /// </summary>
 public static class Release1KeepTheLightsOffProductionGateHarness
@@ -250,7 +250,7 @@ public static class Release1KeepTheLightsOffProductionGateHarness
     }
 }
 
-/// <summary>Owner QA (OC-56, Insert): every NPC in the game's registry with its id and name.</summary>
+/// <summary>Owner QA (Insert): every NPC in the game's registry with its id and name.</summary>
 public static class Release1NpcRegistryDumpHarness
 {
     public static Release1HarnessResult TryDump()

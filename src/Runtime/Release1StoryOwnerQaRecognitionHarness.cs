@@ -13,7 +13,7 @@ public enum Release1StoryRecognitionStatus
 public sealed record Release1StoryRecognitionResult(Release1StoryRecognitionStatus Status, string Message);
 
 /// <summary>
-/// Owner QA (OC-48, F8): recognizes the Release 1 story for the host player without waiting for the
+/// Owner QA (F8): recognizes the Release 1 story for the host player without waiting for the
 /// post-Benzies unlock, so the first mission can be offered. The receipt is fixed, so pressing the
 /// key again is a harmless replay, and the step is written to the story file at once.
 /// </summary>

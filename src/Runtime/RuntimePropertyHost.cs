@@ -12,7 +12,7 @@ namespace OrganizedCrime.Runtime;
 /// <summary>
 /// Takes over the map's native Fish Warehouse property for the player, and owns the pieces the
 /// mod hangs on it: player spawns, employee spawn and idle points, capacity, the loading dock, the
-/// OC-109 lighting and the OC-110 garage jambs. The lamp QA bodies live in
+/// lighting and the garage jambs. The lamp QA bodies live in
 /// FishWarehouseLampTuningQa and share the _property/_lighting context held here.
 /// </summary>
 public sealed class RuntimePropertyHost : IFishWarehousePropertyHost

@@ -3,7 +3,7 @@ using System;
 namespace OrganizedCrime.Runtime;
 
 /// <summary>
-/// The Phase 3 visit conditions behind <see cref="IChapter3ArthurVisitConditions"/>. Each read asks
+/// The visit conditions behind <see cref="IChapter3ArthurVisitConditions"/>. Each read asks
 /// the player exposure reader whether the player is on foot, outdoors and clear of pursuit; the
 /// visit is clear only when all three hold.
 /// </summary>

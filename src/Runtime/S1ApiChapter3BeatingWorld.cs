@@ -10,7 +10,7 @@ using Il2CppScheduleOne.UI;
 namespace OrganizedCrime.Runtime;
 
 /// <summary>
-/// The Phase 3 world-side port behind <see cref="IChapter3BeatingWorld"/>: reading and setting the
+/// The world-side port behind <see cref="IChapter3BeatingWorld"/>: reading and setting the
 /// player's health, locking movement, inventory and invincibility, fading the screen, jolting the
 /// camera, moving the player to a wake spot at a property and opening the hospital bill.
 ///

@@ -3,7 +3,7 @@ using System;
 namespace OrganizedCrime.Runtime;
 
 /// <summary>
-/// The Phase 3 curfew read behind <see cref="IChapter3CurfewReader"/>, through
+/// The curfew read behind <see cref="IChapter3CurfewReader"/>, through
 /// <see cref="S1API.Law.CurfewManager"/>.<see cref="S1API.Law.CurfewManager.IsCurrentlyActive"/>.
 /// Fail-closed: a terminal <c>false</c> with a logged line when the accessor throws.
 /// </summary>

@@ -6,7 +6,7 @@ using S1API.Property;
 namespace OrganizedCrime.Runtime;
 
 /// <summary>
-/// The Phase 3 player exposure read behind <see cref="IChapter3PlayerExposureReader"/>.
+/// The player exposure read behind <see cref="IChapter3PlayerExposureReader"/>.
 /// <see cref="Player.IsInVehicle"/> gives the on-foot signal, the current property the outdoors
 /// signal, <see cref="CrimeData.CurrentPursuitLevel"/> the pursuit level (null when the crime data
 /// is missing) and <see cref="Player.IsArrested"/> the arrest signal. Fail-closed throughout: a
