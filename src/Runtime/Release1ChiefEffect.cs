@@ -8,7 +8,7 @@ namespace OrganizedCrime.Runtime;
 /// </summary>
 public static class Release1ChiefEffect
 {
-    /// <summary>Journal scope for every Release 1.4 native cash charge.</summary>
+    /// <summary>Journal scope for every Release 1 native cash charge.</summary>
     public const string Scope = "chief-campbell";
     /// <summary>The wallet a charge debits.</summary>
     public const string WalletSource = "player-wallet";
