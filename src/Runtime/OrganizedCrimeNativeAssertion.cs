@@ -1,26 +1,5 @@
 using System.Collections.Generic;
-using System.Reflection;
-using Il2CppFishNet.Object;
-using Il2CppFishNet.Object.Synchronizing;
-using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Economy;
-using Il2CppScheduleOne.IntroCinematic;
-using Il2CppScheduleOne.MapTools;
-using Il2CppScheduleOne.NPCs;
-using Il2CppScheduleOne.NPCs.Behaviour;
-using Il2CppScheduleOne.NPCs.Schedules;
-using Il2CppScheduleOne.NPCs.CharacterClasses;
-using Il2CppScheduleOne.Persistence;
-using Il2CppScheduleOne.Tools;
-using Il2CppScheduleOne.Map;
-using Il2CppScheduleOne.Money;
-using Assembly = System.Reflection.Assembly;
 using OrganizedCrime.Model;
-using UnityEngine;
-using UnityEngine.Rendering;
-using EMessageType = Il2CppScheduleOne.Messaging.EMessageType;
-using IMessageSender = Il2CppScheduleOne.Messaging.IMessageSender;
-using MessageConversation = Il2CppScheduleOne.Messaging.Conversation;
 
 namespace OrganizedCrime.Runtime;
 
