@@ -36,7 +36,7 @@ public class ChiefTests : IDisposable
             Release1PresentationMode.Native,
             _phone,
             _log.Add,
-            readCovePriorJobs: () => _jobs,
+            readSuccessfulJobs: () => _jobs,
             checkpointWorld: _law,
             chapterDayForAbsoluteDay: day => day,
             currentHost: () => true,

@@ -21,7 +21,7 @@ public sealed class Release1ChiefComposition : IDisposable
         Release1PresentationMode mode,
         IRelease1NativePresentation? chiefNative,
         Action<string> log,
-        Func<int> readCovePriorJobs,
+        Func<int> readSuccessfulJobs,
         IRelease1ProtectionCheckpointWorld? checkpointWorld,
         Func<int, int?> chapterDayForAbsoluteDay,
         Func<bool> currentHost,
@@ -32,7 +32,7 @@ public sealed class Release1ChiefComposition : IDisposable
         IChapter3PursuitHold pursuitHold)
     {
         Service = new Release1ChiefService(
-            world, observer, ledgerReader, ledgerWiper, epochReader, log, readCovePriorJobs, checkpointWorld,
+            world, observer, ledgerReader, ledgerWiper, epochReader, log, readSuccessfulJobs, checkpointWorld,
             chapterDayForAbsoluteDay, currentHost, wantedReader, curfewReader, wantedWriter, forcedWantedDispatch, pursuitHold,
             (kind, receipt) => story?.CreateCommand(ChiefMissionKey, kind, receipt) is { } command && story.TryExecute(command).Accepted,
             mode == Release1PresentationMode.Native ? chiefNative : null);

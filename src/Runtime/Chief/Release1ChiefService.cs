@@ -30,7 +30,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     private readonly Release1ChiefLedgerWiper _wiper;
     private readonly Release1ChiefEpochReader _epochs;
     private readonly Action<string> _log;
-    private readonly Func<int> _readCovePriorJobs;
+    private readonly Func<int> _readSuccessfulJobs;
     private readonly IRelease1ProtectionCheckpointWorld? _checkpoints;
     private readonly Func<int, int?> _chapterDay;
     private readonly Func<bool> _currentHost;
@@ -58,7 +58,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         Release1ChiefLedgerWiper wiper,
         Release1ChiefEpochReader epochs,
         Action<string> log,
-        Func<int> readCovePriorJobs,
+        Func<int> readSuccessfulJobs,
         IRelease1ProtectionCheckpointWorld? checkpointWorld,
         Func<int, int?> chapterDayForAbsoluteDay,
         Func<bool> currentHost,
@@ -76,7 +76,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         _wiper = wiper ?? throw new ArgumentNullException(nameof(wiper));
         _epochs = epochs ?? throw new ArgumentNullException(nameof(epochs));
         _log = log ?? throw new ArgumentNullException(nameof(log));
-        _readCovePriorJobs = readCovePriorJobs ?? (() => 0);
+        _readSuccessfulJobs = readSuccessfulJobs ?? (() => 0);
         _checkpoints = checkpointWorld;
         _chapterDay = chapterDayForAbsoluteDay ?? (_ => null);
         _currentHost = currentHost ?? (() => false);
@@ -151,7 +151,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
         }
 
         Apply(Release1ChiefLedger.ChargeLateFee(Record, today));
-        if (_readCovePriorJobs() >= Release1ChiefProtection.OfferSuccessfulJobs)
+        if (_readSuccessfulJobs() >= Release1ChiefProtection.OfferSuccessfulJobs)
             Apply(Release1ChiefLedger.OfferProtection(Record));
         Apply(Release1ChiefLedger.WarnProtectionEnding(Record, today));
         Apply(Release1ChiefLedger.NoticeProtectionLapse(Record, today));

@@ -144,7 +144,7 @@ internal static class Release1Module
             mode,
             chiefNative,
             LogChief,
-            readCovePriorJobs: () => root.Chapter3?.State?.JobBoard.SuccessfulJobs ?? 0,
+            readSuccessfulJobs: () => root.Chapter3?.State?.JobBoard.SuccessfulJobs ?? 0,
             checkpointWorld: engine.CreateProtectionCheckpointWorld(LogChief),
             chapterDayForAbsoluteDay: absoluteDay =>
                 root.Chapter3?.State?.ChapterDayAt(absoluteDay),
