@@ -19,8 +19,8 @@ internal static class LawModule
         root.Law = law;
         // Officer pools are passed only to the dispatch adapter type. This call runs after the
         // roster is built, otherwise the pools would be null.
-        if (law.LawResponseAdapter is NativePoliceDispatchAdapter legacyLaw)
-            legacyLaw.ConfigureOfficerPools(root.OfficerRoster?.OfficerPools);
+        if (law.LawResponseAdapter is NativePoliceDispatchAdapter dispatchAdapter)
+            dispatchAdapter.ConfigureOfficerPools(root.OfficerRoster?.OfficerPools);
         engine.CompositionTrace?.Add("step:Law.Composition");
         // The controller and local pressure are copied to the root after the composition is built,
         // so earlier lambdas that read root.LocalPressure see them only from then on.

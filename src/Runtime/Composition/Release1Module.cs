@@ -17,11 +17,11 @@ internal static class Release1Module
         IOcEngineAdapters engine,
         SyndicateHqHostContextAdapter hqContext)
     {
-        var releaseIndependentStory = new Release1StoryRuntimeService(
+        var story = new Release1StoryRuntimeService(
             hqContext,
             OcCompositionRoot.CreateRelease1StoryRepository);
         engine.CompositionTrace?.Add("step:Release1.Story");
-        return releaseIndependentStory;
+        return story;
     }
 
     public static Release1PresentationMode BuildPresentationMode(IOcEngineAdapters engine)
@@ -77,13 +77,13 @@ internal static class Release1Module
             {
                 // No observer, no fingerprint, or a non-finite position all yield no anchor rather
                 // than a point at NaN or infinity.
-                SyndicateHqDoorFingerprint? fig = getObserver()?.CurrentFingerprint;
-                if (fig is null || !fig.Position.IsFinite)
+                SyndicateHqDoorFingerprint? fingerprint = getObserver()?.CurrentFingerprint;
+                if (fingerprint is null || !fingerprint.Position.IsFinite)
                 {
                     return null;
                 }
 
-                return new Release1WorldPoint(fig.Position.X, fig.Position.Y, fig.Position.Z);
+                return new Release1WorldPoint(fingerprint.Position.X, fingerprint.Position.Y, fingerprint.Position.Z);
             },
             decisionOwnedElsewhere: () => root.Chapter3Projector?.LastPlan?.Decision is not null);
         root.Production = production;

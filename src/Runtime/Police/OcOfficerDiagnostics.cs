@@ -479,13 +479,13 @@ internal sealed class OcOfficerDiagnostics
             if (!_context.IsHost)
                 return OcOfficerWorldStatus.NotHost;
 
-            var pointed = -1;
+            var officers = -1;
             var registry = -1;
             // -1 marks a list that is null or unreadable, so it can be told apart from an empty
             // list (0).
-            try { pointed = PoliceOfficer.Officers?.Count ?? -1; } catch { pointed = -1; }
+            try { officers = PoliceOfficer.Officers?.Count ?? -1; } catch { officers = -1; }
             try { registry = NPCManager.NPCRegistry?.Count ?? -1; } catch { registry = -1; }
-            counts = new OcOfficerNativeCounts(pointed, registry);
+            counts = new OcOfficerNativeCounts(officers, registry);
             return OcOfficerWorldStatus.Ok;
         }
         catch (Exception exception)

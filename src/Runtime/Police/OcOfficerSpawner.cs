@@ -32,7 +32,7 @@ namespace OrganizedCrime.Runtime.Police
             out OcOfficerCloneRef clone, out string detail)
         {
             clone = default(OcOfficerCloneRef); detail = string.Empty;
-            GameObject instance = null; PoliceOfficer templateProbe = null;
+            GameObject instance = null; PoliceOfficer cloneOfficer = null;
             try
             {
                 if (!_context.IsHost) { detail = "not host"; return OcOfficerWorldStatus.NotHost; }
@@ -50,9 +50,9 @@ namespace OrganizedCrime.Runtime.Police
                 // ambiguous, so the template is faulted rather than guessing.
                 if (shells.Length != 1 || shells[0] == null)
                     return _templates.FaultTemplate(template, $"template instance holds {shells.Length} officers, expected 1", out detail);
-                // templateProbe stays null until an officer is found, so the finally block only
+                // cloneOfficer stays null until an officer is found, so the finally block only
                 // quiesces and releases a GUID when there is an officer to release it for.
-                PoliceOfficer officer = shells[0]; templateProbe = officer;
+                PoliceOfficer officer = shells[0]; cloneOfficer = officer;
                 int removedAttachments = 0;
                 try
                 {
@@ -162,13 +162,13 @@ namespace OrganizedCrime.Runtime.Police
                 {
                     try
                     {
-                        if (templateProbe is not null && UnityLife.IsAlive(instance) && UnityLife.IsAlive(templateProbe))
-                            OcOfficerNativeLifetime.Quiesce(instance, templateProbe);
+                        if (cloneOfficer is not null && UnityLife.IsAlive(instance) && UnityLife.IsAlive(cloneOfficer))
+                            OcOfficerNativeLifetime.Quiesce(instance, cloneOfficer);
                     }
                     catch (Exception ex)
                     { _context._warn("OC officer abandoned instance quiescence failed (" + ex.GetType().Name + ")."); }
-                    if (templateProbe is not null)
-                        _context._ownGuids.Release(templateProbe.Pointer.ToInt64(), OcOfficerNativeLifetime.DeregisterGuid);
+                    if (cloneOfficer is not null)
+                        _context._ownGuids.Release(cloneOfficer.Pointer.ToInt64(), OcOfficerNativeLifetime.DeregisterGuid);
                     try { UnityEngine.Object.DestroyImmediate(instance); }
                     catch (Exception ex)
                     { _context._warn("OC officer abandoned instance destroy failed (" + ex.GetType().Name + ")."); }
