@@ -13,7 +13,7 @@ using Il2CppScheduleOne.Police;
 using MelonLoader;
 using UnityEngine;
 using Avatar = Il2CppScheduleOne.AvatarFramework.Avatar;
-using GameObjectLifetime = OrganizedCrime.Runtime.Platform.UnityLife;
+using OrganizedCrime.Runtime.Platform;
 
 namespace OrganizedCrime.Runtime.Police;
 
@@ -30,7 +30,7 @@ internal static class OcOfficerNativeLifetime
     {
         // Cleanup only runs on a live clone that is inactive both locally and through its parents,
         // so no Update or coroutine can touch the parts being destroyed.
-        if (!GameObjectLifetime.IsAlive(root) ||
+        if (!UnityLife.IsAlive(root) ||
             root.activeSelf ||
             root.activeInHierarchy)
         {
@@ -65,8 +65,8 @@ internal static class OcOfficerNativeLifetime
         var stale = OcOfficerCloneLifetime.StaleCopies(
             root.GetComponentsInChildren<AvatarEquippable>(true),
             item => Inside(root, item),
-            item => GameObjectLifetime.IsAlive(item),
-            item => GameObjectLifetime.IsAlive(item.avatar) &&
+            item => UnityLife.IsAlive(item),
+            item => UnityLife.IsAlive(item.avatar) &&
                 item.avatar == avatar,
             item => item == punch || combats.Any(
                 other => item == other.VirtualPunchWeapon));
@@ -89,9 +89,9 @@ internal static class OcOfficerNativeLifetime
         var current = avatar.CurrentEquippable;
         // The avatar's current equippable is cleared unless it is alive, under this root and bound
         // to this avatar, so nothing keeps a reference to an object about to be destroyed.
-        if (!GameObjectLifetime.IsAlive(current) ||
+        if (!UnityLife.IsAlive(current) ||
             !Inside(root, current) ||
-            !GameObjectLifetime.IsAlive(current.avatar) ||
+            !UnityLife.IsAlive(current.avatar) ||
             current.avatar != avatar)
         {
             // Writes the backing field directly, leaving the property's own logic out of it.
@@ -101,7 +101,7 @@ internal static class OcOfficerNativeLifetime
         {
             // An earlier DestroyImmediate in this loop can already have removed an item that lived
             // under another stale object.
-            if (!GameObjectLifetime.IsAlive(item))
+            if (!UnityLife.IsAlive(item))
             {
                 continue;
             }
@@ -258,7 +258,7 @@ internal static class OcOfficerNativeLifetime
             // its Light is still alive.
             if (item.avatar == avatar &&
                 (flashlight == null ||
-                    GameObjectLifetime.IsAlive(flashlight.Light)))
+                    UnityLife.IsAlive(flashlight.Light)))
             {
                 item.Unequip();
             }
@@ -300,7 +300,7 @@ internal static class OcOfficerNativeLifetime
     /// The root itself counts as inside, and a dead or null component is never inside.
     /// </summary>
     internal static bool Inside(GameObject root, Component component)
-        => GameObjectLifetime.IsAlive(component) &&
+        => UnityLife.IsAlive(component) &&
             (component.transform == root.transform ||
                 component.transform.IsChildOf(root.transform));
 
@@ -311,13 +311,13 @@ internal static class OcOfficerNativeLifetime
     {
         try
         {
-            if (!GameObjectLifetime.IsAlive(officer))
+            if (!UnityLife.IsAlive(officer))
             {
                 return "missing=clone";
             }
             var avatar = officer.Avatar;
             var behaviour = officer.Behaviour;
-            var combat = GameObjectLifetime.IsAlive(behaviour)
+            var combat = UnityLife.IsAlive(behaviour)
                 ? behaviour.CombatBehaviour
                 : null;
             var movement = officer.Movement;
@@ -326,11 +326,11 @@ internal static class OcOfficerNativeLifetime
             // Off-mesh-link safety is only checked while the agent is enabled, on the navmesh and
             // on a link; every other case counts as safe.
             var offMeshLinkSafe =
-                GameObjectLifetime.IsAlive(agent) &&
+                UnityLife.IsAlive(agent) &&
                 agent.enabled &&
                 agent.isOnNavMesh &&
                 agent.isOnOffMeshLink
-                    ? GameObjectLifetime.IsAlive(agent.currentOffMeshLinkData.offMeshLink)
+                    ? UnityLife.IsAlive(agent.currentOffMeshLinkData.offMeshLink)
                     : true;
             var runtime = new OcOfficerDependencyState(
                 Inside(root, avatar),
@@ -345,7 +345,7 @@ internal static class OcOfficerNativeLifetime
             var weapons = ownedCombats.Select(other => other.VirtualPunchWeapon).ToArray();
             foreach (var item in root.GetComponentsInChildren<AvatarEquippable>(true).ToArray())
             {
-                if (!GameObjectLifetime.IsAlive(item) ||
+                if (!UnityLife.IsAlive(item) ||
                     (!root.activeInHierarchy && weapons.Any(weapon => item == weapon)))
                 {
                     continue;
@@ -353,8 +353,8 @@ internal static class OcOfficerNativeLifetime
                 var flashlight = item.TryCast<FlashlightAvatarEquippable>();
                 equippables.Add(new OcEquippableDependency(
                     ((Il2CppObjectBase)item).Pointer.ToString(),
-                    item.avatar == avatar && GameObjectLifetime.IsAlive(item.avatar),
-                    flashlight == null || GameObjectLifetime.IsAlive(flashlight.Light),
+                    item.avatar == avatar && UnityLife.IsAlive(item.avatar),
+                    flashlight == null || UnityLife.IsAlive(flashlight.Light),
                     Inside(root, item) && weapons.Any(weapon => item == weapon)));
             }
             var issues = OcOfficerDependencyIssues.Read(
@@ -371,12 +371,12 @@ internal static class OcOfficerNativeLifetime
                 var weapon = other.currentWeapon;
                 var combatState = new OcOfficerCombatState(
                     true,
-                    GameObjectLifetime.IsAlive(punch),
+                    UnityLife.IsAlive(punch),
                     Inside(root, punch),
-                    GameObjectLifetime.IsAlive(weapon),
+                    UnityLife.IsAlive(weapon),
                     Inside(root, weapon),
-                    GameObjectLifetime.IsAlive(weapon) &&
-                        GameObjectLifetime.IsAlive(weapon.avatar) &&
+                    UnityLife.IsAlive(weapon) &&
+                        UnityLife.IsAlive(weapon.avatar) &&
                         weapon.avatar == avatar,
                     ((Il2CppSystem.Object)other).GetIl2CppType().Name);
                 issues.AddRange(OcOfficerCombatIssues.Read(combatState));
@@ -386,27 +386,27 @@ internal static class OcOfficerNativeLifetime
                     continue;
                 }
                 var pursuit = other.TryCast<PursuitBehaviour>();
-                if (pursuit == null || !GameObjectLifetime.IsAlive(pursuit))
+                if (pursuit == null || !UnityLife.IsAlive(pursuit))
                 {
                     continue;
                 }
                 var pursuedOfficer = pursuit.officer;
                 var pursuitState = new OcOfficerPursuitState(
-                    GameObjectLifetime.IsAlive(pursuedOfficer),
-                    GameObjectLifetime.IsAlive(pursuedOfficer) &&
+                    UnityLife.IsAlive(pursuedOfficer),
+                    UnityLife.IsAlive(pursuedOfficer) &&
                         pursuedOfficer == officer,
-                    GameObjectLifetime.IsAlive(pursuedOfficer) &&
+                    UnityLife.IsAlive(pursuedOfficer) &&
                         pursuedOfficer == officer &&
-                        GameObjectLifetime.IsAlive(pursuedOfficer.PoliceBelt),
-                    GameObjectLifetime.IsAlive(pursuit.Weapon_Baton),
-                    GameObjectLifetime.IsAlive(pursuit.Weapon_Taser),
-                    GameObjectLifetime.IsAlive(pursuit.Weapon_Gun));
+                        UnityLife.IsAlive(pursuedOfficer.PoliceBelt),
+                    UnityLife.IsAlive(pursuit.Weapon_Baton),
+                    UnityLife.IsAlive(pursuit.Weapon_Taser),
+                    UnityLife.IsAlive(pursuit.Weapon_Gun));
                 issues.AddRange(OcOfficerPursuitIssues.Read(pursuitState));
             }
-            if (GameObjectLifetime.IsAlive(avatar))
+            if (UnityLife.IsAlive(avatar))
             {
                 var currentEquippable = avatar.CurrentEquippable;
-                if (GameObjectLifetime.IsAlive(currentEquippable) &&
+                if (UnityLife.IsAlive(currentEquippable) &&
                     !Inside(root, currentEquippable))
                 {
                     issues.Add("equippable.currentOwner");
