@@ -5,7 +5,6 @@ using Il2CppScheduleOne.Police;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Il2CppObject = Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase;
 namespace OrganizedCrime.Runtime.Police;
 
 internal static class OcOfficerAttachmentCleanup
@@ -41,7 +40,7 @@ internal static class OcOfficerAttachmentCleanup
             {
                 // Each component is cast to the managed AvatarAttachment type before use; a failed
                 // cast is dropped by the alive check that follows.
-                var cast = ((Il2CppObject)component).TryCast<AvatarAttachment>();
+                var cast = component.TryCast<AvatarAttachment>();
                 if (Platform.UnityLife.IsAlive(cast)) components.Add(cast);
             }
         // Only attachments under this avatar whose Parent is no longer alive are selected;
