@@ -440,7 +440,7 @@ internal sealed class OcOfficerDiagnostics
                         // Roster entries are matched to owned clones by native pointer. An entry
                         // whose pointer cannot be read is skipped instead of failing the whole
                         // count.
-                        try { pointer = ((Il2CppObjectBase)npc).Pointer.ToInt64(); } catch { continue; }
+                        try { pointer = npc.Pointer.ToInt64(); } catch { continue; }
                         if (_context._ownPointers.Contains(pointer)) count++;
                     }
             }
@@ -605,7 +605,7 @@ internal sealed class OcOfficerDiagnostics
             {
                 var item = list[i];
                 // Entries that are null or destroyed are never counted.
-                if (item != null && ((Il2CppObjectBase)item).Pointer.ToInt64() == pointer) n++;
+                if (item != null && item.Pointer.ToInt64() == pointer) n++;
             }
             catch
             {

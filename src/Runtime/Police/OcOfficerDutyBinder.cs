@@ -44,7 +44,7 @@ internal sealed partial class OcOfficerDutyBinder
                        checkpoint.Active ||
                        (UnityLife.IsAlive(target) &&
                         target.AssignedNPCs != null &&
-                        target.AssignedNPCs.Contains(npc ?? (Il2CppScheduleOne.NPCs.NPC)officer))),
+                        target.AssignedNPCs.Contains(npc ?? officer))),
                 out detail);
         }
         catch (System.Exception ex)

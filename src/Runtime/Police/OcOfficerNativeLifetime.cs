@@ -173,7 +173,7 @@ internal static class OcOfficerNativeLifetime
         // The ownership record is keyed by the native pointer, so DeregisterGuid can later tell
         // this clone's registry entry from someone else's.
         ownership.Track(
-            ((Il2CppObjectBase)officer).Pointer.ToInt64(),
+            officer.Pointer.ToInt64(),
             Guid.Parse(value));
         officer.BakedGUID = value;
         // Throws if the new GUID does not read back, which leaves the tracked GUID and the
@@ -195,7 +195,7 @@ internal static class OcOfficerNativeLifetime
             // A GUID now mapped to a different live object belongs to someone else, and removing
             // it would unregister that object; a null owner is still removed.
             if (owner != null &&
-                ((Il2CppObjectBase)owner).Pointer.ToInt64() != pointer)
+                owner.Pointer.ToInt64() != pointer)
             {
                 return;
             }
@@ -352,7 +352,7 @@ internal static class OcOfficerNativeLifetime
                 }
                 var flashlight = item.TryCast<FlashlightAvatarEquippable>();
                 equippables.Add(new OcEquippableDependency(
-                    ((Il2CppObjectBase)item).Pointer.ToString(),
+                    item.Pointer.ToString(),
                     item.avatar == avatar && UnityLife.IsAlive(item.avatar),
                     flashlight == null || UnityLife.IsAlive(flashlight.Light),
                     Inside(root, item) && weapons.Any(weapon => item == weapon)));
@@ -378,7 +378,7 @@ internal static class OcOfficerNativeLifetime
                     UnityLife.IsAlive(weapon) &&
                         UnityLife.IsAlive(weapon.avatar) &&
                         weapon.avatar == avatar,
-                    ((Il2CppSystem.Object)other).GetIl2CppType().Name);
+                    other.GetIl2CppType().Name);
                 issues.AddRange(OcOfficerCombatIssues.Read(combatState));
                 // Pursuit checks are skipped while combat start is still pending.
                 if (awaitingCombatStart)
