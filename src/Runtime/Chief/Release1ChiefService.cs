@@ -1,4 +1,5 @@
 using OrganizedCrime.Chief;
+using OrganizedCrime.Core.Time;
 using OrganizedCrime.Model;
 
 namespace OrganizedCrime.Runtime;
@@ -481,7 +482,7 @@ public sealed class Release1ChiefService : IRelease1ChiefProtectionQa, IRelease1
     private bool TryReadNow(out double now) =>
         _world.TryReadCanonicalTotalMinutes(out now) == Release1SmallCourtesyWorldReadStatus.Ready && double.IsFinite(now) && now >= 0;
 
-    private static int Today(double now) => (int)Math.Floor(now / 1440d);
+    private static int Today(double now) => (int)Math.Floor(now / GameClock.MinutesPerDay);
 
     private void Say(string line)
     {

@@ -168,7 +168,7 @@ internal static class Chapter3Module
                     chiefService.ReadSweepProtection(),
                     raidExposure.TryRead(out Chapter3PlayerExposure? exposure)
                         && exposure is { Arrested: not null, PursuitLevel: not null }
-                        ? exposure.Arrested.Value || exposure.PursuitLevel.Value == 2
+                        ? exposure.Arrested.Value || exposure.PursuitLevel.Value == Chapter3PursuitLevels.Arresting
                         : null)
                 : new Chapter3RaidInput(false, null, null, null, null),
             id => root.LocalPressure?.Service.TryApplyRaidCooling(id) == true,

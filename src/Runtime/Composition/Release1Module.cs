@@ -1,5 +1,6 @@
 using System;
 using OrganizedCrime.Chief;
+using OrganizedCrime.Core.Time;
 using OrganizedCrime.Model;
 using OrganizedCrime.Runtime.Release1.World;
 using OrganizedCrime.Runtime.Release1;
@@ -182,7 +183,7 @@ internal static class Release1Module
 
                 // A day is 1440 minutes, so 2,900 minutes is day 2. Floor sends -10 minutes to day
                 // -1, which the next line rejects as null.
-                int day = (int)Math.Floor(totalMinutes / 1440d);
+                int day = (int)Math.Floor(totalMinutes / GameClock.MinutesPerDay);
                 return day >= 0 ? (int?)day : null;
             }
             catch

@@ -1,4 +1,5 @@
 using System;
+using OrganizedCrime.Model;
 using OrganizedCrime.Persistence;
 using OrganizedCrime.Runtime.Release1.World;
 
@@ -79,7 +80,7 @@ internal static class WarehouseModule
             serviceLog);
         engine.CompositionTrace?.Add("step:Warehouse.BannerSender");
         propertyHost.EmployeeCapacitySource = new FishWarehouseEmployeeCapacitySource(
-            () => root.Chapter3?.ReadWarehouseTierCapacity() ?? 12,
+            () => root.Chapter3?.ReadWarehouseTierCapacity() ?? Chapter3WarehouseCapacityTiers.Tier1Capacity,
             () => warehouseCapture.CapturedEmployeeRecords.Count);
         engine.CompositionTrace?.Add("step:Warehouse.CapacitySource");
         chapter3.WarehouseCapacity = new Chapter3WarehouseCapacityApplier(propertyHost);

@@ -121,7 +121,7 @@ internal sealed class OcOfficerDiagnostics
             var minuteOfDay = TimeManager.GetMinutesFrom24HourTime(TimeManager.CurrentTime);
             // A minute of day must lie in 0..1439. Anything outside that range, or a negative day
             // count, means the clock is not set up yet, so no total is produced.
-            if (elapsedDays < 0 || minuteOfDay < 0 || minuteOfDay >= 1440)
+            if (elapsedDays < 0 || minuteOfDay < 0 || minuteOfDay >= GameClock.MinutesPerDay)
                 return OcOfficerWorldStatus.NotReady;
 
             minutes = GameClock.TotalMinutes(elapsedDays, minuteOfDay);

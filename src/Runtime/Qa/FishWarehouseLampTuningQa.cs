@@ -84,12 +84,12 @@ internal sealed class FishWarehouseLampTuningQa
             }
             else
             {
-                intensity = 2f;
+                intensity = FishWarehouseLightingDefinition.DefaultIntensity;
             }
 
             // The height is fixed at 4.5 and the yaw at 0 whatever the player's height. The height
             // command adjusts it afterwards.
-            var lamp = new FishWarehouseLightingLamp(x, z, 4.5f, 0, intensity, 7f);
+            var lamp = new FishWarehouseLightingLamp(x, z, FishWarehouseLightingDefinition.DefaultHeight, 0, intensity, FishWarehouseLightingDefinition.DefaultRange);
             if (!host._lighting.TryAddLamp(lamp, out int lampId))
             {
                 RuntimePropertyHost.Log("OC-109 lamp add refused: the lamp could not be built");
@@ -248,7 +248,7 @@ internal sealed class FishWarehouseLampTuningQa
     // step and clamp into the room's bounds.
     private static float SnapLighting(float value)
     {
-        return MathF.Round(value / 0.25f) * 0.25f;
+        return MathF.Round(value / FishWarehouseLightingDefinition.SnapStep) * FishWarehouseLightingDefinition.SnapStep;
     }
 
     private static float ClampLighting(float value, float minimum, float maximum)
