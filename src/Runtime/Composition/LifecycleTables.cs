@@ -129,7 +129,7 @@ internal sealed class LifecycleTables
                 () => root.WarehouseReplay?.HandleLoadComplete()),
             LoadCompleteTail = () =>
             {
-                // OC-52: staging proof at load only — never when OwnerQaKeysEnabled is off.
+                // Staging proof at load only — never when OwnerQaKeysEnabled is off.
                 var courtesy = root.CourtesyWorld;
                 // Runs only with owner QA keys on and a courtesy world present; otherwise the load
                 // tail does nothing.
