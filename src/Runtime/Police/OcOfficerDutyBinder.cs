@@ -295,18 +295,18 @@ internal sealed partial class OcOfficerDutyBinder
                         continue;
                     }
 
-                    if (candidate == null || candidate == null)
+                    if (candidate == null)
                         continue;
                     var schedule = candidate.TryCast<
                         Il2CppScheduleOne.NPCs.Behaviour.ScheduleBehaviour>();
-                    if (schedule != null && schedule != null)
+                    if (schedule != null)
                         return schedule;
                 }
             }
 
             var fallback = officer.GetComponentInChildren<
                 Il2CppScheduleOne.NPCs.Behaviour.ScheduleBehaviour>(true);
-            return fallback != null && fallback != null ? fallback : null;
+            return fallback != null ? fallback : null;
         }
         catch
         {
@@ -377,7 +377,7 @@ internal sealed partial class OcOfficerDutyBinder
     {
         try
         {
-            return behaviour != null && behaviour != null && behaviour.Active;
+            return behaviour != null && behaviour.Active;
         }
         catch
         {
@@ -396,7 +396,7 @@ internal sealed partial class OcOfficerDutyBinder
         try
         {
             var current = checkpoint.Checkpoint;
-            return current != null && current != null &&
+            return current != null &&
                    current.Pointer == target.Pointer;
         }
         catch
@@ -427,7 +427,7 @@ internal sealed partial class OcOfficerDutyBinder
             npcPointer,
             () =>
             {
-                if (checkpoint == null || checkpoint == null || !checkpoint.Enabled)
+                if (checkpoint == null || !checkpoint.Enabled)
                     return;
                 checkpoint.Disable_Networked(null);
                 if (officer != null)
