@@ -1,6 +1,5 @@
 using System.Text.Json;
 using UnityEngine;
-using UN = UnityEngine;
 
 namespace OrganizedCrime.Runtime.Police;
 

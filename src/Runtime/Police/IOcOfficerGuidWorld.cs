@@ -1,5 +1,4 @@
 using UnityEngine;
-using UN = UnityEngine;
 
 namespace OrganizedCrime.Runtime.Police;
 
