@@ -56,8 +56,8 @@ namespace OrganizedCrime.Model
                     return false;
                 }
 
-                // The order starts unpaid; Validate then checks the assembled record, and a
-                // failure there is caught below like any other bad input.
+                // The order starts with its removal unconfirmed; Validate then checks the assembled
+                // record, and a failure there is caught below like any other bad input.
                 delivery = new Chapter3DeadDropDelivery(
                     drop.Guid,
                     drop.Name,

@@ -15,11 +15,15 @@ public sealed class FishWarehousePropertySpawnTarget : IFishWarehousePlayerSpawn
     private const float GroundRestAboveHit = 0.1f;
 
     private readonly Property _property;
+    private readonly Transform? _originalExterior;
+    private readonly Transform? _originalInterior;
     private GameObject? _staging;
 
     public FishWarehousePropertySpawnTarget(Property property)
     {
         _property = property ?? throw new ArgumentNullException(nameof(property));
+        _originalExterior = property.SpawnPoint;
+        _originalInterior = property.InteriorSpawnPoint;
         _staging = new GameObject("OC_FishWarehouse_PlayerSpawns");
         // Keeping local values places staging at the Property's origin, so spawn coordinates are
         // relative to the Property.
@@ -96,6 +100,10 @@ public sealed class FishWarehousePropertySpawnTarget : IFishWarehousePlayerSpawn
     {
         if (_staging is not null)
         {
+            // The Property gets its own spawn points back, so it keeps no reference to the
+            // destroyed ones.
+            _property.SpawnPoint = _originalExterior;
+            _property.InteriorSpawnPoint = _originalInterior;
             // Destroying staging also removes both child spawn points, and it happens right away
             // rather than at end of frame.
             UnityEngine.Object.DestroyImmediate(_staging);

@@ -260,6 +260,7 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Assert.False(Runtime.OwnershipUnlocked);
         Assert.True(Runtime.ToggleDeveloperLifecycle());
         Assert.Equal(RuntimePropertyLifecycleState.Unavailable, Runtime.State);
+        Assert.Equal(("SpawnPoint", "InteriorSpawnPoint"), (Native.SpawnPoint.name, Native.InteriorSpawnPoint.name));
     }
 
     private string NativeRecord => Path.Combine(_save, "Properties", RuntimePropertyDefinition.FishWarehouse.PropertyCode + ".json");
