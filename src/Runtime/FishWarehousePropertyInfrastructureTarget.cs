@@ -11,11 +11,15 @@ public sealed class FishWarehousePropertyInfrastructureTarget
     : IFishWarehouseEmployeeInfrastructureTarget<UnityEngine.Transform>
 {
     private readonly Property _property;
+    private readonly UnityEngine.Transform? _originalSpawnPoint;
+    private readonly Il2CppReferenceArray<UnityEngine.Transform>? _originalIdlePoints;
     private UnityEngine.GameObject? _staging;
 
     public FishWarehousePropertyInfrastructureTarget(Property property)
     {
         _property = property ?? throw new ArgumentNullException(nameof(property));
+        _originalSpawnPoint = property.NPCSpawnPoint;
+        _originalIdlePoints = property.EmployeeIdlePoints;
         _staging = new UnityEngine.GameObject("OC_FishWarehouse_EmployeeInfrastructure");
         // Parenting without keeping world position puts the staging object at the property's
         // origin, so point coordinates are relative to the property.
@@ -76,8 +80,15 @@ public sealed class FishWarehousePropertyInfrastructureTarget
     public void Teardown()
     {
         // Destroying the staging object also removes every point created under it, and nulling it
-        // makes a second call a no-op.
-        if (_staging is not null) UnityEngine.Object.DestroyImmediate(_staging);
+        // makes a second call a no-op. The property first gets its own points back, so it keeps no
+        // reference to the destroyed ones.
+        if (_staging is not null)
+        {
+            _property.NPCSpawnPoint = _originalSpawnPoint;
+            _property.EmployeeIdlePoints = _originalIdlePoints;
+            UnityEngine.Object.DestroyImmediate(_staging);
+        }
+
         _staging = null;
     }
 }

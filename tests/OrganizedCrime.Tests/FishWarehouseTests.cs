@@ -260,7 +260,8 @@ public sealed class FishWarehouseWorldTests : IDisposable
         Assert.False(Runtime.OwnershipUnlocked);
         Assert.True(Runtime.ToggleDeveloperLifecycle());
         Assert.Equal(RuntimePropertyLifecycleState.Unavailable, Runtime.State);
-        Assert.Equal(("SpawnPoint", "InteriorSpawnPoint"), (Native.SpawnPoint.name, Native.InteriorSpawnPoint.name));
+        Assert.Equal(("SpawnPoint", "InteriorSpawnPoint", "NPCSpawnPoint", "IdlePoint1"),
+            (Native.SpawnPoint.name, Native.InteriorSpawnPoint.name, Native.NPCSpawnPoint.name, Native.EmployeeIdlePoints[0].name));
     }
 
     private string NativeRecord => Path.Combine(_save, "Properties", RuntimePropertyDefinition.FishWarehouse.PropertyCode + ".json");
